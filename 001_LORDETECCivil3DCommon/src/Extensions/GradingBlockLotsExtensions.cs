@@ -1,0 +1,30 @@
+using LORDETEC.Civil3D.Common.Dtos;
+
+namespace LORDETEC.Civil3D.Common.Extensions
+{
+    /// <summary>
+    /// Builds a one-line summary of element counts per category, meant for log messages rather than
+    /// parsing.
+    /// </summary>
+    public static class GradingBlockLotsExtensions
+    {
+        public static string GetElementCounts(this GradingBlockLots lots)
+        {
+            if (lots == null) return "null";
+            
+            // A missing list counts as 0, so a category with no list and an empty list read the
+            // same.
+            return $"curb: {lots.Curb?.Count ?? 0}, " +
+                   $"lot_line: {lots.LotLine?.Count ?? 0}, " +
+                   $"right_of_way: {lots.RightOfWay?.Count ?? 0}, " +
+                   $"edge_of_pavement: {lots.EdgeOfPavement?.Count ?? 0}, " +
+                   $"pond_top_of_bank: {lots.PondTopOfBank?.Count ?? 0}, " +
+                   $"basin: {lots.Basin?.Count ?? 0}, " +
+                   $"sidewalk: {lots.Sidewalk?.Count ?? 0}, " +
+                   $"property_line: {lots.PropertyLine?.Count ?? 0}, " +
+                   $"limit_of_grade: {lots.LimitOfGrade?.Count ?? 0}, " +
+                   $"limit_of_exclusion: {lots.LimitOfExclusion?.Count ?? 0}, " +
+                   $"wetland_buffer: {lots.WetlandBuffer?.Count ?? 0}";
+        }
+    }
+}

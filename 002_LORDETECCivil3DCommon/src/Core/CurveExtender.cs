@@ -1,0 +1,22 @@
+using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Utils;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
+
+namespace LORDETEC.Civil3D.Common.Core;
+
+/// <summary>
+///     Extends a curve by a distance.
+/// </summary>
+public class CurveExtender
+    : Contracts.IExecuteCommand
+{
+    /// <summary>
+    /// Implementation of IExecuteCommand.Execute()
+    /// </summary>
+    public void Execute()
+    {
+        // All prompting and database work happens inside Extender; this command adds no
+        // transaction of its own.
+        Extender.ExtendCurveByDistance();
+    }
+}

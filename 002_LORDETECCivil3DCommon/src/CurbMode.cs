@@ -1,0 +1,9 @@
+/// <summary>
+/// Ways curb geometry can be supplied by the companion application.
+/// </summary>
+internal enum CurbMode
+{
+    Entities,
+    LegacyPoints,
+    RoadBoundarySegments
+}

@@ -1,0 +1,215 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.Civil.ApplicationServices;
+using System.Threading.Tasks;
+using System.Collections.Generic;
+using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Services.Logging;
+using LORDETEC.Civil3D.Common.Services.Autofix;
+using LORDETEC.Civil3D.Common.Services.Overlap;
+using LORDETEC.Civil3D.Common.Services.Trace;
+using LORDETEC.Civil3D.Common.Services.Grading;
+using LORDETEC.Civil3D.Common.Services.Builder;
+using LORDETEC.Civil3D.Common.Constants;
+using LORDETEC.Civil3D.Common.Services.LotLines;
+using LORDETEC.Civil3D.Common.Services.Molding;
+using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.MVVM.Messages;
+using LORDETEC.Civil3D.Common.MVVM.Messages.Inbound;
+using LORDETEC.Civil3D.Common.MVVM.Messages.Outbound;
+using LORDETEC.Civil3D.Common.MVVM.Messages.Review;
+using LORDETEC.Civil3D.Common.MVVM.Messages.Shared;
+using LORDETEC.Civil3D.Common.MVVM.Messages.Logging;
+using LORDETEC.Civil3D.Common.Services.Flags;
+using LORDETEC.Civil3D.Common.Services.Gateways;
+using LORDETEC.Civil3D.Common.Services.Toolspace;
+using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared.CivilObjectInspector;
+using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared;
+using LORDETEC.Civil3D.Common.Services.IO.Files;
+using LORDETEC.Civil3D.Common.Services.Json;
+using LORDETEC.Civil3D.Common.Constants.Managers;
+using LORDETEC.Civil3D.Common.Helpers;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using AcAppDoc = Autodesk.AutoCAD.ApplicationServices.Document;
+using AcAppDocM = Autodesk.AutoCAD.ApplicationServices.DocumentExtension;
+
+// Alias to disambiguate Civil3D Document from AutoCAD Document
+using CivilDocument = Autodesk.Civil.ApplicationServices.CivilDocument;
+using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared.GradingFeatureLinesReview;
+using LORDETEC.Civil3D.Common.Services.Selection.Models;
+using LORDETEC.Civil3D.Common.Services.Selection;
+using LORDETEC.Civil3D.Common.Utilities.Extensions;
+using LORDETEC.Civil3D.Common.Utilities.Extensions.AutoCAD;
+using LORDETEC.Civil3D.Common.MVVM.Messages.GradingFeatureLinesReview.Inbound;
+using LORDETEC.Civil3D.Common.MVVM.Messages.GradingFeatureLinesReview.Outbound;
+using AcBulkTrimExtendItemResult = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendItemResult;
+using AcBulkTrimExtendStopPolicy = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendStopPolicy;
+using AcTrimExtendBulkRequest = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendRequest;
+using AcTrimExtendBulkResult = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendResult;
+using LORDETEC.Civil3D.Common.Services.Workflow;
+
+namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
+{
+    public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
+    {
+        private async Task<bool> ActionAllPendingOverlapAsync(AcAppDoc doc)
+        {
+            // Bails out with false when the document is not the exact instance the auto-fix-all
+            // session was started on, or the session is no longer current. In that case
+            // overlapGroupRan stays unchanged.
+            if (doc == null || !ReferenceEquals(doc, autoFixAllSession.Document) || !CadCommandGate.IsSessionCurrent(autoFixAllSession))
+                return false;
+
+            // Set before any issue is processed, so it is true even when overlapIssues is empty or
+            // a resolution throws partway through.
+            overlapGroupRan = true;
+
+            foreach (var issue in overlapIssues)
+            {
+                // Issues are awaited one at a time, in list order. An exception from any issue
+                // propagates and the remaining issues are not attempted.
+                await ResolveOverlapForBulkAsync(
+                    issue,
+                    autoFixAllSession,
+                    traceSessionId,
+                    tracker,
+                    flagCleanupTargets);
+            }
+            return true;
+        }
+
+        private AcTrimExtendBulkRequest BuildChunkTrimExtendRequest(
+            GradingElementPreparationStatus issue,
+            Dictionary<GradingElementPreparationStatus, string> commandByIssue)
+        {
+            // The indexer throws KeyNotFoundException when the issue has no entry in
+            // commandByIssue.
+            return BuildBulkTrimExtendRequest(issue, commandByIssue[issue]);
+        }
+
+        private static AcBulkTrimExtendItemResult CreateChunkAbortedResult(
+            GradingElementPreparationStatus issue,
+            Dictionary<GradingElementPreparationStatus, string> commandByIssue,
+            Exception chunkEx)
+        {
+            // chunkEx must be non-null, since its Message is read. The issue must also be a key in
+            // commandByIssue.
+            return new AcBulkTrimExtendItemResult
+            {
+                Issue = issue,
+                Command = commandByIssue[issue],
+                Outcome = "chunk_aborted",
+                Reason = chunkEx.Message,
+                Exception = chunkEx
+            };
+        }
+
+        private int ClearFlagTargetsInline(List<(string, string)> targets)
+        {
+            // The bool result of TryClearFlagsInline is ignored. The caller only sees the cleared
+            // count, whatever that method leaves in the out value on failure.
+            _flagManager.TryClearFlagsInline(targets, out int cleared, null);
+            return cleared;
+        }
+
+        private static bool IsInactiveId(HashSet<string> activeIdSet, string id)
+        {
+            // Membership uses whatever comparer activeIdSet was built with.
+            return !activeIdSet.Contains(id);
+        }
+
+        private static bool IsNotSanitizedIssueId(List<string> sanitizedIssueIds, string id)
+        {
+            // Unlike IsInactiveId, this match is case-insensitive. It is also a linear scan of the
+            // list for each call.
+            return !sanitizedIssueIds.Contains(id, StringComparer.OrdinalIgnoreCase);
+        }
+
+        private void ReloadWebViewForRefresh(string operation)
+        {
+            try
+            {
+                // A null _webView makes this a no-op. Reload failures are logged and not rethrown,
+                // so a refresh never fails the calling operation.
+                _webView?.Reload();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("SimplifiedGradingReviewViewModel.RefreshUI", "Error refreshing UI on main thread", ex, new Dictionary<string, object>
+                {
+                    { "Operation", operation ?? "null" },
+                    { "HasWebView", _webView != null },
+                    { "HasCoreWebView2", _webView?.CoreWebView2 != null },
+                    { "ViewModelDisposed", _disposed }
+                });
+            }
+        }
+
+        /// <summary>
+        /// Order matters: lot-line events, managed flags and the rollover guard are handled outside
+        /// the try. An exception from any of them skips label clearing and the wizard disposal
+        /// below.
+        /// </summary>
+        private void ExecuteWindowCloseCleanup(bool disposeIfWizard)
+        {
+            CleanupLotLinesEvents();
+            ClearManagedFlagsBeforeWindowClose();
+            ReviewRolloverGuard.Restore();
+
+            try
+            {
+                _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Setting cleanup flag and clearing labels", new Dictionary<string, object>());
+                UnsubscribeFromEdgeEvents();
+                _labelManager.ClearLabels();
+                _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Successfully cleared labels on window close", new Dictionary<string, object>());
+            }
+            catch (InvalidOperationException ex)
+            {
+                _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Invalid operation while clearing labels on window close", ex, null);
+            }
+            catch (IOException ex)
+            {
+                _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "I/O error while clearing labels on window close", ex, null);
+            }
+            catch (Exception ex)
+            {
+                // Only InvalidOperationException and IOException are swallowed here. Anything else
+                // is logged and rethrown, which also skips the wizard disposal step.
+                _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Unexpected error clearing labels on window close", ex, null);
+                throw;
+            }
+
+            // ReferenceEquals makes sure only the instance actually held by the static slot is
+            // released. Another review instance closing leaves it alone.
+            if (disposeIfWizard && ReferenceEquals(global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel, this))
+            {
+                try
+                {
+                    // The static reference is cleared before Dispose, so it never points at a
+                    // disposed view model even if Dispose throws.
+                    global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel = null;
+                    _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Cleared Wizard2DReviewViewModel static ref on wizard close", null);
+                    Dispose();
+                }
+                catch (InvalidOperationException ex)
+                {
+                    _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Invalid operation disposing Wizard2DReviewViewModel on wizard close", ex, null);
+                }
+                catch (IOException ex)
+                {
+                    _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "I/O error disposing Wizard2DReviewViewModel on wizard close", ex, null);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Error disposing Wizard2DReviewViewModel on wizard close", ex, null);
+                }
+            }
+        }
+    }
+}

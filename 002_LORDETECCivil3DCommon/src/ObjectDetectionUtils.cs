@@ -1,0 +1,18 @@
+using LORDETEC.Civil3D.Common.ObjectDetector;
+using LORDETEC.Civil3D.Common.State;
+using LORDETEC.Civil3D.Common.Types;
+
+namespace LORDETEC.Civil3D.Common
+{
+    public class ObjectDetectionUtils
+    {
+        // ObjectDetectionType.None results in "None Found"
+        public static string ConcatNoneDetected(ObjectDetectionType detection)
+        {
+            // Only None gets " Found" appended, giving "None Found"; other values print their enum
+            // name.
+            return detection == ObjectDetectionType.None ? $"{detection} {"Found"}" : detection.ToString();
+        }
+
+    }
+}

@@ -1,0 +1,12 @@
+namespace LORDETEC.Civil3D.Common.Types;
+
+public enum PointType
+{
+    /// <summary>
+    /// OnCurve is zero and therefore the default value.
+    /// </summary>
+    OnCurve,
+
+
+    OnExtendedCurve
+}

@@ -1,0 +1,7 @@
+namespace LORDETEC.Civil3D.DesktopHost;
+
+internal interface IDesktopAutomationWorker
+{
+    string WorkerId { get; }
+    void Enroll(string workerId, string token);
+}

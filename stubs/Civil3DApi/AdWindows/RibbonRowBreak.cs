@@ -1,0 +1,7 @@
+// Stand-in for Autodesk.Windows.RibbonRowBreak, written for this project.
+namespace Autodesk.Windows
+{
+    public class RibbonRowBreak : RibbonItem
+    {
+    }
+}

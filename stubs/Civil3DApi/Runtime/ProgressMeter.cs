@@ -1,5 +1,6 @@
 // Stand-in for Autodesk.AutoCAD.Runtime.ProgressMeter, written for this project: it prints its progress plainly.
 using System;
+using Civil3DApi.Hosting;
 
 namespace Autodesk.AutoCAD.Runtime
 {
@@ -25,7 +26,7 @@ namespace Autodesk.AutoCAD.Runtime
             _label = displayString;
             _position = 0;
             _lastPercent = -1;
-            Console.WriteLine("[progress] " + (displayString ?? string.Empty));
+            HostInput.WriteLine("[progress] " + (displayString ?? string.Empty));
         }
 
         public void MeterProgress()
@@ -35,14 +36,14 @@ namespace Autodesk.AutoCAD.Runtime
             // Prints at each tenth, so a long loop does not flood the output.
             if (percent / 10 != _lastPercent / 10)
             {
-                Console.WriteLine("[progress] " + _label + " " + percent + "%");
+                HostInput.WriteLine("[progress] " + _label + " " + percent + "%");
             }
             _lastPercent = percent;
         }
 
         public void Stop()
         {
-            Console.WriteLine("[progress] " + _label + " done");
+            HostInput.WriteLine("[progress] " + _label + " done");
         }
 
         public void Dispose()

@@ -1,0 +1,69 @@
+// Stand-in for Autodesk.AutoCAD.ApplicationServices.Document, written for this project: one open drawing with its database, editor and command state.
+using System;
+using System.Collections;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Civil3DApi.Hosting;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public sealed class Document
+    {
+        private int _lockCount;
+
+        internal Document(Database database, string name)
+        {
+            Database = database;
+            Name = name;
+            Editor = new Editor(this);
+        }
+
+        public Database Database { get; }
+        public Editor Editor { get; }
+        public string Name { get; internal set; }
+        public Hashtable UserData { get; } = new Hashtable();
+        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
+        public bool IsReadOnly { get; internal set; }
+        public bool IsDisposed { get; internal set; }
+
+        // The global name of the running command, empty when none runs.
+        public string CommandInProgress { get; internal set; } = string.Empty;
+
+        // Set when a prompt of the running command was cancelled.
+        internal bool PromptCancelled { get; set; }
+
+        public event CommandEventHandler CommandWillStart;
+        public event CommandEventHandler CommandEnded;
+        public event CommandEventHandler CommandCancelled;
+        public event CommandEventHandler CommandFailed;
+
+        public DocumentLock LockDocument() => LockDocument(DocumentLockMode.Write, null, null, true);
+
+        public DocumentLock LockDocument(DocumentLockMode lockMode) => LockDocument(lockMode, null, null, true);
+
+        public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails)
+        {
+            _lockCount++;
+            return new DocumentLock(this);
+        }
+
+        public DocumentLockMode LockMode() => _lockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
+
+        internal void Unlock()
+        {
+            if (_lockCount > 0) _lockCount--;
+        }
+
+        // The string is typed at the command line once the current command ends.
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
+        {
+            if (activate) Application.DocumentManager.MdiActiveDocument = this;
+            HostInput.Send(command);
+        }
+
+        internal void RaiseCommandWillStart(string name) => CommandWillStart?.Invoke(this, new CommandEventArgs(name));
+        internal void RaiseCommandEnded(string name) => CommandEnded?.Invoke(this, new CommandEventArgs(name));
+        internal void RaiseCommandCancelled(string name) => CommandCancelled?.Invoke(this, new CommandEventArgs(name));
+        internal void RaiseCommandFailed(string name) => CommandFailed?.Invoke(this, new CommandEventArgs(name));
+    }
+}

@@ -1,0 +1,138 @@
+// Stand-in for Autodesk.AutoCAD.ApplicationServices.DocumentCollection, written for this project: the open drawings, read from and saved to JSON drawing files.
+using System;
+using Civil3DApi.Hosting;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.DatabaseServices;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public sealed class DocumentCollection : IEnumerable
+    {
+        private readonly List<Document> _documents = new List<Document>();
+        private readonly Queue<Action> _applicationContextWork = new Queue<Action>();
+        private Document _active;
+        private int _newDrawingCount;
+
+        internal DocumentCollection() { }
+
+        public int Count => _documents.Count;
+
+        public bool DocumentActivationEnabled { get; set; } = true;
+
+        // False while a command runs in a document's context.
+        public bool IsApplicationContext { get; internal set; } = true;
+
+        public Document MdiActiveDocument
+        {
+            get => _active;
+            set
+            {
+                if (value == _active || value == null || !_documents.Contains(value)) return;
+                _active = value;
+                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
+            }
+        }
+
+        public event DocumentCollectionEventHandler DocumentCreated;
+        public event DocumentCollectionEventHandler DocumentActivated;
+        public event DocumentCollectionEventHandler DocumentBecameCurrent;
+        public event DocumentCollectionEventHandler DocumentToBeDestroyed;
+
+        public Document Open(string fileName) => Open(fileName, false, null);
+
+        public Document Open(string fileName, bool forReadOnly) => Open(fileName, forReadOnly, null);
+
+        public Document Open(string fileName, bool forReadOnly, string password)
+        {
+            var database = new Database(false, true);
+            database.ReadDwgFile(fileName, FileShare.Read, true, password);
+            var document = new Document(database, Path.GetFullPath(fileName)) { IsReadOnly = forReadOnly };
+            return AddDocument(document);
+        }
+
+        // A new drawing; the template is not read, the stand-in starts every drawing empty.
+        public Document Add(string templateFileName)
+        {
+            _newDrawingCount++;
+            var document = new Document(new Database(true, false), "Drawing" + _newDrawingCount + ".dwg");
+            return AddDocument(document);
+        }
+
+        private Document AddDocument(Document document)
+        {
+            _documents.Add(document);
+            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            MdiActiveDocument = document;
+            return document;
+        }
+
+        public Document GetDocument(Database database)
+        {
+            return _documents.Find(d => d.Database == database);
+        }
+
+        internal void Close(Document document)
+        {
+            if (!_documents.Contains(document)) return;
+            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
+            _documents.Remove(document);
+            document.IsDisposed = true;
+            if (_active == document)
+            {
+                _active = null;
+                if (_documents.Count > 0) MdiActiveDocument = _documents[_documents.Count - 1];
+            }
+        }
+
+        public void ExecuteInApplicationContext(ExecuteInApplicationContextCallback callback, object userData)
+        {
+            if (IsApplicationContext)
+                callback(userData);
+            else
+                _applicationContextWork.Enqueue(() => callback(userData));
+        }
+
+        // Runs the callback now in the active document's command context.
+        public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object userData)
+        {
+            bool wasApplicationContext = IsApplicationContext;
+            IsApplicationContext = false;
+            try
+            {
+                return callback(userData) ?? Task.CompletedTask;
+            }
+            catch (System.Exception ex)
+            {
+                var failed = new TaskCompletionSource<bool>();
+                failed.SetException(ex);
+                return failed.Task;
+            }
+            finally
+            {
+                IsApplicationContext = wasApplicationContext;
+            }
+        }
+
+        internal void RunApplicationContextWork()
+        {
+            while (_applicationContextWork.Count > 0)
+            {
+                var work = _applicationContextWork.Dequeue();
+                try
+                {
+                    work();
+                }
+                catch (System.Exception ex)
+                {
+                    HostInput.WriteLine(ex.GetType().FullName + ": " + ex.Message);
+                }
+            }
+        }
+
+        public IEnumerator GetEnumerator() => _documents.ToArray().GetEnumerator();
+    }
+}

@@ -1,0 +1,39 @@
+// Stand-in for Autodesk.AutoCAD.EditorInput.PromptEntityOptions, written for this project.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.AutoCAD.EditorInput
+{
+    public class PromptEntityOptions : PromptEditorOptions
+    {
+        private readonly List<KeyValuePair<Type, bool>> _allowed = new List<KeyValuePair<Type, bool>>();
+
+        public PromptEntityOptions(string message) : base(message) { }
+
+        public bool AllowNone { get; set; }
+        public bool AllowObjectOnLockedLayer { get; set; }
+        public string RejectMessage { get; private set; }
+
+        public void SetRejectMessage(string message)
+        {
+            RejectMessage = message;
+        }
+
+        public void AddAllowedClass(Type type, bool match)
+        {
+            _allowed.Add(new KeyValuePair<Type, bool>(type, match));
+        }
+
+        public void RemoveAllowedClass(Type type)
+        {
+            _allowed.RemoveAll(a => a.Key == type);
+        }
+
+        // With no class added every entity is allowed; an exact match wants that very class.
+        internal bool Allows(Type type)
+        {
+            return _allowed.Count == 0 || _allowed.Any(a => a.Value ? a.Key == type : a.Key.IsAssignableFrom(type));
+        }
+    }
+}

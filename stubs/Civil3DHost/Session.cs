@@ -73,6 +73,8 @@ namespace Civil3DHost
                 Idle();
             }
 
+            // Quitting closes the drawings, then unloads the plug-in.
+            foreach (Document open in CoreApplication.DocumentManager) Guard(() => CoreApplication.DocumentManager.Close(open));
             if (application != null) Guard(application.Terminate);
             return 0;
         }
@@ -90,7 +92,11 @@ namespace Civil3DHost
                 catch (System.Exception) { continue; }
                 foreach (var method in methods)
                 {
-                    foreach (CommandMethodAttribute attribute in method.GetCustomAttributes(typeof(CommandMethodAttribute), false))
+                    // A method whose signature names a type that can't load here (WPF) is no command.
+                    object[] attributes;
+                    try { attributes = method.GetCustomAttributes(typeof(CommandMethodAttribute), false); }
+                    catch (System.Exception) { continue; }
+                    foreach (CommandMethodAttribute attribute in attributes)
                     {
                         var name = attribute.GlobalName.Trim();
                         if (_commands.ContainsKey(name))

@@ -11,8 +11,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static Window MainWindow => CoreApplication.MainWindow;
 
-        public static Version Version => CoreApplication.Version;
-
         public static event EventHandler Idle
         {
             add => CoreApplication.Idle += value;

@@ -1,6 +1,5 @@
 // Stand-in for Autodesk.AutoCAD.ApplicationServices.Document, written for this project: one open drawing with its database, editor and command state.
 using System;
-using System.Collections;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Civil3DApi.Hosting;
@@ -21,9 +20,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; }
         public Editor Editor { get; }
         public string Name { get; internal set; }
-        public Hashtable UserData { get; } = new Hashtable();
-        public bool IsActive => Application.DocumentManager.MdiActiveDocument == this;
-        public bool IsReadOnly { get; internal set; }
         public bool IsDisposed { get; internal set; }
 
         // The global name of the running command, empty when none runs.
@@ -46,8 +42,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             _lockCount++;
             return new DocumentLock(this);
         }
-
-        public DocumentLockMode LockMode() => _lockCount > 0 ? DocumentLockMode.Write : DocumentLockMode.NotLocked;
 
         internal void Unlock()
         {

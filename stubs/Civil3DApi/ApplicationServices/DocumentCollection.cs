@@ -4,7 +4,6 @@ using Civil3DApi.Hosting;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading.Tasks;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.ApplicationServices
@@ -14,7 +13,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private readonly List<Document> _documents = new List<Document>();
         private readonly Queue<Action> _applicationContextWork = new Queue<Action>();
         private Document _active;
-        private int _newDrawingCount;
 
         internal DocumentCollection() { }
 
@@ -33,32 +31,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 if (value == _active || value == null || !_documents.Contains(value)) return;
                 _active = value;
                 DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
-                DocumentBecameCurrent?.Invoke(this, new DocumentCollectionEventArgs(value));
             }
         }
 
         public event DocumentCollectionEventHandler DocumentCreated;
         public event DocumentCollectionEventHandler DocumentActivated;
-        public event DocumentCollectionEventHandler DocumentBecameCurrent;
         public event DocumentCollectionEventHandler DocumentToBeDestroyed;
 
-        public Document Open(string fileName) => Open(fileName, false, null);
-
-        public Document Open(string fileName, bool forReadOnly) => Open(fileName, forReadOnly, null);
-
-        public Document Open(string fileName, bool forReadOnly, string password)
+        // Reads the drawing (a JSON drawing file) and makes it the active document.
+        public Document Open(string fileName)
         {
             var database = new Database(false, true);
-            database.ReadDwgFile(fileName, FileShare.Read, true, password);
-            var document = new Document(database, Path.GetFullPath(fileName)) { IsReadOnly = forReadOnly };
-            return AddDocument(document);
-        }
-
-        // A new drawing; the template is not read, the stand-in starts every drawing empty.
-        public Document Add(string templateFileName)
-        {
-            _newDrawingCount++;
-            var document = new Document(new Database(true, false), "Drawing" + _newDrawingCount + ".dwg");
+            database.ReadDwgFile(fileName, FileShare.Read, true, null);
+            var document = new Document(database, Path.GetFullPath(fileName));
             return AddDocument(document);
         }
 
@@ -68,11 +53,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
             MdiActiveDocument = document;
             return document;
-        }
-
-        public Document GetDocument(Database database)
-        {
-            return _documents.Find(d => d.Database == database);
         }
 
         internal void Close(Document document)
@@ -94,27 +74,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 callback(userData);
             else
                 _applicationContextWork.Enqueue(() => callback(userData));
-        }
-
-        // Runs the callback now in the active document's command context.
-        public Task ExecuteInCommandContextAsync(Func<object, Task> callback, object userData)
-        {
-            bool wasApplicationContext = IsApplicationContext;
-            IsApplicationContext = false;
-            try
-            {
-                return callback(userData) ?? Task.CompletedTask;
-            }
-            catch (System.Exception ex)
-            {
-                var failed = new TaskCompletionSource<bool>();
-                failed.SetException(ex);
-                return failed.Task;
-            }
-            finally
-            {
-                IsApplicationContext = wasApplicationContext;
-            }
         }
 
         internal void RunApplicationContextWork()

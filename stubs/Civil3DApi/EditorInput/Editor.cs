@@ -70,8 +70,6 @@ namespace Autodesk.AutoCAD.EditorInput
                     return options.UseDefaultValue ? new PromptIntegerResult(PromptStatus.OK, null, options.DefaultValue) : new PromptIntegerResult(PromptStatus.None, null, 0);
                 if (!int.TryParse(answer, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
                     HostInput.WriteLine("Requires an integer value.");
-                else if (value < options.LowerLimit || value > options.UpperLimit)
-                    HostInput.WriteLine("Value must be between " + options.LowerLimit + " and " + options.UpperLimit + ".");
                 else if (CheckNumber(options, value))
                     return new PromptIntegerResult(PromptStatus.OK, null, value);
             }
@@ -81,44 +79,32 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
-            return GetNumber(options, options.UseDefaultValue, options.DefaultValue, null);
+            return GetNumber(options, options.DefaultValue);
         }
 
         public PromptDoubleResult GetDistance(string message) => GetDistance(new PromptDistanceOptions(message));
 
-        // A distance is typed as a number, or as a point measured from the base point.
         public PromptDoubleResult GetDistance(PromptDistanceOptions options)
         {
-            return GetNumber(options, options.UseDefaultValue, options.DefaultValue, options.UseBasePoint ? options.BasePoint : (Point3d?)null);
+            return GetNumber(options, options.DefaultValue);
         }
 
-        private PromptDoubleResult GetNumber(PromptNumericalOptions options, bool useDefault, double defaultValue, Point3d? basePoint)
+        private PromptDoubleResult GetNumber(PromptNumericalOptions options, double defaultValue)
         {
             while (true)
             {
                 var answer = Ask(options.Message, options.Keywords, out var status);
                 if (status != PromptStatus.OK) return new PromptDoubleResult(status, answer, 0);
                 if (answer.Length == 0)
-                    return useDefault ? new PromptDoubleResult(PromptStatus.OK, null, defaultValue) : new PromptDoubleResult(PromptStatus.None, null, 0);
-                double value;
-                if (basePoint.HasValue && TryParsePoint(answer, out var point))
-                    value = basePoint.Value.DistanceTo(point);
-                else if (!double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
-                {
+                    return options.UseDefaultValue ? new PromptDoubleResult(PromptStatus.OK, null, defaultValue) : new PromptDoubleResult(PromptStatus.None, null, 0);
+                if (!double.TryParse(answer, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
                     HostInput.WriteLine("Requires numeric value.");
-                    continue;
-                }
-                if (CheckNumber(options, value)) return new PromptDoubleResult(PromptStatus.OK, null, value);
+                else if (CheckNumber(options, value)) return new PromptDoubleResult(PromptStatus.OK, null, value);
             }
         }
 
         private static bool CheckNumber(PromptNumericalOptions options, double value)
         {
-            if (value == 0 && !options.AllowZero)
-            {
-                HostInput.WriteLine("Value must be nonzero.");
-                return false;
-            }
             if (value < 0 && !options.AllowNegative)
             {
                 HostInput.WriteLine("Value must be positive.");
@@ -129,17 +115,11 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
 
-        public PromptPointResult GetPoint(PromptPointOptions options) => GetPointAnswer(options.Message, options.Keywords);
-
-        public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPointAnswer(message, null);
-
-        public PromptPointResult GetCorner(PromptCornerOptions options) => GetPointAnswer(options.Message, options.Keywords);
-
-        private PromptPointResult GetPointAnswer(string message, KeywordCollection keywords)
+        public PromptPointResult GetPoint(PromptPointOptions options)
         {
             while (true)
             {
-                var answer = Ask(message, keywords, out var status);
+                var answer = Ask(options.Message, options.Keywords, out var status);
                 if (status != PromptStatus.OK) return new PromptPointResult(status, answer, Point3d.Origin);
                 if (answer.Length == 0) return new PromptPointResult(PromptStatus.None, null, Point3d.Origin);
                 if (TryParsePoint(answer, out var point)) return new PromptPointResult(PromptStatus.OK, null, point);
@@ -160,14 +140,9 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 var answer = Ask(options.Message, null, out var status);
                 if (status != PromptStatus.OK) return new PromptResult(status, answer);
-                if (answer.Length == 0)
-                {
-                    if (options.Keywords.Default != null) return new PromptResult(PromptStatus.OK, options.Keywords.Default);
-                    return new PromptResult(PromptStatus.None, string.Empty);
-                }
+                if (answer.Length == 0) return new PromptResult(PromptStatus.None, string.Empty);
                 var keyword = options.Keywords.Match(answer);
                 if (keyword != null) return new PromptResult(PromptStatus.OK, keyword.GlobalName);
-                if (options.AllowArbitraryInput) return new PromptResult(PromptStatus.OK, answer);
                 HostInput.WriteLine("Invalid option keyword.");
             }
         }
@@ -214,7 +189,7 @@ namespace Autodesk.AutoCAD.EditorInput
         // Handles on one line, separated by commas or spaces; the filter keeps those it matches.
         public PromptSelectionResult GetSelection(PromptSelectionOptions options, SelectionFilter filter)
         {
-            var answer = Ask(options.MessageForAdding ?? "Select objects:", options.Keywords, out var status);
+            var answer = Ask(options.MessageForAdding ?? "Select objects:", null, out var status);
             if (status != PromptStatus.OK) return new PromptSelectionResult(status, null);
             var ids = new List<ObjectId>();
             foreach (var handle in answer.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))

@@ -3,17 +3,15 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public class Keyword
     {
-        public Keyword(string globalName, string localName, string displayName)
+        internal Keyword(string globalName, string localName, string displayName)
         {
             GlobalName = globalName;
-            LocalName = localName ?? globalName;
-            DisplayName = displayName ?? LocalName;
+            LocalName = localName;
+            DisplayName = displayName;
         }
 
-        public string GlobalName { get; set; }
-        public string LocalName { get; set; }
-        public string DisplayName { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
+        public string GlobalName { get; }
+        public string LocalName { get; }
+        public string DisplayName { get; }
     }
 }

@@ -11,34 +11,27 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly List<Keyword> _keywords = new List<Keyword>();
 
         public int Count => _keywords.Count;
-        public Keyword this[int index] => _keywords[index];
-        public string Default { get; set; }
 
         public void Add(string globalName) => Add(globalName, globalName, globalName);
-
-        public void Add(string globalName, string localName) => Add(globalName, localName, localName);
 
         public void Add(string globalName, string localName, string displayName)
         {
             _keywords.Add(new Keyword(globalName, localName, displayName));
         }
 
-        public void Clear() => _keywords.Clear();
-
         public string GetDisplayString(bool showNoDefault)
         {
-            return _keywords.Count == 0 ? string.Empty : "[" + string.Join("/", _keywords.Where(k => k.Visible).Select(k => k.DisplayName)) + "]";
+            return _keywords.Count == 0 ? string.Empty : "[" + string.Join("/", _keywords.Select(k => k.DisplayName)) + "]";
         }
 
         // A typed answer names a keyword by its global or local name, or by the start of one name only.
         internal Keyword Match(string input)
         {
             if (string.IsNullOrEmpty(input)) return null;
-            var enabled = _keywords.Where(k => k.Enabled).ToList();
-            var exact = enabled.FirstOrDefault(k => string.Equals(k.GlobalName, input, StringComparison.OrdinalIgnoreCase)
-                                                    || string.Equals(k.LocalName, input, StringComparison.OrdinalIgnoreCase));
+            var exact = _keywords.FirstOrDefault(k => string.Equals(k.GlobalName, input, StringComparison.OrdinalIgnoreCase)
+                                                      || string.Equals(k.LocalName, input, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
-            var byPrefix = enabled.Where(k => k.LocalName.StartsWith(input, StringComparison.OrdinalIgnoreCase)).ToList();
+            var byPrefix = _keywords.Where(k => k.LocalName.StartsWith(input, StringComparison.OrdinalIgnoreCase)).ToList();
             return byPrefix.Count == 1 ? byPrefix[0] : null;
         }
 

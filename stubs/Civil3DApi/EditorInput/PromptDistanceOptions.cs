@@ -1,6 +1,4 @@
 // Stand-in for Autodesk.AutoCAD.EditorInput.PromptDistanceOptions, written for this project.
-using Autodesk.AutoCAD.Geometry;
-
 namespace Autodesk.AutoCAD.EditorInput
 {
     public class PromptDistanceOptions : PromptNumericalOptions
@@ -8,11 +6,6 @@ namespace Autodesk.AutoCAD.EditorInput
         private double _defaultValue;
 
         public PromptDistanceOptions(string message) : base(message) { }
-
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool Only2d { get; set; }
 
         // Setting a default makes Enter answer with it.
         public double DefaultValue

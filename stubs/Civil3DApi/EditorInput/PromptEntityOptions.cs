@@ -5,15 +5,13 @@ using System.Linq;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public class PromptEntityOptions : PromptEditorOptions
+    public class PromptEntityOptions : PromptOptions
     {
         private readonly List<KeyValuePair<Type, bool>> _allowed = new List<KeyValuePair<Type, bool>>();
 
         public PromptEntityOptions(string message) : base(message) { }
 
-        public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
-        public string RejectMessage { get; private set; }
+        internal string RejectMessage { get; private set; }
 
         public void SetRejectMessage(string message)
         {
@@ -23,11 +21,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void AddAllowedClass(Type type, bool match)
         {
             _allowed.Add(new KeyValuePair<Type, bool>(type, match));
-        }
-
-        public void RemoveAllowedClass(Type type)
-        {
-            _allowed.RemoveAll(a => a.Key == type);
         }
 
         // With no class added every entity is allowed; an exact match wants that very class.

@@ -7,9 +7,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptIntegerOptions(string message) : base(message) { }
 
-        public int LowerLimit { get; set; } = int.MinValue;
-        public int UpperLimit { get; set; } = int.MaxValue;
-
         // Setting a default makes Enter answer with it.
         public int DefaultValue
         {

@@ -10,16 +10,5 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
-        public bool AppendKeywordsToMessage { get; set; } = true;
-
-        public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
-        {
-            Message = messageAndKeywords;
-            Keywords.Clear();
-            foreach (var name in globalKeywords.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries))
-            {
-                Keywords.Add(name);
-            }
-        }
     }
 }

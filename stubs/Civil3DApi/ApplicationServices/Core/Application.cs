@@ -26,8 +26,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static Window MainWindow => _mainWindow;
 
-        public static Version Version => new Version(25, 0);
-
         public static event EventHandler Idle;
 
         public static event SystemVariableChangedEventHandler SystemVariableChanged;

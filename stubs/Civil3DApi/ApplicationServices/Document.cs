@@ -1,5 +1,6 @@
 // Stand-in for Autodesk.AutoCAD.ApplicationServices.Document, written for this project: one open drawing with its database, editor and command state.
 using System;
+using System.Collections;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Civil3DApi.Hosting;
@@ -19,6 +20,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Database Database { get; }
         public Editor Editor { get; }
+        public TransactionManager TransactionManager => Database.TransactionManager;
+        public Hashtable UserData { get; } = new Hashtable();
         public string Name { get; internal set; }
         public bool IsDisposed { get; internal set; }
 

@@ -1,4 +1,5 @@
 // Stand-in for Autodesk.AutoCAD.EditorInput.SelectionSet, written for this project.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,7 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public class SelectionSet : IEnumerable<SelectedObject>
+    public class SelectionSet : IEnumerable<SelectedObject>, IDisposable
     {
         private readonly List<SelectedObject> _objects;
 
@@ -23,5 +24,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public IEnumerator<SelectedObject> GetEnumerator() => _objects.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose() { }
     }
 }

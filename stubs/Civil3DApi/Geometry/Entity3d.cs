@@ -5,8 +5,7 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public abstract class Entity3d : IDisposable
     {
-        public abstract Entity3d TransformBy(Matrix3d matrix);
-        public virtual Entity3d Clone() => (Entity3d)MemberwiseClone();
-        public void Dispose() { }
+        public bool IsDisposed { get; private set; }
+        public void Dispose() => IsDisposed = true;
     }
 }

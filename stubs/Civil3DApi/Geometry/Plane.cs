@@ -35,16 +35,5 @@ namespace Autodesk.AutoCAD.Geometry
         public double SignedDistanceTo(Point3d point) => (point - Origin).DotProduct(Normal);
         public double DistanceTo(Point3d point) => Math.Abs(SignedDistanceTo(point));
         public bool IsOn(Point3d point) => DistanceTo(point) <= Tolerance.Global.EqualPoint;
-
-        public override Entity3d TransformBy(Matrix3d matrix)
-        {
-            Point3d o = matrix.Apply(Origin);
-            Vector3d u = matrix.ApplyVector(XAxis), v = matrix.ApplyVector(YAxis);
-            Origin = o;
-            XAxis = u.GetNormal();
-            Normal = u.CrossProduct(v).GetNormal();
-            YAxis = Normal.CrossProduct(XAxis);
-            return this;
-        }
     }
 }

@@ -60,15 +60,12 @@ namespace Autodesk.AutoCAD.Geometry
             });
         }
 
-
         // Maps the plane's own coordinates to world coordinates.
         public static Matrix3d PlaneToWorld(Plane plane) =>
             AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
                 plane.Origin, plane.XAxis, plane.YAxis, plane.Normal);
 
         public static Matrix3d PlaneToWorld(Vector3d normal) => PlaneToWorld(new Plane(Point3d.Origin, normal));
-
-        public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
 
         public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
 
@@ -87,15 +84,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
         public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
-
-        public Matrix3d Transpose()
-        {
-            var r = new double[16];
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    r[i * 4 + j] = this[j, i];
-            return new Matrix3d(r);
-        }
 
         // Gauss-Jordan inversion with partial pivoting.
         public Matrix3d Inverse()
@@ -128,26 +116,6 @@ namespace Autodesk.AutoCAD.Geometry
                 for (int j = 0; j < 4; j++)
                     res[i * 4 + j] = a[i, 4 + j];
             return new Matrix3d(res);
-        }
-
-        public double Determinant
-        {
-            get
-            {
-                double det = 0;
-                for (int c = 0; c < 4; c++) det += (c % 2 == 0 ? 1 : -1) * this[0, c] * Minor(0, c);
-                return det;
-            }
-        }
-
-        private double Minor(int row, int col)
-        {
-            var m = new double[9];
-            int k = 0;
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    if (i != row && j != col) m[k++] = this[i, j];
-            return m[0] * (m[4] * m[8] - m[5] * m[7]) - m[1] * (m[3] * m[8] - m[5] * m[6]) + m[2] * (m[3] * m[7] - m[4] * m[6]);
         }
 
         internal Point3d Apply(Point3d p)

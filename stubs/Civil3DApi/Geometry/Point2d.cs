@@ -28,11 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d Subtract(Vector2d vector) => new Point2d(X - vector.X, Y - vector.Y);
         public Point2d MultiplyBy(double value) => new Point2d(X * value, Y * value);
         public Point2d DivideBy(double value) => new Point2d(X / value, Y / value);
-        public Point2d RotateBy(double angle, Point2d center)
-        {
-            double c = Math.Cos(angle), s = Math.Sin(angle), dx = X - center.X, dy = Y - center.Y;
-            return new Point2d(center.X + dx * c - dy * s, center.Y + dx * s + dy * c);
-        }
         public double[] ToArray() => new[] { X, Y };
 
         public bool IsEqualTo(Point2d point) => IsEqualTo(point, Tolerance.Global);

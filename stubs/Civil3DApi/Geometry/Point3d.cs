@@ -42,17 +42,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d DivideBy(double s) => new Point3d(X / s, Y / s, Z / s);
         public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
         public Point3d RotateBy(double angle, Vector3d axis, Point3d center) => Matrix3d.Rotation(angle, axis, center).Apply(this);
-        public Point3d ScaleBy(double factor, Point3d center) => center + (this - center) * factor;
-        public Point3d Mirror(Plane plane) => Matrix3d.Mirroring(plane).Apply(this);
-        // Projection onto the plane along its normal.
-        public Point3d OrthoProject(Plane plane) => this - plane.Normal * plane.SignedDistanceTo(this);
-        // Projection onto the plane along a direction.
-        public Point3d Project(Plane plane, Vector3d direction)
-        {
-            double d = direction.DotProduct(plane.Normal);
-            if (Math.Abs(d) <= Tolerance.Global.EqualVector) throw new InvalidOperationException("Direction is parallel to the plane.");
-            return this - direction * (plane.SignedDistanceTo(this) / d);
-        }
         public Point2d Convert2d(Plane plane)
         {
             Vector3d v = this - plane.Origin;

@@ -44,11 +44,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector2d Subtract(Vector2d v) => new Vector2d(X - v.X, Y - v.Y);
         public Vector2d MultiplyBy(double s) => new Vector2d(X * s, Y * s);
         public Vector2d DivideBy(double s) => new Vector2d(X / s, Y / s);
-        public Vector2d RotateBy(double angle)
-        {
-            double c = Math.Cos(angle), s = Math.Sin(angle);
-            return new Vector2d(X * c - Y * s, X * s + Y * c);
-        }
         public double DotProduct(Vector2d v) => X * v.X + Y * v.Y;
         // Unsigned angle between the vectors, 0..π.
         public double GetAngleTo(Vector2d v)
@@ -59,16 +54,12 @@ namespace Autodesk.AutoCAD.Geometry
         }
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         public bool IsZeroLength(Tolerance tolerance) => Length <= tolerance.EqualVector;
-        public bool IsUnitLength() => Math.Abs(Length - 1.0) <= Tolerance.Global.EqualVector;
         public bool IsParallelTo(Vector2d v) => IsParallelTo(v, Tolerance.Global);
         public bool IsParallelTo(Vector2d v, Tolerance tolerance)
         {
             Vector2d a = GetNormal(), b = v.GetNormal();
             return Math.Abs(a.X * b.Y - a.Y * b.X) <= tolerance.EqualVector;
         }
-        public bool IsPerpendicularTo(Vector2d v) => IsPerpendicularTo(v, Tolerance.Global);
-        public bool IsPerpendicularTo(Vector2d v, Tolerance tolerance) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tolerance.EqualVector;
-        public bool IsCodirectionalTo(Vector2d v) => IsParallelTo(v) && DotProduct(v) > 0;
         public double[] ToArray() => new[] { X, Y };
 
         public bool IsEqualTo(Vector2d v) => IsEqualTo(v, Tolerance.Global);

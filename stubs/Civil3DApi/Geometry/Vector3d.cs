@@ -64,21 +64,11 @@ namespace Autodesk.AutoCAD.Geometry
             double a = GetAngleTo(v);
             return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a;
         }
-        public double AngleOnPlane(Plane plane)
-        {
-            Vector3d p = this - plane.Normal * DotProduct(plane.Normal);
-            double a = Math.Atan2(p.DotProduct(plane.YAxis), p.DotProduct(plane.XAxis));
-            return a < 0 ? a + 2 * Math.PI : a;
-        }
         public Vector2d Convert2d(Plane plane) => new Vector2d(DotProduct(plane.XAxis), DotProduct(plane.YAxis));
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
         public bool IsZeroLength(Tolerance tolerance) => Length <= tolerance.EqualVector;
-        public bool IsUnitLength() => Math.Abs(Length - 1.0) <= Tolerance.Global.EqualVector;
         public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
         public bool IsParallelTo(Vector3d v, Tolerance tolerance) => GetNormal().CrossProduct(v.GetNormal()).Length <= tolerance.EqualVector;
-        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-        public bool IsPerpendicularTo(Vector3d v, Tolerance tolerance) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tolerance.EqualVector;
-        public bool IsCodirectionalTo(Vector3d v) => IsParallelTo(v) && DotProduct(v) > 0;
         public double[] ToArray() => new[] { X, Y, Z };
 
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -33,18 +34,27 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void UpdateScreen() { }
 
-        // The view is kept as set; nothing is drawn.
-        public ViewTableRecord GetCurrentView()
-        {
-            var view = new ViewTableRecord();
-            if (_view != null) view.CopyFrom(_view);
-            return view;
-        }
+        // The view is kept as set (a copy each way); nothing is drawn.
+        public ViewTableRecord GetCurrentView() => CopyView(_view);
 
         public void SetCurrentView(ViewTableRecord value)
         {
-            _view = new ViewTableRecord();
-            _view.CopyFrom(value);
+            _view = CopyView(value);
+        }
+
+        private static ViewTableRecord CopyView(ViewTableRecord source)
+        {
+            var copy = new ViewTableRecord();
+            if (source == null) return copy;
+            for (var type = typeof(ViewTableRecord); type != typeof(SymbolTableRecord); type = type.BaseType)
+            {
+                foreach (var property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                {
+                    if (property.CanRead && property.CanWrite && property.GetIndexParameters().Length == 0)
+                        property.SetValue(copy, property.GetValue(source));
+                }
+            }
+            return copy;
         }
 
         public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));

@@ -8,21 +8,19 @@ using Xunit;
 
 namespace LORDETEC.Civil3D.Tests.Host {
     public class HostSessionTests {
-        private const string Drawing = "DRAWING_JSON";
-
         [Fact]
-        public void RunsARegisteredCommandWithItsPromptAnsweredFromInput() {
+        public void RunsARegisteredCommandWithItsPromptsAnsweredFromInput() {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(path, Drawing);
+            File.WriteAllText(path, "{ \"layers\": [ { \"name\": \"LOT-LINES\" } ] }");
             var output = new StringWriter();
             TextWriter previous = Console.Out;
             Console.SetOut(output);
             int code;
             try {
-                // A wrong handle is refused and the prompt reads the next line; the command name is
-                // matched in any case; an unknown command is reported and the session goes on.
+                // The command name is matched in any case; a count that is not a number is refused and
+                // the prompt reads the next line; an unknown command is reported and the session goes on.
                 code = Civil3DHost.Session.Run(typeof(HostSessionTests).Assembly, path,
-                    new StringReader("hosttest_pick\nFFFF\n2B\nNOSUCHCOMMAND\n"));
+                    new StringReader("hosttest_layer\nlot-lines\nmany\n3\nNOSUCHCOMMAND\n"));
             }
             finally {
                 Console.SetOut(previous);
@@ -31,21 +29,22 @@ namespace LORDETEC.Civil3D.Tests.Host {
 
             string text = output.ToString();
             Assert.Equal(0, code);
-            Assert.Contains("no entity has the handle FFFF", text);
-            Assert.Contains("Picked 2B on layer LOT-LINES", text);
+            Assert.Contains("Requires an integer value.", text);
+            Assert.Contains("Layer lot-lines is in the drawing; 3 copies asked.", text);
             Assert.Contains("Unknown command \"NOSUCHCOMMAND\".", text);
         }
     }
 
     public class HostTestCommands {
-        [CommandMethod("HOSTTEST_PICK")]
-        public void Pick() {
-            Document document = Application.DocumentManager.MdiActiveDocument;
-            PromptEntityResult picked = document.Editor.GetEntity("\nSelect an entity: ");
-            if (picked.Status != PromptStatus.OK) return;
-            using (Transaction transaction = document.Database.TransactionManager.StartTransaction()) {
-                var entity = (Entity)transaction.GetObject(picked.ObjectId, OpenMode.ForRead);
-                document.Editor.WriteMessage("\nPicked " + entity.Handle + " on layer " + entity.Layer);
+        [CommandMethod("HOSTTEST_LAYER")]
+        public void AskForALayer() {
+            Editor editor = Application.DocumentManager.MdiActiveDocument.Editor;
+            PromptResult name = editor.GetString("\nLayer name: ");
+            PromptIntegerResult count = editor.GetInteger(new PromptIntegerOptions("\nCopies: "));
+            using (Transaction transaction = editor.Document.Database.TransactionManager.StartTransaction()) {
+                var layers = (LayerTable)transaction.GetObject(editor.Document.Database.LayerTableId, OpenMode.ForRead);
+                if (name.Status == PromptStatus.OK && count.Status == PromptStatus.OK && layers.Has(name.StringResult))
+                    editor.WriteMessage("\nLayer " + name.StringResult + " is in the drawing; " + count.Value + " copies asked.");
                 transaction.Commit();
             }
         }

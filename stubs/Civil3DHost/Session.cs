@@ -67,7 +67,7 @@ namespace Civil3DHost
                 var line = HostInput.ReadLine();
                 if (line == null) break;
                 line = line.Trim();
-                if (line.Length == 0) continue;
+                if (line.Length == 0 || line == HostInput.CancelAnswer) continue;
                 HostInput.WriteLine("Command: " + line);
                 RunCommandLine(line);
                 Idle();
@@ -138,7 +138,7 @@ namespace Civil3DHost
                 HostInput.WriteLine("Unknown command \"" + name.ToUpperInvariant() + "\".");
                 return;
             }
-            if (argument != null) HostInput.Send(argument);
+            if (argument != null) HostInput.ReadNext(argument);
 
             var method = command.Key;
             RunCommand(command.Value.GlobalName.Trim(), command.Value.Flags, document =>

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace Civil3DApi.Hosting
 {
@@ -22,16 +23,26 @@ namespace Civil3DApi.Hosting
             _sentDuringCommand.Clear();
         }
 
-        // A space or a newline ends a command name or an answer; the last one only ends the string.
         public static void Send(string text)
         {
-            if (string.IsNullOrEmpty(text)) return;
+            _sentDuringCommand.AddRange(Tokens(text));
+        }
+
+        // Answers typed on the command's own line are read before anything else.
+        public static void ReadNext(string text)
+        {
+            var rest = Tokens(text).Concat(_queued).ToList();
+            _queued.Clear();
+            foreach (var token in rest) _queued.Enqueue(token);
+        }
+
+        // A space or a newline ends a command name or an answer; the last one only ends the string.
+        private static IEnumerable<string> Tokens(string text)
+        {
+            if (string.IsNullOrEmpty(text)) return Enumerable.Empty<string>();
             if (text.EndsWith(" ") || text.EndsWith("\n")) text = text.Substring(0, text.Length - 1);
-            foreach (var token in text.Replace("\r", string.Empty).Split(' ', '\n'))
-            {
-                // ESC cancels whatever prompt reads it.
-                _sentDuringCommand.Add(token == "\u001b" ? CancelAnswer : token);
-            }
+            // ESC cancels whatever prompt reads it.
+            return text.Replace("\r", string.Empty).Split(' ', '\n').Select(token => token == "\u001b" ? CancelAnswer : token);
         }
 
         // Called when a command ends: what it sent becomes the next input.

@@ -16,7 +16,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
             Database = database;
             Name = name;
             Editor = new Editor(this);
+            // DBMOD: changed since the drawing was opened or last saved.
+            database.ObjectAppended += (sender, e) => IsModified = true;
+            database.ObjectModified += (sender, e) => IsModified = true;
+            database.ObjectErased += (sender, e) => IsModified = true;
+            database.SaveComplete += (sender, e) => IsModified = false;
         }
+
+        internal bool IsModified { get; private set; }
 
         public Database Database { get; }
         public Editor Editor { get; }

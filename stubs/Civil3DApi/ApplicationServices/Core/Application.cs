@@ -12,11 +12,10 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         private static readonly DocumentCollection _documentManager = new DocumentCollection();
         private static readonly Window _mainWindow = new Window();
 
-        // The system variables the plug-in reads, with the host's defaults; CMDACTIVE and CMDNAMES follow the running command.
+        // The system variables the plug-in reads, with the host's defaults; CMDACTIVE, CMDNAMES and DBMOD follow the active document.
         private static readonly Dictionary<string, object> _systemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {
             ["COLORTHEME"] = (short)0,
-            ["DBMOD"] = (short)0,
             ["ROLLOVERTIPS"] = (short)1,
             ["SELECTIONPREVIEW"] = (short)3,
             ["XLOADCTL"] = (short)2,
@@ -37,6 +36,8 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 return (short)(string.IsNullOrEmpty(document?.CommandInProgress) ? 0 : 1);
             if (string.Equals(name, "CMDNAMES", StringComparison.OrdinalIgnoreCase))
                 return document?.CommandInProgress ?? string.Empty;
+            if (string.Equals(name, "DBMOD", StringComparison.OrdinalIgnoreCase))
+                return (short)(document != null && document.IsModified ? 1 : 0);
             if (_systemVariables.TryGetValue(name, out var value))
                 return value;
             throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "Unknown system variable " + name);
@@ -46,7 +47,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             if (!_systemVariables.TryGetValue(name, out var current))
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "Unknown system variable " + name);
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, false));
             _systemVariables[name] = Convert.ChangeType(value, current.GetType());
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
         }

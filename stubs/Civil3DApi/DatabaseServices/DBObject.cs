@@ -197,6 +197,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             copy._database = _database;
             var o = new JObject();
             WriteJson(o);
+            // "$" fields are the object's own members (a block's entities, a polyline's vertex objects): a copy gets new ones.
+            foreach (var p in new List<JProperty>(o.Properties())) if (p.Name.StartsWith("$")) p.Remove();
             copy.ReadJson(o);
             copy._handle = 0;
             copy._ownerHandle = 0;
@@ -246,6 +248,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _extensionDictionary = DrawingJson.ReadHandle(o["extensionDictionary"]);
             _xdata = o["xdata"] is JArray xd ? DrawingJson.ReadTypedValues(xd) : new List<TypedValue>();
         }
+
+        // Called once the object is in a database (it can then add the objects it owns).
+        internal virtual void OnAddedToDatabase() { }
+
+        // Objects a drawing file keeps inside their owner's entry (polyline vertices) are not written on their own.
+        internal virtual bool SavedByOwner => false;
 
         // After a whole file is read: owners rebuild what they derive from their members.
         internal virtual void OnFileLoaded() { }

@@ -105,6 +105,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj._ownerHandle = owner.IsNull ? 0 : owner.Handle.Value;
             _objects[handle] = obj;
             if (!IsLoading) _transactionManager.TopTransaction?.RegisterCreated(obj);
+            obj.OnAddedToDatabase();
             return handle;
         }
 
@@ -129,6 +130,31 @@ namespace Autodesk.AutoCAD.DatabaseServices
             id = _objects.ContainsKey(objHandle.Value) ? new ObjectId(this, objHandle.Value) : ObjectId.Null;
             return !id.IsNull;
         }
+
+        // Copies entities (from this or another database) into an owner block of this one; a layer the copies
+        // use that this database lacks is copied too, an existing one is kept.
+        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
+        {
+            var owner = id.Resolve() as BlockTableRecord ?? throw new Runtime.Exception(ErrorStatus.WrongObjectType);
+            foreach (ObjectId sourceId in identifiers)
+            {
+                var source = sourceId.Resolve() as Entity ?? throw new Runtime.Exception(ErrorStatus.WrongObjectType);
+                var layers = (SymbolTable)Lookup(_layerTable);
+                if (!layers.Has(source.Layer) && source.LayerId.Resolve() is LayerTableRecord sourceLayer)
+                {
+                    var layer = (LayerTableRecord)sourceLayer.Clone();
+                    layers.Add(layer);
+                }
+                var copy = (Entity)source.Clone();
+                copy._database = null;
+                owner.AppendEntity(copy);
+                mapping.Add(new IdPair(sourceId, copy.ObjectId, true, true, true));
+            }
+        }
+
+        // Xref symbol names are not mangled here, so there is nothing to restore.
+        public void RestoreOriginalXrefSymbols() { }
+        public void RestoreForwardingXrefSymbols() { }
 
         public void DisableUndoRecording(bool disable) => UndoRecording = !disable;
 

@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             long modelSpace = db._modelSpace;
             foreach (var obj in db.AllObjects.OrderBy(o => o._handle))
             {
-                if (obj.IsErased || obj is SymbolTable) continue;
+                if (obj.IsErased || obj is SymbolTable || obj.SavedByOwner) continue;
                 var o = WriteObject(obj);
                 if (obj is LayerTableRecord) layers.Add(o);
                 else if (obj is Entity && obj._ownerHandle == modelSpace) { o.Remove("owner"); entities.Add(o); }

@@ -261,7 +261,6 @@ namespace Autodesk.AutoCAD.EditorInput
             var answer = HostInput.Answer(prompt);
             if (answer == null || answer.Trim() == HostInput.CancelAnswer)
             {
-                HostInput.WriteLine("*Cancel*");
                 if (Document != null) Document.PromptCancelled = true;
                 status = PromptStatus.Cancel;
                 return null;

@@ -15,7 +15,7 @@ namespace Autodesk.Windows
         public static RibbonControl CreateRibbon()
         {
             _ribbon = new RibbonControl();
-            ItemInitialized?.Invoke(null, new RibbonItemEventArgs(null));
+            ItemInitialized?.Invoke(null, new RibbonItemEventArgs());
             return _ribbon;
         }
     }

@@ -5,11 +5,5 @@ namespace Autodesk.Windows
 {
     public class RibbonItemEventArgs : EventArgs
     {
-        public RibbonItemEventArgs(RibbonItem item)
-        {
-            Item = item;
-        }
-
-        public RibbonItem Item { get; }
     }
 }

@@ -8,7 +8,6 @@ namespace Autodesk.Windows
         public string Title { get; set; }
         public string Id { get; set; }
         public bool IsActive { get; set; }
-        public bool IsVisible { get; set; } = true;
         public Collection<RibbonPanel> Panels { get; } = new Collection<RibbonPanel>();
     }
 }

@@ -5,13 +5,11 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public class SystemVariableChangedEventArgs : EventArgs
     {
-        public SystemVariableChangedEventArgs(string name, bool changed)
+        public SystemVariableChangedEventArgs(string name)
         {
             Name = name;
-            Changed = changed;
         }
 
         public string Name { get; }
-        public bool Changed { get; }
     }
 }

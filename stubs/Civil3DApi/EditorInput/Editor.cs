@@ -257,7 +257,7 @@ namespace Autodesk.AutoCAD.EditorInput
         private string Ask(string message, KeywordCollection keywords, out PromptStatus status)
         {
             var prompt = message ?? string.Empty;
-            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.GetDisplayString(true) + ":";
+            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.DisplayString + ":";
             var answer = HostInput.Answer(prompt);
             if (answer == null || answer.Trim() == HostInput.CancelAnswer)
             {

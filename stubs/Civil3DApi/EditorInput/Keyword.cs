@@ -3,15 +3,11 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public class Keyword
     {
-        internal Keyword(string globalName, string localName, string displayName)
+        internal Keyword(string globalName)
         {
             GlobalName = globalName;
-            LocalName = localName;
-            DisplayName = displayName;
         }
 
         public string GlobalName { get; }
-        public string LocalName { get; }
-        public string DisplayName { get; }
     }
 }

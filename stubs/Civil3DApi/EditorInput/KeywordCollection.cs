@@ -12,26 +12,20 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public int Count => _keywords.Count;
 
-        public void Add(string globalName) => Add(globalName, globalName, globalName);
-
-        public void Add(string globalName, string localName, string displayName)
+        public void Add(string globalName)
         {
-            _keywords.Add(new Keyword(globalName, localName, displayName));
+            _keywords.Add(new Keyword(globalName));
         }
 
-        public string GetDisplayString(bool showNoDefault)
-        {
-            return _keywords.Count == 0 ? string.Empty : "[" + string.Join("/", _keywords.Select(k => k.DisplayName)) + "]";
-        }
+        internal string DisplayString => "[" + string.Join("/", _keywords.Select(k => k.GlobalName)) + "]";
 
-        // A typed answer names a keyword by its global or local name, or by the start of one name only.
+        // A typed answer names a keyword by its name, or by the start of one name only.
         internal Keyword Match(string input)
         {
             if (string.IsNullOrEmpty(input)) return null;
-            var exact = _keywords.FirstOrDefault(k => string.Equals(k.GlobalName, input, StringComparison.OrdinalIgnoreCase)
-                                                      || string.Equals(k.LocalName, input, StringComparison.OrdinalIgnoreCase));
+            var exact = _keywords.FirstOrDefault(k => string.Equals(k.GlobalName, input, StringComparison.OrdinalIgnoreCase));
             if (exact != null) return exact;
-            var byPrefix = _keywords.Where(k => k.LocalName.StartsWith(input, StringComparison.OrdinalIgnoreCase)).ToList();
+            var byPrefix = _keywords.Where(k => k.GlobalName.StartsWith(input, StringComparison.OrdinalIgnoreCase)).ToList();
             return byPrefix.Count == 1 ? byPrefix[0] : null;
         }
 

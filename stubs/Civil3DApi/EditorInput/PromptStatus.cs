@@ -7,8 +7,6 @@ namespace Autodesk.AutoCAD.EditorInput
         Error = -5001,
         Keyword = -5005,
         None = 5000,
-        Modeless = 5027,
-        Other = 5028,
         OK = 5100
     }
 }

@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.Windows
         public DockSides Dock { get; set; }
         public bool KeepFocus { get; set; }
         public Size Size { get; private set; }
-        public bool IsDisposed { get; private set; }
         public int Count => _palettes.Count;
         public Palette this[int index] => _palettes[index];
 
@@ -66,7 +65,6 @@ namespace Autodesk.AutoCAD.Windows
         public void Dispose()
         {
             _palettes.Clear();
-            IsDisposed = true;
         }
     }
 }

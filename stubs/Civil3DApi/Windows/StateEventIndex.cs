@@ -4,7 +4,6 @@ namespace Autodesk.AutoCAD.Windows
     public enum StateEventIndex
     {
         Show = 0,
-        Hide = 1,
-        ThemeChange = 2
+        Hide = 1
     }
 }

@@ -48,7 +48,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             if (!_systemVariables.TryGetValue(name, out var current))
                 throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "Unknown system variable " + name);
             _systemVariables[name] = Convert.ChangeType(value, current.GetType());
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name, true));
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
         }
 
         public static void ShowAlertDialog(string message)

@@ -76,6 +76,7 @@ namespace Civil3DHost
             // Quitting closes the drawings, then unloads the plug-in.
             foreach (Document open in CoreApplication.DocumentManager) Guard(() => CoreApplication.DocumentManager.Close(open));
             if (application != null) Guard(application.Terminate);
+            HostInput.Write("\n");
             return 0;
         }
 

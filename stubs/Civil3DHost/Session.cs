@@ -17,7 +17,7 @@ namespace Civil3DHost
     internal sealed class Session
     {
         // How long the host waits, after a command, for work the command left to come back to its thread.
-        private const int SettleMilliseconds = 200;
+        private const int SettleMilliseconds = 100;
 
         private readonly Dictionary<string, KeyValuePair<MethodInfo, CommandMethodAttribute>> _commands =
             new Dictionary<string, KeyValuePair<MethodInfo, CommandMethodAttribute>>(StringComparer.OrdinalIgnoreCase);

@@ -154,7 +154,7 @@ namespace LORDETEC.Civil3D.Common.Commands
             List<PlanPoint> result = new List<PlanPoint>();
             // Only elevation points are read, so the result follows the line's elevation points
             // and not every geometry vertex.
-            foreach (Autodesk.AutoCAD.Geometry.Point3d point in featureLine.GetPoints(FeatureLinePointType.ElevationPoints))
+            foreach (Autodesk.AutoCAD.Geometry.Point3d point in featureLine.GetPoints(FeatureLinePointType.ElevationPoint))
             {
                 result.Add(new PlanPoint(point.X, point.Y, point.Z));
             }

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AcApp = Autodesk.AutoCAD.ApplicationServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 namespace LORDETEC.Civil3D.Common.Converters
 {
     internal class GeometryHistoricalDataProcessor : GeometryProcessorBase

@@ -19,6 +19,7 @@ using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Dtos;
 using System.Windows.Threading;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace LORDETEC.Civil3D.Common.Converters
 {

@@ -24,6 +24,7 @@ using LORDETEC.Civil3D.Common.Loggers;
 using DrawingMutationScope = LORDETEC.Civil3D.Common.Services.DrawingMutationScope;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.MVVM.Models;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 /// <summary>
 /// Handles the processing of block references and their contained entities

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 namespace LORDETEC.Civil3D.Common.Cancellation.Export
 {

@@ -9,6 +9,9 @@ using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace Utils.CurveUtils;
+
+// Inside the namespace, so that FeatureLine is the Civil type and not the namespace Utils.FeatureLine.
+using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
 // ReSharper disable once InconsistentNaming
 // ReSharper disable once IdentifierTypo
 public class Checker

@@ -18,6 +18,8 @@ using Intersect = Autodesk.AutoCAD.DatabaseServices.Intersect;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 
 namespace Utils.CurveUtils {
+    // Inside the namespace, so that FeatureLine is the Civil type and not the namespace Utils.FeatureLine.
+    using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
     /// <summary>
     /// Request-scoped projection cache for hang candidate nodes.
     /// </summary>

@@ -19,7 +19,7 @@ namespace Autodesk.Civil.DatabaseServices
             set { AssertWriteEnabled(); _location = value; }
         }
 
-        public uint PointNumber
+        internal uint PointNumber
         {
             get => _number;
             set { AssertWriteEnabled(); _number = value; }

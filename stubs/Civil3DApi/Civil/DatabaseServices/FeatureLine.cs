@@ -27,15 +27,9 @@ namespace Autodesk.Civil.DatabaseServices
 
         internal override Type StyleKind => typeof(FeatureLineStyle);
 
-        public ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
+        internal ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
 
-        public int PointsCount => _points.Count;
-        public int PIPointsCount => _isPi.Count(p => p);
-        public int ElevationPointsCount => _isPi.Count(p => !p);
         public double MaxElevation => _points.Count == 0 ? 0 : _points.Max(p => p.Z);
-        public double MinElevation => _points.Count == 0 ? 0 : _points.Min(p => p.Z);
-        public double Length2D => PlanPieces().Sum(p => p.Length);
-        public double Length3D => _points.Count < 2 ? 0 : Pieces().Sum(p => p.Length);
         internal override bool IsClosedCurve => _points.Count > 2 && SameXy(_points[0], _points[_points.Count - 1]);
 
         // Makes a feature line from a curve entity (a polyline, 3D polyline, line or arc): its vertices become PI
@@ -103,19 +97,6 @@ namespace Autodesk.Civil.DatabaseServices
             return _bulges[index];
         }
 
-        public void SetBulge(int index, double bulge)
-        {
-            if (index < 0 || index >= _points.Count - 1) throw new ArgumentOutOfRangeException(nameof(index));
-            AssertWriteEnabled();
-            _bulges[index] = bulge;
-        }
-
-        public double GetPointElevation(int index)
-        {
-            if (index < 0 || index >= _points.Count) throw new ArgumentOutOfRangeException(nameof(index));
-            return _points[index].Z;
-        }
-
         public void SetPointElevation(int index, double elevation)
         {
             if (index < 0 || index >= _points.Count) throw new ArgumentOutOfRangeException(nameof(index));
@@ -174,23 +155,6 @@ namespace Autodesk.Civil.DatabaseServices
                 return;
             }
             throw new ArgumentException("The point is not an elevation point of the feature line.");
-        }
-
-        public void DeletePIPoint(Point3d point)
-        {
-            for (int i = 0; i < _points.Count; i++)
-            {
-                if (!_isPi[i] || !SameXy(_points[i], point)) continue;
-                if (_points.Count <= 2) throw new ArgumentException("A feature line keeps at least two points.");
-                AssertWriteEnabled();
-                _points.RemoveAt(i);
-                _isPi.RemoveAt(i);
-                _bulges.RemoveAt(i);
-                if (i > 0 && i - 1 < _bulges.Count) _bulges[i - 1] = 0;
-                if (_bulges.Count > 0) _bulges[_bulges.Count - 1] = 0;
-                return;
-            }
-            throw new ArgumentException("The point is not a PI point of the feature line.");
         }
 
         // Every point takes the surface's elevation; with insertIntermediateGradeBreakPoints, elevation points are

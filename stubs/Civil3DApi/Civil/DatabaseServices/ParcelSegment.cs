@@ -15,7 +15,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         public ParcelSegment() { }
 
-        public ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
+        internal ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
 
         internal override List<CurvePiece> GetPieces()
         {

@@ -4,15 +4,14 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Civil.DatabaseServices.Styles
 {
-    // Each display component (border, triangles, boundary, ...) is visible or not and has a layer, in the plan
-    // and model views. A component not written down is visible on layer "0".
+    // Each display component (border, triangles, boundary, ...) is visible or not and has a layer, in the model
+    // view. A component not written down is visible on layer "0".
     public class SurfaceStyle : StyleBase
     {
         private readonly Dictionary<string, (bool Visible, string Layer)> _components = new Dictionary<string, (bool, string)>();
 
         public SurfaceStyle() { }
 
-        public DisplayStyle GetDisplayStylePlan(SurfaceDisplayStyleType type) => new DisplayStyle(this, "plan." + type);
         public DisplayStyle GetDisplayStyleModel(SurfaceDisplayStyleType type) => new DisplayStyle(this, "model." + type);
 
         internal (bool Visible, string Layer) GetComponent(string key) =>

@@ -145,7 +145,12 @@ namespace Autodesk.Civil.DatabaseServices
             return rings;
         }
 
-        internal bool TryElevationAt(double x, double y, out double z) => Tin.TryElevationAt(x, y, out z);
+        internal bool TryElevationAt(double x, double y, out double z)
+        {
+            z = 0;
+            var tin = Tin;
+            return tin.Shown(x, y) && tin.TryElevationAt(x, y, out z);
+        }
 
         // Where the plan segment a-b crosses triangle edges, at the surface's elevation.
         internal IEnumerable<Point3d> EdgeCrossings(Point3d a, Point3d b)
@@ -178,31 +183,33 @@ namespace Autodesk.Civil.DatabaseServices
         {
             var tin = TinTriangulation.Build(OperationList.SelectMany(o => o.DataPoints));
             var boundaries = OperationList.OfType<SurfaceOperationAddBoundary>().ToList();
-            if (boundaries.Count > 0)
-            {
-                tin.Clip((x, y) =>
-                {
-                    bool shown = true;
-                    foreach (var b in boundaries)
-                    {
-                        switch (b.BoundaryType)
-                        {
-                            case SurfaceBoundaryType.Outer:
-                            case SurfaceBoundaryType.DataClip:
-                                if (!b.Contains(x, y)) shown = false;
-                                break;
-                            case SurfaceBoundaryType.Hide:
-                                if (b.Contains(x, y)) shown = false;
-                                break;
-                            case SurfaceBoundaryType.Show:
-                                if (b.Contains(x, y)) shown = true;
-                                break;
-                        }
-                    }
-                    return shown;
-                });
-            }
+            tin.Shown = (x, y) => IsShown(boundaries, x, y);
+            if (boundaries.Count > 0) tin.Clip(tin.Shown);
             return tin;
+        }
+
+        // Whether the boundaries, in order, leave (x, y) on the surface: a triangle is kept by its centroid,
+        // and a point asked for is tested itself.
+        private static bool IsShown(List<SurfaceOperationAddBoundary> boundaries, double x, double y)
+        {
+            bool shown = true;
+            foreach (var b in boundaries)
+            {
+                switch (b.BoundaryType)
+                {
+                    case SurfaceBoundaryType.Outer:
+                    case SurfaceBoundaryType.DataClip:
+                        if (!b.Contains(x, y)) shown = false;
+                        break;
+                    case SurfaceBoundaryType.Hide:
+                        if (b.Contains(x, y)) shown = false;
+                        break;
+                    case SurfaceBoundaryType.Show:
+                        if (b.Contains(x, y)) shown = true;
+                        break;
+                }
+            }
+            return shown;
         }
 
         internal override Extents3d? ComputeExtents()

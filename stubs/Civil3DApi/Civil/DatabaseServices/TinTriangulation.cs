@@ -11,6 +11,9 @@ namespace Autodesk.Civil.DatabaseServices
         public List<Point3d> Points { get; } = new List<Point3d>();
         public List<int[]> Triangles { get; } = new List<int[]>();
 
+        // Whether the surface's boundaries leave a plan point on the surface.
+        public Func<double, double, bool> Shown { get; set; } = (x, y) => true;
+
         public static TinTriangulation Build(IEnumerable<Point3d> points)
         {
             var tin = new TinTriangulation();

@@ -101,7 +101,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     var line = new Line(
                         startNode.OriginalPosition.GetAutocadPoint3d(),
                         endNode.OriginalPosition.GetAutocadPoint3d());
-                    subEdge = new LineEdgeWrapper(line, reflected: false, jsonLayerName);
+                    subEdge = new LineEdgeWrapper(line, flatten: false, jsonLayerName);
                 }
                 else
                 {
@@ -145,7 +145,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     // the sweep direction from p0 to p1 is the reverse of this; only the end nodes
                     // set below carry the direction.
                     var arc = new Arc(arcCenter, arcRadius, startAngle, endAngle);
-                    subEdge = new ArcEdgeWrapper(arc, reflected: false, jsonLayerName);
+                    subEdge = new ArcEdgeWrapper(arc, flatten: false, jsonLayerName);
                 }
 
                 // The arc's own endpoints can differ slightly from the nodes. The graph uses these

@@ -37,6 +37,16 @@ namespace LORDETEC.Civil3D.Common.Wrappers
         public GeometryWrapperBase Instance => this;
 
         /// <summary>
+        /// The geometry is usable: the opposite of <see cref="IsNull"/>.
+        /// </summary>
+        public bool IsValid => !IsNull;
+
+        /// <summary>
+        /// Only an edge can lie fully inside another; any other geometry never does.
+        /// </summary>
+        public virtual bool FullyEnclosed => false;
+
+        /// <summary>
         /// Indicates whether this instance is considered a null geometry.
         /// A geometry is null when it has no valid ObjectId or, for an edge, has zero length.
         /// </summary>

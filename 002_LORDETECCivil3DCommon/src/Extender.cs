@@ -11,6 +11,7 @@ using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 using global::Utils;
+using CurveUtils = global::Utils.CurveUtils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

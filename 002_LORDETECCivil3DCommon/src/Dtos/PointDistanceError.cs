@@ -1,3 +1,4 @@
+using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Newtonsoft.Json;

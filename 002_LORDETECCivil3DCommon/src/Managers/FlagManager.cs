@@ -297,9 +297,9 @@ namespace LORDETEC.Civil3D.Common.Managers
         /// still live. It returns an empty list after dispose instead of throwing, so it can be
         /// called late in a command.
         /// </summary>
-        public IReadOnlyList<RestoredFlag> TakePendingRestores()
+        public IReadOnlyList<FlagUndoRestoredEventArgs> TakePendingRestores()
         {
-            var restored = new List<RestoredFlag>();
+            var restored = new List<FlagUndoRestoredEventArgs>();
 
             if (_disposed)
             {
@@ -343,7 +343,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                 // This overwrites any container that was registered for the issue after the erase.
                 _flags[restoreInfo.IssueId] = flagContainer;
 
-                restored.Add(new RestoredFlag
+                restored.Add(new FlagUndoRestoredEventArgs
                 {
                     IssueId = restoreInfo.IssueId,
                     FlagId = restoreInfo.FlagId,

@@ -11,7 +11,7 @@ using AcadException = Autodesk.AutoCAD.Runtime.Exception;
 using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
 using FeatureLinePointType = Autodesk.Civil.FeatureLinePointType;
 
-using static LORDETEC.Civil3D.Common.Wrappers.FeatureLineBulgeMath;
+using static LORDETEC.Civil3D.Common.FeatureLineBulgeMath;
 using static LORDETEC.Civil3D.Common.Wrappers.FeatureLineUtils;
 
 namespace LORDETEC.Civil3D.Common.Wrappers

@@ -718,7 +718,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
             // Taking the list empties the flag manager's queue, so each restored flag is applied
             // only once, even if it fails.
-            IReadOnlyList<RestoredFlag> restored = _flagManager.TakePendingRestores();
+            IReadOnlyList<FlagUndoRestoredEventArgs> restored = _flagManager.TakePendingRestores();
             if (restored.Count == 0)
                 return;
 
@@ -752,7 +752,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         /// then by issue number. Restoring always uses the issue's stored key, so it does not
         /// depend on the current label's attribute type.
         /// </summary>
-        private void ApplyUndoRestoredFlag(RestoredFlag restoredFlag)
+        private void ApplyUndoRestoredFlag(FlagUndoRestoredEventArgs restoredFlag)
         {
             try
             {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies;
 using Dtos;
-using Utils;
+using CurveUtils = Utils.CurveUtils;
 
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
 {

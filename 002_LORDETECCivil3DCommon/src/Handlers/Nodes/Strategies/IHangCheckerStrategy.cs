@@ -1,5 +1,5 @@
 using Dtos;
-using Utils;
+using CurveUtils = Utils.CurveUtils;
 
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies;
 

@@ -1,4 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
+using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Dtos;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,3 +1,7 @@
+using LORDETEC.Civil3D.Common.Loggers;
+using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Wrappers;
+
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>

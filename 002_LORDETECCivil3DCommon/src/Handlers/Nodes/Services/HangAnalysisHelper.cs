@@ -2,6 +2,10 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
 {
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.Geometry;
+    using LORDETEC.Civil3D.Common.Dtos;
+    using LORDETEC.Civil3D.Common.Managers;
+    using LORDETEC.Civil3D.Common.Wrappers;
+    using PointDistanceError = global::Dtos.PointDistanceError;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -1,5 +1,10 @@
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
 {
+    using global::Utils.CurveUtils;
+    using LORDETEC.Civil3D.Common.Managers;
+    using LORDETEC.Civil3D.Common.Types;
+    using PointDistanceError = global::Dtos.PointDistanceError;
+
     /// <summary>
     /// Strategy for checking hangs for A2 Lot Lines (not boundary lines).
     /// Only reports hangs (overshoots past the line end / dangling endpoints) and does not check crossovers.

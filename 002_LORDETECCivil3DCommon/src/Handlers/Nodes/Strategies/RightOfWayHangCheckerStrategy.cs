@@ -1,6 +1,11 @@
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
 {
     using System.Collections.Generic;
+    using global::Utils.CurveUtils;
+    using LORDETEC.Civil3D.Common.Managers;
+    using LORDETEC.Civil3D.Common.Types;
+    using LORDETEC.Civil3D.Common.Wrappers;
+    using PointDistanceError = global::Dtos.PointDistanceError;
     using System.Linq;
 
     /// <summary>

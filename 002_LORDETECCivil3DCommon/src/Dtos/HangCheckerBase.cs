@@ -379,7 +379,7 @@ namespace Dtos
 			{
 				Point3d autocadPoint3d = extensionInfo.ClosestIntersection.OriginalPosition.GetAutocadPoint3d();
 				Point3d autocadPoint3d2 = nakedNode.OriginalPosition.GetAutocadPoint3d();
-				CustomPoint3dComparer customPoint3dComparer = new CustomPoint3dComparer(tolerance, debugLog: false);
+				CustomPoint3dComparer customPoint3dComparer = new CustomPoint3dComparer(tolerance, ignoreZ: false);
 				Point3dWrapper point3dWrapper = Point3dWrapper.ToPoint3dWrapper(autocadPoint3d);
 				Point3dWrapper point3dWrapper2 = Point3dWrapper.ToPoint3dWrapper(autocadPoint3d2);
 				// A plan-only XY match is enough and the full comparer is only the fallback, so a

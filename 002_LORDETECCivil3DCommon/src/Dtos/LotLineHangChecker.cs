@@ -35,7 +35,7 @@ namespace Dtos
         {
             // Points are matched within the given tolerance rather than by exact coordinates, so
             // endpoints that differ only by drafting noise count as the same node.
-            var comparor = new CustomPoint3dComparer(tolerance, clickedPoint: false);
+            var comparor = new CustomPoint3dComparer(tolerance, ignoreZ: false);
 
             // Use stable LOT LINE boundary identifiers so adjacent ROW<->LOT issues survive
             // across both curve orders during the multi-pass hang sweep.

@@ -32,7 +32,7 @@ namespace Dtos
         /// <returns>PointDistanceError indicating hang type or no error.</returns>
         public override PointDistanceError AnalyzeHang(Curve curveA, Curve curveB, double minGap, double maxGap, ISet<NodeWrapper> nodesA, ISet<NodeWrapper> nodesB, Intersect intersectionEnds, double tolerance, EdgeWrapperBase edgeWrapperA, EdgeWrapperBase edgeWrapperB)
         {
-            var comparor = new CustomPoint3dComparer(tolerance, clickedPoint: false);
+            var comparor = new CustomPoint3dComparer(tolerance, ignoreZ: false);
 
             // Track strictly by curve Handle ID for unique multi-pass lifecycle
             var currentCurveHandleId = GetStableCurveHandleIdForDto(edgeWrapperA, curveA);

@@ -369,9 +369,9 @@ public class CurveProcessor
                     // Set the layer on the segment line to ensure correct Breaklines layer assignment
                     segmentLine.Layer = segment.Layer;
                     segmentWrapper = new LineEdgeWrapper(segmentLine, flatten, json);
-                    // expandGeometries is false on this parcel path, unlike the standalone
+                    // setAttributes is false on this parcel path, unlike the standalone
                     // polyline path.
-                    polySubs.AddSubSegment(segmentWrapper, expandGeometries: false);
+                    polySubs.AddSubSegment(segmentWrapper, setAttributes: false);
                 }
             }
             else // Arc segment (bulge != 0)
@@ -392,7 +392,7 @@ public class CurveProcessor
                         // Set the layer on the segment arc to ensure correct Breaklines layer assignment
                         segmentArc.Layer = segment.Layer;
                         segmentWrapper = new ArcEdgeWrapper(segmentArc, flatten, json);
-                        polySubs.AddSubSegment(segmentWrapper, expandGeometries: false);
+                        polySubs.AddSubSegment(segmentWrapper, setAttributes: false);
                     }
                 }
                 catch (System.Exception ex)
@@ -409,7 +409,7 @@ public class CurveProcessor
                         // Set the layer on the fallback line to ensure correct Breaklines layer assignment
                         fallbackLine.Layer = segment.Layer;
                         segmentWrapper = new LineEdgeWrapper(fallbackLine, flatten, json);
-                        polySubs.AddSubSegment(segmentWrapper, expandGeometries: false);
+                        polySubs.AddSubSegment(segmentWrapper, setAttributes: false);
                     }
                 }
             }
@@ -1003,7 +1003,7 @@ public class CurveProcessor
                 // elevations survive; the lightweight polyline keeps only X and Y.
                 for (var bn = 0; bn < lwVertexCount; bn++) {
                     var point = piPoints![bn];
-                    nodeWrappers.Add(new NodeWrapper(new Point3dWrapper(point.X, point.Y, point.Z), onlyCorridor: false) { Elevation = point.Z });
+                    nodeWrappers.Add(new NodeWrapper(new Point3dWrapper(point.X, point.Y, point.Z), flatten: false) { Elevation = point.Z });
                 }
                 msNodes = tFL.ElapsedMilliseconds;
                 prof?.Mark($"nodes.done {msNodes}ms n={nodeWrappers.Count}");
@@ -1021,8 +1021,8 @@ public class CurveProcessor
                         endNode,
                         featureLine.ObjectId,
                         featureLine.Layer,
-                        layerJsonName: jsonLayerName,
-                        edgeType: "FeatureLine");
+                        jsonLayerName: jsonLayerName,
+                        codeName: "FeatureLine");
                 }
                 else {
                     edge = new PolyEdgeWrapperClosed(
@@ -1030,8 +1030,8 @@ public class CurveProcessor
                         endNode,
                         featureLine.ObjectId,
                         featureLine.Layer,
-                        layerJsonName: jsonLayerName,
-                        edgeType: "FeatureLine");
+                        jsonLayerName: jsonLayerName,
+                        codeName: "FeatureLine");
                 }
 
                 // FeatureLineObjectId before AddPropertyLineSubSegmentsFromLwPolyline so sub AddEdge filter matches.
@@ -1266,7 +1266,7 @@ public class CurveProcessor
 
             if (Math.Abs(bulge) < 1e-10) {
                 if (nodeA != null && nodeB != null) {
-                    edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, layerJsonName: jsonLayerName, edgeType: "Line");
+                    edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                     polySubs.AddSubSegment(edgeWrapper, false);
                 }
             } else {
@@ -1285,25 +1285,25 @@ public class CurveProcessor
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception) {
                     if (nodeA != null && nodeB != null) {
-                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, layerJsonName: jsonLayerName, edgeType: "Line");
+                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                         polySubs.AddSubSegment(edgeWrapper, false);
                     }
                 }
                 catch (ArgumentException) {
                     if (nodeA != null && nodeB != null) {
-                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, layerJsonName: jsonLayerName, edgeType: "Line");
+                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                         polySubs.AddSubSegment(edgeWrapper, false);
                     }
                 }
                 catch (InvalidOperationException) {
                     if (nodeA != null && nodeB != null) {
-                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, layerJsonName: jsonLayerName, edgeType: "Line");
+                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                         polySubs.AddSubSegment(edgeWrapper, false);
                     }
                 }
                 catch (ArithmeticException) {
                     if (nodeA != null && nodeB != null) {
-                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, layerJsonName: jsonLayerName, edgeType: "Line");
+                        edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                         polySubs.AddSubSegment(edgeWrapper, false);
                     }
                 }

@@ -53,7 +53,7 @@ namespace LORDETEC.Civil3D.Common.Utils.Wrapper
             bool hasResolvedElevation = ElevationResolutionPolicy.HasResolvedElevation(featureLineZ);
             if (match == null)
             {
-                return new NodeWrapper(position, pressure: false) { Elevation = featureLineZ };
+                return new NodeWrapper(position, flatten: false) { Elevation = featureLineZ };
             }
 
             // An unresolved Z leaves the reused node's elevation untouched, so an earlier good

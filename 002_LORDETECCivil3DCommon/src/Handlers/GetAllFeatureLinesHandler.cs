@@ -1,3 +1,13 @@
+using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil.ApplicationServices;
+using Autodesk.Civil.DatabaseServices;
+using LORDETEC.Civil3D.Common.Loggers;
+using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Wrappers;
+
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>

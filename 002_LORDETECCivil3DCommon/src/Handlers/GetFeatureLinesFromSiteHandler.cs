@@ -1,3 +1,10 @@
+using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.DatabaseServices;
+using LORDETEC.Civil3D.Common.Loggers;
+using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Types;
+
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>

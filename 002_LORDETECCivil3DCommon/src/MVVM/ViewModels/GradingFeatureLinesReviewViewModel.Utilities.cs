@@ -11,7 +11,6 @@ using LORDETEC.Civil3D.Common.Models;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.MVVM.WpfCommands;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.WrapperTypes;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Commands.Production;
-using LORDETEC.Civil3D.Common.Baseclasses;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Components;
 using System;

@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Commands.Production;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Nodes.Surface;
 using LORDETEC.Civil3D.Contracts;
 using System;
 using System.Collections.Generic;

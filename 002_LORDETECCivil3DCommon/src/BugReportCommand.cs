@@ -4,10 +4,8 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using Commands.Production;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.MVVM.Services;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 

@@ -7,14 +7,11 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.ShapesManager;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Components;
 using System.Windows;
 using System.Windows.Controls;
 using LORDETEC.Civil3D.Common.MVVM.Helpers;
-using LORDETEC.Civil3D.Common.Core.Helpers;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Telemetry;
 

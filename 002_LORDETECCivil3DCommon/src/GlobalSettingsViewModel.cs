@@ -1,4 +1,3 @@
-using LORDETEC.Civil3D.Logging;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

@@ -8,7 +8,6 @@ namespace LORDETEC.Civil3D.Common
     using Dtos;
     using Common;
     using Common.Contracts;
-    using Exceptions;
     
     using Loggers;
     using Microsoft.Win32.SafeHandles;

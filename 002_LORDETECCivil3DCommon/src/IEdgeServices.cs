@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Extensions;
-using LORDETEC.Civil3D.Common.LotLabels;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Wrappers;
 

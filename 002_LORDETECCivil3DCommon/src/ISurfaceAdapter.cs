@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Civil3D;
 using LORDETEC.Civil3D.Common.Commands;
 
 namespace LORDETEC.Civil3D.Common

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Autodesk.AutoCAD.EditorInput;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Loggers;
-using LORDETEC.Civil3D.Common.Settings;
 using LORDETEC.Civil3D.Common.Dtos;
 using System.IO;
 using LORDETEC.Civil3D.Common.Managers;

@@ -1,5 +1,3 @@
-using LORDETEC.Civil3D.Common.ObjectDetector;
-using LORDETEC.Civil3D.Common.State;
 using LORDETEC.Civil3D.Common.Types;
 
 namespace LORDETEC.Civil3D.Common

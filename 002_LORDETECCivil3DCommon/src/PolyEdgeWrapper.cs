@@ -7,7 +7,6 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Utils.Wrapper;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.Wrappers.Rings;
 using Utils.CurveUtils;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 

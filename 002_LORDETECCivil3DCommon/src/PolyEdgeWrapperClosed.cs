@@ -6,7 +6,6 @@ using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.Wrappers.Rings;
 using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace LORDETEC.Civil3D.Common

@@ -1,6 +1,5 @@
 using LORDETEC.Civil3D.Common.Commands;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Properties;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 

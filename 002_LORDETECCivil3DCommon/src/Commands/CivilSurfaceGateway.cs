@@ -13,7 +13,6 @@ using Autodesk.Civil.DatabaseServices.Styles;
 using Commands.Production;
 using LORDETEC.Civil3D.Common.Cancellation.Export;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Geometry;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Wrappers;

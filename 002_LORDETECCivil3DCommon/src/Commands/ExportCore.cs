@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Cad;
 using LORDETEC.Civil3D.Common.Cancellation.Export;
 using LORDETEC.Civil3D.Common.Loggers;
-using LORDETEC.Civil3D.Common.Projects.Persistence;
-using LORDETEC.Civil3D.Common.Services.Export;
 
 namespace LORDETEC.Civil3D.Common.Commands
 {

@@ -6,7 +6,6 @@ using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Helpers;
-using LORDETEC.Civil3D.Common.Interfaces;
 using LORDETEC.Civil3D.Common.Loggers;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using LORDETEC.Civil3D.Common.Commands.ExportSiteSupport;
 using System.Collections.Generic;
 using System.Linq;
 

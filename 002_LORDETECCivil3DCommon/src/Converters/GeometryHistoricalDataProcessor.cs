@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.Utilities;
 
 using System;
 using System.Collections.Generic;

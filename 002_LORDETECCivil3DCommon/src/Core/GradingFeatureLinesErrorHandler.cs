@@ -6,8 +6,6 @@ using LORDETEC.Civil3D.Common.Extensions;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Queries;
-using LORDETEC.Civil3D.Common.Setups;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Dtos;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
-using LORDETEC.Civil3D.Common.Managers.UI;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 
 namespace LORDETEC.Civil3D.Common.Core

@@ -1,4 +1,3 @@
-using LORDETEC.Civil3D.Common.Entities;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

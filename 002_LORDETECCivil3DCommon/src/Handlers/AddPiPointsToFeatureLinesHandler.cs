@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using LORDETEC.Civil3D.Common.Handlers;
-using LORDETEC.Civil3D.Common.Interfaces;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Types;

@@ -1,5 +1,4 @@
 using LORDETEC.Civil3D.Common.Handlers;
-using LORDETEC.Civil3D.Common.Interfaces;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Types;
 using System;

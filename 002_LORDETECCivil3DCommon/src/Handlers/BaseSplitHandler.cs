@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using LORDETEC.Civil3D.Common.Contracts;
-using LORDETEC.Civil3D.Common.Exceptions;
 using LORDETEC.Civil3D.Common.Extensions;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Types;

@@ -6,7 +6,6 @@ using Autodesk.Civil.DataShortcuts;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json.Linq;
 using Dtos;
-using LORDETEC.Civil3D.Common.Utilities.GlobalUtilities;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Loggers;
 
@@ -14,7 +13,6 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Types;
-using LORDETEC.Civil3D.Common.Utilities.GlobalUtilities;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Handlers

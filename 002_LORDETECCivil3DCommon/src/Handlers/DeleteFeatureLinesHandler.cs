@@ -1,6 +1,5 @@
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
-using LORDETEC.Civil3D.Common.Utilities.GlobalUtilities;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Wrappers;
 using LORDETEC.Civil3D.Common.Managers;

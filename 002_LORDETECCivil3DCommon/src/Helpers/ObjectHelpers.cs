@@ -3,9 +3,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 
-using LORDETEC.Civil3D.Common.Constants;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Models;
 using LORDETEC.Civil3D.Common.Services;
 using System;
 using System.Collections.Generic;

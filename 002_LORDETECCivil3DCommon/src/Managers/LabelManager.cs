@@ -6,14 +6,11 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
-using LORDETEC.Civil3D.App;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Plugins.Features;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Extensions;
-using LORDETEC.Civil3D.Common.Exceptions;
 using global::Dtos;
 
 namespace LORDETEC.Civil3D.Common.Managers

@@ -2,7 +2,6 @@ using System;
 using LORDETEC.Civil3D.Common.Configuration;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Environments;
-using LORDETEC.Civil3D.Common.Tracking;
 
 namespace LORDETEC.Civil3D.Common.Managers
 {

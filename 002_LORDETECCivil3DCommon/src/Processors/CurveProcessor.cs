@@ -12,7 +12,6 @@ using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Services;
-using LORDETEC.Civil3D.Common.Selectors;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Utils;
 using LORDETEC.Civil3D.Common.Wrappers;

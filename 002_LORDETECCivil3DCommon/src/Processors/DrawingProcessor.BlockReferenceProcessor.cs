@@ -17,7 +17,6 @@ using ExceptionRuntime = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.Civil.DatabaseServices;
 
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Loggers;

@@ -7,7 +7,6 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.Wrappers.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;

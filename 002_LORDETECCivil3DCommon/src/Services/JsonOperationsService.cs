@@ -7,7 +7,6 @@ using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Utilities;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Services;

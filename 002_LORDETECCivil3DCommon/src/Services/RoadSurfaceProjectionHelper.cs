@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Models.Metadata;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Services

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Commands.Tests;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Geometry;
 
 namespace LORDETEC.Civil3D.Common.Commands.Tests
 {

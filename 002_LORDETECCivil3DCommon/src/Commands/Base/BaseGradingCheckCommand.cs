@@ -11,7 +11,6 @@ using AutoCADApp = Autodesk.AutoCAD.ApplicationServices;
 using LORDETEC.Civil3D.Common.Converters;
 using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Events;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
@@ -22,7 +21,6 @@ using LORDETEC.Civil3D.Common.Wrappers;
 using LORDETEC.Civil3D.Contracts;
 using LORDETEC.Civil3D.Core;
 using LORDETEC.Civil3D.Common.Services;
-using LORDETEC.Civil3D.Common.Cancellation.Guards;
 using LORDETEC.Civil3D.Common.Cancellation.Checks;
 
 namespace LORDETEC.Civil3D.Common.Commands.Base

@@ -7,8 +7,6 @@ using Autodesk.AutoCAD.Runtime;
 using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.UI;
-using LORDETEC.UI.Validation;
 
 namespace Commands.Production;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Models;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Core.PreFileCheck;

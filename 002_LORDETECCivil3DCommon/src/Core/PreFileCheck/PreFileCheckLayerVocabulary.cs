@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Models;
 
 namespace LORDETEC.Civil3D.Common.Core.PreFileCheck;
 

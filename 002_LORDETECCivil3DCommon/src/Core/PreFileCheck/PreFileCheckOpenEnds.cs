@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Handlers.Nodes.Services;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Models;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Autodesk.AutoCAD.DatabaseServices;
 

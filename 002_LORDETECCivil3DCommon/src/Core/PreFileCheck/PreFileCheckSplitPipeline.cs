@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using LORDETEC.Civil3D.Common.Cancellation.Checks;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Loggers;
-using LORDETEC.Civil3D.Common.Models;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Utils.CurveUtils;
 

@@ -1,16 +1,11 @@
 #nullable enable
 using Autodesk.AutoCAD.DatabaseServices;
 using Commands.Production;
-using LORDETEC.Civil3D.Common.Constants;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Settings;
 using LORDETEC.Civil3D.Common.Types;
-using LORDETEC.Civil3D.Common.Utilities;
-using LORDETEC.Civil3D.Common.Validators;
-using LORDETEC.Civil3D.Common.Views;
 using Dtos;
 using Sentry.Protocol;
 using System;

@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Threading;
-using LORDETEC.Civil3D.Common.ClosedXmlManager;
-using LORDETEC.Civil3D.Common.EventSubscriptions.GradingSubscriptions;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Types;
 using Newtonsoft.Json;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Interfaces;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -30,8 +27,6 @@ using System.Threading.Tasks;
 using LORDETEC.Civil3D.Common.Utils;
 using System.Linq.Expressions;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using LORDETEC.Civil3D.Common.DatabaseManager;
-using LORDETEC.Civil3D.Common.Utilities;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels;
 public partial class GradingFeatureLinesReviewViewModel : ViewModelBase

@@ -16,19 +16,12 @@ using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
-using LORDETEC.Civil3D.Common.MVVM.Commands;
-using LORDETEC.Civil3D.Common.Messages;
-using LORDETEC.Civil3D.Common.DatabaseAccess;
 using AcCore = Autodesk.Aec.ApplicationServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using System.Threading;
 using System.Web;
 using Acadap = Autodesk.AutoCAD.ApplicationServices.Application;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Updaters;
-using LORDETEC.Civil3D.Common.MVVM.Services;
-using LORDETEC.Civil3D.Common.Messages.Responses;
-using LORDETEC.Civil3D.Common.EventHandlers;
 
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels

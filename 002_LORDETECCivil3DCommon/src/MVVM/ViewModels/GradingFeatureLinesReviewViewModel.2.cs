@@ -10,7 +10,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Autodesk.AutoCAD.EditorInput;
-using LORDETEC.Civil3D.Common.MVVM.Commands;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
 using System.Windows.Threading;
@@ -18,19 +17,13 @@ using Dispatcher = System.Windows.Threading.Dispatcher;
 using DispatcherTimer = System.Windows.Threading.DispatcherTimer;
 using System.Net.WebSockets;
 using System.Text.Json.Serialization;
-using LORDETEC.AutocadBridge.Sdk.Client;
-using LORDETEC.AutocadBridge.Sdk.Validation;
-using LORDETEC.AutocadBridge.Sdk.Protocol;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using ACApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using LORDETEC.Civil3D.Common.Wrappers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Services;
-using LORDETEC.Civil3D.Common.Wpf;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.MVVM.Services;
-using LORDETEC.Civil3D.Common.Constants;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

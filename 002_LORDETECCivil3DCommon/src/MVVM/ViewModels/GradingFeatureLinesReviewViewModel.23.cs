@@ -9,30 +9,8 @@ using Autodesk.Civil.ApplicationServices;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using LORDETEC.Civil3D.Common.Services;
-using LORDETEC.Civil3D.Common.Services.Logging;
 using LORDETEC.Civil3D.Common.Services.Autofix;
-using LORDETEC.Civil3D.Common.Services.Overlap;
-using LORDETEC.Civil3D.Common.Services.Trace;
-using LORDETEC.Civil3D.Common.Services.Grading;
-using LORDETEC.Civil3D.Common.Services.Builder;
-using LORDETEC.Civil3D.Common.Constants;
-using LORDETEC.Civil3D.Common.Services.LotLines;
-using LORDETEC.Civil3D.Common.Services.Molding;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.MVVM.Messages;
-using LORDETEC.Civil3D.Common.MVVM.Messages.Inbound;
-using LORDETEC.Civil3D.Common.MVVM.Messages.Outbound;
-using LORDETEC.Civil3D.Common.MVVM.Messages.Review;
-using LORDETEC.Civil3D.Common.MVVM.Messages.Shared;
-using LORDETEC.Civil3D.Common.MVVM.Messages.Logging;
-using LORDETEC.Civil3D.Common.Services.Flags;
-using LORDETEC.Civil3D.Common.Services.Gateways;
-using LORDETEC.Civil3D.Common.Services.Toolspace;
-using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared.CivilObjectInspector;
-using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared;
-using LORDETEC.Civil3D.Common.Services.IO.Files;
-using LORDETEC.Civil3D.Common.Services.Json;
-using LORDETEC.Civil3D.Common.Constants.Managers;
 using LORDETEC.Civil3D.Common.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -41,18 +19,8 @@ using AcAppDocM = Autodesk.AutoCAD.ApplicationServices.DocumentExtension;
 
 // Alias to disambiguate Civil3D Document from AutoCAD Document
 using CivilDocument = Autodesk.Civil.ApplicationServices.CivilDocument;
-using LORDETEC.Civil3D.Common.MVVM.ViewModels.Shared.GradingFeatureLinesReview;
-using LORDETEC.Civil3D.Common.Services.Selection.Models;
-using LORDETEC.Civil3D.Common.Services.Selection;
-using LORDETEC.Civil3D.Common.Utilities.Extensions;
-using LORDETEC.Civil3D.Common.Utilities.Extensions.AutoCAD;
-using LORDETEC.Civil3D.Common.MVVM.Messages.GradingFeatureLinesReview.Inbound;
-using LORDETEC.Civil3D.Common.MVVM.Messages.GradingFeatureLinesReview.Outbound;
 using AcBulkTrimExtendItemResult = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendItemResult;
-using AcBulkTrimExtendStopPolicy = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendStopPolicy;
 using AcTrimExtendBulkRequest = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendRequest;
-using AcTrimExtendBulkResult = LORDETEC.Civil3D.Common.Services.Autofix.BulkTrimExtendResult;
-using LORDETEC.Civil3D.Common.Services.Workflow;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

@@ -14,10 +14,8 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
-using LORDETEC.Civil3D.Common.DataServices;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Overrules;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Types;
 

@@ -1,12 +1,10 @@
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels;
 
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.UI.Helpers;
 using LORDETEC.Civil3D.Common.Wrappers;
 using System.Windows;
 using System.Windows.Threading;

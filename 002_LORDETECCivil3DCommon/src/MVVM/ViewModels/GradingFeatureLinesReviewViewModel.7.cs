@@ -6,10 +6,7 @@ using System.Text.Json;
 using System.Windows;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.MVVM.Models.Extensions;
 using LORDETEC.Civil3D.Common.Helpers;
-using LORDETEC.Civil3D.Common.MVVM.ViewModels.Commands;
-using GFLResults = LORDETEC.Civil3D.Common.MVVM.Models.Results.GradingFeatureLinesResults;
 using Microsoft.Web.WebView2.Core;
 using System.Net.Http;
 using System.Net.WebSockets;
@@ -17,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Web.WebView2.Wpf;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using LORDETEC.Civil3D.Common.MVVM.ViewModels.Services;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels;
 

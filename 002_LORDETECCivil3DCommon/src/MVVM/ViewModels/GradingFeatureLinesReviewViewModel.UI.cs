@@ -13,13 +13,11 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
-using LORDETEC.Civil3D.Common.UI.Helpers;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Microsoft.Web.WebView2.Wpf;
 

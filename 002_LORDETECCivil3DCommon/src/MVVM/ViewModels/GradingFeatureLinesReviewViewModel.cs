@@ -24,18 +24,9 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels.Coordinators;
-using LORDETEC.Civil3D.Common.Models;
-using LORDETEC.Civil3D.Common.Services.AutofixEngine.HeaderConnectivityAutofix;
-using LORDETEC.Civil3D.Common.Services.AutofixEngine.HeaderExtendAutofix;
-using LORDETEC.Civil3D.Common.Services.AutofixEngine.HeaderTrimAutofix;
-using LORDETEC.Civil3D.Common.Services.AutofixEngine.InvalidSurfaceJumpAutofix;
-using LORDETEC.Civil3D.Common.Services.AutofixEngine.InvalidSurfaceLinkAutofix;
 using LORDETEC.Civil3D.Common.Services.Xref;
 using LORDETEC.Civil3D.Common.Types;
-using LORDETEC.Civil3D.Common.Utilities;
 using LORDETEC.Civil3D.Common.Wrappers;
-using ProjectChecks;
-using PropertySetManager = LORDETEC.Civil3D.Common.Managers.PropertySetManager;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using LORDETEC.Civil3D.Common.Commands.Base;
 using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.Preset.Models;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

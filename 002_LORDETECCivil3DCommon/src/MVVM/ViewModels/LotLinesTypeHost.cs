@@ -3,7 +3,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
     using System;
     using System.Threading.Tasks;
     using System.Runtime.InteropServices;
-    using LORDETEC.Civil3D.Common.Components;
     using Loggers;
     using Microsoft.Web.WebView2.Wpf;
 

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Runtime.Serialization.Json;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.MVVM.Converters;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Extensions;
 using LORDETEC.Civil3D.Common.Loggers;

@@ -8,10 +8,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
     using System.Text;
     using Autodesk.AutoCAD.ApplicationServices;
     using Autodesk.AutoCAD.Runtime;
-    using LORDETEC.Civil3D.Common.Components;
     using LORDETEC.Civil3D.Common.Configuration;
     using LORDETEC.Civil3D.Common.Environments;
-    using LORDETEC.Civil3D.Common.IPC.Messages;
     using LORDETEC.Civil3D.Common.Loggers;
     using LORDETEC.Civil3D.Common.Managers;
     using LORDETEC.Civil3D.Common.MVVM.Models;

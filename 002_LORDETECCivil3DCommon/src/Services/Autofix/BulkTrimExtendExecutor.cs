@@ -1,4 +1,3 @@
-using LORDETEC.Civil3D.Common.Collections;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

@@ -13,7 +13,6 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Managers;
 using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
-using Checker = LORDETEC.Civil3D.Common.Checker;
 using Intersect = Autodesk.AutoCAD.DatabaseServices.Intersect;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 

@@ -3,8 +3,6 @@ using Autodesk.AutoCAD.Runtime;
 using Commands;
 using Commands.Production;
 using Core;
-using Core.Process;
-using Core.Utils;
 using LORDETEC.Civil3D.Common.Core.PreFileCheck;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;

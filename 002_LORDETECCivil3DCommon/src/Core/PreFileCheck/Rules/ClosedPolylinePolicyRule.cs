@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Contracts;
-using LORDETEC.Civil3D.Common.Core.LandXML;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Types;

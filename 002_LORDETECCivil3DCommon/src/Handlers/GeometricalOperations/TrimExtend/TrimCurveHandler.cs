@@ -7,8 +7,6 @@ using Autodesk.AutoCAD.Runtime;
 using AcApplication = Autodesk.AutoCAD.ApplicationServices.Application;
 using static LORDETEC.Civil3D.Common.Resolvers.HangingIssueResolver;
 using LORDETEC.Civil3D.Common.Loggers;
-using LORDETEC.Civil3D.Common.Resolvers.Util.Lines_n_Curves;
-using LORDETEC.Civil3D.Common.Services.Diagnostics;
 using LORDETEC.Civil3D.Common.Services.Xref;
 using LORDETEC.Civil3D.Common.Managers;
 

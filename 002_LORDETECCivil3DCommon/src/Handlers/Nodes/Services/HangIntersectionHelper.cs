@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Managers;
-using LORDETEC.Civil3D.Common.Utils.Geometry;
 
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
 {

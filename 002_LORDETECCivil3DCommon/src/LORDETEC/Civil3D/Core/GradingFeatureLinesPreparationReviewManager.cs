@@ -9,7 +9,6 @@ using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 using LORDETEC.Civil3D.Common.Types;
-using LORDETEC.Civil3D.Common.Utilities;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Newtonsoft.Json.Linq;
 using System;

@@ -50,7 +50,7 @@ namespace LORDETEC.Civil3D.Common
                 GradingFeatureLinesLogger.Debug($"\n=== {GetType().Name} Completed ===\n");
                 // Progress is sent only after the handler returns; when no server exists the
                 // null-conditional skips the send.
-                Core.WebSocketServerManager.Server?.SendProgress(this.GetType().Name);
+                global::Core.WebSocketServerManager.Server?.SendProgress(this.GetType().Name);
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)
             {
@@ -73,7 +73,7 @@ namespace LORDETEC.Civil3D.Common
             }
 
             // Show Progress Palette
-            PaletteSetServices.ShowProgressPalette(Core.WebSocketTask.Progress.Name, ProgressProcess.Instance);
+            PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance);
 
             // ResetProgress touches WPF state, so from a thread that does not own the dispatcher
             // it is marshalled with Invoke; the call blocks until the reset is done.

@@ -8,6 +8,7 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Services;
 using System;
 using System.Collections.Generic;
+using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common
 {

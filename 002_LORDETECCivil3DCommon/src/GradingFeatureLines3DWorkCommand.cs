@@ -6,6 +6,8 @@ using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Cancellation.Checks;
 using LORDETEC.Civil3D.Contracts;
+using Commands.Production;
+using LORDETEC.Civil3D.Common.Commands.Production;
 
 namespace LORDETEC.Civil3D.Common
 {

@@ -1,6 +1,7 @@
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 using LORDETEC.Civil3D.Common.Managers;
+using Commands.Production;
 
 namespace LORDETEC.Civil3D.Common
 {

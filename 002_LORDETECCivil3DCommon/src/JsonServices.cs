@@ -13,6 +13,7 @@ using Autodesk.Aec.ApplicationServices;
 using Newtonsoft.Json.Linq;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Hosting.BridgeWebSocket;
 
 namespace LORDETEC.Civil3D.Common
 {

@@ -2,6 +2,7 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 using LORDETEC.Civil3D.Common.Managers;
+using Commands.Production;
 
 namespace LORDETEC.Civil3D.Common
 {

@@ -3,6 +3,8 @@ using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Managers;
+using Commands.Production;
+using LORDETEC.Civil3D.Common.Commands.Production;
 
 namespace LORDETEC.Civil3D.Common
 {

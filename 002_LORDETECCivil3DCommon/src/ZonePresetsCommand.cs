@@ -1,6 +1,7 @@
 using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Managers;
+using Commands.Production;
 
 namespace LORDETEC.Civil3D.Common
 {

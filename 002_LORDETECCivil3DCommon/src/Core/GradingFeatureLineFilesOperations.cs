@@ -16,6 +16,7 @@ using System.IO;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Converters;
 using LORDETEC.Civil3D.Common.Wrappers;
+using LORDETEC.Civil3D.Common.Diagnostics;
 
 namespace LORDETEC.Civil3D.Common.Core
 {

@@ -1,3 +1,5 @@
+using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Managers;
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using LORDETEC.Civil3D.Common.Managers;
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>

@@ -32,7 +32,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 if (!string.IsNullOrEmpty(resolvedTabName))
                 {
                     // Remembered for later fallback resolution.
-                    Commands.Production.GradingStateManager.LastWizardReportTabName = resolvedTabName;
+                    global::Commands.Production.GradingStateManager.LastWizardReportTabName = resolvedTabName;
                 }
 
                 // Serialized with default Newtonsoft settings.

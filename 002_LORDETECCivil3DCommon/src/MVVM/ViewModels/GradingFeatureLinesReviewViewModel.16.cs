@@ -42,7 +42,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     {
         // The session is captured before cancellation so the breadcrumb is tied to the session
         // that was active when dismiss began.
-        var crashReviewSession = Helpers.CadCommandGate.GetActiveSession();
+        var crashReviewSession = LORDETEC.Civil3D.Common.Helpers.CadCommandGate.GetActiveSession();
         // Pending autofocus work and the active autofix session are stopped first. This prevents a
         // queued focus move from landing on the issue being dismissed.
         CancelPendingAutofocusWork("OnDismissItem.Start",
@@ -50,7 +50,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             stopAutofixSession: true);
         // The counters are read with Volatile.Read because they can be advanced off the UI thread.
         // The breadcrumb then reflects their latest published values.
-        Helpers.CadCommandGate.RecordCrashBreadcrumb(
+        LORDETEC.Civil3D.Common.Helpers.CadCommandGate.RecordCrashBreadcrumb(
             "review-dismiss-requested",
             crashReviewSession,
             "review-dismiss",

@@ -27,7 +27,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 throw new ArgumentException("Autofix All requires a requestId UUID.", nameof(requestPayload));
             }
 
-            var autoFixAllSession = Helpers.CadCommandGate.GetActiveSession();
+            var autoFixAllSession = LORDETEC.Civil3D.Common.Helpers.CadCommandGate.GetActiveSession();
             var ed = autoFixAllSession?.Document?.Editor;
             // With no active session or editor there is nowhere to report, so the call returns
             // silently without a trace session.
@@ -153,13 +153,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                     // Unlike the highlight cleanup, a failed pickfirst clear is only traced and
                     // does not stop the run.
-                    var selectionOutcome = await Helpers.BulkAutofixSelectionGuard
+                    var selectionOutcome = await LORDETEC.Civil3D.Common.Helpers.BulkAutofixSelectionGuard
                         .ClearAsync(autoFixAllSession, "OnAutoFixAllItems.Start");
                     RecordAutofixTraceEvent(
                         traceSessionId,
                         "pickfirst_cleared",
                         "bulk_autofix",
-                        detail: selectionOutcome == Helpers.CadWorkOutcome.Completed ? "cleared" : "not_cleared",
+                        detail: selectionOutcome == LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Completed ? "cleared" : "not_cleared",
                         payload: new Dictionary<string, object?> { ["cad_outcome"] = selectionOutcome.ToString() });
 
                     // Dismissals run first and need no CAD gate. Only issues whose resolve
@@ -229,7 +229,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 await FixOverlapGroupAsync(overlapIssues, autoFixAllSession, traceSessionId).ConfigureAwait(false);
                                 return true;
                             },
-                            policy: Helpers.CadWorkPolicy.RequireQuiescence)
+                            policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence)
                             .ConfigureAwait(false);
                         // The run aborts only when the gate did not complete and the delegate
                         // never ran. If the work started but reported another outcome, that is
@@ -351,8 +351,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                                 return true;
                             },
-                            policy: Helpers.CadWorkPolicy.RequireQuiescence,
-                            defaultDeferredOutcome: Helpers.CadWorkOutcome.Failed)
+                            policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence,
+                            defaultDeferredOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
                             .ConfigureAwait(false);
                         // This follows the same rule as the overlap group. The error is thrown
                         // only when the chunk's delegate never ran.
@@ -422,7 +422,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     {
                         ed.WriteMessage($"=== AUTO-FIX ALL FAILED after {tracker.Completed}/{tracker.Total} issues: {ex.Message} ===\n");
                     }
-                    catch (Exception uiEx) when (!Helpers.ExceptionHelper.IsCriticalException(uiEx)) { }
+                    catch (Exception uiEx) when (!LORDETEC.Civil3D.Common.Helpers.ExceptionHelper.IsCriticalException(uiEx)) { }
                 }
             }
             finally

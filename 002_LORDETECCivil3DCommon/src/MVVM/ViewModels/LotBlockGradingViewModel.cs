@@ -19,6 +19,7 @@ using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using Newtonsoft.Json.Serialization;
 using Core;
+using LORDETEC.Civil3D.Common.Types;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

@@ -1,3 +1,4 @@
+using LORDETEC.Civil3D.Common.Diagnostics;
 #nullable disable
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {

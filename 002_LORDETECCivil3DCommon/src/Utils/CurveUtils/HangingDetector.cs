@@ -417,7 +417,7 @@ namespace Utils.CurveUtils {
                         
                         // Calculate parameter on curve
                         Point3d closestPoint = curve.GetClosestPointTo(nodePosition, false);
-                        var parameterResult = LORDETEC.Civil3D.Common.Checker.IsPointOnCurve(curve, closestPoint, false);
+                        var parameterResult = Checker.IsPointOnCurve(curve, closestPoint, false);
                         
                         if (parameterResult.HasValue) {
                             paramDistance = parameterResult.Value.parameter;

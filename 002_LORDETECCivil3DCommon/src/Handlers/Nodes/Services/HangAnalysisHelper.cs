@@ -1,3 +1,4 @@
+using LORDETEC.Civil3D.Common.Dtos;
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
 {
     using Autodesk.AutoCAD.DatabaseServices;

@@ -1,3 +1,5 @@
+using Utils.CurveUtils;
+using LORDETEC.Civil3D.Common.Types;
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
 {
     /// <summary>

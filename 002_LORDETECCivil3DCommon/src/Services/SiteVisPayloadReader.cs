@@ -240,7 +240,7 @@ namespace LORDETEC.Civil3D.Common.Services
             // The cap is 300 MiB (300 × 1024 × 1024 bytes); the resolver's logging callback is
             // discarded.
             return new SiteVisDataHost(
-                () => GEO.PersistentFileIdServiceCore.GetUnclassifiedProjectJsonPath(
+                () => PersistentFileIdServiceCore.GetUnclassifiedProjectJsonPath(
                     documentName, _ => { }),
                 314572800L);
         }

@@ -8,5 +8,10 @@ public enum PointType
     OnCurve,
 
 
-    OnExtendedCurve
+    OnExtendedCurve,
+
+    /// <summary>
+    /// The intersection is the end point of the other curve.
+    /// </summary>
+    EndPoint
 }

@@ -220,9 +220,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     CancellationToken.None,
                     CadWorkPolicy.RequireQuiescence);
 
-                // Zoom is disabled when the request could not be queued; a successful queue leaves
+                // Zoom is disabled when the queued read did not run; a read that ran leaves
                 // it unchanged.
-                if (inspectionResult != CadCommandEnqueueResult.Queued)
+                if (inspectionResult != CadWorkOutcome.Executed)
                 {
                     CanZoom = false;
                 }

@@ -260,7 +260,7 @@ namespace LORDETEC.Civil3D.Common.Services.Autofix
                 if (itemException == null
                     && commandResult != null
                     && commandResult.Success
-                    && commandResult.Status == TrimExtendStatus.Success)
+                    && commandResult.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
                     itemTr.Commit();
                 else
                     itemTr.Abort();
@@ -294,7 +294,7 @@ namespace LORDETEC.Civil3D.Common.Services.Autofix
 
             result.CommandSucceeded = commandResult != null
                 && commandResult.Success
-                && commandResult.Status == TrimExtendStatus.Success;
+                && commandResult.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK;
             result.EndsMatched = commandResult?.EndsMatched;
 
             // -------------------------------------------------

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Types;
 
 namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
 {
@@ -116,7 +117,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
                         return 0.0; // Return 0 for coincident intersections
                     }
                     // For non-coincident intersections of any type other than EndPoint, check distance tolerance
-                    if (extInfo.PointType != ExtensionIntersectionPointType.EndPoint && 
+                    if (extInfo.PointType != PointType.EndPoint && 
                         extInfo.ClosestDistance > positionTolerance)
                         return null;
 
@@ -136,7 +137,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
                         extInfo.IsValid && 
                         extInfo.ClosestIntersection != null && 
                         (IsPlanCoincidentWithNode(extInfo, nakedNode, positionTolerance) || 
-                         ((extInfo.PointType == ExtensionIntersectionPointType.EndPoint || extInfo.ClosestDistance <= positionTolerance) && 
+                         ((extInfo.PointType == PointType.EndPoint || extInfo.ClosestDistance <= positionTolerance) && 
                           extInfo.ClosestDistance <= positionTolerance)));
                     
                     // Without a qualifying entry this list gives null, and the caller moves on to

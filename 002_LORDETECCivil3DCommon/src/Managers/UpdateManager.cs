@@ -100,7 +100,7 @@ namespace LORDETEC.Civil3D.Common.Managers
             var prepareOutcome = await _core.DownloadAndPrepareUpdateAsync(expectedUpdate);
             // Install runs only after a successful preparation; any other outcome is returned
             // unchanged for the caller to describe.
-            if (prepareOutcome != UpdateInstallOutcome.Success)
+            if (prepareOutcome != UpdateInstallOutcome.Succeeded)
             {
                 return prepareOutcome;
             }

@@ -904,7 +904,7 @@ namespace LORDETEC.Civil3D.Commands.Standalone
                             });
 
                         // Assign elevation from road surface to feature line
-                        Utils.FeatureLine.PiPointsPopulator.AssignElevationFromSurface(
+                        global::Utils.FeatureLine.PiPointsPopulator.AssignElevationFromSurface(
                             edge,
                             roadSurface,
                             addPointsAndSlopes: false, // Do not calculate PI points and slopes, since doing it later in the code flow gives even more accurate results
@@ -1012,7 +1012,7 @@ public static void ApplyPendingRoadElementSplits(
     // Splits are applied with edge event processing suspended, so the geometry changes made here
     // do not fire the edge events set up for lot lines. The scope is disposed when this method
     // returns, which resumes processing even if Apply throws.
-    Utils.CurveUtils.RoadElementSplitApplicator.Apply(
+    global::Utils.CurveUtils.RoadElementSplitApplicator.Apply(
         ref blockLotElements,
         pending,
         blockLotObjectsDict,

@@ -9,6 +9,7 @@ using LORDETEC.Civil3D.Common.Extensions;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels.Coordinators;
+using static LORDETEC.Civil3D.Common.Resolvers.ObjectEraser;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Dtos;

@@ -13,7 +13,6 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Managers;
 using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
-using Checker = LORDETEC.Civil3D.Common.Checker;
 using Intersect = Autodesk.AutoCAD.DatabaseServices.Intersect;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 
@@ -420,7 +419,7 @@ namespace Utils.CurveUtils {
                         
                         // Calculate parameter on curve
                         Point3d closestPoint = curve.GetClosestPointTo(nodePosition, false);
-                        var parameterResult = LORDETEC.Civil3D.Common.Checker.IsPointOnCurve(curve, closestPoint, false);
+                        var parameterResult = Checker.IsPointOnCurve(curve, closestPoint, false);
                         
                         if (parameterResult.HasValue) {
                             paramDistance = parameterResult.Value.parameter;

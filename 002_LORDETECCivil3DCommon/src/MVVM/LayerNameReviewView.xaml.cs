@@ -1,7 +1,6 @@
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using LORDETEC.Civil3D.Common.MVVM.Views;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.Services.License;
 using LORDETEC.Civil3D.Common.Utils;
 using System.Collections.Generic;
 using System.Web;

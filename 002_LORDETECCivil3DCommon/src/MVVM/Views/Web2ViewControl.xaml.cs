@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Diagnostics;
 using System.Windows.Navigation;
-using LORDETEC.Civil3D.Common.Commands.Update;
 
 namespace LORDETEC.Civil3D.Common.MVVM.Views
 {

@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Threading;
-using LORDETEC.Civil3D.Common.ClosedXmlManager;
-using LORDETEC.Civil3D.Common.EventSubscriptions.GradingSubscriptions;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Types;
 using Newtonsoft.Json;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Interfaces;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -30,8 +27,6 @@ using System.Threading.Tasks;
 using LORDETEC.Civil3D.Common.Utils;
 using System.Linq.Expressions;
 using ObjectId = Autodesk.AutoCAD.DatabaseServices.ObjectId;
-using LORDETEC.Civil3D.Common.DatabaseManager;
-using LORDETEC.Civil3D.Common.Utilities;
 
 namespace LORDETEC.Civil3D.Common.MVVM.ViewModels;
 public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
@@ -47,7 +42,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     {
         // The session is captured before cancellation so the breadcrumb is tied to the session
         // that was active when dismiss began.
-        var crashReviewSession = Helpers.CadCommandGate.GetActiveSession();
+        var crashReviewSession = LORDETEC.Civil3D.Common.Helpers.CadCommandGate.GetActiveSession();
         // Pending autofocus work and the active autofix session are stopped first. This prevents a
         // queued focus move from landing on the issue being dismissed.
         CancelPendingAutofocusWork("OnDismissItem.Start",
@@ -55,7 +50,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             stopAutofixSession: true);
         // The counters are read with Volatile.Read because they can be advanced off the UI thread.
         // The breadcrumb then reflects their latest published values.
-        Helpers.CadCommandGate.RecordCrashBreadcrumb(
+        LORDETEC.Civil3D.Common.Helpers.CadCommandGate.RecordCrashBreadcrumb(
             "review-dismiss-requested",
             crashReviewSession,
             "review-dismiss",

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using LORDETEC.Civil3D.Common.Diagnostics;
 
 namespace LORDETEC.Civil3D.Common.Configuration
 {

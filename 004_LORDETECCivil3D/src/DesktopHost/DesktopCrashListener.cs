@@ -83,7 +83,7 @@ namespace LORDETEC.Civil3D.DesktopHost
                     $" cer={_cerRootDirectoryPath}" +
                     $" acLogs={DesktopCrashDumpConfigurator.GetAutoCadCrashLogDirectory()}" +
                     $" lastHostStopUtc={(_lastHostStopUtc == DateTime.MinValue ? "<none>" : _lastHostStopUtc.ToString("o"))}",
-                innerException: null);
+                ex: null);
             // The order of startup steps matters. Old artifacts are pruned before they are
             // scanned. The watchers start before the historical marking so that no crash written
             // during startup is missed. The backlog evaluation then runs on the debounce timer.
@@ -837,8 +837,8 @@ namespace LORDETEC.Civil3D.DesktopHost
                 !string.IsNullOrWhiteSpace(cerSessionPath) &&
                 !DesktopCrashRecord.CanCombineCrashArtifacts(
                     resolvedProcessId,
-                    PluginActivityTracker.ReadSnapshot(werCreationUtc, resolvedProcessId, includeExactWindow: false),
-                    PluginActivityTracker.ReadSnapshot(cerCreationUtc, 0, includeExactWindow: true)))
+                    PluginActivityTracker.ReadSnapshot(werCreationUtc, resolvedProcessId, allowUnknownProcessId: false),
+                    PluginActivityTracker.ReadSnapshot(cerCreationUtc, 0, allowUnknownProcessId: true)))
             {
                 if (!string.IsNullOrWhiteSpace(directCerPath))
                 {

@@ -53,13 +53,14 @@ namespace LORDETEC.Civil3D.DesktopHost
 
             try
             {
-                // CurrentUserOnly on both ends keeps one user's launches from reaching another
-                // user's instance.
+                // net48 has no PipeOptions.CurrentUserOnly; the pipe's default security lets only
+                // the user who created it open it for writing, so one user's launches still can't
+                // reach another user's instance.
                 using (var client = new NamedPipeClientStream(
                     ".",
                     PipeName,
                     PipeDirection.Out,
-                    PipeOptions.CurrentUserOnly))
+                    PipeOptions.None))
                 {
                     // Waits up to 5 seconds for the server. A timeout or other failure is logged
                     // and reported as false rather than thrown.
@@ -98,8 +99,8 @@ namespace LORDETEC.Civil3D.DesktopHost
                         PipeName,
                         PipeDirection.In,
                         maxNumberOfServerInstances: 1,
-                        PipeTransmissionMode.Message,
-                        PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.Asynchronous);
 
                     // Published under the lock so Dispose can close a server that is waiting for a
                     // connection.
@@ -175,7 +176,7 @@ namespace LORDETEC.Civil3D.DesktopHost
             var total = 0;
             while (total < buffer.Length)
             {
-                var cnt = await reader.ReadAsync(buffer.AsMemory(total), cancellationToken).ConfigureAwait(false);
+                var cnt = await reader.ReadAsync(buffer, total, buffer.Length - total).ConfigureAwait(false);
                 if (cnt == 0)
                 {
                     // Reaching end of stream ends the message. An empty payload gives an empty

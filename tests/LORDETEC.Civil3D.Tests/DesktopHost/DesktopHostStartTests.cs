@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using LORDETEC.Civil3D.DesktopHost;
+using Xunit;
+
+namespace LORDETEC.Civil3D.Tests.DesktopHost {
+    /// <summary>
+    /// The companion's start as the program joins it: a first Main owns the instance, later Mains
+    /// hand their flags to it over the command pipe and exit.
+    /// </summary>
+    [Collection(DesktopHostCollection.Name)]
+    public class DesktopHostStartTests : IDisposable {
+        private readonly SyncWriter _output = new SyncWriter();
+        private readonly TextWriter _previousOut = Console.Out;
+
+        public DesktopHostStartTests() {
+            DesktopHostCollection.UseTemporaryAppData();
+            Console.SetOut(_output);
+        }
+
+        public void Dispose() {
+            Console.SetOut(_previousOut);
+        }
+
+        [Fact]
+        public void LaterStartsHandTheirFlagsToTheRunningInstanceAndShutdownEndsIt() {
+            int ownerPid = Process.GetCurrentProcess().Id;
+            Task<int> first = StartOwner("--quiet", "--owner-pid", ownerPid.ToString());
+
+            Assert.Equal(0, DesktopHostProgram.Main(new[] { "--open-test-report", "--quiet" }));
+            WaitFor("Handling: --open-test-report");
+            Assert.Equal(0, DesktopHostProgram.Main(new[] { "--shutdown" }));
+
+            Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
+            Assert.Equal(0, first.Result);
+            string output = _output.ToString();
+            Assert.Contains("Watching for crashes of the owner process " + ownerPid, output);
+            // --quiet stays with the start that gave it: the forwarded report flag reaches the
+            // window step, where WPF is missing under Mono.
+            Assert.Contains("Handed to the running instance: --open-test-report", output);
+            Assert.Matches("The window for test-report (can't open here|is not in this build)", output);
+            Assert.Contains("Stopped", output);
+        }
+
+        [Fact]
+        public void DeepLinksAreRoutedToTheirFlagsAndMixedOrUnknownLinksToNothing() {
+            Task<int> first = StartOwner("--quiet");
+
+            DesktopHostProgram.Main(new[] { "LORDETEC://open/testing-files?civil-year=2025" });
+            WaitFor("Handling: --open-testing-files --civil-year 2025");
+            // A link with other arguments, or to an unknown route, expands to no flags at all, so
+            // the --shutdown beside it is dropped too.
+            Assert.Empty(DesktopDeepLink.ExpandArguments(new[] { "lordetec://login", "--shutdown" }));
+            Assert.Empty(DesktopDeepLink.ExpandArguments(new[] { "lordetec://open/settings" }));
+            DesktopHostProgram.Main(new[] { "--shutdown" });
+
+            Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
+            Assert.Matches("The window for account/testing-files (can't open here|is not in this build)", _output.ToString());
+        }
+
+        [Fact]
+        public void ShutdownWithNoRunningInstanceStartsAndEndsAtOnce() {
+            Task<int> only = StartOwner("--shutdown-for-install");
+
+            Assert.True(only.Wait(TimeSpan.FromSeconds(20)), "the start did not end");
+            Assert.Equal(0, only.Result);
+            Assert.Contains("Handling: --shutdown-for-install", _output.ToString());
+        }
+
+        private Task<int> StartOwner(params string[] args) {
+            var thread = new TaskCompletionSource<int>();
+            var owner = new Thread(() => {
+                try {
+                    thread.SetResult(DesktopHostProgram.Main(args));
+                }
+                catch (Exception ex) {
+                    thread.SetException(ex);
+                }
+            });
+            owner.SetApartmentState(ApartmentState.STA);
+            owner.Start();
+            WaitFor("Handling: " + string.Join(" ", args));
+            return thread.Task;
+        }
+
+        private void WaitFor(string text) {
+            var stopwatch = Stopwatch.StartNew();
+            while (!_output.ToString().Contains(text)) {
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(20), "no \"" + text + "\" in:\n" + _output);
+                Thread.Sleep(50);
+            }
+        }
+
+        private sealed class SyncWriter : StringWriter {
+            public override void Write(char value) { lock (this) base.Write(value); }
+            public override void Write(string value) { lock (this) base.Write(value); }
+            public override void WriteLine(string value) { lock (this) base.WriteLine(value); }
+            public override string ToString() { lock (this) return base.ToString(); }
+        }
+    }
+
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class DesktopHostCollection {
+        public const string Name = "DesktopHost";
+
+        /// <summary>The companion's files (state, logs, dumps) go under a temporary root.</summary>
+        internal static string UseTemporaryAppData() {
+            string root = Path.Combine(Path.GetTempPath(), "lordetec-desktophost-tests");
+            Directory.CreateDirectory(root);
+            Environment.SetEnvironmentVariable("CFB_E2E_LOCAL_APP_DATA_ROOT", root);
+            return root;
+        }
+    }
+}

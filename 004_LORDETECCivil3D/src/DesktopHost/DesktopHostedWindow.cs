@@ -278,7 +278,7 @@ namespace LORDETEC.Civil3D.DesktopHost
                         // with the arguments the handler supplies.
                         var psi = new ProcessStartInfo
                         {
-                            FileName = Environment.ProcessPath,
+                            FileName = Process.GetCurrentProcess().MainModule.FileName, // net48 has no Environment.ProcessPath
                             Arguments = args,
                             UseShellExecute = true
                         };

@@ -1,3 +1,5 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
 using LORDETEC.Civil3D.Common.Core;
 
 namespace LORDETEC.Civil3D.Common

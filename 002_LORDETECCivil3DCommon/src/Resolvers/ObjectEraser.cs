@@ -17,6 +17,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 using LORDETEC.Civil3D.Common.Helpers;
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Loggers;
 using Autodesk.AutoCAD.DatabaseServices;
+using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common
 {

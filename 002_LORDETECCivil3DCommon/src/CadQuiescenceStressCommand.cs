@@ -12,6 +12,7 @@ using LORDETEC.Civil3D.Common.Services;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common
 {

@@ -64,7 +64,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // The smallest box around the entity; the host throws for an entity without extents.
         public virtual Extents3d GeometricExtents => ComputeExtents() ?? throw new Runtime.Exception(ErrorStatus.InvalidExtents);
-        public Extents3d? Bounds => ComputeExtents();
+        public override Extents3d? Bounds => ComputeExtents();
 
         internal virtual Extents3d? ComputeExtents() => null;
 

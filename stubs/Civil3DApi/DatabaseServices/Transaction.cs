@@ -22,6 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public TransactionManager TransactionManager => _manager;
         internal bool IsActive => !_done;
+        internal IEnumerable<DBObject> OpenedObjects => _order;
 
         public virtual DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);

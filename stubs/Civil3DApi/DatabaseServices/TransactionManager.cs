@@ -16,6 +16,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
         public int NumberOfActiveTransactions => _stack.Count;
 
+        // Distinct objects open in the transactions on the stack.
+        public int NumberOfOpenedObjects
+        {
+            get
+            {
+                var open = new HashSet<DBObject>();
+                foreach (var tr in _stack) open.UnionWith(tr.OpenedObjects);
+                return open.Count;
+            }
+        }
+
         public event EventHandler TransactionStarted;
         public event EventHandler TransactionEnded;
         public event EventHandler TransactionAborted;

@@ -1,7 +1,7 @@
 // Stand-in for the host's API (Autodesk.AutoCAD.DatabaseServices.ViewTableRecord), written for this project.
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class ViewTableRecord : SymbolTableRecord
+    public class ViewTableRecord : AbstractViewTableRecord
     {
     }
 }

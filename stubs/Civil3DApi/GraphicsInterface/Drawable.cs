@@ -8,5 +8,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public virtual ObjectId Id => ObjectId.Null;
         public virtual bool IsPersistent => !Id.IsNull;
+        public virtual Extents3d? Bounds => null;
     }
 }

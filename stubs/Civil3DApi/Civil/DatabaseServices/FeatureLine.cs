@@ -258,6 +258,16 @@ namespace Autodesk.Civil.DatabaseServices
             return line;
         }
 
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            foreach (var piece in Pieces())
+            {
+                Autodesk.AutoCAD.DatabaseServices.Entity part = piece.IsArc ? (Autodesk.AutoCAD.DatabaseServices.Entity)Arc.FromPiece(piece) : new Line(piece.A, piece.B);
+                part.Layer = Layer;
+                entitySet.Add(part);
+            }
+        }
+
         internal override void TransformCore(Matrix3d transform)
         {
             for (int i = 0; i < _points.Count; i++) _points[i] = _points[i].TransformBy(transform);

@@ -17,6 +17,18 @@ namespace Autodesk.Civil.DatabaseServices
 
         internal ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
 
+        // The segment's geometry as a new polyline that no drawing holds.
+        public Curve BaseCurve
+        {
+            get
+            {
+                var polyline = new Polyline();
+                for (int i = 0; i < _vertices.Count; i++) polyline.AddVertexAt(i, _vertices[i], _bulges[i], 0, 0);
+                polyline.Layer = Layer;
+                return polyline;
+            }
+        }
+
         internal override List<CurvePiece> GetPieces()
         {
             if (_vertices.Count < 2) return null;

@@ -109,6 +109,26 @@ namespace Autodesk.Civil.DatabaseServices
             return new TinSurfaceVertex(tin.Points[best]);
         }
 
+        // The surface's outer edges (edges of one triangle only) as closed plan polylines, added to the drawing.
+        // Nothing is extracted while the style hides its Boundary component.
+        public ObjectIdCollection ExtractBorder(SurfaceExtractionSettingsType settingsType)
+        {
+            var result = new ObjectIdCollection();
+            if (!StyleId.IsNull && StyleId.Resolve() is SurfaceStyle style
+                && !style.GetDisplayStyleModel(SurfaceDisplayStyleType.Boundary).Visible)
+                return result;
+            foreach (var ring in BorderRings())
+            {
+                var polyline = new Polyline();
+                polyline.SetDatabaseDefaults(Database);
+                for (int i = 0; i < ring.Count; i++) polyline.AddVertexAt(i, new Point2d(ring[i].X, ring[i].Y), 0, 0, 0);
+                polyline.Closed = true;
+                polyline.Layer = Layer;
+                result.Add(CivilDocument.AddEntity(Database, polyline, OwnerId.IsNull ? Database.CurrentSpaceId : OwnerId));
+            }
+            return result;
+        }
+
         // Chains the border edges into rings (each ring's points once, not closed by a repeat).
         internal List<List<Point3d>> BorderRings()
         {

@@ -258,6 +258,13 @@ namespace Autodesk.Civil.DatabaseServices
             return line;
         }
 
+        // The 3D path as geometry: one line segment or circular arc per segment, joined when there are several.
+        public Curve3d GetGeCurve()
+        {
+            var curves = Pieces().Select(p => p.IsArc ? (Curve3d)new CircularArc3d(p.A, p.PointAt(0.5), p.B) : new LineSegment3d(p.A, p.B)).ToArray();
+            return curves.Length == 1 ? curves[0] : new CompositeCurve3d(curves);
+        }
+
         public override void Explode(DBObjectCollection entitySet)
         {
             foreach (var piece in Pieces())

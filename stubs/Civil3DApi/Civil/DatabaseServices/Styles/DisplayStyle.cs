@@ -4,10 +4,10 @@ namespace Autodesk.Civil.DatabaseServices.Styles
     // How one component of a style shows; a view onto the style that owns it (changing it changes the style).
     public sealed class DisplayStyle
     {
-        private readonly SurfaceStyle _owner;
+        private readonly StyleBase _owner;
         private readonly string _key;
 
-        internal DisplayStyle(SurfaceStyle owner, string key)
+        internal DisplayStyle(StyleBase owner, string key)
         {
             _owner = owner;
             _key = key;

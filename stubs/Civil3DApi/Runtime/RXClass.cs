@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace Autodesk.AutoCAD.Runtime
 {
@@ -26,7 +27,9 @@ namespace Autodesk.AutoCAD.Runtime
             bool civil = type.Namespace != null && type.Namespace.StartsWith("Autodesk.Civil", StringComparison.Ordinal);
             string bare = type.Name.StartsWith("DB", StringComparison.Ordinal) ? type.Name.Substring(2) : type.Name;
             Name = (civil ? "AeccDb" : "AcDb") + bare;
-            DxfName = civil ? Name : (AcadDxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant());
+            // Civil classes: "AECC_" and the name in upper case with underscores (FeatureLine: AECC_FEATURE_LINE).
+            DxfName = civil ? "AECC_" + Regex.Replace(bare, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant()
+                : AcadDxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant();
         }
 
         public static RXClass GetClass(Type type) => type == null ? null : Classes.GetOrAdd(type, t => new RXClass(t));

@@ -311,17 +311,29 @@ namespace LORDETEC.Civil3D.Common
         public virtual NodeWrapper StartNode { get; set; }
         public virtual NodeWrapper EndNode { get; set; }
 
+        private List<NodeWrapper> _nodes;
+
         /// <summary>
-        /// The nodes along the edge in order; a simple edge has its two end nodes.
+        /// The nodes along the edge in order; a simple edge has its two end nodes until a list is
+        /// set. Setting it also drops a sub-edge container's cached list, so that list is built
+        /// again from the sub-edges' (re-bound) end nodes.
         /// </summary>
         public virtual List<NodeWrapper> Nodes
         {
             get
             {
+                if (_nodes != null)
+                    return _nodes;
+
                 var nodes = new List<NodeWrapper>(2);
                 if (StartNode != null) nodes.Add(StartNode);
                 if (EndNode != null) nodes.Add(EndNode);
                 return nodes;
+            }
+            set
+            {
+                _nodes = value;
+                InvalidateNodeCache();
             }
         }
 

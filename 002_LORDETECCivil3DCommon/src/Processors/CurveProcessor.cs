@@ -12,7 +12,6 @@ using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Services;
-using LORDETEC.Civil3D.Common.Selectors;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Utils;
 using LORDETEC.Civil3D.Common.Wrappers;
@@ -341,7 +340,7 @@ public class CurveProcessor
         // Create polyline edge wrapper only (segments will be child edges)
         // Use PolyEdgeWrapperClosedPolyline2d for closed lightweight polylines.
         var polyEdgeWrapper = useClosedRingWrapper
-            ? (PolyEdgeWrapperBase)new PolyEdgeWrapperClosedPolyline2d((Polyline)polyline, flatten, json)
+            ? (EdgeWrapperBase)new PolyEdgeWrapperClosedPolyline2d((Polyline)polyline, flatten, json)
             : new PolyEdgeWrapper(polyline, flatten, json);
 
         var polySubs = (IPolySubEdgeContainer)polyEdgeWrapper;
@@ -587,7 +586,7 @@ public class CurveProcessor
         // Create polyline edge wrapper only (segments will be child edges)
         // Use PolyEdgeWrapperClosedPolyline2d for closed lightweight polylines.
         var polyEdgeWrapper = useClosedRingWrapper
-            ? (PolyEdgeWrapperBase)new PolyEdgeWrapperClosedPolyline2d(polyline, flatten, jsonLayerName)
+            ? (EdgeWrapperBase)new PolyEdgeWrapperClosedPolyline2d(polyline, flatten, jsonLayerName)
             : new PolyEdgeWrapper(polyline, flatten, jsonLayerName);
 
         var polySubs = (IPolySubEdgeContainer)polyEdgeWrapper;
@@ -735,7 +734,7 @@ public class CurveProcessor
 
         // Create polyline edge wrapper only (segments will be child edges)
         var polyEdgeWrapper = useClosedRingWrapper
-            ? (PolyEdgeWrapperBase)new PolyEdgeWrapperClosedPolyline3d(polyline3d, flatten, jsonLayerName)
+            ? (EdgeWrapperBase)new PolyEdgeWrapperClosedPolyline3d(polyline3d, flatten, jsonLayerName)
             : new PolyEdgeWrapper(polyline3d, flatten, jsonLayerName);
 
         // Process each segment
@@ -849,7 +848,7 @@ public class CurveProcessor
         // Create polyline edge wrapper only (segments will be child edges)
         // Use PolyEdgeWrapperClosed for closed polylines.
         var polyEdgeWrapper = useClosedRingWrapper
-            ? (PolyEdgeWrapperBase)new PolyEdgeWrapperClosed(polyline2d, flatten, jsonLayerName)
+            ? (EdgeWrapperBase)new PolyEdgeWrapperClosed(polyline2d, flatten, jsonLayerName)
             : new PolyEdgeWrapper(polyline2d, flatten, jsonLayerName);
 
         // Process each segment

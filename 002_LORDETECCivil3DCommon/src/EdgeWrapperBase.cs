@@ -38,8 +38,10 @@ namespace LORDETEC.Civil3D.Common
             Curve = curve;
             StartPoint = Point3dWrapper.ToPoint3dWrapper(ProjectCopiedPoint(curve.StartPoint));
             EndPoint = Point3dWrapper.ToPoint3dWrapper(ProjectCopiedPoint(curve.EndPoint));
-            StartNode = new NodeWrapper(StartPoint) { Elevation = StartPoint.Z };
-            EndNode = new NodeWrapper(EndPoint) { Elevation = EndPoint.Z };
+            // The nodes get their own copies: later elevation or merge edits to a node leave the
+            // edge's record of where the curve ended untouched.
+            StartNode = new NodeWrapper(new Point3dWrapper(StartPoint.X, StartPoint.Y, StartPoint.Z)) { Elevation = StartPoint.Z };
+            EndNode = new NodeWrapper(new Point3dWrapper(EndPoint.X, EndPoint.Y, EndPoint.Z)) { Elevation = EndPoint.Z };
             Length = MeasureCurve(curve);
         }
 
@@ -54,8 +56,8 @@ namespace LORDETEC.Civil3D.Common
             CodeName = codeName;
             StartNode = nodeA;
             EndNode = nodeB;
-            StartPoint = nodeA?.OriginalPosition;
-            EndPoint = nodeB?.OriginalPosition;
+            StartPoint = CopyOf(nodeA?.OriginalPosition);
+            EndPoint = CopyOf(nodeB?.OriginalPosition);
             if (StartPoint != null && EndPoint != null)
                 Length = StartPoint.GetAutocadPoint3d().DistanceTo(EndPoint.GetAutocadPoint3d());
         }
@@ -285,6 +287,11 @@ namespace LORDETEC.Civil3D.Common
                 return null;
 
             return transaction.GetObject(ObjectId, OpenMode.ForRead) as Curve;
+        }
+
+        private static Point3dWrapper CopyOf(Point3dWrapper point)
+        {
+            return point == null ? null : new Point3dWrapper(point.X, point.Y, point.Z);
         }
 
         private static double MeasureCurve(Curve curve)

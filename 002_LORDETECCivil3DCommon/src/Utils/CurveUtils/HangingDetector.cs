@@ -13,7 +13,6 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Managers;
 using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
-using Checker = LORDETEC.Civil3D.Common.Checker;
 using Intersect = Autodesk.AutoCAD.DatabaseServices.Intersect;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 
@@ -382,7 +381,7 @@ namespace Utils.CurveUtils {
                 }
 
                 // Only an overhang returns a distance. A gap or no error gives 0.
-                return distanceError.ErrorType == NodeErrorType.OverHang ? distanceError.Distance : 0;
+                return distanceError.ErrorType == NodeErrorType.Overhang ? distanceError.Distance : 0;
             } catch (Exception ex) {
                 GradingFeatureLinesLogger.Debug("\nError checking overhang: " + ex.Message + "\n");
             }
@@ -420,10 +419,10 @@ namespace Utils.CurveUtils {
                         
                         // Calculate parameter on curve
                         Point3d closestPoint = curve.GetClosestPointTo(nodePosition, false);
-                        var parameterResult = LORDETEC.Civil3D.Common.Checker.IsPointOnCurve(curve, closestPoint, false);
+                        var parameterResult = Checker.IsPointOnCurve(curve, closestPoint, false);
                         
                         if (parameterResult.HasValue) {
-                            paramDistance = parameterResult.Value.parameter;
+                            paramDistance = parameterResult.Value.ParamDistance;
                             // Only parameters from a real projection are cached. Fallback
                             // distances are recomputed on every call.
                             projectionCache?.Store(curve, node, paramDistance);

@@ -258,6 +258,23 @@ namespace Autodesk.Civil.DatabaseServices
             return line;
         }
 
+        // The 3D path as geometry: one line segment or circular arc per segment, joined when there are several.
+        public Curve3d GetGeCurve()
+        {
+            var curves = Pieces().Select(p => p.IsArc ? (Curve3d)new CircularArc3d(p.A, p.PointAt(0.5), p.B) : new LineSegment3d(p.A, p.B)).ToArray();
+            return curves.Length == 1 ? curves[0] : new CompositeCurve3d(curves);
+        }
+
+        public override void Explode(DBObjectCollection entitySet)
+        {
+            foreach (var piece in Pieces())
+            {
+                Autodesk.AutoCAD.DatabaseServices.Entity part = piece.IsArc ? (Autodesk.AutoCAD.DatabaseServices.Entity)Arc.FromPiece(piece) : new Line(piece.A, piece.B);
+                part.Layer = Layer;
+                entitySet.Add(part);
+            }
+        }
+
         internal override void TransformCore(Matrix3d transform)
         {
             for (int i = 0; i < _points.Count; i++) _points[i] = _points[i].TransformBy(transform);

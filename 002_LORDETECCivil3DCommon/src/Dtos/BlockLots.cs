@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using LORDETEC.Civil3D.Commands;
 using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Dtos

@@ -24,7 +24,7 @@ namespace Dtos
 
 		public abstract PointDistanceError AnalyzeHang(Curve curveA, Curve curveB, double minGap, double maxGap, ISet<NodeWrapper> nodesA, ISet<NodeWrapper> nodesB, Intersect intersectionEnds, double tolerance, EdgeWrapperBase edgeWrapperA, EdgeWrapperBase edgeWrapperB);
 
-		protected abstract PointDistanceError? HandleNodeNotFoundCase((Point3d, double)? pointOnCurveA, Curve curveA, Point3d ip, double minGap, double maxGap, ISet<NodeWrapper> nodesB, CustomPoint3dComparer comparor, Point3dWrapper wrapperA, NodeWrapper endNode, NodeWrapper startNode, EdgeWrapperBase edgeWrapperA, string currentCurveHandleId, string testingCurveHandleId, ElementType currentElement, ElementType testingElement);
+		protected abstract PointDistanceError? HandleNodeNotFoundCase((Point3d pointOnCurve, double distanceFromStart)? pointOnCurveA, Curve curveA, Point3d ip, double minGap, double maxGap, ISet<NodeWrapper> nodesB, CustomPoint3dComparer comparor, Point3dWrapper wrapperA, NodeWrapper endNode, NodeWrapper startNode, EdgeWrapperBase edgeWrapperA, string currentCurveHandleId, string testingCurveHandleId, ElementType currentElement, ElementType testingElement);
 
 		protected abstract PointDistanceError? HandleOverhangWhenOnBothCurves(Curve curveA, NodeWrapper foundNodeA, Point3d ip, double maxGap, NodeWrapper endNode, NodeWrapper startNode, EdgeWrapperBase edgeWrapperA, string currentCurveHandleId, string testingCurveHandleId, ElementType currentElement, ElementType testingElement);
 

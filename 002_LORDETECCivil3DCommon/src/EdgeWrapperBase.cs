@@ -38,8 +38,10 @@ namespace LORDETEC.Civil3D.Common
             Curve = curve;
             StartPoint = Point3dWrapper.ToPoint3dWrapper(ProjectCopiedPoint(curve.StartPoint));
             EndPoint = Point3dWrapper.ToPoint3dWrapper(ProjectCopiedPoint(curve.EndPoint));
-            StartNode = new NodeWrapper(StartPoint) { Elevation = StartPoint.Z };
-            EndNode = new NodeWrapper(EndPoint) { Elevation = EndPoint.Z };
+            // The nodes get their own copies: later elevation or merge edits to a node leave the
+            // edge's record of where the curve ended untouched.
+            StartNode = new NodeWrapper(new Point3dWrapper(StartPoint.X, StartPoint.Y, StartPoint.Z)) { Elevation = StartPoint.Z };
+            EndNode = new NodeWrapper(new Point3dWrapper(EndPoint.X, EndPoint.Y, EndPoint.Z)) { Elevation = EndPoint.Z };
             Length = MeasureCurve(curve);
         }
 
@@ -54,8 +56,8 @@ namespace LORDETEC.Civil3D.Common
             CodeName = codeName;
             StartNode = nodeA;
             EndNode = nodeB;
-            StartPoint = nodeA?.OriginalPosition;
-            EndPoint = nodeB?.OriginalPosition;
+            StartPoint = CopyOf(nodeA?.OriginalPosition);
+            EndPoint = CopyOf(nodeB?.OriginalPosition);
             if (StartPoint != null && EndPoint != null)
                 Length = StartPoint.GetAutocadPoint3d().DistanceTo(EndPoint.GetAutocadPoint3d());
         }
@@ -287,6 +289,11 @@ namespace LORDETEC.Civil3D.Common
             return transaction.GetObject(ObjectId, OpenMode.ForRead) as Curve;
         }
 
+        private static Point3dWrapper CopyOf(Point3dWrapper point)
+        {
+            return point == null ? null : new Point3dWrapper(point.X, point.Y, point.Z);
+        }
+
         private static double MeasureCurve(Curve curve)
         {
             return curve.GetDistanceAtParameter(curve.EndParam) - curve.GetDistanceAtParameter(curve.StartParam);
@@ -311,17 +318,29 @@ namespace LORDETEC.Civil3D.Common
         public virtual NodeWrapper StartNode { get; set; }
         public virtual NodeWrapper EndNode { get; set; }
 
+        private List<NodeWrapper> _nodes;
+
         /// <summary>
-        /// The nodes along the edge in order; a simple edge has its two end nodes.
+        /// The nodes along the edge in order; a simple edge has its two end nodes until a list is
+        /// set. Setting it also drops a sub-edge container's cached list, so that list is built
+        /// again from the sub-edges' (re-bound) end nodes.
         /// </summary>
         public virtual List<NodeWrapper> Nodes
         {
             get
             {
+                if (_nodes != null)
+                    return _nodes;
+
                 var nodes = new List<NodeWrapper>(2);
                 if (StartNode != null) nodes.Add(StartNode);
                 if (EndNode != null) nodes.Add(EndNode);
                 return nodes;
+            }
+            set
+            {
+                _nodes = value;
+                InvalidateNodeCache();
             }
         }
 

@@ -381,7 +381,7 @@ namespace Utils.CurveUtils {
                 }
 
                 // Only an overhang returns a distance. A gap or no error gives 0.
-                return distanceError.ErrorType == NodeErrorType.OverHang ? distanceError.Distance : 0;
+                return distanceError.ErrorType == NodeErrorType.Overhang ? distanceError.Distance : 0;
             } catch (Exception ex) {
                 GradingFeatureLinesLogger.Debug("\nError checking overhang: " + ex.Message + "\n");
             }
@@ -422,7 +422,7 @@ namespace Utils.CurveUtils {
                         var parameterResult = Checker.IsPointOnCurve(curve, closestPoint, false);
                         
                         if (parameterResult.HasValue) {
-                            paramDistance = parameterResult.Value.parameter;
+                            paramDistance = parameterResult.Value.ParamDistance;
                             // Only parameters from a real projection are cached. Fallback
                             // distances are recomputed on every call.
                             projectionCache?.Store(curve, node, paramDistance);

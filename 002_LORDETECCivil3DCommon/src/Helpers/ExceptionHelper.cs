@@ -8,7 +8,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
         /// Returns true for exceptions the process cannot be expected to recover from, so callers
         /// rethrow instead of logging and continuing; null returns false.
         /// </summary>
-        public static bool IsCriticalException(Exception ex)
+        public static bool IsCriticalException(this Exception ex)
         {
             if (ex == null)
                 return false;

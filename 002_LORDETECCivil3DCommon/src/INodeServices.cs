@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Civil3D;
 using LORDETEC.Civil3D.Common.Wrappers;
 namespace LORDETEC.Civil3D.Common
 {

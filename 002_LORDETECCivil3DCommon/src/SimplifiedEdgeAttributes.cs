@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Helpers;
-using LORDETEC.Civil3D.Common.Logging;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 

@@ -139,6 +139,7 @@ namespace LORDETEC.Civil3D.Common
                 // within the equal-point tolerance are filtered out as benign.
                 if (spacing > DocumentManager.GlobalEqualPointTolerance)
                     GradingFeatureLinesLogger.Instance.LogWarning(
+                        "SplitInfo.AddParameterPointPair",
                         "Split suppressed as unrepresentable | edge=" + (EdgeWrapperBase == null ? "n/a" : EdgeWrapperBase.HandleId) +
                         " at=(" + pointDistancePair.Node.OriginalPosition.X.ToString("F6") + "," + pointDistancePair.Node.OriginalPosition.Y.ToString("F6") + ")" +
                         " spacing=" + spacing.ToString("G6") + " existingPairs=" + ParameterPointPairs.Count.ToString());

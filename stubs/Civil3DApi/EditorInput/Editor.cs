@@ -257,11 +257,10 @@ namespace Autodesk.AutoCAD.EditorInput
         private string Ask(string message, KeywordCollection keywords, out PromptStatus status)
         {
             var prompt = message ?? string.Empty;
-            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.GetDisplayString(true) + ":";
+            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.DisplayString + ":";
             var answer = HostInput.Answer(prompt);
             if (answer == null || answer.Trim() == HostInput.CancelAnswer)
             {
-                HostInput.WriteLine("*Cancel*");
                 if (Document != null) Document.PromptCancelled = true;
                 status = PromptStatus.Cancel;
                 return null;

@@ -24,8 +24,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document { get; }
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-
         public void WriteMessage(string message) => HostInput.Write(message);
 
         public void WriteMessage(string message, params object[] parameter) => HostInput.Write(string.Format(message, parameter));

@@ -1,3 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
+using Autodesk.Civil.DatabaseServices;
 using Commands.Production;
 using LORDETEC.Civil3D.Common.Cancellation.Export;
 using LORDETEC.Civil3D.Common.Helpers;

@@ -1,3 +1,9 @@
+using System;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil.DatabaseServices;
 using Commands.Production;
 using LORDETEC.Civil3D.Common.Cancellation.Export;
 using LORDETEC.Civil3D.Common.Dtos;

@@ -7,7 +7,7 @@ namespace LORDETEC.Civil3D.Common.Handlers;
 /// <summary>
 /// Base class for node adjacency handlers providing common functionality.
 /// </summary>
-public abstract class BaseNodeAdjacencyHandler : INodeAdjacencyHandler
+public abstract class BaseNodeAdjacencyHandler : INodeAdjacencyHandler, ILongProcessingObject
 {
     /// <summary>
     /// The progress update frequency as a constant.

@@ -11,12 +11,6 @@ namespace LORDETEC.Civil3D.Common
         RunWork,
     }
 
-    public enum ZonePreparationMode
-    {
-        CogoPoints,
-        FeatureLines
-    }
-
     public enum TabOperationKind
     {
         Add,

@@ -431,7 +431,7 @@ namespace LORDETEC.Civil3D.Common.Commands
             // Any status other than success or cancelled is reported as a failure.
             var taskName = result.Status switch
             {
-                ExportStatus.Success => global::Core.WebSocketTask.ExportToCadSucceeded.Name,
+                ExportStatus.Succeeded => global::Core.WebSocketTask.ExportToCadSucceeded.Name,
                 ExportStatus.Cancelled => global::Core.WebSocketTask.ExportToCadCancelled.Name,
                 _ => global::Core.WebSocketTask.ExportToCadFailed.Name
             };

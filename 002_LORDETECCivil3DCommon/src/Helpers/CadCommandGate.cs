@@ -531,10 +531,15 @@ namespace LORDETEC.Civil3D.Common.Helpers
             return IsCurrentSession(session);
         }
 
+        public static void RecordCrashBreadcrumb(string eventName, string breadcrumbDetail, string outcome,
+            IDictionary<string, object> data) =>
+            RecordCrashBreadcrumb(eventName, null, breadcrumbDetail, outcome, data);
+
         public static void RecordCrashBreadcrumb(string eventName, CadDocumentSession session,
             string operation, string outcome,
             IDictionary<string, object> details = null,
-            bool captureCadState = false)
+            bool captureCadState = false,
+            bool forceFlush = false)
         {
             try
             {
@@ -574,6 +579,8 @@ namespace LORDETEC.Civil3D.Common.Helpers
                     foreach (var entry in details)
                         data[entry.Key] = entry.Value;
                 Civil3dE2EEventSink.RecordCrashBreadcrumb(eventName, data, activeDocument);
+                if (forceFlush)
+                    Civil3dE2EEventSink.FlushPending();
             }
             catch (Exception ex)
             {

@@ -12,6 +12,9 @@ namespace LORDETEC.Civil3D.Common.Helpers
         /// <summary>AutoCAD did not enter its ready state before the deadline.</summary>
         TimedOut,
 
+        /// <summary>A running command kept the drawing blocked, so the task was given up before its deadline.</summary>
+        Blocked,
+
         /// <summary>The caller cancelled before the task could start.</summary>
         Cancelled,
 

@@ -462,7 +462,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 // Observe the collected component IDs up front.
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_collect_complete",
-                    phase: "collected",
+                    outcome: "collected",
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         { "component_count", idsToDelete.Count },
@@ -498,7 +498,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 // block ends the suppression even if the erase throws.
                 using (LORDETEC.Civil3D.Common.Handlers.LabelObjectEventMonitor.SuppressLabelEventsForHandles(
                     idsToDelete,
-                    source: "review_flag_container_delete"))
+                    reason: "review_flag_container_delete"))
                 {
                     // Both handles go to a single erase call, so the circle and text are removed
                     // together as one operation rather than one at a time.
@@ -516,7 +516,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_delete_complete",
                     durationMs: eraseStopwatch.ElapsedMilliseconds,
-                    phase: result.Success ? "completed" : "failed",
+                    outcome: result.Success ? "completed" : "failed",
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         { "component_count", idsToDelete.Count },
@@ -556,8 +556,8 @@ namespace LORDETEC.Civil3D.Common.Helpers
             {
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_fault",
-                    phase: "faulted",
-                    error: ex,
+                    outcome: "faulted",
+                    exception: ex,
                     metadata: traceMetadata);
 
                 _logger.LogError("FlagContainer.DeleteFlag", "Error during atomic flag container deletion", ex, new Dictionary<string, object>
@@ -638,7 +638,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
 
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_collect_complete",
-                    phase: "collected",
+                    outcome: "collected",
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         { "component_count", idsToDelete.Count },
@@ -670,7 +670,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 ObjectEraser.EraseResult result;
                 using (LORDETEC.Civil3D.Common.Handlers.LabelObjectEventMonitor.SuppressLabelEventsForHandles(
                     idsToDelete,
-                    source: "review_flag_container_delete_inline"))
+                    reason: "review_flag_container_delete_inline"))
                 {
                     result = ObjectEraser.EraseObjectsInline(
                         idsToDelete,
@@ -684,7 +684,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_delete_complete",
                     durationMs: eraseStopwatch.ElapsedMilliseconds,
-                    phase: result.Success ? "completed" : "failed",
+                    outcome: result.Success ? "completed" : "failed",
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         { "component_count", idsToDelete.Count },
@@ -723,8 +723,8 @@ namespace LORDETEC.Civil3D.Common.Helpers
             {
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_container_fault",
-                    phase: "faulted",
-                    error: ex,
+                    outcome: "faulted",
+                    exception: ex,
                     metadata: traceMetadata);
 
                 _logger.LogError("FlagContainer.DeleteFlagInline", "Error during atomic flag container deletion", ex, new Dictionary<string, object>

@@ -731,7 +731,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 // Failed here means the highlight-mode erase threw and no specific object was
                 // cleared either.
                 return Task.FromResult(appliedOnAppThread
-                    ? CadWorkOutcome.Applied
+                    ? CadWorkOutcome.Executed
                     : CadWorkOutcome.Failed);
             }
             catch (Exception ex)
@@ -1931,7 +1931,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 .ConfigureAwait(false);
             // Any gate outcome other than Applied, such as cancellation or a changed document,
             // means the callback never ran, so there is nothing further to record.
-            if (outcome != CadWorkOutcome.Applied)
+            if (outcome != CadWorkOutcome.Executed)
             {
                 return false;
             }

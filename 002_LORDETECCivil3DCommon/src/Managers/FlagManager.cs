@@ -215,7 +215,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                     CadCommandGate.RecordCrashBreadcrumb(
                         "flag-undo-restore-recorded",
                         null,
-                        phase: "FlagManager.HandleFlagModified",
+                        operation: "FlagManager.HandleFlagModified",
                         outcome: "recorded",
                         new Dictionary<string, object>
                         {
@@ -270,7 +270,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                 CadCommandGate.RecordCrashBreadcrumb(
                     "flag-undo-erase-tracked",
                     null,
-                    phase: "FlagManager.HandleFlagErased",
+                    operation: "FlagManager.HandleFlagErased",
                     outcome: "tracked",
                     new Dictionary<string, object>
                     {
@@ -321,7 +321,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                     CadCommandGate.RecordCrashBreadcrumb(
                         "flag-undo-restore-skipped",
                         null,
-                        phase: "FlagManager.TakePendingRestores",
+                        operation: "FlagManager.TakePendingRestores",
                         outcome: "skipped",
                         new Dictionary<string, object>
                         {
@@ -360,7 +360,7 @@ namespace LORDETEC.Civil3D.Common.Managers
             CadCommandGate.RecordCrashBreadcrumb(
                 "flag-undo-restores-taken",
                 null,
-                phase: "FlagManager.TakePendingRestores",
+                operation: "FlagManager.TakePendingRestores",
                 outcome: "taken",
                 new Dictionary<string, object>
                 {
@@ -398,9 +398,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                 {
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_lookup_complete",
-                        elapsedMilliseconds: null,
+                        durationMs: null,
                         outcome: "found",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -414,9 +414,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                     removeStopwatch.Stop();
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_remove_complete",
-                        elapsedMilliseconds: removeStopwatch.ElapsedMilliseconds,
+                        durationMs: removeStopwatch.ElapsedMilliseconds,
                         outcome: result.Success ? "completed" : "failed",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -430,9 +430,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                         referenceStopwatch.Stop();
                         traceObserver?.Invoke(
                             "flag_cleanup_flag_manager_reference_remove_complete",
-                            elapsedMilliseconds: referenceStopwatch.ElapsedMilliseconds,
+                            durationMs: referenceStopwatch.ElapsedMilliseconds,
                             outcome: "completed",
-                            error: null,
+                            exception: null,
                             metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                             {
                                 ["issue_id"] = issueId ?? string.Empty
@@ -448,9 +448,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                     logStopwatch.Stop();
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_success_log_complete",
-                        elapsedMilliseconds: logStopwatch.ElapsedMilliseconds,
+                        durationMs: logStopwatch.ElapsedMilliseconds,
                         outcome: "completed",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -461,9 +461,9 @@ namespace LORDETEC.Civil3D.Common.Managers
 
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_manager_lookup_complete",
-                    elapsedMilliseconds: null,
+                    durationMs: null,
                     outcome: "not_found",
-                    error: null,
+                    exception: null,
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         ["issue_id"] = issueId ?? string.Empty,
@@ -477,9 +477,9 @@ namespace LORDETEC.Civil3D.Common.Managers
             {
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_manager_fault",
-                    elapsedMilliseconds: null,
+                    durationMs: null,
                     outcome: "faulted",
-                    error: ex,
+                    exception: ex,
                     metadata: traceMetadata);
                 _logger.LogError("FlagManager.RemoveFlag", "Error removing managed flag", ex, null);
                 return false;
@@ -501,9 +501,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                 {
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_lookup_complete",
-                        elapsedMilliseconds: null,
+                        durationMs: null,
                         outcome: "found",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -516,9 +516,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                     removeStopwatch.Stop();
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_remove_complete",
-                        elapsedMilliseconds: removeStopwatch.ElapsedMilliseconds,
+                        durationMs: removeStopwatch.ElapsedMilliseconds,
                         outcome: result.Success ? "completed" : "failed",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -533,9 +533,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                         referenceStopwatch.Stop();
                         traceObserver?.Invoke(
                             "flag_cleanup_flag_manager_reference_remove_complete",
-                            elapsedMilliseconds: referenceStopwatch.ElapsedMilliseconds,
+                            durationMs: referenceStopwatch.ElapsedMilliseconds,
                             outcome: "completed",
-                            error: null,
+                            exception: null,
                             metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                             {
                                 ["issue_id"] = issueId ?? string.Empty
@@ -551,9 +551,9 @@ namespace LORDETEC.Civil3D.Common.Managers
                     logStopwatch.Stop();
                     traceObserver?.Invoke(
                         "flag_cleanup_flag_manager_success_log_complete",
-                        elapsedMilliseconds: logStopwatch.ElapsedMilliseconds,
+                        durationMs: logStopwatch.ElapsedMilliseconds,
                         outcome: "completed",
-                        error: null,
+                        exception: null,
                         metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                         {
                             ["issue_id"] = issueId ?? string.Empty,
@@ -564,9 +564,9 @@ namespace LORDETEC.Civil3D.Common.Managers
 
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_manager_lookup_complete",
-                    elapsedMilliseconds: null,
+                    durationMs: null,
                     outcome: "not_found",
-                    error: null,
+                    exception: null,
                     metadata: MergeTraceMetadata(traceMetadata, new Dictionary<string, object>
                     {
                         ["issue_id"] = issueId ?? string.Empty,
@@ -579,9 +579,9 @@ namespace LORDETEC.Civil3D.Common.Managers
             {
                 traceObserver?.Invoke(
                     "flag_cleanup_flag_manager_fault",
-                    elapsedMilliseconds: null,
+                    durationMs: null,
                     outcome: "faulted",
-                    error: ex,
+                    exception: ex,
                     metadata: traceMetadata);
                 _logger.LogError("FlagManager.RemoveFlagInline", "Error removing managed flag", ex, null);
                 return false;

@@ -24,7 +24,6 @@ using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 
 using LORDETEC.Civil3D.Common.Managers;
-using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common.Resolvers
 {
@@ -1095,9 +1094,9 @@ namespace LORDETEC.Civil3D.Common.Resolvers
         /// </summary>
         public delegate void EraseTraceObserver(
             string eventName,
-            long? durationMs,
-            string outcome,
-            Exception exception,
-            Dictionary<string, object> metadata);
+            long? durationMs = null,
+            string outcome = null,
+            Exception exception = null,
+            Dictionary<string, object> metadata = null);
     }
 }

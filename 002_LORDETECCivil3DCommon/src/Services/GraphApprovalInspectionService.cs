@@ -48,8 +48,8 @@ namespace LORDETEC.Civil3D.Common.Services
             // The policy is chosen per originating session, so an approval gate active in another
             // session does not affect this inspect.
             var policy = GraphApprovalGate.IsActiveForSession(session.Id)
-                ? CadWorkPolicy.GraphApproval
-                : CadWorkPolicy.None;
+                ? CadWorkPolicy.GraphApprovalInspection
+                : CadWorkPolicy.RequireQuiescence;
             // A handle wins unless the caller prefers the point; with PreferPoint set, a payload
             // with only a handle falls through and the work returns false.
             if (!payload.PreferPoint && hasHandle)

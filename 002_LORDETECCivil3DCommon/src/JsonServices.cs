@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Autodesk.AutoCAD.EditorInput;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Loggers;
-using LORDETEC.Civil3D.Common.Settings;
 using LORDETEC.Civil3D.Common.Dtos;
 using System.IO;
 using LORDETEC.Civil3D.Common.Managers;
@@ -14,6 +13,7 @@ using Autodesk.Aec.ApplicationServices;
 using Newtonsoft.Json.Linq;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Hosting.BridgeWebSocket;
 
 namespace LORDETEC.Civil3D.Common
 {

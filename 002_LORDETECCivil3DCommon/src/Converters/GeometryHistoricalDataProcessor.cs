@@ -4,12 +4,12 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
-using LORDETEC.Civil3D.Common.Utilities;
 
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using AcApp = Autodesk.AutoCAD.ApplicationServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 namespace LORDETEC.Civil3D.Common.Converters
 {
     internal class GeometryHistoricalDataProcessor : GeometryProcessorBase

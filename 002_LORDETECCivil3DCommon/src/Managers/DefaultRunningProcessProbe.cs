@@ -4,15 +4,12 @@ using System.Diagnostics;
 namespace LORDETEC.Civil3D.Common.Managers
 {
     /// <summary>
-    /// IRunningProcessProbe over System.Diagnostics.Process; it never throws.
+    /// Looks processes up by id in the running system.
     /// </summary>
     public sealed class DefaultRunningProcessProbe : IRunningProcessProbe
     {
         public bool IsProcessRunning(int processId)
         {
-            if (processId <= 0)
-                return false;
-
             try
             {
                 using (var process = Process.GetProcessById(processId))
@@ -20,7 +17,12 @@ namespace LORDETEC.Civil3D.Common.Managers
                     return !process.HasExited;
                 }
             }
-            catch (Exception)
+            catch (ArgumentException)
+            {
+                // No process has this id.
+                return false;
+            }
+            catch (InvalidOperationException)
             {
                 return false;
             }
@@ -37,6 +39,7 @@ namespace LORDETEC.Civil3D.Common.Managers
             }
             catch (Exception)
             {
+                // Gone already or not ours to end; the caller treats it as ended.
             }
         }
     }

@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 namespace LORDETEC.Civil3D.Common.Managers
 {
     /// <summary>
-    /// IHttpDownloader over one shared HttpClient; a file is streamed to disk with progress.
+    /// Downloads the update manifest and installers over HTTP with one shared client.
     /// </summary>
-    public sealed class HttpClientDownloader : IHttpDownloader
+    public class HttpClientDownloader : IHttpDownloader
     {
         private static readonly HttpClient Client = new HttpClient();
 
@@ -17,14 +17,17 @@ namespace LORDETEC.Civil3D.Common.Managers
             return Client.GetStringAsync(url);
         }
 
+        /// <summary>
+        /// Streams the body to the file; a failed status throws before the file is created.
+        /// </summary>
         public async Task DownloadFileAsync(string url, string destinationPath, Action<long, long?> reportProgress)
         {
             using (var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {
                 response.EnsureSuccessStatusCode();
-                long? totalBytes = response.Content.Headers.ContentLength;
+                long? total = response.Content.Headers.ContentLength;
                 using (var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (var target = File.Create(destinationPath))
+                using (var target = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     var buffer = new byte[81920];
                     long downloaded = 0;
@@ -33,7 +36,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                     {
                         await target.WriteAsync(buffer, 0, read).ConfigureAwait(false);
                         downloaded += read;
-                        reportProgress?.Invoke(downloaded, totalBytes);
+                        reportProgress?.Invoke(downloaded, total);
                     }
                 }
             }

@@ -1,7 +1,7 @@
 namespace LORDETEC.Civil3D.Common.Managers
 {
     /// <summary>
-    /// What one update check found; LatestVersion is null when the check failed.
+    /// What one update check found. LatestVersion is null when the check failed.
     /// </summary>
     public sealed class UpdateCheckResult
     {

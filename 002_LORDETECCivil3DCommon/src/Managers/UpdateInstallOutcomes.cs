@@ -1,7 +1,8 @@
 namespace LORDETEC.Civil3D.Common.Managers
 {
     /// <summary>
-    /// User-facing text for each install outcome.
+    /// Messages for the outcomes of an update download or install, shown to the user when the
+    /// install does not go ahead.
     /// </summary>
     public static class UpdateInstallOutcomes
     {
@@ -10,19 +11,19 @@ namespace LORDETEC.Civil3D.Common.Managers
             switch (outcome)
             {
                 case UpdateInstallOutcome.Succeeded:
-                    return "The update is ready to install.";
+                    return "The update was installed.";
                 case UpdateInstallOutcome.NoUpdateIdentity:
-                    return "No update is known; check for updates first.";
+                    return "No update is known. Check for updates first.";
                 case UpdateInstallOutcome.AlreadyScheduled:
                     return "An update is already scheduled to install.";
                 case UpdateInstallOutcome.Superseded:
-                    return "A newer update replaced this one; check for updates again.";
+                    return "A newer update was published meanwhile. Check for updates again.";
                 case UpdateInstallOutcome.ArtifactMissing:
-                    return "The downloaded installer is missing; download the update again.";
+                    return "The downloaded installer is missing. Download the update again.";
                 case UpdateInstallOutcome.NotPrepared:
-                    return "The update has not been downloaded and verified yet.";
+                    return "The update has not been downloaded yet.";
                 default:
-                    return "The update could not be installed (" + outcome + ").";
+                    return "The update did not install: " + outcome + ".";
             }
         }
     }

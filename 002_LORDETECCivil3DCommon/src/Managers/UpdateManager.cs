@@ -2,7 +2,6 @@ using System;
 using LORDETEC.Civil3D.Common.Configuration;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Environments;
-using LORDETEC.Civil3D.Common.Tracking;
 
 namespace LORDETEC.Civil3D.Common.Managers
 {
@@ -101,7 +100,7 @@ namespace LORDETEC.Civil3D.Common.Managers
             var prepareOutcome = await _core.DownloadAndPrepareUpdateAsync(expectedUpdate);
             // Install runs only after a successful preparation; any other outcome is returned
             // unchanged for the caller to describe.
-            if (prepareOutcome != UpdateInstallOutcome.Success)
+            if (prepareOutcome != UpdateInstallOutcome.Succeeded)
             {
                 return prepareOutcome;
             }

@@ -17,13 +17,13 @@ using ExceptionRuntime = Autodesk.AutoCAD.Runtime.Exception;
 using Autodesk.Civil.DatabaseServices;
 
 using LORDETEC.Civil3D.Common.Wrappers;
-using LORDETEC.Civil3D.Common.Enums;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Loggers;
 using DrawingMutationScope = LORDETEC.Civil3D.Common.Services.DrawingMutationScope;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.MVVM.Models;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 
 /// <summary>
 /// Handles the processing of block references and their contained entities

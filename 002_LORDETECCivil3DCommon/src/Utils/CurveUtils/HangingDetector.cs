@@ -13,11 +13,12 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Managers;
 using Autodesk.Civil;
 using Autodesk.Civil.DatabaseServices;
-using Checker = LORDETEC.Civil3D.Common.Checker;
 using Intersect = Autodesk.AutoCAD.DatabaseServices.Intersect;
 using Curve = Autodesk.AutoCAD.DatabaseServices.Curve;
 
 namespace Utils.CurveUtils {
+    // Inside the namespace, so that FeatureLine is the Civil type and not the namespace Utils.FeatureLine.
+    using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
     /// <summary>
     /// Request-scoped projection cache for hang candidate nodes.
     /// </summary>
@@ -418,7 +419,7 @@ namespace Utils.CurveUtils {
                         
                         // Calculate parameter on curve
                         Point3d closestPoint = curve.GetClosestPointTo(nodePosition, false);
-                        var parameterResult = LORDETEC.Civil3D.Common.Checker.IsPointOnCurve(curve, closestPoint, false);
+                        var parameterResult = Checker.IsPointOnCurve(curve, closestPoint, false);
                         
                         if (parameterResult.HasValue) {
                             paramDistance = parameterResult.Value.parameter;

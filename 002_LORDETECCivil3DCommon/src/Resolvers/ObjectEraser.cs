@@ -17,12 +17,14 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 using LORDETEC.Civil3D.Common.Helpers;
 
 using LORDETEC.Civil3D.Common.Loggers;
 
 using LORDETEC.Civil3D.Common.Managers;
+using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common.Resolvers
 {

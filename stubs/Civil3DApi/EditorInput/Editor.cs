@@ -24,8 +24,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public Document Document { get; }
 
-        public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-
         public void WriteMessage(string message) => HostInput.Write(message);
 
         public void WriteMessage(string message, params object[] parameter) => HostInput.Write(string.Format(message, parameter));
@@ -257,11 +255,10 @@ namespace Autodesk.AutoCAD.EditorInput
         private string Ask(string message, KeywordCollection keywords, out PromptStatus status)
         {
             var prompt = message ?? string.Empty;
-            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.GetDisplayString(true) + ":";
+            if (keywords != null && keywords.Count > 0 && !prompt.Contains("[")) prompt = prompt.TrimEnd(' ', ':') + " " + keywords.DisplayString + ":";
             var answer = HostInput.Answer(prompt);
             if (answer == null || answer.Trim() == HostInput.CancelAnswer)
             {
-                HostInput.WriteLine("*Cancel*");
                 if (Document != null) Document.PromptCancelled = true;
                 status = PromptStatus.Cancel;
                 return null;

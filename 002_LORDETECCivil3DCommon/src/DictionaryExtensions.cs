@@ -60,7 +60,7 @@ namespace LORDETEC.Civil3D.Common
         /// merged with other layers it matches.
         /// </summary>
         public static List<GeometryWrapperBase> GetObjectsByLayerTypeFromDictionary(
-    Dictionary<string, List<GeometryWrapperBase>> blockLotObjects, string layerType)
+    this Dictionary<string, List<GeometryWrapperBase>> blockLotObjects, string layerType)
         {
             var resultList = new List<GeometryWrapperBase>();
 

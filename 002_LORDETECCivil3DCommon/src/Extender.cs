@@ -104,7 +104,7 @@ namespace LORDETEC.Civil3D.Common
 
                 GradingFeatureLinesLogger.Debug("\nCurve extended successfully.");
             }
-            catch (System.Exception ex) when (!ex.IsCriticalException())
+            catch (System.Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
             {
                 GradingFeatureLinesLogger.Debug("\nError: " + ex.Message);
             }

@@ -56,7 +56,7 @@ namespace LORDETEC.Civil3D.Common
             // the same groups. When deferCorridorProcessing is true, corridors inside blocks are
             // not processed at this point.
             BlockReferenceProcessor = new BlockReferenceProcessor(
-                doc, CurveProcessor, SurfaceProcessor, CorridorProcessor, processCorridors: !deferCorridorProcessing);
+                doc, CurveProcessor, SurfaceProcessor, CorridorProcessor, processCorridorsInBlocks: !deferCorridorProcessing);
         }
 
         /// <summary>

@@ -48,11 +48,8 @@ namespace LORDETEC.Civil3D.Common
                 var blockEdgesProcessor = new GeometryObjectsProcessor(
                 DocumentManager.ActiveDocument,
                 _layerNames,
-                processingTransaction: null,
+                null,
                 processingCurveObjectIds,
-                isV2: false,
-                isSimplified: false,
-                pipeGuid: null,
                 false
                 );
                 if (blockEdgesProcessor.CanProcess)

@@ -8,7 +8,7 @@ namespace LORDETEC.Civil3D.Common
     /// Geometry overlap tests: endpoint proximity between two curves, and padded bounding-box
     /// overlap.
     /// </summary>
-    internal class Overlapper
+    internal static class Overlapper
     {
         /// <summary>
         /// Tests both directions because one curve's endpoints can sit far from the other while the
@@ -55,7 +55,7 @@ namespace LORDETEC.Civil3D.Common
         /// Both boxes are grown by threshold on every side, so two boxes a gap g apart overlap when
         /// g &lt;= 2 * threshold.
         /// </summary>
-        internal static bool OverlapsWith(Extents3d ext1, Extents3d ext2, double threshold = 0.0)
+        internal static bool OverlapsWith(this Extents3d ext1, Extents3d ext2, double threshold = 0.0)
         {
             var min1 = new Autodesk.AutoCAD.Geometry.Point3d(ext1.MinPoint.X - threshold, ext1.MinPoint.Y - threshold, ext1.MinPoint.Z - threshold);
             var max1 = new Autodesk.AutoCAD.Geometry.Point3d(ext1.MaxPoint.X + threshold, ext1.MaxPoint.Y + threshold, ext1.MaxPoint.Z + threshold);

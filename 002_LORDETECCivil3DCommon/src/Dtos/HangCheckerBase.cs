@@ -156,7 +156,7 @@ namespace Dtos
 			return ElementType.LotLine;
 		}
 
-		protected bool AreCurvesColinearAtEndpoint(Curve curveA, Curve curveB, Point3d intersectionPoint, double endpointTolerance = 1.0, double parallelTolerance = 0.984807753012208)
+		protected static bool AreCurvesColinearAtEndpoint(Curve curveA, Curve curveB, Point3d intersectionPoint, double endpointTolerance = 1.0, double parallelTolerance = 0.984807753012208)
 		{
 			try
 			{

@@ -43,12 +43,12 @@ namespace Dtos
             // Element types (mapped from the JSON layer name)
             var currentElement = edgeWrapperA != null 
                 ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName) 
-                : ElementType.Right_Of_Way;
+                : ElementType.RightOfWay;
             // In this checker, a missing wrapper defaults the current element to Right_Of_Way and
             // the testing element to LOT_LINE.
             var testingElement = edgeWrapperB != null 
                 ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName) 
-                : ElementType.LOT_LINE;
+                : ElementType.LotLine;
 
             // Initialize the default result object
             var noErrorResult = CreateNoErrorObject(

@@ -42,8 +42,9 @@ namespace LORDETEC.Civil3D.Common.Loggers
             _instance.LogMessage($"{context}: {description}{(exception == null ? string.Empty : " - " + exception)}", LogLevel.Debug);
         }
 
-        public void LogOperation(string operationTitle, string description, Dictionary<string, object> values = null)
+        public void LogOperation(string operationTitle, string description, Dictionary<string, object> data = null)
         {
+            var values = data;
             var context = new Dictionary<string, object>
             {
                 { "Operation", operationTitle },
@@ -76,7 +77,7 @@ namespace LORDETEC.Civil3D.Common.Loggers
             LogMessage($"Context: {string.Join(", ", context.Select(kvp => $"{kvp.Key}: {kvp.Value}"))}", LogLevel.Debug);
         }
 
-        public void LogWarning(string warningTitle, string description, Dictionary<string, object> values = null)
+        public void LogWarning(string warningTitle, string description = null, Dictionary<string, object> values = null)
         {
             var context = new Dictionary<string, object>
             {
@@ -146,8 +147,9 @@ namespace LORDETEC.Civil3D.Common.Loggers
             LogException($"Error: {errorTitle}", ex, context);
         }
 
-        public void LogJsonOperation(string operationTitle, string description, string filePath, bool isSuccess, string reason = null, Dictionary<string, object> additionalInfo = null)
+        public void LogJsonOperation(string operationTitle, string description, string filePath, bool isSuccess, string reason = null, Dictionary<string, object> data = null)
         {
+            var additionalInfo = data;
             var context = new Dictionary<string, object>
             {
                 { "Operation", operationTitle },

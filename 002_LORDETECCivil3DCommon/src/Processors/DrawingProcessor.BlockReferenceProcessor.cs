@@ -324,11 +324,11 @@ public class BlockReferenceProcessor
         if (!addNew && transformedClone is null)
         {
             using var roScope = DrawingMutationScope.EnterReadOnly();
-            _curveProcessor.ProcessCurve(sourceForExtract, edges, flatten, jsonName ?? sourceForExtract.Layer, blockDetectionContext: blockCtx);
+            _curveProcessor.ProcessCurve(sourceForExtract, edges, flatten, jsonName ?? sourceForExtract.Layer, blockExtract: blockCtx);
         }
         else
         {
-            _curveProcessor.ProcessCurve(sourceForExtract, edges, flatten, jsonName ?? sourceForExtract.Layer, blockDetectionContext: blockCtx);
+            _curveProcessor.ProcessCurve(sourceForExtract, edges, flatten, jsonName ?? sourceForExtract.Layer, blockExtract: blockCtx);
         }
 
         if (transformedClone is not null)

@@ -10,6 +10,14 @@ namespace LORDETEC.Civil3D.Common.Types
         /// </summary>
         Invalid,
         Valid,
-        None
+        None,
+        Empty,
+        Unknown,
+        ValidWillExtend,
+        InvalidWillExtend,
+        InvalidWillNotSplit,
+        Success,
+        Fail,
+        Failed
     }
 }

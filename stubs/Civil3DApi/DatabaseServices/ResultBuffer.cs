@@ -16,8 +16,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Add(object value) => _values.Add((TypedValue)value);
         public TypedValue[] AsArray() => _values.ToArray();
 
-        public IEnumerator<TypedValue> GetEnumerator() => _values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _values.GetEnumerator();
+        public ResultBufferEnumerator GetEnumerator() => new ResultBufferEnumerator(_values);
+        IEnumerator<TypedValue> IEnumerable<TypedValue>.GetEnumerator() => GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public override bool Equals(object obj)
         {

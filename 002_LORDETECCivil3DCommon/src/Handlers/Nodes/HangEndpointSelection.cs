@@ -20,9 +20,9 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes
         /// Prefers the end endpoint when only it qualifies or when it is no farther than the start.
         /// Ties go to the end.
         /// </summary>
-        public static bool SelectEnd(bool endEligible, bool startEligible, double endDistance, double startDistance)
+        public static bool SelectEnd(bool endIsValid, bool startIsValid, double endDistance, double startDistance)
         {
-            return endEligible && (!startEligible || endDistance <= startDistance);
+            return endIsValid && (!startIsValid || endDistance <= startDistance);
         }
 
         /// <summary>

@@ -2949,7 +2949,7 @@ namespace Utils.CurveUtils
         {
             try
             {
-                if (overlapSegment?.Start?.Point == null || overlapSegment?.End?.Point == null)
+                if (overlapSegment?.Start.Point == null || overlapSegment?.End.Point == null)
                     return false;
                     
                 // Get overlap start and end points

@@ -228,6 +228,31 @@ public static class PropertyLineElevationSampler
     }
 
     /// <summary>
+    /// True when the plan point lies within tolerance of the polyline through the edge's nodes
+    /// (<see cref="NodeWrapper.OriginalPosition"/>), the closing segment included for a closed edge.
+    /// </summary>
+    public static bool IsPointOnEdgeInPlan(EdgeWrapperBase edge, Point2dWrapper xy, double tolerance)
+    {
+        var nodes = edge?.Nodes;
+        if (nodes == null || nodes.Count < 2 || xy == null)
+            return false;
+
+        var segments = edge is PolyEdgeWrapperClosed && nodes.Count >= 3 ? nodes.Count : nodes.Count - 1;
+        for (var i = 0; i < segments; i++)
+        {
+            var a = nodes[i].OriginalPosition;
+            var b = nodes[(i + 1) % nodes.Count].OriginalPosition;
+            var closest = ClosestOnSeg2d(xy.X, xy.Y, a.X, a.Y, b.X, b.Y);
+            var dx = xy.X - closest.X;
+            var dy = xy.Y - closest.Y;
+            if (dx * dx + dy * dy <= tolerance * tolerance)
+                return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
     /// Closest point on segment AB to P (planar).
     /// </summary>
     public static Point2d ClosestOnSeg2d(double px, double py, double ax, double ay, double bx, double by)

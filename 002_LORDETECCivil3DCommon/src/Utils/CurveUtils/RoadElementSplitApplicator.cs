@@ -136,9 +136,9 @@ public static class RoadElementSplitApplicator
                     }
 
                     roadEdge.SplitInfo = splitInfo;
-                    // replaceOriginalEdge is false, so the original edge is left in place. The new
+                    // addToDb is false, so the original edge is left in place. The new
                     // edge is swapped into both collections further down, at the same index.
-                    Splitter.ProcessSplitPoints(out var newEdge, roadEdge, replaceOriginalEdge: false);
+                    Splitter.ProcessSplitPoints(out var newEdge, roadEdge, addToDb: false);
                     if (newEdge == null)
                     {
                         // The split info is cleared so the failed split does not stay attached to

@@ -5,6 +5,15 @@ using LORDETEC.Civil3D.Common.Commands;
 namespace LORDETEC.Civil3D.Common
 {
     /// <summary>
+    /// Which zone preparation strategy the grading build uses.
+    /// </summary>
+    public enum ZonePreparationMode
+    {
+        CogoPoints,
+        FeatureLines
+    }
+
+    /// <summary>
     /// Creates the zone preparation strategy for the requested mode.
     /// </summary>
     public static class ZoneStrategyFactory

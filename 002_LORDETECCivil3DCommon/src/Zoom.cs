@@ -111,7 +111,7 @@ namespace LORDETEC.Civil3D.Common
                     // when present.
                     GradingFeatureLinesLogger.Instance.LogError(
                         "Zoom.SelectAndZoomObjectIds",
-                        messagePrefix: "Deferred export selection/zoom failed",
+                        description: "Deferred export selection/zoom failed",
                         ex: task.Exception?.InnerException ?? task.Exception);
                 }, TaskContinuationOptions.OnlyOnFaulted);
         }

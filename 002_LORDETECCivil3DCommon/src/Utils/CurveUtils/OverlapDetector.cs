@@ -1937,8 +1937,9 @@ namespace Utils.CurveUtils
                 {
                     var startPoint = pline.GetPoint2dAt(i);
                     var endPoint = pline.GetPoint2dAt(i + 1);
-                    bool isClockwise = bulge < 0; // Negative bulge indicates clockwise arc
-                    var arcGeometry = new CircularArc2d(startPoint, endPoint, bulge, isClockwise);
+                    // A polyline's bulge is tan(sweep / 4), its sign giving the direction (negative:
+                    // clockwise), so the constructor's bulge flag is false.
+                    var arcGeometry = new CircularArc2d(startPoint, endPoint, bulge, false);
                     
                     arcs.Add(new ArcSegment(arcGeometry, pline, i));
                 }

@@ -94,7 +94,24 @@ namespace LORDETEC.Civil3D.Common.Types
         /// <summary>
         /// Represents an invalid feature line element.
         /// </summary>
-        InvalidFeatureline
+        InvalidFeatureline,
+
+        EditPoint,
+        ApproachChannel,
+        ApproachChannelPass,
+        ChannelSlope,
+        ChannelSlopePass,
+        ChannelCL,
+        ChannelCLPass,
+        LotLines,
+        LotLinesPass,
+        LimitOfGrading,
+        LimitOfExclusionPass,
+        DropLimitOfExclusionPass,
+        RightOfWayPass,
+        PropertyLinePass,
+        PondTopOfCurb,
+        PondTopOfCurbPass
 
     }
 }

@@ -98,6 +98,8 @@ namespace LORDETEC.Civil3D.Common.Types;
 
         RightOfWayOpenEnd,
 
+        None,
+
         /// <summary>
         /// Keep Unknown last so that adding a new member does not renumber the existing ones.
         /// </summary>

@@ -23,7 +23,7 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
             {
                 var slot = kv.Value;
                 if (slot == null) continue;
-                var lotLines = slot.Value.lotLineWrappers;
+                var lotLines = slot.Value.Item1;
                 if (lotLines != null)
                 {
                     foreach (var e in lotLines)

@@ -69,7 +69,7 @@ public sealed class ClosedPolylinePolicyRule : IPreFileCheckRule
                     : PreFileCheckDefectMessages.UnexpectedClosedPolyline(layerName),
                 ErrorType = isLotLine
                     ? GradingErrorType.ClosedLotLine
-                    : GradingErrorType.UnexpectedClosedLayer,
+                    : GradingErrorType.UnexpectedClosedPolyline,
                 LayerName = layerName
             });
         }

@@ -16,7 +16,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
         public PointDistanceError? CheckHangs(EdgeWrapperBase currentEdge, EdgeWrapperBase otherEdge, double minExtension, double maxExtension, HangingDetectorProjectionCache projectionCache = null)
         {
             // Only check for hangs (i.e., overshoots past the line end), exclude crossovers
-            var overshootError = HangingDetector.GetInvalidIntersectionNodesOptimized(currentEdge, otherEdge, minExtension, maxExtension, requireExtendedGap: false, projectionCache: projectionCache);
+            var overshootError = HangingDetector.GetInvalidIntersectionNodesOptimized(currentEdge, otherEdge, minExtension, maxExtension, isBetweenRW: false, projectionCache: projectionCache);
 
             if (overshootError is not null)
             {

@@ -77,7 +77,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
                     extInfo.ClosestIntersectionEdgeWrapper,
                     minExtension,
                     maxExtension,
-                    requireExtendedGap: true,
+                    isBetweenRW: true,
                     projectionCache: projectionCache
                     );
 

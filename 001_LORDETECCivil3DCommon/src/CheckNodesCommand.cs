@@ -73,7 +73,7 @@ namespace LORDETEC.Civil3D.Common
             }
 
             // Show Progress Palette
-            PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance);
+            PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false);
 
             // ResetProgress touches WPF state, so from a thread that does not own the dispatcher
             // it is marshalled with Invoke; the call blocks until the reset is done.

@@ -291,7 +291,7 @@ namespace LORDETEC.Civil3D.Common
             }
 
             // Show Progress Palette
-            PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance);
+            PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false);
 
             if (ProgressProcess.Instance?.Dispatcher?.CheckAccess() == false)
             {

@@ -509,7 +509,7 @@ table.points-table tr:nth-child(even) td.bg-bad{background:#fbdbdb;}
                                               new Tolerance(PointTolerance, PointTolerance));
                             return new GradingLimitSnapshot(handleText, fl.Layer, closed, points);
                         }
-                    });
+                    }, null);
                 if (snapshot != null) snapshots.Add(snapshot);
             }
             return snapshots;
@@ -599,7 +599,7 @@ table.points-table tr:nth-child(even) td.bg-bad{background:#fbdbdb;}
                         }
                     }
                     return true;
-                });
+                }, false);
                 // Only the rows this surface threw on are carried forward. A row that got an
                 // answer stays with this surface even when IncludedInSurface is false.
                 remaining = stillRemaining;

@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Autodesk.AutoCAD.Runtime;
+using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common.Commands
 {

@@ -285,7 +285,7 @@ namespace LORDETEC.Civil3D.Common.Core
                 }
                 
                 // Log to GradingFeatureLinesLogger
-                _logger.LogJsonOperation("Read JSON", "Failed to read or deserialize JSON file", JsonFilePath, false, errorMessage: ex.Message);
+                _logger.LogJsonOperation("Read JSON", "Failed to read or deserialize JSON file", JsonFilePath, false, reason: ex.Message);
                 
                 return null;
             }

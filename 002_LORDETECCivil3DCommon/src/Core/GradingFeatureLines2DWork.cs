@@ -162,7 +162,6 @@ namespace Core
                     Attributes,
                     _resetMetadata,
                     _siteManager,
-                    forRightOfWay: true,
                     onEntityWrapped: onEntityWrapped);
 
                 // Only a null result counts as empty here; an empty but non-null result still goes
@@ -306,8 +305,7 @@ namespace Core
                             Attributes,
                             _resetMetadata,
                             _siteManager,
-                            _layerTableModel,
-                            forRightOfWay: true);
+                            _layerTableModel);
 
                     // This return does not call runTelemetry.Cancel, unlike the other cancellation
                     // exits, so the scope is only disposed.
@@ -685,7 +683,7 @@ namespace Core
                         ReportProgress("Highlighting Overlaps", 42);
 
                         // Sweep for overlaps between lot lines on different layers, after the splits.
-                        HighlightCrossLayerLotLineOverlaps(ref blockLotElements, flagLotLines: false);
+                        HighlightCrossLayerLotLineOverlaps(ref blockLotElements, displayFlags: false);
 
                         // Lift fully-enclosed duplicates out until the report stage.
                         QuarantineFullyEnclosedOverlapEdges(ref blockLotElements);
@@ -821,7 +819,7 @@ namespace Core
                             // detection + report pass.
                             ResetOverlapAttributesAndOperations(lotLinesStructure.Item1);
                             // Highlight the errors and build the report entries in the same pass.
-                            _errorHandler.Highlight2DErrors(ref lotLinesStructure, generateReport: true);
+                            _errorHandler.Highlight2DErrors(ref lotLinesStructure, displayFlags: true);
                             RemoveProcessAttributesWithoutFlagId(ref lotLinesStructure);
                             blockLotElements.LotLines = lotLinesStructure;
                         }

@@ -128,8 +128,8 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
             layerName,
             layerColor,
             out var curveLabelId,
-            originalEntityId: curveId,
-            processType: processType );
+            associatedEdgeId: curveId,
+            attributeType: processType );
 
         GradingFeatureLinesLogger.Debug( $"\n{message}\n" );
         s = curveLabelId.Handle.ToString();
@@ -250,6 +250,16 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
     public event LongProcessingProgressed ProcessingProgressed;
     public event EventHandler ProcessingEnded;
     public event EventHandler CloseProgressUIRequested;
+
+    /// <summary>
+    /// Progress to report for item index of count: on the first item, every 15th and the last,
+    /// as the 1-based count and its percentage; null in between.
+    /// </summary>
+    protected static (int originalIndex, int percentage)? GetProcessProgress( int index, int count )
+    {
+        if (index % 15 != 0 && index != count - 1) return null;
+        return (index + 1, (int)Math.Round( (index + 1) / (double)count * 100 ));
+    }
 
     public void OnProcessingStarted( string description, int loopCount, bool canStop )
     {

@@ -16,7 +16,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
     /// Shared base for split handlers: collects edges to split and edges to split with, and reports
     /// progress through throttled events that can also carry cancellation back.
     /// </summary>
-    public abstract class BaseSplitHandler : ISplitHandler
+    public abstract class BaseSplitHandler : ISplitHandler, ILongProcessingObject
     {
         /// <summary>
         /// Counters a derived loop can use to space its progress updates and log lines.

@@ -81,7 +81,7 @@ public class CollectSplitDataHandler : BaseSplitHandler, ICollectSplitDataHandle
 		StringBuilder debugMessage = new StringBuilder();
 
 		string progressMsg = "Computing points at crossing objects";
-		OnProcessingStarted(progressMsg, edgesToSplitCount);
+		OnProcessingStarted(progressMsg, edgesToSplitCount, true);
 
 		int processedCount = 0;
 		int errorCount = 0;

@@ -59,7 +59,7 @@ public class ConstructSubEdgesHandler : BaseSplitHandler, IConstructSubEdgesHand
 
 		string progressMsg = "Constructing points at crossing objects";
 		int splitInfoCount = _splitInfos.Count;
-		OnProcessingStarted(progressMsg, splitInfoCount);
+		OnProcessingStarted(progressMsg, splitInfoCount, true);
 
 		_logger.LogOperation("ConstructSubEdges", "Starting sub-edge construction", new Dictionary<string, object> {
 			["SplitInfoCount"] = _splitInfos.Count

@@ -246,7 +246,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                     lotLine.ObjectId,
                                     label,
                                     color,
-                                    error: resultError,
+                                    message: resultError,
                                     out firstFlagHandle,
                                     ProcessType.Elevations);
                             }

@@ -63,7 +63,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // OnProcessingStarted and used in every progress message is the size of this filtered
             // list, not of _geometryBase.
             List<EdgeWrapperBase> geometryBase = _geometryBase.OfType<EdgeWrapperBase>().Where(edge => edge.IsValid && !edge.FullyEnclosed).ToList();
-            OnProcessingStarted(progressMessage, geometryBase.Count, loopCount: true);
+            OnProcessingStarted(progressMessage, geometryBase.Count, canStop: true);
 
             logBuffer.AppendLine($"\nStarting feature line validation for {geometryBase.Count} lines");
             GradingFeatureLinesLogger.Debug(logBuffer.ToString());
@@ -174,7 +174,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                                                  layerNotValids, 
                                                                  colorNotValid, 
                                                                  out ObjectId errorId,
-                                                                 attachObjectId: basicWrapper.ObjectId);
+                                                                 associatedEdgeId: basicWrapper.ObjectId);
                                         errorResult.FlagHandleId = errorId.Handle.ToString();
                                         basicWrapper.Attributes.FeatureLineResult.FlagHandleId = errorId.Handle.ToString();
                                     }

@@ -125,7 +125,7 @@ public class LabelObjectEventMonitor
         {
             // The map entry is written before handlers are attached. If opening the label fails,
             // the entry stays in tracking without handlers, and the failure is only logged.
-            ObjectHelpers.WithObject(labelId, OpenMode.ForRead,
+            ObjectHelpers.WithObject<DBObject>(labelId, OpenMode.ForRead,
                 dbObj => { AttachLabelEventHandlers(dbObj); });
         }
         catch (Exception ex)
@@ -476,7 +476,7 @@ public class LabelObjectEventMonitor
 
     private static void UnsubscribeLabelEvents(ObjectId labelId)
     {
-        ObjectHelpers.WithObject(labelId, OpenMode.ForRead,
+        ObjectHelpers.WithObject<DBObject>(labelId, OpenMode.ForRead,
             dbObj =>
             {
                 // The delegates removed here must match the ones added in AttachLabelEventHandlers
@@ -799,8 +799,9 @@ public class LabelObjectEventMonitor
         // subscriber callbacks never run while a command is still changing the database.
         await CadCommandGate.EnqueueAsync(
             workItem.DocumentSession,
-            reason: null,
-            execute: _ => ProcessQueuedLabelEventOnApplicationThread(workItem),
+            coalescingKey: null,
+            action: _ => ProcessQueuedLabelEventOnApplicationThread(workItem),
+            cancellationToken: CancellationToken.None,
             policy: CadWorkPolicy.RequireQuiescence).ConfigureAwait(false);
     }
 

@@ -8,7 +8,7 @@ namespace LORDETEC.Civil3D.Common.Managers
     /// </summary>
     public static class CadProcessLauncherFactory
     {
-        public static IProcessLauncher Create() => new CadProcessLauncher(new CadApplication());
+        public static IProcessLauncher Create() => new CadProcessLauncher(new CadHostApplication());
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ namespace LORDETEC.Civil3D.Common.Managers
     /// <summary>
     /// The host application behind IAutoCADApplication.
     /// </summary>
-    internal sealed class CadApplication : IAutoCADApplication
+    internal sealed class CadHostApplication : IAutoCADApplication
     {
         public void Quit()
         {

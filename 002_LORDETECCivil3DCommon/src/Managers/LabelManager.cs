@@ -676,6 +676,67 @@ namespace LORDETEC.Civil3D.Common.Managers
         }
 
         /// <summary>
+        /// The multileader behind CreateLeaderLabel: its arrow at targetPoint, its text at
+        /// labelPosition. The text is the custom title and description when given, else the
+        /// overlap's type and length, or the operation result's message.
+        /// </summary>
+        private void CreateMLeaderLabel<T>(T errorData, Point3dWrapper targetPoint, Point3dWrapper labelPosition, string layerName, Color color,
+            out ObjectId labelId, ObjectId? associatedEdgeId, ProcessType attributeType, string customTitle, string customDescription)
+            where T : class
+        {
+            labelId = ObjectId.Null;
+            try
+            {
+                string title = customTitle ?? errorData switch
+                {
+                    OverlapSegmentDto overlap => GetOverlapTypeTitle(overlap.OverlapType),
+                    OperationResult result => result.Value?.ToString(),
+                    _ => errorData?.ToString()
+                };
+                string description = customDescription ?? (errorData is OverlapSegmentDto overlapError ? FormatDistance(overlapError.OverlapLength, "ft") : null);
+                string labelText = string.IsNullOrEmpty(description) ? title : $"{title}\\P{description}";
+
+                var trans = _database.TransactionManager.TopTransaction;
+                var blockTable = (BlockTable)trans.GetObject(_database.BlockTableId, OpenMode.ForRead);
+                var blockTableRecord = (BlockTableRecord)trans.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                var layerManager = new LayerManager(_database, _editor);
+                layerManager.EnsureLayerExists(trans, layerName, color, LineWeight.LineWeight090);
+
+                var leader = new MLeader { Layer = layerName, Color = color };
+                leader.MText = new MText
+                {
+                    Location = labelPosition.GetAutocadPoint3d(),
+                    TextHeight = 0.0008,
+                    Contents = labelText,
+                    Layer = layerName,
+                    Color = color,
+                    Attachment = AttachmentPoint.MiddleLeft
+                };
+                leader.AddLeaderLine(targetPoint.GetAutocadPoint3d());
+                blockTableRecord.AppendEntity(leader);
+                trans.AddNewlyCreatedDBObject(leader, true);
+                labelId = leader.ObjectId;
+
+                AddLabelWithSync(new TextLabelObject
+                {
+                    ObjectId = labelId,
+                    Layer = layerName,
+                    Position = labelPosition,
+                    Text = labelText
+                });
+                if (associatedEdgeId is { IsValid: true } && attributeType != ProcessType.All)
+                {
+                    LabelObjectEventMonitor.RegisterLabel(labelId, (ObjectId)associatedEdgeId, attributeType);
+                }
+            }
+            catch (Exception ex)
+            {
+                GradingFeatureLinesLogger.Debug($"\nError creating leader label: {ex.Message}\n");
+                labelId = ObjectId.Null;
+            }
+        }
+
+        /// <summary>
         /// Creates a descriptive label for overlap errors showing error type and distance
         /// </summary>
         /// <param name="overlapError">The overlap error data</param>

@@ -15,6 +15,9 @@ namespace Autodesk.AutoCAD.Colors
             Red = r; Green = g; Blue = b;
         }
 
+        // A new colour follows its layer.
+        public Color() : this(ColorMethod.ByLayer, 256, 255, 255, 255) { }
+
         public ColorMethod ColorMethod { get; }
         public short ColorIndex { get; }
         public byte Red { get; }

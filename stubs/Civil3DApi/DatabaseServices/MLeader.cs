@@ -1,4 +1,6 @@
 // Stand-in for the host's API (Autodesk.AutoCAD.DatabaseServices.MLeader), written for this project.
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using Newtonsoft.Json.Linq;
 
@@ -9,6 +11,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class MLeader : Entity
     {
         private JObject _mtext;
+        private readonly List<Point3d> _leaderLines = new List<Point3d>();
+
+        // One arrow a leader line, pointing at the given point; returns the line's index.
+        public int AddLeaderLine(Point3d point)
+        {
+            AssertWriteEnabled();
+            _leaderLines.Add(point);
+            return _leaderLines.Count - 1;
+        }
 
         public MText MText
         {
@@ -33,6 +44,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void TransformCore(Matrix3d transform)
         {
+            for (int i = 0; i < _leaderLines.Count; i++) _leaderLines[i] = _leaderLines[i].TransformBy(transform);
             var text = MText;
             if (text == null) return;
             text.TransformCore(transform);
@@ -45,6 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             base.WriteJson(o);
             if (_mtext != null) o["mtext"] = _mtext.DeepClone();
+            if (_leaderLines.Count > 0) o["leaderLines"] = new JArray(_leaderLines.Select(p => new JArray(p.X, p.Y, p.Z)));
         }
 
         internal override void ReadJson(JObject o)
@@ -52,6 +65,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.ReadJson(o);
             _mtext = o["mtext"] as JObject;
             if (_mtext != null) _mtext = (JObject)_mtext.DeepClone();
+            _leaderLines.Clear();
+            foreach (var p in o["leaderLines"] as JArray ?? new JArray())
+                _leaderLines.Add(new Point3d((double)p[0], (double)p[1], p.Count() > 2 ? (double)p[2] : 0));
         }
     }
 }

@@ -125,11 +125,11 @@ namespace LORDETEC.Civil3D.Common.Commands.Standalone.PreFileCheck
                     // empty title falls back to the global FormTitle set in Execute.
                     if (GradingStateManager.FormTitlesByFile.TryGetValue(fileName, out string title) && !string.IsNullOrEmpty(title))
                     {
-                        PaletteSetServices.ShowProgressPalette(title, initialView);
+                        PaletteSetServices.ShowProgressPalette(title, initialView, true);
                     }
                     else
                     {
-                        PaletteSetServices.ShowProgressPalette(GradingStateManager.FormTitle, initialView);
+                        PaletteSetServices.ShowProgressPalette(GradingStateManager.FormTitle, initialView, true);
                     }
                 });
                 task.OnStartOperationWithUIAsync();

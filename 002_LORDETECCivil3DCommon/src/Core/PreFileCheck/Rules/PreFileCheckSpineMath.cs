@@ -20,8 +20,10 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck.Rules
             int edgeTotal = 0;
 
             // Pairs with a null end are skipped entirely and not counted.
-            foreach (var (a, b) in edges ?? Enumerable.Empty<KeyValuePair<string, string>>())
+            foreach (var edge in edges ?? Enumerable.Empty<KeyValuePair<string, string>>())
             {
+                var a = edge.Key;
+                var b = edge.Value;
                 if (a is null || b is null)
                     continue;
 

@@ -26,6 +26,9 @@ namespace LORDETEC.Civil3D.Common.Commands
         Wall,
         LotLabel,
         Drainage,
+
+        /// <summary>A node where lot-line layers meet the road edge.</summary>
+        RoadAlignment,
     }
 
     /// <summary>Per-part verification outcome.</summary>
@@ -43,6 +46,9 @@ namespace LORDETEC.Civil3D.Common.Commands
 
         /// <summary>Break point (limit-of-grade zone feature line) with no matching drawn LIMITOFGRADEPOINT. A distinct checklist error, deliberately NOT folded into <see cref="Missing"/>.</summary>
         NoLimitOfGradePoint,
+
+        /// <summary>The shown elevation disagrees with the surface, but the line holds no point there to tell which side is wrong.</summary>
+        Unverifiable,
     }
 
     public interface IExportQaReportService

@@ -370,7 +370,7 @@ namespace LORDETEC.Civil3D.Common.Commands
                     styles.SpotLabel,
                     styles.Marker,
                     request.LotSetBoundary,
-                    excludeRoadCollinearVertices: null);
+                    dedup: null);
                 log.Info("\nSurface step: labels-spot-grading-limit-complete.");
             }
             if (!mainSurface.IsNull && request.Settings.SurfaceSlopeLabels)
@@ -381,7 +381,7 @@ namespace LORDETEC.Civil3D.Common.Commands
                     request.BlockLots.LimitOfGradeHandles,
                     styles.SlopeLabel,
                     request.LotSetBoundary,
-                    excludeRoadCollinearVertices: null);
+                    dedup: null);
                 log.Info("\nSurface step: labels-slope-grading-limit-complete.");
             }
 

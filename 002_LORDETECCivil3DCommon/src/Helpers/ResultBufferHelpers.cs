@@ -88,7 +88,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
         {
             // This default result is returned whenever the object has no data under this name or
             // the stored JSON cannot be read.
-            OperationResult opResults = new OperationResult(StringUtils.TryGetProcessEnumValue(attributeName));
+            OperationResult opResults = new OperationResult((ProcessType)StringUtils.TryGetProcessEnumValue(attributeName));
 
             var resultBuffer = dbObject.GetXDataForApplication(attributeName);
             if (resultBuffer == null)

@@ -12,6 +12,7 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Extensions;
 using global::Dtos;
+using LORDETEC.Civil3D.Common.Dtos;
 
 namespace LORDETEC.Civil3D.Common.Managers
 {

@@ -57,9 +57,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 return ZoomHelpers.FocusHandle(
                     session,
                     payload.Handle,
-                    allowHighlight: false,
-                    allowEmphasizeTime: false,
-                    allowMarker: true,
+                    canHighlight: false,
                     policy: policy);
             }
 

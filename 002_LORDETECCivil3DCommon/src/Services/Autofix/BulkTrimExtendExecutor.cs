@@ -363,16 +363,14 @@ namespace LORDETEC.Civil3D.Common.Services.Autofix
                     request.CurveIds[0],
                     request.CurveIds[1],
                     request.AssociatedEdge,
-                    request.HangNodeReferenceWcs,
-                    forceCommit: false);
+                    request.HangNodeReferenceWcs);
             }
 
             return HangingIssueResolver.ShortenCurveAtIntersection(
                 request.CurveIds[0],
                 request.CurveIds[1],
                 request.AssociatedEdge,
-                request.HangNodeReferenceWcs,
-                forceCommit: false);
+                request.HangNodeReferenceWcs);
         }
 
         /// <summary>

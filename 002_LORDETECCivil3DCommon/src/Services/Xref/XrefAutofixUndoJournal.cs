@@ -170,7 +170,7 @@ namespace LORDETEC.Civil3D.Common.Services.Xref
             // The "R" format with invariant culture gives round-trippable text, so equal
             // coordinates always give equal strings whatever the user's locale. For example, start
             // (1.5,2,0) and end (3,4,0) give "1.5,2,0|3,4,0".
-            return string.Create(CultureInfo.InvariantCulture,
+            return FormattableString.Invariant(
                 $"{curve.StartPoint.X:R},{curve.StartPoint.Y:R},{curve.StartPoint.Z:R}|{curve.EndPoint.X:R},{curve.EndPoint.Y:R},{curve.EndPoint.Z:R}");
         }
 

@@ -159,7 +159,7 @@ namespace LORDETEC.Civil3D.Core
                 {
                     _gradingPreparationViewModal = new GradingFeatureLinesReviewViewModel(
                         _blockLotElements,
-                        is2dProcess ? ProcessType.LoadingAreaLod200 : ProcessType.Lot,
+                        is2dProcess ? ProcessType.LineWork2D : ProcessType.LineWork3D,
                         _gradingFeatureLinesBase.ProjectName,
                         labelManager: _gradingFeatureLinesBase.LabelManager);
                 }

@@ -745,7 +745,7 @@ namespace LORDETEC.Civil3D.Commands.Standalone
             if (validRoadSurfaces.Count == 0)
             {
                 logger.LogError("CombineRoadSurfacesInProjectionElements.NoValidSurfaces",
-                    "No valid surfaces with triangles found to combine");
+                    "No valid surfaces with triangles found to combine", null);
                 sendProgress?.Invoke("Combined Surface Failed", 60, "No valid surfaces found");
                 return null;
             }
@@ -783,7 +783,7 @@ namespace LORDETEC.Civil3D.Commands.Standalone
             if (combinedTemporarySurface == null || combinedTemporarySurfaceId.IsNull)
             {
                 logger.LogError("CombineRoadSurfacesInProjectionElements.CreateCombinedSurface.Failed",
-                    "Failed to create combined surface");
+                    "Failed to create combined surface", null);
                 sendProgress?.Invoke("Combined Surface Failed", 60, "Failed to create combined surface");
                 return null;
             }
@@ -907,8 +907,7 @@ namespace LORDETEC.Civil3D.Commands.Standalone
                         global::Utils.FeatureLine.PiPointsPopulator.AssignElevationFromSurface(
                             edge,
                             roadSurface,
-                            addPointsAndSlopes: false, // Do not calculate PI points and slopes, since doing it later in the code flow gives even more accurate results
-                            assignElevationZValues: true);
+                            assignElevationsFromSurface: true);
                         
                         successfulCount++;
                     }

@@ -240,19 +240,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             }
         }
 
-        private void RefreshUI(string operation, string traceSessionId = null)
-        {
-            // When publishing is deferred this returns without queueing, and nothing is sent now.
-            if (TryDeferWebViewPublish(operation, traceSessionId))
-            {
-                return;
-            }
-
-            QueueBackgroundTask(
-                PublishStateAsync("RefreshUI", false, true, operation, traceSessionId),
-                "RefreshUI");
-        }
-
         private bool ShouldDeferDismissRefreshToDispatcherIdle()
         {
             // Only LineWork3D reviews wait for dispatcher idle before refreshing after a dismiss.
@@ -562,81 +549,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             return PostWebViewPayloadAsync(message, $"review_delta:{deltaType}", traceSessionId);
         }
 
-        private async Task PostWebViewPayloadAsync(object payload, string operation, string traceSessionId = null)
-        {
-            if (_disposed)
-                return;
-
-            var dispatcher = GetWebViewDispatcher();
-            if (dispatcher == null || dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
-            {
-                // Runs the send on the calling thread when no live dispatcher exists, so a delta
-                // still gets its chance to go out while the app is shutting down.
-                PostWebMessageAsJson();
-                return;
-            }
-
-            var dispatchStarted = DateTimeOffset.UtcNow;
-            var dispatchStopwatch = System.Diagnostics.Stopwatch.StartNew();
-            var operationLabel = operation ?? "WebView2.PostWebMessageAsJson";
-
-            RecordAutofixUiTraceEvent(
-                traceSessionId,
-                "bridge_dispatch_scheduled",
-                "bridge",
-                phase: "scheduled",
-                data: new Dictionary<string, object>
-                {
-                    { "operation", operationLabel },
-                    { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                });
-
-            // Hands the send to a dedicated long-running task rather than blocking the caller;
-            // that task then waits on the dispatcher through Invoke, so the awaited task ends only
-            // after the message has been posted or skipped.
-            await new TaskFactory().StartNew(() =>
-            {
-                var runStarted = DateTimeOffset.UtcNow;
-                var runStopwatch = System.Diagnostics.Stopwatch.StartNew();
-
-                RecordAutofixUiTraceEvent(
-                    traceSessionId,
-                    "bridge_dispatch_started",
-                    "bridge",
-                    phase: "started",
-                    data: new Dictionary<string, object>
-                    {
-                        { "operation", operationLabel },
-                        { "queue_wait_ms", Math.Round((runStarted - dispatchStarted).TotalMilliseconds, 3) },
-                        { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                    });
-
-                if (dispatcher.CheckAccess())
-                {
-                    PostWebMessageAsJson();
-                }
-                else
-                {
-                    // Invoke blocks this worker thread until the UI thread has posted;
-                    // CoreWebView2 may only be touched from its own UI thread.
-                    dispatcher.Invoke(() => PostWebMessageAsJson());
-                }
-
-                runStopwatch.Stop();
-                RecordAutofixUiTraceEvent(
-                    traceSessionId,
-                    "bridge_dispatch_completed",
-                    "bridge",
-                    durationMs: runStopwatch.ElapsedMilliseconds,
-                    phase: "completed",
-                    data: new Dictionary<string, object>
-                    {
-                        { "operation", operationLabel },
-                        { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                    });
-            }, TaskCreationOptions.LongRunning);
-        }
-
         private void PostWebMessageAsJson()
         {
             try
@@ -883,19 +795,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
                 _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".OnWindowCloseRequested",
                     "Window close cleanup failed", ex);
-            }
-        }
-
-        /// <summary>
-        /// Performs window-close cleanup. Always disposes when the window is closing.
-        /// </summary>
-        internal async Task RunWindowCloseCleanupAsync(bool disposeIfWizard = true, bool waitForPendingStatePublish = true)
-        {
-            // Does nothing when disposeIfWizard is false; otherwise Dispose may wait for a pending
-            // state publish.
-            if (disposeIfWizard)
-            {
-                Dispose(waitForPendingStatePublish);
             }
         }
     }

@@ -734,14 +734,5 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
             }
         }
-
-        private sealed partial class AutofixSessionSnapshot
-        {
-            public string RequestId { get; set; }
-
-            public bool IsBusy { get; set; }
-
-            public string Phase { get; set; }
-        }
     }
 }

@@ -265,21 +265,108 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             string? outcome = null,
             Exception? exception = null,
             Dictionary<string, object>? metadata = null,
-            bool forceFlush = false)
+            bool forceFlush = false,
+            // The names other pieces of this class pass the same fields under.
+            string? status = null,
+            object? detail = null,
+            object? payload = null,
+            object? fields = null,
+            object? extra = null,
+            bool force = false,
+            bool includeSessionTelemetry = false,
+            bool includeUiState = false)
         {
-            AutofixTraceService.RecordEvent(sessionId, eventName, phaseName, durationMs, outcome, exception, metadata, forceFlush);
+            metadata = MergeTraceMetadata(metadata, includeSessionTelemetry || includeUiState,
+                ("detail", detail), ("payload", payload), ("fields", fields), ("extra", extra));
+            AutofixTraceService.RecordEvent(sessionId, eventName, phaseName, durationMs, outcome ?? status, exception, metadata, forceFlush || force);
+        }
+
+        /// <summary>
+        /// Copies the caller's metadata and adds each extra part: a dictionary's entries one by one,
+        /// any other value under its own name. With includeSession, the autofix session state is added.
+        /// </summary>
+        private Dictionary<string, object>? MergeTraceMetadata(
+            Dictionary<string, object>? metadata,
+            bool includeSession,
+            params (string Name, object? Value)[] parts)
+        {
+            if (!includeSession && parts.All(p => p.Value == null))
+                return metadata;
+
+            var merged = metadata == null
+                ? new Dictionary<string, object>()
+                : new Dictionary<string, object>(metadata);
+            foreach (var (name, value) in parts)
+            {
+                if (value is System.Collections.IDictionary dictionary)
+                {
+                    foreach (System.Collections.DictionaryEntry entry in dictionary)
+                        merged[entry.Key.ToString()] = entry.Value;
+                }
+                else if (value != null)
+                {
+                    merged[name] = value;
+                }
+            }
+
+            if (includeSession)
+            {
+                var session = GetAutofixSessionSnapshot();
+                merged["autofix_session_busy"] = session.IsBusy;
+                merged["autofix_session_phase"] = session.Phase ?? string.Empty;
+                merged["autofix_session_issue_id"] = session.IssueId ?? string.Empty;
+            }
+
+            return merged;
         }
 
         private void RecordAutofixUiTraceEvent(
-            string? sessionId,
-            string eventName,
-            string phaseName,
+            string? sessionId = null,
+            string? eventName = null,
+            string? phaseName = null,
             long? durationMs = null,
             string? outcome = null,
             Exception? exception = null,
             Dictionary<string, object>? metadata = null,
-            bool forceFlush = true)
+            bool forceFlush = true,
+            // The names other pieces of this class pass the same fields under.
+            string? requestId = null,
+            string? operationName = null,
+            string? action = null,
+            string? source = null,
+            string? sourceSurface = null,
+            string? stage = null,
+            string? phase = null,
+            string? status = null,
+            string? state = null,
+            string? result = null,
+            string? reason = null,
+            string? boundaryName = null,
+            object? data = null,
+            object? details = null,
+            object? detail = null,
+            object? fields = null,
+            object? payload = null,
+            object? extra = null,
+            Exception? ex = null,
+            Exception? fault = null,
+            bool force = false,
+            bool flushImmediately = false,
+            bool isPromotionCritical = false,
+            bool includeUiState = false)
         {
+            sessionId ??= requestId;
+            eventName ??= operationName ?? action;
+            // "phase" names the phase when none is given; after a phase name it is the step reached.
+            if (phaseName == null)
+                phaseName = sourceSurface ?? source ?? stage ?? phase;
+            else if (phase != null)
+                outcome ??= phase;
+            outcome ??= status ?? state ?? result ?? reason ?? boundaryName;
+            exception ??= ex ?? fault;
+            metadata = MergeTraceMetadata(metadata, includeUiState,
+                ("data", data), ("details", details), ("detail", detail), ("fields", fields), ("payload", payload), ("extra", extra));
+
             // A blank id falls back to the active autofix session. When neither exists, the event
             // is recorded against the active document. When there is no document either, nothing
             // is recorded.

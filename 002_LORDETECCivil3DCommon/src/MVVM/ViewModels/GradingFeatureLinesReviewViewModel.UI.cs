@@ -82,7 +82,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     /// Serialised by a semaphore so two close paths cannot tear the review down at once; the second
     /// caller finds _disposed set and returns.
     /// </summary>
-    private async Task RunWindowCloseCleanupAsync(bool waitForPendingStatePublish, bool disposeIfWizard)
+    internal async Task RunWindowCloseCleanupAsync(bool waitForPendingStatePublish = true, bool disposeIfWizard = true)
     {
         await _windowCloseCleanupSemaphore.WaitAsync().ConfigureAwait(false);
         try

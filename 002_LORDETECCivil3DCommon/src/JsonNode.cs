@@ -119,7 +119,7 @@ public class JsonNode : ViewModelBase
     /// The default status is the text "None", and the colour ellipse stays hidden unless a
     /// Visibility is passed.
     /// </summary>
-    public JsonNode(string name, object value, bool hasCheckBox = false, string status = "None", bool showDropdown = false, Visibility hasStatusColorEllipse = Visibility.Collapsed)
+    public JsonNode(string name, object value = null, bool hasCheckBox = false, string status = "None", bool showDropdown = false, Visibility hasStatusColorEllipse = Visibility.Collapsed)
     {
         Name = name;
         Value = value;

@@ -113,7 +113,7 @@ namespace LORDETEC.Civil3D.Common.Loggers
             LogMessage($"Context: {string.Join(", ", context.Select(kvp => $"{kvp.Key}: {kvp.Value}"))}", LogLevel.Debug);
         }
 
-        public void LogError(string errorTitle, string description, Exception ex, Dictionary<string, object> additionalValues = null)
+        public void LogError(string errorTitle, string description, Exception ex = null, Dictionary<string, object> additionalValues = null)
         {
             var context = new Dictionary<string, object>
             {

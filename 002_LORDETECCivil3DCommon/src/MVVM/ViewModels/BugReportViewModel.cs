@@ -202,10 +202,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 var bundlePath = SupportBundleFactory.Create(
                     reportPath,
                     reportContext: reportContext,
-                    pluginActivity: PluginActivityTracker.ReadCurrentSnapshot(),
-                    generatedAt: DateTime.UtcNow,
-                    commandLogPath: null,
-                    stateJsonPath: null);
+                    activity: PluginActivityTracker.ReadCurrentSnapshot(),
+                    sessionEndUtc: DateTime.UtcNow);
                 // Old bundle folders are pruned only after the new bundle is written, so this one
                 // is never pruned before it is attached.
                 DesktopHostPaths.PruneOldCrashBundleDirectories();

@@ -112,8 +112,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             var success = CleanupFlagCore(
                 request.FlagId,
                 request.TraceSessionId,
-                cleanupIssue,
-                emitCallerEntryTrace: false);
+                cleanupIssue);
             executeStopwatch.Stop();
             RecordAutofixTraceEvent(
                 request.TraceSessionId,

@@ -434,7 +434,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 break;
             case "Clear2DReview":
                 // Explicit non-submission exit from the 2D review overlay.
-                QueueBackgroundTask(RunWindowCloseCleanupAsync(restoreSoloOverlays: false, forcePopWindows: true),
+                QueueBackgroundTask(RunWindowCloseCleanupAsync(),
                     "Clear2DReview.WindowCloseCleanup");
                 break;
             default:

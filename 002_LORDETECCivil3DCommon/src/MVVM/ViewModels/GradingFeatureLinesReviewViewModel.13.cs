@@ -222,8 +222,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             {
                                 { "issueId", issue.IssueId ?? string.Empty },
                                 { "flagId", issue.FlagId ?? string.Empty }
-                            },
-                            flushSynchronously: false);
+                            });
                         // Flag presence is read through ApplicationThreadExecutor because database
                         // access must happen on the application thread. ConfigureAwait(false)
                         // means the code after this await may not run on the UI thread.
@@ -241,8 +240,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 { "issueId", issue.IssueId ?? string.Empty },
                                 { "flagId", issue.FlagId ?? string.Empty },
                                 { "flagPresent", overlapFlagPresent }
-                            },
-                            flushSynchronously: false);
+                            });
 
                         // A flag that the in-step erase left in the database is cleaned up later,
                         // and only when the primary issue was actually resolved. An unresolved

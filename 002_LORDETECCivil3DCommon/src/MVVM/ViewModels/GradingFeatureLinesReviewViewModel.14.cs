@@ -94,7 +94,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // the deferred CAD zoom below so manual fixes do not call ZoomTo* again in the
             // same post-dismiss operation.
             QueueBackgroundTask(
-                TriggerAutoFocusIfEnabledAsync(null, anchorIssueIdForNavigation, uiTrackOnly: true, traceSessionId: traceSessionId),
+                TriggerAutoFocusIfEnabledAsync(null, anchorIssueIdForNavigation, forceUiSelectionOnly: true, traceSessionId: traceSessionId),
                 "AutofixChainUiFocus");
 
             // Skipping the CAD zoom must also kill any earlier deferred zoom. Otherwise an older
@@ -642,7 +642,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // Immediate accordion browser highlight on the main thread; the deferred
             // ApplicationThreadExecutor zoom wrapper pumps the app thread only when it is safe.
             QueueBackgroundTask(
-                TriggerAutoFocusIfEnabledAsync(specificIssueId, null, uiTrackOnly: true),
+                TriggerAutoFocusIfEnabledAsync(specificIssueId, null, forceUiSelectionOnly: true),
                 "UiOrderAutofocusTrack");
 
             ScheduleDeferredAutofocus(null, specificIssueId, requireQuietChain: true);

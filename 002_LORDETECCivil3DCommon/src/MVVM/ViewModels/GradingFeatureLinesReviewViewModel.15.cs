@@ -217,13 +217,12 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         return clearedCount;
                     },
                     operationName: "ClearAllFlags",
-                    issue: null,
-                    extra: new Dictionary<string, object>
+                    traceMetadata: new Dictionary<string, object>
                     {
                         { "flag_count", issueCount },
                         { "cleanup_path", "dismiss_all_cad_gate" }
                     },
-                    session: dismissSession).ConfigureAwait(false);
+                    sessionOverride: dismissSession).ConfigureAwait(false);
                 CadCommandGate.RecordCrashBreadcrumb(
                     "review-dismiss-all-cad-cleanup-completed",
                     dismissSession,

@@ -46,8 +46,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         // Pending autofocus work and the active autofix session are stopped first. This prevents a
         // queued focus move from landing on the issue being dismissed.
         CancelPendingAutofocusWork("OnDismissItem.Start",
-            _activeAutofixTraceSessionId,
-            stopAutofixSession: true);
+            _activeAutofixTraceSessionId);
         // The counters are read with Volatile.Read because they can be advanced off the UI thread.
         // The breadcrumb then reflects their latest published values.
         LORDETEC.Civil3D.Common.Helpers.CadCommandGate.RecordCrashBreadcrumb(
@@ -235,7 +234,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 // the drawing marker is gone before the issue leaves the list. A false result is
                 // only traced and logged. Resolution still proceeds, so an issue can be resolved
                 // even though its flag remained in the drawing.
-                bool flagCleanedUp = await CleanupFlag(issueToResolve.FlagId, _activeAutofixTraceSessionId, issueToResolve, suppressViewportRefresh: false);
+                bool flagCleanedUp = await CleanupFlag(issueToResolve.FlagId, _activeAutofixTraceSessionId, issueToResolve);
                 RecordAutofixUiTraceEvent(
                     sessionId: null,
                     action: "review_dismiss_cleanup_complete",
@@ -363,7 +362,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         // two in step when changing either one.
                         TriggerAutofixChainAutofocus(
                             issueToResolve.IssueId,
-                            suppressCadZoom: !cadZoomSuppressed);
+                            scheduleCadZoom: cadZoomSuppressed);
                         RecordAutofixUiTraceEvent(
                             sessionId: null,
                             action: "review_dismiss_autofocus_triggered",
@@ -395,7 +394,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                     ["issue_id"] = issueToResolve.IssueId ?? string.Empty,
                                     ["process_type"] = _currentProcessType.ToString()
                                 });
-                            RefreshUIWhenDispatcherIdle(reason: "Issue resolved - flag cleared and removed from UI", callerContext: "OnDismissItem");
+                            RefreshUIWhenDispatcherIdle(operation: "Issue resolved - flag cleared and removed from UI", source: "OnDismissItem");
                         }
                         else
                         {
@@ -409,7 +408,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                     ["issue_id"] = issueToResolve.IssueId ?? string.Empty,
                                     ["process_type"] = _currentProcessType.ToString()
                                 });
-                            RefreshUI(reason: "Issue resolved - flag cleared and removed from UI");
+                            RefreshUI(operation: "Issue resolved - flag cleared and removed from UI");
                         }
                     }
 

@@ -399,7 +399,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
 
                     // PERFORMANCE: don't block UI thread with JSON serialization (large collections can stall UI).
-                    QueueBackgroundTask(PublishStateAsync(nameof(UpdateAttributeStatus), renderGeometry: true, invokeSubmit: false, traceSessionId: _activeAutofixTraceSessionId), $"{nameof(UpdateAttributeStatus)}.PublishState");
+                    QueueBackgroundTask(PublishStateAsync(nameof(UpdateAttributeStatus), persistJson: true, refreshUi: true, traceSessionId: _activeAutofixTraceSessionId), $"{nameof(UpdateAttributeStatus)}.PublishState");
 
                     _logger.LogOperation("SimplifiedGradingReviewViewModel.UpdateAttributeStatus",
                         "Successfully updated attribute status and queued JSON publish",
@@ -690,7 +690,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
                 }
                 // The window closes even when no next command name is set.
-                await RunWindowCloseCleanupAsync(checkAfter: true).ConfigureAwait(false);
+                await RunWindowCloseCleanupAsync().ConfigureAwait(false);
             }
             catch (Exception ex) when (!ExceptionHelper.IsCriticalException(ex))
             {

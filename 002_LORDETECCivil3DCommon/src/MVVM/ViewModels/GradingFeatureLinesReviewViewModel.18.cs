@@ -304,8 +304,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     reason,
                     persistJson: true,
                     refreshUi: false,
-                    uiOperation: null,
-                    uiPayload: null)
+                    uiOperation: null)
                 .ConfigureAwait(false);
         }
 

@@ -345,7 +345,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 };
 
                 CleanupFlagsForEdgeModification(edge, "Modified");
-                UpdateEdgeInCollection(edge, bringToTop: false);
+                UpdateEdgeInCollection(edge);
                 ScheduleManualEdgeModifiedViewerRefresh(edge, "Modified");
             }
 

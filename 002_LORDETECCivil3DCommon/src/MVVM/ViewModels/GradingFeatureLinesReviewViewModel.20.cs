@@ -34,12 +34,28 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
     public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     {
         private Dictionary<string, object> BuildFocusFlowSnapshot(
-            int? dispatchId,
-            string eventType,
+            int? dispatchId = null,
+            string eventType = null,
             string errorMessage = null,
             string targetIssueId = null,
-            string navigationAnchor = null)
+            string navigationAnchor = null,
+            // The names other pieces of this class pass the same fields under.
+            string eventName = null,
+            string action = null,
+            string label = null,
+            string stage = null,
+            string exceptionMessage = null,
+            string error = null,
+            string issueId = null,
+            string anchorIssueId = null,
+            string flagId = null,
+            int? tabNumber = null)
         {
+            eventType ??= eventName ?? action ?? label ?? stage;
+            errorMessage ??= exceptionMessage ?? error;
+            targetIssueId ??= issueId;
+            navigationAnchor ??= anchorIssueId;
+
             List<string> uiOrderHead;
             lock (_uiIssueOrderLock)
             {
@@ -72,6 +88,16 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             if (!string.IsNullOrEmpty(errorMessage))
             {
                 snapshot["ErrorMessage"] = errorMessage;
+            }
+
+            if (!string.IsNullOrEmpty(flagId))
+            {
+                snapshot["FlagId"] = flagId;
+            }
+
+            if (tabNumber.HasValue)
+            {
+                snapshot["TabNumber"] = tabNumber.Value;
             }
 
             return snapshot;

@@ -117,7 +117,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     if (_autoFocusEnabled)
                     {
                         // wasZoomRequested is false because no zoom happened for this issue.
-                        await TriggerAutoFocusIfEnabledAsync(null, issue.IssueId, skipPendingIssues: false, wasZoomRequested: false, traceSessionId);
+                        await TriggerAutoFocusIfEnabledAsync(null, issue.IssueId, traceSessionId: traceSessionId);
                     }
                     return;
                 }
@@ -392,11 +392,11 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         shouldHighlight,
                         preferCommandZoomOnly: preferCommandZoomOnly,
                         allowSetCurrentViewFallback: allowSetCurrentViewFallback,
-                        traceId: GetCurrentDocumentTraceKey(),
-                        processType: _currentProcessType.ToString(),
+                        documentKey: GetCurrentDocumentTraceKey(),
+                        processTypeName: _currentProcessType.ToString(),
                         traceMetadata: BuildCadTraceMetadata(issue, "FocusOnIssue.CurveFocus"),
                         allowCommandZoomFallback: allowCommandZoomFallback,
-                        workPolicy: CadWorkPolicy.RequireQuiescence);
+                        policy: CadWorkPolicy.RequireQuiescence);
 
                     _logger.LogOperation("SimplifiedGradingReviewViewModel.FocusOnIssue",
                         shouldHighlight ? "Applied ZoomHelpers focus with highlighting" : "Applied command-zoom-only focus for curve (no transient highlight)",
@@ -415,14 +415,14 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     focusOutcome = await ZoomHelpers.FocusHandle(
                         session,
                         handleString,
-                        highlight: false,
+                        canHighlight: false,
                         preferCommandZoomOnly: preferCommandZoomOnly,
                         allowSetCurrentViewFallback: allowSetCurrentViewFallback,
-                        traceId: GetCurrentDocumentTraceKey(),
-                        processType: _currentProcessType.ToString(),
+                        documentKey: GetCurrentDocumentTraceKey(),
+                        processTypeName: _currentProcessType.ToString(),
                         traceMetadata: BuildCadTraceMetadata(issue, "FocusOnIssue.MLeaderFocus"),
                         allowCommandZoomFallback: allowCommandZoomFallback,
-                        workPolicy: CadWorkPolicy.RequireQuiescence);
+                        policy: CadWorkPolicy.RequireQuiescence);
                     // This is set after the call to match the highlight: false passed in.
                     shouldHighlight = false;
 
@@ -441,8 +441,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     focusOutcome = await ZoomHelpers.HighlightHandle(
                         session,
                         handleString,
-                        traceId: GetCurrentDocumentTraceKey(),
-                        processType: _currentProcessType.ToString(),
+                        documentKey: GetCurrentDocumentTraceKey(),
+                        processTypeName: _currentProcessType.ToString(),
                         traceMetadata: BuildCadTraceMetadata(issue, "FocusOnIssue.HighlightOnly"));
                     // Non-curve, non-MLeader flags without a command-zoom preference are only
                     // highlighted, with no zoom, and the highlight is always recorded as applied.
@@ -463,14 +463,14 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     focusOutcome = await ZoomHelpers.FocusHandle(
                         session,
                         handleString,
-                        highlight: applyHighlight,
+                        canHighlight: applyHighlight,
                         preferCommandZoomOnly: true,
                         allowSetCurrentViewFallback: allowSetCurrentViewFallback,
-                        traceId: GetCurrentDocumentTraceKey(),
-                        processType: _currentProcessType.ToString(),
+                        documentKey: GetCurrentDocumentTraceKey(),
+                        processTypeName: _currentProcessType.ToString(),
                         traceMetadata: BuildCadTraceMetadata(issue, "FocusOnIssue.CommandZoomOnly"),
                         allowCommandZoomFallback: allowCommandZoomFallback,
-                        workPolicy: CadWorkPolicy.RequireQuiescence);
+                        policy: CadWorkPolicy.RequireQuiescence);
                     shouldHighlight = applyHighlight;
 
                     _logger.LogOperation("SimplifiedGradingReviewViewModel.FocusOnIssue",

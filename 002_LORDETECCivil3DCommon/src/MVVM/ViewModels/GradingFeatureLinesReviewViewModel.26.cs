@@ -741,8 +741,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     // Returned as Success even when the issue is not resolved. Resolution is
                     // carried only in status "resolved" or "not_resolved".
                     var autofixCompletionResult = AutofixExecutionResult.Success(
-                        status: operationSuccessful ? "resolved" : "not_resolved",
-                        detail: new System.Collections.Generic.Dictionary<string, object>
+                        outcome: operationSuccessful ? "resolved" : "not_resolved",
+                        metadata: new System.Collections.Generic.Dictionary<string, object>
                         {
                             ["command"] = command,
                             ["endpoint_changed"] = endpointChanged,
@@ -780,8 +780,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 });
 
             return AutofixExecutionResult.Success(
-                status: "input_validation_failed",
-                detail: new System.Collections.Generic.Dictionary<string, object>
+                outcome: "input_validation_failed",
+                metadata: new System.Collections.Generic.Dictionary<string, object>
                 {
                     ["command"] = command,
                     ["curve_count"] = curveIds?.Count ?? 0
@@ -823,8 +823,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
 
             return AutofixExecutionResult.Fault(
                 ex,
-                status: "faulted",
-                detail: new System.Collections.Generic.Dictionary<string, object>
+                outcome: "faulted",
+                metadata: new System.Collections.Generic.Dictionary<string, object>
                 {
                     ["command"] = command
                 });

@@ -123,8 +123,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         });
                     CancelPendingAutofocusWork(
                         "OnAutoFixAllItems.Start",
-                        traceSessionId,
-                        clearPostFixSelectionSettleDeadline: true);
+                        traceSessionId);
                     BeginAutofixPublishBatch("OnAutoFixAllItems", traceSessionId);
                     // This is set right after the batch begins, so a throw anywhere later still
                     // ends the batch in finally.
@@ -138,7 +137,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                     _trimExtendAutofixInProgress = true;
                     MarkAutofixActivity();
-                    UpdateAutofixSessionState(true, "batch_running", traceSessionId: traceSessionId, source: "OnAutoFixAllItems.Start", requestId: requestId);
+                    UpdateAutofixSessionState(true, "batch_running", null, null, traceSessionId, reason: "OnAutoFixAllItems.Start", requestId: requestId);
                     PublishBulkAutofixProgress(tracker, "running", true, traceSessionId);
                     UnfocusElement("OnAutoFixAllItems.Start");
                     // The highlight cleanup must report Completed. Any other outcome aborts the
@@ -203,7 +202,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             issue.FlagId,
                             issue.LotLineIssueType,
                             "Error",
-                            preparedSuccessfully: false,
+                            commandSuccess: false,
                             BulkAutofixSkipMessage(item.SkipReason, item.Candidate));
                         RecordBulkAutofixItem(
                             tracker,
@@ -352,7 +351,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 return true;
                             },
                             policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence,
-                            defaultDeferredOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
+                            falseOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
                             .ConfigureAwait(false);
                         // This follows the same rule as the overlap group. The error is thrown
                         // only when the chunk's delegate never ran.
@@ -382,13 +381,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                         var cleaned = await RunSerializedFlagCleanupAsync(
                             () => EraseFlagsAndClearAttributesBatch(targets),
-                            commandName: "ClearBulkAutofixFlags",
-                            metadata: new Dictionary<string, object?>
+                            operationName: "ClearBulkAutofixFlags",
+                            traceMetadata: new Dictionary<string, object?>
                             {
                                 ["flag_count"] = targets.Count,
                                 ["cleanup_path"] = "autofix_all_cad_gate"
                             },
-                            session: autoFixAllSession)
+                            sessionOverride: autoFixAllSession)
                             .ConfigureAwait(false);
                         // Fewer cleared flags than requested is traced as "incomplete" but does
                         // not fail the run.
@@ -481,8 +480,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     _bulkAutofixInProgress = false;
                     CancelPendingAutofocusWork(
                         "OnAutoFixAllItems.End",
-                        traceSessionId,
-                        clearPostFixSelectionSettleDeadline: true);
+                        traceSessionId);
                     // The drawing is refreshed only after a run that succeeded and is not
                     // disposed.
                     if (!_disposed && failure is null)
@@ -493,7 +491,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 finally
                 {
                     _bulkAutofixInProgress = false;
-                    UpdateAutofixSessionState(false, "idle", traceSessionId: traceSessionId, source: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
+                    UpdateAutofixSessionState(false, "idle", null, null, traceSessionId, reason: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
                 }
             }
         }

@@ -295,7 +295,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                     // Focus is cleared before autofocus advances, so the focus never points at a
                     // flag that is being deleted.
-                    UnfocusElement(callerName: "OnEdgeDeleted");
+                    UnfocusElement(caller: "OnEdgeDeleted");
 
                     // Advance to the next issue if autofocus is enabled
                     // This ensures focus doesn't vanish when the focused issue disappears
@@ -304,8 +304,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         // forceAdvance makes autofocus move past the anchor issue even though that
                         // issue has just been resolved.
                         TriggerAutofixChainAutofocus(
-                            wasAnyIssueFocusedIssueId,
-                            forceAdvance: true);
+                            wasAnyIssueFocusedIssueId);
                     }
                 }
 
@@ -552,7 +551,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 });
                             // Focus is cleared before advancing, so the dependent-issue handler
                             // cannot try to focus the deleted flag.
-                            UnfocusElement(callerName: "OnLabelDeleted");
+                            UnfocusElement(caller: "OnLabelDeleted");
                         }
 
                         if (deferredFlagCleanupActive)
@@ -639,7 +638,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                     if (wasFocusedOnDeletedFlag)
                     {
-                        UnfocusElement(callerName: "OnLabelDeleted.Fallback");
+                        UnfocusElement(caller: "OnLabelDeleted.Fallback");
                     }
 
                     // When neither anchor exists, the flag is only unfocused and autofocus stays

@@ -65,8 +65,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     // depends on UpdateJsonDataCoreAsync, not on this loop.
                     await UpdateJsonDataCoreAsync(
                         request.Reason,
-                        request.TraceSessionId,
-                        suppressUiRefresh: false);
+                        request.TraceSessionId);
                     jsonStopwatch.Stop();
                     RecordAutofixUiTraceEvent(
                         request.TraceSessionId,
@@ -395,8 +394,6 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         _pendingAutofixAutofocusAnchor = null;
         TriggerAutofixChainAutofocus(
             anchorIssueIdForNavigation,
-            forceExecution: true,
-            reloadAfterApplying: false,
             traceSessionId: traceSessionId);
     }
     private void SchedulePendingAutofixAutofocusAfterBatch(string reason, string? traceSessionId = null, Action? onComplete = null)
@@ -424,10 +421,6 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
 
         ScheduleDeferredAutofocus(
             anchorIssueId,
-            issueKeyOverride: null,
-            forceExecution: true,
-            reloadAfterApplying: false,
-            suppressWebViewPublishUntilFocusSettles: false,
             onComplete: onComplete,
             traceSessionId: traceSessionId);
     }
@@ -819,7 +812,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         }
 
         QueueBackgroundTask(
-            PublishStateAsync("DeferredWebViewPublishFlush", persistJson: false, refreshUi: true, operation: operation ?? reason, traceSessionId: publishTraceSessionId ?? traceSessionId),
+            PublishStateAsync("DeferredWebViewPublishFlush", persistJson: false, refreshUi: true, uiOperation: operation ?? reason, traceSessionId: publishTraceSessionId ?? traceSessionId),
             "DeferredWebViewPublishFlush");
     }
 
@@ -884,7 +877,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         }
         // A drain is started only when Enqueue returns true, presumably when no drain is already
         // running. Otherwise the current drain task is queued again so the caller still tracks it.
-        if (_statePublisher.Enqueue(request, coalesceWhenPending: false))
+        if (_statePublisher.Enqueue(request, holdForBatch: false))
         {
             _statePublishTask = DrainPendingStatePublishesAsync();
         }

@@ -76,7 +76,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             ReviewStatePublishRequest request,
             string operationName)
         {
-            _statePublisher.Enqueue(request, priority: true);
+            _statePublisher.Enqueue(request, holdForBatch: true);
 
             CancellationTokenSource debounceCts;
             lock (_statePublishDebounceLock)

@@ -281,8 +281,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         positionResolved = TryGetFlagPositionFromObject(flagObject, out flagPosition);
                     },
                     documentKey: GetCurrentDocumentTraceKey(),
-                    sessionId: _currentProcessType.ToString(),
-                    metadata: BuildFlagRegistrationTraceMetadata(
+                    processTypeName: _currentProcessType.ToString(),
+                    traceMetadata: BuildFlagRegistrationTraceMetadata(
                         issueId,
                         flagHandleId,
                         edgeHandleId,
@@ -448,7 +448,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             ["RegistrationOutcome"] = registrationOutcome.ToString()
                         });
                     return registrationOutcome;
-                }, operationName: "FocusOnIssue.RegisterExistingFlag", session: session).ConfigureAwait(false);
+                }, operationName: "FocusOnIssue.RegisterExistingFlag", sessionOverride: session).ConfigureAwait(false);
 
                 return outcome;
             }
@@ -837,7 +837,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         // above.
                         if (_autoFocusEnabled)
                         {
-                            TriggerAutofixChainAutofocus(issue.IssueId, navigateToNext: true, forceOverride: true);
+                            TriggerAutofixChainAutofocus(issue.IssueId);
                         }
                     }
                     else

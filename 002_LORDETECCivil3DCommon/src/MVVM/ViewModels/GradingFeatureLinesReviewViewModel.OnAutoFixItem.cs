@@ -141,7 +141,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             // when the fix ends.
                             _pendingAutofixAutofocusAnchor = issue.IssueId;
                         }
-                        CancelPendingAutofocusWork($"{nameof(OnAutoFixItem)}.Start", traceSessionId, preserveAnchor: true);
+                        CancelPendingAutofocusWork($"{nameof(OnAutoFixItem)}.Start", traceSessionId);
                         // Highlights are cleared before the flag check, and the fix is aborted if
                         // the clear does not finish. Any outcome other than Completed throws, and
                         // the finally block reports the session as faulted.
@@ -163,7 +163,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 return IsIssueFlagPresentInDatabase(issue);
                             },
                             $"{nameof(OnAutoFixItem)}.FlagPresenceAfterHighlightClear",
-                            session: autofixSession).ConfigureAwait(false);
+                            sessionOverride: autofixSession).ConfigureAwait(false);
                         if (!flagStillPresent)
                         {
                             diagnosticOutcome = "FlagMissing";
@@ -260,7 +260,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                     return InvokeCommandForErrorType(issue, traceSessionId);
                                 },
                                 $"{nameof(OnAutoFixItem)}.CommandResolution",
-                                session: autofixSession).ConfigureAwait(false);
+                                sessionOverride: autofixSession).ConfigureAwait(false);
                             RecordAutofixUiTraceEvent(
                                 traceSessionId,
                                 "trim_extend_caller_resume",
@@ -603,8 +603,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         {
             UpdateAttributeStatus(issue, edge,
                 ActionResultType.Valid,
-                "Edge modification resolved issue",
-                success: true);
+                "Edge modification resolved issue");
         }
 
         /// <summary>
@@ -631,8 +630,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // The status is still updated when no edge is found.
             UpdateAttributeStatus(issue, edge,  //edge may be null
                 ActionResultType.None,
-                "Manually resolved via web UI",
-                success: true);
+                "Manually resolved via web UI");
         }
     }
 }

@@ -98,7 +98,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 viewInteractionSequence = Interlocked.Increment(ref _manualCadViewInteractionSequence);
                 CancelPendingAutofocusWork(
                     $"ManualViewNavigation.{normalizedCommandName}",
-                    cancelViewNavigation: true);
+                    invalidateZoomOperations: true);
                 CadCommandGate.RecordCrashBreadcrumb(
                     "review-view-command-started",
                     TryGetCadSessionForBreadcrumb(doc),
@@ -115,7 +115,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         { "processType", _currentProcessType.ToString() },
                         { "autoFocusEnabled", _autoFocusEnabled }
                     },
-                    inspector: true);
+                    captureCadState: true);
             }
             else if (isProgrammaticFocusViewCommand)
             {
@@ -135,7 +135,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         { "processType", _currentProcessType.ToString() },
                         { "autoFocusEnabled", _autoFocusEnabled }
                     },
-                    inspector: true);
+                    captureCadState: true);
             }
 
             RecordAutofixUiTraceEvent(
@@ -197,7 +197,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         { "processType", _currentProcessType.ToString() },
                         { "autoFocusEnabled", _autoFocusEnabled }
                     },
-                    inspector: true);
+                    captureCadState: true);
                 // The programmatic focus instance is completed on Ended and also on
                 // Cancelled/Failed, so a zoom that aborts does not leave the helper waiting on it.
                 if (isProgrammaticFocusViewCommand)
@@ -283,7 +283,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         { "processType", _currentProcessType.ToString() },
                         { "autoFocusEnabled", _autoFocusEnabled }
                     },
-                    inspector: true);
+                    captureCadState: true);
                 if (isProgrammaticFocusViewCommand)
                 {
                     ZoomHelpers.CompleteProgrammaticFocusViewCommand(programmaticFocusCommandInstanceId);

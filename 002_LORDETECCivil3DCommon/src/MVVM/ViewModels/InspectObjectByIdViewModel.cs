@@ -183,14 +183,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 ZoomHelpers.FocusHandle(
                     _objectSession,
                     handle,
-                    resetCameraRoll: true,
-                    throwDebugger: false,
-                    zoomToSelectedObject: false,
-                    edgeWrapperBases: null,
-                    blockLot: null,
-                    lot: null,
-                    highlightObject: true,
-                    CadWorkPolicy.RequireQuiescence);
+                    canHighlight: true,
+                    policy: CadWorkPolicy.RequireQuiescence);
 
                 // The curve read is queued to run when the document is quiescent instead of
                 // running now, so the fields may be filled after this await returns.

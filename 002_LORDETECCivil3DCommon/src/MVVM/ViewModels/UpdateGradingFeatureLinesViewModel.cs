@@ -88,10 +88,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         ZoomHelpers.FocusHandle(
                             _originSession,
                             handleId,
-                            flash: true,
-                            zoomSource: false,
-                            lockToSourceDocument: false,
-                            workPolicy: CadWorkPolicy.RequireQuiescence);
+                            canHighlight: true,
+                            policy: CadWorkPolicy.RequireQuiescence);
                     }
                 }
 

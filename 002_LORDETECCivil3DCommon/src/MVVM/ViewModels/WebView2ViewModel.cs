@@ -655,7 +655,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 try
                 {
                     // Sends "Ready to start" so the next progress page begins from a reset state.
-                    global::Core.WebSocketServerManager.Server?.SendProgress("Ready to start", df_Progress: null, df_ChecksFound: null);
+                    global::Core.WebSocketServerManager.Server?.SendProgress("Ready to start");
                 }
                 catch (Exception progressEx)
                 {
@@ -1855,8 +1855,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 doc,
                                 "WRAPGEOMETRY ",
                                 "WrapSelectedGeometry",
-                                onDispatch: () => WrapSelectedGeometryCommand.EnqueueRequest(wrapForceRewrap, wrapWizardMode),
-                                onRejected: WrapSelectedGeometryInjector.NotifyFailed);
+                                beforeDispatch: () => WrapSelectedGeometryCommand.EnqueueRequest(wrapForceRewrap, wrapWizardMode),
+                                onBlocked: WrapSelectedGeometryInjector.NotifyFailed);
                             break;
                         case "Run3D":
                             if (doc == null) break;
@@ -2132,7 +2132,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 { "Process was cancelled", true },
                                 { "Please wait...", true }
                             };
-                            server.SendProgress(null, df_ChecksFound: progressData);
+                            server.SendProgress(null, extraData: progressData);
                             break;
                         case "Reset":
                             // Toggle the Reset property to notify listeners that the form should be reset

@@ -430,7 +430,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels.Base
                     && layerConfig.PropertyLineSurfaceHandleId.Count > 0)
                 {
                     if (_gradingFeatureLinesWorkBase != null)
-                        _gradingFeatureLinesWorkBase.SetPropertyLineSurfaceHandleId(layerConfig.PropertyLineSurfaceHandleId, forceSurface: true);
+                        _gradingFeatureLinesWorkBase.SetPropertyLineSurfaceHandleId(layerConfig.PropertyLineSurfaceHandleId, fromWizard: true);
                     else if (_baseGradingCheckCommand != null)
                         _baseGradingCheckCommand.SetPropertyLineSurfaceHandleId(layerConfig.PropertyLineSurfaceHandleId);
                 }

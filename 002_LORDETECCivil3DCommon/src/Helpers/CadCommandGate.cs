@@ -352,7 +352,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
         /// shutdown are cancellation outcomes, never CAD blockers.
         /// </summary>
         public static Task<CadDispatchOutcome> DispatchAsync(CadDocumentSession session, string commandString, string requestName,
-            Action beforeDispatch, Action<CadDispatchOutcome> cleanup, CancellationToken cancellationToken,
+            Action beforeDispatch, Action<CadDispatchOutcome> cleanup, CancellationToken cancellationToken = default,
             bool deferUntilIdle = false)
         {
             // A null session, a session that is not current, and an empty command all report

@@ -42,6 +42,12 @@ namespace LORDETEC.Civil3D.Common.Helpers
             return LineWorkExecutionOrder.TryGetValue(processType, out order) ? order : 99;
         }
 
+        /// <summary>Every check step, in check order (the wizard sends them to its page).</summary>
+        public static ProcessType[] GetCheckProcessTypesInOrder()
+        {
+            return GetCheckProcessTypesInOrder(CheckExecutionOrder.Keys.ToArray());
+        }
+
         public static ProcessType[] GetCheckProcessTypesInOrder(ProcessType[] processTypes)
         {
             // OrderBy is a stable sort, so types sharing an order value, such as Overlaps and

@@ -493,7 +493,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             details: new Dictionary<string, object?>
             {
                 ["event_type"] = eventType ?? string.Empty,
-                ["autofix_request_reserved"] = Volatile.Read(in _autofixRequestGate) != 0,
+                ["autofix_request_reserved"] = Volatile.Read(ref _autofixRequestGate) != 0,
                 ["autofix_session_busy"] = IsAutofixSessionBusy()
             });
     }
@@ -502,7 +502,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     /// True while review clicks, hovers, keyboard input, or command dispatch must wait.
     /// </summary>
     internal bool IsAutofixInteractionBusy =>
-        Volatile.Read(in _autofixRequestGate) != 0 || IsAutofixSessionBusy();
+        Volatile.Read(ref _autofixRequestGate) != 0 || IsAutofixSessionBusy();
 
     /// <summary>
     /// True once the review panel is tearing down, closed or disposed, so late WebView
@@ -721,8 +721,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             { "RequestedFlagId", activeIssue?.FlagId ?? "unknown" },
             { "CurrentFocusedIssueId", _currentFocusedIssueId ?? "none" },
             { "TrimExtendInProgress", _trimExtendAutofixInProgress },
-            { "AutofixPublishBatchDepth", Volatile.Read(in _autofixPublishBatchDepth) },
-            { "ReviewDispatchCounter", Volatile.Read(in _reviewEventDispatchCounter) }
+            { "AutofixPublishBatchDepth", Volatile.Read(ref _autofixPublishBatchDepth) },
+            { "ReviewDispatchCounter", Volatile.Read(ref _reviewEventDispatchCounter) }
         });
         RecordAutofixUiTraceEvent(
             _activeAutofixTraceSessionId,

@@ -549,7 +549,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             return false;
                         }
 
-                        result = await LaunchTrimExtendWithCurvesAsync(command, curveIds, issue, traceSessionId);
+                        result = await LaunchTrimExtendWithCurvesAsync(curveIds, command, issue, traceSessionId);
                         // A null result returns false from the callback; the outcome below checks
                         // only whether the work ran, so the caller still gets null back.
                         return result != null;

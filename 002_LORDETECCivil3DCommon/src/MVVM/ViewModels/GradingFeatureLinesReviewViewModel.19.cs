@@ -429,7 +429,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     // The selected navigation anchor only controls which issue comes next when transitioning away.
                     // Selecting the issue in the UI table must not kick off a viewport walk while an autofix
                     // chain is converging, otherwise the host publish loses a target and navigates elsewhere.
-                    await FocusOnIssueAsync(issueToFocus, true, false, true, false, performViewportWork, traceSessionId);
+                    await FocusOnIssueAsync(issueToFocus, preferCommandZoomOnly: true, allowSetCurrentViewFallback: false, allowCommandZoomFallback: true, applyHighlight: false, performViewportWork: performViewportWork, traceSessionId: traceSessionId);
                 }
                 else
                 {

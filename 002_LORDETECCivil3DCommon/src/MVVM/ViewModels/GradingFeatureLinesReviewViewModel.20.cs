@@ -110,7 +110,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // would mutate it.
             payload["FocusFlowId"] = flowId;
             payload["Phase"] = phase;
-            _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".FocusFlow", message, payload);
+            _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".FocusFlow", message, payload);
         }
 
         private List<GradingElementPreparationStatus> ApplyUiIssueOrder(List<GradingElementPreparationStatus> activeIssues, out bool uiOrderApplied)
@@ -160,7 +160,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
             if (missingFromUiOrder.Any())
             {
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".ApplyUiIssueOrder", "Some active issues were not present in the UI-provided order", new Dictionary<string, object>
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".ApplyUiIssueOrder", "Some active issues were not present in the UI-provided order", new Dictionary<string, object>
                 {
                     { "MissingIssueCount", missingFromUiOrder.Count },
                     { "MissingIssueIdsSample", missingFromUiOrder },
@@ -211,7 +211,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: focusedIssueIdSnapshot,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Starting unfocus cleanup",
                     new Dictionary<string, object>
                     {
@@ -234,7 +234,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: focusedIssueIdSnapshot,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Completed unfocus cleanup",
                     new Dictionary<string, object>
                     {
@@ -251,7 +251,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: _currentFocusedIssueId,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Error during unfocus cleanup",
                     ex,
                     new Dictionary<string, object>
@@ -671,7 +671,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 // Ensure issues are loaded before serializing
                 if (_issueStateManager == null)
                 {
-                    _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".SerializeIssues", 
+                    _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".SerializeIssues", 
                         "Issue state manager is null");
                     // An empty string here is a failure sentinel; callers receive it instead of an
                     // exception.
@@ -693,7 +693,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".SerializeIssues", 
+                _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".SerializeIssues", 
                     $"Error serializing issues", ex, new Dictionary<string, object>
                     {
                         { "HasIssueStateManager", _issueStateManager != null },

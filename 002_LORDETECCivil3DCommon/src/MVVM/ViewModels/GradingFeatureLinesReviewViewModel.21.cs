@@ -115,13 +115,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 var stats = _flagManager.GetStats();
                 // When there are zero or fewer flags, the method returns early and the flag
                 // manager is never called. The cleanup flag stays set either way.
-                if (stats.total <= 0)
+                if (stats.totalFlags <= 0)
                 {
                     _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup",
                         "No managed flags to clear before dispose",
                         new Dictionary<string, object>
                         {
-                            { "TotalFlags", stats.total }
+                            { "TotalFlags", stats.totalFlags }
                         });
                     return;
                 }
@@ -130,19 +130,19 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     "Clearing managed flags before dispose",
                     new Dictionary<string, object>
                     {
-                        { "TotalFlags", stats.total },
-                        { "ValidFlags", stats.valid }
+                        { "TotalFlags", stats.totalFlags },
+                        { "ValidFlags", stats.validFlags }
                     });
 
                 // Passing null to ClearAllFlagsInline is the only way this method calls it. The
                 // return value is the count that was actually cleared, which can differ from
-                // stats.total when some flags are no longer valid.
+                // stats.totalFlags when some flags are no longer valid.
                 var cleared = _flagManager.ClearAllFlagsInline(null);
                 _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup",
                     "Cleared managed flags before dispose",
                     new Dictionary<string, object>
                     {
-                        { "TotalFlags", stats.total },
+                        { "TotalFlags", stats.totalFlags },
                         { "ClearedFlags", cleared }
                     });
             }
@@ -167,13 +167,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 UnsubscribeFromEdgeEvents();
 
                 var stats = _flagManager.GetStats();
-                if (stats.total <= 0)
+                if (stats.totalFlags <= 0)
                 {
                     _logger.LogOperation("GradingFeatureLinesReviewViewModel.ClearManagedFlagsBeforeReplacement",
                         "No managed flags to clear before replacing review state",
                         new Dictionary<string, object>
                         {
-                            { "TotalFlags", stats.total }
+                            { "TotalFlags", stats.totalFlags }
                         });
                     return;
                 }
@@ -183,8 +183,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     "Cleared managed flags before replacing review state with event handlers suppressed",
                     new Dictionary<string, object>
                     {
-                        { "TotalFlags", stats.total },
-                        { "ValidFlags", stats.valid },
+                        { "TotalFlags", stats.totalFlags },
+                        { "ValidFlags", stats.validFlags },
                         { "ClearedFlags", cleared }
                     });
             }

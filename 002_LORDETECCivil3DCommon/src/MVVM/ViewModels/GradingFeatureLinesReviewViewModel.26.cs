@@ -39,14 +39,14 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     /// Success result with status "input_validation_failed", so callers must read the status rather
     /// than the success flag. Exceptions are caught and returned as a Fault result.
     /// </summary>
-    public async System.Threading.Tasks.Task<AutofixExecutionResult> LaunchTrimExtendWithCurvesAsync(
+    private async System.Threading.Tasks.Task<AutofixExecutionResult> LaunchTrimExtendWithCurvesAsync(
         System.Collections.Generic.List<ObjectId> curveIds, 
         string command, 
         GradingElementPreparationStatus issue,
         string traceSessionId = null)
     {
         _logger.LogOperation(
-            nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+            nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
             "=== STARTING TRIM/EXTEND OPERATION WITH PRE-SELECTED CURVES ===",
             new System.Collections.Generic.Dictionary<string, object>
             {
@@ -82,7 +82,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         try
         {
             _logger.LogOperation(
-                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                 "STEP 1: Validating input parameters",
                 new System.Collections.Generic.Dictionary<string, object>
                 {
@@ -101,7 +101,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 if (curveIds != null && curveIds.Count == 2)
                 {
                     _logger.LogOperation(
-                        nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                        nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                         "STEP 2: Input validation passed - finding associated edge",
                         new System.Collections.Generic.Dictionary<string, object>
                         {
@@ -116,7 +116,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     var associatedEdge = FindGradingEdgeByIssueLineId(issue?.LineId);
                     
                     _logger.LogOperation(
-                        nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                        nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                         "STEP 3: Associated edge lookup result",
                         new System.Collections.Generic.Dictionary<string, object>
                         {
@@ -149,7 +149,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     }
 
                     _logger.LogOperation(
-                        nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                        nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                         "STEP 4: Preparing combined curve promotion and trim/extend transaction",
                         new System.Collections.Generic.Dictionary<string, object>
                         {
@@ -163,7 +163,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     string autofocusAnchorIssueId = null;
                     
                     _logger.LogOperation(
-                        nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                        nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                         "STEP 5: Launching combined promotion and trim/extend transaction",
                         new System.Collections.Generic.Dictionary<string, object>
                         {
@@ -174,7 +174,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     
                     // Determine operation type from description
                     _logger.LogOperation(
-                        nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                        nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                         "STEP 6: Analyzing description for operation type",
                         new System.Collections.Generic.Dictionary<string, object>
                         {
@@ -245,7 +245,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             description);
 
                         _logger.LogOperation(
-                            nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                            nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                             "STEP 7 COMPLETE: Combined trim/extend autofix completed",
                             new System.Collections.Generic.Dictionary<string, object>
                             {
@@ -273,7 +273,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             });
 
                         _logger.LogOperation(
-                            nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                            nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                             "STEP 7D: Geometry transaction completed - continuing post-command resolution without an open transaction",
                             new System.Collections.Generic.Dictionary<string, object>
                             {
@@ -283,7 +283,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             });
 
                         _logger.LogOperation(
-                            nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                            nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                             "STEP 8: Command launched - waiting for user to complete operation",
                             new System.Collections.Generic.Dictionary<string, object>
                             {
@@ -366,7 +366,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             : "no_op";
                         
                         _logger.LogOperation(
-                            nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                            nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                             "STEP 10B: Operation success check",
                             new System.Collections.Generic.Dictionary<string, object>
                             {
@@ -432,7 +432,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             ReleaseTrimExtendFocusTracking();
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 11: Endpoint changed - checking if issue was currently focused",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -443,7 +443,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             var wasCurrentlyFocused = IsFocusedOnIssue(issue);
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 12: Focus check result",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -453,7 +453,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                 });
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 13: Preparing flag cleanup for issue artifacts",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -462,7 +462,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                 });
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 14: Resolving immediately and removing the flag inside the autofix transaction",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -480,7 +480,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                 : "already_gone";
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 16: Canceling active command",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -491,7 +491,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             CancelActiveCommand();
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "STEP 17: Refreshing UI",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -505,7 +505,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             {
                                 LabelObjectEventMonitor.RefreshLabelEventHandlersAfterCommand();
                                 _logger.LogOperation(
-                                    nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                                    nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                                     "Label event handlers refreshed after curve modification command",
                                     new System.Collections.Generic.Dictionary<string, object>
                                     {
@@ -516,7 +516,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             catch (System.Exception refreshEx)
                             {
                                 _logger.LogError(
-                                    nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                                    nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                                     "Error refreshing label event handlers after curve modification",
                                     refreshEx);
                             }
@@ -536,7 +536,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                 shouldUpdateUI = false;
                                 uiRefreshReason = null;
                                 _logger.LogWarning(
-                                    nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                                    nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                                     "Geometry command succeeded but issue did not transition to resolved state",
                                     new System.Collections.Generic.Dictionary<string, object>
                                     {
@@ -554,7 +554,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             }
 
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "=== CURVE OPERATION COMPLETED SUCCESSFULLY - FLAG REMOVED IN THE SAME UNDO STEP ===",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -573,7 +573,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                             // while the issue stays active with status "Error".
                             _issueStateManager.UpdateCommandStatus(issue.LineId, issue.FlagId, issue.LotLineIssueType, "Error");
                             _logger.LogOperation(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                                 "=== USER DID NOT COMPLETE THE OPERATION - COMMAND DID NOT REPORT SUCCESS - KEEPING ISSUE ACTIVE ===",
                                 new System.Collections.Generic.Dictionary<string, object>
                                 {
@@ -669,7 +669,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                                 exception: highlightClearEx);
 
                             _logger.LogError(
-                                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
+                                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync),
                                 "Post-transaction highlight clear failed",
                                 highlightClearEx);
                         }
@@ -794,7 +794,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             // from inside the catch.
             _issueStateManager.UpdateCommandStatus(issue.LineId, issue.FlagId, issue.LotLineIssueType, "Error");
             _logger.LogError(
-                nameof(SimplifiedGradingReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
+                nameof(GradingFeatureLinesReviewViewModel) + "." + nameof(LaunchTrimExtendWithCurvesAsync), 
                 "=== ERROR LAUNCHING TRIM/EXTEND COMMAND WITH PRE-SELECTED CURVES ===",
                 ex,
                 new System.Collections.Generic.Dictionary<string, object>

@@ -140,11 +140,11 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     UpdateAutofixSessionState(true, "batch_running", null, null, traceSessionId, reason: "OnAutoFixAllItems.Start", requestId: requestId);
                     PublishBulkAutofixProgress(tracker, "running", true, traceSessionId);
                     UnfocusElement("OnAutoFixAllItems.Start");
-                    // The highlight cleanup must report Completed. Any other outcome aborts the
+                    // The highlight cleanup must report Executed. Any other outcome aborts the
                     // whole run before issues are changed, because fixes would otherwise start
                     // with stale review highlights.
                     var cleanupOutcome = await ZoomHelpers.ClearReviewHighlightsAsync(AcDb.ObjectId.Null);
-                    if (cleanupOutcome != CadWorkOutcome.Completed)
+                    if (cleanupOutcome != CadWorkOutcome.Executed)
                     {
                         throw new InvalidOperationException(
                             $"Pre-autofix highlight cleanup was not completed: {cleanupOutcome}.");
@@ -158,7 +158,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         traceSessionId,
                         "pickfirst_cleared",
                         "bulk_autofix",
-                        detail: selectionOutcome == LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Completed ? "cleared" : "not_cleared",
+                        detail: selectionOutcome == LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Executed ? "cleared" : "not_cleared",
                         payload: new Dictionary<string, object?> { ["cad_outcome"] = selectionOutcome.ToString() });
 
                     // Dismissals run first and need no CAD gate. Only issues whose resolve
@@ -233,7 +233,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         // The run aborts only when the gate did not complete and the delegate
                         // never ran. If the work started but reported another outcome, that is
                         // accepted and the run moves on.
-                        if (overlapOutcome != CadWorkOutcome.Completed && !overlapGroupRan)
+                        if (overlapOutcome != CadWorkOutcome.Executed && !overlapGroupRan)
                         {
                             throw new InvalidOperationException(
                                 $"Bulk overlap autofix CAD work was not executed: {overlapOutcome}.");
@@ -355,7 +355,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             .ConfigureAwait(false);
                         // This follows the same rule as the overlap group. The error is thrown
                         // only when the chunk's delegate never ran.
-                        if (chunkOutcome != CadWorkOutcome.Completed && !chunkRan)
+                        if (chunkOutcome != CadWorkOutcome.Executed && !chunkRan)
                         {
                             throw new InvalidOperationException(
                                 $"Bulk trim/extend autofix CAD work was not executed: {chunkOutcome} (chunk {chunkNumber}).");
@@ -410,7 +410,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 catch (Exception ex)
                 {
                     failure = ex;
-                    _logger.LogError($"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnAutoFixAllItems)}", "=== FAILED TO AUTO-FIX ALL ISSUES ===", ex, new Dictionary<string, object?>
+                    _logger.LogError($"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnAutoFixAllItems)}", "=== FAILED TO AUTO-FIX ALL ISSUES ===", ex, new Dictionary<string, object?>
                     {
                         ["Completed"] = tracker.Completed,
                         ["Total"] = tracker.Total
@@ -517,7 +517,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             catch (Exception ex)
             {
                 _logger.LogWarning(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnIssueLineEdgeCommitted)}",
+                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnIssueLineEdgeCommitted)}",
                     "Issue-line edge commit refresh failed",
                     ex,
                     new Dictionary<string, object?>

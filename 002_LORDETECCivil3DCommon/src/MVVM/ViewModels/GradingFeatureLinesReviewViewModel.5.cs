@@ -37,7 +37,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 _logger.LogOperation("SimplifiedGradingReviewViewModel.OnIssueStateChanged", "Event received after disposal - ignoring",
                     new Dictionary<string, object>
                     {
-                        ["EventKey"] = e?.Key?.ToString() ?? "null",
+                        ["EventKey"] = e?.Key.ToString() ?? "null",
                         ["Disposed"] = _disposed
                     });
                 return;

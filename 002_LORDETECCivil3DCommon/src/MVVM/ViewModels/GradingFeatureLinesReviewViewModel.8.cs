@@ -632,9 +632,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     CancellationToken.None,
                     CadWorkPolicy.RequireQuiescence),
                 operationName).ConfigureAwait(false);
-            // Any outcome other than Completed throws after tracing, so the default result is
+            // Any outcome other than Executed throws after tracing, so the default result is
             // never returned to the caller.
-            if (outcome != CadWorkOutcome.Completed)
+            if (outcome != CadWorkOutcome.Executed)
             {
                 var gate_exception = new InvalidOperationException(
                     "Review CAD cleanup was not executed: " + outcome + ".");

@@ -162,8 +162,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         {
                             ["issue_id"] = issueId ?? string.Empty,
                             ["flag_id"] = flagId ?? string.Empty,
-                            ["flag_manager_total_flags"] = flagManagerStats.total,
-                            ["flag_manager_valid_flags"] = flagManagerStats.valid
+                            ["flag_manager_total_flags"] = flagManagerStats.totalFlags,
+                            ["flag_manager_valid_flags"] = flagManagerStats.validFlags
                         });
 
                     return EraseFlagDirectlyInline(
@@ -179,8 +179,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         {
                             ["lookup_result"] = "managed_container_missing",
                             ["issue_id"] = issueId ?? string.Empty,
-                            ["flag_manager_total_flags"] = flagManagerStats.total,
-                            ["flag_manager_valid_flags"] = flagManagerStats.valid
+                            ["flag_manager_total_flags"] = flagManagerStats.totalFlags,
+                            ["flag_manager_valid_flags"] = flagManagerStats.validFlags
                         },
                         focusCleanupBeforeErase);
                 }
@@ -193,8 +193,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                     traceObserver,
                     new System.Collections.Generic.Dictionary<string, object?>
                     {
-                        ["flag_manager_total_flags"] = flagManagerStats.total,
-                        ["flag_manager_valid_flags"] = flagManagerStats.valid
+                        ["flag_manager_total_flags"] = flagManagerStats.totalFlags,
+                        ["flag_manager_valid_flags"] = flagManagerStats.validFlags
                     });
 
                 traceObserver?.Invoke(
@@ -234,8 +234,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         {
                             ["lookup_result"] = "managed_remove_failed",
                             ["issue_id"] = issueId ?? string.Empty,
-                            ["flag_manager_total_flags"] = flagManagerStats.total,
-                            ["flag_manager_valid_flags"] = flagManagerStats.valid
+                            ["flag_manager_total_flags"] = flagManagerStats.totalFlags,
+                            ["flag_manager_valid_flags"] = flagManagerStats.validFlags
                         },
                         focusCleanupBeforeErase);
                 }
@@ -247,7 +247,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         ["FlagId"] = flagId,
                         ["IssueId"] = issueId,
                         ["Success"] = removalResult,
-                        ["FlagManagerStats"] = $"Total: {flagManagerStats.total}, Valid: {flagManagerStats.valid}"
+                        ["FlagManagerStats"] = $"Total: {flagManagerStats.totalFlags}, Valid: {flagManagerStats.validFlags}"
                     });
                 managedSuccessLogStopwatch.Stop();
 

@@ -441,8 +441,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         {
                             ["IssueId"] = issueId ?? string.Empty,
                             ["FlagId"] = flagHandleId ?? string.Empty,
-                            ["TotalFlags"] = managerStats.TotalFlags,
-                            ["ValidFlags"] = managerStats.ValidFlags,
+                            ["TotalFlags"] = managerStats.totalFlags,
+                            ["ValidFlags"] = managerStats.validFlags,
                             ["FlagContainerFound"] = flagContainer != null,
                             ["FlagContainerIsValid"] = flagContainer?.IsValid() ?? false,
                             ["RegistrationOutcome"] = registrationOutcome.ToString()
@@ -489,8 +489,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 {
                     ["source"] = source ?? string.Empty,
                     ["active_issue_count"] = activeIssues.Count,
-                    ["initial_total_flags"] = initialManagerStats.TotalFlags,
-                    ["initial_valid_flags"] = initialManagerStats.ValidFlags
+                    ["initial_total_flags"] = initialManagerStats.totalFlags,
+                    ["initial_valid_flags"] = initialManagerStats.validFlags
                 });
 
             int attempted = 0;
@@ -552,8 +552,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     ["flag_unavailable_count"] = flagUnavailable,
                     ["unsupported_object_type_count"] = unsupportedObjectType,
                     ["fault_count"] = faulted,
-                    ["final_total_flags"] = finalManagerStats.TotalFlags,
-                    ["final_valid_flags"] = finalManagerStats.ValidFlags
+                    ["final_total_flags"] = finalManagerStats.totalFlags,
+                    ["final_valid_flags"] = finalManagerStats.validFlags
                 });
         }
 

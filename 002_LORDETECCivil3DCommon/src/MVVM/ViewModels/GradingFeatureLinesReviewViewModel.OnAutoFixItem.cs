@@ -143,10 +143,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         }
                         CancelPendingAutofocusWork($"{nameof(OnAutoFixItem)}.Start", traceSessionId);
                         // Highlights are cleared before the flag check, and the fix is aborted if
-                        // the clear does not finish. Any outcome other than Completed throws, and
+                        // the clear does not finish. Any outcome other than Executed throws, and
                         // the finally block reports the session as faulted.
                         CadWorkOutcome highlightClearOutcome = await ZoomHelpers.ClearReviewHighlightsAsync(ObjectId.Null);
-                        if (highlightClearOutcome != CadWorkOutcome.Completed)
+                        if (highlightClearOutcome != CadWorkOutcome.Executed)
                         {
                             InvalidOperationException highlightClearException =
                                 new InvalidOperationException($"Pre-autofix highlight cleanup was not completed: {highlightClearOutcome}.");
@@ -233,7 +233,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 CadWorkPolicy.RequireQuiescence).ConfigureAwait(false);
                             // A null overlap result makes the delegate return false, so this also
                             // throws when the resolution ran but produced no result.
-                            if (overlapWorkOutcome != CadWorkOutcome.Completed)
+                            if (overlapWorkOutcome != CadWorkOutcome.Executed)
                             {
                                 throw new InvalidOperationException($"Overlap autofix CAD work was not executed: {overlapWorkOutcome}.");
                             }

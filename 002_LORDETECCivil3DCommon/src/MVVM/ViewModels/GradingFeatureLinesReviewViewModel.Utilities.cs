@@ -46,7 +46,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 _manualCadCommandEventsSubscribed = false;
 
                 _logger.LogOperation(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(UnsubscribeFromManualCadCommandEvents)}",
+                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(UnsubscribeFromManualCadCommandEvents)}",
                     "Unsubscribed from manual CAD edit command events",
                     new Dictionary<string, object>
                     {
@@ -56,7 +56,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(UnsubscribeFromManualCadCommandEvents)}",
+                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(UnsubscribeFromManualCadCommandEvents)}",
                     "Error while unsubscribing from manual CAD edit command events",
                     ex);
             }
@@ -239,7 +239,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             StopManualCadActiveCommandTrace(doc, "ended", commandName);
 
             _logger.LogOperation(
-                $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnManualCadEditCommandEnded)}",
+                $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnManualCadEditCommandEnded)}",
                 "Manual CAD edit command ended; scheduling edge reconciliation",
                 new Dictionary<string, object>
                 {
@@ -321,7 +321,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             StopManualCadActiveCommandTrace(doc, "cancelled_or_failed", commandName);
 
             _logger.LogOperation(
-                $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnManualCadEditCommandCancelledOrFailed)}",
+                $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnManualCadEditCommandCancelledOrFailed)}",
                 "Manual CAD edit command cancelled/failed; scheduling conservative reconciliation",
                 new Dictionary<string, object>
                 {
@@ -505,7 +505,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(DetachManualCadActiveDatabaseTrace)}",
+                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(DetachManualCadActiveDatabaseTrace)}",
                     "Error detaching manual CAD active database trace",
                     ex);
             }
@@ -525,7 +525,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(DetachManualCadActiveIdleReconcile)}",
+                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(DetachManualCadActiveIdleReconcile)}",
                     "Error detaching manual CAD active idle reconcile",
                     ex);
             }
@@ -702,7 +702,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
 
                     _logger.LogError(
-                        $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(ScheduleManualCadActiveCommandIdleReconcile)}",
+                        $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(ScheduleManualCadActiveCommandIdleReconcile)}",
                         "Error subscribing manual CAD active idle reconcile",
                         ex);
 

@@ -28,7 +28,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         /// </summary>
         public List<OperationResult> GetProcessResults()
         {
-            return Attributes.Select(attr => new OperationResult(Enum.Parse<Types.ProcessType>(attr.ProcessType))
+            return Attributes.Select(attr => new OperationResult((Types.ProcessType)Enum.Parse(typeof(Types.ProcessType), attr.ProcessType))
             {
                 ActionResultType = attr.SelectedValidity
             }).ToList();

@@ -9,6 +9,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
     using System.Text;
     using Autodesk.AutoCAD.ApplicationServices;
     using Autodesk.AutoCAD.Runtime;
+    using Exception = System.Exception;
     using LORDETEC.Civil3D.Common.Configuration;
     using LORDETEC.Civil3D.Common.Environments;
     using LORDETEC.Civil3D.Common.Loggers;

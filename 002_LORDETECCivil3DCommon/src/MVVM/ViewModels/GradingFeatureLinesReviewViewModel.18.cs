@@ -211,7 +211,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             
             // Map process type to user-friendly name and include "Check Issue Review"
             
-            if (_currentProcessType != ProcessType.Unknown)
+            if (_currentProcessType != ProcessType.All)
             {
                 // For example, a process whose display name is "Nodes" gives the title "Nodes
                 // Check Issue Review".

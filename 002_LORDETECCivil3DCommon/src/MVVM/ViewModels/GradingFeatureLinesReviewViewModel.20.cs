@@ -367,7 +367,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
         private Task RefreshUiCoreAsync(string operation, string traceSessionId = null)
         {
-            return EnsureWebViewState(operation);
+            return RefreshUI(operation, traceSessionId);
         }
 
         private long NextReviewMessageSequence()

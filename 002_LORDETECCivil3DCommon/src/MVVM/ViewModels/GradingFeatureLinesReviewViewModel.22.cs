@@ -22,6 +22,12 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels;
 
 public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
 {
+    // Autofix session results by session id, with the UTC time each was stored; entries older
+    // than the timeout are pruned together.
+    private readonly ConcurrentDictionary<string, AutofixSessionResult> _autofixSessionResults = new ConcurrentDictionary<string, AutofixSessionResult>();
+    private readonly ConcurrentDictionary<string, DateTime> _autofixSessionTimes = new ConcurrentDictionary<string, DateTime>();
+    private static readonly TimeSpan autofixSessionTimeout = TimeSpan.FromMinutes(10);
+
     private void CleanupExpiredAutofixSessions()
     {
         try
@@ -44,8 +50,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
 
             if (expiredSessions.Count > 0)
             {
-                _logger.LogInformation("SimplifiedGradingReviewViewModel.CleanupExpiredAutofixSessions",
-                    "Cleaned up expired autofix sessions", null,
+                _logger.LogOperation("SimplifiedGradingReviewViewModel.CleanupExpiredAutofixSessions",
+                    "Cleaned up expired autofix sessions",
                     new Dictionary<string, object>
                     {
                         { "ExpiredSessionsCount", expiredSessions.Count },

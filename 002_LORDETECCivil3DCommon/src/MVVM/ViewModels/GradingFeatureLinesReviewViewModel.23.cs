@@ -26,18 +26,17 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 {
     public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     {
-        private async Task<bool> ActionAllPendingOverlapAsync(AcAppDoc doc)
+        /// <summary>
+        /// Fixes the overlap group of an auto-fix-all run; the caller runs it through the CAD gate
+        /// of that run's session and marks the group as run.
+        /// </summary>
+        private async Task FixOverlapGroupAsync(
+            List<GradingElementPreparationStatus> overlapIssues,
+            CadDocumentSession autoFixAllSession,
+            string traceSessionId,
+            BulkAutofixProgressTracker tracker,
+            List<(string IssueId, string FlagId)> flagCleanupTargets)
         {
-            // Bails out with false when the document is not the exact instance the auto-fix-all
-            // session was started on, or the session is no longer current. In that case
-            // overlapGroupRan stays unchanged.
-            if (doc == null || !ReferenceEquals(doc, autoFixAllSession.Document) || !CadCommandGate.IsSessionCurrent(autoFixAllSession))
-                return false;
-
-            // Set before any issue is processed, so it is true even when overlapIssues is empty or
-            // a resolution throws partway through.
-            overlapGroupRan = true;
-
             foreach (var issue in overlapIssues)
             {
                 // Issues are awaited one at a time, in list order. An exception from any issue
@@ -49,7 +48,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     tracker,
                     flagCleanupTargets);
             }
-            return true;
         }
 
         private AcTrimExtendBulkRequest BuildChunkTrimExtendRequest(

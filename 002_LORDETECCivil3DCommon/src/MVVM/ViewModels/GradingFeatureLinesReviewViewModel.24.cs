@@ -524,7 +524,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 var registrationOutcome = await RegisterExistingFlagWithManagerOnCadLaneAsync(session, issue.IssueId, issue.FlagId, existingEdgeId).ConfigureAwait(false);
                 // A flag that was already registered counts as success, so refocusing an issue
                 // does not log an error.
-                if (registrationOutcome == FlagManagerRegistrationOutcome.RegisteredNow ||
+                if (registrationOutcome == FlagManagerRegistrationOutcome.Registered ||
                     registrationOutcome == FlagManagerRegistrationOutcome.AlreadyRegistered)
                 {
                     _logger.LogOperation("SimplifiedGradingReviewViewModel.FocusOnIssue",

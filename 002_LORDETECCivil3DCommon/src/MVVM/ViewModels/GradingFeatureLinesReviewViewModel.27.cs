@@ -225,9 +225,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             async _ =>
                             {
                                 overlapGroupRan = true;
-                                await FixOverlapGroupAsync(overlapIssues, autoFixAllSession, traceSessionId).ConfigureAwait(false);
+                                await FixOverlapGroupAsync(overlapIssues, autoFixAllSession, traceSessionId, tracker, flagCleanupTargets).ConfigureAwait(false);
                                 return true;
                             },
+                            CancellationToken.None,
                             policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence)
                             .ConfigureAwait(false);
                         // The run aborts only when the gate did not complete and the delegate
@@ -267,89 +268,38 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         var chunkOutcome = await CadCommandGate.EnqueueAsync(
                             autoFixAllSession,
                             $"review-autofix:bulk:trim-extend:{autoFixAllSession?.Id ?? string.Empty}:{Interlocked.Increment(ref _reviewCadWorkSequence)}",
-                            _ =>
+                            doc =>
                             {
                                 chunkRan = true;
-                                // State is taken before any update, so the later status writes use
-                                // the pre-fix message and prepared flag. Updating the issues first
-                                // would overwrite them.
-                                var commandIssueStates = chunkIssues
-                                    .Select(issue => new
-                                    {
-                                        issue.LineId,
-                                        issue.LotLineIssueType,
-                                        Command = commandByIssue[issue].ToUpperInvariant(),
-                                        BeforeErrorMessage = issue.ErrorMessage ?? string.Empty,
-                                        BeforeCommandStatus = issue.CommandStatus ?? string.Empty,
-                                        BeforePreparedSuccessfully = issue.PreparedSuccessfully
-                                    })
-                                    .ToList();
-
-                                // The whole chunk is selected in one step, without zooming, so the
-                                // view does not jump between items during a bulk run.
-                                SelectionManager.Instance.ReplaceSelection(
-                                    chunkIssues.ToArray(),
-                                    zoomToSelection: false);
-
-                                AcEd.PromptStatus lastPromptStatus = AcEd.PromptStatus.None;
-                                if (lastPromptStatus == AcEd.PromptStatus.Cancel)
+                                // The chunk runs in one host transaction (BulkTrimExtendExecutor). A fault
+                                // that escapes it reports every issue of the chunk as chunk_aborted; each
+                                // result then updates its issue, the progress and the flags to clear.
+                                IReadOnlyList<BulkTrimExtendItemResult> chunkResults;
+                                try
                                 {
-                                    _issueStateManager.MarkIssuesAsFlagNotFound(
-                                        commandIssueStates
-                                            .Select(issue => (
-                                                issue.LineId,
-                                                issue.LotLineIssueType,
-                                                CleanFlagNotFoundError(
-                                                    $"{issue.Command} command failed - complete grading record was not found in XML")))
-                                            .ToList());
+                                    chunkResults = BulkTrimExtendExecutor.ExecuteChunk(
+                                        doc,
+                                        chunkIssues,
+                                        issue => BuildChunkTrimExtendRequest(issue, commandByIssue),
+                                        IsIssueStillActive,
+                                        _gradingLotLines.OfType<EdgeWrapperBase>(),
+                                        null);
                                 }
-                                else
+                                catch (Exception chunkEx) when (!ExceptionHelper.IsCriticalException(chunkEx))
                                 {
-                                    foreach (var issueState in commandIssueStates)
-                                    {
-                                        var isCheck = IssueSelectorPolicy.NormalizeCommand(issueState.Command) == IssueSelectorPolicy.CheckCommand;
-                                        // A stored error message is kept as the result. Otherwise
-                                        // the result reads "CHECK completed" for check commands,
-                                        // or for example "TRIM completed".
-                                        var resultMessage = string.IsNullOrWhiteSpace(issueState.BeforeErrorMessage)
-                                            ? isCheck
-                                                ? "CHECK completed"
-                                                : $"{issueState.Command} completed"
-                                            : issueState.BeforeErrorMessage;
-                                        // TRIM and EXTEND end as "Completed" and every other
-                                        // command as "Checked". The message is null only when the
-                                        // issue was already prepared successfully.
-                                        _issueStateManager.UpdateCommandStatus(
-                                            issueState.LineId,
-                                            issueState.LotLineIssueType,
-                                            isCheck ? "CHECK" : issueState.Command,
-                                            issueState.Command.Equals("TRIM", StringComparison.OrdinalIgnoreCase)
-                                            || issueState.Command.Equals("EXTEND", StringComparison.OrdinalIgnoreCase)
-                                                ? "Completed"
-                                                : "Checked",
-                                            issueState.BeforePreparedSuccessfully == true,
-                                            issueState.BeforePreparedSuccessfully == true ? null : resultMessage);
-                                    }
+                                    chunkResults = chunkIssues
+                                        .Select(issue => CreateChunkAbortedResult(issue, commandByIssue, chunkEx))
+                                        .ToList();
                                 }
 
-                                // Changes are saved once per chunk, not per issue. The targeted
-                                // save notice and refresh that follow rely on this save being
-                                // done.
-                                _issueStateManager.SaveChanges();
-
-                                SelectionManager.Instance.NotifyIssuePreparationSaveCompleted(
-                                    GradingPreparationSaveScope.Targeted);
-
-                                SelectionManager.Instance.RefreshIssues();
-                                SelectionManager.Instance.ClearGraphOnly();
-                                foreach (var issue in chunkIssues)
+                                foreach (var chunkResult in chunkResults)
                                 {
-                                    SelectionManager.Instance.SyncAnnotationVisibilityForIssue(issue);
-                                    SelectionManager.Instance.ResetFixationState(issue);
+                                    ApplyBulkTrimExtendResult(chunkResult, traceSessionId, tracker, flagCleanupTargets);
                                 }
 
                                 return true;
                             },
+                            CancellationToken.None,
                             policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence,
                             falseOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
                             .ConfigureAwait(false);
@@ -380,7 +330,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             .ToList();
 
                         var cleaned = await RunSerializedFlagCleanupAsync(
-                            () => EraseFlagsAndClearAttributesBatch(targets),
+                            () => ClearFlagTargetsInline(targets),
                             operationName: "ClearBulkAutofixFlags",
                             traceMetadata: new Dictionary<string, object?>
                             {
@@ -493,40 +443,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     _bulkAutofixInProgress = false;
                     UpdateAutofixSessionState(false, "idle", null, null, traceSessionId, reason: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
                 }
-            }
-        }
-
-        /// <summary>
-        /// Because this handler is async void, any exception that escapes would reach the
-        /// synchronization context. So every failure of the refresh is caught and logged as a
-        /// warning.
-        /// </summary>
-        private async void OnIssueLineEdgeCommitted(object? sender, EdgeEventArgs e)
-        {
-            // A null event carries nothing to refresh, and its fields are also needed for the log
-            // below.
-            if (e is null)
-            {
-                return;
-            }
-
-            try
-            {
-                await RefreshAfterIssueLineEdgeCommitAsync(e);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(
-                    $"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnIssueLineEdgeCommitted)}",
-                    "Issue-line edge commit refresh failed",
-                    ex,
-                    new Dictionary<string, object?>
-                    {
-                        ["IssueId"] = e.IssueId,
-                        ["Type"] = e.Type.ToString(),
-                        ["TargetLotLineId"] = e.TargetLotLineId,
-                        ["TargetCurveType"] = e.TargetCurveType
-                    });
             }
         }
     }

@@ -137,7 +137,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 // The last close steps run on the application thread because ConfigureAwait(false)
                 // may have resumed this method on a pool thread.
                 await ApplicationThreadExecutor.ExecuteAsync(
-                    new Action(() => CompleteWindowCloseOnApplicationThread(disposeIfWizard))).ConfigureAwait(false);
+                    new Action(() => ExecuteWindowCloseCleanup(disposeIfWizard))).ConfigureAwait(false);
 
                 _logger.LogOperation(
                     "GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup",

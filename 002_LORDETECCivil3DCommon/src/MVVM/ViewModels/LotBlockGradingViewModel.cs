@@ -229,7 +229,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             var projectJsonPath = Path.Combine(
                 _dataDirectory,
                 $"{normalizedProjectId}_unclassified.json");
-            var dataDirectoryFullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_dataDirectory));
+            var dataDirectoryFullPath = Path.GetFullPath(_dataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var projectJsonDirectory = Path.GetDirectoryName(Path.GetFullPath(projectJsonPath));
             if (!string.Equals(projectJsonDirectory, dataDirectoryFullPath, StringComparison.OrdinalIgnoreCase))
             {

@@ -123,7 +123,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 {
                     var siteVisHost = SiteVisDataInjector.CreateHost(doc?.Name);
                     webView.CoreWebView2.AddHostObjectToScript(
-                        LORDETEC.Civil3D.Common.Services.SiteVisDataHost.HostName,
+                        LORDETEC.Civil3D.Common.Services.SiteVisDataInjector.HostName,
                         siteVisHost);
                     _logger.LogMessage(
                         $"WizardViewModel: registered site-vis data host for drawing '{doc?.Name}'.",

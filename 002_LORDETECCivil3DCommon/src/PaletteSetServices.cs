@@ -664,7 +664,7 @@ namespace LORDETEC.Civil3D.Common
 
             // Fire-and-forget; the continuation only logs faults, so cleanup failures never reach
             // callers.
-            vm.RunWindowCloseCleanupAsync(ranWithoutApproval: true, skipDisposeWizard: true)
+            vm.RunWindowCloseCleanupAsync(disposeIfWizard: false)
               .ContinueWith(task =>
               {
                   WriteMessage($"\n[PaletteSetServices] Wizard cleanup error: {task.Exception?.GetBaseException()?.Message}");

@@ -156,9 +156,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
                 CheckForUpdatesButton.IsEnabled = false;
                 CheckForUpdatesButton.Content = "Please wait...";
                 UpdateInstallOutcome outcome = await UpdateManager.Instance.PrepareAndInstallLatestUpdateAsync();
-                // Any outcome other than Ready is turned into an exception so the user sees the
+                // Any outcome other than Succeeded is turned into an exception so the user sees the
                 // described outcome in the error dialog.
-                if (outcome != UpdateInstallOutcome.Ready)
+                if (outcome != UpdateInstallOutcome.Succeeded)
                 {
                     UpdateLogger.Instance.LogMessage($"Update install did not proceed: outcome={outcome}");
                     throw new InvalidOperationException(UpdateManager.DescribeOutcome(outcome));
@@ -182,7 +182,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         public async Task CheckForUpdatesSilently()
         {
             UpdateLogger.Instance.LogMessage("Silent update check initiated");
-            (bool updateAvailable, string latestVersion) = await UpdateManager.Instance.CheckForUpdatesAsync(forceRefresh: true);
+            (bool updateAvailable, string latestVersion) = await UpdateManager.Instance.CheckForUpdatesAsync(silent: true);
             _latestVersion = latestVersion;
             await RefreshUpdateUiAsync(updateAvailable, latestVersion);
         }

@@ -1651,7 +1651,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         case "Isolate":
                             if (doc == null) break;
                             if (data.Object is JObject jIso
-                                && jIso.ToObject<EventPayload>() is { LayerNames: { Count: > 0 } isoPayload })
+                                && jIso.ToObject<EventPayload>() is { LayerNames: { Count: > 0 } } isoPayload)
                             {
                                 LayerIsolationCommands.RequestIsolate(doc, isoPayload.LayerNames);
                             }

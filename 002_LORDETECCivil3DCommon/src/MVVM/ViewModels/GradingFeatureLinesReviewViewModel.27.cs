@@ -123,8 +123,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         });
                     CancelPendingAutofocusWork(
                         "OnAutoFixAllItems.Start",
-                        traceSessionId,
-                        clearPostFixSelectionSettleDeadline: true);
+                        traceSessionId);
                     BeginAutofixPublishBatch("OnAutoFixAllItems", traceSessionId);
                     // This is set right after the batch begins, so a throw anywhere later still
                     // ends the batch in finally.
@@ -138,14 +137,14 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                     _trimExtendAutofixInProgress = true;
                     MarkAutofixActivity();
-                    UpdateAutofixSessionState(true, "batch_running", traceSessionId: traceSessionId, source: "OnAutoFixAllItems.Start", requestId: requestId);
+                    UpdateAutofixSessionState(true, "batch_running", null, null, traceSessionId, reason: "OnAutoFixAllItems.Start", requestId: requestId);
                     PublishBulkAutofixProgress(tracker, "running", true, traceSessionId);
                     UnfocusElement("OnAutoFixAllItems.Start");
-                    // The highlight cleanup must report Completed. Any other outcome aborts the
+                    // The highlight cleanup must report Executed. Any other outcome aborts the
                     // whole run before issues are changed, because fixes would otherwise start
                     // with stale review highlights.
                     var cleanupOutcome = await ZoomHelpers.ClearReviewHighlightsAsync(AcDb.ObjectId.Null);
-                    if (cleanupOutcome != CadWorkOutcome.Completed)
+                    if (cleanupOutcome != CadWorkOutcome.Executed)
                     {
                         throw new InvalidOperationException(
                             $"Pre-autofix highlight cleanup was not completed: {cleanupOutcome}.");
@@ -159,7 +158,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         traceSessionId,
                         "pickfirst_cleared",
                         "bulk_autofix",
-                        detail: selectionOutcome == LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Completed ? "cleared" : "not_cleared",
+                        detail: selectionOutcome == LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Executed ? "cleared" : "not_cleared",
                         payload: new Dictionary<string, object?> { ["cad_outcome"] = selectionOutcome.ToString() });
 
                     // Dismissals run first and need no CAD gate. Only issues whose resolve
@@ -203,7 +202,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             issue.FlagId,
                             issue.LotLineIssueType,
                             "Error",
-                            preparedSuccessfully: false,
+                            commandSuccess: false,
                             BulkAutofixSkipMessage(item.SkipReason, item.Candidate));
                         RecordBulkAutofixItem(
                             tracker,
@@ -226,15 +225,16 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             async _ =>
                             {
                                 overlapGroupRan = true;
-                                await FixOverlapGroupAsync(overlapIssues, autoFixAllSession, traceSessionId).ConfigureAwait(false);
+                                await FixOverlapGroupAsync(overlapIssues, autoFixAllSession, traceSessionId, tracker, flagCleanupTargets).ConfigureAwait(false);
                                 return true;
                             },
+                            CancellationToken.None,
                             policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence)
                             .ConfigureAwait(false);
                         // The run aborts only when the gate did not complete and the delegate
                         // never ran. If the work started but reported another outcome, that is
                         // accepted and the run moves on.
-                        if (overlapOutcome != CadWorkOutcome.Completed && !overlapGroupRan)
+                        if (overlapOutcome != CadWorkOutcome.Executed && !overlapGroupRan)
                         {
                             throw new InvalidOperationException(
                                 $"Bulk overlap autofix CAD work was not executed: {overlapOutcome}.");
@@ -268,95 +268,44 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         var chunkOutcome = await CadCommandGate.EnqueueAsync(
                             autoFixAllSession,
                             $"review-autofix:bulk:trim-extend:{autoFixAllSession?.Id ?? string.Empty}:{Interlocked.Increment(ref _reviewCadWorkSequence)}",
-                            _ =>
+                            doc =>
                             {
                                 chunkRan = true;
-                                // State is taken before any update, so the later status writes use
-                                // the pre-fix message and prepared flag. Updating the issues first
-                                // would overwrite them.
-                                var commandIssueStates = chunkIssues
-                                    .Select(issue => new
-                                    {
-                                        issue.LineId,
-                                        issue.LotLineIssueType,
-                                        Command = commandByIssue[issue].ToUpperInvariant(),
-                                        BeforeErrorMessage = issue.ErrorMessage ?? string.Empty,
-                                        BeforeCommandStatus = issue.CommandStatus ?? string.Empty,
-                                        BeforePreparedSuccessfully = issue.PreparedSuccessfully
-                                    })
-                                    .ToList();
-
-                                // The whole chunk is selected in one step, without zooming, so the
-                                // view does not jump between items during a bulk run.
-                                SelectionManager.Instance.ReplaceSelection(
-                                    chunkIssues.ToArray(),
-                                    zoomToSelection: false);
-
-                                AcEd.PromptStatus lastPromptStatus = AcEd.PromptStatus.None;
-                                if (lastPromptStatus == AcEd.PromptStatus.Cancel)
+                                // The chunk runs in one host transaction (BulkTrimExtendExecutor). A fault
+                                // that escapes it reports every issue of the chunk as chunk_aborted; each
+                                // result then updates its issue, the progress and the flags to clear.
+                                IReadOnlyList<BulkTrimExtendItemResult> chunkResults;
+                                try
                                 {
-                                    _issueStateManager.MarkIssuesAsFlagNotFound(
-                                        commandIssueStates
-                                            .Select(issue => (
-                                                issue.LineId,
-                                                issue.LotLineIssueType,
-                                                CleanFlagNotFoundError(
-                                                    $"{issue.Command} command failed - complete grading record was not found in XML")))
-                                            .ToList());
+                                    chunkResults = BulkTrimExtendExecutor.ExecuteChunk(
+                                        doc,
+                                        chunkIssues,
+                                        issue => BuildChunkTrimExtendRequest(issue, commandByIssue),
+                                        IsIssueStillActive,
+                                        _gradingLotLines.OfType<EdgeWrapperBase>(),
+                                        null);
                                 }
-                                else
+                                catch (Exception chunkEx) when (!ExceptionHelper.IsCriticalException(chunkEx))
                                 {
-                                    foreach (var issueState in commandIssueStates)
-                                    {
-                                        var isCheck = IssueSelectorPolicy.NormalizeCommand(issueState.Command) == IssueSelectorPolicy.CheckCommand;
-                                        // A stored error message is kept as the result. Otherwise
-                                        // the result reads "CHECK completed" for check commands,
-                                        // or for example "TRIM completed".
-                                        var resultMessage = string.IsNullOrWhiteSpace(issueState.BeforeErrorMessage)
-                                            ? isCheck
-                                                ? "CHECK completed"
-                                                : $"{issueState.Command} completed"
-                                            : issueState.BeforeErrorMessage;
-                                        // TRIM and EXTEND end as "Completed" and every other
-                                        // command as "Checked". The message is null only when the
-                                        // issue was already prepared successfully.
-                                        _issueStateManager.UpdateCommandStatus(
-                                            issueState.LineId,
-                                            issueState.LotLineIssueType,
-                                            isCheck ? "CHECK" : issueState.Command,
-                                            issueState.Command.Equals("TRIM", StringComparison.OrdinalIgnoreCase)
-                                            || issueState.Command.Equals("EXTEND", StringComparison.OrdinalIgnoreCase)
-                                                ? "Completed"
-                                                : "Checked",
-                                            issueState.BeforePreparedSuccessfully == true,
-                                            issueState.BeforePreparedSuccessfully == true ? null : resultMessage);
-                                    }
+                                    chunkResults = chunkIssues
+                                        .Select(issue => CreateChunkAbortedResult(issue, commandByIssue, chunkEx))
+                                        .ToList();
                                 }
 
-                                // Changes are saved once per chunk, not per issue. The targeted
-                                // save notice and refresh that follow rely on this save being
-                                // done.
-                                _issueStateManager.SaveChanges();
-
-                                SelectionManager.Instance.NotifyIssuePreparationSaveCompleted(
-                                    GradingPreparationSaveScope.Targeted);
-
-                                SelectionManager.Instance.RefreshIssues();
-                                SelectionManager.Instance.ClearGraphOnly();
-                                foreach (var issue in chunkIssues)
+                                foreach (var chunkResult in chunkResults)
                                 {
-                                    SelectionManager.Instance.SyncAnnotationVisibilityForIssue(issue);
-                                    SelectionManager.Instance.ResetFixationState(issue);
+                                    ApplyBulkTrimExtendResult(chunkResult, traceSessionId, tracker, flagCleanupTargets);
                                 }
 
                                 return true;
                             },
+                            CancellationToken.None,
                             policy: LORDETEC.Civil3D.Common.Helpers.CadWorkPolicy.RequireQuiescence,
-                            defaultDeferredOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
+                            falseOutcome: LORDETEC.Civil3D.Common.Helpers.CadWorkOutcome.Failed)
                             .ConfigureAwait(false);
                         // This follows the same rule as the overlap group. The error is thrown
                         // only when the chunk's delegate never ran.
-                        if (chunkOutcome != CadWorkOutcome.Completed && !chunkRan)
+                        if (chunkOutcome != CadWorkOutcome.Executed && !chunkRan)
                         {
                             throw new InvalidOperationException(
                                 $"Bulk trim/extend autofix CAD work was not executed: {chunkOutcome} (chunk {chunkNumber}).");
@@ -381,14 +330,14 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             .ToList();
 
                         var cleaned = await RunSerializedFlagCleanupAsync(
-                            () => EraseFlagsAndClearAttributesBatch(targets),
-                            commandName: "ClearBulkAutofixFlags",
-                            metadata: new Dictionary<string, object?>
+                            () => ClearFlagTargetsInline(targets),
+                            operationName: "ClearBulkAutofixFlags",
+                            traceMetadata: new Dictionary<string, object?>
                             {
                                 ["flag_count"] = targets.Count,
                                 ["cleanup_path"] = "autofix_all_cad_gate"
                             },
-                            session: autoFixAllSession)
+                            sessionOverride: autoFixAllSession)
                             .ConfigureAwait(false);
                         // Fewer cleared flags than requested is traced as "incomplete" but does
                         // not fail the run.
@@ -411,7 +360,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 catch (Exception ex)
                 {
                     failure = ex;
-                    _logger.LogError($"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnAutoFixAllItems)}", "=== FAILED TO AUTO-FIX ALL ISSUES ===", ex, new Dictionary<string, object?>
+                    _logger.LogError($"{nameof(GradingFeatureLinesReviewViewModel)}.{nameof(OnAutoFixAllItems)}", "=== FAILED TO AUTO-FIX ALL ISSUES ===", ex, new Dictionary<string, object?>
                     {
                         ["Completed"] = tracker.Completed,
                         ["Total"] = tracker.Total
@@ -481,8 +430,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     _bulkAutofixInProgress = false;
                     CancelPendingAutofocusWork(
                         "OnAutoFixAllItems.End",
-                        traceSessionId,
-                        clearPostFixSelectionSettleDeadline: true);
+                        traceSessionId);
                     // The drawing is refreshed only after a run that succeeded and is not
                     // disposed.
                     if (!_disposed && failure is null)
@@ -493,42 +441,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 finally
                 {
                     _bulkAutofixInProgress = false;
-                    UpdateAutofixSessionState(false, "idle", traceSessionId: traceSessionId, source: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
+                    UpdateAutofixSessionState(false, "idle", null, null, traceSessionId, reason: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
                 }
-            }
-        }
-
-        /// <summary>
-        /// Because this handler is async void, any exception that escapes would reach the
-        /// synchronization context. So every failure of the refresh is caught and logged as a
-        /// warning.
-        /// </summary>
-        private async void OnIssueLineEdgeCommitted(object? sender, EdgeEventArgs e)
-        {
-            // A null event carries nothing to refresh, and its fields are also needed for the log
-            // below.
-            if (e is null)
-            {
-                return;
-            }
-
-            try
-            {
-                await RefreshAfterIssueLineEdgeCommitAsync(e);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(
-                    $"{nameof(SimplifiedGradingReviewViewModel)}.{nameof(OnIssueLineEdgeCommitted)}",
-                    "Issue-line edge commit refresh failed",
-                    ex,
-                    new Dictionary<string, object?>
-                    {
-                        ["IssueId"] = e.IssueId,
-                        ["Type"] = e.Type.ToString(),
-                        ["TargetLotLineId"] = e.TargetLotLineId,
-                        ["TargetCurveType"] = e.TargetCurveType
-                    });
             }
         }
     }

@@ -1094,9 +1094,9 @@ namespace LORDETEC.Civil3D.Common.Resolvers
         /// </summary>
         public delegate void EraseTraceObserver(
             string eventName,
-            long? durationMs,
-            string outcome,
-            Exception exception,
-            Dictionary<string, object> metadata);
+            long? durationMs = null,
+            string outcome = null,
+            Exception exception = null,
+            Dictionary<string, object> metadata = null);
     }
 }

@@ -463,7 +463,7 @@ namespace LORDETEC.Civil3D.Common
                 var environmentManager = EnvironmentManager.Instance;
 
                 // Use environment type directly rather than content-based checks
-                if (environmentManager.EnvironmentType == CivilAppsEnvironment.AppEnvironmentType.Development &&
+                if (environmentManager.EnvironmentType == EnvironmentType.Development &&
                     environmentManager.IsDevelopment)
                 {
                     PluginTelemetry.CaptureWithContext(
@@ -920,7 +920,7 @@ namespace LORDETEC.Civil3D.Common
             // Reactivate and rebuild palette for newly activated document
             // This ensures UI integrity with the document's proper settings
             var server = global::Core.WebSocketServerManager.Server;
-            server?.SendProgress(global::Core.WebSocketTask.ActivatePaletteTab.Name, taskStatus: null, statusMsg: null);
+            server?.SendProgress(global::Core.WebSocketTask.ActivatePaletteTab.Name, null, null);
 
             // Check if dropdown already exists for this C3D file to prevent duplicates
             // Don't call RemoveAllTabs here - it triggers save across all files with tab data

@@ -134,10 +134,6 @@ public abstract class BaseCommand
             // title.
             GradingStateManager.FormTitlesByFile[fileName] = title;
 
-            // Captured before the listeners start so their callbacks post back to the calling
-            // thread's context.
-            SynchronizationContext syncContext = SynchronizationContext.Current;
-
             // Documentation says to new up this class to ensure it's available/setup/ready
             new DocumentManager(_doc);
             new ModalManager();
@@ -154,7 +150,7 @@ public abstract class BaseCommand
             // Each run starts new listeners; repeated runs add more of them.
             WebSocketListenerHelper.StartTaskListener(
                 WebSocketTask.ActivatePaletteTab.Name,
-                syncContext,
+                null,
                 (msg) => { WebSocketServerManager.ReceivedMessage = msg; },
                 (d) =>
                 {
@@ -174,7 +170,7 @@ public abstract class BaseCommand
             // Listen for the activate document task, then switch to the specified document
             WebSocketListenerHelper.StartTaskListener(
                 WebSocketTask.ActivateDocument.Name,
-                syncContext,
+                null,
                 (msg) => { WebSocketServerManager.ReceivedMessage = msg; },
                 (doc) => {
                     try

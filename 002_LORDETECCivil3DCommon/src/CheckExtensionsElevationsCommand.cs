@@ -67,7 +67,7 @@ public class CheckExtensionsElevationsCommand : BaseCommand
         {
             ProgressProcess.Instance = new();
         }
-        _ = PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, isTopMost: true);
+        PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, activateTab: true);
         // ResetProgress touches the palette's WPF state, so it is marshalled to the palette's
         // dispatcher when called from another thread.
         if (ProgressProcess.Instance?.Dispatcher?.CheckAccess() == false)

@@ -63,7 +63,7 @@ public class CheckFeatureLinesCommand : BaseCommand
         {
             ProgressProcess.Instance = new();
         }
-        _ = PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, isTopMost: true);
+        PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, activateTab: true);
         // WPF objects may only be touched on their own dispatcher thread, hence the Invoke when
         // CheckAccess is false.
         if (ProgressProcess.Instance?.Dispatcher?.CheckAccess() == false)

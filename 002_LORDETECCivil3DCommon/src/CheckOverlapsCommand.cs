@@ -63,7 +63,7 @@ public class CheckOverlapsCommand : BaseCommand
         {
             ProgressProcess.Instance = new();
         }
-        _ = PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, isTopMost: true);
+        PaletteSetServices.ShowProgressPalette(global::Core.WebSocketTask.Progress.Name, ProgressProcess.Instance, false, 100, true, activateTab: true);
         // Resetting off the palette's thread would fail under WPF thread affinity, so it is
         // dispatched.
         if (ProgressProcess.Instance?.Dispatcher?.CheckAccess() == false)

@@ -67,7 +67,7 @@ namespace LORDETEC.Civil3D.Common
                 Process.Start("explorer.exe", $"\"{appDataPath}\"");
                 
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 // Failures are logged and shown in the editor rather than rethrown, so the command
                 // ends quietly.

@@ -143,7 +143,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Adds a WPF control as a tab in the palette, or replaces if exists.
         /// </summary>
-        internal static void ShowProgressPalette(string tabName, System.Windows.Controls.Control wpfControl, bool isWide, int delayMs = 100,
+        internal static void ShowProgressPalette(string tabName, System.Windows.Controls.Control wpfControl, bool isWide = false, int delayMs = 100,
             bool showImmediately = true, bool activateTab = true)
         {
             // Errors are logged and swallowed, so a caller never learns that the tab was not
@@ -428,7 +428,7 @@ namespace LORDETEC.Civil3D.Common
                 { "status", "Done" }
             };
 
-            WebSocketServerManager.Server?.SendProgress(ActivateDocument.Name, data: payload);
+            WebSocketServerManager.Server?.SendProgress(ActivateDocument.Name, extraData: payload);
         }
 
         // Wire the per-host GotFocus handler.
@@ -664,7 +664,7 @@ namespace LORDETEC.Civil3D.Common
 
             // Fire-and-forget; the continuation only logs faults, so cleanup failures never reach
             // callers.
-            vm.RunWindowCloseCleanupAsync(ranWithoutApproval: true, skipDisposeWizard: true)
+            vm.RunWindowCloseCleanupAsync(disposeIfWizard: false)
               .ContinueWith(task =>
               {
                   WriteMessage($"\n[PaletteSetServices] Wizard cleanup error: {task.Exception?.GetBaseException()?.Message}");

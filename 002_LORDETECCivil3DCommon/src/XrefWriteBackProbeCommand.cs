@@ -2,7 +2,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using Exception = System.Exception;
 using LORDETEC.Civil3D.Common.Loggers;
 using Newtonsoft.Json;
 using System;

@@ -267,7 +267,7 @@ namespace Core
             var offset = 0;
             while (offset < count)
             {
-                var read = await stream.ReadAsync(result.AsMemory(offset, count - offset), cancellationToken).ConfigureAwait(false);
+                var read = await stream.ReadAsync(result, offset, count - offset, cancellationToken).ConfigureAwait(false);
                 // Without this check a closed pipe would make the loop spin forever on zero-length
                 // reads.
                 if (read == 0) throw new EndOfStreamException();
@@ -290,7 +290,7 @@ namespace Core
             var frame = new byte[payload.Length + 4];
             Buffer.BlockCopy(BitConverter.GetBytes(payload.Length), 0, frame, 0, 4);
             Buffer.BlockCopy(payload, 0, frame, 4, payload.Length);
-            await stream.WriteAsync(frame, cancellationToken).ConfigureAwait(false);
+            await stream.WriteAsync(frame, 0, frame.Length, cancellationToken).ConfigureAwait(false);
             await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
 

@@ -204,7 +204,7 @@ namespace Core
                         // The close handshake is not awaited. Dispose runs in the continuation
                         // after it finishes, whether or not it succeeded.
                         entry.socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Stopping listener", CancellationToken.None)
-                                    .ContinueWith(_ =>
+                                    .ContinueWith(closeTask =>
                                     {
                                         try { entry.socket?.Dispose(); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } catch (Exception ex) { try { _ = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument; GradingFeatureLinesLogger.Debug($"\n[WebSocketListenerHelper] Error while disposing socket for listener '{listenFor}' in continuation: {ex.Message}"); } catch (Exception inner) { if (inner is OutOfMemoryException || inner is StackOverflowException || inner is ThreadAbortException) throw; } }
                                     }, TaskContinuationOptions.None);

@@ -334,7 +334,7 @@ namespace Core
                 var extraData = new Dictionary<string, object?>
                 {
                     ["outcome"] = outcome.ToExportWireValue(),
-                    ["accepted"] = outcome == LORDETEC.Civil3D.Common.Cancellation.CancelRequestOutcome.Requested
+                    ["accepted"] = outcome == LORDETEC.Civil3D.Common.Cancellation.CancelRequestOutcome.Accepted
                         || outcome == LORDETEC.Civil3D.Common.Cancellation.CancelRequestOutcome.AlreadyRequested,
                     ["blockLotsUuid"] = message.BlockLotsUuid,
                     ["exportSessionId"] = message.ExportSessionId,

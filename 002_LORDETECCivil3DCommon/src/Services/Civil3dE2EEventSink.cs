@@ -94,7 +94,7 @@ namespace LORDETEC.Civil3D.Common.Services
         public static void Record(
             string eventName,
             AcadApplication.Document document = null,
-            IDictionary<string, object> details = null,
+            IDictionary<string, object> properties = null,
             string documentName = null)
         {
             try
@@ -105,7 +105,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 string docName = ResolveDocumentName(documentName, document);
                 // Event details may keep JSON snapshots under any key, while breadcrumbs keep them
                 // only for two named keys.
-                IDictionary<string, object> safeDetails = SanitizeEventDetails(details);
+                IDictionary<string, object> safeDetails = SanitizeEventDetails(properties);
                 EnqueueWrite(path, BuildLine(eventName, safeDetails, docName), rotate: false);
             }
             catch

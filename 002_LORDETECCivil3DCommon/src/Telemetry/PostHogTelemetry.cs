@@ -97,14 +97,14 @@ namespace LORDETEC.Civil3D.Common.Telemetry
 
         public static void CaptureWithContext(
             string eventName,
-            Func<Dictionary<string, object>> contextFactory,
-            IDictionary<string, object> properties = null)
+            Func<Dictionary<string, object>> contextProvider,
+            Dictionary<string, object> additionalProperties = null)
         {
             // Explicit properties override any context key of the same name.
-            var merged = contextFactory?.Invoke() ?? new Dictionary<string, object>();
-            if (properties != null)
+            var merged = contextProvider?.Invoke() ?? new Dictionary<string, object>();
+            if (additionalProperties != null)
             {
-                foreach (var entry in properties)
+                foreach (var entry in additionalProperties)
                 {
                     merged[entry.Key] = entry.Value;
                 }

@@ -378,7 +378,7 @@ namespace LORDETEC.Civil3D.Common.Commands.Base
         {
             // The cancellation scope is disposed even if ExecuteAction throws, ending the run for
             // this document.
-            using (ChecksCancellation.BeginRun(_document))
+            using (ChecksCancellation.BeginRun(_document, null))
             {
                 ExecuteAction();
             }

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace LORDETEC.Civil3D.Common
 {
     /// <summary>
-    /// The palette's tab bookkeeping without the palette: the tab names in palette order, the active
-    /// tab, and whether the palette exists. Every change to the real palette is asked for through an
-    /// event, which PaletteSetServices turns into PaletteSet calls.
+    /// Tab bookkeeping of the shared palette, apart from the host's PaletteSet: the tab names in
+    /// palette order and the active tab. What the palette itself must do is asked for through the
+    /// events, which PaletteSetServices wires onto the PaletteSet.
     /// </summary>
-    internal sealed class PaletteSetCore
+    public sealed class PaletteSetCore
     {
         private readonly List<string> _tabs = new List<string>();
         private bool _paletteInitialized;
@@ -24,10 +24,14 @@ namespace LORDETEC.Civil3D.Common
         public event Action<string> OnWriteMessage;
         public event Action OnRemoveAllTabsRequired;
 
-        public IReadOnlyList<string> AddedTabs => _tabs.AsReadOnly();
+        /// <summary>Tab names in the order of the palette's tabs, so a name's index is its tab's index.</summary>
+        public IReadOnlyList<string> AddedTabs => _tabs;
 
         public string CurrentActiveTab { get; private set; }
 
+        public bool TabExists(string tabName) => !string.IsNullOrEmpty(tabName) && _tabs.Contains(tabName);
+
+        /// <summary>Asks for the palette on first use and again after it was disposed.</summary>
         public void EnsurePaletteInitialized()
         {
             if (_paletteInitialized) return;
@@ -40,17 +44,15 @@ namespace LORDETEC.Civil3D.Common
             _paletteInitialized = false;
         }
 
-        public bool TabExists(string tabName) => IndexOf(tabName) >= 0;
-
         /// <summary>
-        /// A tab of the same name is replaced in its slot; any other name is a new tab, which the
-        /// caller commits with its palette index once added.
+        /// A tab of that name already there is replaced in its place; otherwise a new one is added
+        /// and joins the list once <see cref="CommitNewTab"/> gives its index.
         /// </summary>
         public TabOperation PrepareTab(string tabName, bool showImmediately, bool activateTab)
         {
-            int index = IndexOf(tabName);
-            var operation = new TabOperation(index >= 0 ? TabOperationKind.Replace : TabOperationKind.Add,
-                tabName, index, showImmediately, activateTab);
+            int existingIndex = _tabs.IndexOf(tabName);
+            var operation = new TabOperation(existingIndex >= 0 ? TabOperationKind.Replace : TabOperationKind.Add,
+                tabName, existingIndex, showImmediately, activateTab);
             if (operation.Kind == TabOperationKind.Replace)
                 OnTabReplaceRequired?.Invoke(operation);
             else
@@ -58,88 +60,75 @@ namespace LORDETEC.Civil3D.Common
             return operation;
         }
 
-        public void CommitNewTab(string tabName, int paletteIndex)
+        public void CommitNewTab(string tabName, int index)
         {
             if (TabExists(tabName)) return;
-            if (paletteIndex < 0 || paletteIndex > _tabs.Count) paletteIndex = _tabs.Count;
-            _tabs.Insert(paletteIndex, tabName);
+            _tabs.Insert(Math.Max(0, Math.Min(index, _tabs.Count)), tabName);
         }
 
         public void ActivateTab(string tabName)
         {
-            int index = IndexOf(tabName);
+            int index = _tabs.IndexOf(tabName);
             if (index < 0)
             {
-                OnWriteMessage?.Invoke($"\n[PaletteSetCore] No tab '{tabName}' to activate");
+                OnWriteMessage?.Invoke($"\n[PaletteSetCore] ActivateTab: no tab '{tabName}'.");
                 return;
             }
-
-            CurrentActiveTab = _tabs[index];
+            CurrentActiveTab = tabName;
             OnTabActivateRequired?.Invoke(index);
+            OnSendActiveTabWebSocket?.Invoke(tabName);
         }
 
-        /// <summary>
-        /// A tab the user focuses becomes the active one; a change of tab is announced so the
-        /// drawing of that tab can be brought forward.
-        /// </summary>
+        /// <summary>The user focused a tab: it becomes the active one, and the listeners are told.</summary>
         public void NotifyTabGotFocus(string tabName)
         {
-            int index = IndexOf(tabName);
-            if (index < 0) return;
-            bool changed = !string.Equals(CurrentActiveTab, _tabs[index], StringComparison.OrdinalIgnoreCase);
-            CurrentActiveTab = _tabs[index];
-            if (changed)
-                OnSendActiveTabWebSocket?.Invoke(CurrentActiveTab);
+            if (!TabExists(tabName) || tabName == CurrentActiveTab) return;
+            CurrentActiveTab = tabName;
+            OnSendActiveTabWebSocket?.Invoke(tabName);
         }
 
-        /// <summary>The focused tab when it is one of ours, else the active one.</summary>
+        /// <summary>The focused tab when there is one, else the active one; null when neither is open.</summary>
         public string ResolveActiveTab(string focusedTab)
         {
-            if (!string.IsNullOrEmpty(focusedTab) && TabExists(focusedTab))
-                return _tabs[IndexOf(focusedTab)];
+            if (TabExists(focusedTab)) return focusedTab;
             return TabExists(CurrentActiveTab) ? CurrentActiveTab : null;
         }
 
         public void RemoveTab(string tabName)
         {
-            int index = IndexOf(tabName);
+            int index = _tabs.IndexOf(tabName);
             if (index < 0) return;
-            _tabs.RemoveAt(index);
-            if (string.Equals(CurrentActiveTab, tabName, StringComparison.OrdinalIgnoreCase))
-                CurrentActiveTab = null;
             OnTabRemoveRequired?.Invoke(index);
+            _tabs.RemoveAt(index);
+            if (CurrentActiveTab == tabName)
+                CurrentActiveTab = null;
         }
 
-        /// <summary>
-        /// Removes every tab whose name holds the file name (case-insensitive), last first so the
-        /// palette indexes of the others stay valid; returns the names removed.
-        /// </summary>
+        /// <summary>Removes the tabs whose name holds the drawing's file name (any case) and returns their names.</summary>
         public IReadOnlyList<string> RemoveTabsForFile(string fileName)
         {
             var removed = new List<string>();
             if (string.IsNullOrEmpty(fileName)) return removed;
-            for (int i = _tabs.Count - 1; i >= 0; i--)
+            foreach (var tabName in _tabs.ToArray())
             {
-                if (_tabs[i].IndexOf(fileName, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                removed.Insert(0, _tabs[i]);
-                RemoveTab(_tabs[i]);
+                if (tabName.IndexOf(fileName, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                RemoveTab(tabName);
+                removed.Add(tabName);
             }
-
-            if (removed.Count > 0)
-                ComputePostRemoval();
             return removed;
         }
 
         public void RemoveAllTabs()
         {
+            OnWizardCleanupRequired?.Invoke();
+            OnRemoveAllTabsRequired?.Invoke();
             _tabs.Clear();
             CurrentActiveTab = null;
-            OnRemoveAllTabsRequired?.Invoke();
         }
 
         /// <summary>
         /// After a removal: with no tab left the palette is hidden; otherwise the active tab stays,
-        /// or the last tab becomes active.
+        /// or the last tab becomes active when the active one went.
         /// </summary>
         public PostRemovalAction ComputePostRemoval()
         {
@@ -149,16 +138,9 @@ namespace LORDETEC.Civil3D.Common
                 OnPaletteVisibilityRequired?.Invoke(false);
                 return new PostRemovalAction(PostRemovalKind.HidePalette, null);
             }
-
             string next = TabExists(CurrentActiveTab) ? CurrentActiveTab : _tabs[_tabs.Count - 1];
             ActivateTab(next);
             return new PostRemovalAction(PostRemovalKind.ActivateTab, next);
-        }
-
-        private int IndexOf(string tabName)
-        {
-            if (string.IsNullOrEmpty(tabName)) return -1;
-            return _tabs.FindIndex(t => string.Equals(t, tabName, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

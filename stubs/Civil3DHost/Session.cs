@@ -71,6 +71,7 @@ namespace Civil3DHost
                 HostInput.WriteLine("Command: " + line);
                 RunCommandLine(line);
                 Idle();
+                if (CoreApplication.QuitRequested) break;
             }
 
             // Quitting closes the drawings, then unloads the plug-in.

@@ -30,5 +30,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static void ShowAlertDialog(string message) => CoreApplication.ShowAlertDialog(message);
 
         public static void UpdateScreen() => CoreApplication.UpdateScreen();
+
+        public static void Quit() => CoreApplication.Quit();
     }
 }

@@ -60,6 +60,14 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
         }
 
+        // The host ends its session once the running command returns: drawings closed, plug-in unloaded.
+        public static void Quit()
+        {
+            QuitRequested = true;
+        }
+
+        internal static bool QuitRequested { get; private set; }
+
         // The host's idle point between commands: work put off to the application context runs, then Idle is raised.
         internal static void RaiseIdle()
         {

@@ -27,7 +27,7 @@ namespace Autodesk.Civil.DatabaseServices
 
         internal override Type StyleKind => typeof(FeatureLineStyle);
 
-        internal ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
+        public ObjectId SiteId => _site == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _site);
 
         public double MaxElevation => _points.Count == 0 ? 0 : _points.Max(p => p.Z);
         internal override bool IsClosedCurve => _points.Count > 2 && SameXy(_points[0], _points[_points.Count - 1]);

@@ -24,7 +24,6 @@ using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 
 using LORDETEC.Civil3D.Common.Managers;
-using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common.Resolvers
 {

@@ -98,13 +98,17 @@ namespace LORDETEC.Civil3D.Common
                 // constructed on a given process. ShouldForceSoftwareRendering is false on the host
                 // (CFB + Construction), so our resources load under whatever mode the host dispatcher
                 // sets at its own startup — do not touch RenderOptions here.
-                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
+                // WPF is touched in a local function, so where WPF can't load only this call fails.
+                SetSoftwareRendering();
             }
             catch (InvalidOperationException)
             {
                 // Central Construction BIM / EmulatedGraphicsEnvironment already created the
                 // dispatcher. RenderOptions is immutable and cannot be changed after that point.
             }
+
+            static void SetSoftwareRendering() =>
+                System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         }
 
         /// <summary>
@@ -288,6 +292,17 @@ namespace LORDETEC.Civil3D.Common
         {
             try
             {
+                // WPF is touched in a local function, so where WPF can't load the catch below
+                // reports it.
+                MergeWindowStyles();
+            }
+            catch (Exception ex)
+            {
+                WebView2InitLogger.Instance.LogMessage("[PLUGIN] Error loading WPF resources", ex);
+            }
+
+            static void MergeWindowStyles()
+            {
                 // Load the compiled XAML resources for WPF components
                 var windowStylesDictionary = new ResourceDictionary
                 {
@@ -301,10 +316,6 @@ namespace LORDETEC.Civil3D.Common
                     System.Windows.Application.Current.Resources.MergedDictionaries.Add(windowStylesDictionary);
                     WebView2InitLogger.Instance.LogMessage("[PLUGIN] Successfully loaded WPF resources");
                 }
-            }
-            catch (Exception ex)
-            {
-                WebView2InitLogger.Instance.LogMessage("[PLUGIN] Error loading WPF resources", ex);
             }
         }
 
@@ -639,7 +650,7 @@ namespace LORDETEC.Civil3D.Common
                     foreach (var command in lordetecCommands.GradingSettingsCommands)
                     {
                         var tempCommandButton = _addinRibbon.CreateCommandRibbonButton(command.CommandTitle, command.CommandParameter, command.CommandContent, command.CommandExpandedContent, command.CommandSmallIcon, command.CommandLargeIcon, RibbonItemSize.Standard);
-                        tempCommandButton.Orientation = Orientation.Horizontal;
+                        SetHorizontal(tempCommandButton);
                         tempCommandButton.Size = RibbonItemSize.Standard;
                         tempCommandButton.ShowImage = true;
                         tempCommandButton.ShowText = true;
@@ -665,7 +676,7 @@ namespace LORDETEC.Civil3D.Common
                     foreach (var command in lordetecCommands.AccountCommands)
                     {
                         var tempCommandButton = _addinRibbon.CreateCommandRibbonButton(command.CommandTitle, command.CommandParameter, command.CommandContent, command.CommandExpandedContent, command.CommandSmallIcon, command.CommandLargeIcon, RibbonItemSize.Standard);
-                        tempCommandButton.Orientation = Orientation.Horizontal;
+                        SetHorizontal(tempCommandButton);
                         tempCommandButton.Size = RibbonItemSize.Standard;
                         tempCommandButton.ShowImage = true;
                         tempCommandButton.ShowText = true;
@@ -693,6 +704,10 @@ namespace LORDETEC.Civil3D.Common
                     WebView2InitLogger.Instance.LogMessage("[PLUGIN] Error ensuring LORDETEC ribbon tab", ex);
                 }
             }
+
+            // The WPF orientation is set in a local function, so where WPF can't load the catch
+            // above reports it.
+            static void SetHorizontal(RibbonButton button) => button.Orientation = Orientation.Horizontal;
         }
 
         /// <summary>

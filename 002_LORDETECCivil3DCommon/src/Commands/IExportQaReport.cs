@@ -43,6 +43,9 @@ namespace LORDETEC.Civil3D.Common.Commands
 
         /// <summary>Break point (limit-of-grade zone feature line) with no matching drawn LIMITOFGRADEPOINT. A distinct checklist error, deliberately NOT folded into <see cref="Missing"/>.</summary>
         NoLimitOfGradePoint,
+
+        /// <summary>The limit-of-grading line the payload names has no point at the drainage point, so its elevation cannot be verified there.</summary>
+        Unverifiable,
     }
 
     public interface IExportQaReportService

@@ -151,7 +151,7 @@ namespace LORDETEC.Civil3D.Common.Commands
             }
             foreach (var (point, layers) in nodes)
             {
-                expectations.Add(new QaExpectation(QaCheck.RoadAlignment, lotId,
+                expectations.Add(new QaExpectation(QaCheck.Curb, lotId,
                     "road edge", point, true, null, null, parameterFeature, string.Join(" / ", layers)));
             }
         }

@@ -8,6 +8,7 @@ using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Wrappers;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Commands.Production;

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using LORDETEC.Civil3D.Common.Types;
 using static LORDETEC.Civil3D.Common.FeatureLineBulgeMath;
 
 namespace LORDETEC.Civil3D.Common.Wrappers
@@ -148,6 +149,158 @@ namespace LORDETEC.Civil3D.Common.Wrappers
             census.TotalMs = stopwatch.ElapsedMilliseconds;
             return census;
         }
+
+        #region Creating lot-line feature lines and their style
+
+        /// <summary>
+        /// The lot-line feature line style's id once <see cref="CreateFeatureLineStyle"/> has run
+        /// in this pass; cleared by <see cref="Cleanup"/>.
+        /// </summary>
+        private static ObjectId _lotLineStyleId = ObjectId.Null;
+
+        /// <summary>
+        /// Makes the feature line of a lot-line edge in the site (the manager's selected site when
+        /// none is given; no site at all leaves it siteless). The line is named after the edge
+        /// ("LotLine_&lt;handle&gt;"), or keeps the name the edge recorded on an earlier run. A
+        /// feature line of that name from the last collection is reused as it is, unless
+        /// replaceOriginal is set: then it is erased and made again from the edge's current
+        /// geometry. The ends take the nodes' resolved elevations. The edge records the line in
+        /// FeatureLineObjectId, FeatureLineReference and FeatureLineResult (name, handle, Valid).
+        /// </summary>
+        public static void CreateFeatureLine(ref EdgeWrapperBase edge, Site site, LORDETEC.Civil3D.Common.Managers.SiteManager siteManager, bool replaceOriginal)
+        {
+            if (edge == null) throw new ArgumentNullException(nameof(edge));
+            var database = LORDETEC.Civil3D.Common.Managers.DocumentManager.ActiveDocument.Database;
+            var transaction = database.TransactionManager.TopTransaction;
+
+            string previousName = edge.Attributes?.FeatureLineResult?.Value as string;
+            string name = !string.IsNullOrEmpty(previousName) && previousName != ActionResultType.None.ToString()
+                ? previousName
+                : "LotLine_" + edge.HandleId;
+
+            ObjectId existing = FeatureLinesByName
+                .Where(entry => entry.name == name && entry.id.IsValid && !entry.id.IsErased)
+                .Select(entry => entry.id)
+                .FirstOrDefault();
+            if (!existing.IsNull && !replaceOriginal)
+            {
+                Record(edge, name, existing, Open(transaction, existing, OpenMode.ForRead) as FeatureLine);
+                return;
+            }
+            if (!existing.IsNull)
+            {
+                Open(transaction, existing, OpenMode.ForWrite)?.Erase();
+            }
+
+            ObjectId siteId = (site ?? siteManager?.SelectedSite)?.ObjectId ?? ObjectId.Null;
+            ObjectId id;
+            if (!edge.IsGeometryFromBlockInsert && edge.ObjectId.IsValid && !edge.ObjectId.IsErased)
+            {
+                id = FeatureLine.Create(name, edge.ObjectId, siteId);
+            }
+            else
+            {
+                // Geometry inside a block: a world-space copy of the edge is the source, erased after.
+                var copy = edge.GetCachedPolyline()?.Clone() as Curve ?? throw new InvalidOperationException("The edge has no geometry to make a feature line from.");
+                var modelSpace = SymbolUtilityServices.GetBlockModelSpaceId(database);
+                var space = (BlockTableRecord)Open(transaction, modelSpace, OpenMode.ForWrite);
+                space.AppendEntity(copy);
+                transaction?.AddNewlyCreatedDBObject(copy, true);
+                id = FeatureLine.Create(name, copy.ObjectId, siteId);
+                copy.Erase();
+            }
+
+            var featureLine = Open(transaction, id, OpenMode.ForWrite) as FeatureLine;
+            if (featureLine != null)
+            {
+                int last = featureLine.GetPoints(FeatureLinePointType.PIPoint).Count - 1;
+                if (LORDETEC.Civil3D.Common.Handlers.NodeElevationResolver.TryGetResolvedElevation(edge.StartNode, out double startZ))
+                    featureLine.SetPointElevation(0, startZ);
+                if (last > 0 && LORDETEC.Civil3D.Common.Handlers.NodeElevationResolver.TryGetResolvedElevation(edge.EndNode, out double endZ))
+                    featureLine.SetPointElevation(last, endZ);
+                if (!_lotLineStyleId.IsNull)
+                    featureLine.StyleId = _lotLineStyleId;
+            }
+            Record(edge, name, id, featureLine);
+        }
+
+        /// <summary>
+        /// Makes sure the drawing has the graded lot-line feature line style
+        /// (<see cref="LORDETEC.Civil3D.Common.Managers.LayerManager.GRADED_FEATURELINES_STYLE_NAME"/>).
+        /// </summary>
+        public static ObjectId CreateFeatureLineStyle()
+        {
+            var styles = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.Styles.FeatureLineStyles;
+            string styleName = LORDETEC.Civil3D.Common.Managers.LayerManager.GRADED_FEATURELINES_STYLE_NAME;
+            _lotLineStyleId = styles.Contains(styleName) ? styles[styleName] : styles.Add(styleName);
+            return _lotLineStyleId;
+        }
+
+        /// <summary>
+        /// Puts the lot-line style first on the drawing's create-site default feature line style
+        /// list, so new lot-line feature lines take it ahead of any other.
+        /// </summary>
+        public static void ApplyFeatureLineStylePriority()
+        {
+            if (_lotLineStyleId.IsNull) CreateFeatureLineStyle();
+            var list = Autodesk.Civil.ApplicationServices.CivilApplication.ActiveDocument.Settings
+                .GetSettings<Autodesk.Civil.Settings.SettingsCmdCreateSite>()
+                .FeatureLine.FeatureLineStyle;
+            var ordered = new ObjectIdCollection { _lotLineStyleId };
+            foreach (ObjectId id in list.Value ?? new ObjectIdCollection())
+            {
+                if (id != _lotLineStyleId) ordered.Add(id);
+            }
+            list.Value = ordered;
+        }
+
+        /// <summary>
+        /// Gives every lot line's feature line the lot-line style; lines that are gone are skipped.
+        /// Returns how many were stamped.
+        /// </summary>
+        public static int StampLotLineFeatureLineStyle(BlockLotElements blockLotElements)
+        {
+            if (_lotLineStyleId.IsNull) CreateFeatureLineStyle();
+            int stamped = 0;
+            var document = LORDETEC.Civil3D.Common.Managers.DocumentManager.ActiveDocument;
+            using (var transaction = document.Database.TransactionManager.StartTransaction())
+            {
+                foreach (var edge in (blockLotElements?.LotLines?.Item1 ?? new List<GeometryWrapperBase>()).OfType<EdgeWrapperBase>())
+                {
+                    if (!(edge.FeatureLineObjectId is ObjectId id) || !id.IsValid || id.IsErased) continue;
+                    if (transaction.GetObject(id, OpenMode.ForWrite) is FeatureLine featureLine && featureLine.StyleId != _lotLineStyleId)
+                    {
+                        featureLine.StyleId = _lotLineStyleId;
+                        stamped++;
+                    }
+                }
+                transaction.Commit();
+            }
+            return stamped;
+        }
+
+        /// <summary>Forgets the last collection's feature lines and the pass's style.</summary>
+        public static void Cleanup()
+        {
+            FeatureLinesByName = new List<(string name, ObjectId id, Point3d[] snapshotPoints)>();
+            _lotLineStyleId = ObjectId.Null;
+        }
+
+        private static void Record(EdgeWrapperBase edge, string name, ObjectId id, FeatureLine featureLine)
+        {
+            edge.FeatureLineObjectId = id;
+            edge.FeatureLineReference = featureLine;
+            if (edge.Attributes?.FeatureLineResult == null) return;
+            edge.Attributes.FeatureLineResult.Value = name;
+            edge.Attributes.FeatureLineResult.HandleId = id.Handle.ToString();
+            edge.Attributes.FeatureLineResult.Error = null;
+            edge.Attributes.FeatureLineResult.ActionResultType = ActionResultType.Valid;
+        }
+
+        private static DBObject Open(Transaction transaction, ObjectId id, OpenMode mode) =>
+            transaction != null ? transaction.GetObject(id, mode) : id.GetObject(mode);
+
+        #endregion
     }
 
     /// <summary>

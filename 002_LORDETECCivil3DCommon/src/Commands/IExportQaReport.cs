@@ -26,9 +26,6 @@ namespace LORDETEC.Civil3D.Common.Commands
         Wall,
         LotLabel,
         Drainage,
-
-        /// <summary>A node where lot-line layers meet the road edge.</summary>
-        RoadAlignment,
     }
 
     /// <summary>Per-part verification outcome.</summary>
@@ -47,7 +44,7 @@ namespace LORDETEC.Civil3D.Common.Commands
         /// <summary>Break point (limit-of-grade zone feature line) with no matching drawn LIMITOFGRADEPOINT. A distinct checklist error, deliberately NOT folded into <see cref="Missing"/>.</summary>
         NoLimitOfGradePoint,
 
-        /// <summary>The shown elevation disagrees with the surface, but the line holds no point there to tell which side is wrong.</summary>
+        /// <summary>The limit-of-grading line the payload names has no point at the drainage point, so its elevation cannot be verified there.</summary>
         Unverifiable,
     }
 

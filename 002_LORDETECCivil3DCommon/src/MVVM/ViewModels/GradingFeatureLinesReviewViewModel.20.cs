@@ -34,12 +34,28 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
     public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     {
         private Dictionary<string, object> BuildFocusFlowSnapshot(
-            int? dispatchId,
-            string eventType,
+            int? dispatchId = null,
+            string eventType = null,
             string errorMessage = null,
             string targetIssueId = null,
-            string navigationAnchor = null)
+            string navigationAnchor = null,
+            // The names other pieces of this class pass the same fields under.
+            string eventName = null,
+            string action = null,
+            string label = null,
+            string stage = null,
+            string exceptionMessage = null,
+            string error = null,
+            string issueId = null,
+            string anchorIssueId = null,
+            string flagId = null,
+            int? tabNumber = null)
         {
+            eventType ??= eventName ?? action ?? label ?? stage;
+            errorMessage ??= exceptionMessage ?? error;
+            targetIssueId ??= issueId;
+            navigationAnchor ??= anchorIssueId;
+
             List<string> uiOrderHead;
             lock (_uiIssueOrderLock)
             {
@@ -74,6 +90,16 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 snapshot["ErrorMessage"] = errorMessage;
             }
 
+            if (!string.IsNullOrEmpty(flagId))
+            {
+                snapshot["FlagId"] = flagId;
+            }
+
+            if (tabNumber.HasValue)
+            {
+                snapshot["TabNumber"] = tabNumber.Value;
+            }
+
             return snapshot;
         }
 
@@ -84,7 +110,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // would mutate it.
             payload["FocusFlowId"] = flowId;
             payload["Phase"] = phase;
-            _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".FocusFlow", message, payload);
+            _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".FocusFlow", message, payload);
         }
 
         private List<GradingElementPreparationStatus> ApplyUiIssueOrder(List<GradingElementPreparationStatus> activeIssues, out bool uiOrderApplied)
@@ -134,7 +160,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
             if (missingFromUiOrder.Any())
             {
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".ApplyUiIssueOrder", "Some active issues were not present in the UI-provided order", new Dictionary<string, object>
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".ApplyUiIssueOrder", "Some active issues were not present in the UI-provided order", new Dictionary<string, object>
                 {
                     { "MissingIssueCount", missingFromUiOrder.Count },
                     { "MissingIssueIdsSample", missingFromUiOrder },
@@ -185,7 +211,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: focusedIssueIdSnapshot,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Starting unfocus cleanup",
                     new Dictionary<string, object>
                     {
@@ -208,7 +234,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: focusedIssueIdSnapshot,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogOperation(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogOperation(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Completed unfocus cleanup",
                     new Dictionary<string, object>
                     {
@@ -225,7 +251,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     targetIssueId: _currentFocusedIssueId,
                     navigationAnchor: navigationAnchorPreserved));
 
-                _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".UnfocusElement",
+                _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".UnfocusElement",
                     "Error during unfocus cleanup",
                     ex,
                     new Dictionary<string, object>
@@ -238,19 +264,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 _focusedFlagObjectId = ObjectId.Null;
                 _isHighlighted = false;
             }
-        }
-
-        private void RefreshUI(string operation, string traceSessionId = null)
-        {
-            // When publishing is deferred this returns without queueing, and nothing is sent now.
-            if (TryDeferWebViewPublish(operation, traceSessionId))
-            {
-                return;
-            }
-
-            QueueBackgroundTask(
-                PublishStateAsync("RefreshUI", false, true, operation, traceSessionId),
-                "RefreshUI");
         }
 
         private bool ShouldDeferDismissRefreshToDispatcherIdle()
@@ -354,7 +367,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
         private Task RefreshUiCoreAsync(string operation, string traceSessionId = null)
         {
-            return EnsureWebViewState(operation);
+            return RefreshUI(operation, traceSessionId);
         }
 
         private long NextReviewMessageSequence()
@@ -562,81 +575,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             return PostWebViewPayloadAsync(message, $"review_delta:{deltaType}", traceSessionId);
         }
 
-        private async Task PostWebViewPayloadAsync(object payload, string operation, string traceSessionId = null)
-        {
-            if (_disposed)
-                return;
-
-            var dispatcher = GetWebViewDispatcher();
-            if (dispatcher == null || dispatcher.HasShutdownStarted || dispatcher.HasShutdownFinished)
-            {
-                // Runs the send on the calling thread when no live dispatcher exists, so a delta
-                // still gets its chance to go out while the app is shutting down.
-                PostWebMessageAsJson();
-                return;
-            }
-
-            var dispatchStarted = DateTimeOffset.UtcNow;
-            var dispatchStopwatch = System.Diagnostics.Stopwatch.StartNew();
-            var operationLabel = operation ?? "WebView2.PostWebMessageAsJson";
-
-            RecordAutofixUiTraceEvent(
-                traceSessionId,
-                "bridge_dispatch_scheduled",
-                "bridge",
-                phase: "scheduled",
-                data: new Dictionary<string, object>
-                {
-                    { "operation", operationLabel },
-                    { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                });
-
-            // Hands the send to a dedicated long-running task rather than blocking the caller;
-            // that task then waits on the dispatcher through Invoke, so the awaited task ends only
-            // after the message has been posted or skipped.
-            await new TaskFactory().StartNew(() =>
-            {
-                var runStarted = DateTimeOffset.UtcNow;
-                var runStopwatch = System.Diagnostics.Stopwatch.StartNew();
-
-                RecordAutofixUiTraceEvent(
-                    traceSessionId,
-                    "bridge_dispatch_started",
-                    "bridge",
-                    phase: "started",
-                    data: new Dictionary<string, object>
-                    {
-                        { "operation", operationLabel },
-                        { "queue_wait_ms", Math.Round((runStarted - dispatchStarted).TotalMilliseconds, 3) },
-                        { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                    });
-
-                if (dispatcher.CheckAccess())
-                {
-                    PostWebMessageAsJson();
-                }
-                else
-                {
-                    // Invoke blocks this worker thread until the UI thread has posted;
-                    // CoreWebView2 may only be touched from its own UI thread.
-                    dispatcher.Invoke(() => PostWebMessageAsJson());
-                }
-
-                runStopwatch.Stop();
-                RecordAutofixUiTraceEvent(
-                    traceSessionId,
-                    "bridge_dispatch_completed",
-                    "bridge",
-                    durationMs: runStopwatch.ElapsedMilliseconds,
-                    phase: "completed",
-                    data: new Dictionary<string, object>
-                    {
-                        { "operation", operationLabel },
-                        { "execution_path", dispatcher.CheckAccess() ? "dispatcher_direct" : "dispatcher_async" }
-                    });
-            }, TaskCreationOptions.LongRunning);
-        }
-
         private void PostWebMessageAsJson()
         {
             try
@@ -733,7 +671,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 // Ensure issues are loaded before serializing
                 if (_issueStateManager == null)
                 {
-                    _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".SerializeIssues", 
+                    _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".SerializeIssues", 
                         "Issue state manager is null");
                     // An empty string here is a failure sentinel; callers receive it instead of an
                     // exception.
@@ -755,7 +693,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogError(nameof(SimplifiedGradingReviewViewModel) + ".SerializeIssues", 
+                _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".SerializeIssues", 
                     $"Error serializing issues", ex, new Dictionary<string, object>
                     {
                         { "HasIssueStateManager", _issueStateManager != null },
@@ -883,19 +821,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
                 _logger.LogError(nameof(GradingFeatureLinesReviewViewModel) + ".OnWindowCloseRequested",
                     "Window close cleanup failed", ex);
-            }
-        }
-
-        /// <summary>
-        /// Performs window-close cleanup. Always disposes when the window is closing.
-        /// </summary>
-        internal async Task RunWindowCloseCleanupAsync(bool disposeIfWizard = true, bool waitForPendingStatePublish = true)
-        {
-            // Does nothing when disposeIfWizard is false; otherwise Dispose may wait for a pending
-            // state publish.
-            if (disposeIfWizard)
-            {
-                Dispose(waitForPendingStatePublish);
             }
         }
     }

@@ -60,8 +60,11 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
         }
 
-        // The host ends its session after the running command.
-        public static void Quit() => QuitRequested = true;
+        // The host ends its session once the running command returns: drawings closed, plug-in unloaded.
+        public static void Quit()
+        {
+            QuitRequested = true;
+        }
 
         internal static bool QuitRequested { get; private set; }
 

@@ -143,8 +143,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 return new List<ObjectId>();
             }
 
-            var edges = BoundaryLayer3DProfile.LimitOfGrade.GetEdges
-                .Invoke(blockLotElements);
+            var edges = blockLotElements.LimitOfGrades?.Item1;
 
             // Erased or invalid ids are filtered out here and filtered again at capture time,
             // because an id can be erased between stages.

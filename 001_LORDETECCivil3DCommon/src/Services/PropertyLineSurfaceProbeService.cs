@@ -561,7 +561,7 @@ namespace LORDETEC.Civil3D.Common.Services
 
                 // An Invalid result alongside good Z values in Phase 1 or 3 means the algorithm
                 // rejected data the surface could supply.
-                if (elevResult != null && elevResult.ActionResultType == Dtos.ActionResultType.Invalid)
+                if (elevResult != null && elevResult.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid)
                 {
                     report.AppendLine("  >> Populator marked invalid — compare with Phase 1/3 to see if surface had Z but algorithm rejected.");
                 }

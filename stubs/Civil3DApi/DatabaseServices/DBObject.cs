@@ -169,6 +169,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return result;
         }
 
+        // The drawing keeps no persistent reactors of its own: an object's list is empty.
+        public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection();
+
         public ObjectId ExtensionDictionary => _database == null || _extensionDictionary == 0 ? ObjectId.Null : new ObjectId(_database, _extensionDictionary);
 
         public void CreateExtensionDictionary()

@@ -39,6 +39,22 @@ namespace LORDETEC.Civil3D.Common.Handlers
             return _geometryBase.Any();
         }
 
+        /// <summary>
+        /// Progress for the item at index (zero-based) of count: its one-based number and the
+        /// whole percentage done, every PROGRESS_UPDATE_FREQUENCY items and for the last one;
+        /// null for the items in between.
+        /// </summary>
+        private static (int originalIndex, int percentage)? GetProcessProgress(int index, int count)
+        {
+            int number = index + 1;
+            if (count <= 0 || (number % PROGRESS_UPDATE_FREQUENCY != 0 && number != count))
+            {
+                return null;
+            }
+
+            return (number, number * 100 / count);
+        }
+
         private void AddFeatureLineLabelsAction()
         {
             // The shared format string is cloned before formatting, so _addingMessage itself is
@@ -63,7 +79,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // OnProcessingStarted and used in every progress message is the size of this filtered
             // list, not of _geometryBase.
             List<EdgeWrapperBase> geometryBase = _geometryBase.OfType<EdgeWrapperBase>().Where(edge => edge.IsValid && !edge.FullyEnclosed).ToList();
-            OnProcessingStarted(progressMessage, geometryBase.Count, loopCount: true);
+            OnProcessingStarted(progressMessage, geometryBase.Count, canStop: true);
 
             logBuffer.AppendLine($"\nStarting feature line validation for {geometryBase.Count} lines");
             GradingFeatureLinesLogger.Debug(logBuffer.ToString());
@@ -174,7 +190,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                                                  layerNotValids, 
                                                                  colorNotValid, 
                                                                  out ObjectId errorId,
-                                                                 attachObjectId: basicWrapper.ObjectId);
+                                                                 associatedEdgeId: basicWrapper.ObjectId);
                                         errorResult.FlagHandleId = errorId.Handle.ToString();
                                         basicWrapper.Attributes.FeatureLineResult.FlagHandleId = errorId.Handle.ToString();
                                     }

@@ -676,6 +676,75 @@ namespace LORDETEC.Civil3D.Common.Managers
         }
 
         /// <summary>
+        /// Draws the multileader for <see cref="CreateLeaderLabel{T}"/>: its arrow at the target
+        /// point and its text at the label position, on the layer (made when missing) in the
+        /// given colour, through the current top transaction. The text is the custom title, else
+        /// one made from the error data (an overlap gives its type and length, a string itself),
+        /// and the custom description on a second line. The label is tracked like the other
+        /// labels and, with an edge, tied to it for the process type.
+        /// </summary>
+        private void CreateMLeaderLabel<T>(T errorData, Point3dWrapper targetPoint, Point3dWrapper labelPosition, string layerName, Color color,
+            out ObjectId labelId, ObjectId? associatedEdgeId, ProcessType attributeType, string customTitle, string customDescription)
+            where T : class
+        {
+            labelId = ObjectId.Null;
+            if (targetPoint == null || labelPosition == null)
+                return;
+
+            try
+            {
+                string title = customTitle ?? (errorData switch
+                {
+                    OverlapSegmentDto overlap => $"{GetOverlapTypeTitle(overlap.OverlapType)}\\P{FormatDistance(overlap.OverlapLength, "ft")}",
+                    string text => text,
+                    null => string.Empty,
+                    _ => errorData.ToString()
+                });
+                string labelText = string.IsNullOrEmpty(customDescription) ? title : $"{title}\\P{customDescription}";
+
+                var trans = _database.TransactionManager.TopTransaction;
+                var blockTable = (BlockTable)trans.GetObject(_database.BlockTableId, OpenMode.ForRead);
+                var modelSpace = (BlockTableRecord)trans.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                new LayerManager(_database, _editor).EnsureLayerExists(trans, layerName, color, LineWeight.LineWeight090);
+
+                var leader = new MLeader();
+                leader.SetDatabaseDefaults(_database);
+                leader.Layer = layerName;
+                leader.Color = color;
+                leader.MText = new MText
+                {
+                    Location = labelPosition.GetAutocadPoint3d(),
+                    TextHeight = 0.0008,
+                    Contents = labelText,
+                    Layer = layerName,
+                    Color = color,
+                    Attachment = AttachmentPoint.BottomLeft
+                };
+                leader.AddLeaderLine(targetPoint.GetAutocadPoint3d());
+                modelSpace.AppendEntity(leader);
+                trans.AddNewlyCreatedDBObject(leader, true);
+                labelId = leader.ObjectId;
+
+                AddLabelWithSync(new TextLabelObject
+                {
+                    ObjectId = labelId,
+                    Layer = layerName,
+                    Position = labelPosition,
+                    Text = labelText
+                });
+                if (associatedEdgeId is { IsValid: true } && attributeType != ProcessType.All)
+                {
+                    LabelObjectEventMonitor.RegisterLabel(labelId, (ObjectId)associatedEdgeId, attributeType);
+                }
+            }
+            catch (Exception ex)
+            {
+                GradingFeatureLinesLogger.Debug($"\nError creating leader label: {ex.Message}\n");
+                labelId = ObjectId.Null;
+            }
+        }
+
+        /// <summary>
         /// Creates a descriptive label for overlap errors showing error type and distance
         /// </summary>
         /// <param name="overlapError">The overlap error data</param>

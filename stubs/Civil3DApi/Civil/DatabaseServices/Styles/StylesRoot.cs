@@ -11,5 +11,7 @@ namespace Autodesk.Civil.DatabaseServices.Styles
 
         public SurfaceStyleCollection SurfaceStyles => new SurfaceStyleCollection(_database);
         public FeatureLineStyleCollection FeatureLineStyles => new FeatureLineStyleCollection(_database);
+        public LabelStylesRoot LabelStyles => new LabelStylesRoot(_database);
+        public MarkerStyleCollection MarkerStyles => new MarkerStyleCollection(_database);
     }
 }

@@ -463,7 +463,7 @@ namespace LORDETEC.Civil3D.Common
                 var environmentManager = EnvironmentManager.Instance;
 
                 // Use environment type directly rather than content-based checks
-                if (environmentManager.EnvironmentType == CivilAppsEnvironment.AppEnvironmentType.Development &&
+                if (environmentManager.EnvironmentType == EnvironmentType.Development &&
                     environmentManager.IsDevelopment)
                 {
                     PluginTelemetry.CaptureWithContext(

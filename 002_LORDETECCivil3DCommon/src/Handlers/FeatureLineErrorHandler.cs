@@ -39,6 +39,22 @@ namespace LORDETEC.Civil3D.Common.Handlers
             return _geometryBase.Any();
         }
 
+        /// <summary>
+        /// Progress for the item at index (zero-based) of count: its one-based number and the
+        /// whole percentage done, every PROGRESS_UPDATE_FREQUENCY items and for the last one;
+        /// null for the items in between.
+        /// </summary>
+        private static (int originalIndex, int percentage)? GetProcessProgress(int index, int count)
+        {
+            int number = index + 1;
+            if (count <= 0 || (number % PROGRESS_UPDATE_FREQUENCY != 0 && number != count))
+            {
+                return null;
+            }
+
+            return (number, number * 100 / count);
+        }
+
         private void AddFeatureLineLabelsAction()
         {
             // The shared format string is cloned before formatting, so _addingMessage itself is

@@ -12,7 +12,6 @@ using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Handlers;
 using LORDETEC.Civil3D.Common.Extensions;
 using global::Dtos;
-using LORDETEC.Civil3D.Common.Dtos;
 
 namespace LORDETEC.Civil3D.Common.Managers
 {
@@ -677,33 +676,41 @@ namespace LORDETEC.Civil3D.Common.Managers
         }
 
         /// <summary>
-        /// The multileader behind CreateLeaderLabel: its arrow at targetPoint, its text at
-        /// labelPosition. The text is the custom title and description when given, else the
-        /// overlap's type and length, or the operation result's message.
+        /// Draws the multileader for <see cref="CreateLeaderLabel{T}"/>: its arrow at the target
+        /// point and its text at the label position, on the layer (made when missing) in the
+        /// given colour, through the current top transaction. The text is the custom title, else
+        /// one made from the error data (an overlap gives its type and length, a string itself),
+        /// and the custom description on a second line. The label is tracked like the other
+        /// labels and, with an edge, tied to it for the process type.
         /// </summary>
         private void CreateMLeaderLabel<T>(T errorData, Point3dWrapper targetPoint, Point3dWrapper labelPosition, string layerName, Color color,
             out ObjectId labelId, ObjectId? associatedEdgeId, ProcessType attributeType, string customTitle, string customDescription)
             where T : class
         {
             labelId = ObjectId.Null;
+            if (targetPoint == null || labelPosition == null)
+                return;
+
             try
             {
-                string title = customTitle ?? errorData switch
+                string title = customTitle ?? (errorData switch
                 {
-                    OverlapSegmentDto overlap => GetOverlapTypeTitle(overlap.OverlapType),
-                    OperationResult result => result.Value?.ToString(),
-                    _ => errorData?.ToString()
-                };
-                string description = customDescription ?? (errorData is OverlapSegmentDto overlapError ? FormatDistance(overlapError.OverlapLength, "ft") : null);
-                string labelText = string.IsNullOrEmpty(description) ? title : $"{title}\\P{description}";
+                    OverlapSegmentDto overlap => $"{GetOverlapTypeTitle(overlap.OverlapType)}\\P{FormatDistance(overlap.OverlapLength, "ft")}",
+                    string text => text,
+                    null => string.Empty,
+                    _ => errorData.ToString()
+                });
+                string labelText = string.IsNullOrEmpty(customDescription) ? title : $"{title}\\P{customDescription}";
 
                 var trans = _database.TransactionManager.TopTransaction;
                 var blockTable = (BlockTable)trans.GetObject(_database.BlockTableId, OpenMode.ForRead);
-                var blockTableRecord = (BlockTableRecord)trans.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-                var layerManager = new LayerManager(_database, _editor);
-                layerManager.EnsureLayerExists(trans, layerName, color, LineWeight.LineWeight090);
+                var modelSpace = (BlockTableRecord)trans.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                new LayerManager(_database, _editor).EnsureLayerExists(trans, layerName, color, LineWeight.LineWeight090);
 
-                var leader = new MLeader { Layer = layerName, Color = color };
+                var leader = new MLeader();
+                leader.SetDatabaseDefaults(_database);
+                leader.Layer = layerName;
+                leader.Color = color;
                 leader.MText = new MText
                 {
                     Location = labelPosition.GetAutocadPoint3d(),
@@ -711,10 +718,10 @@ namespace LORDETEC.Civil3D.Common.Managers
                     Contents = labelText,
                     Layer = layerName,
                     Color = color,
-                    Attachment = AttachmentPoint.MiddleLeft
+                    Attachment = AttachmentPoint.BottomLeft
                 };
                 leader.AddLeaderLine(targetPoint.GetAutocadPoint3d());
-                blockTableRecord.AppendEntity(leader);
+                modelSpace.AppendEntity(leader);
                 trans.AddNewlyCreatedDBObject(leader, true);
                 labelId = leader.ObjectId;
 

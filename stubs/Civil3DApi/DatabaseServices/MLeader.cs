@@ -1,25 +1,28 @@
 // Stand-in for the host's API (Autodesk.AutoCAD.DatabaseServices.MLeader), written for this project.
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.AutoCAD.Geometry;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     // A multileader with text content. As in the host, reading MText gives a new copy each time, and setting it
-    // copies the given text in.
+    // copies the given text in. Each leader line is kept as the point its arrow points at.
     public class MLeader : Entity
     {
         private JObject _mtext;
-        private readonly List<Point3d> _leaderLines = new List<Point3d>();
+        private readonly System.Collections.Generic.List<Point3d> _leaderPoints = new System.Collections.Generic.List<Point3d>();
 
-        // One arrow a leader line, pointing at the given point; returns the line's index.
+        public int LeaderLineCount => _leaderPoints.Count;
+
+        // Adds a leader line whose arrow points at the point; returns its index.
         public int AddLeaderLine(Point3d point)
         {
             AssertWriteEnabled();
-            _leaderLines.Add(point);
-            return _leaderLines.Count - 1;
+            _leaderPoints.Add(point);
+            return _leaderPoints.Count - 1;
         }
+
+        public Point3d GetFirstVertex(int leaderLineIndex) => _leaderPoints[leaderLineIndex];
 
         public MText MText
         {
@@ -44,10 +47,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override void TransformCore(Matrix3d transform)
         {
-            for (int i = 0; i < _leaderLines.Count; i++) _leaderLines[i] = _leaderLines[i].TransformBy(transform);
             var text = MText;
             if (text == null) return;
             text.TransformCore(transform);
+            for (int i = 0; i < _leaderPoints.Count; i++) _leaderPoints[i] = _leaderPoints[i].TransformBy(transform);
             var o = new JObject();
             text.WriteJson(o);
             _mtext = o;
@@ -57,7 +60,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             base.WriteJson(o);
             if (_mtext != null) o["mtext"] = _mtext.DeepClone();
-            if (_leaderLines.Count > 0) o["leaderLines"] = new JArray(_leaderLines.Select(p => new JArray(p.X, p.Y, p.Z)));
+            if (_leaderPoints.Count > 0) o["leaders"] = new JArray(_leaderPoints.Select(p => new JArray(p.X, p.Y, p.Z)));
         }
 
         internal override void ReadJson(JObject o)
@@ -65,9 +68,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             base.ReadJson(o);
             _mtext = o["mtext"] as JObject;
             if (_mtext != null) _mtext = (JObject)_mtext.DeepClone();
-            _leaderLines.Clear();
-            foreach (var p in o["leaderLines"] as JArray ?? new JArray())
-                _leaderLines.Add(new Point3d((double)p[0], (double)p[1], p.Count() > 2 ? (double)p[2] : 0));
+            _leaderPoints.Clear();
+            foreach (var p in (o["leaders"] as JArray) ?? new JArray())
+                _leaderPoints.Add(new Point3d((double)p[0], (double)p[1], (double)p[2]));
         }
     }
 }

@@ -221,7 +221,7 @@ public abstract class BaseCommand
                     ["error"] = e.Message,
                     ["errorType"] = e.GetType().FullName,
                 });
-            ShowMessage(e.Message);
+            System.Windows.MessageBox.Show(e.Message);
             Sentry.SentrySdk.CaptureException(e);
         }
     }
@@ -252,12 +252,8 @@ public abstract class BaseCommand
         }
         catch (System.Exception e)
         {
-            ShowMessage(e.Message);
+            System.Windows.MessageBox.Show(e.Message);
             Sentry.SentrySdk.CaptureException(e);
         }
     }
-
-    // The message box is shown from its own method, so where WPF can't load (Mono) only showing
-    // the error fails, not the command around it.
-    private static void ShowMessage(string message) => System.Windows.MessageBox.Show(message);
 }

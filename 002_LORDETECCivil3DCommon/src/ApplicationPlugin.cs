@@ -943,7 +943,7 @@ namespace LORDETEC.Civil3D.Common
 
             // The palette is rebuilt only when it is shown and has no tab for this file, so tabs
             // are never duplicated on reactivation.
-            if (PaletteSetServices.Palette is not null && !PaletteSetServices.TabExistsInPalette(currentFile) && PaletteSetServices.Palette.Visible)
+            if (PaletteShownWithoutTab(currentFile))
             {
                 // The trailing space terminates the command string sent to the command line.
                 var args = GradingStateManager.GetFormParameter(DocumentManager.ActiveDocument) + " ";
@@ -953,6 +953,12 @@ namespace LORDETEC.Civil3D.Common
                     args,
                     "DocumentActivated");
             }
+
+            // The palette (WPF hosted in Windows Forms) is read in a local function, so where WPF
+            // can't load only this check fails, after the document is activated above.
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            static bool PaletteShownWithoutTab(string file) =>
+                PaletteSetServices.Palette is not null && !PaletteSetServices.TabExistsInPalette(file) && PaletteSetServices.Palette.Visible;
         }
 
         /// <summary>

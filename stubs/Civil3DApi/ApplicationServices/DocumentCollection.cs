@@ -30,7 +30,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 if (value == _active || value == null || !_documents.Contains(value)) return;
                 _active = value;
-                DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(value));
+                Raise(DocumentActivated, value);
             }
         }
 
@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private Document AddDocument(Document document)
         {
             _documents.Add(document);
-            DocumentCreated?.Invoke(this, new DocumentCollectionEventArgs(document));
+            Raise(DocumentCreated, document);
             MdiActiveDocument = document;
             return document;
         }
@@ -58,13 +58,30 @@ namespace Autodesk.AutoCAD.ApplicationServices
         internal void Close(Document document)
         {
             if (!_documents.Contains(document)) return;
-            DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(document));
+            Raise(DocumentToBeDestroyed, document);
             _documents.Remove(document);
             document.IsDisposed = true;
             if (_active == document)
             {
                 _active = null;
                 if (_documents.Count > 0) MdiActiveDocument = _documents[_documents.Count - 1];
+            }
+        }
+
+        // As the host does, an exception a handler throws is reported and the other handlers still run.
+        private void Raise(DocumentCollectionEventHandler handler, Document document)
+        {
+            if (handler == null) return;
+            foreach (DocumentCollectionEventHandler each in handler.GetInvocationList())
+            {
+                try
+                {
+                    each(this, new DocumentCollectionEventArgs(document));
+                }
+                catch (System.Exception ex)
+                {
+                    HostInput.WriteLine(ex.GetType().FullName + ": " + ex.Message);
+                }
             }
         }
 

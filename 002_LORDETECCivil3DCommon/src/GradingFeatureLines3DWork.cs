@@ -74,8 +74,8 @@ namespace LORDETEC.Civil3D.Common
 
             using (ChecksCancellation.BeginRun(_document, "3DLINEWORK ")) // Trailing space refocuses the command line.
             using (var runTelemetry = new PluginWorkflowTelemetryScope(
-                developerRequestAction: "run_3d",
-                telemetryProjectName: _document?.Name,
+                commandName: "run_3d",
+                documentKey: _document?.Name,
                 contextFactory: () => PluginTelemetryContextFactory.Create(_document)))
             {
                 // The using blocks above open the cancellation run and telemetry scope first, so
@@ -162,8 +162,7 @@ namespace LORDETEC.Civil3D.Common
                                     Attributes,
                                     _resetMetadata,
                                     _siteManager,
-                                    _layerTableModel,
-                                    processCorridors: true
+                                    _layerTableModel
                                 );
                         }
 
@@ -186,9 +185,9 @@ namespace LORDETEC.Civil3D.Common
                         {
                             _logger.LogOperation("RunGradingFeatureLinesOperations.InitializationFailed", "Block lot elements initialization failed");
                             runTelemetry.Fail(
-                                checkpointName: "initialization_failed",
-                                message: "3D block lot element initialization failed.",
-                                developerRequestAction: "run_3d");
+                                errorCode: "initialization_failed",
+                                errorMessage: "3D block lot element initialization failed.",
+                                stage: "run_3d");
                             return;
                         }
 
@@ -283,7 +282,7 @@ namespace LORDETEC.Civil3D.Common
                     }
 
                     // Set the test-run replay context before processing.
-                    SetTestRunReplayContextInFileOperations(developerRequestAction: "3d_checks");
+                    SetTestRunReplayContextInFileOperations(stage: "3d_checks");
 
                     // Process block lot elements with full 3D functionality
                     // Suspend edge event processing during these operations as they may trigger
@@ -305,8 +304,8 @@ namespace LORDETEC.Civil3D.Common
                     if (ChecksCancellation.IsCancellationRequested())
                     {
                         runTelemetry.Cancel(
-                            developerRequestAction: "run_3d",
-                            reason: "3D workflow cancelled during processing.");
+                            stage: "run_3d",
+                            message: "3D workflow cancelled during processing.");
                         return;
                     }
 
@@ -559,7 +558,7 @@ namespace LORDETEC.Civil3D.Common
                     // FullyEnclosed flag.
                     _validationService.HighlightErrors(ref modifiedLotLines, ProcessType.Overlaps, false, _errorHandler);
                     blockLotElements.LotLines = modifiedLotLines;
-                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, render: false);
+                    HighlightCrossLayerLotLineOverlaps(ref blockLotElements, displayFlags: false);
                     // Fully-enclosed duplicates leave the list only after overlaps are found and
                     // before splits, so splitting and adjacency never see them.
                     QuarantineFullyEnclosedOverlapEdges(ref blockLotElements);
@@ -569,7 +568,7 @@ namespace LORDETEC.Civil3D.Common
                 {
                     // ProcessSplits runs before the crossing splitter and trimmer, which work on
                     // the split lot lines.
-                    CheckNodesGradingCommand.ProcessSplits(ref blockLotElements, false, render: true, archiveArtifacts: true);
+                    CheckNodesGradingCommand.ProcessSplits(ref blockLotElements, false);
                 }
 
                 // Step 4: Clear existing labels
@@ -797,7 +796,7 @@ namespace LORDETEC.Civil3D.Common
                     avgRoadHandler.ExecuteAction();
                     double averageLimit = avgRoadHandler.ExtensionAverageLimit;
 
-                    new CollectExtensionDataHandler(blockLotElements, _projectionElements, strictEOPOnly: false)
+                    new CollectExtensionDataHandler(blockLotElements, _projectionElements)
                     {
                         ExtensionAverageLimit = averageLimit
                     }.ExecuteAction();
@@ -943,7 +942,7 @@ namespace LORDETEC.Civil3D.Common
                     avgRoadHandler.ExecuteAction();
                     double averageLimit = avgRoadHandler.ExtensionAverageLimit;
 
-                    new CollectExtensionDataHandler(blockLotElements, _projectionElements, strictEOPOnly: false)
+                    new CollectExtensionDataHandler(blockLotElements, _projectionElements)
                     {
                         ExtensionAverageLimit = averageLimit
                     }.ExecuteAction();
@@ -1051,7 +1050,7 @@ namespace LORDETEC.Civil3D.Common
                         // Overlap attributes are reset before the full highlight pass sets them
                         // again.
                         ResetOverlapAttributesAndOperations(modifiedLot.Item1);
-                        _errorHandler.HighlightAllErrors(ref modifiedLot, shouldPrint: true);
+                        _errorHandler.HighlightAllErrors(ref modifiedLot, displayFlags: true);
                         // Remove ProcessAttributes after highlighting as well (in case highlighting recreates them)
                         RemoveProcessAttributesWithoutFlagId(ref modifiedLot);
                         blockLotElements.LotLines = modifiedLot;
@@ -1197,7 +1196,7 @@ namespace LORDETEC.Civil3D.Common
                     SetIntegrityEvidence(automationIntegrity);
 
                     // Refresh the test-run replay context before export.
-                    SetTestRunReplayContextInFileOperations(developerRequestAction: "3d_checks");
+                    SetTestRunReplayContextInFileOperations(stage: "3d_checks");
 
                     // Remove ProcessAttributes from lot lines before export if FlagId is not "true"
                     if (blockLotElements.LotLines.HasValue)

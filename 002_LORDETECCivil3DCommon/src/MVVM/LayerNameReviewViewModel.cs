@@ -674,11 +674,11 @@ namespace LORDETEC.Civil3D.Common.MVVM
                 
                 // Create project layers with project info including project ID
                     string projectLayersJson = JsonConvert.SerializeObject(new ProjectLayers(
-                        curveLayers: curveLayers,
-                        surfaceLayers: surfaceLayers,
+                        curves: curveLayers,
+                        surfaces: surfaceLayers,
                         sites: sites,
-                        corridorNames: corridorNames,
-                        projectName: projectName,
+                        corridors: corridorNames,
+                        dwgFileName: projectName,
                         projectId: projectId,
                         hasExistingProject: hasExistingProject));
 

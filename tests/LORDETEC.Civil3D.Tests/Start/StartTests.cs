@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.Windows;
+using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Services;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace LORDETEC.Civil3D.Tests.Start {
+    // The plug-in's start through the host stand-in, and the ribbon's buttons against the commands the host registers.
+    [Collection(PluginHost.Collection)]
+    public class StartTests {
+        [Fact]
+        public void InitializeWiresTheDocumentEventsAndTerminateUnwiresThem() {
+            List<string> events = PluginHost.Run("GETSELECTEDLAYER\n*Cancel*\n", out string output, afterSession: () => {
+                // Once Terminate has run, a new drawing is no longer wired by the plug-in's DocumentCreated handler.
+                var late = CoreApplication.DocumentManager.Open(PluginHost.ExampleDrawing);
+                CoreApplication.DocumentManager.Close(late);
+            });
+
+            Assert.Contains("Loaded LORDETEC.Civil3D.Common", output);
+            Assert.Equal(1, events.Count(e => e == "document-events-initialized"));
+            int willStart = events.IndexOf("command-will-start");
+            Assert.True(willStart >= 0, string.Join(", ", events));
+            Assert.Equal("command-cancelled", events.Skip(willStart + 1).First(e => e.StartsWith("command-")));
+        }
+
+        [Fact]
+        public void InitializeBuildsTheToolsTabWithButtonsBoundToRegisteredCommandsAndTerminateTakesItAway() {
+            if (ComponentManager.Ribbon == null) ComponentManager.CreateRibbon();
+            var document = CoreApplication.DocumentManager.Open(PluginHost.ExampleDrawing);
+            IExtensionApplication plugin = new ApplicationPlugin();
+            try {
+                plugin.Initialize();
+                RibbonTab tab = ComponentManager.Ribbon.Tabs.Single(t => t.Title == "LORDETEC Tools");
+                var registered = PluginHost.RegisteredCommandNames();
+                // Where WPF loads, every panel holds buttons; under Mono the command classes with WPF members stop the
+                // panels, and the start reports it. Each button there is must run a command the host registered.
+                foreach (RibbonButton button in tab.Panels.SelectMany(p => Buttons(p.Source.Items))) {
+                    Assert.Contains(((string)button.CommandParameter).Trim(), registered);
+                    new CommandHandler().Execute(button);
+                    Civil3DApi.Hosting.HostInput.ReleaseSent();
+                    Assert.Equal(((string)button.CommandParameter).Trim(), Civil3DApi.Hosting.HostInput.ReadLine());
+                }
+            }
+            finally {
+                plugin.Terminate();
+                CoreApplication.DocumentManager.Close(document);
+            }
+            Assert.DoesNotContain(ComponentManager.Ribbon.Tabs, t => t.Title == "LORDETEC Tools");
+        }
+
+        private static IEnumerable<RibbonButton> Buttons(IEnumerable<RibbonItem> items) {
+            foreach (RibbonItem item in items) {
+                if (item is RibbonButton button) yield return button;
+                if (item is RibbonRowPanel row) foreach (RibbonButton inner in Buttons(row.Items)) yield return inner;
+            }
+        }
+    }
+
+    // The host stand-in is one per process (its application, documents and console), so sessions run one at a time.
+    [CollectionDefinition(PluginHost.Collection, DisableParallelization = true)]
+    public class PluginHostCollection { }
+
+    // Runs the plug-in in the host stand-in on the example drawing and reads the plug-in's own event trace.
+    internal static class PluginHost {
+        internal const string Collection = "Plug-in host";
+        internal static readonly string ExampleDrawing = FindExampleDrawing();
+
+        // The global names the host registers: every [CommandMethod] of the plug-in whose class loads.
+        internal static HashSet<string> RegisteredCommandNames() {
+            Type[] types;
+            try { types = typeof(BaseCommand).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (Type type in types) {
+                MethodInfo[] methods;
+                try { methods = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly); }
+                catch (System.Exception) { continue; }
+                foreach (MethodInfo method in methods) {
+                    try { foreach (CommandMethodAttribute a in method.GetCustomAttributes(typeof(CommandMethodAttribute), false)) names.Add(a.GlobalName.Trim()); }
+                    catch (System.Exception) { }
+                }
+            }
+            return names;
+        }
+
+        internal static List<string> Run(string input, out string output, Action afterSession = null) {
+            return Run(ExampleDrawing, input, out output, out _, afterSession);
+        }
+
+        internal static List<string> Run(string drawing, string input, out string output, out List<JObject> details, Action afterSession = null) {
+            string eventsPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jsonl");
+            var writer = new StringWriter();
+            TextWriter previous = Console.Out;
+            Environment.SetEnvironmentVariable("CFB_E2E_PLUGIN_EVENTS_PATH", eventsPath);
+            Console.SetOut(writer);
+            try {
+                Civil3DHost.Session.Run(typeof(BaseCommand).Assembly, drawing, new StringReader(input));
+                afterSession?.Invoke();
+                Civil3dE2EEventSink.FlushPending();
+            }
+            finally {
+                Console.SetOut(previous);
+                Environment.SetEnvironmentVariable("CFB_E2E_PLUGIN_EVENTS_PATH", null);
+            }
+
+            output = writer.ToString();
+            details = File.Exists(eventsPath) ? File.ReadAllLines(eventsPath).Select(JObject.Parse).ToList() : new List<JObject>();
+            File.Delete(eventsPath);
+            return details.Select(e => (string)e["event"]).ToList();
+        }
+
+        private static string FindExampleDrawing() {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent) {
+                string path = Path.Combine(dir.FullName, "stubs", "example-drawing.json");
+                if (File.Exists(path)) return path;
+            }
+            throw new FileNotFoundException("stubs/example-drawing.json");
+        }
+    }
+}

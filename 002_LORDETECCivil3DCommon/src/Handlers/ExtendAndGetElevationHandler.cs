@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Utils.FeatureLine;
@@ -32,12 +33,16 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
 		public bool Is2D { get; set; }
 
+		private readonly bool _shouldPrint;
+
+		/// <summary>
+		/// With shouldPrint each extension made is written to the debug log. Is2D (set by the
+		/// caller, off by default) leaves elevations alone and only moves the ends.
+		/// </summary>
 		public ExtendAndGetElevationHandler(BlockLotElements blockLotElements, SurfaceElements projectionElements = null, bool shouldPrint = false)
 			: base(blockLotElements, projectionElements)
 		{
-			// The third argument is the 2D switch at every call site (true for the 2D helper,
-			// false for the 3D work and the pre-file check).
-			Is2D = shouldPrint;
+			_shouldPrint = shouldPrint;
 		}
 
 		#region Pending road element splits
@@ -191,6 +196,10 @@ namespace LORDETEC.Civil3D.Common.Handlers
 			}
 
 			MoveEnd(lotLine, node, isStart, new Point3dWrapper(target.X, target.Y, z));
+			if (_shouldPrint)
+			{
+				GradingFeatureLinesLogger.Debug($"\nExtended {lotLine.HandleId} {side} by {info.ClosestDistance:0.###} to ({target.X:0.###}, {target.Y:0.###}, {z:0.###})");
+			}
 			info.ToggleIsValid(ActionResultType.Valid);
 
 			EdgeWrapperBase targetEdge = info.ClosestIntersectionEdgeWrapper;

@@ -128,8 +128,8 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
             layerName,
             layerColor,
             out var curveLabelId,
-            originalEntityId: curveId,
-            processType: processType );
+            associatedEdgeId: curveId,
+            attributeType: processType );
 
         GradingFeatureLinesLogger.Debug( $"\n{message}\n" );
         s = curveLabelId.Handle.ToString();

@@ -1,15 +1,12 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.Civil.ApplicationServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 using LORDETEC.Civil3D.Common.Dtos;
-using LORDETEC.Civil3D.Common.Handlers;
-using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Services
 {
@@ -70,127 +67,63 @@ namespace LORDETEC.Civil3D.Common.Services
     }
 
     /// <summary>
-    /// Checks a boundary layer (pond top of bank, limit of grade, limit of exclusion) before it is
-    /// used: every candidate must be a feature line, closed, with an elevation profile, and in
-    /// the wizard's site. A picked entity is checked alone; a layer picked from the dropdown is
-    /// checked entity by entity and must hold at least one candidate.
+    /// Checks the entities of a boundary layer (pond top of bank, limit of grade, limit of
+    /// exclusion) before they are used as a property-line boundary: each must be a closed curve
+    /// (endpoints that meet count, with a warning, when the curve is not flagged closed), a feature
+    /// line must carry elevations and belong to the wizard's site when one is named.
     /// </summary>
     public static class PropertyLineLayerValidator
     {
-        private const double ClosureTolerance = 1e-6;
+        /// <summary>Endpoints closer than this (drawing units) close the boundary.</summary>
+        public const double EndpointTolerance = 0.01;
 
-        public static PropertyLineLayerValidationResult ValidateSelectedEntity(Document doc, ObjectId objectId, string layerType, string wizardSiteName)
+        public static PropertyLineLayerValidationResult ValidateSelectedEntity(Document doc, ObjectId entityId, string layerType, string wizardSiteName)
         {
-            var result = new PropertyLineLayerValidationResult { IsValid = true };
-            try
-            {
-                using (var tr = doc.TransactionManager.StartTransaction())
-                {
-                    var diagnostic = Inspect(tr, objectId, layerType, wizardSiteName);
-                    Aggregate(result, new List<BoundaryEntityDiagnostic> { diagnostic }, tr, objectId);
-                    tr.Commit();
-                }
-            }
-            catch (Exception ex)
-            {
-                return Unavailable(ex);
-            }
-            return result;
+            return Validate(doc, wizardSiteName, tr => new List<ObjectId> { entityId });
         }
 
         public static PropertyLineLayerValidationResult ValidateLayerForDropdownSelection(Document doc, string layerName, string layerType, string wizardSiteName)
         {
-            var result = new PropertyLineLayerValidationResult { IsValid = true };
+            return Validate(doc, wizardSiteName, tr =>
+            {
+                var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
+                var ids = new List<ObjectId>();
+                foreach (ObjectId id in modelSpace)
+                {
+                    if (tr.GetObject(id, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity entity && string.Equals(entity.Layer, layerName, System.StringComparison.OrdinalIgnoreCase))
+                        ids.Add(id);
+                }
+                return ids;
+            });
+        }
+
+        private static PropertyLineLayerValidationResult Validate(Document doc, string wizardSiteName, System.Func<Transaction, List<ObjectId>> candidates)
+        {
+            var result = new PropertyLineLayerValidationResult();
             try
             {
                 using (var tr = doc.TransactionManager.StartTransaction())
                 {
-                    var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-                    var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-                    var diagnostics = new List<BoundaryEntityDiagnostic>();
-                    ObjectId single = ObjectId.Null;
-                    foreach (ObjectId id in ms)
+                    foreach (var id in candidates(tr))
                     {
-                        if (!(tr.GetObject(id, OpenMode.ForRead) is Curve curve)) continue;
-                        if (!string.Equals(curve.Layer, layerName, StringComparison.OrdinalIgnoreCase)) continue;
-                        diagnostics.Add(Inspect(tr, id, layerType, wizardSiteName));
-                        single = id;
-                    }
-
-                    if (diagnostics.Count == 0)
-                    {
-                        result.IsValid = false;
-                        result.FailureCode = PropertyLineFailureCodes.InvalidBoundaryEntityCount;
-                        result.Message = $"Layer '{layerName}' holds no boundary line.";
-                    }
-                    else
-                    {
-                        Aggregate(result, diagnostics, tr, diagnostics.Count == 1 ? single : ObjectId.Null);
+                        var diagnostic = Inspect(tr, id, wizardSiteName, out int vertexCount);
+                        result.EntityDiagnostics.Add(diagnostic);
+                        result.EntityHandles.Add(diagnostic.Handle);
+                        result.TotalVertexCount += vertexCount;
+                        result.MaxVerticesPerEntity = System.Math.Max(result.MaxVerticesPerEntity, vertexCount);
                     }
                     tr.Commit();
                 }
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
-                return Unavailable(ex);
-            }
-            return result;
-        }
-
-        /// <summary>One entity's evidence; Status is "valid" or "invalid" with the first failure's code.</summary>
-        private static BoundaryEntityDiagnostic Inspect(Transaction tr, ObjectId id, string layerType, string wizardSiteName)
-        {
-            var diagnostic = new BoundaryEntityDiagnostic { Handle = id.Handle.ToString(), Status = "valid" };
-            var entity = tr.GetObject(id, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
-            diagnostic.EntityType = entity?.GetType().Name;
-            if (!(entity is FeatureLine featureLine))
-            {
-                // Only the boundary layers need a feature line; other layers pass as they are.
-                if (BoundaryLayer3DProfiles.RequiresClosedFeatureLine(layerType))
-                    Fail(diagnostic, PropertyLineFailureCodes.NotFeatureLine);
-                return diagnostic;
+                return Fail(result, PropertyLineFailureCodes.ValidationUnavailable, "The boundary could not be inspected: " + ex.Message);
             }
 
-            var points = featureLine.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints).Cast<Autodesk.AutoCAD.Geometry.Point3d>().ToList();
-            if (points.Count > 0)
+            result.BoundaryEntityCount = result.EntityDiagnostics.Count;
+            if (result.EntityDiagnostics.Count == 1)
             {
-                var first = points[0];
-                var last = points[points.Count - 1];
-                diagnostic.StartPoint = new BoundaryPointSnapshot { X = first.X, Y = first.Y, Z = first.Z };
-                diagnostic.EndPoint = new BoundaryPointSnapshot { X = last.X, Y = last.Y, Z = last.Z };
-                double dx = last.X - first.X, dy = last.Y - first.Y;
-                diagnostic.EndpointGap = Math.Sqrt(dx * dx + dy * dy);
-            }
-            diagnostic.NativeClosed = featureLine.Closed || (diagnostic.EndpointGap ?? double.MaxValue) <= ClosureTolerance;
-            diagnostic.HasElevations = points.Any(p => ElevationResolutionPolicy.HasResolvedElevation(p.Z));
-
-            if (diagnostic.NativeClosed != true && BoundaryLayer3DProfiles.RequiresClosedFeatureLine(layerType))
-                Fail(diagnostic, PropertyLineFailureCodes.OpenBoundaryFeatureLine);
-            else if (diagnostic.HasElevations != true)
-                Fail(diagnostic, PropertyLineFailureCodes.ZeroElevationFeatureLine);
-            else if (!string.IsNullOrWhiteSpace(wizardSiteName)
-                && !FeatureLineSiteResolver.SitesMatch(wizardSiteName, FeatureLineSiteResolver.ResolveSiteName(id, tr, CivilApplication.ActiveDocument)))
-                Fail(diagnostic, PropertyLineFailureCodes.SiteMismatch);
-            return diagnostic;
-        }
-
-        private static void Fail(BoundaryEntityDiagnostic diagnostic, string code)
-        {
-            diagnostic.Status = "invalid";
-            diagnostic.FailureCode = code;
-        }
-
-        private static void Aggregate(PropertyLineLayerValidationResult result, List<BoundaryEntityDiagnostic> diagnostics, Transaction tr, ObjectId single)
-        {
-            result.EntityDiagnostics = diagnostics;
-            result.EntityHandles = diagnostics.Select(d => d.Handle).ToList();
-            result.BoundaryEntityCount = diagnostics.Count;
-            var vertexCounts = diagnostics.Select(d => VertexCount(tr, d.Handle)).ToList();
-            result.TotalVertexCount = vertexCounts.Sum();
-            result.MaxVerticesPerEntity = vertexCounts.Count == 0 ? 0 : vertexCounts.Max();
-            if (!single.IsNull && diagnostics.Count == 1)
-            {
-                var only = diagnostics[0];
+                var only = result.EntityDiagnostics[0];
                 result.NativeClosed = only.NativeClosed;
                 result.HasElevations = only.HasElevations;
                 result.StartPoint = only.StartPoint;
@@ -198,36 +131,90 @@ namespace LORDETEC.Civil3D.Common.Services
                 result.EndpointGap = only.EndpointGap;
             }
 
-            var failed = diagnostics.FirstOrDefault(d => d.Status != "valid");
-            result.IsValid = failed == null;
-            result.FailureCode = failed?.FailureCode;
-            result.Message = failed == null
-                ? $"{diagnostics.Count} boundary line(s) checked."
-                : $"Boundary line {failed.Handle}: {Describe(failed.FailureCode)}";
+            if (result.EntityDiagnostics.Count == 0)
+                return Fail(result, PropertyLineFailureCodes.InvalidBoundaryEntityCount, "No boundary entity was found.");
+
+            var failed = result.EntityDiagnostics.FirstOrDefault(d => d.Status == "Invalid");
+            if (failed != null)
+                return Fail(result, failed.FailureCode, $"Boundary entity {failed.Handle} ({failed.EntityType}) is not usable: {failed.FailureCode}.");
+
+            result.IsValid = true;
+            result.IsWarningOnly = result.EntityDiagnostics.Any(d => d.Status == "Warning");
+            result.Message = result.IsWarningOnly
+                ? "The boundary closes where its endpoints meet, but it is not flagged closed."
+                : "The boundary is valid.";
+            return result;
         }
 
-        private static int VertexCount(Transaction tr, string handle)
+        private static BoundaryEntityDiagnostic Inspect(Transaction tr, ObjectId id, string wizardSiteName, out int vertexCount)
         {
-            if (!Helpers.ObjectHelpers.TryGetObjectIdFromHandle(handle, out var id)) return 0;
-            return tr.GetObject(id, OpenMode.ForRead) is FeatureLine fl
-                ? fl.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints).Count
-                : 0;
+            var dbObject = tr.GetObject(id, OpenMode.ForRead);
+            var diagnostic = new BoundaryEntityDiagnostic { Handle = id.Handle.ToString(), EntityType = dbObject.GetType().Name, Status = "Valid" };
+            vertexCount = 0;
+            if (dbObject is not Curve curve)
+                return Invalid(diagnostic, PropertyLineFailureCodes.NotFeatureLine);
+
+            var points = Vertices(curve);
+            vertexCount = points.Count;
+            diagnostic.NativeClosed = curve.Closed;
+            diagnostic.HasElevations = points.Any(p => System.Math.Abs(p.Z) > 1e-9);
+            diagnostic.StartPoint = Snapshot(curve.StartPoint);
+            diagnostic.EndPoint = Snapshot(curve.EndPoint);
+            diagnostic.EndpointGap = curve.StartPoint.DistanceTo(curve.EndPoint);
+
+            if (curve is FeatureLine featureLine)
+            {
+                if (!string.IsNullOrEmpty(wizardSiteName) && !featureLine.SiteId.IsNull
+                    && tr.GetObject(featureLine.SiteId, OpenMode.ForRead) is Site site
+                    && !string.Equals(site.Name, wizardSiteName, System.StringComparison.OrdinalIgnoreCase))
+                    return Invalid(diagnostic, PropertyLineFailureCodes.SiteMismatch);
+                if (diagnostic.HasElevations != true)
+                    return Invalid(diagnostic, PropertyLineFailureCodes.ZeroElevationFeatureLine);
+            }
+
+            if (curve.Closed) return diagnostic;
+            if (diagnostic.EndpointGap <= EndpointTolerance)
+            {
+                diagnostic.Status = "Warning";
+                return diagnostic;
+            }
+            return Invalid(diagnostic, PropertyLineFailureCodes.OpenBoundaryFeatureLine);
         }
 
-        private static string Describe(string code) => code switch
+        private static List<Point3d> Vertices(Curve curve)
         {
-            PropertyLineFailureCodes.NotFeatureLine => "it is not a feature line.",
-            PropertyLineFailureCodes.OpenBoundaryFeatureLine => "the feature line is not closed.",
-            PropertyLineFailureCodes.ZeroElevationFeatureLine => "the feature line has no elevations.",
-            PropertyLineFailureCodes.SiteMismatch => "the feature line belongs to another site.",
-            _ => code
-        };
+            var points = new List<Point3d>();
+            switch (curve)
+            {
+                case FeatureLine featureLine:
+                    foreach (Point3d p in featureLine.GetPoints(Autodesk.Civil.FeatureLinePointType.AllPoints)) points.Add(p);
+                    break;
+                case Polyline polyline:
+                    for (int i = 0; i < polyline.NumberOfVertices; i++) points.Add(polyline.GetPoint3dAt(i));
+                    break;
+                default:
+                    points.Add(curve.StartPoint);
+                    points.Add(curve.EndPoint);
+                    break;
+            }
+            return points;
+        }
 
-        private static PropertyLineLayerValidationResult Unavailable(Exception ex) => new PropertyLineLayerValidationResult
+        private static BoundaryEntityDiagnostic Invalid(BoundaryEntityDiagnostic diagnostic, string failureCode)
         {
-            IsValid = false,
-            FailureCode = PropertyLineFailureCodes.ValidationUnavailable,
-            Message = "The boundary could not be inspected: " + ex.Message
-        };
+            diagnostic.Status = "Invalid";
+            diagnostic.FailureCode = failureCode;
+            return diagnostic;
+        }
+
+        private static PropertyLineLayerValidationResult Fail(PropertyLineLayerValidationResult result, string failureCode, string message)
+        {
+            result.IsValid = false;
+            result.FailureCode = failureCode;
+            result.Message = message;
+            return result;
+        }
+
+        private static BoundaryPointSnapshot Snapshot(Point3d point) => new BoundaryPointSnapshot { X = point.X, Y = point.Y, Z = point.Z };
     }
 }

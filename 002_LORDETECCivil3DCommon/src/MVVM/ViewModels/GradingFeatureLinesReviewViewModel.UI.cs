@@ -82,7 +82,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
     /// Serialised by a semaphore so two close paths cannot tear the review down at once; the second
     /// caller finds _disposed set and returns.
     /// </summary>
-    private async Task RunWindowCloseCleanupAsync(bool waitForPendingStatePublish, bool disposeIfWizard)
+    internal async Task RunWindowCloseCleanupAsync(bool waitForPendingStatePublish = true, bool disposeIfWizard = true)
     {
         await _windowCloseCleanupSemaphore.WaitAsync().ConfigureAwait(false);
         try
@@ -137,7 +137,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                 // The last close steps run on the application thread because ConfigureAwait(false)
                 // may have resumed this method on a pool thread.
                 await ApplicationThreadExecutor.ExecuteAsync(
-                    new Action(() => CompleteWindowCloseOnApplicationThread(disposeIfWizard))).ConfigureAwait(false);
+                    new Action(() => ExecuteWindowCloseCleanup(disposeIfWizard))).ConfigureAwait(false);
 
                 _logger.LogOperation(
                     "GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup",

@@ -29,5 +29,34 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(new Point2d(10, 5), polyline.GetPoint2dAt(2));
             }
         }
+    
+        [Fact]
+        public void CurveExtenderLengthensTheLineAtTheChosenEndAndTheArcAlongItsCircle()
+        {
+            // CURVEEXTENDER: pick a curve, give the distance, choose the end.
+            string line = null, arc = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                line = JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
+                arc = JobDrawing.Add(tr, ms, new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2));
+            }))
+            {
+                drawing.Answer(line, "2.5", "End");
+                new CurveExtender().Execute();
+                drawing.Answer(arc, "5", "Start");
+                new CurveExtender().Execute();
+
+                var extended = Assert.Single(drawing.Entities<Line>());
+                Assert.Equal(new Point3d(0, 0, 0), extended.StartPoint);
+                Assert.Equal(12.5, extended.EndPoint.X, 9);
+                var newArc = Assert.Single(drawing.Entities<Arc>());
+                Assert.Equal(10, newArc.Radius, 9);
+                // As the code says, "Start" moves the end angle (arcs run counter-clockwise): 5 along a circle of
+                // radius 10 is half a radian more.
+                Assert.Equal(0, newArc.StartAngle, 9);
+                Assert.Equal(System.Math.PI / 2 + 0.5, newArc.EndAngle, 9);
+                Assert.Equal(10 * (System.Math.PI / 2) + 5, newArc.Length, 6);
+            }
+        }
     }
 }

@@ -388,8 +388,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 // The geometry dictionary is filled by the processor but only the edge wrapper is
                 // used here.
                 proc.ProcessPolyline(lw, out EdgeWrapperBase ew, geom,
-                    fromGrading: true, detectedLayer: ProbeJsonLayer,
-                    sourceCurveId: null);
+                    flatten: true, jsonLayerName: ProbeJsonLayer);
                 return ew;
             }
 
@@ -402,8 +401,7 @@ namespace LORDETEC.Civil3D.Common.Services
                         System.Collections.Generic.List<GeometryWrapperBase>>();
                 proc.ProcessPolyline3dStandalone(
                     pl, out EdgeWrapperBase ew, geom,
-                    fromGrading: true, detectedLayer: ProbeJsonLayer,
-                    sourceCurveId: null);
+                    flatten: true, jsonLayerName: ProbeJsonLayer);
                 return ew;
             }
 
@@ -517,11 +515,11 @@ namespace LORDETEC.Civil3D.Common.Services
 
             try
             {
-                // getOffsetElevation false asks for surface elevations with no offset applied,
-                // isolating the Civil API call from the production algorithm.
+                // The Civil API call alone, without the production algorithm; checkBInc false
+                // skips the BInc check.
                 SurfaceUtils.AssignFeatureLineAtElevation(
                     surfaceWrapper.ObjectId, featureLine,
-                    getOffsetElevation: false);
+                    checkBInc: false);
                 SummarizeFeatureLineZs(report, featureLine, "  ");
             }
             catch (COMException cex)
@@ -562,12 +560,12 @@ namespace LORDETEC.Civil3D.Common.Services
                 "\n--- Phase 4: Production algorithm (PiPointsPopulator.AssignElevationFromSurface) ---");
             try
             {
-                // Runs with resampling and TIN extrapolation turned on. Failures come back in
-                // ElevationResult rather than as exceptions, so that result is printed even when
-                // nothing is thrown.
+                // Runs in the probe's open transaction with elevations taken from the surface.
+                // Failures come back in ElevationResult rather than as exceptions, so that result
+                // is printed even when nothing is thrown.
                 PiPointsPopulator.AssignElevationFromSurface(
                     edgeWrapper, surfaceWrapper,
-                    resampleFromSurface: true, extrapolateElevationFromTin: true);
+                    useExistingTransaction: true, assignElevationsFromSurface: true);
                 OperationResult er = edgeWrapper.Attributes?.ElevationResult;
                 report.AppendLine(
                     $"  ElevationResult: {er?.ActionResultType} — {er?.Error ?? er?.Value}");

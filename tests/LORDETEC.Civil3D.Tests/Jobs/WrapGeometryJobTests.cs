@@ -1,0 +1,66 @@
+using System.Collections.Generic;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Managers;
+using Newtonsoft.Json.Linq;
+using LORDETEC.Civil3D.Common.MVVM.Models;
+using LORDETEC.Civil3D.Common.Services;
+using Xunit;
+
+namespace LORDETEC.Civil3D.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class WrapGeometryJobTests
+    {
+        [Fact]
+        public void WrapGeometryWrapsTheLotLinesAndRightOfWayOnTheWizardsLayers()
+        {
+            // WRAPGEOMETRY's work past its work object (GradingFeatureLines2DWork holds a WPF review manager, which
+            // Mono can't load): the wrap of what lies on the wizard's layers, then the payload the wizard is sent. A
+            // lot and a right-of-way line on chosen layers; a curb on a layer not chosen stays out.
+            string lot = null, rightOfWay = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var ring = new Polyline();
+                ring.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                ring.AddVertexAt(1, new Point2d(60, 0), 0, 0, 0);
+                ring.AddVertexAt(2, new Point2d(60, 120), 0, 0, 0);
+                ring.AddVertexAt(3, new Point2d(0, 120), 0, 0, 0);
+                ring.Closed = true;
+                lot = JobDrawing.Add(tr, ms, ring, "C-LL");
+                rightOfWay = JobDrawing.Add(tr, ms, new Line(new Point3d(-10, 130, 0), new Point3d(70, 130, 0)), "C-RW");
+                JobDrawing.Add(tr, ms, new Line(new Point3d(-10, 140, 0), new Point3d(70, 140, 0)), "C-CURB");
+            }))
+            {
+                // The roles and layers the wizard chose, as the work object keeps them.
+                var selected = new Dictionary<string, List<LayerModel>>
+                {
+                    ["lot_line"] = new List<LayerModel> { new LayerModel("lot_line", "C-LL") },
+                    ["right_of_way"] = new List<LayerModel> { new LayerModel("right_of_way", "C-RW") }
+                };
+                var wrapped = new List<string>();
+                var edges = new BlockLotElementsInitializationService(drawing.Document.Editor, drawing.Document, new ProgressReportingService())
+                    .WrapSelectedGeometryEdges(selected, new List<SimplifiedEdgeAttributes>(), false, new SiteManager(),
+                        onEntityWrapped: (role, layer) => wrapped.Add(role + ":" + layer));
+                Assert.Equal(new[] { "lot_line:C-LL", "right_of_way:C-RW" }, wrapped);
+
+                string json;
+                using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                {
+                    SimplifyJsonProcessor.ConvertEdges(edges, out var lotBlock, out var corridors);
+                    Assert.True(WrapSelectedGeometryPayload.TryBuild(lotBlock, corridors, "Wrap test", 300 * 1024 * 1024, out json, out _));
+                    tr.Commit();
+                }
+                // The payload the wizard gets: the lot as one ring of four sides, the right-of-way line, no corridors.
+                var payload = JObject.Parse(json);
+                var lotLines = (JArray)payload["LotBlockElements"]["lot_line"];
+                Assert.Equal(lot, (string)Assert.Single(lotLines)["Handle"]);
+                Assert.Equal(4, ((JArray)lotLines[0]["SubEdgeWrappers"]).Count);
+                Assert.Equal(rightOfWay, (string)Assert.Single((JArray)payload["LotBlockElements"]["right_of_way"])["Handle"]);
+                Assert.Empty((JObject)payload["Corridors"]);
+                Assert.Equal("Wrap test", (string)payload["Metadata"]["ProjectName"]);
+            }
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Civil3DApi.Hosting;
+using LORDETEC.Civil3D.Common.Helpers;
+using Xunit;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace LORDETEC.Civil3D.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class FocusJobsTests
+    {
+        [Fact]
+        public void AQueuedFocusZoomsTheViewOntoTheObject()
+        {
+            // The programmatic focus view: a zoom asked for a lot's handle is queued through the command gate, which
+            // sends the focus command when the host is idle; the command then fits the view to the lot.
+            string lot = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var ring = new Polyline();
+                ring.AddVertexAt(0, new Point2d(1000, 2000), 0, 0, 0);
+                ring.AddVertexAt(1, new Point2d(1060, 2000), 0, 0, 0);
+                ring.AddVertexAt(2, new Point2d(1060, 2120), 0, 0, 0);
+                ring.AddVertexAt(3, new Point2d(1000, 2120), 0, 0, 0);
+                ring.Closed = true;
+                lot = JobDrawing.Add(tr, ms, ring, "C-LL");
+            }))
+            {
+                drawing.Answer();
+                CadCommandGate.Initialize();
+                var zoom = ZoomHelpers.TryCommandZoomToHandleAsync(CadCommandGate.GetSession(drawing.Document), lot);
+                CoreApplication.RaiseIdle();
+                HostInput.ReleaseSent();
+                Assert.Equal("_." + ZoomHelpers.ProgrammaticFocusViewCommandName, HostInput.ReadLine());
+                ZoomHelpers.ExecuteQueuedProgrammaticFocusViewCommand();
+
+                Assert.True(zoom.Wait(5000) && zoom.Result);
+                using (var view = drawing.Document.Editor.GetCurrentView())
+                {
+                    // Centred on the lot, its 120 height with a quarter more around it.
+                    Assert.True(view.CenterPoint.GetDistanceTo(new Point2d(1030, 2060)) < 1e-6, view.CenterPoint.ToString());
+                    Assert.Equal(150, view.Height, 6);
+                }
+            }
+        }
+
+        [Fact]
+        public void AnUnknownHandleSendsNoCommandAndAStaleRequestLeavesTheViewAlone()
+        {
+            string line = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+                line = JobDrawing.Add(tr, ms, new Line(new Point3d(500, 500, 0), new Point3d(600, 500, 0)))))
+            {
+                drawing.Answer();
+                CadCommandGate.Initialize();
+                var session = CadCommandGate.GetSession(drawing.Document);
+                var unknown = ZoomHelpers.TryCommandZoomToHandleAsync(session, "FFFF");
+                CoreApplication.RaiseIdle();
+                HostInput.ReleaseSent();
+                Assert.False(HostInput.HasQueued);
+                Assert.True(unknown.Wait(5000));
+                Assert.False(unknown.Result);
+
+                // A newer focus (here: the review closing its pending ones) makes the queued request stale.
+                Point2d before;
+                using (var view = drawing.Document.Editor.GetCurrentView()) before = view.CenterPoint;
+                var stale = ZoomHelpers.TryCommandZoomToHandleAsync(session, line);
+                CoreApplication.RaiseIdle();
+                HostInput.ReleaseSent();
+                Assert.True(HostInput.HasQueued);
+                ZoomHelpers.InvalidatePendingFocusOperations();
+                ZoomHelpers.ExecuteQueuedProgrammaticFocusViewCommand();
+                Assert.True(stale.Wait(5000));
+                Assert.False(stale.Result);
+                using (var view = drawing.Document.Editor.GetCurrentView()) Assert.Equal(before, view.CenterPoint);
+            }
+        }
+    }
+}

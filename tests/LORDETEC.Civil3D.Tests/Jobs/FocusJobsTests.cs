@@ -1,8 +1,11 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
 using Civil3DApi.Hosting;
 using LORDETEC.Civil3D.Common.Helpers;
+using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.MVVM.ViewModels;
 using Xunit;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -75,6 +78,44 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.True(stale.Wait(5000));
                 Assert.False(stale.Result);
                 using (var view = drawing.Document.Editor.GetCurrentView()) Assert.Equal(before, view.CenterPoint);
+            }
+        }
+
+        [Fact]
+        public void InspectObjectByIdFocusesTheTypedHandle()
+        {
+            // INSPECTOBJECTBYID's view model: zoom is offered only for a handle typed in hex; its focus (FocusObject
+            // names a WPF message box, so it can't run here) hands the handle to ZoomHelpers.FocusHandle, which the
+            // gate runs when the host is idle: the view goes to the line and the line is highlighted. Closing the
+            // view clears the highlight.
+            string line = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+                line = JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(30, 40, 0)))))
+            {
+                drawing.Answer();
+                new DocumentManager(drawing.Document);
+                CadCommandGate.Initialize();
+                var session = CadCommandGate.GetSession(drawing.Document);
+                int shown = TransientManager.CurrentTransientManager.Count;
+                var model = new InspectObjectByIdViewModel(session) { ObjectHandleString = "XYZ" };
+                Assert.False(model.CanZoom);
+                model.ObjectHandleString = line;
+                Assert.True(model.CanZoom);
+
+                var focus = ZoomHelpers.FocusHandle(session, model.ObjectHandleString, canHighlight: true, policy: CadWorkPolicy.RequireQuiescence);
+                CoreApplication.RaiseIdle();
+                Assert.True(focus.Wait(5000));
+                Assert.Equal(CadWorkOutcome.Executed, focus.Result);
+                using (var view = drawing.Document.Editor.GetCurrentView())
+                {
+                    Assert.True(view.CenterPoint.GetDistanceTo(new Point2d(15, 20)) < 1e-6, view.CenterPoint.ToString());
+                    Assert.Equal(50, view.Height, 6);
+                }
+                Assert.Equal(shown + 1, TransientManager.CurrentTransientManager.Count);
+
+                model.ResetTransientDrawableObject();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(shown, TransientManager.CurrentTransientManager.Count);
             }
         }
     }

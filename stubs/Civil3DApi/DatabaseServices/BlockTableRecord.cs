@@ -17,6 +17,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _origin;
         private string _pathName = string.Empty;
         private string _comments = string.Empty;
+        private Database _xrefDatabase;
 
         public bool IsLayout => Name.StartsWith("*Model_Space", System.StringComparison.OrdinalIgnoreCase)
             || Name.StartsWith("*Paper_Space", System.StringComparison.OrdinalIgnoreCase);
@@ -48,6 +49,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             var result = new List<ObjectId>();
             if (Database == null) return result;
+            // A resolved xref holds what its drawing's model space holds (those objects keep the xref drawing's handles).
+            var xref = GetXrefDatabase(false);
+            if (xref != null) return ((BlockTableRecord)xref.Lookup(xref.CurrentSpaceId.Handle.Value)).Ids(includingErased);
             foreach (long h in _entities)
             {
                 var obj = Database.Lookup(h);
@@ -56,8 +60,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return result;
         }
 
-        // Xref drawings are not loaded here.
-        public Database GetXrefDatabase(bool includeUnresolved) => null;
+        // An xref's drawing is read from its path (beside the host drawing where the path is relative) when first
+        // asked for; a path that names no file leaves it unresolved (null).
+        public Database GetXrefDatabase(bool includeUnresolved)
+        {
+            if (!IsFromExternalReference || Database == null) return null;
+            if (_xrefDatabase == null)
+            {
+                var path = System.IO.Path.IsPathRooted(_pathName) || string.IsNullOrEmpty(Database.Filename)
+                    ? _pathName
+                    : System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Database.Filename), _pathName);
+                if (!System.IO.File.Exists(path)) return null;
+                var xref = new Database(false, true);
+                xref.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, true, null);
+                xref.XrefBlockId = ObjectId;
+                _xrefDatabase = xref;
+            }
+            return _xrefDatabase;
+        }
 
         internal override void WriteJson(JObject o)
         {

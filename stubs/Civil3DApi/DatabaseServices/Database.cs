@@ -51,7 +51,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get => Id(_clayer); set => _clayer = value.IsNull ? _layerZero : value.Handle.Value; }
         public ObjectId Textstyle { get => Id(_textstyle); set => _textstyle = value.Handle.Value; }
         public ObjectId Celtype { get => Id(_celtype); set => _celtype = value.Handle.Value; }
-        public ObjectId XrefBlockId => ObjectId.Null;
+        public ObjectId XrefBlockId { get; internal set; }
 
         public string Filename { get; private set; } = string.Empty;
         public string OriginalFileName { get; private set; } = string.Empty;

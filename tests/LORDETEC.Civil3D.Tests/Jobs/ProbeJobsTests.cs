@@ -106,6 +106,28 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void HeadlessAutofixProbeReportsADrawingWithNoWizardLayerSelection()
+        {
+            // BRIBERIX_XREFHEADLESSAUTOFIX's work (its Run): without the wizard's layer roles for the drawing it runs
+            // nothing and says so in its report. (With them it builds the 2D work object, whose WPF review manager
+            // Mono can't load, so the 2D run and its autofix can't be reached here.)
+            DateTime start = DateTime.Now.AddSeconds(-1);
+            string name;
+            using (var drawing = new JobDrawing((tr, ms) => JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(60, 0, 0)), "C-LL")))
+            {
+                name = drawing.Document.Name;
+                typeof(XrefHeadlessAutofixProbeCommand).GetMethod("Run", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(new XrefHeadlessAutofixProbeCommand(), new object[] { drawing.Document });
+            }
+
+            var report = JObject.Parse(File.ReadAllText(NewestReport("xref-headless-autofix-*.json", start)));
+            Assert.Equal("xref-headless-autofix", (string)report["probe"]);
+            Assert.Equal(name, (string)report["drawing"]);
+            Assert.Equal("No persisted wizard layer selection for this drawing (WizardState.json).", (string)report["error"]);
+            Assert.Empty(report["hangs"]);
+        }
+
         // The newest report a probe wrote to the plug-in's log folder since the test started.
         private static string NewestReport(string pattern, DateTime since)
         {

@@ -311,8 +311,8 @@ namespace LORDETEC.Civil3D.Common
 
             try
             {
-                // ✅ Step 1: Ensure folder exists
-                Directory.CreateDirectory(folderPath);
+                // ✅ Step 1: Ensure folder exists (the file's own, as panel file names carry the panel path)
+                Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 
                 // ✅ Step 2: Test for write permissions
                 if (!HasWritePermission(folderPath))

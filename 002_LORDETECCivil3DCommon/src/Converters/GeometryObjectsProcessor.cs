@@ -419,7 +419,7 @@ namespace LORDETEC.Civil3D.Common.Converters
                 IDisposable processOperation = _geoProfiler.StartOperation("Geo.Process");
                 // The first chunk is queued before the frame is pushed, so the nested loop has
                 // work to run as soon as it starts.
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(ProcessNextChunk), ChunkPriority);
+                Dispatcher.CurrentDispatcher.BeginInvoke(ChunkPriority, new Action(ProcessNextChunk));
                 // PushFrame blocks here and keeps pumping messages until some chunk sets Continue
                 // to false. Every exit path in ProcessNextChunk must clear the frame, or Execute
                 // never returns.
@@ -736,7 +736,7 @@ namespace LORDETEC.Civil3D.Common.Converters
                 // Each chunk queues the next one only after its transaction has completed. This
                 // gives the dispatcher a turn between chunks, at the priority set by
                 // ChunkPriority.
-                Dispatcher.CurrentDispatcher.BeginInvoke(new Action(ProcessNextChunk), ChunkPriority);
+                Dispatcher.CurrentDispatcher.BeginInvoke(ChunkPriority, new Action(ProcessNextChunk));
             }
             catch (Exception ex)
             {

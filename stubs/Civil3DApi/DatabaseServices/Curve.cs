@@ -61,9 +61,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        private CurvePiece PieceAtParam(double param, out double t)
+        private CurvePiece PieceAtParam(double param, out double t) => PieceAtParam(Pieces(), param, out t);
+
+        private CurvePiece PieceAtParam(List<CurvePiece> pieces, double param, out double t)
         {
-            var pieces = Pieces();
             double tol = 1e-9 * Math.Max(1, Math.Abs(EndParam - StartParam));
             if (param < pieces[0].Param0 - tol || param > pieces[pieces.Count - 1].Param1 + tol)
                 throw new Runtime.Exception(ErrorStatus.InvalidInput, "Parameter out of range: " + param);
@@ -89,8 +90,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double GetDistanceAtParameter(double value)
         {
             double distance = 0;
-            var target = PieceAtParam(value, out double t);
-            foreach (var piece in Pieces())
+            // The pieces are built anew on each call, so the target is looked up in the same list.
+            var pieces = Pieces();
+            var target = PieceAtParam(pieces, value, out double t);
+            foreach (var piece in pieces)
             {
                 if (ReferenceEquals(piece, target)) return distance + piece.Length * t;
                 distance += piece.Length;

@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Dtos;
+using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Types;
+using Utils.CurveUtils;
+using Xunit;
+
+namespace LORDETEC.Civil3D.Tests.Graph
+{
+    // What the overlap checks (CHECK_OVERLAPS, the 2D line work) get from the overlap detector: which pairs of
+    // lot lines overlap, by how much and of what kind, the record kept on both edges, and the nodes flagged
+    // inside overlaps (the hang checks pass over those).
+    [Collection("Jobs")]
+    public class OverlapRulesTests
+    {
+        private const double Tolerance = 1e-10; // the drawing's equal-point tolerance, as the jobs pass it
+
+        private static Polyline Pline(params (double x, double y, double bulge)[] vertices)
+        {
+            var polyline = new Polyline();
+            for (int i = 0; i < vertices.Length; i++)
+                polyline.AddVertexAt(i, new Point2d(vertices[i].x, vertices[i].y), vertices[i].bulge, 0, 0);
+            return polyline;
+        }
+
+        private static Point2d OnCircle(double degrees) =>
+            new Point2d(10 * Math.Cos(degrees * Math.PI / 180), 10 * Math.Sin(degrees * Math.PI / 180));
+
+        [Fact]
+        public void OverlapsAreFoundMeasuredAndRecordedOnBothEdges()
+        {
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
+                new Line(new Point3d(4, 0, 0), new Point3d(14, 0, 0)),
+                new Line(new Point3d(10, 0, 0), new Point3d(20, 0, 0)),
+                Pline((0, 30, 0), (0, 20, 0), (10, 20, 0)),
+                new Line(new Point3d(3, 20, 0), new Point3d(7, 20, 0)),
+                new Line(new Point3d(3, 20.5, 0), new Point3d(7, 20.5, 0)),
+                new Circle(new Point3d(50, 0, 0), Vector3d.ZAxis, 3),
+                new Circle(new Point3d(50, 0, 0), Vector3d.ZAxis, 3.0004),
+                new Circle(new Point3d(50, 0, 0), Vector3d.ZAxis, 3.5)))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+
+                // Two lot lines on one line sharing 4..10: a partial overlap of 6 between their own handles.
+                var partial = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.Equal(OverlapErrorType.PartialOverlap, partial.OverlapType);
+                Assert.Equal(OverlapGeometryType.LineToLine, partial.GeometryType);
+                Assert.Equal(6, partial.OverlapLength, 9);
+                Assert.Equal(new[] { 4.0, 10.0 }, new[] { partial.Start.Point.X, partial.End.Point.X });
+                Assert.Equal(e[0].HandleId, partial.CurrentCurveHandleId);
+                Assert.Equal(e[1].HandleId, partial.TestingCurveHandleId);
+                // Found once, it is kept on both edges, and asking again from either side gives the same record.
+                Assert.Same(partial, Assert.Single(e[1].OverlappingSegments));
+                Assert.True(e[0].HasOverlapWith(e[1]) && e[1].HasOverlapWith(e[0]));
+                Assert.Same(partial, OverlapDetector.CheckForOverlappingSegments(e[1], e[0], Tolerance));
+
+                // Lines that only meet end to end, or run side by side, do not overlap.
+                Assert.Null(OverlapDetector.CheckForOverlappingSegments(e[0], e[2], Tolerance));
+                Assert.Null(OverlapDetector.CheckForOverlappingSegments(e[4], e[5], Tolerance));
+                Assert.Empty(e[2].OverlappingSegments);
+
+                // A line lying wholly on one leg of a polyline is enclosed by it: the shorter edge is the enclosed one.
+                var enclosed = OverlapDetector.CheckForOverlappingSegments(e[3], e[4], Tolerance);
+                Assert.Equal(OverlapErrorType.FullyEnclosed, enclosed.OverlapType);
+                Assert.Equal(4, enclosed.OverlapLength, 9);
+                Assert.True(e[4].FullyEnclosed);
+                Assert.False(e[3].FullyEnclosed);
+
+                // Circles overlap only when centre and radius agree within 0.001: the whole circle, once round.
+                var circles = OverlapDetector.CheckForOverlappingSegments(e[6], e[7], Tolerance);
+                Assert.Equal(OverlapErrorType.FullyEnclosed, circles.OverlapType);
+                Assert.Equal(OverlapGeometryType.CircleToCircle, circles.GeometryType);
+                Assert.Equal(2 * Math.PI * 3.0002, circles.OverlapLength, 9);
+                Assert.Null(OverlapDetector.CheckForOverlappingSegments(e[6], e[8], Tolerance));
+
+                // Nodes inside a partial overlap are flagged (the hang checks skip them); the enclosed pair's and
+                // the lone line's ends are not.
+                OverlapDetector.FlagNodesInsideOverlaps(e);
+                Assert.True(e[1].StartNode.IsOverlapping);
+                Assert.True(e[0].EndNode.IsOverlapping);
+                Assert.False(e[2].EndNode.IsOverlapping);
+                Assert.False(e[4].StartNode.IsOverlapping || e[4].EndNode.IsOverlapping);
+            }
+        }
+
+        [Fact]
+        public void ArcStretchesOfPolylinesOverlapWhicheverWayTheyTurn()
+        {
+            // On a circle of radius 10 about the origin: a counter-clockwise arc from 30 to 150 degrees, and
+            // polylines whose middle span is a clockwise arc (negative bulge) from 120 to 60 degrees or a
+            // counter-clockwise one from 60 to 120: both overlap the arc over its 60 degrees from 60 to 120.
+            var counterClockwise = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0));
+            var clockwise = Pline((-5, 20, 0), (OnCircle(120).X, OnCircle(120).Y, -Math.Tan(Math.PI / 12)), (OnCircle(60).X, OnCircle(60).Y, 0), (5, 20, 0));
+            var anticlockwise = Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0));
+
+            var cwArc = Assert.Single(OverlapDetector.GetArcSegmentsFromPolyline(clockwise)).Geometry;
+            Assert.True(cwArc.IsClockWise);
+            Assert.Equal(10, cwArc.Radius, 9);
+            Assert.True(cwArc.Center.GetDistanceTo(Point2d.Origin) < 1e-9);
+
+            foreach (var other in new[] { clockwise, anticlockwise })
+            {
+                var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(counterClockwise, other, 0.001));
+                var ends = new[] { overlap.StartPoint, overlap.EndPoint }.Select(p => new Point2d(p.X, p.Y)).OrderBy(p => p.X).ToList();
+                Assert.True(ends[0].GetDistanceTo(OnCircle(120)) < 1e-9 && ends[1].GetDistanceTo(OnCircle(60)) < 1e-9);
+                Assert.Equal(10 * Math.PI / 3, overlap.GetDistanceAtParameter(overlap.EndParam), 6);
+            }
+            // An arc of another circle through the same two points (a half circle) crosses it there and does not overlap.
+            var semicircle = Pline((OnCircle(120).X, OnCircle(120).Y, -1), (OnCircle(60).X, OnCircle(60).Y, 0));
+            Assert.Empty(OverlapDetector.FindAllArcOverlaps(counterClockwise, semicircle, 0.001));
+        }
+    }
+}

@@ -123,7 +123,7 @@ public class GetAllFeatureLinesHandler : BaseFeatureLineHandler, IGetFeatureLine
             // Iterate and count feature lines
             var featureLineIds = currentSpace
                 .Cast<ObjectId>()
-                .Where(id => id.ObjectClass.DxfName == "AeccDbFeatureLine")
+                .Where(id => id.ObjectClass.Name == "AeccDbFeatureLine")
                 .ToList();
 
             transactionContext.Complete();
@@ -219,7 +219,7 @@ public class GetAllFeatureLinesHandler : BaseFeatureLineHandler, IGetFeatureLine
         // The current space can hold lines that were already gathered from a site or as siteless
         // lines, so the list may hold the same id more than once at this point.
         tempFeatureLineIds.AddRange(currentSpace.Cast<ObjectId>()
-            .Where(id => id.ObjectClass.DxfName == "AeccDbFeatureLine"));
+            .Where(id => id.ObjectClass.Name == "AeccDbFeatureLine"));
 
         // STEP 4: Remove duplicates and invalid IDs
         var validFeatureLineIds = tempFeatureLineIds

@@ -122,5 +122,80 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(5, drawing.Entities<Entity>().Count);
             }
         }
+
+        [Fact]
+        public void CheckExtensionsElevationsRunsShortEndsOnToTheRightOfWayAndFlagsEveryEndThereWithoutAnElevation()
+        {
+            // The rear lot line already split at its nodes (the 2D work's output); side lines toward the right of way:
+            // two reach it, one falls 0.4 short. No road surface gives the ends on the right of way an elevation.
+            string reaches = null, short04 = null, reachesToo = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                Add(tr, ms, 0, 0, 10, 0);
+                Add(tr, ms, 10, 0, 20, 0);
+                reaches = Add(tr, ms, 0, 0, 0, 20);
+                short04 = Add(tr, ms, 10, 0, 10, 19.6);
+                reachesToo = Add(tr, ms, 20, 0, 20, 20);
+                Add(tr, ms, -5, 20, 35, 20, "C-RW");
+            }))
+            {
+                Ready(new CheckExtensionsElevationsGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                var lotLines = ExportedLotLines(drawing);
+                var extended = lotLines[short04];
+                Assert.Equal(0.4, (double)extended["Attributes"]["ExtendResult"]["Value"][1]["Distance"], 6);
+                Assert.True(At(extended["EndNode"]).DistanceTo(new Point3d(10, 20, 0)) < 1e-6);
+                // An elevation is wanted at each naked end on the right of way, and only there.
+                foreach (var lotLine in lotLines.Values)
+                {
+                    var elevations = lotLine["Attributes"]["ElevationResult"]["Value"];
+                    bool onRightOfWay = new[] { reaches, short04, reachesToo }.Contains((string)lotLine["Handle"]);
+                    Assert.Equal(onRightOfWay ? "No elevation at the extension point" : null, (string)elevations[1]["Error"]);
+                    Assert.Null((string)elevations[0]["Error"]);
+                }
+                // Those three ends are flagged with a square on the invalid-elevation layer; every lot line got its
+                // feature line.
+                var flags = drawing.Entities<Polyline>().Where(p => p.Layer == LayerManager.InvalidElevationLayerName).ToList();
+                Assert.Equal(3, flags.Count);
+                foreach (var corner in new[] { new Point3d(0, 20, 0), new Point3d(10, 20, 0), new Point3d(20, 20, 0) })
+                    Assert.Single(flags, f => f.GeometricExtents.MinPoint.DistanceTo(corner) < 0.01);
+                Assert.Equal(lotLines.Keys.Select(h => "LotLine_" + h).OrderBy(n => n),
+                    drawing.Entities<FeatureLine>().Select(f => f.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void CheckFeatureLinesGivesEachLotLineOneFeatureLineWithAPiPointWhereAnotherMeetsIt()
+        {
+            // A lot line meets another at its middle. The first one's feature line from an earlier run is in a site
+            // (on its own layer); no site is chosen for this run.
+            string through = null, side = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                through = Add(tr, ms, 0, 0, 10, 0);
+                side = Add(tr, ms, 5, 0, 5, 10);
+                Add(tr, ms, 0, 20, 20, 20, "C-RW");
+                var site = Site.Create(CivilDocument.GetCivilDocument(ms.Database), "Lots");
+                var old = FeatureLine.Create("LotLine_" + through, IdOf(ms, through), site);
+                ((Entity)tr.GetObject(old, OpenMode.ForWrite)).Layer = "C-GRADE";
+            }))
+            {
+                Ready(new CheckFeatureLinesGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                // The old feature line is replaced, not doubled.
+                var featureLines = drawing.Entities<FeatureLine>().ToDictionary(f => f.Name);
+                Assert.Equal(new[] { "LotLine_" + through, "LotLine_" + side }.OrderBy(n => n), featureLines.Keys.OrderBy(n => n));
+                Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(5, 0, 0), new Point3d(10, 0, 0) },
+                    featureLines["LotLine_" + through].GetPoints(FeatureLinePointType.PIPoint).Cast<Point3d>());
+                Assert.Equal(2, featureLines["LotLine_" + side].GetPoints(FeatureLinePointType.PIPoint).Count);
+                // Every feature line was made, so nothing is flagged.
+                Assert.Empty(drawing.Entities<MLeader>());
+                var lotLines = ExportedLotLines(drawing);
+                Assert.Equal("LotLine_" + through, (string)lotLines[through]["Attributes"]["FeatureLineResult"]["Value"]);
+            }
+        }
+
+        private static ObjectId IdOf(BlockTableRecord ms, string handle) =>
+            ms.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
     }
 }

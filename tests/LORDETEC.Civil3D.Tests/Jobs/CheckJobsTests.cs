@@ -195,6 +195,65 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void AnEnclosedLotLineIsFlaggedOnceAndRecordedOnItselfWhileLinesThatOnlyMeetAreNot()
+        {
+            // A short lot line lies inside a long one; another meets the long one at its middle, two meet its ends.
+            string inner = null, outer = null, touching = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                outer = Add(tr, ms, 0, 0, 10, 0);
+                inner = Add(tr, ms, 2, 0, 4, 0);
+                Add(tr, ms, 0, 0, 0, 20);
+                Add(tr, ms, 10, 0, 10, 20);
+                touching = Add(tr, ms, 5, 0, 5, 1);
+                Add(tr, ms, -5, 20, 25, 20, "C-RW");
+            }))
+            {
+                Ready(new CheckOverlapsGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                var leader = Assert.Single(drawing.Entities<MLeader>());
+                Assert.Equal("Fully Enclosed\\P2 ft", leader.MText.Contents);
+                Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(3, 0, 0)) < 1e-6);
+                // The record goes on the shorter line, naming the pair and the flag; both lines are marked invalid.
+                var lotLines = ExportedLotLines(drawing);
+                var record = Assert.Single(lotLines[inner]["Attributes"]["OverlapResult"]["Value"]);
+                Assert.Equal(leader.Handle.ToString(), (string)record["FlagHandleId"]);
+                Assert.Equal(new[] { outer, inner }, new[] { (string)record["Value"]["CurrentCurveHandleId"], (string)record["Value"]["TestingCurveHandleId"] });
+                Assert.Equal(2.0, (double)record["Value"]["OverlapLength"], 9);
+                foreach (var handle in new[] { inner, outer })
+                    Assert.Equal((int)Common.Types.ActionResultType.Invalid, (int)lotLines[handle]["Attributes"]["OverlapResult"]["ActionResultType"]);
+                Assert.Equal((int)Common.Types.ActionResultType.None, (int)lotLines[touching]["Attributes"]["OverlapResult"]["ActionResultType"]);
+            }
+        }
+
+        [Fact]
+        public void ChecksWithNothingOnTheChosenLayersStopBeforeChangingTheDrawing()
+        {
+            using (var drawing = new JobDrawing((tr, ms) => Add(tr, ms, 0, 0, 10, 0, "C-OTHER")))
+            {
+                var console = Console.Out;
+                var output = new StringWriter();
+                Console.SetOut(output);
+                try
+                {
+                    Ready(new CheckOverlapsGradingCommand(drawing.Document), drawing).ExecuteAction();
+                    Ready(new CheckFeatureLinesGradingCommand(drawing.Document), drawing).ExecuteAction();
+                    Ready(new CheckExtensionsElevationsGradingCommand(drawing.Document), drawing).ExecuteAction();
+                    Ready(new CheckNodesGradingCommand(drawing.Document), drawing).ExecuteAction();
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+
+                Assert.Contains("Failed to initialize block lot elements. Cannot proceed with overlap check.", output.ToString());
+                Assert.Contains("Failed to initialize block lot elements. Cannot proceed with feature line check.", output.ToString());
+                Assert.IsType<Line>(Assert.Single(drawing.Entities<Entity>()));
+                Assert.False(File.Exists(PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document)));
+            }
+        }
+
         private static ObjectId IdOf(BlockTableRecord ms, string handle) =>
             ms.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
     }

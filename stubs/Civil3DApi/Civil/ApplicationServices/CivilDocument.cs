@@ -31,6 +31,7 @@ namespace Autodesk.Civil.ApplicationServices
         public ObjectIdCollection GetSitelessFeatureLineIds() => new ObjectIdCollection(Objects<FeatureLine>(Database).Where(f => f.SiteId.IsNull).Select(f => f.ObjectId).ToArray());
 
         public CorridorCollection CorridorCollection => new CorridorCollection(Database);
+        public AssemblyCollection AssemblyCollection => new AssemblyCollection(Database);
         public CogoPointCollection CogoPoints => new CogoPointCollection(Database);
         public StylesRoot Styles => new StylesRoot(Database);
         public SettingsRoot Settings => _settings ?? (_settings = new SettingsRoot());

@@ -5,8 +5,9 @@ namespace Autodesk.Civil.ApplicationServices
 {
     public static class CivilApplication
     {
-        // The Civil side of the drawing that commands work on.
+        // The Civil side of the active drawing (the working database where no document is open).
         public static CivilDocument ActiveDocument =>
-            HostApplicationServices.WorkingDatabase == null ? null : CivilDocument.GetCivilDocument(HostApplicationServices.WorkingDatabase);
+            CivilDocument.GetCivilDocument(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database
+                ?? HostApplicationServices.WorkingDatabase);
     }
 }

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Civil.DatabaseServices
 {
-    // A profile's PVIs in station order. A PVI must lie within the stations of the profile's alignment.
+    // A profile's PVIs in station order, one a station (not limited to the alignment's stations).
     public sealed class ProfilePVICollection : IEnumerable<ProfilePVI>
     {
         private readonly Profile _profile;
@@ -25,9 +25,6 @@ namespace Autodesk.Civil.DatabaseServices
 
         private ProfilePVI Add(ProfilePVI pvi)
         {
-            if (_profile.AlignmentId.Resolve() is Alignment alignment
-                && (pvi.Station < alignment.StartingStation - 1e-6 || pvi.Station > alignment.EndingStation + 1e-6))
-                throw new ArgumentException("The station " + pvi.Station + " is outside the alignment '" + alignment.Name + "'.");
             if (_profile.PviList.Any(p => Math.Abs(p.Station - pvi.Station) < 1e-8))
                 throw new ArgumentException("The profile already has a PVI at station " + pvi.Station + ".");
             _profile.Changing();

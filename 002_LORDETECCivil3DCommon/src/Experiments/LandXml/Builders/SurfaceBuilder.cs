@@ -11,7 +11,8 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace LORDETEC.Civil3D.Common.Experiments.LandXml.Builders
 {
     /// <summary>
-    /// Creates the road's TIN surface from the export's points. The faces give the mesh's outline:
+    /// Creates the road's TIN surface from the export's points (those the faces use, where there are
+    /// faces). The faces also give the mesh's outline:
     /// its outer ring becomes the surface's outer boundary and any inner ring (a hole in the mesh) a
     /// hide boundary, so the triangulation covers what the faces cover. Returns ObjectId.Null when
     /// the road has no surface data or the surface can't be made.
@@ -32,11 +33,16 @@ namespace LORDETEC.Civil3D.Common.Experiments.LandXml.Builders
             try
             {
                 var points = data.Points.Select(ToPoint).ToList();
+                var rings = OutlineRings(data.Faces, points.Count);
+                // With faces, the TIN is made of the points they use; without, of every point.
+                var used = data.Faces.Count > 0
+                    ? data.Faces.SelectMany(f => f.Take(3)).Distinct().OrderBy(i => i).Select(i => points[i]).ToArray()
+                    : points.ToArray();
+
                 var surfaceId = TinSurface.Create(db, surfaceName);
                 var surface = (TinSurface)tr.GetObject(surfaceId, OpenMode.ForWrite);
-                surface.AddVertices(new Point3dCollection(points.ToArray()));
+                surface.AddVertices(new Point3dCollection(used));
 
-                var rings = OutlineRings(data.Faces, points.Count);
                 // The ring of largest area is the outline; the others are holes.
                 var outer = rings.OrderByDescending(r => Math.Abs(PlanArea(r, points))).FirstOrDefault();
                 foreach (var ring in rings)
@@ -47,7 +53,7 @@ namespace LORDETEC.Civil3D.Common.Experiments.LandXml.Builders
                 }
 
                 surface.Rebuild();
-                ed.WriteMessage($"\n  ✓ Surface '{surfaceName}' created ({points.Count} points, {data.Faces.Count} faces)");
+                ed.WriteMessage($"\n  ✓ Surface '{surfaceName}' created ({used.Length} points, {data.Faces.Count} faces)");
                 return surfaceId;
             }
             catch (Autodesk.AutoCAD.Runtime.Exception ex)

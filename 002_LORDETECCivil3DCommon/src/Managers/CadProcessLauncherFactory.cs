@@ -13,7 +13,7 @@ namespace LORDETEC.Civil3D.Common.Managers
 
     /// <summary>
     /// Schedules the installer through a hidden PowerShell that waits for the given process (or
-    /// every process of the given names) to exit and then starts it; quitting goes through the host
+    /// every process of the given names) to exit and then starts it; quitting goes through the
     /// application wrapper.
     /// </summary>
     internal sealed class CadProcessLauncher : IProcessLauncher

@@ -23,7 +23,7 @@ namespace LORDETEC.Civil3D.DesktopHost
             _updateManagerCore = new UpdateManagerCore(
                 new HttpClientDownloader(),
                 _updateUi,
-                new DesktopProcessLauncher(),
+                new CadProcessLauncher(new DesktopApplication()),
                 new DesktopUpdateLoggerAdapter(),
                 ResolveBaseUrl(),
                 DesktopHostPaths.GetUpdateDownloadsDirectoryPath(),

@@ -24,7 +24,7 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
             File.Delete(DesktopHostPaths.GetUpdateNotificationStatePath());
             _coordinator = new DesktopUpdateCoordinator((icon, title, text, installOnClick) => _notices.Add(icon + ": " + title));
             var core = new UpdateManagerCore(
-                _downloader, new DesktopUpdateUi(), new DesktopProcessLauncher(), new DesktopUpdateLoggerAdapter(),
+                _downloader, new DesktopUpdateUi(), new CadProcessLauncher(new DesktopApplication()), new DesktopUpdateLoggerAdapter(),
                 "https://updates.test", Path.Combine(Path.GetTempPath(), "lordetec-update-tests", Guid.NewGuid().ToString("N")));
             typeof(DesktopUpdateCoordinator)
                 .GetField("_updateManagerCore", BindingFlags.Instance | BindingFlags.NonPublic)

@@ -121,9 +121,15 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         private static PreFileCheckResult PreFileCheck(JobDrawing drawing, LayerConfiguration roles)
         {
             var work = Work<PreFileCheckWork>(drawing, roles);
-            var stop = Record.Exception(() => work.Run());
-            Assert.True(stop is FileNotFoundException && stop.Message.Contains("PresentationFramework"), stop?.ToString());
+            StopsAtWpf(() => work.Run());
             return work.Result;
+        }
+
+        // The load of PresentationFramework fails (the first time as a missing file, later as a type load error).
+        private static void StopsAtWpf(Action run)
+        {
+            var stop = Record.Exception(run);
+            Assert.True(stop != null && stop.ToString().Contains("PresentationFramework"), stop?.ToString());
         }
 
         private static void Forget(JobDrawing drawing)
@@ -157,6 +163,85 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.Equal(PreFileCheckGateStatus.Blocked, gate.Status);
                     Assert.Equal(1, gate.HardDefectCount);
                     Assert.Contains("naked-node × 1", gate.Message);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        // Two lots fronting the right of way (y = 0): the middle side line falls 0.4 short of it and meets the rear at
+        // (40, 100); the rear is drawn as two lot lines that overlap from x = 60 to 70.
+        private static JobDrawing Lots(Dictionary<string, string> handles) => new JobDrawing((tr, ms) =>
+        {
+            handles["rw"] = Add(tr, ms, -5, 0, 105, 0, "C-RW");
+            handles["left"] = Add(tr, ms, 0, 0, 0, 100);
+            handles["middle"] = Add(tr, ms, 40, 0.4, 40, 100);
+            handles["right"] = Add(tr, ms, 100, 0, 100, 100);
+            handles["rear1"] = Add(tr, ms, 0, 100, 70, 100);
+            handles["rear2"] = Add(tr, ms, 60, 100, 100, 100);
+        });
+
+        private static LayerConfiguration LotsAndRoad()
+        {
+            var roles = Roles();
+            roles.Layers.Remove("limit_of_grade");
+            roles.Layers["right_of_way"] = new List<string> { "C-RW" };
+            return roles;
+        }
+
+        private static Dictionary<string, JObject> Exported(JobDrawing drawing, string role)
+        {
+            string path = PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document);
+            var data = JObject.Parse(File.ReadAllText(path));
+            return data["LotBlockElements"][role].Cast<JObject>().ToDictionary(e => (string)e["Handle"]);
+        }
+
+        private static int Result(JToken operation) => (int)operation["ActionResultType"];
+        private static Point3d At(JToken node) => new Point3d((double)node["Position"]["X"], (double)node["Position"]["Y"], (double)node["Position"]["Z"]);
+        private const int Valid = (int)ActionResultType.Valid;
+
+        [Fact]
+        public void TwoDChecksSplitTheRearAtItsNodesCloseTheGapToTheRoadAndFlagTheOverlap()
+        {
+            var h = new Dictionary<string, string>();
+            using (var drawing = Lots(h))
+            {
+                var work = Work<global::Core.GradingFeatureLines2DWork>(drawing, LotsAndRoad());
+                // The run ends where it hands its report to the wizard's WebView (WPF), after the export.
+                StopsAtWpf(() => work.RunGradingFeatureLinesOperations());
+                try
+                {
+                    var lots = Exported(drawing, "lot_line");
+
+                    // The rear lot line is split where the middle line meets it and where the overlap begins and ends.
+                    Assert.Equal(Valid, Result(lots[h["rear1"]]["Attributes"]["SplitResult"]));
+                    Assert.Equal(new[] { 0.0, 40, 60, 70 }, lots[h["rear1"]]["Nodes"].Select(n => At(n).X));
+                    Assert.Equal(3, lots[h["rear1"]]["SubEdgeWrappers"].Count());
+
+                    // The middle line's end 0.4 short of the right of way is run on to it.
+                    var extension = lots[h["middle"]]["Attributes"]["ExtendResult"];
+                    Assert.Equal(Valid, Result(extension));
+                    Assert.Equal("right_of_way", (string)extension["Value"][0]["Name"]);
+                    Assert.Equal(h["rw"], (string)extension["Value"][0]["HandleId"]);
+                    Assert.Equal(0.4, (double)extension["Value"][0]["Distance"], 9);
+                    Assert.True(At(lots[h["middle"]]["StartNode"]).DistanceTo(new Point3d(40, 0, 0)) < 1e-9);
+
+                    // The overlap of the two rear lines is flagged once, on the shorter one, with a leader at its middle.
+                    var leader = Assert.Single(drawing.Entities<MLeader>());
+                    Assert.Equal(LayerManager.InvalidOverlapLayerName, leader.Layer);
+                    Assert.Equal("Partial Overlap\\P10 ft", leader.MText.Contents);
+                    Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(65, 100, 0)) < 1e-9);
+                    var overlap = lots[h["rear2"]]["Attributes"]["OverlapResult"]["Value"][0];
+                    Assert.Equal(10, (double)overlap["Value"]["OverlapLength"], 9);
+                    Assert.Equal(leader.Handle.ToString(), (string)overlap["Value"]["FlagHandleId"]);
+
+                    // Each lot line was made into a feature line on the way; those are taken out again at the end.
+                    foreach (var lot in lots)
+                    {
+                        Assert.Equal(Valid, Result(lot.Value["Attributes"]["FeatureLineResult"]));
+                        Assert.Equal("LotLine_" + lot.Key, (string)lot.Value["Attributes"]["FeatureLineResult"]["Value"]);
+                    }
+                    Assert.Empty(drawing.Entities<FeatureLine>());
+                    Assert.Equal(6, drawing.Entities<Line>().Count);
                 }
                 finally { Forget(drawing); }
             }

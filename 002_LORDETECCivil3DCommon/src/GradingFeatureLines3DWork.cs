@@ -1266,10 +1266,10 @@ namespace LORDETEC.Civil3D.Common
 
                 // Send priority runs the report injection synchronously, so reportInjected is set
                 // before it is checked below.
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new Action(() =>
+                System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() =>
                 {
                     reportInjected = Wizard2DReportInjector.InjectReport(localDict, localProjectName, localLabelManager, ProcessType.LineWork3D);
-                }), System.Windows.Threading.DispatcherPriority.Send);
+                }));
 
                 // When injection fails, the client receives an error status and the completion
                 // event is not recorded.

@@ -6,7 +6,9 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
+using Autodesk.Civil;
+using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
 using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Core.PreFileCheck;
@@ -19,16 +21,12 @@ using LORDETEC.Civil3D.Common.Services;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Newtonsoft.Json.Linq;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace LORDETEC.Civil3D.Tests.Jobs
 {
     [Collection("Jobs")]
     public class LineWorkJobsTests
     {
-        private readonly ITestOutputHelper _out;
-        public LineWorkJobsTests(ITestOutputHelper output) { _out = output; }
-
         // The work object as its constructor leaves it, save the review manager and layer manager the base constructor
         // makes (they hold WPF views, whose types Mono can't load), then the wizard's payload applied as the command's
         // background run applies it.
@@ -125,11 +123,24 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             return work.Result;
         }
 
-        // The load of PresentationFramework fails (the first time as a missing file, later as a type load error).
+        // The load of PresentationFramework fails (the first time as a missing file, later as a type load error of the
+        // types that hold WPF members).
         private static void StopsAtWpf(Action run)
         {
             var stop = Record.Exception(run);
-            Assert.True(stop != null && stop.ToString().Contains("PresentationFramework"), stop?.ToString());
+            var cause = stop is System.Reflection.TargetInvocationException ? stop.InnerException : stop;
+            Assert.True(cause is FileNotFoundException || cause is TypeLoadException, stop?.ToString());
+            Assert.True(stop.ToString().Contains("PresentationFramework") || stop.ToString().Contains("ViewModel"), stop.ToString());
+        }
+
+        // The 2D and 3D commands run their work inside one transaction of the drawing, completed unless cancelled.
+        private static void RunInTheCommandsTransaction(JobDrawing drawing, string name, Action run)
+        {
+            using (var context = TransactionContext.StartTransaction(drawing.Document, name))
+            {
+                StopsAtWpf(run);
+                context.Complete();
+            }
         }
 
         private static void Forget(JobDrawing drawing)
@@ -200,14 +211,14 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         private const int Valid = (int)ActionResultType.Valid;
 
         [Fact]
-        public void TwoDChecksSplitTheRearAtItsNodesCloseTheGapToTheRoadAndFlagTheOverlap()
+        public void TwoDChecksSplitTheRearAtItsNodesAndCloseTheGapToTheRoad()
         {
             var h = new Dictionary<string, string>();
             using (var drawing = Lots(h))
             {
                 var work = Work<global::Core.GradingFeatureLines2DWork>(drawing, LotsAndRoad());
                 // The run ends where it hands its report to the wizard's WebView (WPF), after the export.
-                StopsAtWpf(() => work.RunGradingFeatureLinesOperations());
+                RunInTheCommandsTransaction(drawing, "Run2D", () => work.RunGradingFeatureLinesOperations());
                 try
                 {
                     var lots = Exported(drawing, "lot_line");
@@ -225,14 +236,10 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.Equal(0.4, (double)extension["Value"][0]["Distance"], 9);
                     Assert.True(At(lots[h["middle"]]["StartNode"]).DistanceTo(new Point3d(40, 0, 0)) < 1e-9);
 
-                    // The overlap of the two rear lines is flagged once, on the shorter one, with a leader at its middle.
-                    var leader = Assert.Single(drawing.Entities<MLeader>());
-                    Assert.Equal(LayerManager.InvalidOverlapLayerName, leader.Layer);
-                    Assert.Equal("Partial Overlap\\P10 ft", leader.MText.Contents);
-                    Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(65, 100, 0)) < 1e-9);
-                    var overlap = lots[h["rear2"]]["Attributes"]["OverlapResult"]["Value"][0];
-                    Assert.Equal(10, (double)overlap["Value"]["OverlapLength"], 9);
-                    Assert.Equal(leader.Handle.ToString(), (string)overlap["Value"]["FlagHandleId"]);
+                    // The second rear line is split where the overlap ends. (The overlap pass itself runs only when no
+                    // transaction is open, so inside the command's transaction no overlap is flagged.)
+                    Assert.Equal(new[] { 60.0, 70, 100 }, lots[h["rear2"]]["Nodes"].Select(n => At(n).X));
+                    Assert.Empty(drawing.Entities<MLeader>());
 
                     // Each lot line was made into a feature line on the way; those are taken out again at the end.
                     foreach (var lot in lots)
@@ -242,6 +249,59 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     }
                     Assert.Empty(drawing.Entities<FeatureLine>());
                     Assert.Equal(6, drawing.Entities<Line>().Count);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void ThreeDChecksMakeTheSitesFeatureLinesAndTakeTheRoadEndsElevationsFromTheSurface()
+        {
+            // The lots of the 2D test with the rear as one line, a site named in the wizard and the surface it picked:
+            // the plane z = 100 + 0.01 x + 0.02 y.
+            var h = new Dictionary<string, string>();
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                h["rw"] = Add(tr, ms, -5, 0, 105, 0, "C-RW");
+                h["left"] = Add(tr, ms, 0, 0, 0, 100);
+                h["middle"] = Add(tr, ms, 40, 0.4, 40, 100);
+                h["right"] = Add(tr, ms, 100, 0, 100, 100);
+                h["rear"] = Add(tr, ms, 0, 100, 100, 100);
+                var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, "EG"), OpenMode.ForWrite);
+                tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(120, -20, 100.8), new Point3d(120, 120, 103.6), new Point3d(-20, 120, 102.2) });
+                h["surface"] = tin.Handle.ToString();
+            }))
+            {
+                var roles = LotsAndRoad();
+                roles.Layers["site"] = new List<string> { "Lots" };
+                roles.SelectedSurfaceHandleId = h["surface"];
+                var work = Work<GradingFeatureLines3DWork>(drawing, roles);
+                RunInTheCommandsTransaction(drawing, "Run3D", () => work.RunGradingFeatureLinesOperations());
+                try
+                {
+                    // Each lot line's end on the right of way (the middle one's run on 0.4 to it) takes the surface's
+                    // elevation there.
+                    var lots = Exported(drawing, "lot_line");
+                    foreach (var (side, x) in new[] { ("left", 0.0), ("middle", 40.0), ("right", 100.0) })
+                    {
+                        var start = lots[h[side]]["Attributes"]["ElevationResult"]["Value"][0];
+                        Assert.Equal(Valid, Result(start));
+                        Assert.Equal(100 + 0.01 * x, (double)start["Distance"], 9);
+                        Assert.True(At(lots[h[side]]["StartNode"]).DistanceTo(new Point3d(x, 0, 100 + 0.01 * x)) < 1e-9);
+                    }
+
+                    // The feature lines stay, one per lot line, in the site the wizard named; the rear one has a PI
+                    // point where the middle line meets it.
+                    var lines = drawing.Entities<FeatureLine>();
+                    Assert.Equal(4, lines.Count);
+                    Assert.All(lines, l => Assert.Equal(lines[0].SiteId, l.SiteId));
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Assert.Equal("Lots", ((Site)tr.GetObject(lines[0].SiteId, OpenMode.ForRead)).Name);
+                        tr.Commit();
+                    }
+                    var rear = lines.Single(l => l.Handle.ToString() == (string)lots[h["rear"]]["Attributes"]["FeatureLineResult"]["HandleId"]);
+                    Assert.Contains(new Point3d(40, 100, 0), rear.GetPoints(FeatureLinePointType.PIPoint).Cast<Point3d>());
                 }
                 finally { Forget(drawing); }
             }

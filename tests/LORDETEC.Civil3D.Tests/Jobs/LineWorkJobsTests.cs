@@ -306,5 +306,71 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 finally { Forget(drawing); }
             }
         }
+
+        [Fact]
+        public void APassingPreFileCheckLetsTheLineWorkOnUntilTheDrawingChanges()
+        {
+            // The middle lot line reaches the rear one: nothing blocks.
+            using (var drawing = new JobDrawing((tr, ms) => TwoLots(tr, ms, (t, m) => Add(t, m, 50, 0, 50, 100))))
+            {
+                var result = PreFileCheck(drawing, Roles());
+                try
+                {
+                    Assert.True(result.Passed, string.Join("\n", result.Defects.Select(d => d.RuleId + ": " + d.Message)));
+                    Assert.DoesNotContain(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
+                    Assert.True(PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork3D).IsAllowed);
+
+                    // A line drawn after the check makes the kept result stale.
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Add(tr, (BlockTableRecord)tr.GetObject(drawing.Database.CurrentSpaceId, OpenMode.ForWrite), 0, 50, 50, 50);
+                        tr.Commit();
+                    }
+                    Assert.Equal(PreFileCheckGateStatus.Stale, PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork2D).Status);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void PreFileCheckRulesCatchAClosedLotLineAndAnOpenLimitOfGrade()
+        {
+            string closed = null, limit = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                // A lot of lot lines, and a separate lot drawn as a closed polyline.
+                Add(tr, ms, 0, 0, 100, 0);
+                Add(tr, ms, 100, 0, 100, 100);
+                Add(tr, ms, 100, 100, 0, 100);
+                Add(tr, ms, 0, 100, 0, 0);
+                closed = Ring(tr, ms, "C-LL", 200, 0, 250, 0, 250, 50, 200, 50);
+                // The limit of grade left open: its last point stops 20 short of its first.
+                var open = new Polyline { Elevation = 10 };
+                foreach (var (x, y, i) in new[] { (-10.0, -10.0, 0), (300.0, -10.0, 1), (300.0, 110.0, 2), (-10.0, 110.0, 3), (-10.0, 10.0, 4) })
+                    open.AddVertexAt(i, new Point2d(x, y), 0, 0, 0);
+                JobDrawing.Add(tr, ms, open);
+                var line = (Entity)tr.GetObject(FeatureLine.Create("", open.ObjectId), OpenMode.ForWrite);
+                line.Layer = "C-LOG";
+                limit = line.Handle.ToString();
+                open.Erase();
+            }))
+            {
+                var result = PreFileCheck(drawing, Roles());
+                try
+                {
+                    Assert.False(result.Passed);
+                    var hard = result.Defects.Where(d => d.Severity == PreFileCheckSeverity.Hard).ToList();
+
+                    var ring = Assert.Single(hard, d => d.RuleId == "closed-polyline-policy");
+                    Assert.Equal((closed, GradingErrorType.ClosedLotLine), (ring.Handle, ring.ErrorType));
+
+                    var boundary = Assert.Single(hard, d => d.RuleId == "closed-boundary/limit_of_grade");
+                    Assert.Equal((limit, GradingErrorType.OpenBoundary), (boundary.Handle, boundary.ErrorType));
+                    Assert.Equal(new[] { -10.0, 10 }, new[] { boundary.X, boundary.Y });
+                    Assert.Equal(2, hard.Count);
+                }
+                finally { Forget(drawing); }
+            }
+        }
     }
 }

@@ -62,8 +62,13 @@ namespace LORDETEC.Civil3D.Common
             // Build the output path
             this._historicalDataJsonPath = Path.Combine(Path.GetDirectoryName(this._documentFolderPath), persistentId + "_extracted.json");
 
-            var historicalDataExtractor = new HistoricalDataExtractor(doc, this._historicalDataJsonPath);
-            historicalDataExtractor.Execute();
+            // The extractor works in the caller's transaction (TopTransaction), so one is opened for it.
+            using (var tr = doc.TransactionManager.StartTransaction())
+            {
+                var historicalDataExtractor = new HistoricalDataExtractor(doc, this._historicalDataJsonPath);
+                historicalDataExtractor.Execute();
+                tr.Commit();
+            }
         }
     }
 }

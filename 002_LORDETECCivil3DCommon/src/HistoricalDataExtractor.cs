@@ -86,7 +86,8 @@ namespace LORDETEC.Civil3D.Common
                 {
                     ids2 = ids;
                 }
-                processor.SelectedLayers = layerTableModel.AllSelectedLayers;
+                // The processor groups the gathered ids by the chosen layers; the one made above only found the corridors.
+                processor = new Converters.GeometryHistoricalDataProcessor(_document, layerTableModel.AllSelectedLayers, null, ids2);
                 if (processor.CanExtract)
                 {
                     // Serialization runs as a callback from processing, so the file is written
@@ -95,7 +96,7 @@ namespace LORDETEC.Civil3D.Common
                     {
                         var gfl = new GradingFeatureLineData();
                         var serializationObject = new JsonServices<Dictionary<string, List<SimplifiedEdgeWrapperBase>>>(_document.Editor,
-                                _jsonPath, _jsonPath, processor.Edges, gfl, JsonServiceProcessType.Serialize);
+                                Path.GetFileName(_jsonPath), Path.GetDirectoryName(_jsonPath), processor.Edges, gfl, JsonServiceProcessType.Serialize);
                         serializationObject.Execute();
                     });
 

@@ -183,6 +183,9 @@ namespace LORDETEC.Civil3D.Common.Dtos
 		[JsonProperty("handleId")]
 		private string _handleId { get; set; }
 
+		// Not a JSON member itself: with DefaultValueHandling.Populate (the panel's payload settings) it was set
+		// to null as a missing member, wiping the "handleId" just read.
+		[JsonIgnore]
 		public string HandleId
 		{
 			// "handleId" takes precedence; "handle" is used only when "handleId" is absent.

@@ -30,6 +30,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 if (value == _active || value == null || !_documents.Contains(value)) return;
                 _active = value;
+                // As in the host, the working database follows the active document.
+                HostApplicationServices.WorkingDatabase = value.Database;
                 Raise(DocumentActivated, value);
             }
         }
@@ -64,6 +66,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (_active == document)
             {
                 _active = null;
+                if (HostApplicationServices.WorkingDatabase == document.Database) HostApplicationServices.WorkingDatabase = null;
                 if (_documents.Count > 0) MdiActiveDocument = _documents[_documents.Count - 1];
             }
         }

@@ -1,0 +1,141 @@
+using System.Linq;
+using System.Reflection;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
+using Autodesk.Civil.ApplicationServices;
+using Autodesk.Civil.DatabaseServices;
+using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Commands;
+using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.MVVM.Models;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace LORDETEC.Civil3D.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class GradingExportJobTests
+    {
+        // The plug-in host sessions of other tests end the plug-in in this process, and its Terminate marks the
+        // application as shutting down for good (handles then resolve to nothing); a job here starts as in a fresh host.
+        public GradingExportJobTests()
+        {
+            foreach (var name in new[] { "_applicationShutdownInProgress", "_documentCloseStartedUtcTicks" })
+            {
+                var field = typeof(LORDETEC.Civil3D.Common.Managers.DocumentManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+                field.SetValue(null, System.Convert.ChangeType(0, field.FieldType));
+            }
+        }
+
+        // A site "Lots" holding one feature line made from an L-shaped polyline at elevation 0.
+        private static JobDrawing LotDrawing(out string featureLine)
+        {
+            string handle = null;
+            var drawing = new JobDrawing((tr, ms) =>
+            {
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                pline.AddVertexAt(1, new Point2d(20, 0), 0, 0, 0);
+                pline.AddVertexAt(2, new Point2d(20, 20), 0, 0, 0);
+                JobDrawing.Add(tr, ms, pline, "C-LL");
+                var site = Site.Create(CivilDocument.GetCivilDocument(ms.Database), "Lots");
+                handle = FeatureLine.Create("", pline.ObjectId, site).Handle.ToString();
+            });
+            featureLine = handle;
+            return drawing;
+        }
+
+        // The lot set as the grading panel posts it, read as its view model reads it: one lot whose central lot line
+        // runs along the feature line's first leg from 100 to 101, with a grade break of 100.2 halfway.
+        private static BlockLots Graded(string featureLine, string more = "")
+        {
+            Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                "{\"uuid\":\"set-1\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"set-1\"],\"export_settings\":{}," + more +
+                "\"elements\":[{\"id_lot\":1,\"elements\":{\"lot_lines_central\":[{\"handleId\":\"" + featureLine + "\"," +
+                "\"featureline_reference_handleid\":\"" + featureLine + "\",\"segment\":[[0,0,100],[20,0,101]]," +
+                "\"sub_segments\":[{\"segment\":[[0,0,100],[10,0,100.2],[20,0,101]]}]}]}}]}"), out var blockLots));
+            return blockLots;
+        }
+
+        private static Point3d[] Points(JobDrawing drawing) =>
+            drawing.Entities<FeatureLine>().Single().GetPoints(FeatureLinePointType.AllPoints).Cast<Point3d>().ToArray();
+
+        private static readonly Point3d[] Flat = { new Point3d(0, 0, 0), new Point3d(20, 0, 0), new Point3d(20, 20, 0) };
+
+        [Fact]
+        public void LotZoneGradingElevatesTheSiteFeatureLineAndBuildsTheLotSetSurface()
+        {
+            // LOTZONEGRADING's panel (WebView2) posts the graded lot set; its view model (which names WebView2 types)
+            // hands it with the grading site to this export: the lot line's ends and grade break become the feature
+            // line's elevations at once, and the next idle writes the lot set's surface from the graded line.
+            using (var drawing = LotDrawing(out string fl))
+            {
+                var export = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Lots"));
+                export.Execute();
+                Assert.True(export.IsExportScheduled, export.ImmediateResult?.ErrorMessage);
+                var graded = new[] { new Point3d(0, 0, 100), new Point3d(10, 0, 100.2), new Point3d(20, 0, 101), new Point3d(20, 20, 0) };
+                Assert.Equal(graded, Points(drawing));
+
+                CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+                Assert.Equal(LORDETEC.Civil3D.Common.Managers.LayerManager.GRADED_FEATURELINES_STYLE_NAME, drawing.Entities<FeatureLine>().Single().StyleName);
+                var surface = Assert.Single(drawing.Entities<TinSurface>());
+                Assert.Equal("lordetec_surface_set-1", surface.Name);
+                Assert.Equal(100.2, surface.FindElevationAtXY(10, 0), 9);
+                Assert.Equal(101, surface.FindElevationAtXY(20, 0), 9);
+            }
+        }
+
+        [Fact]
+        public void UpdateGradingFeatureLinesByHandHasNoLotSetAndChangesNothing()
+        {
+            // UPDATEGRADINGFL runs the same export with nothing posted: it is refused before any drawing work.
+            using (var drawing = LotDrawing(out _))
+            {
+                var export = new UpdateGradingFeatureLines();
+                export.Execute();
+
+                Assert.False(export.IsExportScheduled);
+                Assert.Equal(ExportStatus.ValidationFailed, export.ImmediateResult.Status);
+                Assert.Equal("missing_block_lots", export.ImmediateResult.ErrorCode);
+                Assert.Equal(Flat, Points(drawing));
+            }
+        }
+
+        [Fact]
+        public void AnUnknownSiteOrALotSetWithoutUuidIsRefusedAndALimitOfGradeLineKeepsItsElevations()
+        {
+            using (var drawing = LotDrawing(out string fl))
+            {
+                var elsewhere = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Other"));
+                elsewhere.Execute();
+                Assert.Equal("grading_site_not_found", elsewhere.ImmediateResult.ErrorCode);
+
+                var noUuid = Graded(fl);
+                noUuid.Uuid = " ";
+                var unnamed = new UpdateGradingFeatureLines(noUuid, new SiteModel("Lots"));
+                unnamed.Execute();
+                Assert.Equal("missing_block_lots_uuid", unnamed.ImmediateResult.ErrorCode);
+                Assert.Equal(Flat, Points(drawing));
+
+                // A lot line on a limit-of-grade feature line is left out of the re-elevation.
+                var limit = new UpdateGradingFeatureLines(Graded(fl, "\"limit_of_grade_handles\":[\"" + fl + "\"],"), new SiteModel("Lots"));
+                limit.Execute();
+                Assert.True(limit.IsExportScheduled);
+                Assert.Equal(Flat, Points(drawing));
+                CoreApplication.RaiseIdle();
+            }
+        }
+
+        [Fact]
+        public void ALotLinesHandleIsItsHandleIdElseItsLegacyHandle()
+        {
+            // Read with the panel's payload settings, as the grading view model reads the posted lot set.
+            Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                "{\"elements\":[{\"elements\":{\"lot_lines_central\":[{\"handleId\":\"3A\",\"handle\":\"99\"},{\"handle\":\"99\"}]}}]}"), out var blockLots));
+            Assert.Equal(new[] { "3A", "99" }, blockLots.Lots.Single().Elements.LotLinesCentral.Select(l => l.HandleId));
+        }
+    }
+}

@@ -120,12 +120,47 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("missing_block_lots_uuid", unnamed.ImmediateResult.ErrorCode);
                 Assert.Equal(Flat, Points(drawing));
 
-                // A lot line on a limit-of-grade feature line is left out of the re-elevation.
+                // A lot line on a limit-of-grade feature line is left out of the re-elevation; the line goes into the
+                // lot set's surface as it stands.
                 var limit = new UpdateGradingFeatureLines(Graded(fl, "\"limit_of_grade_handles\":[\"" + fl + "\"],"), new SiteModel("Lots"));
                 limit.Execute();
                 Assert.True(limit.IsExportScheduled);
                 Assert.Equal(Flat, Points(drawing));
                 CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, limit.ImmediateResult.Status);
+                Assert.Equal(0, drawing.Entities<TinSurface>().Single().FindElevationAtXY(10, 0), 9);
+            }
+        }
+
+        [Fact]
+        public void AZoneOnlyLotSetIsExportedFromItsBoundaryAndAnEmptyOneIsRefused()
+        {
+            // A zone export carries no lot lines: the next idle writes the zone's surface from its 3D boundary.
+            using (var drawing = LotDrawing(out string fl))
+            {
+                Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                    "{\"uuid\":\"zone-set\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"zone-set\"],\"export_settings\":{},\"export_item_type\":\"zone\"," +
+                    "\"elements\":[{\"id_lot\":1,\"elements\":{\"zone\":{\"uuid\":\"z-1\",\"zone_type\":\"zone\"," +
+                    "\"zone_boundary_3d\":[[0,0,50],[30,0,50],[30,30,52],[0,30,52],[0,0,50]]}}}]}"), out var blockLots));
+                var export = new UpdateGradingFeatureLines(blockLots, new SiteModel("Lots"));
+                export.Execute();
+                Assert.True(export.IsExportScheduled, export.ImmediateResult?.ErrorMessage);
+                CoreApplication.RaiseIdle();
+
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+                var surface = Assert.Single(drawing.Entities<TinSurface>());
+                Assert.Equal("lordetec_zonesurface_zone-set_zone1", surface.Name);
+                Assert.Equal(51, surface.FindElevationAtXY(15, 15), 9);
+                Assert.Equal(Flat, Points(drawing));
+
+                // With neither lot lines nor zones there is nothing to write.
+                var nothing = Graded(fl);
+                nothing.Lots.Clear();
+                var empty = new UpdateGradingFeatureLines(nothing, new SiteModel("Lots"));
+                empty.Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal("no_export_geometry", empty.ImmediateResult.ErrorCode);
+                Assert.Single(drawing.Entities<TinSurface>());
             }
         }
 

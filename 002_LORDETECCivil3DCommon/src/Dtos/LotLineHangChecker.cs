@@ -247,7 +247,10 @@ namespace Dtos
                 {
                     Point = Point3dWrapper.ToPoint3dWrapper(ip),
                     Distance = closeToEnd ? distanceFromEnd : distanceFromStart,
-                    ErrorType = hasDistanceCalculation ? NodeErrorType.Underhang : NodeErrorType.Overhang,
+                    // The meeting point lies on curveA when its arc length is known: the end runs past
+                    // the other curve (an overhang, as the right-of-way checker and the on-both-curves
+                    // case say); otherwise the end stops short of it.
+                    ErrorType = hasDistanceCalculation ? NodeErrorType.Overhang : NodeErrorType.Underhang,
                     CurrentCurveHandleId = currentCurveHandleId,
                     TestingCurveHandleId = testingCurveHandleId,
                     CurrentElement = currentElement,

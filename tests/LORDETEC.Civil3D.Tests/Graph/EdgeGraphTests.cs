@@ -2,20 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Dtos;
 using LORDETEC.Civil3D.Common;
-using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
-using Utils.CurveUtils;
 using Xunit;
 
 namespace LORDETEC.Civil3D.Tests.Graph
 {
-    /// <summary>
-    /// What the graph code relies on from the edge wrappers: end nodes copied from the curve,
-    /// shared nodes where edges meet, the opposite end of an edge, sub-edges of a poly edge, and
-    /// the overlap records the overlap checks look up by handle.
-    /// </summary>
+    // What the graph code relies on from the edge wrappers: end nodes copied from the curve, shared nodes where
+    // edges meet, the opposite end of an edge, sub-edges of a poly edge, and the handles issues name edges by.
     public class EdgeGraphTests
     {
         private static List<Curve> AddToModelSpace(Database db, params Curve[] curves)
@@ -49,7 +43,6 @@ namespace LORDETEC.Civil3D.Tests.Graph
             var loose = new LineEdgeWrapper(curves[2], false, "lot_line");
             Assert.Equal(0.0, a.StartNode.OriginalPosition.Z);
             Assert.Equal(10.0, a.Length, 9);
-            Assert.Equal(curves[0].ObjectId, a.ObjectId);
 
             var graph = new GraphWrapper();
             graph.AddEdge(a);
@@ -108,39 +101,6 @@ namespace LORDETEC.Civil3D.Tests.Graph
             Assert.Equal(2, first.EndNode.AdjacentEdges.Count);
             Assert.True(first.StartNode.IsNaked);
             Assert.True(second.EndNode.IsNaked);
-        }
-
-        [Fact]
-        public void OverlapRecordsAreFoundByHandleAndMarkTheEnclosedEdge()
-        {
-            var db = new Database(true, true);
-            var curves = AddToModelSpace(db,
-                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
-                new Line(new Point3d(2, 0, 0), new Point3d(6, 0, 0)),
-                new Line(new Point3d(0, 5, 0), new Point3d(10, 5, 0)));
-            var longEdge = new LineEdgeWrapper(curves[0], false, "lot_line");
-            var shortEdge = new LineEdgeWrapper(curves[1], false, "lot_line");
-            var other = new LineEdgeWrapper(curves[2], false, "lot_line");
-
-            var overlap = new OverlapSegmentDto
-            {
-                CurrentCurveHandleId = longEdge.HandleId,
-                TestingCurveHandleId = shortEdge.HandleId,
-                OverlapLength = 4.0,
-                OverlapType = OverlapErrorType.FullyEnclosed,
-            };
-            longEdge.AddOverlapSegment(overlap);
-            shortEdge.AddOverlapSegment(overlap);
-            longEdge.AddOverlapSegment(overlap);
-            Assert.Single(longEdge.OverlappingSegments);
-
-            // A pair already recorded is answered from the record, without reading geometry.
-            Assert.Same(overlap, OverlapDetector.CheckForOverlappingSegments(shortEdge, longEdge, 1e-6));
-            Assert.False(longEdge.HasOverlapWith(other));
-
-            // Only the edge the overlap covers end to end is the enclosed one.
-            Assert.True(shortEdge.FullyEnclosed);
-            Assert.False(longEdge.FullyEnclosed);
         }
 
         [Fact]

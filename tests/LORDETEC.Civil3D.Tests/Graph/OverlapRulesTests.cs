@@ -54,7 +54,8 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.Equal(new[] { 4.0, 10.0 }, new[] { partial.Start.Point.X, partial.End.Point.X });
                 Assert.Equal(e[0].HandleId, partial.CurrentCurveHandleId);
                 Assert.Equal(e[1].HandleId, partial.TestingCurveHandleId);
-                // Found once, it is kept on both edges, and asking again from either side gives the same record.
+                // Found once, it is kept once on both edges, and asking again from either side gives the same record.
+                e[1].AddOverlapSegment(partial);
                 Assert.Same(partial, Assert.Single(e[1].OverlappingSegments));
                 Assert.True(e[0].HasOverlapWith(e[1]) && e[1].HasOverlapWith(e[0]));
                 Assert.Same(partial, OverlapDetector.CheckForOverlappingSegments(e[1], e[0], Tolerance));

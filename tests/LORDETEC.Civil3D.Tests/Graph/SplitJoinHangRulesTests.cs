@@ -131,6 +131,12 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.Null(Hang(5, 0));
                 Assert.Equal(NodeErrorType.None, Hang(0, 1)?.ErrorType);
 
+                // Measured against a right-of-way line (the boundary checker), the same ends come out alike.
+                e[0].JsonLayerName = "right_of_way";
+                Assert.Equal(NodeErrorType.Underhang, Hang(1, 0)?.ErrorType);
+                Assert.Equal(NodeErrorType.Overhang, Hang(2, 0)?.ErrorType);
+                Assert.Equal(0.4, Hang(2, 0).Value.Distance, 9);
+
                 // An open end inside an overlap is left to the overlap checks.
                 e[2].StartNode.IsOverlapping = true;
                 Assert.Equal(NodeErrorType.None, Hang(2, 0)?.ErrorType);

@@ -1,0 +1,376 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
+using Autodesk.Civil.DatabaseServices;
+using Entity = Autodesk.AutoCAD.DatabaseServices.Entity;
+using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Core;
+using LORDETEC.Civil3D.Common.Core.PreFileCheck;
+using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Loggers;
+using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.MVVM.Models;
+using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Wrappers;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LORDETEC.Civil3D.Tests.Jobs
+{
+    [Collection("Jobs")]
+    public class LineWorkJobsTests
+    {
+        // The work object as its constructor leaves it, save the review manager and layer manager the base constructor
+        // makes (they hold WPF views, whose types Mono can't load), then the wizard's payload applied as the command's
+        // background run applies it.
+        internal static T Work<T>(JobDrawing drawing, LayerConfiguration payload) where T : GradingFeaturesLinesWorkBase
+        {
+            var doc = drawing.Document;
+            var work = (T)FormatterServices.GetUninitializedObject(typeof(T));
+            void Set(System.Type type, string field, object value) =>
+                type.GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(work, value);
+            var b = typeof(GradingFeaturesLinesWorkBase);
+            Set(b, "_document", doc);
+            Set(b, "_settings", new List<SettingModel>());
+            Set(b, "_siteManager", new SiteManager());
+            var labels = new LabelManager(doc.Database, doc.Editor);
+            Set(b, "_labelManager", labels);
+            var errors = new GradingFeatureLinesErrorHandler(doc.Editor, doc.Database);
+            errors.SetSyncLabelManager(labels);
+            Set(b, "_errorHandler", errors);
+            Set(b, "_fileOperations", new GradingFeatureLineFilesOperations(doc));
+            Set(b, "_blockLotObjectsDict", new Dictionary<string, List<GeometryWrapperBase>>());
+            Set(b, "_layerTableModel", new LayerTableModel());
+            Set(b, "_selectedLayers", new Dictionary<string, List<LayerModel>>());
+            Set(b, "_logger", GradingFeatureLinesLogger.Instance);
+            Set(b, "_propertyLineSurfaceHandleIdByLayer", new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase));
+            Set(b, "_existingElevationSurfaceByLayer", new Dictionary<string, ExistingElevationSurfaceSelection>(System.StringComparer.OrdinalIgnoreCase));
+            Set(b, "_integrityEvidence", new JObject());
+            work.ProjectId = string.Empty;
+            work.ProjectName = string.Empty;
+            work.SelectedSurfaceHandleIds = new List<string>();
+            var progress = new ProgressReportingService();
+            var t = typeof(T);
+            if (t.GetField("_validationService", BindingFlags.NonPublic | BindingFlags.Instance) != null)
+            {
+                Set(t, "_validationService", new ValidationService(progress));
+                Set(t, "_eventSetupService", new EventSetupService(progress, new JsonOperationsService(doc)));
+                Set(t, "_graphApprovalGate", new GraphApprovalGate());
+                Set(t, "_fullyEnclosedOverlapEdges", new List<GeometryWrapperBase>());
+            }
+            Set(t, "_initializationService", new BlockLotElementsInitializationService(doc.Editor, doc, progress));
+            work.ApplyWizardPayload(payload);
+            return work;
+        }
+
+        private static string Add(Transaction tr, BlockTableRecord ms, double x0, double y0, double x1, double y1, string layer = "C-LL") =>
+            JobDrawing.Add(tr, ms, new Line(new Point3d(x0, y0, 0), new Point3d(x1, y1, 0)), layer);
+
+        private static string Ring(Transaction tr, BlockTableRecord ms, string layer, params double[] xy)
+        {
+            var pline = new Polyline();
+            for (int i = 0; i < xy.Length / 2; i++) pline.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
+            pline.Closed = true;
+            return JobDrawing.Add(tr, ms, pline, layer);
+        }
+
+        // Two lots of 50 x 100 as lot lines (the middle one given), inside a closed limit of grade.
+        private static void TwoLots(Transaction tr, BlockTableRecord ms, Func<Transaction, BlockTableRecord, string> middle)
+        {
+            Add(tr, ms, 0, 0, 100, 0);
+            Add(tr, ms, 100, 0, 100, 100);
+            Add(tr, ms, 100, 100, 0, 100);
+            Add(tr, ms, 0, 100, 0, 0);
+            middle(tr, ms);
+            LimitOfGrade(tr, ms);
+        }
+
+        // The limit of grade: a closed feature line at elevation 10 (made from a ring that is then erased).
+        private static void LimitOfGrade(Transaction tr, BlockTableRecord ms)
+        {
+            var ring = (Polyline)tr.GetObject(ObjectIdOf(Ring(tr, ms, "0", -10, -10, 110, -10, 110, 110, -10, 110), ms.Database), OpenMode.ForWrite);
+            ring.Elevation = 10;
+            var line = (Entity)tr.GetObject(FeatureLine.Create("", ring.ObjectId), OpenMode.ForWrite);
+            line.Layer = "C-LOG";
+            ring.Erase();
+        }
+
+        private static ObjectId ObjectIdOf(string handle, Database db) => db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
+
+        private static LayerConfiguration Roles(string lotLines = "C-LL") => new LayerConfiguration
+        {
+            Layers = new Dictionary<string, List<string>>
+            {
+                ["lot_line"] = new List<string> { lotLines },
+                ["limit_of_grade"] = new List<string> { "C-LOG" }
+            },
+            ProjectId = "job-" + Guid.NewGuid().ToString("N")
+        };
+
+        // The pre-file check's run: it stops where it hands its report to the wizard's WebView (WPF, which Mono can't
+        // load), after the result is kept for the drawing.
+        private static PreFileCheckResult PreFileCheck(JobDrawing drawing, LayerConfiguration roles)
+        {
+            var work = Work<PreFileCheckWork>(drawing, roles);
+            StopsAtWpf(() => work.Run());
+            return work.Result;
+        }
+
+        // The load of PresentationFramework fails (the first time as a missing file, later as a type load error of the
+        // types that hold WPF members).
+        private static void StopsAtWpf(Action run)
+        {
+            var stop = Record.Exception(run);
+            var cause = stop is System.Reflection.TargetInvocationException ? stop.InnerException : stop;
+            Assert.True(cause is FileNotFoundException || cause is TypeLoadException, stop?.ToString());
+            Assert.True(stop.ToString().Contains("PresentationFramework") || stop.ToString().Contains("ViewModel"), stop.ToString());
+        }
+
+        // The 2D and 3D commands run their work inside one transaction of the drawing, completed unless cancelled.
+        private static void RunInTheCommandsTransaction(JobDrawing drawing, string name, Action run)
+        {
+            using (var context = TransactionContext.StartTransaction(drawing.Document, name))
+            {
+                StopsAtWpf(run);
+                context.Complete();
+            }
+        }
+
+        private static void Forget(JobDrawing drawing)
+        {
+            string path = PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document);
+            if (path != null && File.Exists(path)) File.Delete(path);
+        }
+
+        [Fact]
+        public void PreFileCheckFindsTheHangingLotLineAndHoldsTheLineWorkBack()
+        {
+            // The lot line between the two lots stops 0.5 short of the rear lot line.
+            string hanging = null;
+            using (var drawing = new JobDrawing((tr, ms) => TwoLots(tr, ms, (t, m) => hanging = Add(t, m, 50, 0, 50, 99.5))))
+            {
+                var result = PreFileCheck(drawing, Roles());
+                try
+                {
+                    Assert.False(result.Passed);
+                    var hard = Assert.Single(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
+                    Assert.Equal("naked-node", hard.RuleId);
+                    Assert.Equal(hanging, hard.Handle);
+                    Assert.Equal(GradingErrorType.LotLineOpenEnd, hard.ErrorType);
+                    Assert.Equal(new[] { 50, 99.5 }, new[] { hard.X, hard.Y });
+                    string rear = drawing.Entities<Line>().Single(l => l.StartPoint == new Point3d(100, 100, 0)).Handle.ToString();
+                    Assert.Equal(rear, hard.PartnerHandle);
+                    Assert.Contains("0.500 from lot line " + rear, hard.Message);
+
+                    // The result is kept with the drawing: the 2D checks are held back by it, its breakdown named.
+                    var gate = PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork2D);
+                    Assert.Equal(PreFileCheckGateStatus.Blocked, gate.Status);
+                    Assert.Equal(1, gate.HardDefectCount);
+                    Assert.Contains("naked-node × 1", gate.Message);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        // Two lots fronting the right of way (y = 0): the middle side line falls 0.4 short of it and meets the rear at
+        // (40, 100); the rear is drawn as two lot lines that overlap from x = 60 to 70.
+        private static JobDrawing Lots(Dictionary<string, string> handles) => new JobDrawing((tr, ms) =>
+        {
+            handles["rw"] = Add(tr, ms, -5, 0, 105, 0, "C-RW");
+            handles["left"] = Add(tr, ms, 0, 0, 0, 100);
+            handles["middle"] = Add(tr, ms, 40, 0.4, 40, 100);
+            handles["right"] = Add(tr, ms, 100, 0, 100, 100);
+            handles["rear1"] = Add(tr, ms, 0, 100, 70, 100);
+            handles["rear2"] = Add(tr, ms, 60, 100, 100, 100);
+        });
+
+        private static LayerConfiguration LotsAndRoad()
+        {
+            var roles = Roles();
+            roles.Layers.Remove("limit_of_grade");
+            roles.Layers["right_of_way"] = new List<string> { "C-RW" };
+            return roles;
+        }
+
+        private static Dictionary<string, JObject> Exported(JobDrawing drawing, string role)
+        {
+            string path = PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document);
+            var data = JObject.Parse(File.ReadAllText(path));
+            return data["LotBlockElements"][role].Cast<JObject>().ToDictionary(e => (string)e["Handle"]);
+        }
+
+        private static int Result(JToken operation) => (int)operation["ActionResultType"];
+        private static Point3d At(JToken node) => new Point3d((double)node["Position"]["X"], (double)node["Position"]["Y"], (double)node["Position"]["Z"]);
+        private const int Valid = (int)ActionResultType.Valid;
+
+        [Fact]
+        public void TwoDChecksSplitTheRearAtItsNodesAndCloseTheGapToTheRoad()
+        {
+            var h = new Dictionary<string, string>();
+            using (var drawing = Lots(h))
+            {
+                var work = Work<global::Core.GradingFeatureLines2DWork>(drawing, LotsAndRoad());
+                // The run ends where it hands its report to the wizard's WebView (WPF), after the export.
+                RunInTheCommandsTransaction(drawing, "Run2D", () => work.RunGradingFeatureLinesOperations());
+                try
+                {
+                    var lots = Exported(drawing, "lot_line");
+
+                    // The rear lot line is split where the middle line meets it and where the overlap begins and ends.
+                    Assert.Equal(Valid, Result(lots[h["rear1"]]["Attributes"]["SplitResult"]));
+                    Assert.Equal(new[] { 0.0, 40, 60, 70 }, lots[h["rear1"]]["Nodes"].Select(n => At(n).X));
+                    Assert.Equal(3, lots[h["rear1"]]["SubEdgeWrappers"].Count());
+
+                    // The middle line's end 0.4 short of the right of way is run on to it.
+                    var extension = lots[h["middle"]]["Attributes"]["ExtendResult"];
+                    Assert.Equal(Valid, Result(extension));
+                    Assert.Equal("right_of_way", (string)extension["Value"][0]["Name"]);
+                    Assert.Equal(h["rw"], (string)extension["Value"][0]["HandleId"]);
+                    Assert.Equal(0.4, (double)extension["Value"][0]["Distance"], 9);
+                    Assert.True(At(lots[h["middle"]]["StartNode"]).DistanceTo(new Point3d(40, 0, 0)) < 1e-9);
+
+                    // The second rear line is split where the overlap ends. (The overlap pass itself runs only when no
+                    // transaction is open, so inside the command's transaction no overlap is flagged.)
+                    Assert.Equal(new[] { 60.0, 70, 100 }, lots[h["rear2"]]["Nodes"].Select(n => At(n).X));
+                    Assert.Empty(drawing.Entities<MLeader>());
+
+                    // Each lot line was made into a feature line on the way; those are taken out again at the end.
+                    foreach (var lot in lots)
+                    {
+                        Assert.Equal(Valid, Result(lot.Value["Attributes"]["FeatureLineResult"]));
+                        Assert.Equal("LotLine_" + lot.Key, (string)lot.Value["Attributes"]["FeatureLineResult"]["Value"]);
+                    }
+                    Assert.Empty(drawing.Entities<FeatureLine>());
+                    Assert.Equal(6, drawing.Entities<Line>().Count);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void ThreeDChecksMakeTheSitesFeatureLinesAndTakeTheRoadEndsElevationsFromTheSurface()
+        {
+            // The lots of the 2D test with the rear as one line, a site named in the wizard and the surface it picked:
+            // the plane z = 100 + 0.01 x + 0.02 y.
+            var h = new Dictionary<string, string>();
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                h["rw"] = Add(tr, ms, -5, 0, 105, 0, "C-RW");
+                h["left"] = Add(tr, ms, 0, 0, 0, 100);
+                h["middle"] = Add(tr, ms, 40, 0.4, 40, 100);
+                h["right"] = Add(tr, ms, 100, 0, 100, 100);
+                h["rear"] = Add(tr, ms, 0, 100, 100, 100);
+                var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, "EG"), OpenMode.ForWrite);
+                tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(120, -20, 100.8), new Point3d(120, 120, 103.6), new Point3d(-20, 120, 102.2) });
+                h["surface"] = tin.Handle.ToString();
+            }))
+            {
+                var roles = LotsAndRoad();
+                roles.Layers["site"] = new List<string> { "Lots" };
+                roles.SelectedSurfaceHandleId = h["surface"];
+                var work = Work<GradingFeatureLines3DWork>(drawing, roles);
+                RunInTheCommandsTransaction(drawing, "Run3D", () => work.RunGradingFeatureLinesOperations());
+                try
+                {
+                    // Each lot line's end on the right of way (the middle one's run on 0.4 to it) takes the surface's
+                    // elevation there.
+                    var lots = Exported(drawing, "lot_line");
+                    foreach (var (side, x) in new[] { ("left", 0.0), ("middle", 40.0), ("right", 100.0) })
+                    {
+                        var start = lots[h[side]]["Attributes"]["ElevationResult"]["Value"][0];
+                        Assert.Equal(Valid, Result(start));
+                        Assert.Equal(100 + 0.01 * x, (double)start["Distance"], 9);
+                        Assert.True(At(lots[h[side]]["StartNode"]).DistanceTo(new Point3d(x, 0, 100 + 0.01 * x)) < 1e-9);
+                    }
+
+                    // The feature lines stay, one per lot line, in the site the wizard named; the rear one has a PI
+                    // point where the middle line meets it.
+                    var lines = drawing.Entities<FeatureLine>();
+                    Assert.Equal(4, lines.Count);
+                    Assert.All(lines, l => Assert.Equal(lines[0].SiteId, l.SiteId));
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Assert.Equal("Lots", ((Site)tr.GetObject(lines[0].SiteId, OpenMode.ForRead)).Name);
+                        tr.Commit();
+                    }
+                    var rear = lines.Single(l => l.Handle.ToString() == (string)lots[h["rear"]]["Attributes"]["FeatureLineResult"]["HandleId"]);
+                    Assert.Contains(new Point3d(40, 100, 0), rear.GetPoints(FeatureLinePointType.PIPoint).Cast<Point3d>());
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void APassingPreFileCheckLetsTheLineWorkOnUntilTheDrawingChanges()
+        {
+            // The middle lot line reaches the rear one: nothing blocks.
+            using (var drawing = new JobDrawing((tr, ms) => TwoLots(tr, ms, (t, m) => Add(t, m, 50, 0, 50, 100))))
+            {
+                var result = PreFileCheck(drawing, Roles());
+                try
+                {
+                    Assert.True(result.Passed, string.Join("\n", result.Defects.Select(d => d.RuleId + ": " + d.Message)));
+                    Assert.DoesNotContain(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
+                    Assert.True(PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork3D).IsAllowed);
+
+                    // A line drawn after the check makes the kept result stale.
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Add(tr, (BlockTableRecord)tr.GetObject(drawing.Database.CurrentSpaceId, OpenMode.ForWrite), 0, 50, 50, 50);
+                        tr.Commit();
+                    }
+                    Assert.Equal(PreFileCheckGateStatus.Stale, PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork2D).Status);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void PreFileCheckRulesCatchAClosedLotLineAndAnOpenLimitOfGrade()
+        {
+            string closed = null, limit = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                // A lot of lot lines, and a separate lot drawn as a closed polyline.
+                Add(tr, ms, 0, 0, 100, 0);
+                Add(tr, ms, 100, 0, 100, 100);
+                Add(tr, ms, 100, 100, 0, 100);
+                Add(tr, ms, 0, 100, 0, 0);
+                closed = Ring(tr, ms, "C-LL", 200, 0, 250, 0, 250, 50, 200, 50);
+                // The limit of grade left open: its last point stops 20 short of its first.
+                var open = new Polyline { Elevation = 10 };
+                foreach (var (x, y, i) in new[] { (-10.0, -10.0, 0), (300.0, -10.0, 1), (300.0, 110.0, 2), (-10.0, 110.0, 3), (-10.0, 10.0, 4) })
+                    open.AddVertexAt(i, new Point2d(x, y), 0, 0, 0);
+                JobDrawing.Add(tr, ms, open);
+                var line = (Entity)tr.GetObject(FeatureLine.Create("", open.ObjectId), OpenMode.ForWrite);
+                line.Layer = "C-LOG";
+                limit = line.Handle.ToString();
+                open.Erase();
+            }))
+            {
+                var result = PreFileCheck(drawing, Roles());
+                try
+                {
+                    Assert.False(result.Passed);
+                    var hard = result.Defects.Where(d => d.Severity == PreFileCheckSeverity.Hard).ToList();
+
+                    var ring = Assert.Single(hard, d => d.RuleId == "closed-polyline-policy");
+                    Assert.Equal((closed, GradingErrorType.ClosedLotLine), (ring.Handle, ring.ErrorType));
+
+                    var boundary = Assert.Single(hard, d => d.RuleId == "closed-boundary/limit_of_grade");
+                    Assert.Equal((limit, GradingErrorType.OpenBoundary), (boundary.Handle, boundary.ErrorType));
+                    Assert.Equal(new[] { -10.0, 10 }, new[] { boundary.X, boundary.Y });
+                    Assert.Equal(2, hard.Count);
+                }
+                finally { Forget(drawing); }
+            }
+        }
+    }
+}

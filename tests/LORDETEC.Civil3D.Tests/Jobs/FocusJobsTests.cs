@@ -32,7 +32,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 drawing.Answer();
-                CadCommandGate.Initialize();
+                StartGateAfresh();
                 var zoom = ZoomHelpers.TryCommandZoomToHandleAsync(CadCommandGate.GetSession(drawing.Document), lot);
                 CoreApplication.RaiseIdle();
                 HostInput.ReleaseSent();
@@ -57,7 +57,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 line = JobDrawing.Add(tr, ms, new Line(new Point3d(500, 500, 0), new Point3d(600, 500, 0)))))
             {
                 drawing.Answer();
-                CadCommandGate.Initialize();
+                StartGateAfresh();
                 var session = CadCommandGate.GetSession(drawing.Document);
                 var unknown = ZoomHelpers.TryCommandZoomToHandleAsync(session, "FFFF");
                 CoreApplication.RaiseIdle();
@@ -94,7 +94,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             {
                 drawing.Answer();
                 new DocumentManager(drawing.Document);
-                CadCommandGate.Initialize();
+                StartGateAfresh();
                 var session = CadCommandGate.GetSession(drawing.Document);
                 int shown = TransientManager.CurrentTransientManager.Count;
                 var model = new InspectObjectByIdViewModel(session) { ObjectHandleString = "XYZ" };
@@ -117,6 +117,19 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 CoreApplication.RaiseIdle();
                 Assert.Equal(shown, TransientManager.CurrentTransientManager.Count);
             }
+        }
+
+        // The gate as the plug-in's start leaves it. An earlier host session in this process unloaded the plug-in, whose
+        // shutdown flag (and the close time of the last drawing) then holds every gated work back for good; in the host
+        // an unloaded plug-in is never used again, so a test that starts the gate starts from a fresh process's state.
+        private static void StartGateAfresh()
+        {
+            foreach (string name in new[] { "_applicationShutdownInProgress", "_documentCloseStartedUtcTicks" })
+            {
+                var field = typeof(DocumentManager).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                field.SetValue(null, System.Convert.ChangeType(0, field.FieldType));
+            }
+            CadCommandGate.Initialize();
         }
     }
 }

@@ -62,5 +62,37 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("Wrap test", (string)payload["Metadata"]["ProjectName"]);
             }
         }
+
+        [Fact]
+        public void AWrapIsReusedOnlyForTheSamePicksModeAndDrawingRevision()
+        {
+            // WRAPGEOMETRY re-sends its last payload instead of wrapping again while the picks, project, wizard mode
+            // and drawing revision are unchanged.
+            const string drawing = "C:/Projects/Site.dwg";
+            var picks = new Dictionary<string, List<string>> { ["lot_line"] = new List<string> { "LL-B", "LL-A" }, ["right_of_way"] = new List<string> { "RW" } };
+            var reordered = new Dictionary<string, List<string>> { ["right_of_way"] = new List<string> { "RW" }, ["lot_line"] = new List<string> { "LL-A", "LL-B" } };
+            DrawingRevisionTracker.Start(drawing);
+            try
+            {
+                string signature = WrapPreviewCache.ComputeSignature(picks, "Site", null);
+                WrapPreviewCache.Store(drawing, signature, "{}", "v1", DrawingRevisionTracker.CurrentEpoch(drawing), DrawingRevisionTracker.CurrentRevision(drawing));
+
+                Assert.True(WrapPreviewCache.TryGet(drawing, WrapPreviewCache.ComputeSignature(reordered, "Site", null),
+                    DrawingRevisionTracker.CurrentEpoch(drawing), DrawingRevisionTracker.CurrentRevision(drawing), out string json, out string version));
+                Assert.Equal("{}", json);
+                Assert.Equal("v1", version);
+                Assert.NotEqual(signature, WrapPreviewCache.ComputeSignature(picks, "Site", "2D"));
+                Assert.NotEqual(signature, WrapPreviewCache.ComputeSignature(picks, "Other", null));
+
+                DrawingRevisionTracker.NoteChange();
+                Assert.False(WrapPreviewCache.TryGet(drawing, signature,
+                    DrawingRevisionTracker.CurrentEpoch(drawing), DrawingRevisionTracker.CurrentRevision(drawing), out _, out _));
+            }
+            finally
+            {
+                DrawingRevisionTracker.Stop();
+                WrapPreviewCache.Invalidate(drawing);
+            }
+        }
     }
 }

@@ -30,6 +30,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 if (value == _active || value == null || !_documents.Contains(value)) return;
                 _active = value;
+                // As in the host, the active drawing is the working database.
+                HostApplicationServices.WorkingDatabase = value.Database;
                 Raise(DocumentActivated, value);
             }
         }
@@ -64,6 +66,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             if (_active == document)
             {
                 _active = null;
+                HostApplicationServices.WorkingDatabase = null;
                 if (_documents.Count > 0) MdiActiveDocument = _documents[_documents.Count - 1];
             }
         }

@@ -27,6 +27,12 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(3, polyline.NumberOfVertices);
                 Assert.Equal(15, polyline.Length, 9);
                 Assert.Equal(new Point2d(10, 5), polyline.GetPoint2dAt(2));
+
+                // Cancelling the second pick leaves the drawing as it was.
+                string joined = polyline.Handle.ToString();
+                drawing.Answer(joined, "*Cancel*");
+                new JoinPline().Execute();
+                Assert.Equal(joined, Assert.Single(drawing.Entities<Polyline>()).Handle.ToString());
             }
         }
     

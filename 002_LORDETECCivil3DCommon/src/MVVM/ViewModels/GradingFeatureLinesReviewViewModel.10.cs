@@ -517,8 +517,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // queued earlier instead of letting it run as a duplicate.
             var refreshToken = Interlocked.Increment(ref _pendingDrawingRefreshToken);
             // The aborted operation's completion is returned instead of being dropped, so a caller
-            // waiting on the earlier refresh is still signalled once, through the
-            // superseded_completion trace path.
+            // waiting on the earlier refresh is still signalled once, when this refresh completes.
             var supersededCompletion = AbortPendingViewerRefreshDispatcherOperation(
                 "superseded",
                 traceSessionId,
@@ -547,13 +546,21 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             var completionInvoked = 0;
             // Every exit path (dispatched delegate, no dispatcher, setup fault, or a later abort
             // that hands this delegate on) calls CompleteOnce, and the exchange makes only the
-            // first caller invoke onComplete; a null onComplete turns it into a no-op.
+            // first caller run the completions: the superseded dispatch's first, then onComplete,
+            // which still runs when the first throws.
             void CompleteOnce()
             {
                 if (Interlocked.Exchange(ref completionInvoked, 1) != 0)
                     return;
 
-                onComplete?.Invoke();
+                try
+                {
+                    supersededCompletion?.Invoke();
+                }
+                finally
+                {
+                    onComplete?.Invoke();
+                }
             }
 
             RecordAutofixUiTraceEvent(

@@ -132,7 +132,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         private void CancelPendingAutofocusWork(
             string reason,
             string? traceSessionId = null,
-            bool invalidateZoomOperations = false)
+            bool invalidateZoomOperations = false,
+            bool preserveAnchor = false)
         {
             // Each increment or cancel call returns the new token. In-flight work holding an older
             // token sees the mismatch and abandons itself; the values are kept only for the trace.
@@ -164,9 +165,11 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 _pendingTrimExtendViewerRefreshTraceSessionId = null;
             }
 
-            // Captured before clearing so the trace can report what was dropped.
+            // Captured before clearing so the trace can report what was dropped. A caller that has
+            // just set the anchor keeps it (preserveAnchor), so focus can resume from it later.
             var hadPendingAnchor = _pendingAutofixAutofocusAnchor;
-            _pendingAutofixAutofocusAnchor = null;
+            if (!preserveAnchor)
+                _pendingAutofixAutofocusAnchor = null;
 
             // Zoom invalidation is opt-in here, unlike the skip path in
             // TriggerAutofixChainAutofocus, which always invalidates.
@@ -205,6 +208,39 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             if (onComplete == null)
                 return;
 
+            // Both paths run the callback the same way. Critical exceptions propagate. Others are
+            // traced and logged so a failing callback cannot fault the dispatcher or the
+            // background task that triggered completion.
+            void RunCompletion()
+            {
+                try
+                {
+                    onComplete();
+                }
+                catch (Exception ex)
+                {
+                    if (ExceptionHelper.IsCriticalException(ex))
+                        throw;
+
+                    RecordAutofixUiTraceEvent(traceSessionId ?? _activeAutofixTraceSessionId, "autofocus_completion_fault", "post_fix_autofocus", status: "faulted", exception: ex, metadata: new Dictionary<string, object?>
+                    {
+                        ["source"] = source ?? string.Empty,
+                        ["anchor_issue_id"] = anchorIssueId ?? string.Empty,
+                        ["specific_issue_id"] = specificIssueId ?? string.Empty
+                    });
+                    _logger.LogError(
+                        "SimplifiedGradingReviewViewModel.InvokeDeferredAutofocusCompletion",
+                        "Deferred autofocus completion callback failed",
+                        ex,
+                        new Dictionary<string, object>
+                        {
+                            ["Source"] = source ?? "none",
+                            ["AnchorIssueId"] = anchorIssueId ?? "none",
+                            ["SpecificIssueId"] = specificIssueId ?? "none"
+                        });
+                }
+            }
+
             // The owning dispatcher is preferred, with the application dispatcher as fallback. The
             // callback is posted only when a live dispatcher exists and the caller is off its
             // thread; on the UI thread, with no dispatcher, or during shutdown, it runs inline on
@@ -225,56 +261,11 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
                 // Background priority lets pending input and render work on the UI thread run
                 // before the completion.
-                dispatcher.BeginInvoke(new Action(() =>
-                {
-                    try
-                    {
-                        onComplete();
-                    }
-                    catch (Exception ex)
-                    {
-                        // Critical exceptions propagate. Others are logged so a failing callback
-                        // cannot fault the dispatcher or the background task that triggered
-                        // completion.
-                        if (ExceptionHelper.IsCriticalException(ex))
-                            throw;
-
-                        _logger.LogError(
-                            "SimplifiedGradingReviewViewModel.InvokeDeferredAutofocusCompletion",
-                            "Deferred autofocus completion callback failed",
-                            ex,
-                            new Dictionary<string, object>
-                            {
-                                ["Source"] = source ?? "none",
-                                ["AnchorIssueId"] = anchorIssueId ?? "none",
-                                ["SpecificIssueId"] = specificIssueId ?? "none"
-                            });
-                    }
-                }), DispatcherPriority.Background);
+                dispatcher.BeginInvoke(new Action(RunCompletion), DispatcherPriority.Background);
                 return;
             }
 
-            // Inline path, with the same error handling as the posted path.
-            try
-            {
-                onComplete();
-            }
-            catch (Exception ex)
-            {
-                if (ExceptionHelper.IsCriticalException(ex))
-                    throw;
-
-                _logger.LogError(
-                    "SimplifiedGradingReviewViewModel.InvokeDeferredAutofocusCompletion",
-                    "Deferred autofocus completion callback failed",
-                    ex,
-                    new Dictionary<string, object>
-                    {
-                        ["Source"] = source ?? "none",
-                        ["AnchorIssueId"] = anchorIssueId ?? "none",
-                        ["SpecificIssueId"] = specificIssueId ?? "none"
-                    });
-            }
+            RunCompletion();
         }
 
         private bool ShouldSkipDeferredFocusWork()

@@ -43,8 +43,8 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         // The session is captured before cancellation so the breadcrumb is tied to the session
         // that was active when dismiss began.
         var crashReviewSession = LORDETEC.Civil3D.Common.Helpers.CadCommandGate.GetActiveSession();
-        // Pending autofocus work and the active autofix session are stopped first. This prevents a
-        // queued focus move from landing on the issue being dismissed.
+        // Pending autofocus work is stopped first. This prevents a queued focus move from landing
+        // on the issue being dismissed.
         CancelPendingAutofocusWork("OnDismissItem.Start",
             _activeAutofixTraceSessionId);
         // The counters are read with Volatile.Read because they can be advanced off the UI thread.
@@ -362,7 +362,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
                         // two in step when changing either one.
                         TriggerAutofixChainAutofocus(
                             issueToResolve.IssueId,
-                            scheduleCadZoom: cadZoomSuppressed);
+                            scheduleCadZoom: !cadZoomSuppressed);
                         RecordAutofixUiTraceEvent(
                             sessionId: null,
                             action: "review_dismiss_autofocus_triggered",

@@ -269,8 +269,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
             // BeginInvoke with an async lambda only returns once the first await is reached. The
             // completion source lets QueueBackgroundTask observe the real end of processing and
-            // any fault.
-            var completion = new TaskCompletionSource<object>();
+            // any fault. RunContinuationsAsynchronously keeps the awaiting caller's continuation
+            // from running inline on the dispatcher thread when the result or fault is set.
+            var completion = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             dispatcher.BeginInvoke(new Action(async () =>
             {
                 try

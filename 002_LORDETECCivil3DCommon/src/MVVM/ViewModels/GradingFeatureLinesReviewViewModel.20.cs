@@ -597,9 +597,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     var snapshotJson = SerializeIssues();
                     if (!_disposed && !IsWebViewDisposed(_webView))
                     {
-                        // Every delta and refresh posts the full serialized snapshot, not the
-                        // delta object; the payload passed into PostWebViewPayloadAsync only
-                        // labels the trace, so the page always gets complete state.
+                        // A refresh posts the full serialized snapshot, so the page gets complete
+                        // state; deltas go out through PostWebViewPayloadAsync with their own
+                        // payload.
                         _webView.CoreWebView2.PostWebMessageAsJson(snapshotJson);
                     }
                 }

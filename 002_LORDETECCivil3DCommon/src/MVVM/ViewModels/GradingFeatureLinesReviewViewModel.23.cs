@@ -151,16 +151,21 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 throw;
             }
 
-            // ReferenceEquals makes sure only the instance actually held by the static slot is
-            // released. Another review instance closing leaves it alone.
-            if (disposeIfWizard && ReferenceEquals(global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel, this))
+            // A review is disposed when its window closes. The wizard's review, which the static
+            // slot shares with the wizard, only when the caller asks (disposeIfWizard); ReferenceEquals
+            // makes sure only the instance actually held by the slot is released.
+            var isWizardReview = ReferenceEquals(global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel, this);
+            if (disposeIfWizard || !isWizardReview)
             {
                 try
                 {
                     // The static reference is cleared before Dispose, so it never points at a
                     // disposed view model even if Dispose throws.
-                    global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel = null;
-                    _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Cleared Wizard2DReviewViewModel static ref on wizard close", null);
+                    if (isWizardReview)
+                    {
+                        global::Commands.Production.GradingStateManager.Wizard2DReviewViewModel = null;
+                        _logger.LogOperation("GradingFeatureLinesReviewViewModel.RunWindowCloseCleanup", "Cleared Wizard2DReviewViewModel static ref on wizard close", null);
+                    }
                     Dispose();
                 }
                 catch (InvalidOperationException ex)

@@ -641,10 +641,31 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         /// StatusCode (e.g. Accepted) before we overwrite Invalid, and so undo restores run after
         /// AutoCAD finishes the current surface/grading command.
         /// </summary>
-        private void ScheduleDeferredLabelRestored(LabelRestoredEventArgs e)
+        private void ScheduleDeferredLabelRestored(LabelRestoredEventArgs e, int deferrals = 0)
         {
             if (e == null)
                 return;
+
+            // While _isUpdatingFromEvent stays set the restore is deferred again, up to 64 times;
+            // then it is given up and logged.
+            const int maxDeferrals = 64;
+            if (deferrals >= maxDeferrals)
+            {
+                _logger.LogError("SimplifiedGradingReviewViewModel.ScheduleDeferredLabelRestored",
+                    "Giving up deferred label restore after max waits for concurrent event", null,
+                    new Dictionary<string, object> { { "LabelId", e.LabelId.Handle.ToString() }, { "Retries", deferrals } });
+                return;
+            }
+
+            // After disposal or during cleanup OnLabelRestored ignores the event, so it is not
+            // deferred again.
+            void Restore()
+            {
+                if (_isUpdatingFromEvent && !_disposed && !_isCleaningUp)
+                    ScheduleDeferredLabelRestored(e, deferrals + 1);
+                else
+                    OnLabelRestored(this, e);
+            }
 
             // A one-element array holds the retry count so the async lambda below can increment it
             // in place; it caps the mouse wait at 30 extra polls of 16 ms, roughly half a second,
@@ -670,9 +691,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     {
                         // The handler is re-entered at Background priority, after the delay, so
                         // _isUpdatingFromEvent has normally been cleared by then. If that flag is
-                        // still set, OnLabelRestored schedules itself again instead of running.
+                        // still set, the restore is deferred again instead of running.
                         await System.Windows.Application.Current.Dispatcher.InvokeAsync(
-                            () => OnLabelRestored(this, e),
+                            Restore,
                             System.Windows.Threading.DispatcherPriority.Background,
                             TaskCancellationHelper.GetCancellationToken());
                     }
@@ -695,9 +716,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 "No WPF dispatcher available - processing label restore inline (may race)",
                 new Dictionary<string, object> { ["LabelId"] = e.LabelId.Handle.ToString() });
             // Without a WPF dispatcher the handler is called again straight away, still on the
-            // same call stack. If _isUpdatingFromEvent is still set, it will come back here again,
-            // so this path gives no delay at all.
-            OnLabelRestored(this, e);
+            // same call stack. If _isUpdatingFromEvent is still set, each deferral comes back here
+            // at once, so this path gives no delay and gives up after the last one.
+            Restore();
         }
 
         /// <summary>

@@ -141,7 +141,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             // when the fix ends.
                             _pendingAutofixAutofocusAnchor = issue.IssueId;
                         }
-                        CancelPendingAutofocusWork($"{nameof(OnAutoFixItem)}.Start", traceSessionId);
+                        CancelPendingAutofocusWork($"{nameof(OnAutoFixItem)}.Start", traceSessionId, preserveAnchor: true);
                         // Highlights are cleared before the flag check, and the fix is aborted if
                         // the clear does not finish. Any outcome other than Executed throws, and
                         // the finally block reports the session as faulted.

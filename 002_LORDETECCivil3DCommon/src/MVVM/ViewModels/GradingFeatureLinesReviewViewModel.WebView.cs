@@ -25,7 +25,7 @@ public partial class GradingFeatureLinesReviewViewModel
 {
     /// <summary>
     /// Sends one payload to the panel as JSON; a null payload or a disposed view model sends
-    /// nothing.
+    /// nothing. While publishing is suppressed the send is held back for the deferred refresh.
     /// </summary>
     internal async Task PostWebViewPayloadAsync(object payload, string operation, string traceSessionId = null)
     {
@@ -34,12 +34,28 @@ public partial class GradingFeatureLinesReviewViewModel
             if (_disposed || payload == null)
                 return;
 
+            if (TryDeferWebViewPublish(operation, traceSessionId))
+                return;
+
+            // A dispatcher that is shutting down is not used: the post then runs on the calling
+            // thread, so it still gets its chance to go out.
             var webViewDispatcher = GetWebViewDispatcher();
-            if (webViewDispatcher != null && !webViewDispatcher.CheckAccess())
+            if (webViewDispatcher != null && !webViewDispatcher.HasShutdownStarted && !webViewDispatcher.HasShutdownFinished
+                && !webViewDispatcher.CheckAccess())
             {
+                var dispatchStopwatch = System.Diagnostics.Stopwatch.StartNew();
+                RecordAutofixUiTraceEvent(traceSessionId, "bridge_dispatch_scheduled", "bridge", phase: "scheduled",
+                    data: new Dictionary<string, object> { { "operation", operation ?? string.Empty } });
                 // Send priority puts the post ahead of normal-priority work such as RefreshUI,
                 // which is queued at Normal.
-                await webViewDispatcher.InvokeAsync(() => PostWebViewPayloadAsync(payload, operation, traceSessionId), DispatcherPriority.Send).Task;
+                await webViewDispatcher.InvokeAsync(() =>
+                {
+                    RecordAutofixUiTraceEvent(traceSessionId, "bridge_dispatch_started", "bridge", phase: "started",
+                        data: new Dictionary<string, object> { { "operation", operation ?? string.Empty }, { "queue_wait_ms", dispatchStopwatch.ElapsedMilliseconds } });
+                    return PostWebViewPayloadAsync(payload, operation, traceSessionId);
+                }, DispatcherPriority.Send).Task;
+                RecordAutofixUiTraceEvent(traceSessionId, "bridge_dispatch_completed", "bridge", durationMs: dispatchStopwatch.ElapsedMilliseconds, phase: "completed",
+                    data: new Dictionary<string, object> { { "operation", operation ?? string.Empty } });
                 return;
             }
 

@@ -194,13 +194,14 @@ namespace LORDETEC.Civil3D.Common.Wrappers
 
             ObjectId siteId = (site ?? siteManager?.SelectedSite)?.ObjectId ?? ObjectId.Null;
             ObjectId id;
-            if (!edge.IsGeometryFromBlockInsert && edge.ObjectId.IsValid && !edge.ObjectId.IsErased)
+            if (!edge.IsGeometryFromBlockInsert && !edge.HasTrimmedGeometry && edge.ObjectId.IsValid && !edge.ObjectId.IsErased)
             {
                 id = FeatureLine.Create(name, edge.ObjectId, siteId);
             }
             else
             {
-                // Geometry inside a block: a world-space copy of the edge is the source, erased after.
+                // Geometry inside a block, or cut down at the boundaries: a world-space copy of the
+                // edge's own geometry is the source, erased after.
                 var copy = edge.GetCachedPolyline()?.Clone() as Curve ?? throw new InvalidOperationException("The edge has no geometry to make a feature line from.");
                 var modelSpace = SymbolUtilityServices.GetBlockModelSpaceId(database);
                 var space = (BlockTableRecord)Open(transaction, modelSpace, OpenMode.ForWrite);

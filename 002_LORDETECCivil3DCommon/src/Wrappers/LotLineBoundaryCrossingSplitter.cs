@@ -3,18 +3,22 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using Autodesk.Civil;
+using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Handlers;
+using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Services;
 
 namespace LORDETEC.Civil3D.Common.Wrappers
 {
     /// <summary>
     /// Finds where lot lines cross the boundaries (grading limit, pond top of bank, exclusion
     /// areas), records each crossing on the lot line with the boundary's elevation there
-    /// (interpolated between the boundary's nodes), and, where the crossing is a node of the lot
-    /// line, gives that node the boundary's elevation when it has none. The lot lines are split
-    /// at the boundaries beforehand (ProcessSplits); a crossing that is not at a lot-line node is
-    /// counted as not on the wrapper and left for the trimmer's midpoint test.
+    /// (interpolated between the boundary's nodes), and gives every crossing a node on both sides:
+    /// the lot line is split there (<see cref="EdgeCrossingNodeInserter"/>), its node carrying the
+    /// boundary's elevation; a boundary with a feature line gets a PI point there and its node
+    /// chain is redraped over the feature line, one without gets the node in its chain.
     /// </summary>
     public static class LotLineBoundaryCrossingSplitter
     {
@@ -62,61 +66,154 @@ namespace LORDETEC.Civil3D.Common.Wrappers
             double tolerance = Math.Max(DocumentManager.GlobalEqualPointTolerance, 1e-6);
             foreach (var (kind, boundary) in Boundaries(blockLotElements))
             {
-                if (boundary.FeatureLineObjectId == null || boundary.FeatureLineObjectId.Value.IsNull)
+                bool hasFeatureLine = boundary.FeatureLineObjectId != null && !boundary.FeatureLineObjectId.Value.IsNull;
+                if (!hasFeatureLine)
                     result.BoundariesWithoutFeatureLine++;
                 int zeroVertices = (boundary.Nodes ?? new List<NodeWrapper>()).Count(n => !NodeElevationResolver.TryGetResolvedElevation(n, out _));
                 if (zeroVertices > 0)
                 {
                     result.BoundariesWithZeroElevationVertex++;
                     result.BoundaryZeroElevationVertices += zeroVertices;
+                    result.BoundaryElevationAudit.Add($"{kind} {boundary.HandleId}: {zeroVertices} vertices without elevation");
                 }
 
+                var onBoundary = new List<Point3dWrapper>();
                 foreach (var lotLine in lotLines)
                 {
+                    var points = new List<Point3dWrapper>();
                     foreach (Point3d crossing in Crossings(lotLine, boundary))
                     {
                         result.Crossings++;
                         bool hasElevation = TryBoundaryElevation(boundary, crossing, out double elevation);
                         if (!hasElevation) result.CrossingsWithoutElevation++;
+                        // Without the boundary's elevation the node is left unresolved (0).
+                        var point = new Point3dWrapper(crossing.X, crossing.Y, hasElevation ? elevation : 0);
 
                         Record(lotLine, kind, new BoundaryIntersectionInfo
                         {
                             BoundaryHandle = boundary.HandleId ?? string.Empty,
                             BoundaryFeatureLineHandle = boundary.FeatureLineObjectId?.Handle.ToString() ?? string.Empty,
-                            Intersection = new Point3dWrapper(crossing.X, crossing.Y, hasElevation ? elevation : crossing.Z),
-                            IntersectionElevation = hasElevation ? elevation : 0,
+                            Intersection = point,
+                            IntersectionElevation = point.Z,
                             HasElevation = hasElevation
                         });
                         result.IntersectionsRecordedOnLotLines++;
-
-                        NodeWrapper node = NodeAt(lotLine, crossing, tolerance);
-                        if (node == null)
-                        {
-                            result.CrossingsNotOnWrapper++;
-                            result.Detail.Add($"{lotLine.HandleId}x{boundary.HandleId}@{crossing.X:0.###},{crossing.Y:0.###}");
-                            continue;
-                        }
-
-                        result.AlreadyANode++;
-                        if (!hasElevation) continue;
-                        if (NodeElevationResolver.TryGetResolvedElevation(node, out double existing))
-                        {
-                            if (Math.Abs(existing - elevation) > ElevationResolutionPolicy.ElevationTolerance)
-                            {
-                                result.BoundaryElevationDisagreements++;
-                                result.ElevationDisagreementDetail.Add($"{lotLine.HandleId}: node {existing:0.###} vs {kind} {boundary.HandleId} {elevation:0.###}");
-                            }
-                        }
-                        else
-                        {
-                            node.Elevation = elevation;
-                            node.OriginalPosition.Z = elevation;
-                        }
+                        if (hasElevation) NoteDisagreement(lotLine, kind, boundary, point, tolerance, result);
+                        points.Add(point);
+                        onBoundary.Add(new Point3dWrapper(point.X, point.Y, point.Z));
                     }
+
+                    // The lot line is split at each crossing; the node there takes the boundary's
+                    // elevation (a node already there is stamped with it).
+                    var outcome = EdgeCrossingNodeInserter.Insert(lotLine, points, tolerance, cutEndStubs: true);
+                    result.LotLineNodesInserted += outcome.Inserted;
+                    result.LotLineNodesInsertedOnArcs += outcome.InsertedOnArcSubEdge;
+                    result.AlreadyANode += outcome.AlreadyPresent;
+                    result.SplitRefusedOnSubEdge += outcome.SplitRefusedOnSubEdge;
+                    result.RefusedOnProtectedContainer += outcome.RefusedOnProtectedContainer;
+                    result.CrossingsNotOnWrapper += outcome.NotOnEdge;
+                    if (outcome.NotOnEdge + outcome.SplitRefusedOnSubEdge + outcome.RefusedOnProtectedContainer > 0)
+                        result.Detail.Add($"{lotLine.HandleId}x{boundary.HandleId}: {points.Count - outcome.Inserted - outcome.AlreadyPresent} of {points.Count} crossings without a node");
+                }
+
+                if (onBoundary.Count == 0) continue;
+                if (hasFeatureLine)
+                {
+                    PushPiPoints(boundary, onBoundary, tolerance, result);
+                }
+                else
+                {
+                    var outcome = EdgeCrossingNodeInserter.Insert(boundary, onBoundary, tolerance, cutEndStubs: false);
+                    result.BoundaryNodesInserted += outcome.Inserted;
+                    result.RefusedOnProtectedContainer += outcome.RefusedOnProtectedContainer;
                 }
             }
             return result;
         }
+
+        /// <summary>A node already at the crossing whose own elevation is not the boundary's is reported (the boundary's wins).</summary>
+        private static void NoteDisagreement(EdgeWrapperBase lotLine, BoundaryKind kind, EdgeWrapperBase boundary, Point3dWrapper point, double tolerance, Result result)
+        {
+            foreach (var node in lotLine.Nodes ?? new List<NodeWrapper>())
+            {
+                if (node?.OriginalPosition == null || PlanDistance(node.OriginalPosition, point) > tolerance) continue;
+                if (NodeElevationResolver.TryGetResolvedElevation(node, out double existing)
+                    && Math.Abs(existing - point.Z) > ElevationResolutionPolicy.ElevationTolerance)
+                {
+                    result.BoundaryElevationDisagreements++;
+                    result.ElevationDisagreementDetail.Add($"{lotLine.HandleId}: node {existing:0.###} vs {kind} {boundary.HandleId} {point.Z:0.###}");
+                }
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Gives the boundary's feature line a PI point at each crossing, at the crossing's
+        /// elevation, reads back where and at what elevation it landed (setting it again when it
+        /// drifted), and redrapes the boundary's node chain over the feature line's points, so the
+        /// boundary has a node at each crossing too.
+        /// </summary>
+        private static void PushPiPoints(EdgeWrapperBase boundary, List<Point3dWrapper> crossings, double tolerance, Result result)
+        {
+            using (var context = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, nameof(LotLineBoundaryCrossingSplitter)))
+            {
+                if (!(context.Transaction?.GetObject(boundary.FeatureLineObjectId.Value, OpenMode.ForWrite) is FeatureLine line)) return;
+                foreach (var crossing in crossings)
+                {
+                    try
+                    {
+                        line.InsertPIPoint(new Point3d(crossing.X, crossing.Y, crossing.Z));
+                    }
+                    catch (System.Exception ex) when (!ex.IsCriticalException())
+                    {
+                        // A vertex is already there.
+                        result.BoundaryPiPointsAlreadyPresent++;
+                        continue;
+                    }
+                    result.BoundaryPiPointsInserted++;
+                    bool atZero = !ElevationResolutionPolicy.HasResolvedElevation(crossing.Z);
+                    if (atZero) result.BoundaryPiPointsInsertedAtZero++;
+                    result.InsertedPiPointDetail.Add($"{boundary.HandleId}@{crossing.X:0.###},{crossing.Y:0.###},{crossing.Z:0.###}");
+
+                    int index = IndexAt(line, crossing, tolerance);
+                    if (index < 0)
+                    {
+                        result.BoundaryPiPointsNotLanded++;
+                        continue;
+                    }
+                    double landed = line.GetPoints(FeatureLinePointType.AllPoints)[index].Z;
+                    if (atZero || Math.Abs(landed - crossing.Z) <= ElevationResolutionPolicy.ElevationTolerance) continue;
+                    result.BoundaryPiPointsWithElevationDrift++;
+                    if (!ElevationResolutionPolicy.HasResolvedElevation(landed)) result.BoundaryPiPointsLandedAtZero++;
+                    line.SetPointElevation(index, crossing.Z);
+                    if (Math.Abs(line.GetPoints(FeatureLinePointType.AllPoints)[index].Z - crossing.Z) <= ElevationResolutionPolicy.ElevationTolerance)
+                        result.BoundaryPiPointsElevationRepaired++;
+                    else
+                        result.BoundaryPiPointsElevationRepairFailed++;
+                }
+
+                int before = boundary.Nodes?.Count ?? 0;
+                boundary.AddNodesToEdgeFromExistingFeatureLine(line);
+                result.BoundaryChainsRedraped++;
+                result.BoundaryNodesFromRedrape += Math.Max(0, (boundary.Nodes?.Count ?? 0) - before);
+                result.BoundaryCrossingsMissingAfterRedrape += crossings.Count(c => !(boundary.Nodes ?? new List<NodeWrapper>())
+                    .Any(n => n?.OriginalPosition != null && PlanDistance(n.OriginalPosition, c) <= tolerance));
+                context.Complete();
+            }
+        }
+
+        private static int IndexAt(FeatureLine line, Point3dWrapper point, double tolerance)
+        {
+            var points = line.GetPoints(FeatureLinePointType.AllPoints);
+            for (int i = 0; i < points.Count; i++)
+            {
+                if (PlanDistance(Point3dWrapper.ToPoint3dWrapper(points[i]), point) <= tolerance) return i;
+            }
+            return -1;
+        }
+
+        private static double PlanDistance(Point3dWrapper a, Point3dWrapper b) =>
+            Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
         /// <summary>One line per boundary node still without an elevation at the end of the 3D work.</summary>
         public static IEnumerable<string> AuditBoundaryElevationsFinal(BlockLotElements blockLotElements)
@@ -142,11 +239,18 @@ namespace LORDETEC.Civil3D.Common.Wrappers
         private static List<Point3d> Crossings(EdgeWrapperBase lotLine, EdgeWrapperBase boundary)
         {
             var points = new List<Point3d>();
-            if (lotLine.Curve == null || boundary.Curve == null) return points;
+            // The edges' plan geometry; a feature line (which the wrapper does not convert) is
+            // intersected as it is.
+            var lotLineCurve = lotLine.GetCachedPolyline();
+            Curve boundaryCurve = boundary.GetCachedPolyline()
+                ?? DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction?.GetObject(boundary.ObjectId, OpenMode.ForRead) as Curve;
+            if (lotLineCurve == null || boundaryCurve == null) return points;
             try
             {
                 var found = new Point3dCollection();
-                lotLine.Curve.IntersectWith(boundary.Curve, Intersect.OnBothOperands, found, IntPtr.Zero, IntPtr.Zero);
+                // In plan: the boundary carries elevations, the lot line may not.
+                using (var plan = new Plane(Point3d.Origin, Vector3d.ZAxis))
+                    lotLineCurve.IntersectWith(boundaryCurve, Intersect.OnBothOperands, plan, found, IntPtr.Zero, IntPtr.Zero);
                 foreach (Point3d p in found) points.Add(p);
             }
             catch (Autodesk.AutoCAD.Runtime.Exception)
@@ -170,18 +274,6 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     (lotLine.LimitOfExclusionIntersectionInfo ??= new List<BoundaryIntersectionInfo>()).Add(info);
                     break;
             }
-        }
-
-        private static NodeWrapper NodeAt(EdgeWrapperBase lotLine, Point3d point, double tolerance)
-        {
-            foreach (var node in new[] { lotLine.StartNode, lotLine.EndNode })
-            {
-                var p = node?.OriginalPosition;
-                if (p == null) continue;
-                double dx = p.X - point.X, dy = p.Y - point.Y;
-                if (dx * dx + dy * dy <= tolerance * tolerance) return node;
-            }
-            return null;
         }
 
         /// <summary>The boundary's elevation at a plan point: linear between the two nodes of the nearest node-to-node span.</summary>

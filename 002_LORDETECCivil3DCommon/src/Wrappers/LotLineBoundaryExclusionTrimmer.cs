@@ -2,16 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LORDETEC.Civil3D.Common.Managers;
+using LORDETEC.Civil3D.Common.Services;
 using static LORDETEC.Civil3D.Common.Wrappers.LotLineBoundaryOverlapMath;
 
 namespace LORDETEC.Civil3D.Common.Wrappers
 {
     /// <summary>
-    /// Takes out of the lot lines the pieces that will not be graded: those outside every grading
-    /// limit ring (when the drawing has grading limits), inside a pond, or inside an exclusion
-    /// area. The lot lines are already split at the boundaries (ProcessSplits and the crossing
-    /// splitter run first), so each piece lies wholly on one side and is judged by its midpoint;
-    /// a piece that runs along a boundary (both ends and the midpoint on it) is kept.
+    /// Cuts out of the lot lines the stretches that will not be graded: those outside every grading
+    /// limit ring (when the drawing has grading limits), inside a pond or an exclusion area, or
+    /// running along a boundary. The crossing splitter runs first and gives each lot line a node
+    /// where it crosses a boundary, so each span between two nodes lies wholly on one side and is
+    /// judged by its midpoint. A lot line with every span cut out is removed; one with some is cut
+    /// down to its first graded run, each later run becoming a piece of it
+    /// (<see cref="BoundaryCurvePieces"/>).
     /// </summary>
     public static class LotLineBoundaryExclusionTrimmer
     {
@@ -59,42 +62,68 @@ namespace LORDETEC.Civil3D.Common.Wrappers
             double tolerance = Math.Max(DocumentManager.GlobalEqualPointTolerance, 1e-6);
             var all = gradingLimit.Concat(ponds).Concat(exclusions).ToList();
             var removed = new List<GeometryWrapperBase>();
-            foreach (var edge in lotLines.OfType<EdgeWrapperBase>())
+            foreach (var edge in lotLines.OfType<EdgeWrapperBase>().ToList())
             {
-                var start = edge.StartNode?.OriginalPosition ?? edge.StartPoint;
-                var end = edge.EndNode?.OriginalPosition ?? edge.EndPoint;
-                if (start == null || end == null) continue;
-                var mid = new PlanPoint((start.X + end.X) / 2, (start.Y + end.Y) / 2);
-
-                double midDistance = all.Count == 0 ? double.MaxValue : LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(mid, all);
-                if (midDistance <= tolerance
-                    && LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(new PlanPoint(start.X, start.Y), all) <= tolerance
-                    && LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(new PlanPoint(end.X, end.Y), all) <= tolerance)
+                var nodes = edge.Nodes;
+                if (nodes == null || nodes.Count < 2) continue;
+                var subEdges = (edge as IPolySubEdgeContainer)?.SubEdgeWrappers;
+                var excluded = new List<bool>();
+                bool interior = all.Count > 0 && gradingLimit.Count > 0;
+                for (int i = 0; i + 1 < nodes.Count; i++)
                 {
-                    // Runs along a boundary: kept, noted.
-                    result.NearBoundaryHandles.Add(edge.HandleId);
-                    result.CoincidenceWorstDistance = Math.Max(result.CoincidenceWorstDistance, midDistance);
-                    continue;
+                    var a = nodes[i]?.OriginalPosition;
+                    var b = nodes[i + 1]?.OriginalPosition;
+                    if (a == null || b == null)
+                    {
+                        excluded.Add(false);
+                        continue;
+                    }
+                    // An arc span is judged at its arc midpoint, a straight one at its chord's.
+                    var arc = subEdges?.Count == nodes.Count - 1 ? subEdges[i] as ArcEdgeWrapper : null;
+                    var mid = arc != null ? new PlanPoint(arc.ArcMidpoint.X, arc.ArcMidpoint.Y) : new PlanPoint((a.X + b.X) / 2, (a.Y + b.Y) / 2);
+                    double midDistance = all.Count == 0 ? double.MaxValue : LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(mid, all);
+                    interior &= midDistance > tolerance;
+                    excluded.Add(IsExcluded(edge, mid, midDistance, new PlanPoint(a.X, a.Y), new PlanPoint(b.X, b.Y), gradingLimit, ponds, exclusions, all, tolerance, result));
                 }
 
-                if (gradingLimit.Count > 0 && !LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, gradingLimit, tolerance))
-                    result.SegmentsExcludedOutsideGradingLimit++;
-                else if (LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, ponds, tolerance))
-                    result.SegmentsExcludedInsidePond++;
-                else if (LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, exclusions, tolerance))
-                    result.SegmentsExcludedInsideExclusion++;
-                else
+                if (!excluded.Contains(true))
                 {
-                    if (all.Count > 0 && midDistance > tolerance && gradingLimit.Count > 0)
+                    if (interior)
                     {
                         result.InteriorChunksKept++;
                         result.InteriorChunkHandles.Add(edge.HandleId);
                     }
                     continue;
                 }
+                if (!excluded.Contains(false))
+                {
+                    removed.Add(edge);
+                    result.RemovedHandles.Add(edge.HandleId);
+                    continue;
+                }
 
-                removed.Add(edge);
-                result.RemovedHandles.Add(edge.HandleId);
+                // The first graded run stays on the lot line, every later one becomes a piece of it.
+                var runs = BoundaryCurvePieces.GradedRuns(excluded);
+                var pieces = BoundaryCurvePieces.TryBuild(edge, runs) ?? LinePieces(edge, runs);
+                // A chain that can't be cut span by span (closed, dense feature-line nodes, or an
+                // arc without sub-edges) stays whole.
+                if (pieces == null) continue;
+                TrimTo(edge, runs[0]);
+                result.LotLinesTrimmed++;
+                result.TrimmedHandles.Add(edge.HandleId);
+                if (pieces.Count == 0) continue;
+                for (int k = 0; k < pieces.Count; k++)
+                {
+                    // A piece is a lot line of its own; its feature line takes the lot line's
+                    // name and the piece's place along it.
+                    var piece = (EdgeWrapperBase)pieces[k];
+                    piece.Attributes = new EdgeAttributes(piece);
+                    piece.Attributes.FeatureLineResult.Value = "LotLine_" + edge.HandleId + "_" + (k + 2);
+                }
+                lotLines.InsertRange(lotLines.IndexOf(edge) + 1, pieces);
+                result.LotLinesSplit++;
+                result.PiecesCreated += pieces.Count;
+                result.SplitHandles.Add(edge.HandleId);
             }
 
             foreach (var edge in removed)
@@ -104,5 +133,87 @@ namespace LORDETEC.Civil3D.Common.Wrappers
             result.LotLinesRemoved = removed.Count;
             return result;
         }
+
+        /// <summary>
+        /// Counts and says whether a span is cut out: one that runs along a boundary (both ends and
+        /// its midpoint on it), or whose midpoint is outside every grading limit (when the drawing
+        /// has one), inside a pond or inside an exclusion area.
+        /// </summary>
+        private static bool IsExcluded(EdgeWrapperBase edge, PlanPoint mid, double midDistance, PlanPoint start, PlanPoint end,
+            List<IReadOnlyList<PlanPoint>> gradingLimit, List<IReadOnlyList<PlanPoint>> ponds, List<IReadOnlyList<PlanPoint>> exclusions,
+            List<IReadOnlyList<PlanPoint>> all, double tolerance, Result result)
+        {
+            if (midDistance <= tolerance
+                && LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(start, all) <= tolerance
+                && LotLineBoundaryContainmentMath.DistanceToNearestRingEdge(end, all) <= tolerance)
+            {
+                result.SegmentsExcludedCoincidentWithBoundary++;
+                result.CoincidenceWorstDistance = Math.Max(result.CoincidenceWorstDistance, midDistance);
+                if (!result.NearBoundaryHandles.Contains(edge.HandleId)) result.NearBoundaryHandles.Add(edge.HandleId);
+                return true;
+            }
+            if (gradingLimit.Count > 0 && !LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, gradingLimit, tolerance))
+                result.SegmentsExcludedOutsideGradingLimit++;
+            else if (LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, ponds, tolerance))
+                result.SegmentsExcludedInsidePond++;
+            else if (LotLineBoundaryContainmentMath.IsInsideAnyRing(mid, exclusions, tolerance))
+                result.SegmentsExcludedInsideExclusion++;
+            else
+                return false;
+            return true;
+        }
+
+        /// <summary>
+        /// Cuts the lot line down to the spans of one run: its nodes (and a container's sub-edges),
+        /// and its drawn geometry from the run's first node to its last.
+        /// </summary>
+        private static void TrimTo(EdgeWrapperBase edge, KeyValuePair<int, int> run)
+        {
+            var nodes = RunNodes(edge, run);
+            if (edge is IPolySubEdgeContainer container)
+            {
+                var kept = container.SubEdgeWrappers.Skip(run.Key).Take(run.Value - run.Key + 1).ToList();
+                container.SubEdgeWrappers = new List<EdgeWrapperBase>();
+                container.AddSubSegments(kept);
+                edge.InvalidateNodeCache();
+            }
+            else
+            {
+                edge.Nodes = nodes;
+                edge.StartNode = nodes[0];
+                edge.EndNode = nodes[nodes.Count - 1];
+            }
+            edge.ApplyTrimmedGeometry(RunGeometry(nodes));
+            edge.StartPoint = nodes[0].OriginalPosition;
+            edge.EndPoint = nodes[nodes.Count - 1].OriginalPosition;
+        }
+
+        /// <summary>
+        /// A straight lot line that holds its crossing nodes in its own chain (it had no sub-edges
+        /// to split): one line piece per run after the first, or null for any other edge.
+        /// </summary>
+        private static List<GeometryWrapperBase> LinePieces(EdgeWrapperBase edge, List<KeyValuePair<int, int>> runs)
+        {
+            if (edge.GetType() != typeof(LineEdgeWrapper)) return null;
+            var pieces = new List<GeometryWrapperBase>();
+            foreach (var run in runs.Skip(1))
+            {
+                var nodes = RunNodes(edge, run);
+                var piece = new LineEdgeWrapper(nodes[0], nodes[nodes.Count - 1], edge.ObjectId, edge.LayerName, edge.JsonLayerName, edge.CodeName)
+                {
+                    Nodes = nodes
+                };
+                piece.CopyBlockSourceIdentity(edge);
+                piece.ApplyTrimmedGeometry(RunGeometry(nodes));
+                pieces.Add(piece);
+            }
+            return pieces;
+        }
+
+        /// <summary>The nodes of a run of spans: from its first span's start to its last span's end.</summary>
+        private static List<NodeWrapper> RunNodes(EdgeWrapperBase edge, KeyValuePair<int, int> run) =>
+            edge.Nodes.Skip(run.Key).Take(run.Value - run.Key + 2).ToList();
+
+        private static List<Point3dWrapper> RunGeometry(List<NodeWrapper> nodes) => nodes.Select(n => n.OriginalPosition).ToList();
     }
 }

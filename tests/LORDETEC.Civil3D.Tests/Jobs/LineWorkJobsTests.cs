@@ -93,13 +93,17 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         // The limit of grade: a closed feature line at elevation 10 (made from a ring that is then erased).
-        private static void LimitOfGrade(Transaction tr, BlockTableRecord ms)
+        private static void LimitOfGrade(Transaction tr, BlockTableRecord ms) =>
+            FeatureLineRing(tr, ms, "C-LOG", 10, -10, -10, 110, -10, 110, 110, -10, 110);
+
+        private static string FeatureLineRing(Transaction tr, BlockTableRecord ms, string layer, double elevation, params double[] xy)
         {
-            var ring = (Polyline)tr.GetObject(ObjectIdOf(Ring(tr, ms, "0", -10, -10, 110, -10, 110, 110, -10, 110), ms.Database), OpenMode.ForWrite);
-            ring.Elevation = 10;
+            var ring = (Polyline)tr.GetObject(ObjectIdOf(Ring(tr, ms, "0", xy), ms.Database), OpenMode.ForWrite);
+            ring.Elevation = elevation;
             var line = (Entity)tr.GetObject(FeatureLine.Create("", ring.ObjectId), OpenMode.ForWrite);
-            line.Layer = "C-LOG";
+            line.Layer = layer;
             ring.Erase();
+            return line.Handle.ToString();
         }
 
         private static ObjectId ObjectIdOf(string handle, Database db) => db.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
@@ -254,6 +258,14 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }
         }
 
+        // The surface the wizard picks: the plane z = 100 + 0.01 x + 0.02 y.
+        private static string Surface(Transaction tr, BlockTableRecord ms)
+        {
+            var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, "EG"), OpenMode.ForWrite);
+            tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(120, -20, 100.8), new Point3d(120, 120, 103.6), new Point3d(-20, 120, 102.2) });
+            return tin.Handle.ToString();
+        }
+
         [Fact]
         public void ThreeDChecksMakeTheSitesFeatureLinesAndTakeTheRoadEndsElevationsFromTheSurface()
         {
@@ -267,9 +279,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 h["middle"] = Add(tr, ms, 40, 0.4, 40, 100);
                 h["right"] = Add(tr, ms, 100, 0, 100, 100);
                 h["rear"] = Add(tr, ms, 0, 100, 100, 100);
-                var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, "EG"), OpenMode.ForWrite);
-                tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(120, -20, 100.8), new Point3d(120, 120, 103.6), new Point3d(-20, 120, 102.2) });
-                h["surface"] = tin.Handle.ToString();
+                h["surface"] = Surface(tr, ms);
             }))
             {
                 var roles = LotsAndRoad();
@@ -302,6 +312,66 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     }
                     var rear = lines.Single(l => l.Handle.ToString() == (string)lots[h["rear"]]["Attributes"]["FeatureLineResult"]["HandleId"]);
                     Assert.Contains(new Point3d(40, 100, 0), rear.GetPoints(FeatureLinePointType.PIPoint).Cast<Point3d>());
+                }
+                finally { Forget(drawing); }
+            }
+        }
+
+        [Fact]
+        public void ThreeDChecksCutTheLotLinesWhereTheGradingLimitAndAnExclusionAreaCrossThem()
+        {
+            // Two lots of 50 x 100 off the right of way, on the surface of the 3D test; the limit of grade (elevation 10)
+            // runs across the lots at x = 80, the exclusion area (elevation 12) sits on the middle lot line from y = 40 to
+            // 60.
+            var h = new Dictionary<string, string>();
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                Add(tr, ms, -20, -5, 120, -5, "C-RW");
+                h["front"] = Add(tr, ms, 0, 0, 100, 0);
+                h["right"] = Add(tr, ms, 100, 0, 100, 100);
+                h["rear"] = Add(tr, ms, 100, 100, 0, 100);
+                h["left"] = Add(tr, ms, 0, 100, 0, 0);
+                h["middle"] = Add(tr, ms, 50, 0, 50, 100);
+                h["surface"] = Surface(tr, ms);
+                h["limit"] = FeatureLineRing(tr, ms, "C-LOG", 10, -10, -10, 80, -10, 80, 110, -10, 110);
+                h["exclusion"] = FeatureLineRing(tr, ms, "C-LOE", 12, 40, 40, 60, 40, 60, 60, 40, 60);
+            }))
+            {
+                var roles = LotsAndRoad();
+                roles.Layers["limit_of_grade"] = new List<string> { "C-LOG" };
+                roles.Layers["limit_of_exclusion"] = new List<string> { "C-LOE" };
+                roles.SelectedSurfaceHandleId = h["surface"];
+                var work = Work<GradingFeatureLines3DWork>(drawing, roles);
+                RunInTheCommandsTransaction(drawing, "Run3D", () => work.RunGradingFeatureLinesOperations());
+                try
+                {
+                    string path = PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document);
+                    var lots = JObject.Parse(File.ReadAllText(path))["LotBlockElements"]["lot_line"].Cast<JObject>().ToList();
+                    Point3d[] NodesOf(JObject lot) => lot["Nodes"].Select(At).ToArray();
+                    var lines = drawing.Entities<FeatureLine>();
+                    Point3d[] Points(string handle) =>
+                        lines.Single(l => l.Handle.ToString() == handle).GetPoints(FeatureLinePointType.AllPoints).Cast<Point3d>().ToArray();
+
+                    // Where a lot line crosses a boundary it gets a node at the boundary's elevation, and the boundary's
+                    // feature line a PI point there.
+                    var front = lots.Single(l => (string)l["Handle"] == h["front"]);
+                    Assert.Equal(new Point3d(80, 0, 10), NodesOf(front).Last());
+                    Assert.Contains(new Point3d(80, 0, 10), Points(h["limit"]));
+                    Assert.Contains(new Point3d(80, 100, 10), Points(h["limit"]));
+                    Assert.Contains(new Point3d(50, 40, 12), Points(h["exclusion"]));
+                    Assert.Contains(new Point3d(50, 60, 12), Points(h["exclusion"]));
+
+                    // The stretches outside the limit and inside the exclusion area are cut out: the front and rear lot
+                    // lines (and their feature lines) end at the limit, the right one is gone, the middle one is left in
+                    // two pieces, each with a feature line of its own.
+                    Assert.DoesNotContain(lots, l => (string)l["Handle"] == h["right"]);
+                    string FeatureLineOf(JObject lot) => (string)lot["Attributes"]["FeatureLineResult"]["HandleId"];
+                    Assert.Equal(new[] { 0.0, 50, 80 }, Points(FeatureLineOf(front)).Select(p => p.X));
+                    Assert.Equal(80, Points(FeatureLineOf(lots.Single(l => (string)l["Handle"] == h["rear"])))[0].X, 9);
+                    var middle = lots.Where(l => (string)l["Handle"] == h["middle"]).ToList();
+                    Assert.Equal(new[] { new[] { 0.0, 40 }, new[] { 60.0, 100 } }, middle.Select(m => NodesOf(m).Select(p => p.Y).ToArray()));
+                    Assert.Equal(new[] { new[] { 0.0, 40 }, new[] { 60.0, 100 } }, middle.Select(m => Points(FeatureLineOf(m)).Select(p => p.Y).ToArray()));
+                    Assert.Equal(5, lines.Count(l => l.Layer == "C-LL"));
                 }
                 finally { Forget(drawing); }
             }

@@ -36,12 +36,14 @@ namespace LORDETEC.Civil3D.Common.Handlers
 		private readonly bool _shouldPrint;
 
 		/// <summary>
-		/// With shouldPrint each extension made is written to the debug log. Is2D (set by the
-		/// caller, off by default) leaves elevations alone and only moves the ends.
+		/// is2D (third, as in <see cref="CollectExtensionDataHandler"/>; also settable as Is2D)
+		/// leaves elevations alone and only moves the ends. With shouldPrint each extension made is
+		/// written to the debug log.
 		/// </summary>
-		public ExtendAndGetElevationHandler(BlockLotElements blockLotElements, SurfaceElements projectionElements = null, bool shouldPrint = false)
+		public ExtendAndGetElevationHandler(BlockLotElements blockLotElements, SurfaceElements projectionElements = null, bool is2D = false, bool shouldPrint = false)
 			: base(blockLotElements, projectionElements)
 		{
+			Is2D = is2D;
 			_shouldPrint = shouldPrint;
 		}
 

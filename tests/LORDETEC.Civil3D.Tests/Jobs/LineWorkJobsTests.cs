@@ -239,6 +239,8 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.Equal(h["rw"], (string)extension["Value"][0]["HandleId"]);
                     Assert.Equal(0.4, (double)extension["Value"][0]["Distance"], 9);
                     Assert.True(At(lots[h["middle"]]["StartNode"]).DistanceTo(new Point3d(40, 0, 0)) < 1e-9);
+                    // The 2D checks move the end only: on this flat drawing it is not marked as lacking an elevation.
+                    Assert.Equal((int)ActionResultType.None, Result(lots[h["middle"]]["Attributes"]["ElevationResult"]));
 
                     // The second rear line is split where the overlap ends. (The overlap pass itself runs only when no
                     // transaction is open, so inside the command's transaction no overlap is flagged.)

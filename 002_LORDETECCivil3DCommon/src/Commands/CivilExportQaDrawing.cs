@@ -93,7 +93,7 @@ namespace LORDETEC.Civil3D.Common.Commands
             return ElevationAt(surfaceId, x, y);
         }
 
-        private static double? ElevationAt(ObjectId surfaceId, double x, double y)
+        internal static double? ElevationAt(ObjectId surfaceId, double x, double y)
         {
             return ObjectHelpers.WithObject<TinSurface, double?>(
                 surfaceId,

@@ -16,7 +16,8 @@ namespace LORDETEC.Civil3D.Common.Commands;
 /// <summary>
 /// Puts the export's labels on a surface: a spot elevation label (with its marker) at each
 /// vertex of the given feature lines or boundary rings, a drainage label at each saved drainage
-/// point, and a slope label at the middle of each span. The caller's sets carry what is already
+/// point (snapped onto the surface when it lies up to <see cref="SurfaceEdgeSnap.MaxDistance"/>
+/// off it), and a slope label at the middle of each span. The caller's sets carry what is already
 /// labelled across passes, so a point or a span is labelled once; points off the surface get no
 /// label. Spot-labelled points are recorded per surface in
 /// <see cref="GradingStateManager.SurfaceElevationLabelPoints"/>.
@@ -44,7 +45,11 @@ internal static class SurfaceLabelManager
             foreach (var p in GradingStateManager.DrainagePoints ?? new List<List<double>>())
             {
                 if (p == null || p.Count < 2) continue;
-                AddSpot(surfaceId, new Point3d(p[0], p[1], p.Count > 2 ? p[2] : 0), labelStyleId, drainageMarkerStyleId, labeledXYZ, labeledXY);
+                // A point just off the surface (often one exactly on its edge) is labelled where it
+                // snaps onto it, as the export QA expects the marker.
+                var at = SurfaceEdgeSnap.Find((x, y) => CivilExportQaDrawing.ElevationAt(surfaceId, x, y).HasValue, p[0], p[1]);
+                if (at == null) continue;
+                AddSpot(surfaceId, new Point3d(at.Value.X, at.Value.Y, p.Count > 2 ? p[2] : 0), labelStyleId, drainageMarkerStyleId, labeledXYZ, labeledXY);
             }
         }
     }

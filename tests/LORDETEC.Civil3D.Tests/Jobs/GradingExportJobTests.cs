@@ -70,9 +70,11 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             // LOTZONEGRADING's panel (WebView2) posts the graded lot set; its view model (which names WebView2 types)
             // hands it with the grading site to this export: the lot line's ends and grade break become the feature
             // line's elevations at once, and the next idle writes the lot set's surface from the graded line.
+            // Its drainage check point lies 0.1 off the lot set's surface, beside the lot line.
             using (var drawing = LotDrawing(out string fl))
             {
-                var export = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Lots"));
+                var drainage = "\"drainage_check\":[{\"x\":10,\"y\":-0.1,\"z\":100.2}],\"export_settings\":{\"drainage_labels\":true},";
+                var export = new UpdateGradingFeatureLines(Graded(fl, drainage), new SiteModel("Lots"));
                 export.Execute();
                 Assert.True(export.IsExportScheduled, export.ImmediateResult?.ErrorMessage);
                 var graded = new[] { new Point3d(0, 0, 100), new Point3d(10, 0, 100.2), new Point3d(20, 0, 101), new Point3d(20, 20, 0) };
@@ -85,6 +87,8 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("lordetec_surface_set-1", surface.Name);
                 Assert.Equal(100.2, surface.FindElevationAtXY(10, 0), 9);
                 Assert.Equal(101, surface.FindElevationAtXY(20, 0), 9);
+                // The drainage label goes where the point snaps onto the surface's edge.
+                Assert.True(drawing.Entities<SurfaceElevationLabel>().Single().AnchorInfoLocation.DistanceTo(new Point3d(10, 0, 100.2)) < 1e-9);
             }
         }
 

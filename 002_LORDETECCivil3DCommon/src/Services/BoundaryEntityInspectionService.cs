@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Helpers;
@@ -28,25 +29,22 @@ namespace LORDETEC.Civil3D.Common.Services
                 return;
             }
 
-            Extents3d? extents = null;
+            // The frame is the entity's own extents grown by the reported points: the zoom frames
+            // given extents instead of the entities'.
+            Extents3d? extents;
+            using (doc.LockDocument(DocumentLockMode.Read, null, null, false))
+            {
+                extents = ObjectHelpers.WithObjectByHandle<Entity, Extents3d?>(payload.Handle, OpenMode.ForRead, entity => entity.GeometricExtents, null);
+            }
             foreach (var point in new[] { payload.StartPoint, payload.EndPoint }.Where(p => p != null))
             {
                 var p = new Point3d(point.X, point.Y, point.Z);
-                if (extents == null) extents = new Extents3d(p, p);
-                else
-                {
-                    var e = extents.Value;
-                    e.AddPoint(p);
-                    extents = e;
-                }
+                var e = extents ?? new Extents3d(p, p);
+                e.AddPoint(p);
+                extents = e;
             }
 
-            // With points the frame covers them; the entity's own extents are added by the zoom.
-            Zoom.SelectAndZoomHandles(CadCommandGate.GetSession(doc), new[] { payload.Handle }, null);
-            if (extents != null)
-            {
-                GradingFeatureLinesLogger.Debug($"\nInspectEntity {payload.Handle}: start/end at {extents.Value.MinPoint} - {extents.Value.MaxPoint}.");
-            }
+            Zoom.SelectAndZoomHandles(CadCommandGate.GetSession(doc), new[] { payload.Handle }, extents);
         }
     }
 }

@@ -1376,14 +1376,18 @@ namespace LORDETEC.Civil3D.Common.Managers
             return Path.Combine(_updateDirectory, "prepared-update.json");
         }
 
+        /// <summary>The lease and lock files beside the installer, read and held by the scheduler too.</summary>
+        internal const string ScheduledUpdateLeaseFileName = "scheduled-update.json";
+        internal const string ScheduledUpdateLockFileName = "scheduled-update.lock";
+
         private string GetScheduledUpdateLeasePath()
         {
-            return Path.Combine(_updateDirectory, "scheduled-update.json");
+            return Path.Combine(_updateDirectory, ScheduledUpdateLeaseFileName);
         }
 
         private string GetScheduledUpdateLockPath()
         {
-            return Path.Combine(_updateDirectory, "scheduled-update.lock");
+            return Path.Combine(_updateDirectory, ScheduledUpdateLockFileName);
         }
 
         private string GetPartialInstallerPath(UpdateIdentity identity, string attemptId)

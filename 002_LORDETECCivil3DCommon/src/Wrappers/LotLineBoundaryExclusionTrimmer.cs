@@ -119,6 +119,8 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     var piece = (EdgeWrapperBase)pieces[k];
                     piece.Attributes = new EdgeAttributes(piece);
                     piece.Attributes.FeatureLineResult.Value = "LotLine_" + edge.HandleId + "_" + (k + 2);
+                    foreach (var subEdge in (piece as IPolySubEdgeContainer)?.SubEdgeWrappers ?? new List<EdgeWrapperBase>())
+                        subEdge.Attributes = piece.Attributes;
                 }
                 lotLines.InsertRange(lotLines.IndexOf(edge) + 1, pieces);
                 result.LotLinesSplit++;

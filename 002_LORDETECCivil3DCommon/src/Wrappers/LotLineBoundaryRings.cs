@@ -6,7 +6,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
 {
     /// <summary>
     /// Plan rings of closed boundary edges (grading limit, ponds, exclusions), read from the
-    /// edges' nodes in order; shared by the lot-line crossing splitter and the exclusion trimmer.
+    /// edges' nodes in order, for the exclusion trimmer.
     /// </summary>
     internal static class LotLineBoundaryRings
     {

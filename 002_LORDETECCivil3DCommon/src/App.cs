@@ -9,7 +9,7 @@ using Exception = System.Exception;
 
 namespace LORDETEC.Civil3D.Common
 {
-    class App
+    public class App
     {
         private const string LegacyRegistrationPrefix = "EVMENIX.Civil3D.";
 

@@ -20,7 +20,7 @@ namespace LORDETEC.Civil3D.Common
     /// E2E-only stress command for proving CAD work yields while WTD quiescence is open.
     /// The endpoint is inert unless CFB_E2E_CAD_QUIESCENCE_STRESS=1.
     /// </summary>
-    internal sealed class CadQuiescenceStressCommand
+    public sealed class CadQuiescenceStressCommand
     {
         /// <summary>
         /// The command name and the enabling environment variable share the same text.

@@ -15,7 +15,7 @@ namespace LORDETEC.Civil3D.Common;
 /// <summary>
 /// Runs the curve extender through the shared command flow without the grading settings list.
 /// </summary>
-internal class CurveExtenderCommand : BaseCommand
+public class CurveExtenderCommand : BaseCommand
 {
     public const string Parameter = "CURVEEXTENDER ";
     public const string Title = "Curve extender";

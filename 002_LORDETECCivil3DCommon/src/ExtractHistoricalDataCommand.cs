@@ -12,7 +12,7 @@ namespace LORDETEC.Civil3D.Common
     /// Writes historical grading data from an already graded drawing to a JSON file beside the
     /// drawing.
     /// </summary>
-    internal class ExtractHistoricalDataCommand : BaseCommand
+    public class ExtractHistoricalDataCommand : BaseCommand
     {
         public const string Parameter = "EXTRACTHISTORICALDATA ";
 

@@ -7,7 +7,7 @@ namespace LORDETEC.Civil3D.Common
     /// <summary>
     /// Opens a modal dialog for looking up an object in the drawing by its ID.
     /// </summary>
-    internal class InspectObjectByIdCommand : BaseCommand
+    public class InspectObjectByIdCommand : BaseCommand
     {
         public const string Parameter = "INSPECTOBJECTBYID ";
 

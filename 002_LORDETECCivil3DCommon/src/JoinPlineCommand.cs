@@ -8,7 +8,7 @@ namespace LORDETEC.Civil3D.Common
     /// This command joins polylines by distance through JoinPline. It has no prerequisite gate and
     /// no form title.
     /// </summary>
-    internal class JoinPlineCommand : BaseCommand
+    public class JoinPlineCommand : BaseCommand
     {
         public const string Parameter = "JOINPLINE ";
         public const string Title = "JoinGraphContinuousLines Polyline";

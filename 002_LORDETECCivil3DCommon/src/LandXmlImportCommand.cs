@@ -7,7 +7,7 @@ namespace LORDETEC.Civil3D.Common
     /// <summary>
     /// Ribbon command that asks the user for a JSON export and rebuilds corridors from it.
     /// </summary>
-    class LandXmlImportCommand : BaseCommand
+    public class LandXmlImportCommand : BaseCommand
     {
         /// <summary>
         /// Ends in a space, while the CommandMethod below registers the name without it; keep both

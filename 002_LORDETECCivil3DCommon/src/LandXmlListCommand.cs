@@ -7,7 +7,7 @@ namespace LORDETEC.Civil3D.Common
     /// <summary>
     /// Ribbon command that lists the JSON exports available to Generate Corridor.
     /// </summary>
-    class LandXmlListCommand : BaseCommand
+    public class LandXmlListCommand : BaseCommand
     {
         /// <summary>
         /// Ends in a space, while the CommandMethod below registers the name without it; keep both

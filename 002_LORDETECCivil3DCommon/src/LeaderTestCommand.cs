@@ -17,7 +17,7 @@ namespace LORDETEC.Civil3D.Common
     /// Manual test command: picks a curve, computes its midpoint by length and draws a red leader
     /// pointing at it.
     /// </summary>
-    class LeaderTestCommand : BaseCommand
+    public class LeaderTestCommand : BaseCommand
     {
         /// <summary>
         /// The trailing space is part of the registered name.

@@ -11,7 +11,7 @@ namespace LORDETEC.Civil3D.Common
     /// Ribbon command that creates the plug-in's LocalApplicationData\LORDETEC\Civil3D folder if
     /// needed and shows it in Windows Explorer.
     /// </summary>
-    class OpenAppDataFolderCommand : BaseCommand
+    public class OpenAppDataFolderCommand : BaseCommand
     {
         #region Data
 

@@ -7,7 +7,7 @@ namespace LORDETEC.Civil3D.Common
     /// <summary>
     /// Execute operations on the PresetAssociationCommand
     /// </summary>
-    internal class PresetAssociationCommand : BaseCommand
+    public class PresetAssociationCommand : BaseCommand
     {
         public const string Parameter = "PRESETASSOCIATION ";
         public const string Title = "Preset Association";

@@ -8,7 +8,7 @@ namespace LORDETEC.Civil3D.Common
     /// <summary>
     /// Shows the layer name review page in a WebView2 dialog.
     /// </summary>
-    internal class WebView2SpikeCommand : BaseCommand
+    public class WebView2SpikeCommand : BaseCommand
     {
         /// <summary>
         /// Unlike the other commands, this name has no trailing space.

@@ -87,7 +87,8 @@ namespace Civil3DHost
             try { types = plugin.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
 
-            foreach (var type in types)
+            // Without [assembly: CommandClass], as here, the host looks for command methods in the exported (public) types only.
+            foreach (var type in types.Where(t => t.IsVisible))
             {
                 MethodInfo[] methods;
                 try { methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly); }

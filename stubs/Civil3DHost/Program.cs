@@ -20,8 +20,7 @@ namespace Civil3DHost
 
             var pluginPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginAssemblyName + ".dll");
             var plugin = Assembly.LoadFrom(pluginPath);
-            Session.Run(plugin, args[0], Console.In);
-            return 0;
+            return Session.Run(plugin, args[0], Console.In);
         }
     }
 }

@@ -57,7 +57,12 @@ namespace Civil3DHost
 
             Document document = null;
             Guard(() => document = CoreApplication.DocumentManager.Open(drawingPath));
-            if (document == null) return 1;
+            if (document == null)
+            {
+                // The plug-in is unloaded all the same.
+                if (application != null) Guard(application.Terminate);
+                return 1;
+            }
             HostInput.WriteLine("Opened " + document.Name);
             Idle();
 

@@ -9,6 +9,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public sealed class Document
     {
+        // Write locks held; a change to the document's database needs one (the host takes one around a modal command).
         private int _lockCount;
 
         internal Document(Database database, string name)
@@ -49,9 +50,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public DocumentLock LockDocument(DocumentLockMode lockMode, string globalCommandName, string localCommandName, bool promptIfFails)
         {
+            // A read lock lets nothing change, so there is nothing to count or release.
+            if (lockMode != DocumentLockMode.Write) return new DocumentLock(null);
             _lockCount++;
             return new DocumentLock(this);
         }
+
+        internal bool IsLockedForWrite => _lockCount > 0;
 
         internal void Unlock()
         {

@@ -112,6 +112,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
             }
         }
 
+        // As in the host, a document's database changes only while the document is locked for write.
+        internal void AssertLockedForWrite(Database database)
+        {
+            foreach (var document in _documents)
+                if (document.Database == database && !document.IsLockedForWrite)
+                    throw new Runtime.Exception(Runtime.ErrorStatus.LockViolation);
+        }
+
         public IEnumerator GetEnumerator() => _documents.ToArray().GetEnumerator();
     }
 }

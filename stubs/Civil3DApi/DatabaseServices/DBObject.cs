@@ -59,12 +59,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public event EventHandler Unappended;
         public event ObjectEventHandler Copied;
 
-        // Called by every member that changes the object.
+        // Called by every member that changes the object. As in the host, a resident object changes only while
+        // a transaction has it open for write, and a document's object only while the document is locked.
         protected internal void AssertWriteEnabled()
         {
             if (!IsResident || _database.IsLoading) return;
-            var target = _openers.Count > 0 ? _openers[_openers.Count - 1] : _database.TransactionManager.TopTransaction;
-            target?.Snapshot(this);
+            if (!IsWriteEnabled) throw new Runtime.Exception(ErrorStatus.NotOpenForWrite);
+            _database.AssertLockedForWrite();
+            var target = _openers.FindLast(t => t.IsOpenForWrite(this));
+            target.Snapshot(this);
             if (!_openedForModifyRaised)
             {
                 _openedForModifyRaised = true;
@@ -72,7 +75,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _database.RaiseObjectOpenedForModify(this);
             }
             _modifiedPending = true;
-            if (target == null) RaiseModified();
         }
 
         internal void RaiseModified()
@@ -106,6 +108,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void UpgradeOpen()
         {
             if (!IsResident) return;
+            _database.AssertLockedForWrite();
             var t = _openers.Count > 0 ? _openers[_openers.Count - 1] : _database.TransactionManager.TopTransaction;
             t?.MarkOpenForWrite(this);
         }

@@ -86,6 +86,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void RaiseObjectOpenedForModify(DBObject obj) => ObjectOpenedForModify?.Invoke(this, new ObjectEventArgs(obj));
         internal void RaiseObjectUnappended(DBObject obj) => ObjectUnappended?.Invoke(this, new ObjectEventArgs(obj));
 
+        // A change to a document's database needs the document locked for write.
+        internal void AssertLockedForWrite() => ApplicationServices.Core.Application.DocumentManager.AssertLockedForWrite(this);
+
         private ObjectId Id(long handle) => handle == 0 ? ObjectId.Null : new ObjectId(this, handle);
 
         internal DBObject Lookup(long handle) => _objects.TryGetValue(handle, out var obj) ? obj : null;

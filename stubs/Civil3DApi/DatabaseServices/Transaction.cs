@@ -32,6 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);
             var obj = id.Resolve() ?? throw new Runtime.Exception(ErrorStatus.WasErased);
             if (obj.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            if (mode == OpenMode.ForWrite) obj._database.AssertLockedForWrite();
             if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && obj is Entity ent && ent.IsOnLockedLayer())
                 throw new Runtime.Exception(ErrorStatus.OnLockedLayer);
             Track(obj, mode == OpenMode.ForWrite);

@@ -34,6 +34,7 @@ namespace Autodesk.AutoCAD.Runtime
         OnLockedLayer = 216,
         NotThatKindOfClass = 234,
         InvalidSymbolTableName = 287,
+        LockViolation = 391,
         UserBreak = 501,
     }
 }

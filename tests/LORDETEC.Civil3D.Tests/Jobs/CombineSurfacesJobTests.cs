@@ -38,7 +38,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 drawing.Answer(low + "," + line + "," + high, "Site");
-                new Combine().RunOn(drawing.Document);
+                drawing.Command(() => new Combine().RunOn(drawing.Document));
 
                 var surfaces = drawing.Entities<TinSurface>();
                 Assert.Equal(new[] { "Low", "High", "Site" }, surfaces.Select(s => s.Name));
@@ -62,9 +62,9 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 drawing.Answer(low);
-                new Combine().RunOn(drawing.Document);
+                drawing.Command(() => new Combine().RunOn(drawing.Document));
                 drawing.Answer(low + " " + high, "*Cancel*");
-                new Combine().RunOn(drawing.Document);
+                drawing.Command(() => new Combine().RunOn(drawing.Document));
 
                 Assert.Equal(2, drawing.Entities<TinSurface>().Count);
             }

@@ -20,7 +20,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 drawing.Answer(first, second);
-                new JoinPline().Execute();
+                drawing.Command(() => new JoinPline().Execute());
 
                 Assert.Empty(drawing.Entities<Line>());
                 var polyline = Assert.Single(drawing.Entities<Polyline>());
@@ -31,7 +31,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 // Cancelling the second pick leaves the drawing as it was.
                 string joined = polyline.Handle.ToString();
                 drawing.Answer(joined, "*Cancel*");
-                new JoinPline().Execute();
+                drawing.Command(() => new JoinPline().Execute());
                 Assert.Equal(joined, Assert.Single(drawing.Entities<Polyline>()).Handle.ToString());
             }
         }
@@ -48,9 +48,9 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 drawing.Answer(line, "2.5", "End");
-                new CurveExtender().Execute();
+                drawing.Command(() => new CurveExtender().Execute());
                 drawing.Answer(arc, "5", "Start");
-                new CurveExtender().Execute();
+                drawing.Command(() => new CurveExtender().Execute());
 
                 var extended = Assert.Single(drawing.Entities<Line>());
                 Assert.Equal(new Point3d(0, 0, 0), extended.StartPoint);

@@ -93,7 +93,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 line = JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(30, 40, 0)))))
             {
                 drawing.Answer();
-                new DocumentManager(drawing.Document);
+                drawing.Command(() => new DocumentManager(drawing.Document));
                 StartGateAfresh();
                 var session = CadCommandGate.GetSession(drawing.Document);
                 int shown = TransientManager.CurrentTransientManager.Count;

@@ -40,6 +40,17 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         // The answers to the job's prompts, one line a prompt (an entity is its handle).
         public void Answer(params string[] lines) => HostInput.Attach(new StringReader(string.Join("\n", lines) + "\n"));
 
+        // Runs work as the host runs a modal command: in the document's context, with the document locked.
+        public void Command(Action work)
+        {
+            using (Document.LockDocument())
+            {
+                CoreApplication.DocumentManager.IsApplicationContext = false;
+                try { work(); }
+                finally { CoreApplication.DocumentManager.IsApplicationContext = true; }
+            }
+        }
+
         public static string Add(Transaction tr, BlockTableRecord ms, Entity entity, string layer = "0")
         {
             entity.Layer = layer;

@@ -22,7 +22,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         {
             using (var drawing = new JobDrawing((tr, ms) => { }))
             {
-                string output = Capture(() => LandXmlImportService.ImportFromFile(drawing.Document, Export));
+                string output = Capture(() => drawing.Command(() => LandXmlImportService.ImportFromFile(drawing.Document, Export)));
                 Assert.Contains("Reproduced 1 road(s).", output);
 
                 var alignment = Assert.Single(drawing.Entities<Alignment>());

@@ -36,17 +36,17 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 // Names are matched ignoring case and blanks; a second isolation keeps the view saved by the first.
-                LayerIsolationManager.IsolateLayers(drawing.Document, new[] { " lot", "", "LOT" });
+                drawing.Command(() => LayerIsolationManager.IsolateLayers(drawing.Document, new[] { " lot", "", "LOT" }));
                 Assert.True(LayerIsolationManager.IsIsolated(drawing.Document));
                 var isolated = LayersOn(drawing);
                 Assert.True(isolated["LOT"]);
                 Assert.False(isolated["ROAD"]);
                 Assert.False(isolated["0"]);
-                LayerIsolationManager.IsolateLayers(drawing.Document, new[] { "road" });
+                drawing.Command(() => LayerIsolationManager.IsolateLayers(drawing.Document, new[] { "road" }));
                 Assert.False(LayersOn(drawing)["LOT"]);
                 Assert.True(LayersOn(drawing)["ROAD"]);
 
-                LayerIsolationManager.UnisolateLayer(drawing.Document);
+                drawing.Command(() => LayerIsolationManager.UnisolateLayer(drawing.Document));
 
                 var restored = LayersOn(drawing);
                 Assert.True(restored["LOT"]);

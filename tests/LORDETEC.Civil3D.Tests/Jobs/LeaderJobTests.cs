@@ -27,6 +27,8 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }))
             {
                 var curve = Assert.Single(drawing.Entities<Polyline>());
+                // The command's own lock, as the host takes it for LEADERTEST.
+                using (drawing.Document.LockDocument())
                 using (var tr = drawing.Database.TransactionManager.StartTransaction())
                 {
                     Point3d midpoint = MidPoint.GetMidpointByLength((Curve)tr.GetObject(curve.ObjectId, OpenMode.ForRead));

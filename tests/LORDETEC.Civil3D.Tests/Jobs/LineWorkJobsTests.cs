@@ -320,7 +320,8 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.DoesNotContain(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
                     Assert.True(PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork3D).IsAllowed);
 
-                    // A line drawn after the check makes the kept result stale.
+                    // A line drawn after the check (by a command, in the locked document) makes the kept result stale.
+                    using (drawing.Document.LockDocument())
                     using (var tr = drawing.Database.TransactionManager.StartTransaction())
                     {
                         Add(tr, (BlockTableRecord)tr.GetObject(drawing.Database.CurrentSpaceId, OpenMode.ForWrite), 0, 50, 50, 50);

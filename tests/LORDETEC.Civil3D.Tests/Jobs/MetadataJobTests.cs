@@ -36,6 +36,8 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             {
                 ObjectId lineId = drawing.Entities<Line>()[0].ObjectId;
                 string name = ProcessType.Overlaps.ToString();
+                // Written as a check command writes it, in the command's locked document.
+                using (drawing.Document.LockDocument())
                 using (var tr = drawing.Database.TransactionManager.StartTransaction())
                 {
                     var flagged = new OperationResult(ProcessType.Overlaps) { ActionResultType = ActionResultType.Invalid, Value = "overlaps lot 2" };
@@ -47,7 +49,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(ActionResultType.Invalid, stored.ActionResultType);
                 Assert.Equal("overlaps lot 2", stored.Value);
 
-                new ResetMetadataWork().RunOn(drawing.Document);
+                drawing.Command(() => new ResetMetadataWork().RunOn(drawing.Document));
 
                 var reset = Read(drawing, lineId, name);
                 Assert.Equal(new OperationResult(ProcessType.Overlaps).ActionResultType, reset.ActionResultType);

@@ -37,9 +37,9 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 ObjectId surfaceId = drawing.Entities<TinSurface>().Single().ObjectId;
 
                 // A second pick that is no TIN surface stops the probe before it makes anything.
-                Assert.False(PropertyLineSurfaceProbeService.Run(drawing.Document, curveId, curveId, drawing.Document.Editor));
+                drawing.Command(() => Assert.False(PropertyLineSurfaceProbeService.Run(drawing.Document, curveId, curveId, drawing.Document.Editor)));
                 Assert.Empty(drawing.Entities<FeatureLine>());
-                Assert.True(PropertyLineSurfaceProbeService.Run(drawing.Document, curveId, surfaceId, drawing.Document.Editor));
+                drawing.Command(() => Assert.True(PropertyLineSurfaceProbeService.Run(drawing.Document, curveId, surfaceId, drawing.Document.Editor)));
 
                 var featureLine = Assert.Single(drawing.Entities<FeatureLine>());
                 Point3dCollection points = featureLine.GetPoints(FeatureLinePointType.AllPoints);

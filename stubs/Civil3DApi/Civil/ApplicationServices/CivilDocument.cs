@@ -38,13 +38,20 @@ namespace Autodesk.Civil.ApplicationServices
 
         private ObjectIdCollection Ids<T>() where T : DBObject => new ObjectIdCollection(Objects<T>(Database).Select(o => o.ObjectId).ToArray());
 
-        // Appends a new Civil entity to a block (model space when none is given), inside the top transaction if any.
+        // Appends a new Civil entity, set up before, to a block (model space when none is given): as the host does, it
+        // opens the block for write itself, in the top transaction if any, else on its own.
         internal static ObjectId AddEntity(Database database, Autodesk.AutoCAD.DatabaseServices.Entity entity, ObjectId blockId)
         {
-            var block = (BlockTableRecord)(blockId.IsNull ? database.CurrentSpaceId : blockId).Resolve();
-            var id = block.AppendEntity(entity);
-            database.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(entity, true);
-            return id;
+            var top = database.TransactionManager.TopTransaction;
+            using (var own = top == null ? database.TransactionManager.StartOpenCloseTransaction() : null)
+            {
+                var tr = top ?? own;
+                var block = (BlockTableRecord)tr.GetObject(blockId.IsNull ? database.CurrentSpaceId : blockId, OpenMode.ForWrite);
+                var id = block.AppendEntity(entity);
+                tr.AddNewlyCreatedDBObject(entity, true);
+                own?.Commit();
+                return id;
+            }
         }
 
         // Adds an object that no block holds (a site, a style), owned by the named objects dictionary.

@@ -30,10 +30,9 @@ namespace Autodesk.Civil.DatabaseServices
             var alignment = new Alignment();
             alignment.SetDatabaseDefaults(database);
             if (!layerId.IsNull) alignment.LayerId = layerId;
-            var id = CivilDocument.AddEntity(database, alignment, ObjectId.Null);
             alignment.Name = alignmentName;
             if (!styleId.IsNull) alignment.StyleId = styleId;
-            return id;
+            return CivilDocument.AddEntity(database, alignment, ObjectId.Null);
         }
 
         public AlignmentEntityCollection Entities => new AlignmentEntityCollection(this);

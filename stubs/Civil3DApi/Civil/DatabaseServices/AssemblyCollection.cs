@@ -25,9 +25,8 @@ namespace Autodesk.Civil.DatabaseServices
                 throw new ArgumentException("An assembly named '" + assemblyName + "' already exists.", nameof(assemblyName));
             var assembly = new Assembly(type, location);
             assembly.SetDatabaseDefaults(_database);
-            var id = CivilDocument.AddEntity(_database, assembly, _database.CurrentSpaceId);
             assembly.Name = assemblyName;
-            return id;
+            return CivilDocument.AddEntity(_database, assembly, _database.CurrentSpaceId);
         }
 
         public IEnumerator<ObjectId> GetEnumerator() => Assemblies.Select(a => a.ObjectId).GetEnumerator();

@@ -26,11 +26,10 @@ namespace Autodesk.Civil.DatabaseServices
             var points = Points;
             var point = new CogoPoint();
             point.SetDatabaseDefaults(_database);
-            var id = CivilDocument.AddEntity(_database, point, ObjectId.Null);
             point.Location = location;
             point.RawDescription = description;
             point.PointNumber = points.Count == 0 ? 1 : points.Max(p => p.PointNumber) + 1;
-            return id;
+            return CivilDocument.AddEntity(_database, point, ObjectId.Null);
         }
 
         public ObjectIdCollection Add(Point3dCollection locations, string description, bool useNextPointNumberSetting,

@@ -30,8 +30,8 @@ namespace Autodesk.Civil.DatabaseServices
             if (assemblyId.IsNull || assemblyId.Resolve() == null) throw new ArgumentException("The assembly id is not valid.", nameof(assemblyId));
             var corridor = new Corridor();
             corridor.SetDatabaseDefaults(_database);
-            var id = CivilDocument.AddEntity(_database, corridor, ObjectId.Null);
             corridor.Name = corridorName ?? string.Empty;
+            var id = CivilDocument.AddEntity(_database, corridor, ObjectId.Null);
             var baseline = new Baseline(corridor, baselineName, alignmentId.Handle.Value, profileId.Handle.Value);
             baseline.BaselineRegions.Items.Add(new BaselineRegion(corridor, baselineRegionName, assemblyId.Handle.Value));
             corridor.Baselines.Items.Add(baseline);

@@ -62,10 +62,9 @@ namespace Autodesk.Civil.DatabaseServices
                 line._isPi.Add(true);
                 line._bulges.Add(0);
             }
-            var id = CivilDocument.AddEntity(entityId.Database, line, source.OwnerId);
             line.Name = name ?? string.Empty;
             line._site = siteId.IsNull ? 0 : siteId.Handle.Value;
-            return id;
+            return CivilDocument.AddEntity(entityId.Database, line, source.OwnerId);
         }
 
         // Moves a feature line into a site, or out of every site when siteId is null.

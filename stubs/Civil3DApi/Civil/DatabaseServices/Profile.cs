@@ -25,11 +25,10 @@ namespace Autodesk.Civil.DatabaseServices
             var profile = new Profile();
             profile.SetDatabaseDefaults(database);
             profile.LayerId = layerId.IsNull ? alignment.LayerId : layerId;
-            var id = Autodesk.Civil.ApplicationServices.CivilDocument.AddEntity(database, profile, ObjectId.Null);
             profile.Name = profileName ?? string.Empty;
             profile._alignment = alignmentId.Handle.Value;
             if (!styleId.IsNull) profile.StyleId = styleId;
-            return id;
+            return Autodesk.Civil.ApplicationServices.CivilDocument.AddEntity(database, profile, ObjectId.Null);
         }
 
         public ObjectId AlignmentId => _alignment == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _alignment);

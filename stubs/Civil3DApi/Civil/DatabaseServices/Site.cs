@@ -21,9 +21,8 @@ namespace Autodesk.Civil.DatabaseServices
             if (CivilDocument.Objects<Site>(document.Database).Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new ArgumentException("A site named '" + name + "' already exists.", nameof(name));
             var site = new Site();
-            var id = CivilDocument.AddObject(document.Database, site);
             site.Name = name;
-            return id;
+            return CivilDocument.AddObject(document.Database, site);
         }
 
         public ObjectIdCollection GetFeatureLineIds() =>

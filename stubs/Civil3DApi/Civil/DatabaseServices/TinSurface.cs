@@ -22,22 +22,19 @@ namespace Autodesk.Civil.DatabaseServices
 
         public TinSurface() { }
 
-        public static ObjectId Create(Database database, string surfaceName)
+        public static ObjectId Create(Database database, string surfaceName) => Create(database, surfaceName, ObjectId.Null);
+
+        public static ObjectId Create(string surfaceName, ObjectId styleId) =>
+            Create(styleId.IsNull ? HostApplicationServices.WorkingDatabase : styleId.Database, surfaceName, styleId);
+
+        private static ObjectId Create(Database database, string surfaceName, ObjectId styleId)
         {
             if (database == null) throw new ArgumentNullException(nameof(database));
             var surface = new TinSurface();
             surface.SetDatabaseDefaults(database);
-            var id = CivilDocument.AddEntity(database, surface, database.CurrentSpaceId);
             surface.Name = surfaceName ?? string.Empty;
-            return id;
-        }
-
-        public static ObjectId Create(string surfaceName, ObjectId styleId)
-        {
-            var database = styleId.IsNull ? HostApplicationServices.WorkingDatabase : styleId.Database;
-            var id = Create(database, surfaceName);
-            if (!styleId.IsNull) ((TinSurface)id.Resolve()).StyleId = styleId;
-            return id;
+            surface.StyleId = styleId;
+            return CivilDocument.AddEntity(database, surface, database.CurrentSpaceId);
         }
 
         public SurfaceOperationCollection Operations => new SurfaceOperationCollection(this);

@@ -37,9 +37,8 @@ namespace Autodesk.Civil.DatabaseServices.Styles
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("A style needs a name.", nameof(name));
             if (Contains(name)) throw new ArgumentException("A style named '" + name + "' already exists.", nameof(name));
             var style = NewStyle();
-            var id = CivilDocument.AddObject(_database, style);
             style.Name = name;
-            return id;
+            return CivilDocument.AddObject(_database, style);
         }
 
         public IEnumerator<ObjectId> GetEnumerator() => Styles.Select(s => s.ObjectId).GetEnumerator();

@@ -138,29 +138,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return piece.PointAt(t);
         }
 
-        // The nearest point seen along a direction: the closest point in the plane normal to it.
+        // The nearest point seen along a direction: the point of the curve whose projection along it is nearest the
+        // given point's.
         public virtual Point3d GetClosestPointTo(Point3d givenPoint, Vector3d direction, bool extend)
         {
-            if (direction.IsZeroLength()) return GetClosestPointTo(givenPoint, extend);
-            var n = direction.GetNormal();
-            Point3d best = StartPoint;
-            double bestDist = double.MaxValue;
-            foreach (var piece in Pieces())
-            {
-                // Sample the piece finely, then refine about the best sample.
-                const int samples = 64;
-                for (int i = 0; i <= samples; i++)
-                {
-                    var p = piece.PointAt((double)i / samples);
-                    var v = p - givenPoint;
-                    var perp = v - n * v.DotProduct(n);
-                    if (perp.Length < bestDist) { bestDist = perp.Length; best = p; }
-                }
-            }
-            return best;
+            var (piece, t) = Closest(givenPoint, extend, direction.IsZeroLength() ? direction : direction.GetNormal());
+            return piece.PointAt(t);
         }
 
-        private (CurvePiece, double) Closest(Point3d point, bool extend)
+        private (CurvePiece, double) Closest(Point3d point, bool extend, Vector3d along = default(Vector3d))
         {
             var pieces = Pieces();
             bool open = !IsClosedCurve;
@@ -169,8 +155,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i < pieces.Count; i++)
             {
                 bool before = extend && open && i == 0, after = extend && open && i == pieces.Count - 1;
-                double t = pieces[i].ClosestT(point, before, after);
-                double d = pieces[i].PointAt(t).DistanceTo(point);
+                double t = pieces[i].ClosestT(point, before, after, along);
+                var gap = pieces[i].PointAt(t) - point;
+                double d = (gap - along * gap.DotProduct(along)).Length;
                 if (d < bestDist - 1e-12) { bestDist = d; best = pieces[i]; bestT = t; }
             }
             return (best, bestT);

@@ -81,18 +81,22 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         // The t of the nearest point; an extended end lets t run past 0 or 1 (a line goes on, an arc becomes its circle).
-        public double ClosestT(Point3d p, bool extendBefore, bool extendAfter)
+        // Given a unit direction, the nearest as seen along it: distances are measured across it.
+        public double ClosestT(Point3d p, bool extendBefore, bool extendAfter, Vector3d along = default(Vector3d))
         {
             if (!IsArc)
             {
-                var dir = B - A;
+                var dir = Across(B - A, along);
                 double len2 = dir.DotProduct(dir);
                 if (len2 < 1e-24) return 0;
-                double t = (p - A).DotProduct(dir) / len2;
+                double t = Across(p - A, along).DotProduct(dir) / len2;
                 if (t < 0 && !extendBefore) t = 0;
                 if (t > 1 && !extendAfter) t = 1;
                 return t;
             }
+            // An arc seen along its normal, or in space, is its circle: the nearest point lies toward p from the centre.
+            bool circle = along.IsZeroLength() || Math.Abs(Math.Abs(along.DotProduct(Normal)) - 1) < 1e-9;
+            if (!circle) return NearestT(p, along, extendBefore, extendAfter);
             var v = p - Center;
             double x = v.DotProduct(AxisX), y = v.DotProduct(AxisY);
             if (Math.Abs(x) < 1e-15 && Math.Abs(y) < 1e-15) return 0;
@@ -102,6 +106,36 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (extendBefore && !extendAfter) return (angle - 2 * Math.PI) / Sweep;
             if (extendBefore) return angle - Sweep < 2 * Math.PI - angle ? angle / Sweep : (angle - 2 * Math.PI) / Sweep;
             return p.DistanceTo(A) <= p.DistanceTo(B) ? 0 : 1;
+        }
+
+        private static Vector3d Across(Vector3d v, Vector3d along) => v - along * v.DotProduct(along);
+
+        // An arc seen askew (an ellipse) has no closed form: Newton's method on the slope of the squared distance,
+        // from the nearest of evenly spread starts over the arc (over its whole circle where an end is extended).
+        private double NearestT(Point3d p, Vector3d along, bool extendBefore, bool extendAfter)
+        {
+            double gap = (2 * Math.PI - Sweep) / Sweep;
+            double lo = extendBefore ? -gap * (extendAfter ? 0.5 : 1) : 0, hi = extendAfter ? 1 + gap * (extendBefore ? 0.5 : 1) : 1;
+            double Squared(double t) => Across(PointAt(t) - p, along).LengthSqrd;
+            const int starts = 16;
+            double best = lo;
+            for (int i = 1; i <= starts; i++)
+            {
+                double t = lo + (hi - lo) * i / starts;
+                if (Squared(t) < Squared(best)) best = t;
+            }
+            for (int k = 0; k < 100; k++)
+            {
+                var d = Across(PointAt(best) - p, along);
+                var d1 = Across(DerivAt(best), along);
+                double slope = d1.DotProduct(d), bend = d1.DotProduct(d1) + Across(SecondDerivAt(best), along).DotProduct(d);
+                if (bend <= 0) break;
+                double next = Math.Max(lo, Math.Min(hi, best - slope / bend));
+                while (Squared(next) > Squared(best) && Math.Abs(next - best) > 1e-15) next = (next + best) / 2;
+                if (Math.Abs(next - best) <= 1e-15) break;
+                best = next;
+            }
+            return best;
         }
 
         public CurvePiece Sub(double t0, double t1, double p0, double p1)

@@ -11,13 +11,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private const double Eps = 1e-9;
         private const double ZTolerance = 1e-6;
 
-        // Works in plan (XY); without a projection plane both points must also meet in Z.
-        // The points returned lie on the first entity.
+        // Works in the projection plane (XY without one: then both points must also meet in Z), where a line is a line
+        // and an arc seen along its normal is its circle. The points returned lie on the first entity.
         public static void Intersect(Entity first, Entity second, Intersect mode, Plane projection, Point3dCollection result)
         {
             var a = first.GetPieces();
             var b = second.GetPieces();
             if (a == null || b == null || result == null) return;
+            // Turned so that the plane's normal is Z; a piece keeps its parameters.
+            var toPlane = Matrix3d.WorldToPlane(projection?.Normal ?? Vector3d.ZAxis);
+            var seenA = a.ConvertAll(p => p.Transformed(toPlane));
+            var seenB = b.ConvertAll(p => p.Transformed(toPlane));
             bool extendA = mode == DatabaseServices.Intersect.ExtendThis || mode == DatabaseServices.Intersect.ExtendBoth;
             bool extendB = mode == DatabaseServices.Intersect.ExtendArgument || mode == DatabaseServices.Intersect.ExtendBoth;
             bool closedA = first is Curve ca && ca.Closed;
@@ -29,7 +33,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 for (int j = 0; j < b.Count; j++)
                 {
                     bool bBefore = extendB && !closedB && j == 0, bAfter = extendB && !closedB && j == b.Count - 1;
-                    foreach (var (ta, tb) in PiecePair(a[i], b[j], aBefore, aAfter, bBefore, bAfter))
+                    foreach (var (ta, tb) in PiecePair(seenA[i], seenB[j], aBefore, aAfter, bBefore, bAfter))
                     {
                         var pa = a[i].PointAt(ta);
                         var pb = b[j].PointAt(tb);
@@ -108,7 +112,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (before || after)
             {
-                double te = arc.ClosestT(p, before, after);
+                double te = arc.ClosestT(p, before, after, Vector3d.ZAxis);
                 return arc.PointAt(te).DistanceTo(new Point3d(p.X, p.Y, arc.PointAt(te).Z)) < 1e-6 ? te : double.NaN;
             }
             var v = new Vector3d(p.X - arc.Center.X, p.Y - arc.Center.Y, 0);

@@ -13,27 +13,30 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius;
         public Vector3d Normal, AxisX, AxisY;
         public double StartAngle, Sweep;
+        public Vector3d Lift;                // an arc whose end is higher than its start (a feature line's): it climbs by Lift evenly along it
         public double Param0, Param1;
 
         public static CurvePiece Line(Point3d a, Point3d b, double p0, double p1) =>
             new CurvePiece { A = a, B = b, Param0 = p0, Param1 = p1 };
 
         // axisX is the direction of angle 0 in the arc's plane; sweep > 0 turns about normal.
-        public static CurvePiece Arc(Point3d center, double radius, Vector3d normal, Vector3d axisX, double startAngle, double sweep, double p0, double p1)
+        public static CurvePiece Arc(Point3d center, double radius, Vector3d normal, Vector3d axisX, double startAngle, double sweep, double p0, double p1,
+            Vector3d lift = default(Vector3d))
         {
             var n = normal.GetNormal();
             var x = axisX.GetNormal();
             var piece = new CurvePiece
             {
                 IsArc = true, Center = center, Radius = radius, Normal = n, AxisX = x, AxisY = n.CrossProduct(x),
-                StartAngle = startAngle, Sweep = sweep, Param0 = p0, Param1 = p1,
+                StartAngle = startAngle, Sweep = sweep, Lift = lift, Param0 = p0, Param1 = p1,
             };
             piece.A = piece.PointAt(0);
             piece.B = piece.PointAt(1);
             return piece;
         }
 
-        // A polyline segment: bulge = tan(sweep / 4), positive turning counter-clockwise about +Z.
+        // A polyline segment: bulge = tan(sweep / 4), positive turning counter-clockwise about +Z. An arc keeps its
+        // plan arc, its elevation running evenly along it from a's to b's.
         public static CurvePiece FromBulge(Point3d a, Point3d b, double bulge, double p0, double p1)
         {
             var chord = b - a;
@@ -46,14 +49,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double radius = d * (1 + bulge * bulge) / (4 * Math.Abs(bulge));
             var normal = bulge > 0 ? new Vector3d(0, 0, 1) : new Vector3d(0, 0, -1);
             var axis = new Vector3d(a.X - center.X, a.Y - center.Y, 0);
-            var piece = Arc(center, radius, normal, axis, 0, 4 * Math.Atan(Math.Abs(bulge)), p0, p1);
+            var piece = Arc(center, radius, normal, axis, 0, 4 * Math.Atan(Math.Abs(bulge)), p0, p1, new Vector3d(0, 0, b.Z - a.Z));
             piece.A = a;
             piece.B = b;
             return piece;
         }
 
         public double Bulge => IsArc ? Math.Tan(Sweep / 4) * Math.Sign(Normal.Z == 0 ? 1 : Normal.Z) : 0;
-        public double Length => IsArc ? Radius * Sweep : A.DistanceTo(B);
+        public double Length => IsArc ? Math.Sqrt(Radius * Sweep * Radius * Sweep + Lift.LengthSqrd) : A.DistanceTo(B);
         public double ParamSpan => Param1 - Param0;
         public double TAt(double param) => ParamSpan == 0 ? 0 : (param - Param0) / ParamSpan;
         public double ParamAt(double t) => Param0 + t * ParamSpan;
@@ -62,7 +65,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!IsArc) return A + (B - A) * t;
             double a = StartAngle + Sweep * t;
-            return Center + AxisX * (Radius * Math.Cos(a)) + AxisY * (Radius * Math.Sin(a));
+            return Center + AxisX * (Radius * Math.Cos(a)) + AxisY * (Radius * Math.Sin(a)) + Lift * t;
         }
 
         // Derivatives with respect to t in [0, 1].
@@ -70,7 +73,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!IsArc) return B - A;
             double a = StartAngle + Sweep * t;
-            return (AxisX * (-Math.Sin(a)) + AxisY * Math.Cos(a)) * (Radius * Sweep);
+            return (AxisX * (-Math.Sin(a)) + AxisY * Math.Cos(a)) * (Radius * Sweep) + Lift;
         }
 
         public Vector3d SecondDerivAt(double t)
@@ -94,8 +97,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (t > 1 && !extendAfter) t = 1;
                 return t;
             }
-            // An arc seen along its normal, or in space, is its circle: the nearest point lies toward p from the centre.
-            bool circle = along.IsZeroLength() || Math.Abs(Math.Abs(along.DotProduct(Normal)) - 1) < 1e-9;
+            // An arc seen along its normal, or a flat one in space, is its circle: the nearest point lies toward p from
+            // the centre.
+            bool circle = along.IsZeroLength() ? Lift.IsZeroLength() : Math.Abs(Math.Abs(along.DotProduct(Normal)) - 1) < 1e-9;
             if (!circle) return NearestT(p, along, extendBefore, extendAfter);
             var v = p - Center;
             double x = v.DotProduct(AxisX), y = v.DotProduct(AxisY);
@@ -105,13 +109,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (extendAfter && !extendBefore) return angle / Sweep;
             if (extendBefore && !extendAfter) return (angle - 2 * Math.PI) / Sweep;
             if (extendBefore) return angle - Sweep < 2 * Math.PI - angle ? angle / Sweep : (angle - 2 * Math.PI) / Sweep;
-            return p.DistanceTo(A) <= p.DistanceTo(B) ? 0 : 1;
+            return Across(p - A, along).Length <= Across(p - B, along).Length ? 0 : 1;
         }
 
         private static Vector3d Across(Vector3d v, Vector3d along) => v - along * v.DotProduct(along);
 
-        // An arc seen askew (an ellipse) has no closed form: Newton's method on the slope of the squared distance,
-        // from the nearest of evenly spread starts over the arc (over its whole circle where an end is extended).
+        // An arc seen askew (an ellipse) or a climbing one in space has no closed form: Newton's method on the slope
+        // of the squared distance, from the nearest of evenly spread starts over the arc (over its whole circle where
+        // an end is extended).
         private double NearestT(Point3d p, Vector3d along, bool extendBefore, bool extendAfter)
         {
             double gap = (2 * Math.PI - Sweep) / Sweep;
@@ -141,14 +146,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CurvePiece Sub(double t0, double t1, double p0, double p1)
         {
             if (!IsArc) return Line(PointAt(t0), PointAt(t1), p0, p1);
-            var piece = Arc(Center, Radius, Normal, AxisX, StartAngle + Sweep * t0, Sweep * (t1 - t0), p0, p1);
-            return piece;
+            return Arc(Center + Lift * t0, Radius, Normal, AxisX, StartAngle + Sweep * t0, Sweep * (t1 - t0), p0, p1, Lift * (t1 - t0));
         }
 
         public CurvePiece Reversed(double p0, double p1)
         {
             if (!IsArc) return Line(B, A, p0, p1);
-            return Arc(Center, Radius, -Normal, AxisX, -(StartAngle + Sweep), Sweep, p0, p1);
+            return Arc(Center + Lift, Radius, -Normal, AxisX, -(StartAngle + Sweep), Sweep, p0, p1, -Lift);
         }
 
         // Offset to the left of the direction of travel, seen from +Z.
@@ -164,7 +168,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             double r = Radius - d * Math.Sign(Normal.Z == 0 ? 1 : Normal.Z);
             if (r <= 1e-9) return null;
-            return Arc(Center, r, Normal, AxisX, StartAngle, Sweep, Param0, Param1);
+            return Arc(Center, r, Normal, AxisX, StartAngle, Sweep, Param0, Param1, Lift);
         }
 
         public CurvePiece Transformed(Matrix3d m)
@@ -176,7 +180,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var yImage = (AxisY * Radius).TransformBy(m);
             // A mirror turns the arc the other way: keep the sweep positive about the image normal.
             var normal = x.CrossProduct(yImage).GetNormal();
-            return Arc(c, x.Length, normal, x, StartAngle, Sweep, Param0, Param1);
+            return Arc(c, x.Length, normal, x, StartAngle, Sweep, Param0, Param1, Lift.TransformBy(m));
         }
 
         public void AddToExtents(ref Extents3d? ext)

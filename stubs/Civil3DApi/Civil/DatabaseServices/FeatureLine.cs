@@ -201,45 +201,13 @@ namespace Autodesk.Civil.DatabaseServices
             return result;
         }
 
-        // The 3D path: straight pieces, and arcs; an arc whose ends differ in elevation is the circle through its
-        // ends and its plan midpoint at the mean elevation.
+        // The 3D path: straight pieces, and the plan arcs, each with its elevation running evenly along it.
         internal override List<CurvePiece> GetPieces()
         {
             if (_points.Count < 2) return null;
             var result = new List<CurvePiece>();
-            for (int i = 0; i + 1 < _points.Count; i++)
-            {
-                Point3d a = _points[i], b = _points[i + 1];
-                if (_bulges[i] == 0 || Math.Abs(a.Z - b.Z) < 1e-12 || SameXy(a, b))
-                {
-                    result.Add(CurvePiece.FromBulge(a, b, _bulges[i], i, i + 1));
-                    continue;
-                }
-                var flat = CurvePiece.FromBulge(a, new Point3d(b.X, b.Y, a.Z), _bulges[i], i, i + 1);
-                var m = flat.PointAt(0.5);
-                result.Add(ArcThrough(a, new Point3d(m.X, m.Y, (a.Z + b.Z) / 2), b, i, i + 1));
-            }
+            for (int i = 0; i + 1 < _points.Count; i++) result.Add(CurvePiece.FromBulge(_points[i], _points[i + 1], _bulges[i], i, i + 1));
             return result;
-        }
-
-        private static CurvePiece ArcThrough(Point3d a, Point3d m, Point3d b, double p0, double p1)
-        {
-            var arc = new CircularArc3d(a, m, b);
-            var center = arc.Center;
-            var normal = (m - a).CrossProduct(b - m);
-            var axis = a - center;
-            var toB = b - center;
-            double sweep = axis.GetAngleTo(toB);
-            if (axis.CrossProduct(toB).DotProduct(normal) < 0) sweep = 2 * Math.PI - sweep;
-            // The arc from a through m to b: if m is not passed within the short way, it is the long way round.
-            var toM = m - center;
-            double toMAngle = axis.GetAngleTo(toM);
-            if (axis.CrossProduct(toM).DotProduct(normal) < 0) toMAngle = 2 * Math.PI - toMAngle;
-            if (toMAngle > sweep) sweep = 2 * Math.PI - sweep;
-            var piece = CurvePiece.Arc(center, arc.Radius, normal, axis, 0, sweep, p0, p1);
-            piece.A = a;
-            piece.B = b;
-            return piece;
         }
 
         internal override Curve CreateFromPieces(List<CurvePiece> pieces)

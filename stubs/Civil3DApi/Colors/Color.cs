@@ -24,13 +24,7 @@ namespace Autodesk.AutoCAD.Colors
         public byte Green { get; }
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
-        public bool IsNone => ColorMethod == ColorMethod.None;
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
-        public string ColorNameForDisplay => ToString();
-        public string ColorName => ToString();
 
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex)
         {
@@ -48,8 +42,6 @@ namespace Autodesk.AutoCAD.Colors
         }
 
         public static Color FromRgb(byte red, byte green, byte blue) => new Color(ColorMethod.ByColor, NearestAci(red, green, blue), red, green, blue);
-
-        public static Color FromColor(System.Drawing.Color color) => FromRgb(color.R, color.G, color.B);
 
         internal static int AciToRgb(int index)
         {

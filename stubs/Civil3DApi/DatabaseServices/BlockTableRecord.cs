@@ -21,13 +21,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsLayout => Name.StartsWith("*Model_Space", System.StringComparison.OrdinalIgnoreCase)
             || Name.StartsWith("*Paper_Space", System.StringComparison.OrdinalIgnoreCase);
-        public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
         public bool IsFromExternalReference => _pathName.Length > 0;
         public bool IsFromOverlayReference => false;
         public XrefStatus XrefStatus => IsFromExternalReference ? XrefStatus.Resolved : XrefStatus.NotAnXref;
         public string PathName { get => _pathName; set { AssertWriteEnabled(); _pathName = value ?? string.Empty; } }
         public Point3d Origin { get => _origin; set { AssertWriteEnabled(); _origin = value; } }
-        public string Comments { get => _comments; set { AssertWriteEnabled(); _comments = value ?? string.Empty; } }
 
         public ObjectId AppendEntity(Entity entity)
         {
@@ -43,7 +41,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public IEnumerator<ObjectId> GetEnumerator() => Ids(false).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public IEnumerable<ObjectId> IncludingErased => Ids(true);
 
         private List<ObjectId> Ids(bool includingErased)
         {

@@ -24,14 +24,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Center { get => _center; set { AssertWriteEnabled(); _center = value; } }
         public double Radius { get => _radius; set { AssertWriteEnabled(); _radius = value; } }
-        public double Diameter { get => 2 * _radius; set => Radius = value / 2; }
-        public double Circumference => 2 * Math.PI * _radius;
         public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
         public double Thickness { get => _thickness; set { AssertWriteEnabled(); _thickness = value; } }
         public override double StartParam => 0;
         public override double EndParam => 2 * Math.PI;
         internal override bool IsClosedCurve => true;
-        public override bool IsPeriodic => true;
         public override double Area => Math.PI * _radius * _radius;
 
         internal override List<CurvePiece> GetPieces() => new List<CurvePiece>

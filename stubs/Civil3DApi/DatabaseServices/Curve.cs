@@ -37,7 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double EndParam { get { var p = Pieces(); return p[p.Count - 1].Param1; } }
         public bool Closed => IsClosedCurve;
         internal virtual bool IsClosedCurve => false;
-        public virtual bool IsPeriodic => false;
 
         // The plan area enclosed by the curve, closed by a straight line from its end to its start.
         public virtual double Area
@@ -170,14 +169,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public virtual Vector3d GetFirstDerivative(Point3d point) => GetFirstDerivative(GetParameterAtPoint(point));
-
-        public virtual Vector3d GetSecondDerivative(double value)
-        {
-            var piece = PieceAtParam(value, out double t);
-            return piece.ParamSpan == 0 ? piece.SecondDerivAt(t) : piece.SecondDerivAt(t) / (piece.ParamSpan * piece.ParamSpan);
-        }
-
-        public virtual Vector3d GetSecondDerivative(Point3d point) => GetSecondDerivative(GetParameterAtPoint(point));
 
         // Pieces between two parameters (p0 < p1, both within the curve), their own parameters kept.
         internal List<CurvePiece> PiecesBetween(double p0, double p1)

@@ -38,15 +38,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool IsErased => _erased;
-        public bool IsNewObject => _database != null && _openers.Count > 0 && _openers[_openers.Count - 1].Created(this);
-        public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => false;
         public bool IsModified => _modifiedPending;
-        public bool IsTransactionResident => _openers.Count > 0;
         public bool IsUndoing => _isUndoing;
-        public bool IsCancelling => false;
-        public bool IsErasing => false;
-        public bool IsAProxy => false;
         public bool IsWriteEnabled => _handle == 0 || _openers.Exists(t => t.IsOpenForWrite(this));
         internal bool IsResident => _database != null && _handle != 0;
         internal override bool CanDispose => !IsResident;
@@ -118,9 +111,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var t in _openers) t.MarkOpenForRead(this);
         }
 
-        public void UpgradeFromNotify() => UpgradeOpen();
-        public void DowngradeToNotify(bool wasWritable) { }
-
         public void Close() { }
         public void Cancel() { }
 
@@ -174,27 +164,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         // The drawing keeps no persistent reactors of its own: an object's list is empty.
         public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection();
-
-        public ObjectId ExtensionDictionary => _database == null || _extensionDictionary == 0 ? ObjectId.Null : new ObjectId(_database, _extensionDictionary);
-
-        public void CreateExtensionDictionary()
-        {
-            if (!IsResident) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-            if (!ExtensionDictionary.IsNull && ExtensionDictionary.IsValid) return;
-            AssertWriteEnabled();
-            var dict = new DBDictionary();
-            _database.AddObject(dict, ObjectId);
-            _extensionDictionary = dict._handle;
-        }
-
-        public void ReleaseExtensionDictionary()
-        {
-            var dict = ExtensionDictionary.Resolve() as DBDictionary;
-            if (dict != null && dict.Count > 0) throw new Runtime.Exception(ErrorStatus.NotApplicable);
-            AssertWriteEnabled();
-            dict?.Erase();
-            _extensionDictionary = 0;
-        }
 
         // A copy that is not in any database, with the same fields.
         public override object Clone()

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d _position;
 
         public DBPoint() { }
-        public DBPoint(Point3d position) { _position = position; }
 
         public Point3d Position { get => _position; set { AssertWriteEnabled(); _position = value; } }
 

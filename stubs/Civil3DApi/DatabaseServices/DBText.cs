@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string TextString { get => _text; set { AssertWriteEnabled(); _text = value ?? string.Empty; } }
         public double Height { get => _height; set { AssertWriteEnabled(); _height = value; } }
         public double Rotation { get => _rotation; set { AssertWriteEnabled(); _rotation = value; } }
-        public double WidthFactor { get => _widthFactor; set { AssertWriteEnabled(); _widthFactor = value; } }
 
         internal override Extents3d? ComputeExtents()
         {

@@ -18,8 +18,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _viewportTable, _regAppTable, _dimStyleTable, _namedObjects, _clayer, _textstyle, _celtype,
             _continuous, _byLayer, _byBlock, _layerZero, _modelSpace, _paperSpace;
 
-        public Database() : this(true, false) { }
-
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             _transactionManager = new TransactionManager(this);
@@ -35,21 +33,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId BlockTableId => Id(_blockTable);
         public ObjectId LayerTableId => Id(_layerTable);
-        public ObjectId TextStyleTableId => Id(_textStyleTable);
-        public ObjectId LinetypeTableId => Id(_linetypeTable);
-        public ObjectId ViewTableId => Id(_viewTable);
-        public ObjectId UcsTableId => Id(_ucsTable);
-        public ObjectId ViewportTableId => Id(_viewportTable);
         public ObjectId RegAppTableId => Id(_regAppTable);
-        public ObjectId DimStyleTableId => Id(_dimStyleTable);
         public ObjectId NamedObjectsDictionaryId => Id(_namedObjects);
         public ObjectId CurrentSpaceId => Id(_modelSpace);
-        public ObjectId LayerZero => Id(_layerZero);
-        public ObjectId ContinuousLinetype => Id(_continuous);
-        public ObjectId ByLayerLinetype => Id(_byLayer);
-        public ObjectId ByBlockLinetype => Id(_byBlock);
         public ObjectId Clayer { get => Id(_clayer); set => _clayer = value.IsNull ? _layerZero : value.Handle.Value; }
-        public ObjectId Textstyle { get => Id(_textstyle); set => _textstyle = value.Handle.Value; }
         public ObjectId Celtype { get => Id(_celtype); set => _celtype = value.Handle.Value; }
         public ObjectId XrefBlockId { get; internal set; }
 
@@ -63,18 +50,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public UnitsValue Insunits { get; set; } = UnitsValue.Undefined;
         public int Lunits { get; set; } = 2;
         public int Luprec { get; set; } = 4;
-        public int Aunits { get; set; }
-        public int Auprec { get; set; }
         public bool UndoRecording { get; private set; } = true;
-        public bool TileMode { get; set; } = true;
-        public double Ltscale { get; set; } = 1.0;
         public Colors.Color Cecolor { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByLayer, 256);
 
         public event ObjectEventHandler ObjectAppended;
         public event ObjectEventHandler ObjectModified;
         public event ObjectErasedEventHandler ObjectErased;
         public event ObjectEventHandler ObjectOpenedForModify;
-        public event ObjectEventHandler ObjectReappended;
         public event ObjectEventHandler ObjectUnappended;
         public event DatabaseIOEventHandler BeginSave;
         public event DatabaseIOEventHandler SaveComplete;

@@ -47,20 +47,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => Color = Color.FromColorIndex(ColorMethod.ByAci, (short)value);
         }
 
-        public string Linetype { get => _linetype; set { AssertWriteEnabled(); _linetype = value ?? "ByLayer"; } }
-
-        public ObjectId LinetypeId
-        {
-            get => (Database?.LinetypeTableId.Resolve() as SymbolTable)?.Find(_linetype, false) ?? ObjectId.Null;
-            set => Linetype = (value.Resolve() as SymbolTableRecord)?.Name ?? "ByLayer";
-        }
-
-        public double LinetypeScale { get => _linetypeScale; set { AssertWriteEnabled(); _linetypeScale = value; } }
         public LineWeight LineWeight { get => _lineWeight; set { AssertWriteEnabled(); _lineWeight = value; } }
         public bool Visible { get => _visible; set { AssertWriteEnabled(); _visible = value; } }
 
         public ObjectId BlockId => OwnerId;
-        public string BlockName => (OwnerId.Resolve() as BlockTableRecord)?.Name ?? string.Empty;
 
         // The smallest box around the entity; the host throws for an entity without extents.
         public virtual Extents3d GeometricExtents => ComputeExtents() ?? throw new Runtime.Exception(ErrorStatus.InvalidExtents);
@@ -116,7 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal bool IsOnLockedLayer() => LayerId.Resolve() is LayerTableRecord r && r.IsLocked;
 
         public void Highlight() { }
-        public void Unhighlight() { }
 
         public void IntersectWith(Entity entityPointer, Intersect intersectType, Point3dCollection points, IntPtr thisGraphicSystemMarker, IntPtr otherGraphicSystemMarker)
             => CurveIntersector.Intersect(this, entityPointer, intersectType, null, points);

@@ -13,7 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static Database WorkingDatabase { get; set; }
 
         public virtual string UserRegistryProductRootKey => @"Software\Autodesk\AutoCAD\R25.0\ACAD-8101:409";
-        public virtual string MachineRegistryProductRootKey => UserRegistryProductRootKey;
 
         // Looks beside the drawing, then as given.
         public virtual string FindFile(string fileName, Database database, FindFileHint hint)

@@ -17,25 +17,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsOff { get => _isOff; set { AssertWriteEnabled(); _isOff = value; } }
         public bool IsFrozen { get => _isFrozen; set { AssertWriteEnabled(); _isFrozen = value; } }
         public bool IsLocked { get => _isLocked; set { AssertWriteEnabled(); _isLocked = value; } }
-        public bool IsHidden { get => _isHidden; set { AssertWriteEnabled(); _isHidden = value; } }
-        public bool IsPlottable { get => _isPlottable; set { AssertWriteEnabled(); _isPlottable = value; } }
         public LineWeight LineWeight { get => _lineWeight; set { AssertWriteEnabled(); _lineWeight = value; } }
         public string Description { get => _description; set { AssertWriteEnabled(); _description = value ?? string.Empty; } }
-        public bool IsUsed => true;
-
-        public ObjectId LinetypeObjectId
-        {
-            get
-            {
-                var table = Database?.LinetypeTableId.Resolve() as SymbolTable;
-                return table?.Find(_linetype, false) ?? ObjectId.Null;
-            }
-            set
-            {
-                AssertWriteEnabled();
-                _linetype = (value.Resolve() as SymbolTableRecord)?.Name ?? "Continuous";
-            }
-        }
 
         internal override void WriteJson(JObject o)
         {

@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override Point3d StartPoint { get => _start; set { AssertWriteEnabled(); _start = value; } }
         public override Point3d EndPoint { get => _end; set { AssertWriteEnabled(); _end = value; } }
-        public Vector3d Delta => _end - _start;
         public double Length => _start.DistanceTo(_end);
         public double Angle => CurvePiece.Normalize(System.Math.Atan2(_end.Y - _start.Y, _end.X - _start.X));
         public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value; } }

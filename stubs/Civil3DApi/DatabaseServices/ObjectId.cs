@@ -38,10 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Handle Handle => new Handle(_handle);
         public Database Database => _database;
-        public Database OriginalDatabase => _database;
         public RXClass ObjectClass { get { var obj = Resolve(); return obj == null ? null : RXClass.GetClass(obj.GetType()); } }
-        public long OldId => _handle;
-        public IntPtr OldIdPtr => new IntPtr(_handle);
 
         internal DBObject Resolve() => IsNull ? null : _database.Lookup(_handle);
 

@@ -24,7 +24,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Vector3d _normal = Vector3d.ZAxis;
 
         public Polyline() { }
-        public Polyline(int vertices) { _vertices.Capacity = Math.Max(vertices, 0); }
 
         public int NumberOfVertices => _vertices.Count;
         public new bool Closed { get => _closed; set { AssertWriteEnabled(); _closed = value; } }
@@ -33,21 +32,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value.GetNormal(); } }
         public double Thickness { get => _thickness; set { AssertWriteEnabled(); _thickness = value; } }
         public double Length => _vertices.Count < 2 ? 0 : GetDistanceAtParameter(EndParam);
-        public bool HasBulges => _vertices.Exists(v => v.Bulge != 0);
-        public bool IsOnlyLines => !HasBulges;
-        public bool HasWidth => _vertices.Exists(v => v.StartWidth != 0 || v.EndWidth != 0);
         public override double StartParam => 0;
         public override double EndParam => _vertices.Count == 0 ? 0 : _closed ? _vertices.Count : _vertices.Count - 1;
-
-        public double ConstantWidth
-        {
-            get => _vertices.Count == 0 ? 0 : _vertices[0].StartWidth;
-            set
-            {
-                AssertWriteEnabled();
-                for (int i = 0; i < _vertices.Count; i++) { var v = _vertices[i]; v.StartWidth = v.EndWidth = value; _vertices[i] = v; }
-            }
-        }
 
         private Vertex At(int index)
         {
@@ -98,8 +84,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             int next = NextIndex(index);
             return new LineSegment2d(At(index).Point, At(next).Point);
         }
-
-        public LineSegment3d GetLineSegmentAt(int index) => new LineSegment3d(GetPoint3dAt(index), GetPoint3dAt(NextIndex(index)));
 
         private int NextIndex(int index)
         {
@@ -169,11 +153,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             else if (Near(start, oEnd)) Prepend(other);
             else if (Near(start, oStart)) Prepend(Reverse(other));
             else throw new Runtime.Exception(ErrorStatus.InvalidInput, "The entities do not meet at an end.");
-        }
-
-        public void JoinEntities(Entity[] entities)
-        {
-            foreach (var e in entities) JoinEntity(e);
         }
 
         private void Append(List<CurvePiece> pieces)

@@ -38,7 +38,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public new bool Closed { get => _closed; set { AssertWriteEnabled(); _closed = value; } }
         internal override bool IsClosedCurve => _closed;
-        public Poly2dType PolyType { get => _polyType; set { AssertWriteEnabled(); _polyType = value; } }
         public double Elevation { get => _elevation; set { AssertWriteEnabled(); _elevation = value; } }
         public Vector3d Normal { get => _normal; set { AssertWriteEnabled(); _normal = value; } }
         public double Length => GetPieces() == null ? 0 : GetDistanceAtParameter(EndParam);

@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public new bool Closed { get => _closed; set { AssertWriteEnabled(); _closed = value; } }
         internal override bool IsClosedCurve => _closed;
-        public Poly3dType PolyType { get => _polyType; set { AssertWriteEnabled(); _polyType = value; } }
         public double Length => GetPieces() == null ? 0 : GetDistanceAtParameter(EndParam);
         public override double StartParam => 0;
         public override double EndParam { get { int n = _vertices.Items.Count; return n == 0 ? 0 : _closed ? n : n - 1; } }

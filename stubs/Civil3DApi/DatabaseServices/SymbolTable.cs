@@ -55,8 +55,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return ObjectId.Null;
         }
 
-        public IEnumerable<ObjectId> IncludingErased => Ids(true);
-
         public IEnumerator<ObjectId> GetEnumerator() => Ids(false).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 

@@ -13,10 +13,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { AssertWriteEnabled(); _name = value ?? string.Empty; }
         }
 
-        // Records that come from an xref are named "xref|name".
-        public bool IsDependent => _name.Contains("|");
-        public bool IsResolved => true;
-
         internal override void WriteJson(JObject o)
         {
             base.WriteJson(o);

@@ -46,13 +46,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (add) RegisterCreated(obj);
         }
 
-        public DBObjectCollection GetAllObjects()
-        {
-            var all = new DBObjectCollection();
-            foreach (var obj in _order) all.Add(obj);
-            return all;
-        }
-
         internal void Track(DBObject obj, bool write)
         {
             if (_opened.TryGetValue(obj, out var wasWrite))
@@ -78,7 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Track(obj, true);
         }
 
-        internal bool Created(DBObject obj) => _created.Contains(obj);
         internal bool IsOpenForWrite(DBObject obj) => !_done && _opened.TryGetValue(obj, out var w) && w;
         internal void MarkOpenForWrite(DBObject obj) { Track(obj, true); Snapshot(obj); }
         internal void MarkOpenForRead(DBObject obj) { if (_opened.ContainsKey(obj)) _opened[obj] = false; }

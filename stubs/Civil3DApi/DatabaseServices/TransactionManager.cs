@@ -50,7 +50,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         // No screen here: graphics are up to date at once.
         public void QueueForGraphicsFlush() { }
         public void FlushGraphics() { }
-        public void EnableGraphicsFlush(bool doEnable) { }
 
         private Transaction Top() => TopTransaction ?? throw new Runtime.Exception(ErrorStatus.NoActiveTransactions);
 

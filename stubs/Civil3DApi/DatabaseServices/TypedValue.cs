@@ -5,8 +5,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public struct TypedValue : IEquatable<TypedValue>
     {
-        public TypedValue(int typeCode) : this(typeCode, null) { }
-
         public TypedValue(int typeCode, object value)
         {
             TypeCode = (short)typeCode;

@@ -121,20 +121,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptPointResult GetPoint(string message) => GetPoint(new PromptPointOptions(message));
-
-        public PromptPointResult GetPoint(PromptPointOptions options)
-        {
-            while (true)
-            {
-                var answer = Ask(options.Message, options.Keywords, out var status);
-                if (status != PromptStatus.OK) return new PromptPointResult(status, answer, Point3d.Origin);
-                if (answer.Length == 0) return new PromptPointResult(PromptStatus.None, null, Point3d.Origin);
-                if (TryParsePoint(answer, out var point)) return new PromptPointResult(PromptStatus.OK, null, point);
-                HostInput.WriteLine("Invalid point.");
-            }
-        }
-
         public PromptResult GetKeywords(string message, params string[] globalKeywords)
         {
             var options = new PromptKeywordOptions(message);

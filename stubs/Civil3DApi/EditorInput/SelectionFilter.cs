@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.EditorInput
             _values = value ?? new TypedValue[0];
         }
 
-        public TypedValue[] GetFilter() => _values;
-
         // The list is an implicit AND of its terms; "<OR" ... "OR>", "<AND", "<NOT" and "<XOR" group terms.
         internal bool Matches(Entity entity)
         {

@@ -8,21 +8,6 @@ namespace Autodesk.AutoCAD.Geometry
     // the arc runs from StartAngle to EndAngle (EndAngle > StartAngle).
     public class CircularArc2d : Curve2d
     {
-        public CircularArc2d() : this(Point2d.Origin, 1) { }
-
-        public CircularArc2d(Point2d center, double radius)
-            : this(center, radius, 0, 2 * Math.PI, Vector2d.XAxis, false) { }
-
-        public CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d referenceVector, bool isClockWise)
-        {
-            Center = center;
-            Radius = radius;
-            StartAngle = startAngle;
-            EndAngle = endAngle > startAngle ? endAngle : endAngle + 2 * Math.PI * Math.Ceiling((startAngle - endAngle) / (2 * Math.PI) + 1e-15);
-            ReferenceVector = referenceVector.GetNormal();
-            IsClockWise = isClockWise;
-        }
-
         // bulgeFlag true: bulge is the arc's height over the chord; false: bulge is tan(sweep / 4).
         // A positive bulge turns left (counter-clockwise) from start to end, a negative one right.
         public CircularArc2d(Point2d startPoint, Point2d endPoint, double bulge, bool bulgeFlag)
@@ -40,21 +25,6 @@ namespace Autodesk.AutoCAD.Geometry
             IsClockWise = b < 0;
             StartAngle = AngleOf(startPoint);
             EndAngle = StartAngle + sweep;
-        }
-
-        public CircularArc2d(Point2d startPoint, Point2d point, Point2d endPoint)
-        {
-            double ax = startPoint.X, ay = startPoint.Y, bx = point.X, by = point.Y, cx = endPoint.X, cy = endPoint.Y;
-            double d = 2 * (ax * (by - cy) + bx * (cy - ay) + cx * (ay - by));
-            if (d == 0) throw new ArgumentException("The three points are colinear.");
-            double a2 = ax * ax + ay * ay, b2 = bx * bx + by * by, c2 = cx * cx + cy * cy;
-            Center = new Point2d((a2 * (by - cy) + b2 * (cy - ay) + c2 * (ay - by)) / d, (a2 * (cx - bx) + b2 * (ax - cx) + c2 * (bx - ax)) / d);
-            Radius = Center.GetDistanceTo(startPoint);
-            ReferenceVector = Vector2d.XAxis;
-            // Clockwise when the middle point lies right of the way start -> end.
-            IsClockWise = (bx - ax) * (cy - ay) - (by - ay) * (cx - ax) > 0;
-            StartAngle = AngleOf(startPoint);
-            EndAngle = StartAngle + Normalize(AngleOf(endPoint) - StartAngle);
         }
 
         public Point2d Center { get; }

@@ -7,20 +7,6 @@ namespace Autodesk.AutoCAD.Geometry
     // the arc runs from StartAngle to EndAngle (EndAngle > StartAngle).
     public class CircularArc3d : Curve3d
     {
-        public CircularArc3d(Point3d center, Vector3d normal, double radius)
-            : this(center, normal, new Plane(center, normal).XAxis, radius, 0, 2 * Math.PI) { }
-
-        public CircularArc3d(Point3d center, Vector3d normal, Vector3d referenceVector, double radius, double startAngle, double endAngle)
-        {
-            Center = center;
-            Normal = normal.GetNormal();
-            // The reference vector is made to lie in the arc's plane.
-            ReferenceVector = (referenceVector - Normal * referenceVector.DotProduct(Normal)).GetNormal();
-            Radius = radius;
-            StartAngle = startAngle;
-            EndAngle = endAngle > startAngle ? endAngle : endAngle + 2 * Math.PI * Math.Ceiling((startAngle - endAngle) / (2 * Math.PI) + 1e-15);
-        }
-
         public CircularArc3d(Point3d startPoint, Point3d point, Point3d endPoint)
         {
             Vector3d ab = point - startPoint, ac = endPoint - startPoint;

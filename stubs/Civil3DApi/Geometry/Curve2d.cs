@@ -14,9 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d EndPoint => EvaluatePoint(GetInterval().UpperBound);
 
         public PointOnCurve2d GetClosestPointTo(Point2d point) => new PointOnCurve2d(this, ClosestParameter(point));
-        public double GetParameterOf(Point2d point) => ClosestParameter(point);
         public double GetDistanceTo(Point2d point) => EvaluatePoint(ClosestParameter(point)).GetDistanceTo(point);
-        public bool IsOn(Point2d point) => IsOn(point, Tolerance.Global);
-        public bool IsOn(Point2d point, Tolerance tolerance) => GetDistanceTo(point) <= tolerance.EqualPoint;
     }
 }

@@ -14,9 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d EndPoint => EvaluatePoint(GetInterval().UpperBound);
 
         public PointOnCurve3d GetClosestPointTo(Point3d point) => new PointOnCurve3d(this, ClosestParameter(point));
-        public double GetParameterOf(Point3d point) => ClosestParameter(point);
         public double GetDistanceTo(Point3d point) => EvaluatePoint(ClosestParameter(point)).DistanceTo(point);
-        public bool IsOn(Point3d point) => IsOn(point, Tolerance.Global);
-        public bool IsOn(Point3d point, Tolerance tolerance) => GetDistanceTo(point) <= tolerance.EqualPoint;
     }
 }

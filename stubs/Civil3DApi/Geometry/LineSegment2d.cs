@@ -4,8 +4,6 @@ namespace Autodesk.AutoCAD.Geometry
     // Parameter 0 at the start point, 1 at the end point.
     public class LineSegment2d : LinearEntity2d
     {
-        public LineSegment2d() : this(Point2d.Origin, new Point2d(1, 0)) { }
-
         public LineSegment2d(Point2d startPoint, Point2d endPoint)
         {
             Origin = startPoint;

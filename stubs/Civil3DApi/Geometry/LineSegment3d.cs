@@ -4,8 +4,6 @@ namespace Autodesk.AutoCAD.Geometry
     // Parameter 0 at the start point, 1 at the end point.
     public class LineSegment3d : LinearEntity3d
     {
-        public LineSegment3d() : this(Point3d.Origin, new Point3d(1, 0, 0)) { }
-
         public LineSegment3d(Point3d startPoint, Point3d endPoint)
         {
             Origin = startPoint;

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal Point2d Origin { get; set; }
         internal Vector2d Span { get; set; }
 
-        public Point2d PointOnLine => Origin;
         public Vector2d Direction => Span.GetNormal();
 
         public override Point2d EvaluatePoint(double parameter) => Origin + Span * parameter;

@@ -9,7 +9,6 @@ namespace Autodesk.AutoCAD.Geometry
         internal Point3d Origin { get; set; }
         internal Vector3d Span { get; set; }
 
-        public Point3d PointOnLine => Origin;
         public Vector3d Direction => Span.GetNormal();
 
         public override Point3d EvaluatePoint(double parameter) => Origin + Span * parameter;

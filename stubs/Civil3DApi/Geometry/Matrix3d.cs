@@ -47,19 +47,6 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(c0) * r * Displacement(-c0);
         }
 
-        public static Matrix3d Mirroring(Plane plane)
-        {
-            Vector3d n = plane.Normal;
-            double d = -n.DotProduct(plane.PointOnPlane.GetAsVector());
-            return new Matrix3d(new double[]
-            {
-                1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, -2 * n.X * d,
-                -2 * n.Y * n.X, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, -2 * n.Y * d,
-                -2 * n.Z * n.X, -2 * n.Z * n.Y, 1 - 2 * n.Z * n.Z, -2 * n.Z * d,
-                0, 0, 0, 1,
-            });
-        }
-
         // Maps the plane's own coordinates to world coordinates.
         public static Matrix3d PlaneToWorld(Plane plane) =>
             AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
@@ -80,10 +67,7 @@ namespace Autodesk.AutoCAD.Geometry
         private static Matrix3d Frame(Point3d o, Vector3d x, Vector3d y, Vector3d z) =>
             new Matrix3d(new double[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1 });
 
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
-
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
-        public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
 
         // Gauss-Jordan inversion with partial pivoting.
         public Matrix3d Inverse()

@@ -5,8 +5,6 @@ namespace Autodesk.AutoCAD.Geometry
 {
     public class Plane : Entity3d
     {
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-
         public Plane(Point3d origin, Vector3d normal)
         {
             Origin = origin;
@@ -17,23 +15,13 @@ namespace Autodesk.AutoCAD.Geometry
             YAxis = n.CrossProduct(XAxis).GetNormal();
         }
 
-        public Plane(Point3d origin, Vector3d uAxis, Vector3d vAxis)
-        {
-            Origin = origin;
-            XAxis = uAxis.GetNormal();
-            Normal = uAxis.CrossProduct(vAxis).GetNormal();
-            YAxis = Normal.CrossProduct(XAxis);
-        }
-
         internal Point3d Origin { get; private set; }
         internal Vector3d XAxis { get; private set; }
         internal Vector3d YAxis { get; private set; }
 
         public Vector3d Normal { get; private set; }
-        public Point3d PointOnPlane => Origin;
 
         public double SignedDistanceTo(Point3d point) => (point - Origin).DotProduct(Normal);
         public double DistanceTo(Point3d point) => Math.Abs(SignedDistanceTo(point));
-        public bool IsOn(Point3d point) => DistanceTo(point) <= Tolerance.Global.EqualPoint;
     }
 }

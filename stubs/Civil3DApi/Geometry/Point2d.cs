@@ -12,8 +12,6 @@ namespace Autodesk.AutoCAD.Geometry
             Y = y;
         }
 
-        public Point2d(double[] xy) : this(xy[0], xy[1]) { }
-
         public double X { get; }
         public double Y { get; }
 

@@ -14,13 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
             Z = z;
         }
 
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
-
-        public Point3d(Plane plane, Point2d point) : this()
-        {
-            this = plane.Origin + plane.XAxis * point.X + plane.YAxis * point.Y;
-        }
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -41,7 +34,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d MultiplyBy(double s) => new Point3d(X * s, Y * s, Z * s);
         public Point3d DivideBy(double s) => new Point3d(X / s, Y / s, Z / s);
         public Point3d TransformBy(Matrix3d matrix) => matrix.Apply(this);
-        public Point3d RotateBy(double angle, Vector3d axis, Point3d center) => Matrix3d.Rotation(angle, axis, center).Apply(this);
         public Point2d Convert2d(Plane plane)
         {
             Vector3d v = this - plane.Origin;

@@ -14,8 +14,6 @@ namespace Autodesk.AutoCAD.Geometry
             Z = z;
         }
 
-        public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
@@ -48,7 +46,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d MultiplyBy(double s) => new Vector3d(X * s, Y * s, Z * s);
         public Vector3d DivideBy(double s) => new Vector3d(X / s, Y / s, Z / s);
         public Vector3d TransformBy(Matrix3d matrix) => matrix.ApplyVector(this);
-        public Vector3d RotateBy(double angle, Vector3d axis) => Matrix3d.Rotation(angle, axis, Point3d.Origin).ApplyVector(this);
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         // Unsigned angle between the vectors, 0..π.

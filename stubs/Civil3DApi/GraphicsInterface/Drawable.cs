@@ -7,7 +7,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public abstract class Drawable : RXObject
     {
         public virtual ObjectId Id => ObjectId.Null;
-        public virtual bool IsPersistent => !Id.IsNull;
         public virtual Extents3d? Bounds => null;
     }
 }

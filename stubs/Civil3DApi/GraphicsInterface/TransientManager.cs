@@ -28,7 +28,5 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
         public bool EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) =>
             _shown.RemoveAll(s => s.mode == mode) > 0;
-
-        public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers) { }
     }
 }

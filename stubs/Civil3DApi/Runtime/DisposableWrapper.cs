@@ -6,8 +6,6 @@ namespace Autodesk.AutoCAD.Runtime
     public abstract class DisposableWrapper : MarshalByRefObject, IDisposable
     {
         public bool IsDisposed { get; private set; }
-        public bool AutoDelete { get; set; } = true;
-        public IntPtr UnmanagedObject => IntPtr.Zero;
 
         public void Dispose()
         {

@@ -3,7 +3,6 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public class Exception : System.Exception
     {
-        public Exception() : this(ErrorStatus.OK) { }
         public Exception(ErrorStatus errorStatus) : base(errorStatus == ErrorStatus.OK ? "Exception" : "e" + errorStatus) => ErrorStatus = errorStatus;
         public Exception(ErrorStatus errorStatus, string message) : base(message) => ErrorStatus = errorStatus;
 

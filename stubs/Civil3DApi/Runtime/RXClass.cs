@@ -38,7 +38,6 @@ namespace Autodesk.AutoCAD.Runtime
         public string Name { get; }
         public string DxfName { get; }
         public string AppName => string.Empty;
-        public RXClass MyParent => ManagedType.BaseType == null ? null : GetClass(ManagedType.BaseType);
 
         public bool IsDerivedFrom(RXClass other) => other != null && other.ManagedType.IsAssignableFrom(ManagedType);
 

@@ -46,7 +46,6 @@ namespace Autodesk.Civil.DatabaseServices
         }
 
         public double StartingStation => _referenceStation;
-        public double EndingStation => _referenceStation + Length;
 
         internal void Changing() => AssertWriteEnabled();
 

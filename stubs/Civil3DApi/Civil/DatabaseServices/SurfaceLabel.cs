@@ -16,10 +16,7 @@ namespace Autodesk.Civil.DatabaseServices
         private long _markerStyle;
         private Point3d _location;
 
-        public ObjectId FeatureId => Database == null || _surface == 0 ? ObjectId.Null : new ObjectId(Database, _surface);
         public ObjectId StyleId => Database == null || _style == 0 ? ObjectId.Null : new ObjectId(Database, _style);
-        public ObjectId MarkerStyleId => Database == null || _markerStyle == 0 ? ObjectId.Null : new ObjectId(Database, _markerStyle);
-        public Point3d AnchorInfoLocation => _location;
 
         // Makes the label in model space; throws when the point is off the surface.
         private protected static ObjectId Create(SurfaceLabel label, ObjectId surfaceId, Point2d location, ObjectId styleId, ObjectId markerStyleId)

@@ -7,42 +7,13 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Aec.PropertyData.DatabaseServices
 {
-    // The values of one definition's properties for one object, by property name; a property's id is its
-    // position in the definition.
+    // The values of one definition's properties for one object, by property name.
     public class PropertySet : DBObject
     {
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         private long _definition;
 
         public PropertySet() { }
-
-        internal PropertySet(PropertySetDefinition definition) { _definition = definition.Handle.Value; }
-
-        public ObjectId PropertySetDefinition => _definition == 0 || Database == null ? ObjectId.Null : new ObjectId(Database, _definition);
-        public string PropertySetDefinitionName => (PropertySetDefinition.Resolve() as PropertySetDefinition)?.Name ?? string.Empty;
-
-        private List<(string Name, DataType Type, object Default)> Properties =>
-            (PropertySetDefinition.Resolve() as PropertySetDefinition)?.Properties ?? new List<(string, DataType, object)>();
-
-        public int PropertyNameToId(string name)
-        {
-            int id = Properties.FindIndex(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
-            if (id < 0) throw new ArgumentException("No property named '" + name + "'.", nameof(name));
-            return id;
-        }
-
-        public object GetAt(int id)
-        {
-            var property = Properties[id];
-            return _values.TryGetValue(property.Name, out var value) ? value : property.Default;
-        }
-
-        public void SetAt(int id, object value)
-        {
-            var property = Properties[id];
-            AssertWriteEnabled();
-            _values[property.Name] = value;
-        }
 
         internal override void WriteJson(JObject o)
         {

@@ -14,20 +14,6 @@ namespace Autodesk.Aec.PropertyData.DatabaseServices
 
         public PropertySetDefinition() { }
 
-        public string Name
-        {
-            get => _name;
-            set { AssertWriteEnabled(); _name = value ?? string.Empty; }
-        }
-
-        public void AddProperty(string name, DataType dataType, object defaultValue)
-        {
-            if (string.IsNullOrEmpty(name) || Properties.Exists(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)))
-                throw new ArgumentException("The property name is empty or already defined.", nameof(name));
-            AssertWriteEnabled();
-            Properties.Add((name, dataType, defaultValue));
-        }
-
         internal override void WriteJson(JObject o)
         {
             base.WriteJson(o);

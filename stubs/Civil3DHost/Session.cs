@@ -57,7 +57,12 @@ namespace Civil3DHost
 
             Document document = null;
             Guard(() => document = CoreApplication.DocumentManager.Open(drawingPath));
-            if (document == null) return 1;
+            if (document == null)
+            {
+                // The plug-in is unloaded all the same.
+                if (application != null) Guard(application.Terminate);
+                return 1;
+            }
             HostInput.WriteLine("Opened " + document.Name);
             Idle();
 
@@ -87,7 +92,8 @@ namespace Civil3DHost
             try { types = plugin.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
 
-            foreach (var type in types)
+            // Without [assembly: CommandClass], as here, the host looks for command methods in the exported (public) types only.
+            foreach (var type in types.Where(t => t.IsVisible))
             {
                 MethodInfo[] methods;
                 try { methods = type.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly); }

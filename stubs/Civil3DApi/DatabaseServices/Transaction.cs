@@ -32,6 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.IsNull) throw new Runtime.Exception(ErrorStatus.NullObjectId);
             var obj = id.Resolve() ?? throw new Runtime.Exception(ErrorStatus.WasErased);
             if (obj.IsErased && !openErased) throw new Runtime.Exception(ErrorStatus.WasErased);
+            if (mode == OpenMode.ForWrite) obj._database.AssertLockedForWrite();
             if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && obj is Entity ent && ent.IsOnLockedLayer())
                 throw new Runtime.Exception(ErrorStatus.OnLockedLayer);
             Track(obj, mode == OpenMode.ForWrite);
@@ -43,13 +44,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (obj == null || !obj.IsResident) return;
             if (add) RegisterCreated(obj);
-        }
-
-        public DBObjectCollection GetAllObjects()
-        {
-            var all = new DBObjectCollection();
-            foreach (var obj in _order) all.Add(obj);
-            return all;
         }
 
         internal void Track(DBObject obj, bool write)
@@ -77,7 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Track(obj, true);
         }
 
-        internal bool Created(DBObject obj) => _created.Contains(obj);
         internal bool IsOpenForWrite(DBObject obj) => !_done && _opened.TryGetValue(obj, out var w) && w;
         internal void MarkOpenForWrite(DBObject obj) { Track(obj, true); Snapshot(obj); }
         internal void MarkOpenForRead(DBObject obj) { if (_opened.ContainsKey(obj)) _opened[obj] = false; }

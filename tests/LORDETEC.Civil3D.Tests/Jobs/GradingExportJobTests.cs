@@ -88,7 +88,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(100.2, surface.FindElevationAtXY(10, 0), 9);
                 Assert.Equal(101, surface.FindElevationAtXY(20, 0), 9);
                 // The drainage label goes where the point snaps onto the surface's edge.
-                Assert.True(drawing.Entities<SurfaceElevationLabel>().Single().AnchorInfoLocation.DistanceTo(new Point3d(10, 0, 100.2)) < 1e-9);
+                Assert.True(drawing.Entities<SurfaceElevationLabel>().Single().GeometricExtents.MinPoint.DistanceTo(new Point3d(10, 0, 100.2)) < 1e-9);
             }
         }
 

@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.Civil.DatabaseServices;
 using Newtonsoft.Json;
 using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.Wrappers;
 
 namespace LORDETEC.Civil3D.Common.Services
 {
@@ -70,7 +71,8 @@ namespace LORDETEC.Civil3D.Common.Services
     /// Checks the entities of a boundary layer (pond top of bank, limit of grade, limit of
     /// exclusion) before they are used as a property-line boundary: each must be a closed curve
     /// (endpoints that meet count, with a warning, when the curve is not flagged closed), a feature
-    /// line must carry elevations and belong to the wizard's site when one is named.
+    /// line where the layer's role asks for one (BoundaryLayer3DProfiles.RequiresClosedFeatureLine),
+    /// and a feature line must carry elevations and belong to the wizard's site when one is named.
     /// </summary>
     public static class PropertyLineLayerValidator
     {
@@ -79,12 +81,12 @@ namespace LORDETEC.Civil3D.Common.Services
 
         public static PropertyLineLayerValidationResult ValidateSelectedEntity(Document doc, ObjectId entityId, string layerType, string wizardSiteName)
         {
-            return Validate(doc, wizardSiteName, tr => new List<ObjectId> { entityId });
+            return Validate(doc, layerType, wizardSiteName, tr => new List<ObjectId> { entityId });
         }
 
         public static PropertyLineLayerValidationResult ValidateLayerForDropdownSelection(Document doc, string layerName, string layerType, string wizardSiteName)
         {
-            return Validate(doc, wizardSiteName, tr =>
+            return Validate(doc, layerType, wizardSiteName, tr =>
             {
                 var modelSpace = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForRead);
                 var ids = new List<ObjectId>();
@@ -97,7 +99,7 @@ namespace LORDETEC.Civil3D.Common.Services
             });
         }
 
-        private static PropertyLineLayerValidationResult Validate(Document doc, string wizardSiteName, System.Func<Transaction, List<ObjectId>> candidates)
+        private static PropertyLineLayerValidationResult Validate(Document doc, string layerType, string wizardSiteName, System.Func<Transaction, List<ObjectId>> candidates)
         {
             var result = new PropertyLineLayerValidationResult();
             try
@@ -106,7 +108,7 @@ namespace LORDETEC.Civil3D.Common.Services
                 {
                     foreach (var id in candidates(tr))
                     {
-                        var diagnostic = Inspect(tr, id, wizardSiteName, out int vertexCount);
+                        var diagnostic = Inspect(tr, id, layerType, wizardSiteName, out int vertexCount);
                         result.EntityDiagnostics.Add(diagnostic);
                         result.EntityHandles.Add(diagnostic.Handle);
                         result.TotalVertexCount += vertexCount;
@@ -146,7 +148,7 @@ namespace LORDETEC.Civil3D.Common.Services
             return result;
         }
 
-        private static BoundaryEntityDiagnostic Inspect(Transaction tr, ObjectId id, string wizardSiteName, out int vertexCount)
+        private static BoundaryEntityDiagnostic Inspect(Transaction tr, ObjectId id, string layerType, string wizardSiteName, out int vertexCount)
         {
             var dbObject = tr.GetObject(id, OpenMode.ForRead);
             var diagnostic = new BoundaryEntityDiagnostic { Handle = id.Handle.ToString(), EntityType = dbObject.GetType().Name, Status = "Valid" };
@@ -171,6 +173,8 @@ namespace LORDETEC.Civil3D.Common.Services
                 if (diagnostic.HasElevations != true)
                     return Invalid(diagnostic, PropertyLineFailureCodes.ZeroElevationFeatureLine);
             }
+            else if (BoundaryLayer3DProfiles.RequiresClosedFeatureLine(layerType))
+                return Invalid(diagnostic, PropertyLineFailureCodes.NotFeatureLine);
 
             if (curve.Closed) return diagnostic;
             if (diagnostic.EndpointGap <= EndpointTolerance)

@@ -26,7 +26,7 @@ namespace LORDETEC.Civil3D.Tests.Start {
         }
 
         [Fact]
-        public void ABoundaryMustBeClosedElevatedAndInTheWizardSite() {
+        public void ABoundaryMustBeAClosedElevatedFeatureLineInTheWizardSite() {
             var document = CoreApplication.DocumentManager.Open(PluginHost.ExampleDrawing);
             try {
                 ObjectId Id(string handle) => document.Database.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0);
@@ -39,12 +39,17 @@ namespace LORDETEC.Civil3D.Tests.Start {
                     PropertyLineLayerValidator.ValidateSelectedEntity(document, Id("110"), "pond_top_of_bank", "Other site").FailureCode);
                 Assert.Equal(PropertyLineFailureCodes.OpenBoundaryFeatureLine,
                     PropertyLineLayerValidator.ValidateSelectedEntity(document, Id("112"), "pond_top_of_bank", null).FailureCode);
+                // A closed polyline (lot 100) is no boundary for a pond, a limit of grade or an exclusion.
+                var closedPolyline = PropertyLineLayerValidator.ValidateSelectedEntity(document, Id("100"), "pond_top_of_bank", null);
+                Assert.False(closedPolyline.IsValid);
+                Assert.True(closedPolyline.NativeClosed);
+                Assert.Equal(PropertyLineFailureCodes.NotFeatureLine, closedPolyline.FailureCode);
 
-                // The lot-line layer holds two closed lots, an open polyline and a line: the first open one fails it.
-                var layer = PropertyLineLayerValidator.ValidateLayerForDropdownSelection(document, "C-LL", "pond_top_of_bank", null);
+                // The lot-line layer holds two closed lots, an open polyline and a line: the first lot fails it.
+                var layer = PropertyLineLayerValidator.ValidateLayerForDropdownSelection(document, "C-LL", "limit_of_grade", null);
                 Assert.False(layer.IsValid);
                 Assert.Equal(4, layer.BoundaryEntityCount);
-                Assert.Equal(PropertyLineFailureCodes.OpenBoundaryFeatureLine, layer.FailureCode);
+                Assert.Equal(PropertyLineFailureCodes.NotFeatureLine, layer.FailureCode);
                 Assert.Equal(PropertyLineFailureCodes.InvalidBoundaryEntityCount,
                     PropertyLineLayerValidator.ValidateLayerForDropdownSelection(document, "NO-SUCH-LAYER", "pond_top_of_bank", null).FailureCode);
             }

@@ -110,7 +110,16 @@ internal static class ReportContextFactory
     private static bool TryGetMemoryStatus(out ulong totalMemory, out ulong availableMemory)
     {
         var status = new MemoryStatusEx();
-        bool ok = GlobalMemoryStatusEx(status);
+        bool ok;
+        try
+        {
+            ok = GlobalMemoryStatusEx(status);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No kernel32 (Mono off Windows): the query fails like any other.
+            ok = false;
+        }
         totalMemory = ok ? status.TotalPhysical : 0UL;
         availableMemory = ok ? status.AvailablePhysical : 0UL;
         return ok;

@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using LORDETEC.Civil3D.Common.Configuration;
 using LORDETEC.Civil3D.DesktopHost;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LORDETEC.Civil3D.Tests.DesktopHost {
@@ -27,8 +31,8 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
 
         [Fact]
         public void LaterStartsHandTheirFlagsToTheRunningInstanceAndShutdownEndsIt() {
-            int ownerPid = Process.GetCurrentProcess().Id;
-            Task<int> first = StartOwner("--quiet", "--owner-pid", ownerPid.ToString());
+            // An ordinary start (the plug-in passes no --owner-pid) watches for crashes.
+            Task<int> first = StartOwner("--quiet");
 
             Assert.Equal(0, DesktopHostProgram.Main(new[] { "--open-test-report", "--quiet" }));
             WaitFor("Handling: --open-test-report");
@@ -37,7 +41,7 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
             Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
             Assert.Equal(0, first.Result);
             string output = _output.ToString();
-            Assert.Contains("Watching for crashes of the owner process " + ownerPid, output);
+            Assert.Contains("Watching for crashes", output);
             // --quiet stays with the start that gave it: the forwarded report flag reaches the
             // window step, where WPF is missing under Mono.
             Assert.Contains("Handed to the running instance: --open-test-report", output);
@@ -68,6 +72,53 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
             Assert.True(only.Wait(TimeSpan.FromSeconds(20)), "the start did not end");
             Assert.Equal(0, only.Result);
             Assert.Contains("Handling: --shutdown-for-install", _output.ToString());
+        }
+
+        [Fact]
+        public void ACrashReportCarriesItsBundleAndDumpAndIsConfirmedOnlyWhenSubmitted() {
+            // The incident's artifacts lie outside the folders the running listener watches.
+            string artifacts = Path.Combine(DesktopHostCollection.UseTemporaryAppData(), "incident-" + Guid.NewGuid().ToString("N"));
+            string cerSession = Directory.CreateDirectory(Path.Combine(artifacts, "cer-session")).FullName;
+            File.WriteAllText(Path.Combine(cerSession, "session.xml"), "<session/>");
+            string dump = Path.Combine(artifacts, "acad.exe.4812.dmp");
+            File.WriteAllBytes(dump, new byte[2048]);
+            var record = new DesktopCrashRecord {
+                SourceKind = DesktopCrashSourceKind.WerDump | DesktopCrashSourceKind.CerSession,
+                DumpPath = dump, DumpSizeBytes = 2048, CerSessionPath = cerSession, OccurredUtc = DateTime.UtcNow,
+                Fingerprint = dump + "|2048", IdentityHash = "INCIDENT", IsUploadable = true
+            };
+
+            DesktopBugReportPayload payload = DesktopHostProgram.BuildCrashReportPayload(record);
+            DesktopHostAttachmentPayload bundle = payload.Attachments[0];
+            Assert.True(bundle.Required);
+            // The bundle's folder is a crash bundle (the one the pruning keeps five of).
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(bundle.LocalPath), "crash-manifest.json")));
+            using (ZipArchive zip = ZipFile.OpenRead(bundle.LocalPath)) {
+                Assert.Subset(zip.Entries.Select(entry => entry.FullName).ToHashSet(),
+                    new[] { "report-context.json", "crash-context.json", "crash-manifest.json", "cer/session.xml", "evidence-manifest.json" }.ToHashSet());
+            }
+            Assert.Equal("acad.exe.4812.dmp", payload.Attachments[1].FileName);
+            Assert.Equal(2048, payload.Attachments[1].FileSizeBytes);
+            JObject page = payload.ToHostPayloadObject();
+            Assert.Equal(2, ((JArray)page["attachments"]["files"]).Count);
+            Assert.Equal("INCIDENT", page["crashContext"]["identity"]);
+            Assert.NotNull(page["reportContext"]["hardware_snapshot"]);
+            // A dump too large to upload stays out, named as unavailable.
+            record.IsUploadable = false;
+            DesktopBugReportPayload tooLarge = DesktopHostProgram.BuildCrashReportPayload(record);
+            Assert.Single(tooLarge.Attachments);
+            Assert.Equal("acad.exe.4812.dmp", tooLarge.AttachmentWarnings.Single().Parameters["fileName"]);
+
+            Task<int> first = StartOwner("--quiet");
+            WaitFor("Watching for crashes");
+            string statePath = DesktopHostPaths.GetCrashListenerStatePath();
+            DesktopHostProgram.OnCrashReportClosed(record);
+            Assert.DoesNotContain(record.Fingerprint, File.ReadAllText(statePath));
+            DesktopHostProgram.OnCrashReportSubmitted(record);
+            DesktopHostProgram.OnCrashReportClosed(record);
+            Assert.Contains(record.Fingerprint, File.ReadAllText(statePath));
+            DesktopHostProgram.Main(new[] { "--shutdown" });
+            Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
         }
 
         private Task<int> StartOwner(params string[] args) {

@@ -1,3 +1,5 @@
+using System.Text;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Handlers.Nodes.Services;
@@ -9,9 +11,10 @@ using LORDETEC.Civil3D.Common.Wrappers;
 namespace LORDETEC.Civil3D.Common.Handlers;
 
 /// <summary>
-/// Flags the node errors (overhangs and underhangs) that the hang checks stored in each edge's
-/// NodesResult and that have no flag in the drawing yet: one circle per error at its point,
-/// through the same <see cref="HangLabelService"/> the hang handler draws with.
+/// Finds each edge's overhangs and underhangs (against the boundary lines its ends run on to and
+/// against the edges within reach), stores them in its NodesResult, keeps those the priority rules
+/// keep, and flags the ones with no flag in the drawing yet: one circle per error at its point,
+/// through <see cref="HangLabelService"/>.
 /// </summary>
 public class NodeErrorHandler : BaseErrorHandler
 {
@@ -36,33 +39,50 @@ public class NodeErrorHandler : BaseErrorHandler
             return;
         }
 
-        // Only errors not yet drawn are gathered; a flagged one keeps its flag.
-        var pending = new Dictionary<EdgeWrapperBase, List<OperationResult>>();
-        foreach (var edge in _geometryBase.OfType<EdgeWrapperBase>())
-        {
-            if (!(edge.Attributes?.NodesResult?.Value is List<OperationResult> results)) continue;
-            var unflagged = results
-                .Where(r => r?.Value is global::Dtos.PointDistanceError && string.IsNullOrEmpty(r.FlagHandleId))
-                .ToList();
-            if (unflagged.Count > 0) pending[edge] = unflagged;
-        }
-
-        OnProcessingStarted(message, pending.Count, true);
+        var edges = _geometryBase.OfType<EdgeWrapperBase>().ToList();
+        OnProcessingStarted(message, edges.Count, true);
         try
         {
-            if (pending.Count == 0 || !_displayFlags) return;
             var doc = DocumentManager.ActiveDocument;
             using (var transaction = TransactionContext.StartTransaction(doc, nameof(NodeErrorHandler)))
             {
-                int drawn = new HangLabelService(_labelManager, _layerManager).DrawLabelsForValidHangs(pending);
-                OnProcessingProgressed($"Flagged {drawn} node errors on {pending.Count} edges");
-                GradingFeatureLinesLogger.Debug($"\nNode error processing complete: {drawn} flags on {pending.Count} edges\n");
+                StoreHangs(edges, doc.Database.TransactionManager.TopTransaction);
+                var validHangs = new HangAnalysisService().AnalyzeAndFilterHangs(edges);
+                if (_displayFlags)
+                {
+                    int drawn = new HangLabelService(_labelManager, _layerManager).DrawLabelsForValidHangs(validHangs);
+                    OnProcessingProgressed($"Flagged {drawn} node errors on {validHangs.Count} edges");
+                    GradingFeatureLinesLogger.Debug($"\nNode error processing complete: {drawn} flags on {validHangs.Count} edges\n");
+                }
                 transaction.Complete();
             }
         }
         finally
         {
             OnProcessingEnded();
+        }
+    }
+
+    private static void StoreHangs(List<EdgeWrapperBase> edges, Transaction transaction)
+    {
+        double minExtension = DocumentManager.CurveProjectionEqualPointTolerance;
+        double maxExtension = DocumentManager.MaxIssueLengthToFlag;
+        var computation = new HangComputationService();
+        var storage = new HangStorageService();
+        var spatial = new SpatialIndexService();
+        var lookup = spatial.CreateSpatialLookup(edges, transaction, maxExtension);
+        int hangCount = 0;
+        var logBuffer = new StringBuilder();
+        foreach (var edge in edges)
+        {
+            var hangs = computation.CollectRightOfWayHangs(edge, minExtension, maxExtension);
+            foreach (var other in spatial.GetCandidateEdges(lookup, edge, maxExtension, transaction))
+            {
+                var hang = computation.CheckLotLineHangs(edge, other, minExtension, maxExtension);
+                if (hang.HasValue) hangs.Add(hang.Value);
+            }
+            foreach (var hang in hangs)
+                storage.StoreHang(edge, hang, edges, ref hangCount, logBuffer, GradingFeatureLinesLogger.Debug);
         }
     }
 }

@@ -15,6 +15,7 @@ using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Types;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -120,6 +121,40 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 // Node checks change nothing in the drawing and, with every split made, flag nothing.
                 Assert.Empty(drawing.Entities<MLeader>());
                 Assert.Equal(5, drawing.Entities<Entity>().Count);
+            }
+        }
+
+        [Fact]
+        public void CheckNodesFlagsALotLineThatOverhangsTheRearAndOneThatFallsShortOfIt()
+        {
+            // Two lots closed by lot lines (no right of way drawn): one side line stops 0.4 short of the rear lot line,
+            // one runs 0.5 past it.
+            string under = null, over = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                Add(tr, ms, 0, 0, 30, 0);
+                Add(tr, ms, 0, 20, 30, 20);
+                Add(tr, ms, 0, 0, 0, 20);
+                Add(tr, ms, 30, 0, 30, 20);
+                under = Add(tr, ms, 10, 0.4, 10, 20);
+                over = Add(tr, ms, 20, -0.5, 20, 20);
+            }))
+            {
+                Ready(new CheckNodesGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                // Each hang is kept on its lot line, named and flagged by a circle on the invalid-adjacent layer.
+                var lotLines = ExportedLotLines(drawing);
+                var circles = drawing.Entities<Circle>().ToDictionary(c => c.Handle.ToString());
+                Assert.Equal(2, circles.Count);
+                foreach (var (handle, type, distance, at) in new[] { (under, NodeErrorType.Underhang, 0.4, new Point3d(10, 0.4, 0)), (over, NodeErrorType.Overhang, 0.5, new Point3d(20, 0, 0)) })
+                {
+                    var hang = Assert.Single(lotLines[handle]["Attributes"]["NodesResult"]["Value"]);
+                    Assert.Equal((int)type, (int)hang["Value"]["ErrorType"]);
+                    Assert.Equal(distance, (double)hang["Value"]["Distance"], 6);
+                    var circle = circles[(string)hang["FlagHandleId"]];
+                    Assert.Equal(LayerManager.InvalidAdjacentLayerName, circle.Layer);
+                    Assert.True(circle.Center.DistanceTo(at) < 1e-6, circle.Center.ToString());
+                }
             }
         }
 

@@ -21,12 +21,18 @@ namespace Autodesk.AutoCAD.Runtime
             ["BlockTableRecord"] = "BLOCK_RECORD", ["Vertex2d"] = "VERTEX", ["PolylineVertex3d"] = "VERTEX",
         };
 
+        // Civil class names that are not "AeccDb" and the type's name (ObjectClassTypeHelper matches them).
+        private static readonly Dictionary<string, string> CivilNames = new Dictionary<string, string>
+        {
+            ["TinSurface"] = "AeccDbSurfaceTin",
+        };
+
         private RXClass(Type type)
         {
             ManagedType = type;
             bool civil = type.Namespace != null && type.Namespace.StartsWith("Autodesk.Civil", StringComparison.Ordinal);
             string bare = type.Name.StartsWith("DB", StringComparison.Ordinal) ? type.Name.Substring(2) : type.Name;
-            Name = (civil ? "AeccDb" : "AcDb") + bare;
+            Name = civil && CivilNames.TryGetValue(type.Name, out var civilName) ? civilName : (civil ? "AeccDb" : "AcDb") + bare;
             // Civil classes: "AECC_" and the name in upper case with underscores (FeatureLine: AECC_FEATURE_LINE).
             DxfName = civil ? "AECC_" + Regex.Replace(bare, "(?<=[a-z0-9])(?=[A-Z])", "_").ToUpperInvariant()
                 : AcadDxfNames.TryGetValue(type.Name, out var dxf) ? dxf : type.Name.ToUpperInvariant();

@@ -310,15 +310,42 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         [Fact]
         public void APassingPreFileCheckLetsTheLineWorkOnUntilTheDrawingChanges()
         {
-            // The middle lot line reaches the rear one: nothing blocks.
-            using (var drawing = new JobDrawing((tr, ms) => TwoLots(tr, ms, (t, m) => Add(t, m, 50, 0, 50, 100))))
+            // The middle lot line reaches the rear one (its end 5e-7 short, within the end-matching tolerance). The
+            // right of way in front runs 8 off the road surfaces the wizard picked by their names (EG and EG2, z = 100
+            // from x = -2 to 50 and on from there), which the check pastes into one.
+            using (var drawing = new JobDrawing((tr, ms) =>
             {
-                var result = PreFileCheck(drawing, Roles());
+                TwoLots(tr, ms, (t, m) => Add(t, m, 50, 0, 50, 100 - 5e-7));
+                Add(tr, ms, -10, -5, 110, -5, "C-RW");
+                foreach (var (name, x0, x1) in new[] { ("EG", -2.0, 50.0), ("EG2", 50.0, 120.0) })
+                {
+                    var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, name), OpenMode.ForWrite);
+                    tin.AddVertices(new[] { new Point3d(x0, -20, 100), new Point3d(x1, -20, 100), new Point3d(x1, 120, 100), new Point3d(x0, 120, 100) });
+                }
+            }))
+            {
+                var roles = Roles();
+                roles.Layers["right_of_way"] = new List<string> { "C-RW" };
+                roles.Layers["surfaces"] = new List<string> { "EG", "EG2" };
+                var result = PreFileCheck(drawing, roles);
                 try
                 {
+                    // The surfaces are checked: the gap is the one thing that blocks, and the user dismisses it on the
+                    // report page (in the session and in the drawing's metadata).
+                    var gap = Assert.Single(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
+                    Assert.Equal(("right-of-way-surface-coverage", -6.0), (gap.RuleId, Math.Round(gap.X)));
+                    Assert.DoesNotContain(result.Defects, d => d.Message.Contains("not verified"));
+                    Assert.True(PreFileCheckSessionStore.TryDismiss(drawing.Document.Name, gap.Key, out var entry));
+                    new GradingFeatureLineFilesOperations(drawing.Document).WritePreFileCheckMetadata(entry.Summary);
+
+                    // The drawing reopened (nothing of the session kept) and checked again: the dismissal holds, and
+                    // the layers the wizard picked count as checked, so the line work may go on.
+                    PreFileCheckSessionStore.Clear(drawing.Document.Name);
+                    result = PreFileCheck(drawing, roles);
                     Assert.True(result.Passed, string.Join("\n", result.Defects.Select(d => d.RuleId + ": " + d.Message)));
-                    Assert.DoesNotContain(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);
-                    Assert.True(PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork3D).IsAllowed);
+                    Assert.True(Assert.Single(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard).Dismissed);
+                    WizardStateService.SetPendingWizard2DPayload(drawing.Document, roles);
+                    Assert.True(PreFileCheckGate.Evaluate(drawing.Document, GatedCommand.LineWork2D).IsAllowed);
 
                     // A line drawn after the check makes the kept result stale.
                     using (var tr = drawing.Database.TransactionManager.StartTransaction())

@@ -12,6 +12,7 @@ using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
 using LORDETEC.Civil3D.Common.Services;
+using LORDETEC.Civil3D.Common.Telemetry;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 
@@ -39,14 +40,15 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
 
         public override void RunGradingFeatureLinesOperations()
         {
-            using (ChecksCancellation.BeginRun(_document, global::LORDETEC.Civil3D.Common.Commands.Standalone.PreFileCheck.PreFileCheckCommand.RunWorkParameter))
+            using (ChecksCancellation.BeginRun(_document, global::LORDETEC.Civil3D.Common.Commands.Standalone.PreFileCheck.PreFileCheckCommand.Parameter))
+            using (var runTelemetry = new PluginWorkflowTelemetryScope("run_pre_file_check", _document?.Name, () => PluginTelemetryContextFactory.Create(_document)))
             {
                 global::Utils.FeatureLine.FullyEnclosedEndpointIndex.ResetCaptured();
                 PreFileCheckLiveTracker.BeginRun();
                 try
                 {
                     SetProjectNameInFileOperations();
-                    var (elements, objects, _, _) = _initializationService.InitializeBlockLotElementsWithAttributes(
+                    var (elements, objects, surfaces, _) = _initializationService.InitializeBlockLotElementsWithAttributes(
                         _selectedLayers ?? new Dictionary<string, List<LayerModel>>(),
                         Attributes,
                         _resetMetadata,
@@ -58,8 +60,16 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                     }
 
                     _blockLotObjectsDict = objects;
+                    _initializationSurfaces = surfaces;
                     ProcessBlockLotElements(ref elements, null, null);
                     _blockLotElementsProcessed = elements;
+                    if (ChecksCancellation.IsCancellationRequested()) runTelemetry.Cancel("run_pre_file_check", "Pre file check cancelled.");
+                    else runTelemetry.Complete();
+                }
+                catch (Exception ex)
+                {
+                    runTelemetry.Fail(ex, "run_pre_file_check");
+                    throw;
                 }
                 finally
                 {
@@ -95,12 +105,12 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                 ExclusionZones = exclusionZones,
                 Tolerance = tolerance
             };
-            ResolveSurfaces(context);
 
             var defects = new List<PreFileCheckDefect>();
             using (var transaction = document.Database.TransactionManager.StartTransaction())
             {
-                context.OpenEndNodes = PreFileCheckOpenEnds.Detect(graph, blockLotElements, transaction, tolerance);
+                ResolveSurfaces(context);
+                context.OpenEndNodes = PreFileCheckOpenEnds.Detect(graph, blockLotElements, transaction, DocumentManager.MaxIssueLengthToFlag);
                 context.Overlaps = PreFileCheckOverlapResolver.Resolve(
                     PreFileCheckCollectedEdges.All(blockLotElements).OfType<EdgeWrapperBase>(), transaction, exclusionZones);
 
@@ -125,12 +135,14 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                 transaction.Commit();
             }
 
-            // Dismissals made on an earlier check of the same drawing carry over by key.
+            // Dismissals made on an earlier check of the same drawing carry over by key, from this
+            // session and from the drawing's metadata.
             PreFileCheckDismissals.EnsureKeys(defects);
             if (PreFileCheckSessionStore.TryGet(document.Name, out var previous) && previous?.Result?.Defects != null)
             {
                 PreFileCheckDismissals.Apply(defects, PreFileCheckDismissals.CollectDismissedKeys(previous.Result.Defects));
             }
+            PreFileCheckDismissals.Apply(defects, _fileOperations.ReadPreFileCheckMetadata()?.DismissedKeys);
 
             var result = new PreFileCheckResult
             {
@@ -140,7 +152,7 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                 RanAtUtc = DateTime.UtcNow
             };
             var layersByRole = (_selectedLayers ?? new Dictionary<string, List<LayerModel>>())
-                .ToDictionary(pair => pair.Key, pair => (pair.Value ?? new List<LayerModel>()).Select(l => l.Name).Where(n => !string.IsNullOrWhiteSpace(n)).ToList());
+                .ToDictionary(pair => pair.Key, pair => (pair.Value ?? new List<LayerModel>()).Select(l => l.Value).Where(n => !string.IsNullOrWhiteSpace(n)).ToList());
             var summary = new PreFileCheckResultSummary
             {
                 ContentHash = result.ContentHash,
@@ -185,6 +197,9 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                 if (ObjectHelpers.TryGetObjectIdFromHandle(handle, out var id) && !id.IsNull && !id.IsErased)
                     ids.Add(id);
             }
+            if (_initializationSurfaces != null && _initializationSurfaces.TryGetValue(LayerManager.ROAD_COMBO_JSON_NAME, out var picked))
+                ids.AddRange(picked.Select(surface => surface.ObjectId));
+            ids = ids.Distinct().ToList();
             context.SurfaceIds = ids;
             if (ids.Count == 1)
             {

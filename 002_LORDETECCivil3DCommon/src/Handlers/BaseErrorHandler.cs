@@ -144,7 +144,7 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
         try
         {
             // First try to determine specific node failure from ElevationResult
-            if ( edge.Attributes.ElevationResult.ActionResultType == ActionResultType.Failed )
+            if ( edge.Attributes.ElevationResult.ActionResultType == ActionResultType.Invalid )
             {
                 // Check if this is a missing StartNode or EndNode error
                 var startIsMissing = edge.StartNode.IsNaked && !edge.StartNode.IsMissed &&
@@ -173,14 +173,14 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
                         var startElevation = elevations[ 0 ];
                         var endElevation = elevations[ 1 ];
 
-                        if ( startElevation.ActionResultType == ActionResultType.Failed &&
-                             endElevation.ActionResultType != ActionResultType.Failed )
+                        if ( startElevation.ActionResultType == ActionResultType.Invalid &&
+                             endElevation.ActionResultType != ActionResultType.Invalid )
                         {
                             return edge.StartNode.OriginalPosition;
                         }
 
-                        if ( endElevation.ActionResultType == ActionResultType.Failed &&
-                             startElevation.ActionResultType != ActionResultType.Failed )
+                        if ( endElevation.ActionResultType == ActionResultType.Invalid &&
+                             startElevation.ActionResultType != ActionResultType.Invalid )
                         {
                             return edge.EndNode.OriginalPosition;
                         }
@@ -193,7 +193,7 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
             }
 
             // If not a node elevation problem, check if it's an extension issue
-            if ( edge.Attributes.ExtendResult.ActionResultType == ActionResultType.Failed )
+            if ( edge.Attributes.ExtendResult.ActionResultType == ActionResultType.Invalid )
             {
                 // Same layout as the height list: entry 0 for the start end, entry 1 for the end
                 // end.
@@ -205,20 +205,20 @@ public abstract class BaseErrorHandler : IGeometryErrorHandler, IErrorHandler, I
                     var endExt = extensions[ 1 ];
 
                     // Check which end couldn't be extended
-                    if ( startExt.ActionResultType == ActionResultType.Failed &&
-                         endExt.ActionResultType != ActionResultType.Failed )
+                    if ( startExt.ActionResultType == ActionResultType.Invalid &&
+                         endExt.ActionResultType != ActionResultType.Invalid )
                     {
                         return edge.StartNode.OriginalPosition;
                     }
 
-                    if ( endExt.ActionResultType == ActionResultType.Failed &&
-                         startExt.ActionResultType != ActionResultType.Failed )
+                    if ( endExt.ActionResultType == ActionResultType.Invalid &&
+                         startExt.ActionResultType != ActionResultType.Invalid )
                     {
                         return edge.EndNode.OriginalPosition;
                     }
 
-                    if ( startExt.ActionResultType == ActionResultType.Failed &&
-                         endExt.ActionResultType == ActionResultType.Failed )
+                    if ( startExt.ActionResultType == ActionResultType.Invalid &&
+                         endExt.ActionResultType == ActionResultType.Invalid )
                     {
                         // Both failed - use StartNode as default
                         return edge.StartNode.OriginalPosition;

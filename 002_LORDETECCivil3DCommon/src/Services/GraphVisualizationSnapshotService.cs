@@ -138,7 +138,7 @@ namespace LORDETEC.Civil3D.Common.Services
 
 				foreach (var operation in nodesResult.Where(op =>
 					op != null
-					&& op.ActionResultType == ActionResultType.Success
+					&& op.ActionResultType == ActionResultType.Valid
 					&& !string.IsNullOrEmpty(op.FlagHandleId)))
 				{
 					if (!(operation.Value is PointDistanceError distanceError))

@@ -15,9 +15,6 @@ namespace LORDETEC.Civil3D.Common.Types
         Unknown,
         ValidWillExtend,
         InvalidWillExtend,
-        InvalidWillNotSplit,
-        Success,
-        Fail,
-        Failed
+        InvalidWillNotSplit
     }
 }

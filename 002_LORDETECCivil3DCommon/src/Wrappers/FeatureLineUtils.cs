@@ -165,7 +165,8 @@ namespace LORDETEC.Civil3D.Common.Wrappers
         /// feature line of that name from the last collection is reused as it is, unless
         /// replaceOriginal is set: then it is erased and made again from the edge's current
         /// geometry. The ends take the nodes' resolved elevations. The edge records the line in
-        /// FeatureLineObjectId, FeatureLineReference and FeatureLineResult (name, handle, Valid).
+        /// FeatureLineObjectId, FeatureLineReference and FeatureLineResult (name, handle, Valid); a
+        /// line made in a site is recorded in its SiteResult through the site manager.
         /// </summary>
         public static void CreateFeatureLine(ref EdgeWrapperBase edge, Site site, LORDETEC.Civil3D.Common.Managers.SiteManager siteManager, bool replaceOriginal)
         {
@@ -192,7 +193,8 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                 Open(transaction, existing, OpenMode.ForWrite)?.Erase();
             }
 
-            ObjectId siteId = (site ?? siteManager?.SelectedSite)?.ObjectId ?? ObjectId.Null;
+            site ??= siteManager?.SelectedSite;
+            ObjectId siteId = site?.ObjectId ?? ObjectId.Null;
             ObjectId id;
             if (!edge.IsGeometryFromBlockInsert && edge.ObjectId.IsValid && !edge.ObjectId.IsErased)
             {
@@ -222,6 +224,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     featureLine.StyleId = _lotLineStyleId;
             }
             Record(edge, name, id, featureLine);
+            if (site != null) siteManager?.AddFeatureLineToSite(ref edge, site);
         }
 
         /// <summary>

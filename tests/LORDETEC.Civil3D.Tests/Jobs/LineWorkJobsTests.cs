@@ -300,6 +300,12 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                         Assert.Equal("Lots", ((Site)tr.GetObject(lines[0].SiteId, OpenMode.ForRead)).Name);
                         tr.Commit();
                     }
+                    // Each lot line records its site: the grading panel takes the site of its lot set from there.
+                    foreach (var lot in lots.Values)
+                    {
+                        var site = lot["Attributes"]["SiteResult"];
+                        Assert.Equal((Valid, "Lots", lines[0].SiteId.Handle.ToString()), (Result(site), (string)site["Value"], (string)site["HandleId"]));
+                    }
                     var rear = lines.Single(l => l.Handle.ToString() == (string)lots[h["rear"]]["Attributes"]["FeatureLineResult"]["HandleId"]);
                     Assert.Contains(new Point3d(40, 100, 0), rear.GetPoints(FeatureLinePointType.PIPoint).Cast<Point3d>());
                 }

@@ -297,7 +297,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
             foreach (var overlap in rightOfWayOverlaps)
             {
-                if (overlap.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(overlap.FlagHandleId))
+                if (overlap.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(overlap.FlagHandleId))
                 {
                     var issueType = DetermineOverlapIssueType(overlap);
                     string rowTag = GetOverlapErrorDescription(overlap, "right of way");
@@ -373,7 +373,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 {
                     foreach (var nodeError in nodeErrorIssues)
                     {
-                        if (nodeError.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(nodeError.FlagHandleId))
+                        if (nodeError.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(nodeError.FlagHandleId))
                         {
                             var issueType = DetermineNodeIssueType(nodeError);
                             double nodeErrorDistance = 0;
@@ -433,7 +433,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 {
                     foreach (var extension in extensionIssues)
                     {
-                        if (extension.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(extension.HandleId))
+                        if (extension.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(extension.HandleId))
                         {
                             // The extension issue is attached to the edge's ExtendResult flag.
                             // When that flag ID is null, the extension's own handle is used as the
@@ -475,7 +475,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 {
                     foreach (var elevation in elevationIssues)
                     {
-                        if (elevation.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(elevation.HandleId))
+                        if (elevation.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(elevation.HandleId))
                         {
                             // CRITICAL: Use the dictionary customer flag ID for EdgeElevation
                             // NOT the testing curve flag ID from ElevationResult
@@ -520,7 +520,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // feature line lists exist for this mode, so site/FL results are meaningless
             // and should not surface as user-facing issues.
             if (_currentProcessType != LORDETEC.Civil3D.Common.Types.ProcessType.LineWork2D &&
-                edge.Attributes.SiteResult != null && edge.Attributes.SiteResult.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail)
+                edge.Attributes.SiteResult != null && edge.Attributes.SiteResult.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid)
             {
                 var issueType = "SITE_FAILED";
                 var narrative = edge.Attributes.SiteResult.Error ?? "Site validation failed";
@@ -555,7 +555,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // feature lines are not produced for open 2D rubber-band polylines, so any
             // FL entries from the validation pipeline are not meaningful.
             if (_currentProcessType != LORDETEC.Civil3D.Common.Types.ProcessType.LineWork2D &&
-                edge.Attributes.FeatureLineResult != null && edge.Attributes.FeatureLineResult.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail)
+                edge.Attributes.FeatureLineResult != null && edge.Attributes.FeatureLineResult.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid)
             {
                 var issueType = "FEATURE_LINE_FAILED";
                 var narrative = edge.Attributes.FeatureLineResult.Error ?? "Feature line creation failed";
@@ -585,7 +585,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             var nodeErrorIssues2 = edge.Attributes.NodesResult?.Value as List<OperationResult>;
             if (nodeErrorIssues2 != null)
             {
-                foreach (var nodeError in nodeErrorIssues2.Where(e => e.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(e.FlagHandleId)))
+                foreach (var nodeError in nodeErrorIssues2.Where(e => e.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(e.FlagHandleId)))
                 {
                     var issueType = DetermineNodeIssueType(nodeError);
                     double nodeErrorDistance = 0;
@@ -633,7 +633,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             var overlapAttributes = edge.Attributes.OverlapResult?.Value as List<OperationResult>;
             if (overlapAttributes != null)
             {
-                foreach (var overlap in overlapAttributes.Where(o => o.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail && !string.IsNullOrEmpty(o.FlagHandleId)))
+                foreach (var overlap in overlapAttributes.Where(o => o.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid && !string.IsNullOrEmpty(o.FlagHandleId)))
                 {
                     var issueType = DetermineOverlapIssueType(overlap);
                     string rowTag = GetOverlapErrorDescription(overlap, "lot line");
@@ -701,7 +701,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     processAttribute.ProcessType != LORDETEC.Civil3D.Common.Types.ProcessType.RightOfWaysOverlaps &&
                     processAttribute.ProcessType != LORDETEC.Civil3D.Common.Types.ProcessType.Elevations &&
                     processAttribute.ProcessType != LORDETEC.Civil3D.Common.Types.ProcessType.Extensions &&
-                    processAttribute.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Fail &&
+                    processAttribute.ActionResultType == LORDETEC.Civil3D.Common.Types.ActionResultType.Invalid &&
                     !string.IsNullOrEmpty(processAttribute.FlagHandleId))
                 {
                     var issueType = processAttribute.ProcessType.ToString();

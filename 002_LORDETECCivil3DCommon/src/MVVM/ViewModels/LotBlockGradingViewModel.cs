@@ -171,7 +171,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         // The site is taken only from the first lot line, and only when its site
                         // result succeeded. With no lot lines, FirstOrDefault gives null and the
                         // site stays null.
-                        site = gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.ActionResultType == (int)ActionResultType.Success
+                        site = gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.ActionResultType == (int)ActionResultType.Valid
                             ? new SiteModel(gradingBlockLots.LotLine.FirstOrDefault()?.Attributes.SiteResult.Value as string)
                             : null;
                     }

@@ -72,7 +72,9 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             // line's elevations at once, and the next idle writes the lot set's surface from the graded line.
             using (var drawing = LotDrawing(out string fl))
             {
-                var export = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Lots"));
+                var set = Graded(fl);
+                set.ExportSettings.LotType = true;
+                var export = new UpdateGradingFeatureLines(set, new SiteModel("Lots"));
                 export.Execute();
                 Assert.True(export.IsExportScheduled, export.ImmediateResult?.ErrorMessage);
                 var graded = new[] { new Point3d(0, 0, 100), new Point3d(10, 0, 100.2), new Point3d(20, 0, 101), new Point3d(20, 20, 0) };
@@ -85,6 +87,14 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("lordetec_surface_set-1", surface.Name);
                 Assert.Equal(100.2, surface.FindElevationAtXY(10, 0), 9);
                 Assert.Equal(101, surface.FindElevationAtXY(20, 0), 9);
+                Assert.StartsWith("Lot 1", Assert.Single(drawing.Entities<MText>()).Contents);
+
+                // Exported again, the set's lot label is drawn anew in place of the old one.
+                var again = new UpdateGradingFeatureLines(set, new SiteModel("Lots"));
+                again.Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, again.ImmediateResult.Status);
+                Assert.Single(drawing.Entities<MText>());
             }
         }
 

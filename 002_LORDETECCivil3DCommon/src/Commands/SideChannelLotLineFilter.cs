@@ -41,9 +41,10 @@ internal static class SideChannelLotLineFilter
             return rejected;
         }
 
-        // Any ring that is not an IReadOnlyList of ZonePoint becomes null in this list rather than
-        // being removed.
-        var zone = ZoneGeometryBuilder.GetClosedBoundaries(blockLots)
+        // Reconciliation runs before the export fills ZoneBoundaries, so the block's own zone
+        // boundaries are read from its lots here, as the export reads them. Any ring that is not an
+        // IReadOnlyList of ZonePoint becomes null in this list rather than being removed.
+        var zone = ZoneGeometryBuilder.GetClosedBoundaries(new BlockLots { ZoneBoundaries = LotZoneBoundaryExtractor.ExtractZoneBoundaries(blockLots) })
             .Select(ring => ring as System.Collections.Generic.IReadOnlyList<ZonePoint>)
             .ToList();
         var decisions = AdjacentLotElevationGate.Evaluate(candidates, zone);

@@ -163,6 +163,18 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(51, surface.FindElevationAtXY(15, 15), 9);
                 Assert.Equal(Flat, Points(drawing));
 
+                // A zone elsewhere whose export would re-elevate a neighbour's lot line: the line doesn't reach the
+                // zone, so it is declined and keeps its elevations.
+                Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                    "{\"uuid\":\"far-set\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"far-set\"],\"export_settings\":{},\"export_item_type\":\"zone\"," +
+                    "\"elements\":[{\"id_lot\":1,\"elements\":{\"zone\":{\"uuid\":\"z-2\",\"zone_type\":\"zone\"," +
+                    "\"zone_boundary_3d\":[[100,100,50],[130,100,50],[130,130,52],[100,130,52],[100,100,50]]}}}]," +
+                    "\"adjacent_lot_elevation_lots\":[{\"id_lot\":2,\"elements\":{\"lot_lines_central\":[{\"handleId\":\"" + fl + "\"," +
+                    "\"featureline_reference_handleid\":\"" + fl + "\",\"segment\":[[0,0,100],[20,0,101]]}]}}]}"), out var farZone));
+                new UpdateGradingFeatureLines(farZone, new SiteModel("Lots")).Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(Flat, Points(drawing));
+
                 // With neither lot lines nor zones there is nothing to write.
                 var nothing = Graded(fl);
                 nothing.Lots.Clear();
@@ -170,7 +182,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 empty.Execute();
                 CoreApplication.RaiseIdle();
                 Assert.Equal("no_export_geometry", empty.ImmediateResult.ErrorCode);
-                Assert.Single(drawing.Entities<TinSurface>());
+                Assert.Equal(2, drawing.Entities<TinSurface>().Count);
             }
         }
 

@@ -333,9 +333,12 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 var roles = Roles();
                 roles.Layers["right_of_way"] = new List<string> { "C-RW" };
                 roles.Layers["surfaces"] = new List<string> { "EG", "EG2" };
+                // The page names the run as the active command before it starts; the run's end clears it.
+                PluginTelemetrySessionContextService.SetActiveCommand(drawing.Document.Name, "run_pre_file_check");
                 var result = PreFileCheck(drawing, roles);
                 try
                 {
+                    Assert.Null(PluginTelemetrySessionContextService.GetActiveCommand(drawing.Document.Name));
                     // The surfaces are checked: the gap is the one thing that blocks, and the user dismisses it on the
                     // report page (in the session and in the drawing's metadata).
                     var gap = Assert.Single(result.Defects, d => d.Severity == PreFileCheckSeverity.Hard);

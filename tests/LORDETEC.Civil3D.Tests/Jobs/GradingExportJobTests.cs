@@ -74,7 +74,9 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             using (var drawing = LotDrawing(out string fl))
             {
                 var drainage = "\"drainage_check\":[{\"x\":10,\"y\":-0.1,\"z\":100.2}],\"export_settings\":{\"drainage_labels\":true},";
-                var export = new UpdateGradingFeatureLines(Graded(fl, drainage), new SiteModel("Lots"));
+                var set = Graded(fl, drainage);
+                set.ExportSettings.LotType = true;
+                var export = new UpdateGradingFeatureLines(set, new SiteModel("Lots"));
                 export.Execute();
                 Assert.True(export.IsExportScheduled, export.ImmediateResult?.ErrorMessage);
                 var graded = new[] { new Point3d(0, 0, 100), new Point3d(10, 0, 100.2), new Point3d(20, 0, 101), new Point3d(20, 20, 0) };
@@ -89,6 +91,14 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(101, surface.FindElevationAtXY(20, 0), 9);
                 // The drainage label goes where the point snaps onto the surface's edge.
                 Assert.True(drawing.Entities<SurfaceElevationLabel>().Single().GeometricExtents.MinPoint.DistanceTo(new Point3d(10, 0, 100.2)) < 1e-9);
+                Assert.StartsWith("Lot 1", Assert.Single(drawing.Entities<MText>()).Contents);
+
+                // Exported again, the set's lot label is drawn anew in place of the old one.
+                var again = new UpdateGradingFeatureLines(set, new SiteModel("Lots"));
+                again.Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, again.ImmediateResult.Status);
+                Assert.Single(drawing.Entities<MText>());
             }
         }
 
@@ -157,6 +167,18 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(51, surface.FindElevationAtXY(15, 15), 9);
                 Assert.Equal(Flat, Points(drawing));
 
+                // A zone elsewhere whose export would re-elevate a neighbour's lot line: the line doesn't reach the
+                // zone, so it is declined and keeps its elevations.
+                Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                    "{\"uuid\":\"far-set\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"far-set\"],\"export_settings\":{},\"export_item_type\":\"zone\"," +
+                    "\"elements\":[{\"id_lot\":1,\"elements\":{\"zone\":{\"uuid\":\"z-2\",\"zone_type\":\"zone\"," +
+                    "\"zone_boundary_3d\":[[100,100,50],[130,100,50],[130,130,52],[100,130,52],[100,100,50]]}}}]," +
+                    "\"adjacent_lot_elevation_lots\":[{\"id_lot\":2,\"elements\":{\"lot_lines_central\":[{\"handleId\":\"" + fl + "\"," +
+                    "\"featureline_reference_handleid\":\"" + fl + "\",\"segment\":[[0,0,100],[20,0,101]]}]}}]}"), out var farZone));
+                new UpdateGradingFeatureLines(farZone, new SiteModel("Lots")).Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(Flat, Points(drawing));
+
                 // With neither lot lines nor zones there is nothing to write.
                 var nothing = Graded(fl);
                 nothing.Lots.Clear();
@@ -164,7 +186,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 empty.Execute();
                 CoreApplication.RaiseIdle();
                 Assert.Equal("no_export_geometry", empty.ImmediateResult.ErrorCode);
-                Assert.Single(drawing.Entities<TinSurface>());
+                Assert.Equal(2, drawing.Entities<TinSurface>().Count);
             }
         }
 

@@ -12,11 +12,6 @@ namespace LORDETEC.Civil3D.Common.Environments
     /// </summary>
     public class EnvironmentManager
     {
-        /// <summary>
-        /// The instance is built once, on first use of the type. Later changes to the config files
-        /// are not picked up until the host process restarts.
-        /// </summary>
-        private static readonly EnvironmentManager _instance = new EnvironmentManager();
         private readonly string _prodUrl;
         private readonly string _stagingUrl;
         private readonly string _devUrl;
@@ -41,6 +36,13 @@ namespace LORDETEC.Civil3D.Common.Environments
         private static readonly string DefaultStagingApiUrl = "https://api-staging.portal.example/";
         private static readonly string DefaultDevApiUrl = "https://api-dev.portal.example/";
         private static readonly string DefaultLocalApiUrl = "http://localhost:8000/";
+
+        /// <summary>
+        /// The instance is built once, on first use of the type; it stands below the defaults it
+        /// copies, as static fields are set in the order written. Later changes to the config
+        /// files are not picked up until the host process restarts.
+        /// </summary>
+        private static readonly EnvironmentManager _instance = new EnvironmentManager();
 
         private enum CompileTimeEnvironmentTarget
         {

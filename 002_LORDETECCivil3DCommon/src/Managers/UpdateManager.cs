@@ -144,6 +144,13 @@ namespace LORDETEC.Civil3D.Common.Managers
         /// </summary>
         private static string GetBaseUrlForEnvironment()
         {
+            // E2E runs can point the update check at a release store on this machine.
+            var overrideUrl = Environment.GetEnvironmentVariable("CFB_E2E_UPDATE_BASE_URL");
+            if (!string.IsNullOrWhiteSpace(overrideUrl))
+            {
+                return overrideUrl;
+            }
+
             // Unknown environment types fall back to the development bucket, matching the channel
             // fallback in GetChannelFromEnvironment so channel and download location never point
             // at different tiers.

@@ -165,6 +165,11 @@ namespace LORDETEC.Civil3D.DesktopHost
 
         private static string ResolveBaseUrl()
         {
+            // E2E runs can point the update check at a release store on this machine.
+            var overrideUrl = Environment.GetEnvironmentVariable("CFB_E2E_UPDATE_BASE_URL");
+            if (!string.IsNullOrWhiteSpace(overrideUrl))
+                return overrideUrl;
+
             switch (EnvironmentManager.Instance.EnvironmentType)
             {
                 case EnvironmentType.Staging:

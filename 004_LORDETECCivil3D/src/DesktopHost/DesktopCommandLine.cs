@@ -20,6 +20,9 @@ namespace LORDETEC.Civil3D.DesktopHost {
         internal const string OwnerProcessIdFlag = "--owner-pid";
         internal const string CivilYearOption = "--civil-year";
         internal const string CheckForUpdatesFlag = "--check-for-updates";
+        // The plug-in's start (DesktopCompanionLauncher.EnsureStarted): a first start stays running
+        // with no window; a later one is handed to the running instance, which has nothing to do.
+        internal const string EnsureStartedFlag = "--ensure-started";
 
         /// <summary>
         /// Only these switches are passed on to a running instance; --quiet and --enable-wer stay
@@ -36,7 +39,8 @@ namespace LORDETEC.Civil3D.DesktopHost {
             SignInWithBrowserFlag,
             CancelBrowserSignInFlag,
             ShutdownForInstallFlag,
-            CheckForUpdatesFlag
+            CheckForUpdatesFlag,
+            EnsureStartedFlag
         };
 
         internal static bool HasFlag(string[] args, string flag) {

@@ -44,13 +44,10 @@ namespace LORDETEC.Civil3D.DesktopHost
         internal static bool TrySendToRunningInstance(string[] args)
         {
             var forwardedArgs = DesktopCommandLine.GetForwardableArguments(args);
-            // False means nothing was forwarded. With no forwardable arguments the caller gets
-            // false, just as when no instance answers.
-            if (forwardedArgs.Length == 0)
-            {
-                return false;
-            }
-
+            // False means no instance answered. A start with nothing to forward still asks (and
+            // hands over an empty list, which the instance ignores): where the instance mutex is
+            // per process (Mono), that start would otherwise become a second instance whose pipe
+            // server takes the pipe's name from the first, which then hears nothing more.
             try
             {
                 // net48 has no PipeOptions.CurrentUserOnly; the pipe's default security lets only

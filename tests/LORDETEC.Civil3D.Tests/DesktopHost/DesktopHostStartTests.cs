@@ -62,6 +62,23 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
         }
 
         [Fact]
+        public void AStartInAnotherProcessWithNothingToHandOverLeavesTheRunningInstanceItsPipe() {
+            Task<int> first = StartOwner("--quiet");
+
+            // Under Mono the instance mutex does not reach another process: only the pipe can
+            // stop this start from becoming a second instance that takes the pipe's name.
+            using (Process later = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LORDETEC.Civil3D.DesktopHost.exe"), "--quiet") { UseShellExecute = false, RedirectStandardOutput = true })) {
+                bool ended = later.WaitForExit(20000);
+                if (!ended) later.Kill();
+                Assert.True(ended, "the later start stayed as a second instance");
+            }
+            DesktopHostProgram.Main(new[] { "--open-test-report", "--quiet" });
+            WaitFor("Handling: --open-test-report");
+            DesktopHostProgram.Main(new[] { "--shutdown" });
+            Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
+        }
+
+        [Fact]
         public void ShutdownWithNoRunningInstanceStartsAndEndsAtOnce() {
             Task<int> only = StartOwner("--shutdown-for-install");
 

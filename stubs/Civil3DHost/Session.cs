@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
@@ -64,7 +65,7 @@ namespace Civil3DHost
             while (true)
             {
                 HostInput.ReleaseSent();
-                var line = HostInput.ReadLine();
+                var line = ReadCommandLine();
                 if (line == null) break;
                 line = line.Trim();
                 if (line.Length == 0 || line == HostInput.CancelAnswer) continue;
@@ -208,6 +209,15 @@ namespace Civil3DHost
                 _instances[key] = instance;
             }
             return instance;
+        }
+
+        // While it waits at the command line the host is idle: Idle is raised again until a line comes.
+        private string ReadCommandLine()
+        {
+            if (HostInput.HasQueued) return HostInput.ReadLine();
+            var read = Task.Run(() => HostInput.ReadLine());
+            while (!read.Wait(SettleMilliseconds)) Idle();
+            return read.Result;
         }
 
         private void Idle()

@@ -195,16 +195,21 @@ namespace Core
 
         /// <summary>
         /// One instance at a time, asynchronous byte mode, with access granted only to the current
-        /// Windows user's SID, including the right to create further instances.
+        /// Windows user's SID, including the right to create further instances. Elsewhere (Mono)
+        /// the user's SID and a pipe's access control are not implemented: the pipe goes without
+        /// its access rule.
         /// </summary>
         private NamedPipeServerStream CreateServer()
         {
+            var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             var pipeSecurity = new PipeSecurity();
-            var currentUser = WindowsIdentity.GetCurrent().User!;
-            pipeSecurity.AddAccessRule(new PipeAccessRule(
-                currentUser,
-                PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
-                AccessControlType.Allow));
+            if (onWindows)
+            {
+                pipeSecurity.AddAccessRule(new PipeAccessRule(
+                    WindowsIdentity.GetCurrent().User!,
+                    PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
+                    AccessControlType.Allow));
+            }
             // Never grant server-side permissions to the named group "Everyone": an inspected
             // drawing or MCP sidecar in another Windows session could otherwise create an
             // authenticated instance and occupy the bounded accept slot.
@@ -219,7 +224,7 @@ namespace Core
                 MaxResponseBytes);
             // The ACL is applied after construction, so it only covers this instance once the
             // constructor has returned.
-            server.SetAccessControl(pipeSecurity);
+            if (onWindows) server.SetAccessControl(pipeSecurity);
             return server;
         }
 

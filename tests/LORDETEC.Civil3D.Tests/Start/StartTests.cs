@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
+using System.Threading.Tasks;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Services;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Inspection = LiveInspectionClient.Program;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LORDETEC.Civil3D.Tests.Start {
@@ -55,6 +58,49 @@ namespace LORDETEC.Civil3D.Tests.Start {
             Assert.DoesNotContain(ComponentManager.Ribbon.Tabs, t => t.Title == "LORDETEC Tools");
         }
 
+        [Fact]
+        public void InitializeStartsTheLiveInspectionBridgeWhichAnswersAWorkerFromTheOpenDrawing() {
+            string pipe = "lordetec-inspect-" + Guid.NewGuid().ToString("N");
+            // The worker's files: the handoff is there and the heartbeat is fresh.
+            var variables = new Dictionary<string, string> {
+                ["CFB_LIVE_INSPECTION_PIPE_NAME"] = pipe, ["CFB_LIVE_INSPECTION_TOKEN"] = "worker-token",
+                ["CFB_LIVE_INSPECTION_HANDOFF_PATH"] = Path.GetTempFileName(), ["CFB_LIVE_INSPECTION_HEARTBEAT_PATH"] = Path.GetTempFileName()
+            };
+            foreach (var variable in variables) Environment.SetEnvironmentVariable(variable.Key, variable.Value);
+            JObject open = null, layers = null, entity = null, wrongToken = null, malformed = null;
+            Task worker = Task.Run(() => {
+                open = Inspection.Call(pipe, Inspection.Request("worker-token", "session.open", new JObject { ["expected_path"] = Path.GetFullPath(PluginHost.ExampleDrawing) }, null));
+                var identity = (JObject)open["result"]["document"];
+                layers = Inspection.Call(pipe, Inspection.Request("worker-token", "cad.layers.list", null, identity));
+                entity = Inspection.Call(pipe, Inspection.Request("worker-token", "cad.entity.get", new JObject { ["handle"] = "100" }, identity));
+                wrongToken = Inspection.Call(pipe, Inspection.Request("another-token", "cad.layers.list", null, identity));
+                malformed = Inspection.Exchange(pipe, BitConverter.GetBytes(7).Concat(Encoding.UTF8.GetBytes("{ nope ")).ToArray());
+            });
+            try {
+                // The host waits at its command line, idle, until the worker is done.
+                PluginHost.Run(PluginHost.ExampleDrawing, new InputUntil(worker), out _, out _);
+            }
+            finally {
+                foreach (var variable in variables) Environment.SetEnvironmentVariable(variable.Key, null);
+                File.Delete(variables["CFB_LIVE_INSPECTION_HANDOFF_PATH"]);
+                File.Delete(variables["CFB_LIVE_INSPECTION_HEARTBEAT_PATH"]);
+            }
+
+            worker.Wait();
+            Assert.True((bool)open["success"], open.ToString());
+            Assert.Contains("C-LL", layers["result"]["items"].Select(layer => (string)layer["name"]));
+            Assert.Equal("Polyline", (string)entity["result"]["type"]);
+            Assert.Equal("C-LL", (string)entity["result"]["layer"]);
+            Assert.Equal("unauthorized", (string)wrongToken["error"]["code"]);
+            Assert.Equal("invalid_request", (string)malformed["error"]["code"]);
+        }
+
+        private sealed class InputUntil : TextReader {
+            private readonly Task _done;
+            public InputUntil(Task done) { _done = done; }
+            public override string ReadLine() { Task.WhenAny(_done).Wait(); return null; }
+        }
+
         private static IEnumerable<RibbonButton> Buttons(IEnumerable<RibbonItem> items) {
             foreach (RibbonItem item in items) {
                 if (item is RibbonButton button) yield return button;
@@ -95,13 +141,18 @@ namespace LORDETEC.Civil3D.Tests.Start {
         }
 
         internal static List<string> Run(string drawing, string input, out string output, out List<JObject> details, Action afterSession = null) {
+            return Run(drawing, new StringReader(input), out output, out details, afterSession);
+        }
+
+        internal static List<string> Run(string drawing, TextReader input, out string output, out List<JObject> details, Action afterSession = null) {
             string eventsPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".jsonl");
             var writer = new StringWriter();
             TextWriter previous = Console.Out;
             Environment.SetEnvironmentVariable("CFB_E2E_PLUGIN_EVENTS_PATH", eventsPath);
             Console.SetOut(writer);
+            StartPlugInAfresh();
             try {
-                Civil3DHost.Session.Run(typeof(BaseCommand).Assembly, drawing, new StringReader(input));
+                Civil3DHost.Session.Run(typeof(BaseCommand).Assembly, drawing, input);
                 afterSession?.Invoke();
                 Civil3dE2EEventSink.FlushPending();
             }
@@ -114,6 +165,15 @@ namespace LORDETEC.Civil3D.Tests.Start {
             details = File.Exists(eventsPath) ? File.ReadAllLines(eventsPath).Select(JObject.Parse).ToList() : new List<JObject>();
             File.Delete(eventsPath);
             return details.Select(e => (string)e["event"]).ToList();
+        }
+
+        // An earlier session's Terminate leaves the plug-in's shutdown flag set for the process (handles then resolve
+        // to nothing); the host loads a plug-in once, so each session here starts from a fresh process's state.
+        private static void StartPlugInAfresh() {
+            foreach (string name in new[] { "_applicationShutdownInProgress", "_documentCloseStartedUtcTicks" }) {
+                FieldInfo field = typeof(LORDETEC.Civil3D.Common.Managers.DocumentManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+                field.SetValue(null, Convert.ChangeType(0, field.FieldType));
+            }
         }
 
         private static string FindExampleDrawing() {

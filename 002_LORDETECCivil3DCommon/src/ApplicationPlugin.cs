@@ -124,6 +124,7 @@ namespace LORDETEC.Civil3D.Common
             {
                 // Initialize critical components first
                 Initialize();
+                new App().Register();
                 global::Core.LiveInspectionBridge.Current.Start();
                 Civil3dE2EEventSink.Record("plugin-initialize-core-complete");
 

@@ -1,11 +1,20 @@
 // Stand-in for the host's API (Autodesk.AutoCAD.DatabaseServices.HostApplicationServices), written for this project.
 using System.IO;
+using Microsoft.Win32;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
     public abstract class HostApplicationServices
     {
-        private sealed class DefaultServices : HostApplicationServices { }
+        // An installed host has its per-user product key, with the Applications key where plug-ins register to be
+        // loaded; the stand-in makes them in the user's registry (under Mono a file store) when it starts.
+        private sealed class DefaultServices : HostApplicationServices
+        {
+            public DefaultServices()
+            {
+                Registry.CurrentUser.CreateSubKey(UserRegistryProductRootKey + @"\Applications")?.Close();
+            }
+        }
 
         public static HostApplicationServices Current { get; set; } = new DefaultServices();
 

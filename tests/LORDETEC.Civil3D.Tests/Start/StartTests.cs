@@ -5,10 +5,12 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
+using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Services;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using Inspection = LiveInspectionClient.Program;
@@ -93,6 +95,22 @@ namespace LORDETEC.Civil3D.Tests.Start {
             Assert.Equal("C-LL", (string)entity["result"]["layer"]);
             Assert.Equal("unauthorized", (string)wrongToken["error"]["code"]);
             Assert.Equal("invalid_request", (string)malformed["error"]["code"]);
+        }
+
+        [Fact]
+        public void InitializeRegistersThePlugInForLoadingAndUnregisterRemovesIt() {
+            string applications = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Applications";
+            string plugIn = applications + @"\" + typeof(BaseCommand).Assembly.GetName().Name;
+            using (RegistryKey keys = Registry.CurrentUser.OpenSubKey(applications, true)) keys.DeleteSubKeyTree(typeof(BaseCommand).Assembly.GetName().Name, false);
+
+            PluginHost.Run("", out _);
+            using (RegistryKey registered = Registry.CurrentUser.OpenSubKey(plugIn)) {
+                Assert.NotNull(registered);
+                Assert.Equal(typeof(BaseCommand).Assembly.Location, registered.GetValue("LOADER"));
+                Assert.Equal(1, registered.GetValue("MANAGED"));
+            }
+            PluginHost.Run("UNREGISTER\n", out _);
+            Assert.Null(Registry.CurrentUser.OpenSubKey(plugIn));
         }
 
         private sealed class InputUntil : TextReader {

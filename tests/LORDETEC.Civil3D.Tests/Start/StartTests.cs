@@ -44,8 +44,14 @@ namespace LORDETEC.Civil3D.Tests.Start {
                 plugin.Initialize();
                 RibbonTab tab = ComponentManager.Ribbon.Tabs.Single(t => t.Title == "LORDETEC Tools");
                 var registered = PluginHost.RegisteredCommandNames();
-                // Where WPF loads, every panel holds buttons; under Mono the command classes with WPF members stop the
-                // panels, and the start reports it. Each button there is must run a command the host registered.
+                // Where WPF loads, every panel holds buttons, each running a command the host registered. Under Mono the
+                // start's command list (LordetecCommands) names a command class with a WPF member and can't be built:
+                // the start reports it and the tab stands with no panels.
+                if (!CommandListBuilds()) Assert.Empty(tab.Panels);
+                else {
+                    Assert.NotEmpty(tab.Panels);
+                    Assert.All(tab.Panels, panel => Assert.NotEmpty(Buttons(panel.Source.Items)));
+                }
                 foreach (RibbonButton button in tab.Panels.SelectMany(p => Buttons(p.Source.Items))) {
                     Assert.Contains(((string)button.CommandParameter).Trim(), registered);
                     new CommandHandler().Execute(button);
@@ -117,6 +123,11 @@ namespace LORDETEC.Civil3D.Tests.Start {
             private readonly Task _done;
             public InputUntil(Task done) { _done = done; }
             public override string ReadLine() { Task.WhenAny(_done).Wait(); return null; }
+        }
+
+        private static bool CommandListBuilds() {
+            try { new LordetecCommands(); return true; }
+            catch (TypeLoadException) { return false; }
         }
 
         private static IEnumerable<RibbonButton> Buttons(IEnumerable<RibbonItem> items) {

@@ -41,8 +41,11 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 {
                     process.StandardInput.WriteLine("CFB_E2E_CAD_QUIESCENCE_STRESS");
                     process.StandardInput.Close();
-                    process.StandardOutput.ReadToEnd();
                     Assert.True(process.WaitForExit(60000));
+                    // The host's start launched the desktop companion, which (under Mono) holds the host's output open
+                    // and would stay running after the test: it is stopped.
+                    LORDETEC.Civil3D.DesktopHost.DesktopHostProgram.Main(new[] { "--shutdown" });
+                    process.StandardOutput.ReadToEnd();
                 }
                 var details = File.ReadAllLines(eventsPath).Select(JObject.Parse).ToList();
                 Assert.DoesNotContain(details, e => (string)e["event"] == "cad-quiescence-stress-deadline-executed");

@@ -62,6 +62,7 @@ namespace LORDETEC.Civil3D.DesktopHost {
                         Report("No WPF application here (" + ex.GetType().Name + "): no window, and no browser sign-in's WebView2 cookie step");
                     }
                     _updateCoordinator = new DesktopUpdateCoordinator(Notify);
+                    StartTray();
                     using (var relay = new DesktopSingleInstanceCommandRelay(forwarded => _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => HandleArguments(forwarded))))) {
                         relay.Start();
                         Report("Started (pid " + Process.GetCurrentProcess().Id + ")");
@@ -71,6 +72,7 @@ namespace LORDETEC.Civil3D.DesktopHost {
                         Dispatcher.Run();
                     }
 
+                    StopTray();
                     _crashListener?.Dispose();
                     _crashListener = null;
                     lock (SignInSync) {
@@ -333,10 +335,6 @@ namespace LORDETEC.Civil3D.DesktopHost {
 
         static partial void OpenWindow(string route, string title, DesktopBugReportPayload payload, int? civilYear, Action onClosed, Action onSubmitted,
             ref Action<DesktopBugReportPayload> updatePayload);
-
-        private static void Notify(ToolTipIcon icon, string title, string text, bool installOnClick) {
-            Report(title + ": " + text);
-        }
 
         private static void Report(string message) {
             WebView2InitLogger.Instance.LogMessage("[DesktopHost] " + message, null);

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using LORDETEC.Civil3D.Common.Configuration;
 using LORDETEC.Civil3D.DesktopHost;
 using Newtonsoft.Json.Linq;
+using PortalApi;
 using Xunit;
 
 namespace LORDETEC.Civil3D.Tests.DesktopHost {
@@ -119,6 +120,32 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
             Assert.Contains(record.Fingerprint, File.ReadAllText(statePath));
             DesktopHostProgram.Main(new[] { "--shutdown" });
             Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
+        }
+
+        [Fact]
+        public void InstallUpdateReachesTheCoordinatorsInstallAndAClickOnAFailureNoticeInstallsNothing() {
+            string releases = Path.Combine(Path.GetTempPath(), "lordetec-releases-" + Guid.NewGuid().ToString("N"));
+            using (var server = new PortalApiServer(0, "surveyor@example.com", releases, null)) {
+                server.Start();
+                Environment.SetEnvironmentVariable("CFB_E2E_UPDATE_BASE_URL", server.BaseUrl);
+                try {
+                    OutsideServerTests.PublishRelease(releases, server.BaseUrl, "99.0.0");
+                    Task<int> first = StartOwner("--quiet", "--check-for-updates");
+                    // The installer's Authenticode signature can't be checked under Mono, so the
+                    // background download fails, and its notice offers no install on a click.
+                    WaitFor("LORDETEC - Update download failed");
+                    DesktopHostProgram.OnTrayBalloonClicked();
+                    Assert.DoesNotContain("Installing", _output.ToString());
+
+                    DesktopHostProgram.InstallUpdate();
+                    WaitFor("LORDETEC - Update failed: The update could not be prepared");
+                    DesktopHostProgram.Main(new[] { "--shutdown" });
+                    Assert.True(first.Wait(TimeSpan.FromSeconds(20)), "the first instance did not stop");
+                }
+                finally {
+                    Environment.SetEnvironmentVariable("CFB_E2E_UPDATE_BASE_URL", null);
+                }
+            }
         }
 
         private Task<int> StartOwner(params string[] args) {

@@ -97,7 +97,7 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
         }
 
         /// <summary>The release store's layout: {channel}/latest.json naming its installer and the installer's SHA-256.</summary>
-        private static void PublishRelease(string releases, string baseUrl, string version) {
+        internal static void PublishRelease(string releases, string baseUrl, string version) {
             string channel = Directory.CreateDirectory(Path.Combine(releases, "development")).FullName;
             string installer = Path.Combine(channel, "setup-" + version + ".exe");
             File.WriteAllText(installer, "installer " + version);

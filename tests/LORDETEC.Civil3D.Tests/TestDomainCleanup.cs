@@ -5,14 +5,6 @@ using System;
 using System.Runtime.CompilerServices;
 using LORDETEC.Civil3D.Common.Telemetry;
 
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
-    }
-}
-
 namespace LORDETEC.Civil3D.Tests
 {
     internal static class TestDomainCleanup

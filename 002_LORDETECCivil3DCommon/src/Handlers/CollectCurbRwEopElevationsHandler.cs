@@ -53,6 +53,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
 			OnProcessingStarted("Collecting elevations for curbs, right of ways, EOP and CL", edges.Count, true);
 			try
 			{
+				using var transaction = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, "CollectCurbRwEopElevations");
 				var visited = new HashSet<NodeWrapper>();
 				for (int i = 0; i < edges.Count && !_cancel; i++)
 				{
@@ -77,6 +78,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
 						}
 					}
 				}
+				transaction.Complete();
 			}
 			finally
 			{

@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Loggers;
+using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.Types;
 using LORDETEC.Civil3D.Common.Wrappers;
 using Utils.FeatureLine;
@@ -106,6 +107,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
 			int extended = 0;
 			try
 			{
+				using var transaction = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, "ExtendAndGetElevation");
 				for (int i = 0; i < lotLines.Count && !_cancel; i++)
 				{
 					EdgeWrapperBase lotLine = lotLines[i];
@@ -136,6 +138,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
 						}
 					}
 				}
+				transaction.Complete();
 			}
 			finally
 			{

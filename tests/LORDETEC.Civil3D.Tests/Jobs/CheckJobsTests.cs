@@ -9,6 +9,7 @@ using Autodesk.Civil;
 using Autodesk.Civil.ApplicationServices;
 using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
 using Site = Autodesk.Civil.DatabaseServices.Site;
+using TinSurface = Autodesk.Civil.DatabaseServices.TinSurface;
 using LORDETEC.Civil3D.Commands.Standalone;
 using LORDETEC.Civil3D.Common.Commands.Base;
 using LORDETEC.Civil3D.Common.Core;
@@ -30,7 +31,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         // What InitializeValues sets, save its layer manager (it holds a WPF view, which doesn't load under Mono), and
         // what the layer review hands over on saving: the roles registered, each role's layers, the project id
         // (so the check's JSON export is this drawing's own file).
-        private static T Ready<T>(T check, JobDrawing drawing) where T : BaseGradingCheckCommand
+        private static T Ready<T>(T check, JobDrawing drawing, string roadSurface = null) where T : BaseGradingCheckCommand
         {
             var doc = drawing.Document;
             void Set(string field, object value) => typeof(BaseGradingCheckCommand)
@@ -42,6 +43,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             Set("_errorHandler", new GradingFeatureLinesErrorHandler(doc.Editor, doc.Database));
             Set("_layerTableModel", new LayerTableModel());
             var roles = new Dictionary<string, List<string>> { ["lot_line"] = new List<string> { "C-LL" }, ["right_of_way"] = new List<string> { "C-RW" } };
+            if (roadSurface != null) roles["surfaces"] = new List<string> { roadSurface };
             LayerManager.RegisterLayerJsonNames(roles);
             Set("_selectedLayers", roles.ToDictionary(r => r.Key, r => r.Value.Select(layer => new LayerModel(r.Key, layer)).ToList()));
             PersistentFileIdService.SetPersistentFileId(doc, "job-" + Guid.NewGuid().ToString("N"));
@@ -196,6 +198,37 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.Single(flags, f => f.GeometricExtents.MinPoint.DistanceTo(corner) < 0.01);
                 Assert.Equal(lotLines.Keys.Select(h => "LotLine_" + h).OrderBy(n => n),
                     drawing.Entities<FeatureLine>().Select(f => f.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void CheckExtensionsElevationsGivesTheEndsOnTheRightOfWayTheRoadSurfacesElevation()
+        {
+            // As above, with the road surface chosen: the plane z = 100 + 0.01 x + 0.02 y covers every end and flags none.
+            string reaches = null, short04 = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                Add(tr, ms, 0, 0, 10, 0);
+                reaches = Add(tr, ms, 0, 0, 0, 20);
+                short04 = Add(tr, ms, 10, 0, 10, 19.6);
+                Add(tr, ms, -5, 20, 35, 20, "C-RW");
+                var tin = (TinSurface)tr.GetObject(TinSurface.Create(ms.Database, "Road"), OpenMode.ForWrite);
+                tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(50, -20, 100.1), new Point3d(50, 50, 101.5), new Point3d(-20, 50, 100.8) });
+            }))
+            {
+                Ready(new CheckExtensionsElevationsGradingCommand(drawing.Document), drawing, "Road").ExecuteAction();
+
+                // The right of way's nodes take it too, and so does each lot line's end extended onto it.
+                var rightOfWay = JObject.Parse(File.ReadAllText(PersistentFileIdService.GetUnclassifiedProjectJsonPath(drawing.Document)))["LotBlockElements"]["right_of_way"][0];
+                Assert.Equal(new[] { 100.35, 100.75 }, rightOfWay["Nodes"].Select(n => Math.Round((double)n["Position"]["Z"], 9)));
+                var lotLines = ExportedLotLines(drawing);
+                foreach (var (handle, x) in new[] { (reaches, 0.0), (short04, 10.0) })
+                {
+                    var end = lotLines[handle]["Attributes"]["ElevationResult"]["Value"][1];
+                    Assert.Null((string)end["Error"]);
+                    Assert.Equal(100.4 + 0.01 * x, (double)end["Distance"], 9);
+                }
+                Assert.DoesNotContain(drawing.Entities<Entity>(), e => e.Layer == LayerManager.InvalidElevationLayerName);
             }
         }
 

@@ -679,7 +679,8 @@ namespace LORDETEC.Civil3D.Common.Managers
         /// Draws the multileader for <see cref="CreateLeaderLabel{T}"/>: its arrow at the target
         /// point and its text at the label position, on the layer (made when missing) in the
         /// given colour, through the current top transaction. The text is the custom title, else
-        /// one made from the error data (an overlap gives its type and length, a string itself),
+        /// one made from the error data (an overlap gives its type and length, an operation result
+        /// its Value, a string itself),
         /// and the custom description on a second line. The label is tracked like the other
         /// labels and, with an edge, tied to it for the process type.
         /// </summary>
@@ -697,6 +698,7 @@ namespace LORDETEC.Civil3D.Common.Managers
                 {
                     OverlapSegmentDto overlap => $"{GetOverlapTypeTitle(overlap.OverlapType)}\\P{FormatDistance(overlap.OverlapLength, "ft")}",
                     string text => text,
+                    Dtos.OperationResult result => result.Value.ToString(),
                     null => string.Empty,
                     _ => errorData.ToString()
                 });

@@ -264,6 +264,33 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void CheckFeatureLinesLabelsALotLineWhoseFeatureLineFailsWithWhatFailed()
+        {
+            // The lot line's feature line from an earlier run lies on a locked layer, so it can't be replaced.
+            string lotLine = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                lotLine = Add(tr, ms, 0, 0, 10, 0);
+                Add(tr, ms, 0, 20, 20, 20, "C-RW");
+                var layers = (LayerTable)tr.GetObject(ms.Database.LayerTableId, OpenMode.ForWrite);
+                var locked = new LayerTableRecord { Name = "C-GRADE", IsLocked = true };
+                layers.Add(locked);
+                tr.AddNewlyCreatedDBObject(locked, true);
+                var old = FeatureLine.Create("LotLine_" + lotLine, IdOf(ms, lotLine));
+                ((Entity)tr.GetObject(old, OpenMode.ForWrite)).Layer = "C-GRADE";
+            }))
+            {
+                Ready(new CheckFeatureLinesGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                var leader = Assert.Single(drawing.Entities<MLeader>());
+                Assert.Equal(LayerManager.InvalidFeatureLineLayerName, leader.Layer);
+                Assert.Equal("Failed to create feature line", leader.MText.Contents);
+                Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(5, 0, 0)) < 1e-6);
+                ExportedLotLines(drawing);
+            }
+        }
+
+        [Fact]
         public void AnEnclosedLotLineIsFlaggedOnceAndRecordedOnItselfWhileLinesThatOnlyMeetAreNot()
         {
             // A short lot line lies inside a long one; another meets the long one at its middle, two meet its ends.

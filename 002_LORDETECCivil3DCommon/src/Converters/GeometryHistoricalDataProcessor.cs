@@ -4,6 +4,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.Civil.DatabaseServices;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.MVVM.Models;
+using LORDETEC.Civil3D.Common.Processors;
 
 using System;
 using System.Collections.Generic;
@@ -16,6 +17,8 @@ namespace LORDETEC.Civil3D.Common.Converters
     {
         // Dictionary to store historical objects keyed by layer name
         private readonly Dictionary<string, ObjectIdCollection> _historicalObjects;
+        // Each curve found inside a block: its insert and the insert's transform.
+        private readonly Dictionary<ObjectId, (ObjectId insert, Matrix3d toWorld)> _blockCurveInserts = new Dictionary<ObjectId, (ObjectId, Matrix3d)>();
         /// <summary>
         /// This is false when no selected object matched a selected layer and no corridor was
         /// selected.
@@ -71,7 +74,20 @@ namespace LORDETEC.Civil3D.Common.Converters
                         // Special handling for Curve objects
                         if (dBObj is Curve curve && objId.ObjectClass.Name != "AeccDbGrading")
                         {
-                            ProcessCurve(curve, isSite, layerName, null); // Pass layerName for context
+                            if (_blockCurveInserts.TryGetValue(objId, out var insert))
+                            {
+                                // A curve inside a block is processed where its insert puts it, as
+                                // ProcessBlockReference does.
+                                var worldCurve = (Curve)curve.Clone();
+                                worldCurve.TransformBy(insert.toWorld);
+                                CurveProcessor.ProcessCurve(worldCurve, _edges, isSite, layerName, null,
+                                    new BlockExtractContext { TopLevelBlockInsertObjectId = insert.insert, DefinitionCurveObjectId = objId, DefinitionToWorld = insert.toWorld });
+                                CurveProcessor.ReleaseTransientBlockExtractHostCurve(worldCurve, _edges);
+                            }
+                            else
+                            {
+                                ProcessCurve(curve, isSite, layerName, null); // Pass layerName for context
+                            }
                         }
                         else if (dBObj is BlockReference blockRef)
                         {
@@ -185,10 +201,10 @@ namespace LORDETEC.Civil3D.Common.Converters
                                         if (!historicalObjects[layerName.Name].Contains(subEntity.ObjectId))
                                         {
                                             // The sub-entity's ID is stored rather than the block
-                                            // reference's ID. Later processing therefore reopens
-                                            // the definition-space curve, without the insertion
-                                            // transform.
+                                            // reference's ID, with its insert and the insertion
+                                            // transform that processing applies to it.
                                             historicalObjects[layerName.Name].Add(subEntity.ObjectId);
+                                            _blockCurveInserts[subEntity.ObjectId] = (smartSurface.ObjectId, blockTransform);
                                         }
                                     }
                                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common;
@@ -20,12 +21,19 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         public void ExtractHistoricalDataWritesTheSelectedLayersEdgesToTheFile()
         {
             // EXTRACTHISTORICALDATA's work past its layer dialog (WPF): the processor groups what SelectAll gives by
-            // the chosen layers, and its callback writes the edges to the file as the extractor does.
+            // the chosen layers, and its callback writes the edges to the file as the extractor does. A lot line inside
+            // a block, (0,0)-(10,0) in the block, inserted at (100,50).
             string lotLine = null;
             using (var drawing = new JobDrawing((tr, ms) =>
             {
                 lotLine = JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 100), new Point3d(30, 0, 101)), "C-LL");
                 JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(0, 40, 0)), "C-RW");
+                var blocks = (BlockTable)tr.GetObject(ms.Database.BlockTableId, OpenMode.ForWrite);
+                var lot = new BlockTableRecord { Name = "LOT" };
+                blocks.Add(lot);
+                tr.AddNewlyCreatedDBObject(lot, true);
+                JobDrawing.Add(tr, lot, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), "C-LL");
+                JobDrawing.Add(tr, ms, new BlockReference(new Point3d(100, 50, 0), lot.ObjectId));
             }))
             {
                 string path = Path.Combine(Path.GetTempPath(), "lordetec-historical-" + Guid.NewGuid().ToString("N") + ".json");
@@ -46,11 +54,13 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     var written = JObject.Parse(File.ReadAllText(path));
                     var elements = (JObject)written["LotBlockElements"];
                     Assert.Equal(new[] { "lot_lines" }, ((IDictionary<string, JToken>)elements).Keys);
-                    var edge = Assert.Single(elements["lot_lines"]);
-                    Assert.Equal(lotLine, (string)edge["Handle"]);
+                    var edge = Assert.Single(elements["lot_lines"], e => (string)e["Handle"] == lotLine);
                     Assert.Equal("C-LL", (string)edge["LayerName"]);
                     Assert.Equal(100, (double)edge["StartNode"]["Elevation"]);
                     Assert.Equal(new[] { 30.0, 0, 101 }, new[] { (double)edge["EndNode"]["Position"]["X"], (double)edge["EndNode"]["Position"]["Y"], (double)edge["EndNode"]["Elevation"] });
+                    // The block's line is written where the insert puts it.
+                    var inBlock = Assert.Single(elements["lot_lines"], e => (string)e["Handle"] != lotLine);
+                    Assert.Equal(new[] { 100.0, 50, 110, 50 }, new[] { "StartNode", "EndNode" }.SelectMany(n => new[] { (double)inBlock[n]["Position"]["X"], (double)inBlock[n]["Position"]["Y"] }));
                 }
                 finally
                 {

@@ -89,7 +89,7 @@ namespace LORDETEC.Civil3D.Common
                     else if (curve is Polyline polyline)
                     {
                         // A polyline is rebuilt from its exploded segments inside this
-                        // transaction. The Commit below then applies the erase and the appends
+                        // transaction. The Commit below then applies the erase and the append
                         // together.
                         HandlePolylineExtension(trans, polyline, extensionType, extensionDistance);
                     }
@@ -158,39 +158,21 @@ namespace LORDETEC.Civil3D.Common
 
                 // Replace the segment in the exploded collection
                 explodedObjects.Remove(targetSegment);
-                // After Remove the count has dropped by one, so Count - 1 inserts before the final
-                // item rather than after it.
-                explodedObjects.Insert(extensionType == CurveExtensionType.ExtendStart ? 0 : explodedObjects.Count - 1, extendedSegment);
+                // After Remove the count has dropped by one, so Count inserts after the final item.
+                explodedObjects.Insert(extensionType == CurveExtensionType.ExtendStart ? 0 : explodedObjects.Count, extendedSegment);
 
                 // Rebuild the polyline by concatenating all segments
                 if (extendedSegment != null)
                 {
-                    // Track the segments already added and their endpoints
-                    HashSet<Point3d> addedPoints = new();
-                    HashSet<Curve> addedSegments = new();
-                    // The source polyline is erased first, and each surviving segment is then
-                    // appended to model space as its own entity. The result is separate curves,
-                    // not a single polyline.
-                    polyline.Erase();
-
-                    foreach (Curve segment in explodedObjects)
-                    {
-                        if (segment != null && !addedSegments.Contains(segment))
-                        {
-                            // ReplaceCurve also tries to erase the polyline, but it was already
-                            // erased above, so the IsErased guard skips that.
-                            ReplaceCurve(trans, polyline, segment);
-
-                            addedSegments.Add(segment);
-
-                            // Add start and end points to the set
-                            if (!addedPoints.Contains(segment.StartPoint))
-                                addedPoints.Add(segment.StartPoint);
-
-                            if (!addedPoints.Contains(segment.EndPoint))
-                                addedPoints.Add(segment.EndPoint);
-                        }
-                    }
+                    // One new polyline with the source's properties is built from the segments in
+                    // order and takes the source's place.
+                    Polyline rebuilt = CurveUtils.Converter.ConvertToPolyline(explodedObjects[0] as Curve);
+                    rebuilt.SetPropertiesFrom(polyline);
+                    rebuilt.Elevation = polyline.Elevation;
+                    for (int i = 1; i < explodedObjects.Count; i++)
+                        rebuilt.JoinEntity((Entity)explodedObjects[i]);
+                    ReplaceCurve(trans, polyline, rebuilt);
+                    foreach (DBObject segment in explodedObjects) segment.Dispose();
                 }
             }
         }
@@ -794,13 +776,13 @@ namespace LORDETEC.Civil3D.Common
 
             if (extensionType == CurveExtensionType.ExtendStart)
             {
-                // AutoCAD arcs run counter-clockwise from StartAngle to EndAngle. Here,
-                // ExtendStart moves EndAngle and ExtendEnd moves StartAngle.
-                endAngle += angleIncrement;
+                // AutoCAD arcs run counter-clockwise from StartAngle to EndAngle, so ExtendStart
+                // moves StartAngle back and ExtendEnd moves EndAngle on.
+                startAngle -= angleIncrement;
             }
             else if (extensionType == CurveExtensionType.ExtendEnd)
             {
-                startAngle -= angleIncrement;
+                endAngle += angleIncrement;
             }
 
             // Normalize the angles

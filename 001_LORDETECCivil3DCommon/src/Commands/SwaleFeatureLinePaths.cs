@@ -75,9 +75,8 @@ internal static class SwaleFeatureLinePaths
 	}
 
 	/// <summary>
-	/// Each sub-segment links its first point to all its later valid points, so a sub-segment A,B,C
-	/// gives edges A→B and A→C, not a chain. Sub-segments sharing a start point merge their
-	/// successors.
+	/// Each sub-segment links each point to its next valid point, so a sub-segment A,B,C gives the
+	/// chain A→B→C. Sub-segments sharing a point merge their successors.
 	/// </summary>
 	private static Dictionary<string, List<List<double>>> BuildGraph(SwaleSegmentModel swale)
 	{
@@ -88,14 +87,17 @@ internal static class SwaleFeatureLinePaths
 			if (subSegment?.Segment == null || subSegment.Segment.Count < 2)
 				continue;
 
-			var key = PointKey(subSegment.Segment[0]);
-			if (!graph.TryGetValue(key, out var nexts))
-				graph[key] = nexts = new List<List<double>>();
-
+			var previous = subSegment.Segment[0];
 			for (int i = 1; i < subSegment.Segment.Count; i++)
 			{
-				if (IsValidPoint(subSegment.Segment[i]))
-					nexts.Add(subSegment.Segment[i]);
+				if (!IsValidPoint(subSegment.Segment[i]))
+					continue;
+
+				var key = PointKey(previous);
+				if (!graph.TryGetValue(key, out var nexts))
+					graph[key] = nexts = new List<List<double>>();
+				nexts.Add(subSegment.Segment[i]);
+				previous = subSegment.Segment[i];
 			}
 		}
 

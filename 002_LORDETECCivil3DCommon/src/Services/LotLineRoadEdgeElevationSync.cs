@@ -393,7 +393,7 @@ namespace LORDETEC.Civil3D.Common.Services
             {
                 try
                 {
-                    Point3d closest = _curve.GetClosestPointTo(planPoint, false);
+                    Point3d closest = _curve.GetClosestPointTo(planPoint, Vector3d.ZAxis, false);
                     double dx = closest.X - planPoint.X;
                     double dy = closest.Y - planPoint.Y;
                     return Math.Sqrt(dx * dx + dy * dy) <= PlanTolerance;
@@ -490,9 +490,9 @@ namespace LORDETEC.Civil3D.Common.Services
 
                 try
                 {
-                    // The point is projected onto the curve first, so a plan point off the curve
-                    // still maps to the distance of its closest point.
-                    Point3d closest = curve.GetClosestPointTo(planPoint, false);
+                    // The point is projected onto the curve along Z first, so a plan point off the
+                    // curve still maps to the distance of its closest point in plan.
+                    Point3d closest = curve.GetClosestPointTo(planPoint, Vector3d.ZAxis, false);
                     distance = curve.GetDistAtPoint(closest);
                     return !double.IsNaN(distance) && !double.IsInfinity(distance);
                 }

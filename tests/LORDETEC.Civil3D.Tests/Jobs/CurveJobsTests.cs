@@ -1,3 +1,4 @@
+using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Core;
@@ -37,19 +38,26 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
     
         [Fact]
-        public void CurveExtenderLengthensTheLineAtTheChosenEndAndTheArcAlongItsCircle()
+        public void CurveExtenderLengthensTheLineAtTheChosenEndTheArcAlongItsCircleAndThePolylineInOne()
         {
             // CURVEEXTENDER: pick a curve, give the distance, choose the end.
-            string line = null, arc = null;
+            string line = null, arc = null, polyline = null;
             using (var drawing = new JobDrawing((tr, ms) =>
             {
                 line = JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)));
                 arc = JobDrawing.Add(tr, ms, new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2));
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(50, 0), 0, 0, 0);
+                pline.AddVertexAt(1, new Point2d(60, 0), 0, 0, 0);
+                pline.AddVertexAt(2, new Point2d(60, 10), 0, 0, 0);
+                polyline = JobDrawing.Add(tr, ms, pline, "C-LL");
             }))
             {
                 drawing.Answer(line, "2.5", "End");
                 drawing.Command(() => new CurveExtender().Execute());
                 drawing.Answer(arc, "5", "Start");
+                drawing.Command(() => new CurveExtender().Execute());
+                drawing.Answer(polyline, "5", "End");
                 drawing.Command(() => new CurveExtender().Execute());
 
                 var extended = Assert.Single(drawing.Entities<Line>());
@@ -57,11 +65,16 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal(12.5, extended.EndPoint.X, 9);
                 var newArc = Assert.Single(drawing.Entities<Arc>());
                 Assert.Equal(10, newArc.Radius, 9);
-                // As the code says, "Start" moves the end angle (arcs run counter-clockwise): 5 along a circle of
-                // radius 10 is half a radian more.
-                Assert.Equal(0, newArc.StartAngle, 9);
-                Assert.Equal(System.Math.PI / 2 + 0.5, newArc.EndAngle, 9);
+                // "Start" moves the start angle back (arcs run counter-clockwise): 5 along a circle of radius 10 is
+                // half a radian, and the end stays where it was.
+                Assert.Equal(2 * System.Math.PI - 0.5, newArc.StartAngle, 9);
+                Assert.True(newArc.EndPoint.DistanceTo(new Point3d(0, 60, 0)) < 1e-9);
                 Assert.Equal(10 * (System.Math.PI / 2) + 5, newArc.Length, 6);
+                // The polyline stays one polyline on its layer, its last vertex moved 5 on.
+                var newPolyline = Assert.Single(drawing.Entities<Polyline>());
+                Assert.Equal("C-LL", newPolyline.Layer);
+                Assert.Equal(new[] { new Point2d(50, 0), new Point2d(60, 0), new Point2d(60, 15) },
+                    Enumerable.Range(0, newPolyline.NumberOfVertices).Select(newPolyline.GetPoint2dAt));
             }
         }
     }

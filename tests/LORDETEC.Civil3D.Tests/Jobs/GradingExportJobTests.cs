@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -197,6 +198,23 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
                 "{\"elements\":[{\"elements\":{\"lot_lines_central\":[{\"handleId\":\"3A\",\"handle\":\"99\"},{\"handle\":\"99\"}]}}]}"), out var blockLots));
             Assert.Equal(new[] { "3A", "99" }, blockLots.Lots.Single().Elements.LotLinesCentral.Select(l => l.HandleId));
+        }
+
+        [Fact]
+        public void ASwaleSubSegmentIsDrawnAsOneChainThroughItsBend()
+        {
+            // The swale's feature-line paths the export draws: a sub-segment A, B, C links A to B and B to C.
+            var a = new List<double> { 0, 0, 10 };
+            var b = new List<double> { 10, 0, 9 };
+            var c = new List<double> { 20, 0, 8 };
+            var swale = new SwaleSegmentModel
+            {
+                Segment = new List<List<double>> { a, c },
+                SubSegments = new List<SubSegment> { new SubSegment { Segment = new List<List<double>> { a, b, c } } }
+            };
+
+            var path = Assert.Single(SwaleFeatureLinePaths.Generate(swale));
+            Assert.Equal(new[] { a, b, c }, path);
         }
     }
 }

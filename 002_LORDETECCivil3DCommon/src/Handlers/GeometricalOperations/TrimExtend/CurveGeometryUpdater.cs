@@ -459,7 +459,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
         }
 
         /// <summary>Rebuilds a <see cref="Polyline3d"/> using its existing vertices: trim or append to match the point count, then move each vertex.</summary>
-        private static bool RebuildPolyline3dDefinitionFromDefPoints(Polyline3d target, List<Point3d> pointsInDef, Transaction tr)
+        internal static bool RebuildPolyline3dDefinitionFromDefPoints(Polyline3d target, List<Point3d> pointsInDef, Transaction tr)
         {
             if (target == null || pointsInDef == null || pointsInDef.Count < 2 || tr == null)
             {

@@ -1188,8 +1188,8 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             // For Polyline3d curves, update vertices
             if (currentCurve is Polyline3d currentPoly3d && segmentToKeep is Polyline3d keepPoly3d)
             {
-                // For 3D polylines only one end vertex is moved; interior vertices are not rebuilt
-                // from the kept piece.
+                // For 3D polylines the vertices are rebuilt from the kept piece, then the end
+                // vertex at the cut is moved onto the intersection.
                 var success = UpdatePolyline3dGeometry(currentPoly3d, keepPoly3d, intersection, tr);
                 if (success)
                 {
@@ -1215,7 +1215,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
         }
 
         /// <summary>
-        /// Updates Polyline3d geometry by moving only the vertex nearest to the intersection
+        /// Updates Polyline3d geometry by rebuilding its vertices from the kept piece and moving the end vertex nearest to the intersection onto it
         /// </summary>
         /// <param name="currentPoly3d">The current Polyline3d to update</param>
         /// <param name="keepPoly3d">The Polyline3d containing kept geometry</param>
@@ -1238,6 +1238,11 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             // Which end to move is decided from the kept piece's ends, since those are the ends
             // nearest the cut.
             var moveStartVertex = startDist <= endDist;
+
+            // The kept piece is not in the database, so its vertices are read by parameter (one per vertex).
+            var keptPoints = new List<Point3d>();
+            for (var i = 0; i <= (int)keepPoly3d.EndParam; i++) keptPoints.Add(keepPoly3d.GetPointAtParameter(i));
+            if (!CurveGeometryUpdater.RebuildPolyline3dDefinitionFromDefPoints(currentPoly3d, keptPoints, tr)) return false;
 
             var vertexIds = new List<ObjectId>();
             // Iterating a Polyline3d yields its vertex ids; erased or null ids are skipped so the

@@ -35,16 +35,20 @@ namespace LORDETEC.Civil3D.Common
         public void Execute()
         {
             SelectionFilter _curveSelectionFilter = new SelectionFilter(SelectionFilterTypedValues.CurvesTypedValues());
-            var promptCurveSelection = new EditorPrompt<ObjectIdCollection>
+            var promptCurveSelection = new EditorPrompt<List<long>>
                 ("Select block lot elements (ex: curb, rw, lot lines ...)",
                 "",
                 true,
                 new List<SelectionFilter>() { _curveSelectionFilter });
-            var processingCurveObjectIds = promptCurveSelection.GetValue().Cast<ObjectId>().ToList();
+            var processingCurveObjectIds = promptCurveSelection.GetValue().Select(handle => DocumentManager.ActiveDocument.Database.GetObjectId(false, new Handle(handle), 0)).ToList();
             // The command ends without processing when the selection is empty or its first id is
             // ObjectId.Null.
             if (processingCurveObjectIds.Count > 0 && processingCurveObjectIds[0] != ObjectId.Null)
             {
+                // The picked curves' own layers are mapped as lot lines, the edges that carry the
+                // stored results.
+                using (var tr = DocumentManager.ActiveDocument.Database.TransactionManager.StartOpenCloseTransaction())
+                    _layerNames[LayerManager.LOTLINE_JSON_NAME] = processingCurveObjectIds.Select(id => new LayerModel(LayerManager.LOTLINE_JSON_NAME, ((Entity)tr.GetObject(id, OpenMode.ForRead)).Layer)).ToList();
                 var blockEdgesProcessor = new GeometryObjectsProcessor(
                 DocumentManager.ActiveDocument,
                 _layerNames,

@@ -28,6 +28,8 @@ internal class ObjectConverter : JsonConverter
         double trimTolerance = 1.2;
         string projectId = string.Empty;
         string projectName = string.Empty;
+        string submitMode = SubmitModes.Create;
+        string contentHash = string.Empty;
         double maxIssueLengthToFlag = 1.5;
         // This is not read from JSON here or below. It is always taken from DocumentManager.
         double minIssueLengthToFlag = (double)DocumentManager.MinIssueLengthToFlag;
@@ -42,6 +44,8 @@ internal class ObjectConverter : JsonConverter
             projectId = jsonObj["ProjectId"]?.ToObject<string>() ?? string.Empty;
             projectName = jsonObj["ProjectName"]?.ToObject<string>() ?? string.Empty;
             selectedSurfaceHandleId = jsonObj["SelectedSurfaceHandleId"]?.ToObject<string>() ?? string.Empty;
+            submitMode = jsonObj["SubmitMode"]?.ToObject<string>() ?? SubmitModes.Create;
+            contentHash = jsonObj["ContentHash"]?.ToObject<string>() ?? string.Empty;
             GradingFeatureLinesLogger.Debug($"\nObjectConverter: ProjectId extracted = '{projectId}'");
             GradingFeatureLinesLogger.Debug($"\nObjectConverter: SelectedSurfaceHandleId extracted = '{selectedSurfaceHandleId}'");
             GradingFeatureLinesLogger.Debug($"\nObjectConverter: ProjectName extracted = '{projectName}'");
@@ -149,6 +153,10 @@ internal class ObjectConverter : JsonConverter
                     MergeLayerNames(objectLayers, limitExclusionKey, boundaryLayerNames);
                 }
             }
+
+            // A layer map sent as is (the payload the wizard was served) keeps its keys and names.
+            foreach (var layer in jsonObj["Layers"]?.ToObject<Dictionary<string, List<string>>>() ?? new Dictionary<string, List<string>>())
+                objectLayers[layer.Key] = layer.Value;
         }
         catch (Exception ex)
         {
@@ -167,6 +175,8 @@ internal class ObjectConverter : JsonConverter
                 TrimTolerance = trimTolerance,
                 ProjectId = projectId,
                 ProjectName = projectName,
+                SubmitMode = submitMode,
+                ContentHash = contentHash,
                 MaxIssueLengthToFlag = maxIssueLengthToFlag,
                 MinIssueLengthToFlag = minIssueLengthToFlag,
                 MaxOverlapTolerance = maxOverlapTolerance,

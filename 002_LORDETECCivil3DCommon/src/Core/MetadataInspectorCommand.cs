@@ -44,8 +44,8 @@ namespace LORDETEC.Civil3D.Common.Core
         /// </summary>
         protected override void Run(Document doc)
         {
-            // The inspector starts with an empty layer map, so it receives no preloaded layers
-            // from this command.
+            // The inspector starts with an empty layer map and fills it from the picked curves'
+            // own layers.
             var viewModel = new MetadataInspector(new Dictionary<string, List<LayerModel>>());
 
             viewModel.Execute();

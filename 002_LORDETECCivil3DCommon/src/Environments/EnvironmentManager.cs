@@ -28,13 +28,13 @@ namespace LORDETEC.Civil3D.Common.Environments
         
         // Hard-coded defaults used when configuration files are missing
         // NOTE: Environment type and URLs are now determined by configuration files and build settings
-        private static readonly string DefaultProdUrl = "https://app.portal.example/";
-        private static readonly string DefaultStagingUrl = "https://app-staging.portal.example/";
-        private static readonly string DefaultDevUrl = "https://app-dev.portal.example/";
+        private static readonly string DefaultProdUrl = "https://app.lordetec.example/";
+        private static readonly string DefaultStagingUrl = "https://app-staging.lordetec.example/";
+        private static readonly string DefaultDevUrl = "https://app-dev.lordetec.example/";
         private static readonly string DefaultLocalUrl = "https://localhost:8888/";
-        private static readonly string DefaultProdApiUrl = "https://api.portal.example/";
-        private static readonly string DefaultStagingApiUrl = "https://api-staging.portal.example/";
-        private static readonly string DefaultDevApiUrl = "https://api-dev.portal.example/";
+        private static readonly string DefaultProdApiUrl = "https://api.lordetec.example/";
+        private static readonly string DefaultStagingApiUrl = "https://api-staging.lordetec.example/";
+        private static readonly string DefaultDevApiUrl = "https://api-dev.lordetec.example/";
         private static readonly string DefaultLocalApiUrl = "http://localhost:8000/";
 
         /// <summary>

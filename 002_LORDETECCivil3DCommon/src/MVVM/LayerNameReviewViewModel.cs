@@ -519,8 +519,8 @@ namespace LORDETEC.Civil3D.Common.MVVM
         }
 
         /// <summary>
-        /// Only the corridor list is set here. SelectedLayers stays null, and the Selected* setters
-        /// write through it.
+        /// Only the corridor list and an empty SelectedLayers are set here; the Selected* setters
+        /// write through SelectedLayers.
         /// </summary>
         public LayerNameReviewViewModel(List<LayerModel> corridorCodeNames)
         {
@@ -531,6 +531,7 @@ namespace LORDETEC.Civil3D.Common.MVVM
                     { "CorridorCodeNamesCount", corridorCodeNames?.Count ?? 0 }
                 });
 
+            _selectedLayers = new LayerTableModel();
             // The list is assigned directly, not copied, so this object and the caller share it.
             CorridorFeatureLineLayers = corridorCodeNames;
         }

@@ -28,7 +28,10 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
         [Fact]
         public void TheSettingsHoldTheirAddressesWhenTheInstanceIsBuilt() {
             Assert.True(Uri.IsWellFormedUriString(EnvironmentManager.Instance.GetApiUrl(), UriKind.Absolute));
-            Assert.True(Uri.IsWellFormedUriString(EnvironmentManager.Instance.GetUrl(), UriKind.Absolute));
+            string app = EnvironmentManager.Instance.GetUrl();
+            Assert.True(Uri.IsWellFormedUriString(app, UriKind.Absolute));
+            // Without a settings file the built defaults stand: the account panel's sign-in bridge trusts the page they name.
+            Assert.True(AuthBridgeOriginValidator.IsAllowedAuthBridgeEvent("AuthSessionAvailable", app, app), app);
         }
 
         [Fact]

@@ -172,7 +172,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
             var animation = new System.Windows.Media.Animation.DoubleAnimation(from, to, TimeSpan.FromMilliseconds(100))
             {
                 EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut },
-                FillBehavior = System.Windows.Media.Animation.FillBehavior.Stop
+                FillBehavior = System.Windows.Media.Animation.FillBehavior.HoldEnd
             };
 
             animation.Completed += (s, e) =>

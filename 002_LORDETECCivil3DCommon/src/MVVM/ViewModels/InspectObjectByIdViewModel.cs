@@ -205,9 +205,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             if (tr.GetObject(objId, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Curve curve)
                             {
                                 CurveObjectId = curve.ObjectId.ToString();
-                                // Shows the end parameter, which equals the length only for curves
-                                // parameterised by distance.
-                                CurveLength = $"{curve.EndParam}";
+                                // The distance along the curve to its end parameter is its length.
+                                CurveLength = $"{curve.GetDistanceAtParameter(curve.EndParam)}";
                             }
                         }
                     },

@@ -12,7 +12,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Views
     /// </summary>
     public sealed partial class MetadataInspectorView : Window
     {
-        public bool Canceled { get; private set; }
+        public bool Canceled { get; private set; } = true;
         /// <summary>
         /// Stays null unless Save was clicked; cancel or close paths never assign it.
         /// </summary>
@@ -54,6 +54,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Views
             // The cast assumes DataContext is still the view model given to the constructor.
             var viewModel = (MetadataInspectorViewModel)DataContext;
             ProcessResults = viewModel.GetProcessResults();
+            Canceled = false;
             Close();
         }
     }

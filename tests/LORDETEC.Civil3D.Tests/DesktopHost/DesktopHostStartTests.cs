@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using LORDETEC.Civil3D.Common.Configuration;
 using LORDETEC.Civil3D.DesktopHost;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using PortalApi;
 using Xunit;
@@ -162,6 +163,52 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
                 finally {
                     Environment.SetEnvironmentVariable("CFB_E2E_UPDATE_BASE_URL", null);
                 }
+            }
+        }
+
+        [Fact]
+        public void ThePlugInsStartLaunchesTheBuiltCompanionAndTestingFilesHandsItsRoute() {
+            // The host stand-in in a process of its own (there the plug-in finds the companion built in the development
+            // tree): its start's EnsureStarted launches the companion, whose output goes to the host's; TESTINGFILES'
+            // LaunchRoute starts it again with the route, which hands it to the running instance.
+            string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Civil3DHost.exe");
+            var start = new ProcessStartInfo("mono", "\"" + host + "\" \"" + Start.PluginHost.ExampleDrawing + "\"") {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            using (Process plugIn = Process.Start(start)) {
+                plugIn.OutputDataReceived += (sender, line) => { if (line.Data != null) _output.WriteLine(line.Data); };
+                plugIn.BeginOutputReadLine();
+                try {
+                    WaitFor("Handling: --ensure-started");
+                    plugIn.StandardInput.WriteLine("TESTINGFILES");
+                    WaitFor("Handling: --open-testing-files");
+                    Assert.Matches("The window for account/testing-files (can't open here|is not in this build)", _output.ToString());
+                }
+                finally {
+                    plugIn.StandardInput.Close();
+                    DesktopHostProgram.Main(new[] { "--shutdown" });
+                }
+                WaitFor("Stopped");
+                Assert.True(plugIn.WaitForExit(20000), "the host did not end");
+            }
+        }
+
+        [Fact]
+        public void EnableWerWritesFullCrashDumpsOfTheHostIntoTheCompanionsDumpFolder() {
+            // --enable-wer (the elevated start the plug-in asks for): WER's LocalDumps for acad.exe in the machine's
+            // registry (under Mono, its file-backed registry).
+            string root = DesktopHostCollection.UseTemporaryAppData();
+            const string acad = @"SOFTWARE\Microsoft\Windows\Windows Error Reporting\LocalDumps\acad.exe";
+            try {
+                Assert.Equal(0, DesktopHostProgram.Main(new[] { "--enable-wer" }));
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(acad)) {
+                    Assert.Equal(2, key.GetValue("DumpType"));
+                    Assert.Equal(Path.Combine(root, "CrashDumps"), key.GetValue("DumpFolder"));
+                    Assert.Equal(2, key.GetValue("DumpCount"));
+                }
+            }
+            finally {
+                Registry.LocalMachine.DeleteSubKeyTree(acad, false);
             }
         }
 

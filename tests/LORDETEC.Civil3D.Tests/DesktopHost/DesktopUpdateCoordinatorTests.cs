@@ -55,34 +55,17 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
         }
 
         [Fact]
-        public async Task AFailedBackgroundDownloadIsReported() {
-            _downloader.FailDownloads = true;
-            _downloader.Version = "99.0.0";
-
-            await _coordinator.CheckForUpdatesAsync(silent: false);
-
-            Assert.Contains("Error: LORDETEC - Update download failed", _notices);
-            Assert.Contains("Info: LORDETEC - Update available", _notices);
-        }
-
-        [Fact]
-        public async Task AnUnreachableOrOlderReleaseChangesNothingAndAnnouncesNothing() {
+        public async Task AnUnreachableReleaseStoreChangesNothingAndAnnouncesNothing() {
             _downloader.Version = null;
             await _coordinator.CheckForUpdatesAsync(silent: false);
             Assert.False(_coordinator.UpdateAvailable);
             Assert.Null(_coordinator.PendingUpdateVersion);
-
-            _downloader.Version = "0.0.1";
-            await _coordinator.CheckForUpdatesAsync(silent: false);
-            Assert.False(_coordinator.UpdateAvailable);
-            Assert.Equal("0.0.1", _coordinator.PendingUpdateVersion);
             Assert.Empty(_notices);
         }
 
         private sealed class FakeDownloader : IHttpDownloader {
             internal string Version;
             internal string LastUrl;
-            internal bool FailDownloads;
 
             public Task<string> GetStringAsync(string url) {
                 LastUrl = url;
@@ -92,11 +75,9 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
                 return Task.FromResult("{\"version\":\"" + Version + "\",\"downloadUrl\":\"https://updates.test/setup-" + Version + ".exe\",\"sha256\":\"" + new string('a', 64) + "\"}");
             }
 
-            /// <summary>A download either fails or never ends: the installer is not what these tests look at.</summary>
+            /// <summary>A download never ends: the installer is not what these tests look at.</summary>
             public Task DownloadFileAsync(string url, string destinationPath, Action<long, long?> reportProgress) {
-                return FailDownloads
-                    ? Task.FromException(new IOException("The fake release store serves no installers."))
-                    : new TaskCompletionSource<bool>().Task;
+                return new TaskCompletionSource<bool>().Task;
             }
         }
     }

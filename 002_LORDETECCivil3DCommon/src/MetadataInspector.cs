@@ -68,9 +68,10 @@ namespace LORDETEC.Civil3D.Common
 
                     if (geometryWrappers.Count > 0)
                     {
-                        // The dialog is filled from the first edge only. Its edited values are
+                        // The dialog is filled from the first edge's stored results only. Its edited values are
                         // then written to all collected edges.
                         var firstEdge = geometryWrappers[0];
+                        firstEdge.Attributes.GetDxData();
                         var firstEdgeAttributes = CreateAttributeModels(firstEdge);
 
                         var viewModel = new MetadataInspectorViewModel(new ObservableCollection<AttributeModel>(firstEdgeAttributes));

@@ -98,7 +98,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         private bool _autoFocusEnabled = false;
         private bool _hosted = false;
         private int _deferredAutofocusToken = 0; // Token to invalidate old autofocus operations
-        private long _lastAutofixActivityTicks = DateTime.UtcNow.Ticks;
+        private long _lastAutofixActivityTicks = 0; // 0 = never marked (see GetMsSinceLastAutofixActivity)
         private const int AutofixChainQuietMs = 250;
         private const int TrimExtendAutofocusDelayMs = 150;
         private const int AutofixQuietWaitPollMs = 50;

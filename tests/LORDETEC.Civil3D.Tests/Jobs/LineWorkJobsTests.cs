@@ -183,6 +183,35 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             }
         }
 
+        [Fact]
+        public void PreFileCheckMeasuresTheGapToASlopedRightOfWayInPlan()
+        {
+            // A lot line runs from the lot's front to the right of way, which climbs from z = 0 to 12 along x; its end
+            // lies on it in plan, then 0.5 short of it.
+            foreach (var (endY, expected) in new[] { (-10.0, null), (-9.5, "0.500 from right of way") })
+            {
+                using (var drawing = new JobDrawing((tr, ms) =>
+                {
+                    Add(tr, ms, 0, 0, 100, 0);
+                    Add(tr, ms, 100, 0, 100, 100);
+                    Add(tr, ms, 100, 100, 0, 100);
+                    Add(tr, ms, 0, 100, 0, 0);
+                    Add(tr, ms, 50, 0, 50, endY);
+                    JobDrawing.Add(tr, ms, new Line(new Point3d(-10, -10, 0), new Point3d(110, -10, 12)), "C-RW");
+                }))
+                {
+                    var result = PreFileCheck(drawing, LotsAndRoad());
+                    try
+                    {
+                        var naked = result.Defects.Where(d => d.RuleId == "naked-node").Select(d => d.Message);
+                        if (expected == null) Assert.Empty(naked);
+                        else Assert.Contains(expected, Assert.Single(naked));
+                    }
+                    finally { Forget(drawing); }
+                }
+            }
+        }
+
         // Two lots fronting the right of way (y = 0): the middle side line falls 0.4 short of it and meets the rear at
         // (40, 100); the rear is drawn as two lot lines that overlap from x = 60 to 70.
         private static JobDrawing Lots(Dictionary<string, string> handles) => new JobDrawing((tr, ms) =>

@@ -116,8 +116,8 @@ internal static class PreFileCheckOpenEnds
         ref int candidateVisits)
     {
         var planEps = DocumentManager.CurveProjectionEqualPointTolerance;
-        // The full 3D point is passed to GetClosestPointTo, but the comparison below drops Z on
-        // both sides, so curves at different elevations that meet in plan still count as touching.
+        // The closest point is found along Z (in plan) and the comparison below drops Z on both
+        // sides, so curves at different elevations that meet in plan still count as touching.
         var endPoint = new Point3d(position.X, position.Y, position.Z);
         var zeroedEnd = new Point3d(position.X, position.Y, 0d);
 
@@ -133,7 +133,7 @@ internal static class PreFileCheckOpenEnds
             {
                 // Objects that are not curves cannot be measured and are passed over.
                 if (transaction.GetObject(candidate.ObjectId, OpenMode.ForRead) is not Curve curve) continue;
-                var closest = curve.GetClosestPointTo(endPoint, false);
+                var closest = curve.GetClosestPointTo(endPoint, Vector3d.ZAxis, false);
                 var closestPlan = new Point3d(closest.X, closest.Y, 0d);
                 if (closestPlan.DistanceTo(zeroedEnd) <= planEps) return true;
             }

@@ -216,9 +216,9 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck.Rules
                 {
                     var curve = transaction.GetObject(candidate.ObjectId, OpenMode.ForRead) as Curve;
                     if (curve == null) continue;
-                    // Passing false keeps the closest point on the curve itself, without extending
-                    // it.
-                    var nearestPoint = curve.GetClosestPointTo(endPoint, false);
+                    // Projecting along Z finds the nearest point in plan; passing false keeps it on
+                    // the curve itself, without extending it.
+                    var nearestPoint = curve.GetClosestPointTo(endPoint, Vector3d.ZAxis, false);
                     double distance = new Point3d(nearestPoint.X, nearestPoint.Y, 0.0).DistanceTo(endPoint);
                     if (distance < nearestDistance)
                     {

@@ -78,11 +78,10 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
             try
             {
-                // The whole detection runs only when no top transaction is already open. In that
-                // case a transaction is started, and it becomes the top transaction used for all
+                // A transaction is always started (nested in the command's own where one is open,
+                // as the sibling handlers do), and it becomes the top transaction used for all
                 // reads.
-                var transaction = DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction;
-                if (transaction == null)
+                Transaction transaction;
                 {
                     using (var trans = TransactionContext.StartTransaction(DocumentManager.ActiveDocument, "AddOverlapLabelsAction"))
                     {
@@ -396,8 +395,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     }
                 }
 
-                // This writes out whatever the summary step did not clear, including messages when
-                // the detection block was skipped.
+                // This writes out whatever the summary step did not clear.
                 if (logBuilder.Length > 0)
                 {
                     GradingFeatureLinesLogger.Debug(logBuilder.ToString());

@@ -271,10 +271,11 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     // The 2D checks move the end only: on this flat drawing it is not marked as lacking an elevation.
                     Assert.Equal((int)ActionResultType.None, Result(lots[h["middle"]]["Attributes"]["ElevationResult"]));
 
-                    // The second rear line is split where the overlap ends. (The overlap pass itself runs only when no
-                    // transaction is open, so inside the command's transaction no overlap is flagged.)
+                    // The second rear line is split where the overlap ends, and the overlap is flagged at its middle.
                     Assert.Equal(new[] { 60.0, 70, 100 }, lots[h["rear2"]]["Nodes"].Select(n => At(n).X));
-                    Assert.Empty(drawing.Entities<MLeader>());
+                    var leader = Assert.Single(drawing.Entities<MLeader>());
+                    Assert.Equal("Partial Overlap\\P10 ft", leader.MText.Contents);
+                    Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(65, 100, 0)) < 1e-6, leader.GetFirstVertex(0).ToString());
 
                     // Each lot line was made into a feature line on the way; those are taken out again at the end.
                     foreach (var lot in lots)

@@ -149,7 +149,7 @@ namespace LORDETEC.Civil3D.Common
                 $"(tolerance {adjacencyTolerance:F1} ft), overlapping={overlapping.Count}, " +
                 $"alongside={alongside.Count}, " +
                 $"dropped={dropped} of {usable.Count} extracted, samples={samples.Count}";
-            return new RoadBorderRingSelection(hides, breaklineRings, hideRing, diag);
+            return new RoadBorderRingSelection(breaklineRings, hides, hideRing, diag);
         }
 
         /// <summary>Fraction of <paramref name="samples"/> strictly inside

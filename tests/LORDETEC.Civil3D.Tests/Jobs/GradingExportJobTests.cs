@@ -216,5 +216,20 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             var path = Assert.Single(SwaleFeatureLinePaths.Generate(swale));
             Assert.Equal(new[] { a, b, c }, path);
         }
+
+        [Fact]
+        public void ARoadBorderRingOverTheLotSetIsABreaklineAndTheEnclosingRingOnlyAHide()
+        {
+            // The road tie-in of the lot set's surface: a 100 x 100 footprint, a road ring enclosing it 2 off its
+            // edge, and one overlapping its east side.
+            List<ZonePoint> Square(double x0, double y0, double x1, double y1) => new List<ZonePoint>
+                { new ZonePoint(x0, y0, 0), new ZonePoint(x1, y0, 0), new ZonePoint(x1, y1, 0), new ZonePoint(x0, y1, 0) };
+            var enclosing = Square(-2, -2, 102, 102);
+            var overlapping = Square(80, 20, 130, 60);
+
+            var selection = RoadBorderRingSelector.Select(new List<IReadOnlyList<ZonePoint>> { enclosing, overlapping }, Square(0, 0, 100, 100));
+            Assert.Equal(new[] { overlapping }, selection.BreaklineRings);
+            Assert.Equal(new[] { enclosing, overlapping }, selection.HideRings);
+        }
     }
 }

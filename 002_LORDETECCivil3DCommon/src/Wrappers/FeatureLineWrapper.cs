@@ -141,9 +141,9 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     double startAngle = Math.Atan2(startRadial.Y, startRadial.X);
                     double endAngle = Math.Atan2(endRadial.Y, endRadial.X);
 
-                    // Arc runs counter-clockwise from startAngle to endAngle. For a negative bulge
-                    // the sweep direction from p0 to p1 is the reverse of this; only the end nodes
-                    // set below carry the direction.
+                    // Arc runs counter-clockwise from startAngle to endAngle. A negative bulge sweeps
+                    // clockwise from p0 to p1, so its angles are swapped to keep the span's own arc.
+                    if (bulge < 0.0) (startAngle, endAngle) = (endAngle, startAngle);
                     var arc = new Arc(arcCenter, arcRadius, startAngle, endAngle);
                     subEdge = new ArcEdgeWrapper(arc, flatten: false, jsonLayerName);
                 }

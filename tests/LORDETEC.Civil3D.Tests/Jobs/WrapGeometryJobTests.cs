@@ -64,6 +64,38 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void AClockwiseArcOfAFeatureLineIsWrappedAsItsOwnQuarterArc()
+        {
+            // A lot-line feature line (0,0)->(10,0) whose span has bulge -0.41421: a clockwise quarter arc of radius
+            // 7.071 about (5,-5), bulging to +Y.
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(0, 0), -0.41421, 0, 0);
+                pline.AddVertexAt(1, new Point2d(10, 0), 0, 0, 0);
+                JobDrawing.Add(tr, ms, pline);
+                ((Entity)tr.GetObject(Autodesk.Civil.DatabaseServices.FeatureLine.Create("", pline.ObjectId), OpenMode.ForWrite)).Layer = "C-LL";
+            }))
+            {
+                var selected = new Dictionary<string, List<LayerModel>> { ["lot_line"] = new List<LayerModel> { new LayerModel("lot_line", "C-LL") } };
+                var edges = new BlockLotElementsInitializationService(drawing.Document.Editor, drawing.Document, new ProgressReportingService())
+                    .WrapSelectedGeometryEdges(selected, new List<SimplifiedEdgeAttributes>(), false, new SiteManager());
+                string json;
+                using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                {
+                    SimplifyJsonProcessor.ConvertEdges(edges, out var lotBlock, out var corridors);
+                    Assert.True(WrapSelectedGeometryPayload.TryBuild(lotBlock, corridors, "Wrap test", 300 * 1024 * 1024, out json, out _));
+                    tr.Commit();
+                }
+                var arc = Assert.Single((JArray)Assert.Single((JArray)JObject.Parse(json)["LotBlockElements"]["lot_line"])["SubEdgeWrappers"]);
+                Assert.Equal(11.107, (double)arc["Length"], 3);
+                Assert.Equal(5, (double)arc["Midpoint"]["X"], 3);
+                Assert.Equal(2.071, (double)arc["Midpoint"]["Y"], 3);
+                Assert.True((bool)arc["IsClockwise"]);
+            }
+        }
+
+        [Fact]
         public void AWrapIsReusedOnlyForTheSamePicksModeAndDrawingRevision()
         {
             // WRAPGEOMETRY re-sends its last payload instead of wrapping again while the picks, project, wizard mode

@@ -205,20 +205,23 @@ namespace Resolvers
         }
 
         /// <summary>
-        /// Returns true when the partner cannot be ruled out: no partner handle, a partner handle
-        /// equal to the edge's own handle, or any exception during lookup. Only a lookup that runs
-        /// to the end without finding a live partner returns false, which blocks the erase.
+        /// The partner is whichever of the DTO's two handles does not match the edge, since the
+        /// record may sit on either side. Returns true when the partner cannot be ruled out: no
+        /// partner handle, a partner handle equal to the edge's own handle, or any exception during
+        /// lookup. Only a lookup that runs to the end without finding a live partner returns false,
+        /// which blocks the erase.
         /// </summary>
         private static bool OverlapPartnerStillExistsCore(
             OverlapSegmentDto? overlapDto,
             EdgeWrapperBase edge,
             List<GeometryWrapperBase>? gradingLotLines)
         {
-            string? partnerHandle = overlapDto?.TestingCurveHandleId;
+            string? partnerHandle = EdgeWrapperBase.DtoHandleMatchesEdge(overlapDto?.TestingCurveHandleId, edge)
+                ? overlapDto?.CurrentCurveHandleId : overlapDto?.TestingCurveHandleId;
             if (string.IsNullOrWhiteSpace(partnerHandle))
                 return true;
-            // A partner handle equal to the edge's own handle gives no second copy to check, so
-            // the edge is treated as duplicated and the erase goes ahead.
+            // Both handles naming the edge itself give no second copy to check, so the edge is
+            // treated as duplicated and the erase goes ahead.
             if (!string.IsNullOrEmpty(edge?.HandleId)
                 && string.Equals(partnerHandle, edge.HandleId, StringComparison.OrdinalIgnoreCase))
                 return true;

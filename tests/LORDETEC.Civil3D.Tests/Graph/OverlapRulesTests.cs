@@ -5,9 +5,14 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Dtos;
 using LORDETEC.Civil3D.Common;
+using LORDETEC.Civil3D.Common.Dtos;
+using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Types;
+using LORDETEC.Civil3D.Common.Wrappers;
+using Resolvers;
 using Utils.CurveUtils;
 using Xunit;
+using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace LORDETEC.Civil3D.Tests.Graph
 {
@@ -86,6 +91,45 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.True(e[0].EndNode.IsOverlapping);
                 Assert.False(e[2].EndNode.IsOverlapping);
                 Assert.False(e[4].StartNode.IsOverlapping || e[4].EndNode.IsOverlapping);
+            }
+        }
+
+        // The review's issue state, as the overlap autofix reports to it.
+        public class IssueStates
+        {
+            public string Status;
+            public void UpdateCommandStatus(string lineId, string flagId, string issueType, string status) => Status = status;
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task TheAutofixKeepsAnEnclosedLineWhosePartnerIsGone()
+        {
+            // Lot line B (20..40) lies wholly on A (0..100); the record, kept on B, names A as current and B as
+            // testing. A is erased before the autofix runs, so B is the last copy of that stretch.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(100, 0, 0)),
+                new Line(new Point3d(20, 0, 0), new Point3d(40, 0, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                e[1].Attributes = new EdgeAttributes(e[1]);
+                var record = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.Equal((e[0].HandleId, e[1].HandleId), (record.CurrentCurveHandleId, record.TestingCurveHandleId));
+                e[1].Attributes.OverlapResult.Value = new List<OperationResult> { new OperationResult(ProcessType.Overlaps) { FlagHandleId = "F1", Value = record } };
+                using (CoreApplication.DocumentManager.MdiActiveDocument.LockDocument())
+                {
+                    drawing.Curves[0].UpgradeOpen();
+                    drawing.Curves[0].Erase();
+                    drawing.Transaction.Commit();
+                }
+
+                var states = new IssueStates();
+                var issue = new GradingElementPreparationStatus { LineId = e[1].HandleId, FlagId = "F1" };
+                var result = await OverlapIssueResolver.TryResolveOverlapIssue(issue, e.Cast<GeometryWrapperBase>().ToList(), states,
+                    _ => { }, CadCommandGate.GetSession(CoreApplication.DocumentManager.MdiActiveDocument));
+
+                Assert.False(result.Success || result.EdgeErased);
+                Assert.Equal("Error", states.Status);
+                Assert.False(e[1].ObjectId.IsErased);
             }
         }
 

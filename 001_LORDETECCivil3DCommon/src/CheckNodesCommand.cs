@@ -12,8 +12,8 @@ namespace LORDETEC.Civil3D.Common
     public class CheckNodesCommand : BaseCommand
     {
         /// <summary>
-        /// The command name ends with a space, and the same constant is passed to CommandMethod, so
-        /// both registration and CommandParameter see the trailing space.
+        /// The trailing space ends the command when CommandParameter is sent to the command line;
+        /// CommandMethod registers the name without it.
         /// </summary>
         public const string Parameter = "CHECK_NODES ";
         public const string Title = "Check Nodes";
@@ -64,7 +64,7 @@ namespace LORDETEC.Civil3D.Common
         /// The palette is created once and reused, and it is reset before every run, so progress
         /// from an earlier run never carries over.
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("CHECK_NODES")]
         public void ExecuteCheckNodesCommand()
         {
             if (ProgressProcess.Instance == null)

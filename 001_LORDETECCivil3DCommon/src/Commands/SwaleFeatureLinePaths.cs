@@ -87,8 +87,12 @@ internal static class SwaleFeatureLinePaths
 			if (subSegment?.Segment == null || subSegment.Segment.Count < 2)
 				continue;
 
-			var previous = subSegment.Segment[0];
-			for (int i = 1; i < subSegment.Segment.Count; i++)
+			int first = subSegment.Segment.FindIndex(IsValidPoint);
+			if (first < 0)
+				continue;
+
+			var previous = subSegment.Segment[first];
+			for (int i = first + 1; i < subSegment.Segment.Count; i++)
 			{
 				if (!IsValidPoint(subSegment.Segment[i]))
 					continue;

@@ -218,6 +218,23 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void ASwaleSubSegmentWhoseFirstPointLacksItsElevationStillChainsTheRest()
+        {
+            // The sub-segment's first point came without an elevation: the chain starts at its next point.
+            var a = new List<double> { 0, 0, 10 };
+            var b = new List<double> { 10, 0, 9 };
+            var c = new List<double> { 20, 0, 8 };
+            var swale = new SwaleSegmentModel
+            {
+                Segment = new List<List<double>> { a, c },
+                SubSegments = new List<SubSegment> { new SubSegment { Segment = new List<List<double>> { new List<double> { 0, 0 }, a, b, c } } }
+            };
+
+            var path = Assert.Single(SwaleFeatureLinePaths.Generate(swale));
+            Assert.Equal(new[] { a, b, c }, path);
+        }
+
+        [Fact]
         public void ARoadBorderRingOverTheLotSetIsABreaklineAndTheEnclosingRingOnlyAHide()
         {
             // The road tie-in of the lot set's surface: a 100 x 100 footprint, a road ring enclosing it 2 off its

@@ -535,7 +535,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                     edgeOfPavements,
                                     fallbackExtensions,
                                     _extensionAverageLimit
-                                );
+                                ) ?? new List<ExtensionInfo> { new ExtensionInfo(), new ExtensionInfo() };
                                 
                             // Check if EOP provided valid extensions
                             bool hasValidEopExt = edgeOfPavementExtensions != null && 

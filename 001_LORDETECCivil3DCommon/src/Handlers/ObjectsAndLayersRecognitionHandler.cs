@@ -57,31 +57,31 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // name, and anything else shows the detection state via ConcatNoneDetected.
             string lotLinesLayer = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.LotLines?.Item2.Name != null
                 ? _blockLotElements.LotLines?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.LotLines?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.LotLines?.Item2.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Lot Line Layer: " + lotLinesLayer);
 
             string rightOfAwaysLayer = _blockLotElements.RightOfAways?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfAways?.Item2.Name != null
                 ? _blockLotElements.RightOfAways?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.RightOfAways?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RightOfAways?.Item2.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Right Of Ways Layer: " + rightOfAwaysLayer);
 
             string curbsLayer = _blockLotElements.Curbs?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.Curbs?.Item2.Name != null
                 ? _blockLotElements.Curbs?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.Curbs?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.Curbs?.Item2.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Curb Layer: " + curbsLayer);
 
             string edgeOfPavementsLayer = _blockLotElements.EdgeOfPavements?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfPavements?.Item2.Name != null
                 ? _blockLotElements.EdgeOfPavements?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.EdgeOfPavements?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfPavements?.Item2.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Edge Of Pavement Layer: " + edgeOfPavementsLayer);
 
             string edgeOfSwalesLayer = _blockLotElements.EdgeOfSwale?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfSwale?.Item2.Name != null
                 ? _blockLotElements.EdgeOfSwale?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.EdgeOfSwale?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfSwale?.Item2.Detection ?? default(ObjectDetectionType));
 
             // Edge of swale is reported but is not part of the CanExecute check below, which is
             // why the text marks it optional.
@@ -89,7 +89,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
             string roadCenterLinesLayer = _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RoadCL?.Item2.Name != null
                 ? _blockLotElements.RoadCL?.Item2.Name
-                : ObjectDetectionUtils.ConcatNoneDetected((ObjectDetectionType)_blockLotElements.RoadCL?.Item2.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RoadCL?.Item2.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Road Center Line Layer: " + roadCenterLinesLayer + "\n");
 
@@ -107,11 +107,11 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // sites
             layersListed.AppendLine("Sites:");
 
-            // The null check here only guards the name branch; the fallback still reads
-            // _selectedSite.Detection.
+            // The null check here only guards the name branch; the fallback reads
+            // _selectedSite.Detection, or None when no site is set.
             var siteSurfaceName = _selectedSite != null && _selectedSite.Detection == ObjectDetectionType.Detected && _selectedSite.Name != null
                 ? _selectedSite.Name
-                : ObjectDetectionUtils.ConcatNoneDetected(_selectedSite.Detection);
+                : ObjectDetectionUtils.ConcatNoneDetected(_selectedSite?.Detection ?? default(ObjectDetectionType));
 
             layersListed.AppendLine("Site Name: " + siteSurfaceName + "\n");
 
@@ -129,7 +129,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                     _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected;
 
             bool isSurfaceDetected = _surfaces.Roads.Item2.Detection == LORDETEC.Civil3D.Common.Types.ObjectDetectionType.Detected;
-            bool isSiteDetected = _selectedSite.Detection == LORDETEC.Civil3D.Common.Types.ObjectDetectionType.Detected;
+            bool isSiteDetected = _selectedSite?.Detection == LORDETEC.Civil3D.Common.Types.ObjectDetectionType.Detected;
             _blockLotElements.CanExecute = allLinesSelected && isSurfaceDetected && isSiteDetected;
         }
     }

@@ -146,7 +146,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         {
             // Clamp value to [0,100]
             toValue = Math.Max(0, Math.Min(100, toValue));
-            if (toValue < _targetValue)
+            if (toValue > 0 && toValue < _targetValue)
                 toValue = _targetValue;
             _targetValue = toValue;
             if (toValue == 0)

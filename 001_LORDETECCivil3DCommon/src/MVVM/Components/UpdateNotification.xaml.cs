@@ -324,7 +324,18 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
             await Task.Delay(500);
             
             // Check for updates silently on load
-            await CheckForUpdatesSilently();
+            try
+            {
+                await CheckForUpdatesSilently();
+            }
+            catch (Exception ex)
+            {
+                UpdateLogger.Instance.LogException("Error during initial update check", ex);
+                if (!_isDownloading)
+                {
+                    CheckForUpdatesButton.Content = "Check for Updates";
+                }
+            }
             
             // Enable button after initial check completes
             if (!_isDownloading)

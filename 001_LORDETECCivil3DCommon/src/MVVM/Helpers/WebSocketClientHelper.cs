@@ -1,5 +1,6 @@
 #nullable disable
 using System;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -68,10 +69,11 @@ namespace LORDETEC.Civil3D.Common.MVVM.Helpers
 
         private async Task ReceiveMessagesAsync()
         {
-            // Each ReceiveAsync result is decoded on its own, so a message longer than 4096 bytes
-            // arrives as several OnMessageReceived calls, and a multi-byte UTF-8 character split
-            // across reads is decoded on its own in each part.
+            // ReceiveAsync results are collected until EndOfMessage, so a message longer than 4096 bytes
+            // arrives as one OnMessageReceived call, and a multi-byte UTF-8 character split
+            // across reads is decoded as a whole.
             var buffer = new byte[4096];
+            var messageBuffer = new MemoryStream();
             try
             {
                 while (_webSocket != null && _webSocket.State == WebSocketState.Open)
@@ -84,8 +86,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.Helpers
                     }
                     else
                     {
-                        var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                        OnMessageReceived?.Invoke(message);
+                        messageBuffer.Write(buffer, 0, result.Count);
+                        if (result.EndOfMessage)
+                        {
+                            var message = Encoding.UTF8.GetString(messageBuffer.GetBuffer(), 0, (int)messageBuffer.Length);
+                            messageBuffer.SetLength(0);
+                            OnMessageReceived?.Invoke(message);
+                        }
                     }
                 }
             }

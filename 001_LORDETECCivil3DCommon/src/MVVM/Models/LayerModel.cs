@@ -276,7 +276,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Models
             get
             {
                 _allSelectedLayerNames = new List<string>();
-                foreach (var layer in AllSelectedLayerNames)
+                foreach (var layer in AllSelectedLayers.Keys)
                 {
                     _allSelectedLayerNames.Add(layer);
                 }

@@ -281,9 +281,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                 if (curve != null)
                                 {
                                     CurveObjectId = curve.ObjectId.ToString();
-                                    // CurveLength shows the end parameter, which is not always the
-                                    // same as the curve's length.
-                                    CurveLength = string.Format("{0}", curve.EndParam);
+                                    // CurveLength shows the distance along the curve from its
+                                    // start parameter to its end parameter.
+                                    CurveLength = string.Format("{0}", curve.GetDistanceAtParameter(curve.EndParam) - curve.GetDistanceAtParameter(curve.StartParam));
                                 }
                             }
                         }

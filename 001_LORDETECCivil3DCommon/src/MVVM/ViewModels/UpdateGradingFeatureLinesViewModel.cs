@@ -232,9 +232,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                                 // Inner point lists are flattened into one comma
                                                 // list, so the boundaries between points are lost;
                                                 // [[1,2],[3,4]] prints "Points: 1, 2, 3, 4".
-                                                // SelectMany never returns null, so the fallback
-                                                // list is never used.
-                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", subSegment.Segment.SelectMany(p => p) ?? new List<double>())}"));
+                                                // A missing point list or point entry falls back
+                                                // to an empty list.
+                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", subSegment.Segment?.SelectMany(p => p ?? new List<double>()) ?? new List<double>())}"));
                                                 subSegmentNode.Children.Add(new JsonNode($"Grade: {subSegment.Grade}"));
                                                 subSegmentsNode.Children.Add(subSegmentNode);
                                             }
@@ -310,7 +310,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                             if (subSegment != null)
                                             {
                                                 var subSegmentNode = new JsonNode("Sub-Segment", subSegment);
-                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", subSegment.Segment.SelectMany(p => p) ?? new List<double>())}"));
+                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", subSegment.Segment?.SelectMany(p => p ?? new List<double>()) ?? new List<double>())}"));
                                                 subSegmentNode.Children.Add(new JsonNode($"Grade: {subSegment.Grade}"));
 
                                                 subSegmentsNode.Children.Add(subSegmentNode);

@@ -100,7 +100,14 @@ public partial class WebView2View
             MessageBox.Show($"Error during window closing: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             // The base closing logic is run again after a failure, so a close can still be
             // cancelled when the first call throws.
-            base.OnClosing(e);
+            try
+            {
+                base.OnClosing(e);
+            }
+            catch (Exception)
+            {
+                // A second failure is not raised again, so the host keeps running.
+            }
         }
     }
 
@@ -136,9 +143,9 @@ public partial class WebView2View
         // and Screen.FromHandle then gives the primary screen.
         Screen currentScreen = Screen.FromHandle(new WindowInteropHelper(this).Handle);
         System.Drawing.Size currentScreenSizeUnscaled = currentScreen.Bounds.Size;
-        // A fixed 1:1 scale, so the division below leaves the size unchanged and monitor DPI is
-        // not applied.
-        DpiScale currentDpiScale = new DpiScale(1, 1);
+        // The monitor DPI scale, so the division below turns physical pixels into
+        // device-independent units.
+        DpiScale currentDpiScale = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         double currentScreenWidth = currentScreenSizeUnscaled.Width > 1920 ? 1920 : currentScreenSizeUnscaled.Width;
         double currentScreenHeight = currentScreenSizeUnscaled.Height > 1080 ? 1080 : currentScreenSizeUnscaled.Height;
         double xScalar = currentScreenWidth / BASE_WIDTH;

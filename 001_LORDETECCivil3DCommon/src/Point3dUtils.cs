@@ -239,15 +239,18 @@ namespace LORDETEC.Civil3D.Common
                 // A parameter outside the curve's range makes GetPointAtParameter throw, and that
                 // exception is not caught here.
                 Point3d point = curve.GetPointAtParameter(parameter);
-                using (Point3dWrapper tempPointWrapper = Point3dWrapper.ToPoint3dWrapper(point))
+                Point3dWrapper tempPointWrapper = Point3dWrapper.ToPoint3dWrapper(point);
                 {
                     // Each candidate is compared with every stored point, so the cost grows with
                     // the square of the point count.
                     if (!point3dArray.Any(pt => comparer.Equals(tempPointWrapper, pt)))
                     {
-                        // The wrapper added here is disposed when the using block ends, so the
-                        // list holds disposed wrappers.
+                        // The wrapper added here is owned by the list from now on.
                         point3dArray.Add(tempPointWrapper);
+                    }
+                    else
+                    {
+                        tempPointWrapper.Dispose();
                     }
                 }
             }
@@ -273,7 +276,6 @@ namespace LORDETEC.Civil3D.Common
                 cogoPoint.RawDescription = description;
                 // Any failure after the point is added falls to the catch, which returns false, so
                 // the caller learns nothing about where it failed.
-                tr.AddNewlyCreatedDBObject(cogoPoint, true);
                 return true;
             }
             catch (Exception ex)

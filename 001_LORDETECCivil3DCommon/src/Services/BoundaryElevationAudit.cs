@@ -150,7 +150,9 @@ namespace LORDETEC.Civil3D.Common.Services
             return edges?
                 .OfType<EdgeWrapperBase>()
                 .Where(e => e != null && e.ObjectId.IsValid && !e.ObjectId.IsErased)
-                .Select(e => e.ObjectId)
+                .Select(e => e.FeatureLineObjectId is ObjectId fl && fl.IsValid && !fl.IsErased
+                    ? fl
+                    : e.ObjectId)
                 .ToList()
                 ?? new List<ObjectId>();
         }

@@ -73,7 +73,7 @@ namespace LORDETEC.Civil3D.Common
                 // throws and the catch returns NaN.
                 var surface = DocumentManager.DocumentDatabase.TransactionManager.TopTransaction.GetObject(surfaceId, OpenMode.ForRead) as TinSurface;
                 if (surface == null)
-                    return 0;
+                    return double.NaN;
 
                 _logger.LogOperation("GetElevation", "Getting surface elevation at point", new System.Collections.Generic.Dictionary<string, object>
                 {
@@ -219,11 +219,12 @@ namespace LORDETEC.Civil3D.Common
                 // fail on a duplicate name.
                 foreach (ObjectId id in civilDoc.GetSurfaceIds())
                 {
-                    // Every surface is opened for write during the search, so this needs a
-                    // write-capable transaction and an unlocked document.
-                    if (id.GetObject(OpenMode.ForWrite) is TinSurface existing &&
+                    // Every surface is opened for read during the search; only the match is
+                    // upgraded to write.
+                    if (id.GetObject(OpenMode.ForRead) is TinSurface existing &&
                         existing.Name.Equals(surfaceName, StringComparison.OrdinalIgnoreCase))
                     {
+                        existing.UpgradeOpen();
                         existing.Erase();
                         _logger.LogOperation("CreateOrReplaceTinSurface.Deleted", $"Deleted existing surface '{surfaceName}'", new System.Collections.Generic.Dictionary<string, object> { ["SurfaceName"] = surfaceName });
                         LORDETEC.Civil3D.Common.Loggers.WebView2InitLogger.Instance.LogMessage($"[CAD Export][surface-lifecycle] action=deleted name={surfaceName} handle={id.Handle.Value}", null);

@@ -69,12 +69,16 @@ namespace Utils.CurveUtils
                     // opposite the start point.
                     var mid = circle.GetPointAtDist(Math.PI * circle.Radius); // Halfway point
                     // Each half circle is a 180 degree segment, which needs a bulge of magnitude
-                    // 1.
-                    double bulge = circle.Normal.Z < 0 ? -1.0 : 1.0; // 0=line, 1=semicircle, -1=reverse semicircle
+                    // 1; in the circle's own plane the circle runs counterclockwise, so the sign is
+                    // positive.
+                    double bulge = 1.0; // 0=line, 1=semicircle, -1=reverse semicircle
 
                     // Normal and elevation are set before the vertices, which hold only 2D
                     // coordinates in the plane given by the normal and elevation.
                     polyline.Normal = circle.Normal;
+                    Matrix3d toOcs = Matrix3d.WorldToPlane(circle.Normal);
+                    start = start.TransformBy(toOcs);
+                    mid = mid.TransformBy(toOcs);
                     polyline.Elevation = start.Z;
                     polyline.AddVertexAt(0, new Point2d(start.X, start.Y), bulge, 0, 0);
                     polyline.AddVertexAt(1, new Point2d(mid.X, mid.Y), bulge, 0, 0);

@@ -7,12 +7,13 @@ namespace Utils.CurveUtils
     {
         public static int FindSegmentIndex(Polyline polyline, Point3d start, Point3d end)
         {
-            // Stops one short of the vertex count, so the closing segment of a closed polyline is
-            // never found.
-            for (int i = 0; i < polyline.NumberOfVertices - 1; i++)
+            // A closed polyline has one more segment, running from the last vertex back to the
+            // first.
+            int segmentCount = polyline.Closed ? polyline.NumberOfVertices : polyline.NumberOfVertices - 1;
+            for (int i = 0; i < segmentCount; i++)
             {
                 Point3d segStart = polyline.GetPoint3dAt(i);
-                Point3d segEnd = polyline.GetPoint3dAt(i + 1);
+                Point3d segEnd = polyline.GetPoint3dAt((i + 1) % polyline.NumberOfVertices);
 
                 // Point3d == compares coordinates exactly, with no tolerance, so a point that
                 // differs only by rounding will not match.

@@ -834,7 +834,7 @@ namespace Utils.CurveUtils
                 polyline = PolyEdgeWrapperUtils.CreatePolylineFromPoints(pointslist, originalCurve, false, null);
             }
             originalConvertedPolyline?.Dispose();
-            using (polyline)
+            using (addToDb ? null : polyline)
             {
                 polyline.SetPropertiesFrom(originalCurve);
                 // Trimmed geometry keeps whatever closed state the rebuilt polyline has, and only
@@ -978,7 +978,7 @@ namespace Utils.CurveUtils
                         { "ProcessContext", "PreparationCheck" },
                         { "EdgeId", resultObjectId.Handle.Value },
                         { "NewNodesCount", edgeWrapper.Nodes.Count },
-                        { "OldNodesCount", oldEdgeWrapper.Nodes.Count },
+                        { "OldNodesCount", oldEdgeWrapper.Nodes?.Count ?? 0 },
                         { "AdjacenciesResynced", adjacenciesResynced },
                         { "Duration", adjacencyTime },
                         { "AddToDb", addToDb }

@@ -115,7 +115,7 @@ namespace LORDETEC.Civil3D.Common
             // The registry is cleared only when the tab is actually found and removed.
             for (int i = 0; i < ribbonControl?.Tabs.Count; i++)
             {
-                if (ribbonControl.Tabs[i].Id.Equals(TabId))
+                if (string.Equals(ribbonControl.Tabs[i].Id, TabId, StringComparison.Ordinal))
                 {
                     ribbonControl?.Tabs.Remove(ribbonControl.Tabs[i]);
                     ClearRegisteredButtons();

@@ -67,6 +67,25 @@ namespace LORDETEC.Civil3D.Tests.Start {
         }
 
         [Fact]
+        public void TerminateTakesTheToolsTabAwayWhenAnotherAddInsTabHasNoId() {
+            if (ComponentManager.Ribbon == null) ComponentManager.CreateRibbon();
+            var other = new RibbonTab { Title = "Other Add-in" };
+            ComponentManager.Ribbon.Tabs.Add(other);
+            var document = CoreApplication.DocumentManager.Open(PluginHost.ExampleDrawing);
+            IExtensionApplication plugin = new ApplicationPlugin();
+            try {
+                plugin.Initialize();
+                Assert.Contains(ComponentManager.Ribbon.Tabs, t => t.Title == "LORDETEC Tools");
+                plugin.Terminate();
+                Assert.DoesNotContain(ComponentManager.Ribbon.Tabs, t => t.Title == "LORDETEC Tools");
+            }
+            finally {
+                CoreApplication.DocumentManager.Close(document);
+                foreach (var tab in ComponentManager.Ribbon.Tabs.Where(t => t == other || t.Title == "LORDETEC Tools").ToList()) ComponentManager.Ribbon.Tabs.Remove(tab);
+            }
+        }
+
+        [Fact]
         public void InitializeStartsTheLiveInspectionBridgeWhichAnswersAWorkerFromTheOpenDrawing() {
             string pipe = "lordetec-inspect-" + Guid.NewGuid().ToString("N");
             // The worker's files: the handoff is there and the heartbeat is fresh.

@@ -127,7 +127,7 @@ namespace LORDETEC.Civil3D.Common
                     idCol.Add(xrefDefinitionCurveId);
                     // Cloning into the host current space with DuplicateRecordCloning.Ignore keeps
                     // existing host symbol records rather than replacing them.
-                    hostDb.WblockCloneObjects(idCol, hostDb.CurrentSpaceId, mapping, DuplicateRecordCloning.Ignore, false);
+                    xrefDefinitionCurveId.Database.WblockCloneObjects(idCol, hostDb.CurrentSpaceId, mapping, DuplicateRecordCloning.Ignore, false);
                     // Only a mapped, non-null clone counts as success; otherwise execution drops
                     // to the geometry fallback below.
                     if (mapping[xrefDefinitionCurveId].IsCloned && !mapping[xrefDefinitionCurveId].Value.IsNull)
@@ -325,7 +325,10 @@ namespace LORDETEC.Civil3D.Common
                         GetArcOcsAxesFromNormal(n, out var xa, out var ya);
                         var sa = AngleInOcsPlane(c0, xa, ya, ps);
                         var ea = AngleInOcsPlane(c0, xa, ya, pe);
-                        return new Arc(c0, n, radius, sa, ea);
+                        var mirrored = Vector3d.XAxis.TransformBy(definitionToWorld)
+                            .CrossProduct(Vector3d.YAxis.TransformBy(definitionToWorld))
+                            .DotProduct(Vector3d.ZAxis.TransformBy(definitionToWorld)) < 0.0;
+                        return mirrored ? new Arc(c0, n, radius, ea, sa) : new Arc(c0, n, radius, sa, ea);
                     }
                     catch (Exception ex2)
                     {

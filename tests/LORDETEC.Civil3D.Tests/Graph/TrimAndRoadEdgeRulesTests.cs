@@ -40,6 +40,36 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void AnArcOfAMirroredXrefIsCopiedToTheHostAsTheSameQuarterArc()
+        {
+            // The trim's host copy of an xref lot line: a quarter arc in the site drawing, inserted mirrored in x.
+            var site = new Database(true, true);
+            ObjectId arc;
+            using (var tr = site.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(site.CurrentSpaceId, OpenMode.ForWrite);
+                string handle = JobDrawing.Add(tr, ms, new Arc(new Point3d(10, 0, 0), 5, 0, System.Math.PI / 2), "C-LL");
+                arc = site.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0);
+                tr.Commit();
+            }
+            var mirrorX = new Matrix3d(new double[] { -1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+            using (var drawing = new JobDrawing((tr, ms) => { }))
+            {
+                drawing.Command(() =>
+                {
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Assert.True(BlockExtractReviewGeometryHelper.TryAppendXrefDefinitionCurveCloneToHost(tr, drawing.Database, arc, mirrorX, out var copy, out var error), error);
+                        var copied = (Arc)tr.GetObject(copy, OpenMode.ForRead);
+                        Assert.Equal(5 * System.Math.PI / 2, copied.Length, 9);
+                        Assert.True(copied.StartPoint.DistanceTo(new Point3d(-10, 5, 0)) < 1e-9, copied.StartPoint.ToString());
+                        tr.Commit();
+                    }
+                });
+            }
+        }
+
+        [Fact]
         public void ALotLineNodeOnASlopedRightOfWayTakesItsElevation()
         {
             // The right of way rises from 100 to 101 over 100; the lot line ends on it in plan halfway.

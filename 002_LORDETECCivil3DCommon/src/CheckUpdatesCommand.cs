@@ -153,9 +153,10 @@ public class CheckUpdatesCommand : BaseCommand
     {
         try
         {
+            var uiDispatcher = Dispatcher.CurrentDispatcher;
             await InitializeUpdateButtonAsync("manual");
             // Run is called directly, skipping BaseCommand's telemetry and socket listeners.
-            Run(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument);
+            uiDispatcher.Invoke(() => Run(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument));
         }
         catch (System.Exception ex)
         {
@@ -168,8 +169,8 @@ public class CheckUpdatesCommand : BaseCommand
         try
         {
             UpdateLogger.Instance.LogMessage("Check for updates command executed from ribbon");
-            // Runs on the dispatcher of the current thread, which after the await may not be the
-            // CAD UI thread.
+            // Runs on the dispatcher of the current thread, which the command keeps as the CAD UI
+            // thread.
             Dispatcher.CurrentDispatcher.Invoke(() =>
             {
                 // If a window with the current label exists, switch to it

@@ -51,14 +51,15 @@ namespace LORDETEC.Civil3D.Common.Commands
 
         /// <summary>
         /// True only when the first element is an array whose first element is itself an array of
-        /// at least two values, as in [[[x, y], ...], ...]. A single ring like [[x, y], ...] fails
-        /// the last test because its first point holds numbers, not arrays.
+        /// at least two values, as in [[[x, y], ...], ...], or an object point, as in
+        /// [[{x, y}, ...], ...]. A single ring like [[x, y], ...] fails the last test because its
+        /// first point holds numbers, not arrays.
         /// </summary>
         private static bool IsMultiRingContainer(JArray jArray)
         {
             if (jArray.Count == 0) return false;
             if (jArray[0] is not JArray firstRing || firstRing.Count == 0) return false;
-            return firstRing[0] is JArray firstPoint && firstPoint.Count >= 2;
+            return (firstRing[0] is JArray firstPoint && firstPoint.Count >= 2) || firstRing[0] is JObject;
         }
 
         private static List<Point2dDto> ParseRingToken(JToken ringToken)

@@ -201,6 +201,19 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void ALotSetPolygonOfSeveralRingsOfXyPointsIsReadRingByRing()
+        {
+            // The lot set's footprint as the export's surface step reads it: two rings whose points are {x, y} objects.
+            Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                "{\"lotset_polygon\":[[{\"x\":0,\"y\":0},{\"x\":100,\"y\":0},{\"x\":100,\"y\":100}],[{\"x\":40,\"y\":40},{\"x\":60,\"y\":40},{\"x\":60,\"y\":60}]]}"),
+                out var blockLots));
+
+            var rings = new JArrayRingSource(blockLots.LotSetPolygon).GetRings();
+            Assert.Equal(new[] { 3, 3 }, rings.Select(r => r.Count));
+            Assert.Equal((60.0, 60.0), (rings[1][2].X, rings[1][2].Y));
+        }
+
+        [Fact]
         public void ASwaleSubSegmentIsDrawnAsOneChainThroughItsBend()
         {
             // The swale's feature-line paths the export draws: a sub-segment A, B, C links A to B and B to C.

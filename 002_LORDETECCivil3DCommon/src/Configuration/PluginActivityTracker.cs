@@ -106,8 +106,14 @@ internal static class PluginActivityTracker
                 && _currentState.SessionEndedUtc is null
                 && !string.IsNullOrWhiteSpace(_currentState.ModalName);
             // Outside a routed session, every operation starts its own run. Its RunId, start time
-            // and log offsets are fresh, and leftover route or project values are dropped.
-            bool startsNewRun = !hasRoutedSession
+            // and log offsets are fresh, and leftover route or project values are dropped. Later
+            // stages of the same still-active standalone operation keep that operation's run.
+            bool continuesStandaloneRun = !hasRoutedSession
+                && _currentState.Active
+                && _currentState.SessionEndedUtc is null
+                && _currentState.SessionStartedUtc != default
+                && string.Equals(_currentState.Operation, operation, StringComparison.Ordinal);
+            bool startsNewRun = (!hasRoutedSession && !continuesStandaloneRun)
                 || _currentState.SessionStartedUtc == default
                 || _currentState.SessionEndedUtc is not null;
             if (startsNewRun)

@@ -99,7 +99,11 @@ namespace LORDETEC.Civil3D.Common.Converters
                 // Invoke the completion callback
                 completionCallback?.Invoke();
             }
-            catch (Autodesk.AutoCAD.Runtime.Exception) { }
+            catch (Autodesk.AutoCAD.Runtime.Exception ex)
+            {
+                GradingFeatureLinesLogger.Debug("\nHistorical data processing failed: {0}\n", ex.Message);
+                throw;
+            }
         }
 
         // Method to retrieve and return a dictionary of historical objects keyed by layer name
@@ -127,6 +131,7 @@ namespace LORDETEC.Civil3D.Common.Converters
 
                 // Define the RXClass for different entity types
                 RXClass curveClass = RXObject.GetClass(typeof(Curve));
+                RXClass civilEntityClass = RXObject.GetClass(typeof(Autodesk.Civil.DatabaseServices.Entity));
                 RXClass lineClass = RXObject.GetClass(typeof(Line));
                 RXClass polylineClass = RXObject.GetClass(typeof(Polyline));
                 RXClass arcClass = RXObject.GetClass(typeof(Arc));
@@ -136,7 +141,7 @@ namespace LORDETEC.Civil3D.Common.Converters
                 RXClass corridorClass = RXObject.GetClass(typeof(Corridor));
 
                 // Check if the retrieved object's object class is a Curve, Line, Polyline, Arc, Polyline3d, or BlockReference (for Surfaces and COGOPoints)
-                if ((objectId.ObjectClass == curveClass ||
+                if (((objectId.ObjectClass.IsDerivedFrom(curveClass) && !objectId.ObjectClass.IsDerivedFrom(civilEntityClass)) ||
                     objectId.ObjectClass == lineClass ||
                     objectId.ObjectClass == polylineClass ||
                     objectId.ObjectClass == arcClass ||

@@ -70,6 +70,28 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void ACircleOnAChosenLayerIsGroupedWithItsLines()
+        {
+            // A round lot outline drawn as a circle beside a lot line, both on the chosen layer.
+            string circle = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), "C-LL");
+                circle = JobDrawing.Add(tr, ms, new Circle(new Point3d(50, 50, 0), Vector3d.ZAxis, 10), "C-LL");
+            }))
+            using (var tr = drawing.Database.TransactionManager.StartTransaction())
+            {
+                var ids = drawing.Document.Editor.SelectAll().Value.GetObjectIds();
+                var layers = new Dictionary<string, List<LayerModel>> { ["C-LL"] = new List<LayerModel> { new LayerModel("lot_lines", "C-LL") } };
+                var processor = new GeometryHistoricalDataProcessor(drawing.Document, layers, null, ids);
+                processor.ProcessGeometryHistoricalData(null);
+                Assert.Equal(2, processor.Edges["lot_lines"].Count);
+                Assert.Contains(processor.Edges["lot_lines"], e => e.ObjectId.Handle.ToString() == circle);
+                tr.Commit();
+            }
+        }
+
+        [Fact]
         public void OnlyTheChosenLayersAreGroupedUnderEachOfTheirNames()
         {
             // A drawing layer chosen under two names fills both groups; a curve on a layer not chosen is left out,

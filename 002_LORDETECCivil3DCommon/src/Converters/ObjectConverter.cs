@@ -189,6 +189,8 @@ internal class ObjectConverter : JsonConverter
         return objectLayers;
     }
 
+    public override bool CanWrite => false;
+
     public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
     {
         serializer.Serialize(writer, value);

@@ -40,9 +40,10 @@ internal class ProcessResultConverter : JsonConverter
         JToken? valueToken = jsonObject["Value"];
         if (valueToken == null)
         {
-            // With no Value token, only HandleId is read, so FlagHandleId and Error keep their
-            // constructor defaults.
+            // With no Value token, HandleId, FlagHandleId and Error are still read.
             actionResult.HandleId = jsonObject["HandleId"]?.ToString() ?? string.Empty;
+            actionResult.FlagHandleId = jsonObject["FlagHandleId"]?.ToString() ?? string.Empty;
+            actionResult.Error = jsonObject["Error"]?.ToString() ?? string.Empty;
             return actionResult;
         }
         if (valueToken.Type == JTokenType.String)

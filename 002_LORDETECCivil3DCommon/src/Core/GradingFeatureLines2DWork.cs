@@ -478,8 +478,8 @@ namespace Core
             // untouched.
             if (quarantined.Count == 0) return;
 
-            // AddRange appends, so quarantined edges from an earlier call that were not restored
-            // yet stay in the list with the new ones.
+            // ProcessBlockLotElements empties the list when a run starts, so it holds only this
+            // run's quarantined edges.
             _fullyEnclosedOverlapEdges.AddRange(quarantined);
 
             // Capture this load's duplicate endpoints now, while the edges are still in hand.
@@ -602,6 +602,9 @@ namespace Core
         public override void ProcessBlockLotElements(ref BlockLotElements blockLotElements, GeometryObjectsProcessor geometryObjectsProcessor, SiteModel selectedSiteModel)
         {
             BlockLotElements localBlockLotElements;
+            bool featureLinesPendingDelete = false;
+            // Edges left quarantined by an earlier run that ended before restore are dropped.
+            _fullyEnclosedOverlapEdges.Clear();
             _logger.LogOperation("ProcessBlockLotElements.Start", "Starting block lot elements processing with delegation to standalone commands", new Dictionary<string, object>
             {
                 { "BlockLotElementsValid", blockLotElements != null },
@@ -713,6 +716,7 @@ namespace Core
                     // Step 3: Process the rest of the block lot elements AFTER splits are complete.
                     // This ensures feature lines reflect the split topology.
                     graphWrapper = null;
+                    featureLinesPendingDelete = true;
                     // A ref parameter cannot be used inside a lambda, so the elements go through a
                     // local copy and are copied back after the lambda runs.
                     localBlockLotElements = blockLotElements;
@@ -908,6 +912,7 @@ namespace Core
                     // Step 6: Cleanup features lines (delegate to handler actions)
                     if (ChecksCancellation.IsCancellationRequested()) return;
                     localBlockLotElements = blockLotElements;
+                    featureLinesPendingDelete = false;
                     profiler.ProfileOperation("DeleteFeatureLines", () =>
                     {
                         _logger.LogOperation("ProcessBlockLotElements.DeleteFeatureLines", "Deleting feature lines");
@@ -962,6 +967,26 @@ namespace Core
                             "ProcessBlockLotElements.CleanupTemporaryCurves.Error",
                             "Failed to cleanup temporary parcel segment curves",
                             cleanupEx);
+                    }
+                    if (featureLinesPendingDelete && blockLotElements != null)
+                    {
+                        try
+                        {
+                            var cleanupHandler = new FeatureLinesHandler(blockLotElements);
+                            cleanupHandler.Handle(FeatureLineProcessType.DeleteFeatureLines);
+                            cleanupHandler.ExecuteAction();
+                        }
+                        catch (Exception deleteEx) when (
+                            !(deleteEx is OutOfMemoryException)
+                            && !(deleteEx is StackOverflowException)
+                            && !(deleteEx is System.Threading.ThreadAbortException)
+                        )
+                        {
+                            _logger.LogError(
+                                "ProcessBlockLotElements.CleanupFeatureLines.Error",
+                                "Failed to delete feature lines",
+                                deleteEx);
+                        }
                     }
                     // Guaranteed writes regardless of how the method exits.
                     profiler.SaveReportCsv();

@@ -172,8 +172,10 @@ namespace LORDETEC.Civil3D.Common.Core
                 $"Creating ValidateFeatureLineToolViewModel for {workflowType} workflow",
                 new Dictionary<string, object> { ["WorkflowType"] = workflowType, ["Is2D"] = _gradingFeatureLinesBase is global::Core.GradingFeatureLines2DWork });
 
-            // This overload reads SiteManager from the work base.
-            _validateFeatureLineToolViewModel = new ValidateFeatureLineToolViewModel(_gradingFeatureLinesBase.SiteManager, this);
+            // With a work base, this overload reads SiteManager from it; a command-only flow uses the overload without a site manager.
+            _validateFeatureLineToolViewModel = _gradingFeatureLinesBase != null
+                ? new ValidateFeatureLineToolViewModel(_gradingFeatureLinesBase.SiteManager, this)
+                : new ValidateFeatureLineToolViewModel(this);
             _validateFeatureLineToolViewModel.SetLineWorkType(workflowType);
 
             var validation_canExecute = _validateFeatureLineToolViewModel.CanExecute;

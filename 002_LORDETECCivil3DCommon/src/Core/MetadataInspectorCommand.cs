@@ -13,8 +13,8 @@ namespace LORDETEC.Civil3D.Common.Core
     public class MetadataInspectorCommand : BaseCommand
     {
         /// <summary>
-        /// The trailing space belongs to the value and matches the CommandMethod name exactly; edit
-        /// both together so the command parameter stays bound to the registered command.
+        /// The trailing space belongs to the value and ends the command when sent; the rest matches the
+        /// CommandMethod name exactly; edit both together so the command parameter stays bound to the registered command.
         /// </summary>
         public const string Parameter = "INSPECTCFBMETADATA ";
 
@@ -33,7 +33,7 @@ namespace LORDETEC.Civil3D.Common.Core
         /// <summary>
         /// AutoCAD command method, bound to the Parameter.
         /// </summary>
-        [CommandMethod("INSPECTCFBMETADATA ")]
+        [CommandMethod("INSPECTCFBMETADATA")]
         public void ExecuteMetadataInspectorCommand()
         {
             ExecuteCommand();

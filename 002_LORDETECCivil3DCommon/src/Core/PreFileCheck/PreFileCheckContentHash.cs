@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Managers;
 
 namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
@@ -30,8 +31,8 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                     if (!e.ObjectId.IsValid) continue;
                     var curve = tr.GetObject(e.ObjectId, OpenMode.ForRead) as Curve;
                     if (curve == null) continue;
-                    // Only the handle, layer and 2D extents enter the fingerprint. Edits that keep
-                    // the bounding box and the Z values unchanged do not change the hash.
+                    // The handle, layer, 3D extents and the curve's defining points enter the
+                    // fingerprint.
                     var ext = curve.GeometricExtents;
                     // The "R" format round-trips each double, so any change in an extent
                     // coordinate changes the line.
@@ -39,7 +40,9 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
                         e.ObjectId.Handle.ToString(),
                         e.LayerName ?? string.Empty,
                         ext.MinPoint.X.ToString("R"), ext.MinPoint.Y.ToString("R"),
-                        ext.MaxPoint.X.ToString("R"), ext.MaxPoint.Y.ToString("R")));
+                        ext.MaxPoint.X.ToString("R"), ext.MaxPoint.Y.ToString("R"),
+                        ext.MinPoint.Z.ToString("R"), ext.MaxPoint.Z.ToString("R"),
+                        Geometry(curve)));
                 }
             }
             // Sorting ordinally makes the hash independent of the order in which edges are
@@ -50,6 +53,33 @@ namespace LORDETEC.Civil3D.Common.Core.PreFileCheck
             var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(canonical));
             // Gives 64 lowercase hex characters, the 32 SHA-256 bytes with the dashes removed.
             return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
+        }
+
+        private static string Geometry(Curve curve)
+        {
+            var parts = new List<string>();
+            void Add(Point3d p)
+            {
+                parts.Add(p.X.ToString("R"));
+                parts.Add(p.Y.ToString("R"));
+                parts.Add(p.Z.ToString("R"));
+            }
+            Add(curve.StartPoint);
+            Add(curve.EndPoint);
+            if (curve is Polyline pl)
+            {
+                for (int i = 0; i < pl.NumberOfVertices; i++)
+                {
+                    Add(pl.GetPoint3dAt(i));
+                    parts.Add(pl.GetBulgeAt(i).ToString("R"));
+                }
+            }
+            else if (curve is Polyline2d || curve is Polyline3d)
+            {
+                for (double p = Math.Ceiling(curve.StartParam); p <= curve.EndParam; p += 1)
+                    Add(curve.GetPointAtParameter(p));
+            }
+            return string.Join(",", parts);
         }
     }
 }

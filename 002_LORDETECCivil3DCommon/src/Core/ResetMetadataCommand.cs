@@ -10,8 +10,8 @@ namespace LORDETEC.Civil3D.Common.Core
     public class ResetMetadataCommand : BaseCommand
     {
         /// <summary>
-        /// The command name keeps a trailing space; it is used both for the registered command and
-        /// for CommandParameter.
+        /// The command name keeps a trailing space; it is used for CommandParameter, while the
+        /// registered command uses the name without it.
         /// </summary>
         public const string Parameter = "RESETMETADATA ";
 
@@ -27,7 +27,7 @@ namespace LORDETEC.Civil3D.Common.Core
 
         public override string CommandParameter => Parameter;
 
-        [CommandMethod(Parameter)]
+        [CommandMethod("RESETMETADATA")]
         public void ExecuteMetadataInspectorCommand()
         {
             ExecuteCommand();

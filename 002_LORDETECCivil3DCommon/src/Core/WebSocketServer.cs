@@ -33,6 +33,7 @@ namespace Core
         private HttpListener _listener = null!;
         private readonly List<WebSocket> _clients = new List<WebSocket>();
         private readonly object _clientsLock = new object();
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
         private readonly object _startLock = new object();
         private bool _running;
         private readonly int _port;
@@ -168,9 +169,16 @@ namespace Core
 
                 if (context.Request.IsWebSocketRequest)
                 {
-                    // An exception from the upgrade is not caught here and ends the whole accept
-                    // loop.
-                    var wsContext = await context.AcceptWebSocketAsync(null);
+                    // A failed upgrade drops only this request; the accept loop keeps running.
+                    HttpListenerWebSocketContext wsContext;
+                    try
+                    {
+                        wsContext = await context.AcceptWebSocketAsync(null);
+                    }
+                    catch (Exception acceptEx) when (!ExceptionHelper.IsCriticalException(acceptEx))
+                    {
+                        continue;
+                    }
                     lock (_clientsLock)
                     {
                         // Remove disposed/closed websocket instances before adding new ones
@@ -234,7 +242,15 @@ namespace Core
                 ["protocolVersion"] = ProtocolVersion
             });
             var payload = new ArraySegment<byte>(Encoding.UTF8.GetBytes(hello));
-            await SendToClientAsync(client, payload, CancellationToken.None);
+            await _sendLock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                await SendToClientAsync(client, payload, CancellationToken.None);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         /// <summary>
@@ -378,6 +394,7 @@ namespace Core
             int failedSends = 0;
             bool timedOut = false;
 
+            await _sendLock.WaitAsync().ConfigureAwait(false);
             try
             {
                 if (!string.IsNullOrWhiteSpace(taskName))
@@ -508,6 +525,7 @@ namespace Core
             }
             finally
             {
+                _sendLock.Release();
                 // Delivery is recorded even on error paths, with whatever counts were reached.
                 if (deliveryStopwatch != null)
                 {

@@ -92,10 +92,18 @@ public class CurvesJoiner
             return true;
         }
 
+        // Prüfe ob der Endpunkt von poly1 mit dem Endpunkt von poly2 verbunden ist (poly2 muss umgekehrt werden)
+        if (IsConnectedAndCollinear(poly1.EndPoint, poly2.EndPoint, poly1, poly2))
+        {
+            reverse = true;
+            return true;
+        }
+
         // Prüfe ob der Startpunkt von poly1 mit dem Endpunkt von poly2 verbunden ist (falls poly2 umgekehrt hinzugefügt werden muss)
         if (IsConnectedAndCollinear(poly1.StartPoint, poly2.EndPoint, poly1, poly2))
         {
-            // Only next is reversed, while current keeps its direction.
+            // Current is reversed here and next is reversed by the caller, so next follows current's end.
+            poly1.ReverseCurve();
             reverse = true;  // Poly2 muss umgekehrt werden
             return true;
         }
@@ -111,8 +119,8 @@ public class CurvesJoiner
         if (pt1.DistanceTo(pt2) <= tolerance)
         {
             // Berechne die Richtung der Segmente am Verbindungspunkt
-            Vector3d vec1 = (poly1.GetPoint3dAt(poly1.NumberOfVertices - 2) - pt1).GetNormal();
-            Vector3d vec2 = (pt2 - poly2.GetPoint3dAt(1)).GetNormal();
+            Vector3d vec1 = (poly1.GetPoint3dAt(pt1 == poly1.EndPoint ? poly1.NumberOfVertices - 2 : 1) - pt1).GetNormal();
+            Vector3d vec2 = (pt2 - poly2.GetPoint3dAt(pt2 == poly2.StartPoint ? 1 : poly2.NumberOfVertices - 2)).GetNormal();
 
             // Berechne den Winkel zwischen den beiden Segmenten
             double dotProduct = vec1.DotProduct(vec2);
@@ -130,13 +138,13 @@ public class CurvesJoiner
     private void MergePolylines(Polyline target, Polyline source)
     {
         // Source vertices are appended in order, so the shared joint point appears twice in
-        // target, and source bulges are reset to zero.
+        // target, and source bulges are kept.
         int numVertices = target.NumberOfVertices;
 
         for (int i = 0; i < source.NumberOfVertices; i++)
         {
             Point2d point = source.GetPoint2dAt(i);
-            target.AddVertexAt(numVertices + i, point, 0, 0, 0);
+            target.AddVertexAt(numVertices + i, point, source.GetBulgeAt(i), 0, 0);
         }
     }
 }

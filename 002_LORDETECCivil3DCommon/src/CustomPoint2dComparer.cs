@@ -31,10 +31,9 @@ namespace LORDETEC.Civil3D.Common
             if (obj == null)
                 return 0;
 
-            // Hash code calculation for grouping by approximate X and Y
-            int hashX = (int)Math.Round(obj.X / tolerance);
-            int hashY = (int)Math.Round(obj.Y / tolerance);
-            return hashX * 397 ^ hashY; // Combine hash codes using XOR
+            // Equality within tolerance is not transitive, so no hash derived from X and Y can
+            // keep every pair of equal points in the same bucket; a constant hash leaves the decision to Equals.
+            return 1;
         }
     }
 }

@@ -1160,7 +1160,7 @@ namespace Utils.CurveUtils
             CustomPoint2dComparer planComparer)
         {
             if (node?.OriginalPosition is null) return null;
-            // Plan-coordinate key keeps this lookup O(1).
+            // The plan-coordinate key matches within the comparer's tolerance.
             var key = new Point2dWrapper { X = node.OriginalPosition.X, Y = node.OriginalPosition.Y };
             if (mergedNodes is not null && mergedNodes.TryGetValue(key, out var merged))
                 return merged;

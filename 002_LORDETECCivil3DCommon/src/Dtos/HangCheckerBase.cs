@@ -230,9 +230,11 @@ namespace Dtos
 				// The projected point must be found and also lie within minGap of the query point;
 				// with minGap of zero or less this is always false.
 				bool num = tuple.HasValue && tuple.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnA) < minGap;
-				Point3d closestPointB = curveB.GetClosestPointTo(intersectionPoint, extend: false);
+				// curveB's point is the one seen from above at the hit, so a sloped curveB still
+				// gives a point at the hit's plan position.
+				Point3d closestPointB = curveB.GetClosestPointTo(intersectionPoint, Vector3d.ZAxis, false);
 				Point3d intersectionPointOnB = new Point3d(intersectionPoint.X, intersectionPoint.Y, closestPointB.Z);
-				(Point3d, double)? tuple2 = Checker.IsPointOnCurve(curveB, intersectionPointOnB, false, 1E-06);
+				(Point3d, double)? tuple2 = Checker.IsPointOnCurve(curveB, intersectionPointOnB, false, tolerance);
 				bool flag = tuple2.HasValue && tuple2.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnB) < minGap;
 				Point3dWrapper point3dWrapper = Point3dWrapper.ToPoint3dWrapper(closestPointA);
 				return (intersectionPointOnA, num, flag, closestPointA, point3dWrapper, tuple);

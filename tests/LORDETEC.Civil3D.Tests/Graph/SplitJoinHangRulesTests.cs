@@ -142,5 +142,23 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.Equal(NodeErrorType.None, Hang(2, 0)?.ErrorType);
             }
         }
+
+        [Fact]
+        public void AnOpenEndIsMeasuredInPlanToALotLineThatRises()
+        {
+            // The lot line climbs 1 over its 20; the other stops 0.3 short of it in plan.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(20, 0, 1)),
+                new Line(new Point3d(8, 0.3, 0), new Point3d(8, 10, 0))))
+            {
+                var e = LotLineEdges(drawing);
+                new GraphWrapper().BuildGraph(e, () => { }, _ => { }, false);
+
+                var shortEnd = HangingDetector.GetInvalidIntersectionNodesOptimized(e[1], e[0], 1e-6, 1.5).Value;
+                Assert.Equal(NodeErrorType.Underhang, shortEnd.ErrorType);
+                Assert.Equal(0.3, shortEnd.Distance, 9);
+                Assert.Same(e[1].StartNode, shortEnd.NakedNode);
+            }
+        }
     }
 }

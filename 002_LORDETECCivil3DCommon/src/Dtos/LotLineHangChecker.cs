@@ -219,8 +219,8 @@ namespace Dtos
             startNode = ResolveOwnerEndpointNode(ownerEdge, startNode);
             endNode = ResolveOwnerEndpointNode(ownerEdge, endNode);
 
-            var endIsValid = isCloseToEnd && endNode.IsNaked && !endNode.IsOverlapping;
-            var startIsValid = isCloseToStart && startNode.IsNaked && !startNode.IsOverlapping;
+            var endIsValid = isCloseToEnd && endNode != null && endNode.IsNaked && !endNode.IsOverlapping;
+            var startIsValid = isCloseToStart && startNode != null && startNode.IsNaked && !startNode.IsOverlapping;
 
             if (endIsValid || startIsValid)
             {
@@ -238,7 +238,7 @@ namespace Dtos
                     return null;
                 // An end that meets other elements of the owning edge is a real connection, so it
                 // is not flagged.
-                if (CheckElementsIntersections(selectedNode, edgeWrapperA.Parent ?? edgeWrapperA))
+                if (ownerEdge != null && CheckElementsIntersections(selectedNode, ownerEdge))
                     return null;
 
                 selectedNode.IsMissed = true;
@@ -337,8 +337,8 @@ namespace Dtos
             }
 
             // PRIORITY 2: Check if either end or start is a naked node
-            var endNodeIsValid = closeToEnd && endNode.IsNaked && !endNode.IsOverlapping;
-            var startNodeIsValid = closeToStart && startNode.IsNaked && !startNode.IsOverlapping;
+            var endNodeIsValid = closeToEnd && endNode != null && endNode.IsNaked && !endNode.IsOverlapping;
+            var startNodeIsValid = closeToStart && startNode != null && startNode.IsNaked && !startNode.IsOverlapping;
 
             if (endNodeIsValid || startNodeIsValid)
             {
@@ -385,7 +385,7 @@ namespace Dtos
                 return null;
 
             // A node that meets elements of its owning edge is connected, so it is not reported.
-            if (CheckElementsIntersections(nakedNode, ownerEdge?.Parent ?? ownerEdge))
+            if (ownerEdge != null && CheckElementsIntersections(nakedNode, ownerEdge.Parent ?? ownerEdge))
                 return null;
 
             nakedNode.IsMissed = true;
@@ -435,7 +435,7 @@ namespace Dtos
             if (selectedNode.IsOverlapping)
                 return null;
 
-            if (CheckElementsIntersections(selectedNode, edgeWrapperA.Parent ?? edgeWrapperA))
+            if (edgeWrapperA != null && CheckElementsIntersections(selectedNode, edgeWrapperA.Parent ?? edgeWrapperA))
                 return null;
 
             selectedNode.IsMissed = true;

@@ -203,8 +203,8 @@ namespace Dtos
 
             // Unlike the lot-line checker, the end nodes are used here as resolved, without
             // mapping them to the owner edge.
-            var endIsValid = isCloseToEnd && endNode.IsNaked && !endNode.IsOverlapping;
-            var startIsValid = isCloseToStart && startNode.IsNaked && !startNode.IsOverlapping;
+            var endIsValid = isCloseToEnd && endNode != null && endNode.IsNaked && !endNode.IsOverlapping;
+            var startIsValid = isCloseToStart && startNode != null && startNode.IsNaked && !startNode.IsOverlapping;
 
             if (endIsValid || startIsValid)
             {
@@ -274,8 +274,8 @@ namespace Dtos
             }
 
             // PRIORITY 2: Check if either end or start is a naked node
-            var endNodeIsValid = closeToEnd && endNode.IsNaked && !endNode.IsOverlapping;
-            var startNodeIsValid = closeToStart && startNode.IsNaked && !startNode.IsOverlapping;
+            var endNodeIsValid = closeToEnd && endNode != null && endNode.IsNaked && !endNode.IsOverlapping;
+            var startNodeIsValid = closeToStart && startNode != null && startNode.IsNaked && !startNode.IsOverlapping;
 
             if (endNodeIsValid || startNodeIsValid)
             {

@@ -154,11 +154,18 @@ namespace LORDETEC.Civil3D.Common
                 }
             }
 
-            // Only string prompts are read here; double and int results are never copied to
-            // _value, so their GetValue returns default.
+            // String, double and int prompt results are copied to _value here.
             if (promptResult != null && promptResult.Status == PromptStatus.OK && typeof(T) == typeof(string))
             {
                 _value = (T)Convert.ChangeType(promptResult.StringResult, typeof(T));
+            }
+            else if (promptResult is PromptDoubleResult doubleResult && doubleResult.Status == PromptStatus.OK)
+            {
+                _value = (T)(object)doubleResult.Value;
+            }
+            else if (promptResult is PromptIntegerResult intResult && intResult.Status == PromptStatus.OK)
+            {
+                _value = (T)(object)intResult.Value;
             }
 
             // Marks the transaction complete; the prompts here only read, so this mainly avoids

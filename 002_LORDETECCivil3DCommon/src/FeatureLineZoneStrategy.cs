@@ -94,10 +94,10 @@ public class FeatureLineZoneStrategy : IZonePreparationStrategy
         // The zone AREAS stay unbroken.
         _surface.AddBoundaries(boundaries);
 
-        // These are the unlifted ring points, including each ring's closing duplicate, so every
-        // start vertex appears twice.
+        // These are the unlifted ring points, without each ring's closing duplicate, so every
+        // start vertex appears once.
         var allPoints = new System.Collections.Generic.List<ZonePoint>(
-            boundaries.SelectMany(b => b));
+            boundaries.SelectMany(b => b.Take(b.Count() - 1)));
             
         if (_addCogoPoints)
         {

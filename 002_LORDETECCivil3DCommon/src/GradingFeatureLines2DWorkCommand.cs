@@ -94,7 +94,7 @@ namespace LORDETEC.Civil3D.Common
         /// Primary command - shows wizard and then runs the workflow
         /// This is what users should use
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("2DLINEWORK")]
         public void ExecuteGradingFeatureLinesCommand()
         {
             Execute(WizardCommandEntry.Interactive);

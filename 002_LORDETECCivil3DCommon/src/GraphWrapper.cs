@@ -361,7 +361,7 @@ public class GraphWrapper : IDisposable
         var sortedEdges = node.HalfEdges.OrderBy(halfEdge =>
         {
             if (halfEdge.Twin?.Origin?.OriginalPosition == null)
-                return double.MaxValue;
+                return (double.MaxValue, double.MaxValue);
 
             var edgedPoint = halfEdge.Twin.Origin.OriginalPosition;
 
@@ -371,7 +371,7 @@ public class GraphWrapper : IDisposable
                 Math.Abs(edgedPoint.Z - nodePosition.Z) <= globalTolerance)
             {
                 // Edge case: Sort by relative position, not just angle
-                return Math.Atan2(edgedPoint.Y - nodePosition.Y, edgedPoint.X - nodePosition.X);
+                return (Math.Atan2(edgedPoint.Y - nodePosition.Y, edgedPoint.X - nodePosition.X), 0.0);
             }
 
             // Create vector manually from Point3dWrapper properties
@@ -395,11 +395,9 @@ public class GraphWrapper : IDisposable
                 Math.Pow(edgedPoint.Z - nodePosition.Z, 2)
             );
 
-            // The angle lies in [0, 2π) and distance / (1000π) is added as a tie-breaker, so a
-            // nearer neighbour at the same bearing sorts first. For example, distance 10 adds
-            // about 0.0032 rad and distance 10000 adds about 3.18 rad. At that scale the distance
-            // term can outweigh a real difference in bearing.
-            return angle + (distance / (1000 * Math.PI)); // Small weight to angle
+            // The angle lies in [0, 2π) and distance is used only as a tie-breaker, so a
+            // nearer neighbour at the same bearing sorts first.
+            return (angle, distance); // Distance only breaks ties in angle
         }).ToList();
 
         return sortedEdges;
@@ -659,7 +657,7 @@ public class GraphWrapper : IDisposable
                 {
                     double distance = orderedPairs[0].Distance;
 
-                    if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distance <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // Single split at start
                         RemoveSubedgeAndRedraw(subEdge, parent);
@@ -675,14 +673,14 @@ public class GraphWrapper : IDisposable
                 } else if (orderedPairs.Count >= 2)
                 {
                     double distance = orderedPairs[0].Distance;
-                    if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distance <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // First split at start, second at end
                         RemoveSubedgeAndRedraw(subEdge, parent);
                         continue;
                     }
-                    double distanceDifference = Math.Abs(orderedPairs[^1].Distance - orderedPairs[^1].Distance);
-                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance && distanceDifference >= DocumentManager.GlobalEqualPointTolerance)
+                    double distanceDifference = Math.Abs(orderedPairs[^2].Distance - orderedPairs[^1].Distance);
+                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // First split at start, second at end
                         RemoveSubedgeAndRedraw(subEdge, parent);
@@ -696,10 +694,13 @@ public class GraphWrapper : IDisposable
             }
         }
 
-        // After the trims, the edges still in the graph are collected once each. All indices are
-        // cleared, and the graph is rebuilt without cancellation so the nodes reflect the redrawn
-        // polylines.
-        List<EdgeWrapperBase> toRebuild = [.. AdjacencyList.Values.SelectMany(edges => edges).Distinct()];
+        // After the trims, the edges still in the graph are collected once each; a sub-edge that
+        // its redrawn parent no longer holds is replaced by that parent's current sub-edges. All
+        // indices are cleared, and the graph is rebuilt without cancellation so the nodes reflect
+        // the redrawn polylines.
+        List<EdgeWrapperBase> toRebuild = [.. AdjacencyList.Values.SelectMany(edges => edges)
+            .SelectMany(e => e.Parent is IPolySubEdgeContainer container && !container.SubEdgeWrappers.Contains(e) ? container.SubEdgeWrappers.Cast<EdgeWrapperBase>() : new[] { e })
+            .Distinct()];
 
         AdjacencyList.Clear();
         nodeDictionary.Clear();
@@ -819,7 +820,7 @@ public class GraphWrapper : IDisposable
                     var pointDistancePair = orderedPairs[1];
                     double distance = pointDistancePair.Distance;
 
-                    if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distance <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // Single split at start
                         UpdateSplittingPairs(subEdge, parent, pointDistancePair);
@@ -827,7 +828,7 @@ public class GraphWrapper : IDisposable
                     }
 
                     double distanceDifference = Math.Abs(distance - orderedPairs[^1].Distance);
-                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance && distanceDifference >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // Single split at end
                         UpdateSplittingPairs(subEdge, parent, pointDistancePair);
@@ -836,7 +837,7 @@ public class GraphWrapper : IDisposable
                 {
                     var pointDistancePair = orderedPairs[1];
                     double distance = pointDistancePair.Distance;
-                    if (distance <= DocumentManager.GlobalEqualPointTolerance && distance >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distance <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // First split at start, second at end
                         UpdateSplittingPairs(subEdge, parent, pointDistancePair);
@@ -847,7 +848,7 @@ public class GraphWrapper : IDisposable
                     // end. The first and last pairs stay.
                     var lastPointDistancePair = orderedPairs[^2];
                     double distanceDifference = Math.Abs(lastPointDistancePair.Distance - orderedPairs[^1].Distance);
-                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance && distanceDifference >= DocumentManager.GlobalEqualPointTolerance)
+                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // First split at start, second at end
                         UpdateSplittingPairs(subEdge, parent, lastPointDistancePair);

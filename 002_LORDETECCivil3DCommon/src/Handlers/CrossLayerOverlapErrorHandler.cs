@@ -249,15 +249,14 @@ namespace LORDETEC.Civil3D.Common.Handlers
                 Value = overlap
             };
 
-            // Appends to an existing result list. Without one, a list is created only when a flag
-            // handle exists, so with flags off and no list the result goes unrecorded even though
-            // true is returned.
+            // Appends to an existing result list. Without one, a new list is created holding
+            // this result.
             if (lotLine.Attributes.OverlapResult.Value is List<OperationResult> existingResults)
             {
                 ResetNullList(existingResults);
                 existingResults.Add(operationResult);
             }
-            else if (!string.IsNullOrEmpty(flagHandleId))
+            else
             {
                 lotLine.Attributes.OverlapResult.Value = new List<OperationResult>
                 {

@@ -54,6 +54,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             public bool IsErased { get; set; }
             public bool IsFeatureLine { get; set; }
             public bool IsUndoing { get; set; }
+            public string CommandInProgress { get; set; } = string.Empty;
             public ObjectId ObjectId { get; set; }
             public long SubscriptionGeneration { get; set; }
             public string SubscriptionKey { get; set; } = string.Empty;
@@ -1099,6 +1100,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                 IsErased = TryGetIsErased(senderObject),
                 IsFeatureLine = senderObject is FeatureLine,
                 IsUndoing = TryGetIsUndoing(senderObject),
+                CommandInProgress = activeDocument.CommandInProgress ?? string.Empty,
                 ObjectId = senderObject.ObjectId,
                 SubscriptionGeneration = subscriptionGeneration,
                 SubscriptionKey = subscriptionKey
@@ -1565,7 +1567,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                 return false;
             }
 
-            string currentCommand = DocumentManager.ActiveDocument?.CommandInProgress ?? string.Empty;
+            string currentCommand = workItem.CommandInProgress ?? string.Empty;
 
             switch (eventType)
             {

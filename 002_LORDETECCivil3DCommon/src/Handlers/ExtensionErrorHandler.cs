@@ -189,6 +189,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                     // before syncing, so the flag can be traced back to its line.
                                     edge.Attributes.ExtendResult.FlagHandleId = handleId;
                                     edge.Attributes.ExtendResult.HandleId = edge.HandleId;
+                                    edge.Attributes.ExtendResult.ActionResultType = ActionResultType.Invalid;
                                     edge.Attributes.SyncProcessResult(ProcessType.Extensions);
 
                                     // Debug output for invalid lines is written only on every

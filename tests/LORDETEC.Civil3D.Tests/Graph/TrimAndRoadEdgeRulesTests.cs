@@ -40,6 +40,21 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void AnXrefLotLineIsTrimmedWhereTheHostEdgeCrossesItNotWhereAnEarlierSegmentWouldIfExtended()
+        {
+            // The host edge's first segment, extended, would meet the lot line at (0, -2); its third segment crosses it
+            // at (0, 1).
+            var host = new Polyline();
+            foreach (var (x, y) in new[] { (10.0, -2.0), (5.0, -2.0), (5.0, 1.0), (-3.0, 1.0) })
+                host.AddVertexAt(host.NumberOfVertices, new Point2d(x, y), 0, 0, 0);
+            var segments = new List<(Point3d A, Point3d B)>();
+            XrefTrimIntersectionProxy.CollectPlanSegmentsFromHostCurve(host, segments);
+
+            Assert.True(XrefTrimIntersectionProxy.TryIntersectPlanLotWithHostSegments(new Point3d(0, -5, 0), new Point3d(0, 5, 0), segments, out var hit));
+            Assert.True(hit.DistanceTo(new Point3d(0, 1, 0)) < 1e-9, hit.ToString());
+        }
+
+        [Fact]
         public void AnArcOfAMirroredXrefIsCopiedToTheHostAsTheSameQuarterArc()
         {
             // The trim's host copy of an xref lot line: a quarter arc in the site drawing, inserted mirrored in x.

@@ -143,6 +143,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
             // database.
             using (var layer = new global::Autodesk.AutoCAD.DatabaseServices.Line(fa, fb))
             {
+                for (int pass = 0; pass < 2; pass++)
                 foreach (var seg in hostPlanSegs)
                 {
                     Point3d sa = seg.A;
@@ -154,9 +155,10 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                     using (var hostLine = new global::Autodesk.AutoCAD.DatabaseServices.Line(sa, sb))
                     using (var pts = new Point3dCollection())
                     {
-                        // Exact crossings within both segments are tried first. The extended pass
-                        // runs only when none of them lies on the lot chord.
-                        layer.IntersectWith(hostLine, plane, pts, IntPtr.Zero, IntPtr.Zero);
+                        // Exact crossings within both segments are tried first, for every host
+                        // segment. The extended pass runs only when none of them lies on the lot chord.
+                        if (pass == 0)
+                            layer.IntersectWith(hostLine, plane, pts, IntPtr.Zero, IntPtr.Zero);
                         for (int i = 0; i < pts.Count; i++)
                         {
                             Point3d x = FlattenWorldToPlan(pts[i]);
@@ -173,7 +175,8 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                         // ExtendBoth also finds the point where a host edge would meet the lot
                         // chord if extended. The IsPointOnSegment2d filter still requires that
                         // point to lie on the lot chord.
-                        layer.IntersectWith(hostLine, Intersect.ExtendBoth, pts, IntPtr.Zero, IntPtr.Zero);
+                        if (pass == 1)
+                            layer.IntersectWith(hostLine, Intersect.ExtendBoth, pts, IntPtr.Zero, IntPtr.Zero);
                         for (int i = 0; i < pts.Count; i++)
                         {
                             Point3d x = FlattenWorldToPlan(pts[i]);

@@ -134,8 +134,8 @@ namespace LORDETEC.Civil3D.Common.Handlers
         }
 
         /// <summary>
-        /// Cancel set by a listener is recorded only on the dispatcher. Each handler reads its own
-        /// _cancel, which this method does not set.
+        /// Cancel set by a listener here is recorded only on the dispatcher. Each handler reads its own
+        /// _cancel, which this method does not set; handler progress is forwarded with its own args.
         /// </summary>
         public void OnProcessingProgressed(string progressDescription)
         {
@@ -172,7 +172,11 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
         private void OnHandlerProcessingProgressed(object? sender, LongProcessingProgressEventArgs e)
         {
-            OnProcessingProgressed(e.ProgressDescription);
+            ProcessingProgressed?.Invoke(this, e);
+            if (e.Cancel)
+            {
+                _cancel = true;
+            }
         }
 
         private void OnHandlerProcessingEnded(object? sender, EventArgs e)

@@ -188,7 +188,7 @@ public static class MidPoint
 		}
 
 		// Calculate the parameter at the midpoint of the overlap section
-		var midParam = (startParam + endParam) * 0.5;
+		var midParam = originalCurve.GetParameterAtDistance((originalCurve.GetDistanceAtParameter(startParam) + originalCurve.GetDistanceAtParameter(endParam)) * 0.5);
 
 		// Get the actual point on the original curve at this parameter
 		var midPointOnOriginal = originalCurve.GetPointAtParameter(midParam);

@@ -88,6 +88,30 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void CheckOverlapsPutsTheLeaderAtTheMiddleOfAnOverlapAcrossUnequalSpans()
+        {
+            // A lot line drawn as a polyline with a short span 0..2 and a long span 2..20 of y = 0; a second lot line
+            // lies on it from 1 to 15, so the overlap's middle by length is at x = 8.
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                pline.AddVertexAt(1, new Point2d(2, 0), 0, 0, 0);
+                pline.AddVertexAt(2, new Point2d(20, 0), 0, 0, 0);
+                JobDrawing.Add(tr, ms, pline, "C-LL");
+                Add(tr, ms, 1, 0, 15, 0);
+                Add(tr, ms, 0, 20, 20, 20, "C-RW");
+            }))
+            {
+                Ready(new CheckOverlapsGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                var leader = Assert.Single(drawing.Entities<MLeader>());
+                Assert.True(leader.GetFirstVertex(0).DistanceTo(new Point3d(8, 0, 0)) < 1e-6, leader.GetFirstVertex(0).ToString());
+                ExportedLotLines(drawing);
+            }
+        }
+
+        [Fact]
         public void CheckNodesSplitsTheRearLotLineAtItsNodesAndFindsTheRightOfWayForEachNakedEnd()
         {
             // A rear lot line with three side lot lines meeting it inside; toward the right of way one side line

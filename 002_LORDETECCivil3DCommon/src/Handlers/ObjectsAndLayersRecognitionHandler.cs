@@ -54,24 +54,24 @@ namespace LORDETEC.Civil3D.Common.Handlers
             message.AppendLine("Block Lot Elements:");
 
             // LotLines is joined with a non-short-circuit '&', unlike the other layers, so both
-            // sides are always evaluated; when LotLines is null the fallback's .Value throws.
-            var lotLineLayer = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected & _blockLotElements.LotLines?.Item2.Name != null ? _blockLotElements.LotLines?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.LotLines.Value.Item2.Detection);
+            // sides are always evaluated; when LotLines is null the fallback uses the default detection type.
+            var lotLineLayer = _blockLotElements.LotLines?.Item2.Detection == ObjectDetectionType.Detected & _blockLotElements.LotLines?.Item2.Name != null ? _blockLotElements.LotLines?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.LotLines?.Item2.Detection ?? default(ObjectDetectionType));
 
             message.AppendLine($"Lot Line Layer: {lotLineLayer}");
 
-            var rightOfWayLayer = _blockLotElements.RightOfAways?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfAways?.Item2.Name != null ? _blockLotElements.RightOfAways?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RightOfAways.Value.Item2.Detection);
+            var rightOfWayLayer = _blockLotElements.RightOfAways?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RightOfAways?.Item2.Name != null ? _blockLotElements.RightOfAways?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RightOfAways?.Item2.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Right Of Ways Layer: {rightOfWayLayer}");
 
-            var curbLayer = _blockLotElements.Curbs?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.Curbs?.Item2.Name != null ? _blockLotElements.Curbs?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.Curbs.Value.Item2.Detection);
+            var curbLayer = _blockLotElements.Curbs?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.Curbs?.Item2.Name != null ? _blockLotElements.Curbs?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.Curbs?.Item2.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Curb Layer: {curbLayer}");
 
-            var edgeOfPavementLayer = _blockLotElements.EdgeOfPavements?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfPavements?.Item2.Name != null ? _blockLotElements.EdgeOfPavements?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfPavements.Value.Item2.Detection);
+            var edgeOfPavementLayer = _blockLotElements.EdgeOfPavements?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfPavements?.Item2.Name != null ? _blockLotElements.EdgeOfPavements?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfPavements?.Item2.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Edge Of Pavement Layer: {edgeOfPavementLayer}");
 
-            var edgeOfSwaleLayer = _blockLotElements.EdgeOfSwale?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfSwale?.Item2.Name != null ? _blockLotElements.EdgeOfSwale?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfSwale.Value.Item2.Detection);
+            var edgeOfSwaleLayer = _blockLotElements.EdgeOfSwale?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.EdgeOfSwale?.Item2.Name != null ? _blockLotElements.EdgeOfSwale?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.EdgeOfSwale?.Item2.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Edge Of Swale Layer: {edgeOfSwaleLayer} (Optional)");
 
-            var roadCLLayer = _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RoadCL?.Item2.Name != null ? _blockLotElements.RoadCL?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RoadCL.Value.Item2.Detection);
+            var roadCLLayer = _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected && _blockLotElements.RoadCL?.Item2.Name != null ? _blockLotElements.RoadCL?.Item2.Name : ObjectDetectionUtils.ConcatNoneDetected(_blockLotElements.RoadCL?.Item2.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Road Center Line Layer: {roadCLLayer}\n");
 
             message.AppendLine("Surfaces:");
@@ -83,9 +83,9 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
             message.AppendLine("Sites:");
 
-            // The null check on _selectedSite only guards the name; the fallback still reads
-            // _selectedSite.Detection, so a null site throws here.
-            var siteName = _selectedSite != null && _selectedSite.Detection == ObjectDetectionType.Detected && _selectedSite.Name != null ? _selectedSite.Name : ObjectDetectionUtils.ConcatNoneDetected(_selectedSite.Detection);
+            // The null check on _selectedSite only guards the name; the fallback reads
+            // _selectedSite.Detection, or the default detection type when no site is set.
+            var siteName = _selectedSite != null && _selectedSite.Detection == ObjectDetectionType.Detected && _selectedSite.Name != null ? _selectedSite.Name : ObjectDetectionUtils.ConcatNoneDetected(_selectedSite?.Detection ?? default(ObjectDetectionType));
             message.AppendLine($"Site Name: {siteName}\n");
 
             // The message box blocks until the user dismisses it, so CanExecute is set only after
@@ -102,7 +102,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                                            _blockLotElements.EdgeOfPavements?.Item2.Detection == ObjectDetectionType.Detected &
                                            _blockLotElements.RoadCL?.Item2.Detection == ObjectDetectionType.Detected) &
                                            (_surfaces.Roads.Item2.Detection == ObjectDetectionType.Detected) &
-                                            _selectedSite.Detection == ObjectDetectionType.Detected;
+                                            _selectedSite?.Detection == ObjectDetectionType.Detected;
         }
 
     }

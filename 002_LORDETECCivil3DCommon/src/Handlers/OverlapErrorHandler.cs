@@ -423,12 +423,14 @@ namespace LORDETEC.Civil3D.Common.Handlers
             var overlapResult = edge.Attributes.OverlapResult;
             overlapResult.ActionResultType = ActionResultType.Invalid;
 
-            // The existing list is rebuilt rather than appended to. Only entries that have a
-            // leader handle and hold an overlap segment are kept, and then the new operation is
-            // added. Any other stored value is replaced by a one-item list.
+            // The existing list is rebuilt rather than appended to. Entries that hold an overlap
+            // segment are kept, and with flags on they must also have a leader handle; then the
+            // new operation is added. Any other stored value is replaced by a one-item list.
             if (overlapResult.Value is List<OperationResult> resultsList)
             {
-                var newResults = ResetNullList(resultsList);
+                var newResults = _displayFlags
+                    ? ResetNullList(resultsList)
+                    : resultsList.Where(result => result?.Value is OverlapSegmentDto).ToList();
                 newResults.Add(operation);
                 overlapResult.Value = newResults;
             }

@@ -155,7 +155,6 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 ProcessType.Nodes,
                 ProcessType.FeatureLines,
                 ProcessType.Extensions,
-                ProcessType.Elevations,
                 ProcessType.Grading
             };
         }

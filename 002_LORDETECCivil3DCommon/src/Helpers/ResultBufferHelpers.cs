@@ -72,7 +72,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 if (!regAppTable.Has(appName)) continue;
                 // Done only when a name is found, so the table stays read-only when none of the
                 // names are registered.
-                regAppTable.UpgradeOpen();
+                if (!regAppTable.IsWriteEnabled) regAppTable.UpgradeOpen();
                 var id = regAppTable[appName];
                 var obj = tr.GetObject(id, OpenMode.ForWrite);
                 obj.Erase();
@@ -279,7 +279,7 @@ namespace LORDETEC.Civil3D.Common.Helpers
                 // below needs write access.
                 foreach (ObjectId objId in tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord)
                 {
-                    Entity ent = tr.GetObject(objId, OpenMode.ForWrite) as Entity;
+                    Entity ent = tr.GetObject(objId, OpenMode.ForWrite, false, true) as Entity;
                     if (ent == null || ent.IsErased) continue;
 
                     ResultBuffer rb = ent.XData;
@@ -300,6 +300,8 @@ namespace LORDETEC.Civil3D.Common.Helpers
                             if (tv.TypeCode == (int)DxfCode.ExtendedDataRegAppName && tv.Value.ToString() == appNameToRemove)
                             {
                                 skipTillNextActiveRegApp = true;
+                                // The name alone, with no values after it, clears that application's group on assignment.
+                                newRb.Add(tv);
                             }
                             // Skip values associated with the application name to be removed
                             else if (skipTillNextActiveRegApp && (tv.TypeCode == (int)DxfCode.ExtendedDataAsciiString || tv.TypeCode == (int)DxfCode.ExtendedDataControlString))

@@ -20,7 +20,7 @@ internal sealed class WebView2DownloadHandler
     /// One shared client serves every managed download across all handler instances, so it is never
     /// disposed here.
     /// </summary>
-    private static readonly HttpClient ManagedDownloadClient = new HttpClient();
+    private static readonly HttpClient ManagedDownloadClient = new HttpClient(new HttpClientHandler { UseCookies = false });
 
     public WebView2DownloadHandler(WebView2 webView)
     {
@@ -217,11 +217,15 @@ internal sealed class WebView2DownloadHandler
     {
         // The transfer runs on the thread pool, and its result is reported only through
         // PostDownloadNotification, so nothing awaits this task.
+        // The session cookies are read on the dispatcher thread, where the WebView2 cookie manager
+        // must be used, and are sent with the managed request.
+        var cookieHeaderTask = GetCookieHeaderAsync(downloadUri);
         _ = Task.Run(async () =>
         {
             try
             {
-                await DownloadFileWithHttpClientAsync(downloadUri, destinationPath).ConfigureAwait(false);
+                var cookieHeader = await cookieHeaderTask.ConfigureAwait(false);
+                await DownloadFileWithHttpClientAsync(downloadUri, destinationPath, cookieHeader).ConfigureAwait(false);
                 PostDownloadNotification(() => NotifyDownloadCompleted(destinationPath));
             }
             catch (Exception ex)
@@ -265,7 +269,24 @@ internal sealed class WebView2DownloadHandler
         }
     }
 
-    private static async Task DownloadFileWithHttpClientAsync(string downloadUri, string destinationPath)
+    private async Task<string?> GetCookieHeaderAsync(string downloadUri)
+    {
+        var coreWebView2 = _webView.CoreWebView2;
+        if (coreWebView2 == null)
+        {
+            return null;
+        }
+
+        var cookies = await coreWebView2.CookieManager.GetCookiesAsync(downloadUri);
+        if (cookies == null || cookies.Count == 0)
+        {
+            return null;
+        }
+
+        return string.Join("; ", cookies.ConvertAll(c => $"{c.Name}={c.Value}"));
+    }
+
+    private static async Task DownloadFileWithHttpClientAsync(string downloadUri, string destinationPath, string? cookieHeader)
     {
         var destinationDirectory = Path.GetDirectoryName(destinationPath);
         if (!string.IsNullOrWhiteSpace(destinationDirectory))
@@ -275,8 +296,14 @@ internal sealed class WebView2DownloadHandler
 
         // ResponseHeadersRead streams the body straight to disk instead of buffering the whole
         // file in memory first.
+        using var request = new HttpRequestMessage(HttpMethod.Get, downloadUri);
+        if (!string.IsNullOrEmpty(cookieHeader))
+        {
+            request.Headers.TryAddWithoutValidation("Cookie", cookieHeader);
+        }
+
         using var response = await ManagedDownloadClient
-            .GetAsync(downloadUri, HttpCompletionOption.ResponseHeadersRead)
+            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead)
             .ConfigureAwait(false);
         // A non-success status throws before the file is created, so an error page is never saved
         // as the download.

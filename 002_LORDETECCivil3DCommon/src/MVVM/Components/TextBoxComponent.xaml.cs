@@ -18,6 +18,15 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         }
 
         /// <summary>
+        /// Reads and writes the value registered under LabelProperty.
+        /// </summary>
+        public string Label
+        {
+            get { return (string)GetValue(LabelProperty); }
+            set { SetValue(LabelProperty, value); }
+        }
+
+        /// <summary>
         /// The default is an empty string, so an unset value reads as empty.
         /// </summary>
         public static readonly DependencyProperty LabelProperty = DependencyProperty.Register(

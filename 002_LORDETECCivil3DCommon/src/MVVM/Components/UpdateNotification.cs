@@ -266,11 +266,26 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         {
             UpdateManager.Instance.DownloadStarted += OnDownloadStarted;
             UpdateManager.Instance.OnDownloadEndedOrCancelled += OnDownloadEndedOrCancelled;
+            CheckForUpdatesButton.Click -= CheckForUpdatesButton_Click;
+            CheckForUpdatesButton.Click += CheckForUpdatesButton_Click;
+            ResetUpdateStateButton.Click -= ResetUpdateStateButton_Click;
+            ResetUpdateStateButton.Click += ResetUpdateStateButton_Click;
             _latestVersion = null;
             CheckForUpdatesButton.IsEnabled = false;
             CheckForUpdatesButton.Content = "Checking...";
-            await Task.Delay(500);
-            await CheckForUpdatesSilently();
+            try
+            {
+                await Task.Delay(500);
+                await CheckForUpdatesSilently();
+            }
+            catch (Exception ex)
+            {
+                UpdateLogger.Instance.LogException("Error during silent update check", ex);
+                if (!_isDownloading)
+                {
+                    CheckForUpdatesButton.Content = "Check for Updates";
+                }
+            }
             // A download may already have started during the check, in which case the button must
             // stay disabled.
             if (!_isDownloading)
@@ -280,8 +295,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         }
 
         /// <summary>
-        /// Also detaches the click handlers attached in the constructor, so a control that is
-        /// loaded again after unloading no longer responds to clicks.
+        /// Also detaches the click handlers attached in the constructor; they are attached again
+        /// when the control is loaded again.
         /// </summary>
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {

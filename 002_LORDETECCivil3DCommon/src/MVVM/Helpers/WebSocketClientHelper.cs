@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -66,9 +67,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.Helpers
 
         private async Task ReceiveMessagesAsync()
         {
-            // Each ReceiveAsync result is decoded on its own, so a text message longer than 4096
-            // bytes reaches subscribers in several pieces.
+            // ReceiveAsync results are collected until EndOfMessage, so a text message longer than
+            // 4096 bytes reaches subscribers whole.
             var buffer = new byte[4096];
+            var messageBytes = new MemoryStream();
 
             try
             {
@@ -84,8 +86,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.Helpers
                     }
                     else
                     {
-                        var message = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                        OnMessageReceived?.Invoke(message);
+                        messageBytes.Write(buffer, 0, result.Count);
+                        if (result.EndOfMessage)
+                        {
+                            var message = Encoding.UTF8.GetString(messageBytes.GetBuffer(), 0, (int)messageBytes.Length);
+                            messageBytes.SetLength(0);
+                            OnMessageReceived?.Invoke(message);
+                        }
                     }
                 }
             }

@@ -899,9 +899,9 @@ namespace LORDETEC.Civil3D.Common.MVVM
                 // is rebuilt from SelectedLayersFromReact, so the outcome matches the first pass.
                 Process3DLayerSelections();
                 UpdateAllSelectedLayers();
-                // Reached only with a work base, because the command path always returns in the 2D
+                // Skipped when there is no work base. The command path always returns in the 2D
                 // branch above.
-                _gradingFeatureLinesWorkBase.CollectSelectedLayersFromViewModal();
+                _gradingFeatureLinesWorkBase?.CollectSelectedLayersFromViewModal();
 
                 _logger.LogOperation("OnSave.Complete", 
                     "Completed save operation",

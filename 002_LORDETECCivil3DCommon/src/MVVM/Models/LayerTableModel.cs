@@ -305,7 +305,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Models
             get
             {
                 _allSelectedLayerNames = new();
-                foreach (var layerName in AllSelectedLayerNames)
+                foreach (var layerName in AllSelectedLayers.Keys)
                 {
                     _allSelectedLayerNames.Add(layerName);
                 }

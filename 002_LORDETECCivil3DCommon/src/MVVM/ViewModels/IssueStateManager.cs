@@ -692,6 +692,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                         CommandErrorMessage = issue.CommandErrorMessage,
                         // Preserve distance and other line enhancement fields
                         Distance = issue.Distance,
+                        GradingErrorType = issue.GradingErrorType,
                         OtherLineId = issue.OtherLineId
                     };
                     

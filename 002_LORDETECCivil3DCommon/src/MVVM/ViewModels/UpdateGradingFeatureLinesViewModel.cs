@@ -240,10 +240,9 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                                 var subSegmentNode = new JsonNode("Sub-Segment", sub);
                                                 // All points of a sub-segment are flattened into one
                                                 // line, e.g. [[1,2],[3,4]] shows as "Points: 1, 2,
-                                                // 3, 4". The fallback list never applies because
-                                                // SelectMany does not return null; a null Segment
-                                                // throws here instead.
-                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", sub.Segment.SelectMany(p => p) ?? new List<double>())}"));
+                                                // 3, 4". A null Segment or null point entry shows
+                                                // as empty.
+                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", sub.Segment?.SelectMany(p => p ?? Enumerable.Empty<double>()) ?? Enumerable.Empty<double>())}"));
                                                 subSegmentNode.Children.Add(new JsonNode($"Grade: {sub.Grade}"));
                                                 subSegmentsNode.Children.Add(subSegmentNode);
                                             }
@@ -320,7 +319,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                                             if (sub != null)
                                             {
                                                 var subSegmentNode = new JsonNode("Sub-Segment", sub);
-                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", sub.Segment.SelectMany(p => p) ?? new List<double>())}"));
+                                                subSegmentNode.Children.Add(new JsonNode($"Points: {string.Join(", ", sub.Segment?.SelectMany(p => p ?? Enumerable.Empty<double>()) ?? Enumerable.Empty<double>())}"));
                                                 subSegmentNode.Children.Add(new JsonNode($"Grade: {sub.Grade}"));
                                                 subSegmentsNode.Children.Add(subSegmentNode);
                                             }

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace LORDETEC.Civil3D.Common.MVVM.Views
 {
@@ -97,7 +98,14 @@ namespace LORDETEC.Civil3D.Common.MVVM.Views
                     "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 // After an error, base.OnClosing runs a second time so closing handlers get
                 // another chance with the same arguments.
-                base.OnClosing(e);
+                try
+                {
+                    base.OnClosing(e);
+                }
+                catch (Exception retryEx)
+                {
+                    WebView2InitLogger.Instance.LogMessage("Error during WebView2View closing", retryEx);
+                }
             }
         }
 
@@ -128,8 +136,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.Views
             // window is on.
             var currentScreen = System.Windows.Forms.Screen.FromHandle(
                 new System.Windows.Interop.WindowInteropHelper(this).Handle);
-            // DPI is fixed at 1.0, so the division below does not change the size.
-            var dpi = new DpiScale(1.0, 1.0);
+            // The division below converts physical pixels to device-independent units.
+            var dpi = VisualTreeHelper.GetDpi(this);
 
             // limit the screen size to 1920 x 1080
             double screenWidth = Math.Min(currentScreen.Bounds.Width, 1920);

@@ -151,11 +151,11 @@ namespace LORDETEC.Civil3D.Common.Managers
             }
 
             var formattedSingle = Math.Round(absoluteDistance * Math.Pow(10, decimalPlaces)) / Math.Pow(10, decimalPlaces);
-            // Trailing zeros and then a bare point are trimmed. "0.00" becomes "0", and "3.0"
-            // becomes "3".
-            var preciseDistance = formattedSingle.ToString($"F{decimalPlaces}", System.Globalization.CultureInfo.InvariantCulture)
-                .TrimEnd('0')
-                .TrimEnd('.');
+            // With decimals, trailing zeros and then a bare point are trimmed. "0.00" becomes "0",
+            // and "3.0" becomes "3"; with none, "100" stays "100".
+            var preciseDistance = formattedSingle.ToString($"F{decimalPlaces}", System.Globalization.CultureInfo.InvariantCulture);
+            if (decimalPlaces > 0)
+                preciseDistance = preciseDistance.TrimEnd('0').TrimEnd('.');
             return $"{(isNegative ? "-" : "")}{preciseDistance} {unit}";
         }
         

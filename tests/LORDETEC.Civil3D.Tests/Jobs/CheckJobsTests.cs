@@ -112,6 +112,25 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void AnOverlapOfAHundredFeetIsLabelledAHundredFeet()
+        {
+            // Two lot lines share 100..200 of y = 0; the length rounds to no decimals.
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                Add(tr, ms, 0, 0, 200, 0);
+                Add(tr, ms, 100, 0, 300, 0);
+                Add(tr, ms, 0, 40, 300, 40, "C-RW");
+            }))
+            {
+                Ready(new CheckOverlapsGradingCommand(drawing.Document), drawing).ExecuteAction();
+
+                var leader = Assert.Single(drawing.Entities<MLeader>());
+                Assert.Equal("Partial Overlap\\P100 ft", leader.MText.Contents);
+                ExportedLotLines(drawing);
+            }
+        }
+
+        [Fact]
         public void CheckNodesSplitsTheRearLotLineAtItsNodesAndFindsTheRightOfWayForEachNakedEnd()
         {
             // A rear lot line with three side lot lines meeting it inside; toward the right of way one side line

@@ -189,10 +189,10 @@ public class LayerManager
     public static readonly string WETLAND_BUFFER_LINE_LAYER_PATTERN = "(?i)" + separatorPattern + wetlandBufferLineLayer + endPattern;
     
     /// <summary>
-    /// The layer name is placed into the pattern without Regex.Escape. Any regex metacharacters in
-    /// it therefore act as pattern syntax, not as literal text.
+    /// The layer name is placed into the pattern through Regex.Escape. Any regex metacharacters in
+    /// it therefore match as literal text, not as pattern syntax.
     /// </summary>
-    public static string GetComposedLayerPattern(string layerName) => "(?i)" + separatorPattern + layerName + endPattern;
+    public static string GetComposedLayerPattern(string layerName) => "(?i)" + separatorPattern + Regex.Escape(layerName) + endPattern;
 
     public static string GRADED_FEATURELINES_STYLE_NAME = "Z_GFL";
 

@@ -328,12 +328,12 @@ namespace LORDETEC.Civil3D.Common.Managers
 
         internal static bool CanGetSiteByName(string name)
         {
-            if (string.IsNullOrWhiteSpace(name))
+            if (!string.IsNullOrWhiteSpace(name))
             {
                 return !string.IsNullOrWhiteSpace(GetStaticSite(name)?.Name);
             }
 
-            return true;
+            return false;
         }
 
         /// <summary>

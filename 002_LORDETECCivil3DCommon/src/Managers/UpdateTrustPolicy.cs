@@ -12,7 +12,7 @@ namespace LORDETEC.Civil3D.Common.Managers
         /// Built-in policy; the unsigned allowance is always the opposite of the signing
         /// requirement.
         /// </summary>
-        internal const bool RequireSignedArtifacts = false;
+        internal const bool RequireSignedArtifacts = true;
         internal const bool AllowUnsignedArtifacts = !RequireSignedArtifacts;
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace LORDETEC.Civil3D.Common
             {
                 for (int i = 0; i < edge.Attributes.ProcessAttributes.Count; i++)
                 {
-                    edge.Attributes.ProcessAttributes[i] = new OperationResult(edge.Attributes.ProcessAttributes[i].ProcessType) { ActionResultType = updatedProcessResults?.FirstOrDefault() != null ? updatedProcessResults[i].ActionResultType : ActionResultType.Unknown};
+                    edge.Attributes.ProcessAttributes[i] = new OperationResult(edge.Attributes.ProcessAttributes[i].ProcessType) { ActionResultType = updatedProcessResults?.FirstOrDefault() != null && i < updatedProcessResults.Count ? updatedProcessResults[i].ActionResultType : ActionResultType.Unknown};
                 }
 
                 // Writes the replaced results back to the entity's stored data. Without this call

@@ -309,6 +309,16 @@ namespace LORDETEC.Civil3D.Common
 
                 IReadOnlyList<string> removedTabs = _core.RemoveTabsForFile(fileName);
 
+                foreach (var removedTab in removedTabs)
+                {
+                    if (_tabHosts.TryGetValue(removedTab, out var removedHost))
+                    {
+                        DisposeTabHostChildUnsafe(removedHost);
+                        removedHost.Dispose();
+                        _tabHosts.Remove(removedTab);
+                    }
+                }
+
                 var titleKeysToRemove = new List<string>();
                 foreach (var kvp in GradingStateManager.FormTitlesByFile)
                 {

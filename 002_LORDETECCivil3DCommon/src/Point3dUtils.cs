@@ -243,15 +243,18 @@ namespace LORDETEC.Civil3D.Common
             foreach (double parameter in sortedParameters)
             {
                 Point3d point = curve.GetPointAtParameter(parameter);
-                using (var tempPointWrapper = Point3dWrapper.ToPoint3dWrapper(point))
+                var tempPointWrapper = Point3dWrapper.ToPoint3dWrapper(point);
                 {
                     // Each new point is checked against everything already in the list, earlier
                     // contents included, so the cost grows quadratically.
                     if (!point3dArray.Any(pt => comparer.Equals(tempPointWrapper, pt)))
                     {
-                        // The wrapper is added and then disposed by the using block as it exits,
-                        // so the list holds an object that has already been disposed.
+                        // The wrapper is added and stays alive, owned by the list.
                         point3dArray.Add(tempPointWrapper);
+                    }
+                    else
+                    {
+                        tempPointWrapper.Dispose();
                     }
                 }
             }
@@ -276,9 +279,8 @@ namespace LORDETEC.Civil3D.Common
 
                 // Set the description using Civil 3D API
                 cogo.RawDescription = description;
-                // The CogoPoint is registered with the caller's transaction, so the caller must
+                // The CogoPoint is opened through the caller's transaction, so the caller must
                 // commit for it to persist.
-                tr.AddNewlyCreatedDBObject(cogo, true);
 
                 return true;
             }

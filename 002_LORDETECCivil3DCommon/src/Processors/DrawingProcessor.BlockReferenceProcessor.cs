@@ -76,9 +76,11 @@ public class BlockReferenceProcessor
             return;
 
         // Check if block has already been processed
-        var blockHandle = br.Handle.ToString();
-        // A handle is processed at most once until Cleanup; a second insert of the same reference,
-        // or a cycle back to it through nesting, is skipped.
+        var blockHandle = parentToWorld.HasValue
+            ? $"{br.Handle}|{defaultJsonName}|{parentToWorld.Value}"
+            : br.Handle.ToString();
+        // A handle is processed at most once until Cleanup; a nested reference is keyed also by its
+        // outer transform and name, so each outer insert and name extracts it once.
         if (!_processedBlockHandles.Add(blockHandle))
             return; // Block already processed, skip
 

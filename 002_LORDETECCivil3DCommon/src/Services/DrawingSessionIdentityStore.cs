@@ -145,9 +145,11 @@ namespace LORDETEC.Civil3D.Common.Services
 
         private void MergePersistedIdentities()
         {
-            // Persisted values win over in-memory ones for the same path; in-memory keys missing
-            // from the file are kept.
-            foreach (var persistedIdentity in Load())
+            // The persisted file is authoritative; in-memory keys missing from the file are
+            // dropped so entries removed by another process are not written back.
+            Dictionary<string, string> persistedIdentities = Load();
+            _identities.Clear();
+            foreach (var persistedIdentity in persistedIdentities)
             {
                 _identities[persistedIdentity.Key] = persistedIdentity.Value;
             }

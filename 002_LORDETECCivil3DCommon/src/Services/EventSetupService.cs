@@ -56,7 +56,7 @@ public class EventSetupService
                 {
                     ["LotLinesCount"] = blockLotElements.LotLines?.Item1?.Count ?? 0
                 });
-                blockLotObjectsDict[lotLineJsonName] = blockLotElements.LotLines?.Item1;
+                blockLotObjectsDict[lotLineJsonName] = blockLotElements.LotLines?.Item1 ?? new List<GeometryWrapperBase>();
             }
 
             // Update the block lot elements dictionary with property lines

@@ -33,10 +33,9 @@ public class JsonOperationsService
     /// <returns>GradingFeatureLineData object or null if file doesn't exist</returns>
     public GradingFeatureLineData ReadFromJson()
     {
-        // Reads through a fresh file operations object bound to the active document, not the
-        // document given to the constructor, so reads and writes can target different drawings.
-        var fileOps = new GradingFeatureLineFilesOperations(DocumentManager.ActiveDocument);
-        return fileOps.ReadFromJson();
+        // Reads through the file operations object bound to the document given to the
+        // constructor, so reads and writes target the same drawing.
+        return _fileOperations.ReadFromJson();
     }
 
     /// <summary>

@@ -154,7 +154,7 @@ namespace LORDETEC.Civil3D.Common.Services
             Dictionary<Tuple<int, int>, List<RoadEdgeProfile>> grid,
             ref Result result)
         {
-            foreach (NodeWrapper node in EnumerateNodes(lotLine))
+            foreach (NodeWrapper node in EnumerateNodes(lotLine).Distinct())
             {
                 if (node?.OriginalPosition == null)
                 {

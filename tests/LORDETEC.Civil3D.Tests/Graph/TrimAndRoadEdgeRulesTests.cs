@@ -107,5 +107,32 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.Equal(0, lotLine.StartNode.Elevation);
             }
         }
+
+        [Fact]
+        public void AnOnEdgeNodeOfALotLinePolylineIsCountedOnce()
+        {
+            // A two-leg lot line whose end lies on the right of way at 100.5: the end is the line's and its last
+            // leg's, and is counted once.
+            var lot = new Polyline();
+            lot.AddVertexAt(0, new Point2d(50, -20), 0, 0, 0);
+            lot.AddVertexAt(1, new Point2d(50, -10), 0, 0, 0);
+            lot.AddVertexAt(2, new Point2d(50, 0), 0, 0, 0);
+            using (var drawing = new GraphDrawing(new Line(new Point3d(0, 0, 100), new Point3d(100, 0, 101)), lot))
+            {
+                var edges = new Dictionary<string, List<GeometryWrapperBase>>();
+                new LORDETEC.Civil3D.Common.Processors.CurveProcessor().ProcessCurve(drawing.Curves[1], edges, true, "lot_line");
+                var elements = new BlockLotElements(new Dictionary<string, List<GeometryWrapperBase>>(), new List<Dictionary<string, List<string>>>())
+                {
+                    LotLines = new global::Dtos.BlockLotElementsStructure(edges["lot_line"], null),
+                    RightOfAways = new global::Dtos.BlockLotElementsStructure(new List<GeometryWrapperBase> { new LineEdgeWrapper(drawing.Curves[0], false, "right_of_way") }, null)
+                };
+
+                var result = LotLineRoadEdgeElevationSync.Run(elements);
+
+                Assert.Equal(1, result.NodesOnRoadEdge);
+                Assert.Equal(1, result.NodesElevated);
+                Assert.Equal(0, result.NodesAlreadyAgreed);
+            }
+        }
     }
 }

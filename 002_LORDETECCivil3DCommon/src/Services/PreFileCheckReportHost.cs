@@ -6,7 +6,7 @@ namespace LORDETEC.Civil3D.Common.Services
     /// ComVisible is required for WebView2 to expose the object to script.
     /// </summary>
     [ComVisible(true)]
-    internal sealed class PreFileCheckReportHost
+    public sealed class PreFileCheckReportHost
     {
         private readonly string _payloadJson;
 

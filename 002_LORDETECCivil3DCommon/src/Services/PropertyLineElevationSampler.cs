@@ -31,7 +31,7 @@ public static class PropertyLineElevationSampler
 
         var isClosed = propertyEdge is PolyEdgeWrapperClosed;
 
-        if (tr != null && propertyEdge.FeatureLineObjectId is { } id)
+        if (tr != null && propertyEdge.FeatureLineObjectId is { } id && id.IsValid && !id.IsErased)
         {
             var fl = tr.GetObject(id, OpenMode.ForRead) as FeatureLine;
             if (fl != null && TrySampleFromCivilFeatureLine(fl, xy.X, xy.Y, isClosed, out elevation))

@@ -343,6 +343,12 @@ namespace LORDETEC.Civil3D.Common.Services
                     line =
                         $"  P{i}: FAIL {ioEx.Message} at ({pt.X:F2},{pt.Y:F2})";
                 }
+                catch (ArgumentException argEx)
+                {
+                    fail++;
+                    line =
+                        $"  P{i}: FAIL {argEx.Message} at ({pt.X:F2},{pt.Y:F2})";
+                }
 
                 report.AppendLine(line);
             }

@@ -16,22 +16,25 @@ namespace LORDETEC.Civil3D.Tests.Jobs
     [Collection("Jobs")]
     public class ProbeJobsTests
     {
+        // A lot line (10,10)-(50,10)-last on C-LL over the plane surface z = 100 + 0.1x + 0.2y, 0..100 each way.
+        private static JobDrawing LotLineOverASlopedSurface(Point2d last) => new JobDrawing((tr, ms) =>
+        {
+            var pline = new Polyline();
+            pline.AddVertexAt(0, new Point2d(10, 10), 0, 0, 0);
+            pline.AddVertexAt(1, new Point2d(50, 10), 0, 0, 0);
+            pline.AddVertexAt(2, last, 0, 0, 0);
+            JobDrawing.Add(tr, ms, pline, "C-LL");
+            var tin = new TinSurface();
+            JobDrawing.Add(tr, ms, tin, "C-TOPO");
+            tin.AddVertices(new[] { new Point3d(0, 0, 100), new Point3d(100, 0, 110), new Point3d(0, 100, 120), new Point3d(100, 100, 130) });
+        });
+
         [Fact]
         public void PropertyLineSurfaceProbeMakesAFeatureLineThatTakesTheSurfaceElevations()
         {
             // DRT_PROPERTYLINESURFACEPROBE's work: a lot line over a sloped plane surface (z = 100 + 0.1x + 0.2y); the
             // probe makes a feature line from it and runs the Civil assignment and the production populator on it.
-            using (var drawing = new JobDrawing((tr, ms) =>
-            {
-                var pline = new Polyline();
-                pline.AddVertexAt(0, new Point2d(10, 10), 0, 0, 0);
-                pline.AddVertexAt(1, new Point2d(50, 10), 0, 0, 0);
-                pline.AddVertexAt(2, new Point2d(50, 40), 0, 0, 0);
-                JobDrawing.Add(tr, ms, pline, "C-LL");
-                var tin = new TinSurface();
-                JobDrawing.Add(tr, ms, tin, "C-TOPO");
-                tin.AddVertices(new[] { new Point3d(0, 0, 100), new Point3d(100, 0, 110), new Point3d(0, 100, 120), new Point3d(100, 100, 130) });
-            }))
+            using (var drawing = LotLineOverASlopedSurface(new Point2d(50, 40)))
             {
                 ObjectId curveId = drawing.Entities<Polyline>().Single().ObjectId;
                 ObjectId surfaceId = drawing.Entities<TinSurface>().Single().ObjectId;
@@ -45,6 +48,22 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Point3dCollection points = featureLine.GetPoints(FeatureLinePointType.AllPoints);
                 Assert.Equal(new[] { 103.0, 107.0, 113.0 }, points.Cast<Point3d>().Select(p => System.Math.Round(p.Z, 6)));
                 Assert.Equal(new Point3d(50, 40, 113), points[points.Count - 1]);
+            }
+        }
+
+        [Fact]
+        public void PropertyLineSurfaceProbeGoesOnPastAVertexOffTheSurface()
+        {
+            // The lot line's last vertex lies past the surface's east edge: the surface-only phase counts it as a
+            // miss, and the probe still makes its feature line.
+            using (var drawing = LotLineOverASlopedSurface(new Point2d(150, 10)))
+            {
+                ObjectId curveId = drawing.Entities<Polyline>().Single().ObjectId;
+                ObjectId surfaceId = drawing.Entities<TinSurface>().Single().ObjectId;
+
+                drawing.Command(() => PropertyLineSurfaceProbeService.Run(drawing.Document, curveId, surfaceId, drawing.Document.Editor));
+
+                Assert.Single(drawing.Entities<FeatureLine>());
             }
         }
 

@@ -82,9 +82,8 @@ namespace LORDETEC.Civil3D.Common
 
                 if (surface == null)
                 {
-                    // A non-TIN object returns 0.0, not NaN, so callers cannot tell it from a real
-                    // elevation of zero.
-                    return 0.0;
+                    // A non-TIN object gives NaN, as no elevation.
+                    return double.NaN;
                 }
 
                 // Log surface retrieval operation with context
@@ -233,13 +232,14 @@ namespace LORDETEC.Civil3D.Common
 				// Check if a surface with this name already exists
 				foreach (ObjectId surfaceId in civilDoc.GetSurfaceIds())
 				{
-					// Each surface is opened ForWrite inside the caller's transaction; the method
-					// itself starts none. The name match ignores case, and only the first match is
-					// erased.
-					if (surfaceId.GetObject(OpenMode.ForWrite) is TinSurface existingSurface &&
+					// Each surface is opened ForRead inside the caller's transaction, and only the
+					// match is upgraded to write; the method itself starts none. The name match
+					// ignores case, and only the first match is erased.
+					if (surfaceId.GetObject(OpenMode.ForRead) is TinSurface existingSurface &&
 						existingSurface.Name.Equals(surfaceName, System.StringComparison.OrdinalIgnoreCase))
 					{
 						// Delete existing surface
+						existingSurface.UpgradeOpen();
 						existingSurface.Erase();
 						_logger.LogOperation("CreateOrReplaceTinSurface.Deleted",
 							$"Deleted existing surface '{surfaceName}'",

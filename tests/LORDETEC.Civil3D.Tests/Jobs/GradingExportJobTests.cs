@@ -104,6 +104,33 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void ASurfaceOnALockedLayerIsLeftAloneAndTheLotSetSurfaceIsStillBuilt()
+        {
+            // The drawing already holds a ground surface of another name on a locked layer.
+            using (var drawing = LotDrawing(out string fl))
+            {
+                drawing.Command(() =>
+                {
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        var layers = (LayerTable)tr.GetObject(drawing.Database.LayerTableId, OpenMode.ForWrite);
+                        var locked = new LayerTableRecord { Name = "C-TOPO", IsLocked = true };
+                        layers.Add(locked);
+                        tr.AddNewlyCreatedDBObject(locked, true);
+                        ((TinSurface)tr.GetObject(TinSurface.Create(drawing.Database, "EG"), OpenMode.ForWrite)).Layer = "C-TOPO";
+                        tr.Commit();
+                    }
+                });
+                var export = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Lots"));
+                export.Execute();
+                CoreApplication.RaiseIdle();
+
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+                Assert.Equal(new[] { "EG", "lordetec_surface_set-1" }, drawing.Entities<TinSurface>().Select(s => s.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void UpdateGradingFeatureLinesByHandHasNoLotSetAndChangesNothing()
         {
             // UPDATEGRADINGFL runs the same export with nothing posted: it is refused before any drawing work.

@@ -7,13 +7,12 @@ using LORDETEC.Civil3D.Common.Types;
 namespace LORDETEC.Civil3D.Common.Types
 {
     /// <summary>
-    /// The document is read once, when the type is first used. Later calls keep using that document
-    /// even after the user switches drawings, and a null active document at that moment makes every
-    /// method below throw.
+    /// The active document is read on each call, so the drawing the user is working in is used.
+    /// A null active document at that moment makes that call throw.
     /// </summary>
     internal static class MetadataProvider
     {
-        private static readonly Document _doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        private static Document _doc => Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
         internal static string GetUnitType()
         {

@@ -92,6 +92,40 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void EachFileNamesTheUnitsOfTheDrawingItWasExtractedFrom()
+        {
+            // Data extracted from a drawing in feet, then from one in meters: the second file says meters.
+            foreach (var units in new[] { UnitsValue.Feet, UnitsValue.Meters })
+            {
+                using (var drawing = new JobDrawing((tr, ms) =>
+                {
+                    ms.Database.Insunits = units;
+                    JobDrawing.Add(tr, ms, new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), "C-LL");
+                }))
+                {
+                    string path = Path.Combine(Path.GetTempPath(), "lordetec-historical-" + Guid.NewGuid().ToString("N") + ".json");
+                    var layers = new Dictionary<string, List<LayerModel>> { ["C-LL"] = new List<LayerModel> { new LayerModel("lot_lines", "C-LL") } };
+                    try
+                    {
+                        using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                        {
+                            var processor = new GeometryHistoricalDataProcessor(drawing.Document, layers, null, drawing.Document.Editor.SelectAll().Value.GetObjectIds());
+                            processor.ProcessGeometryHistoricalData(() => new JsonServices<Dictionary<string, List<SimplifiedEdgeWrapperBase>>>(
+                                drawing.Document.Editor, Path.GetFileName(path), Path.GetDirectoryName(path), processor.Edges,
+                                new GradingFeatureLineData(), JsonServiceProcessType.Serialize).Execute());
+                            tr.Commit();
+                        }
+                        Assert.Equal(units.ToString(), (string)JObject.Parse(File.ReadAllText(path))["Metadata"]["UnitType"]);
+                    }
+                    finally
+                    {
+                        File.Delete(path);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void OnlyTheChosenLayersAreGroupedUnderEachOfTheirNames()
         {
             // A drawing layer chosen under two names fills both groups; a curve on a layer not chosen is left out,

@@ -24,9 +24,10 @@ namespace Utils
 
             // Use the cross product to determine orientation
             double cross = startVector.X * endVector.Y - startVector.Y * endVector.X;
-            // A negative z of the cross product means the turn from start to end is clockwise; a
-            // cross of 0 counts as counterclockwise.
-            return cross < 0; // Clockwise if cross is negative
+            // For sweeps up to a half circle, a negative z of the cross product means the turn from
+            // start to end is clockwise; for larger sweeps the sign is reversed. A cross of 0 counts
+            // as counterclockwise.
+            return arc.TotalAngle > Math.PI ? cross > 0 : cross < 0;
         }
 
         /// <summary>

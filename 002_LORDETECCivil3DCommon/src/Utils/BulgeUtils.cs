@@ -25,13 +25,13 @@ namespace Utils
 
                 // Calculate the angle between start and end points
                 double sweep = endAngle - startAngle;
-                // The sweep is wrapped into [-π, π], so the bulge always describes the shorter arc
-                // between the points and never one longer than a half circle.
-                if (sweep > Math.PI)
+                // The sweep follows the arc's own direction between the points, so the bulge
+                // describes the actual arc segment, including one longer than a half circle.
+                if (endParam < startParam && sweep > 0)
                 {
                     sweep -= 2 * Math.PI;
                 }
-                else if (sweep < -Math.PI)
+                else if (endParam >= startParam && sweep < 0)
                 {
                     sweep += 2 * Math.PI;
                 }

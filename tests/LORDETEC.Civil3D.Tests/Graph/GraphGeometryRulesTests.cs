@@ -87,6 +87,19 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void ACircleSeenFromBelowBecomesAPolylineInItsPlace()
+        {
+            using (var circle = new Circle(new Point3d(70, 10, 5), -Vector3d.ZAxis, 4))
+            using (var poly = Converter.ConvertToPolyline(circle))
+            {
+                AssertSamePoint(circle.StartPoint, poly.StartPoint);
+                AssertSamePoint(circle.GetPointAtDist(LengthOf(circle) / 3), poly.GetPointAtDist(LengthOf(poly) / 3));
+                AssertSamePoint(circle.GeometricExtents.MinPoint, poly.GeometricExtents.MinPoint);
+                AssertSamePoint(circle.GeometricExtents.MaxPoint, poly.GeometricExtents.MaxPoint);
+            }
+        }
+
+        [Fact]
         public void EdgeEndsWithinToleranceShareOneNode()
         {
             const double tolerance = 0.01;

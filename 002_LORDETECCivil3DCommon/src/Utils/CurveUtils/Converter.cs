@@ -63,14 +63,19 @@ namespace Utils.CurveUtils
                     // point, so the two vertices split the circle into two half-circle bulges of
                     // ±1.
                     var radiusPoint = circle.GetPointAtDist(Math.PI * circle.Radius); // A point on the circle
-                    // Both halves share the sign chosen for the normal direction.
-                    var bulge = circle.Normal.Z < 0 ? -1.0 : 1.0; // Determine bulge direction
+                    // In the circle's own plane the circle runs counterclockwise, so both halves
+                    // take a bulge of 1.
+                    var bulge = 1.0;
+
+                    var worldToOcs = Matrix3d.WorldToPlane(circle.Normal);
+                    var ocsStart = centerPoint.TransformBy(worldToOcs);
+                    var ocsOpposite = radiusPoint.TransformBy(worldToOcs);
 
                     poly.Normal = circle.Normal;
-                    poly.Elevation = centerPoint.Z;
+                    poly.Elevation = ocsStart.Z;
 
-                    poly.AddVertexAt(0, new Point2d(centerPoint.X, centerPoint.Y), bulge, 0, 0);
-                    poly.AddVertexAt(1, new Point2d(radiusPoint.X, radiusPoint.Y), bulge, 0, 0);
+                    poly.AddVertexAt(0, new Point2d(ocsStart.X, ocsStart.Y), bulge, 0, 0);
+                    poly.AddVertexAt(1, new Point2d(ocsOpposite.X, ocsOpposite.Y), bulge, 0, 0);
                     poly.Closed = true;
                 }
                 else if (entity is Polyline existingPoly)

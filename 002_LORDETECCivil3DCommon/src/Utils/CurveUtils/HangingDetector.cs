@@ -235,7 +235,7 @@ namespace Utils.CurveUtils {
 
             // Point3dWrapper is used as the set key, so membership relies on its equality rather
             // than on a distance tolerance.
-            var nakedNodesA = new HashSet<Point3dWrapper>(edgeANodesList.Select(n => n.OriginalPosition));
+            var nakedNodesA = new HashSet<Point3dWrapper>(edgeANodesList.Where(n => n.IsNaked != true).Select(n => n.OriginalPosition));
             HashSet<Point3dWrapper> nakedNodesB = pointsA != null ? 
                 new HashSet<Point3dWrapper>(pointsA.Cast<Point3d>().Select(p => Point3dWrapper.ToPoint3dWrapper(p))) : 
                 [];

@@ -887,7 +887,7 @@ namespace Utils.CurveUtils
             // Release the temporary converted polyline.
             polyline?.Dispose();
 
-            using (polylineWithVertices)
+            using (addToDb ? null : polylineWithVertices)
             {
                 polylineWithVertices.SetPropertiesFrom(curve);
 
@@ -1051,7 +1051,7 @@ namespace Utils.CurveUtils
                             ["ProcessContext"] = "PreparationCheck",
                             ["EdgeId"] = wrapperId.Handle.Value,
                             ["NewNodesCount"] = edgeWrapper.Nodes.Count,
-                            ["OldNodesCount"] = oldEdgeWrapper.Nodes.Count,
+                            ["OldNodesCount"] = oldEdgeWrapper.Nodes?.Count ?? 0,
                             ["AdjacenciesResynced"] = resynced,
                             ["Duration"] = adjTime,
                             ["AddToDb"] = addToDb

@@ -111,12 +111,15 @@ namespace LORDETEC.Civil3D.Common.Utils
                     // erase the original central line
                     if (!current.IsErased)
                     {
-                        current.UpgradeOpen();
+                        if (!current.IsWriteEnabled)
+                        {
+                            current.UpgradeOpen();
+                        }
                         current.Erase();
                     }
 
                     // The new polyline id is recorded; the first original id is not, but that
-                    // entity is erased, so it opens as null and is skipped later.
+                    // entity is erased, so its erased id is skipped later.
                     alreadyJoined.Add(currentPl.ObjectId);
 
                     // iterate: for each other central line try join with currentPl; if successful erase and mark them as joined and continue until no more
@@ -128,7 +131,7 @@ namespace LORDETEC.Civil3D.Common.Utils
                             anyJoinedInPass = false;
                             // Re-evaluate each pass
                             foreach (var currentLine in centralLines.Where(cl => cl != null && cl.ObjectId.IsValid &&
-                                                                                 !alreadyJoined.Contains(cl.ObjectId)))
+                                                                                 !cl.ObjectId.IsErased && !alreadyJoined.Contains(cl.ObjectId)))
                             {
                                 // Opened for write because a piece that joins is erased.
                                 Entity? otherEntity = tr.GetObject(currentLine.ObjectId, OpenMode.ForWrite) as Entity;
@@ -179,7 +182,10 @@ namespace LORDETEC.Civil3D.Common.Utils
                                     {
                                         // The original is erased before the join; only its
                                         // converted copy is merged into currentPl.
-                                        otherEntity.UpgradeOpen();
+                                        if (!otherEntity.IsWriteEnabled)
+                                        {
+                                            otherEntity.UpgradeOpen();
+                                        }
                                         otherEntity.Erase();
                                     }
 
@@ -193,12 +199,15 @@ namespace LORDETEC.Civil3D.Common.Utils
                                     
                                     if (!otherPl.IsErased)
                                     {
-                                        otherPl.UpgradeOpen();
+                                        if (!otherPl.IsWriteEnabled)
+                                        {
+                                            otherPl.UpgradeOpen();
+                                        }
                                         otherPl.Erase();
                                     }
 
                                     // The erased copy is recorded as joined; the original piece is
-                                    // erased and is skipped as null on later passes.
+                                    // erased and its erased id is skipped on later passes.
                                     alreadyJoined.Add(otherPl.ObjectId);
                                     anyJoinedInPass = true;
 
@@ -227,8 +236,23 @@ namespace LORDETEC.Civil3D.Common.Utils
                                     // Clean up on failure
                                     if (otherPl != null && !otherPl.IsDisposed)
                                     {
-                                        otherPl.Dispose();
+                                        if (!otherPl.ObjectId.IsNull)
+                                        {
+                                            if (!otherPl.IsErased)
+                                            {
+                                                otherPl.Erase();
+                                            }
+                                        }
+                                        else
+                                        {
+                                            otherPl.Dispose();
+                                        }
                                         tempPolylines.Remove(otherPl);
+                                    }
+
+                                    if (otherEntity.IsErased)
+                                    {
+                                        otherEntity.Erase(false);
                                     }
                                 }
                             }
@@ -377,7 +401,10 @@ namespace LORDETEC.Civil3D.Common.Utils
                         tr.AddNewlyCreatedDBObject(joinPolyline, true);
 
                         // Join the converted polylines
-                        sourcePolyline.UpgradeOpen();
+                        if (!sourcePolyline.IsWriteEnabled)
+                        {
+                            sourcePolyline.UpgradeOpen();
+                        }
                         sourcePolyline.JoinEntity(joinPolyline);
                         // polyB has been merged into sourcePolyline, so its database copy is
                         // erased with the two originals.
@@ -388,7 +415,10 @@ namespace LORDETEC.Civil3D.Common.Utils
                         {
                             if (entity != null && !entity.IsErased)
                             {
-                                entity.UpgradeOpen();
+                                if (!entity.IsWriteEnabled)
+                                {
+                                    entity.UpgradeOpen();
+                                }
                                 entity.Erase();
                             }
                         }

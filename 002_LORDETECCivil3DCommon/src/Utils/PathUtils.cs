@@ -49,7 +49,7 @@ public class PathUtils
             // Edges with neither end open form the interior network; open-ended edges are added to
             // spines afterwards.
             List<EdgeWrapperBase> normalEdges = pathEdges.Where(edge => !edge.StartNode.IsNaked && !edge.EndNode.IsNaked).ToList();
-            List<EdgeWrapperBase> startingEdges = [];
+            List<EdgeWrapperBase> startingEdges = pathEdges.Where(edge => edge.StartNode.IsNaked || edge.EndNode.IsNaked).ToList();
 
             if (normalEdges.Any())
             {
@@ -70,7 +70,7 @@ public class PathUtils
                         SpineUtils.ExtendSpineWithNakedEdges(spineNodes, pathEdges, visitedEdges);
                         continuousLines.Add(spineNodes.spine);
 
-                        startingEdges.Except(spineNodes.spine);
+                        startingEdges = startingEdges.Except(spineNodes.spine).ToList();
                     }
 
                     foreach (EdgeWrapperBase? e in spineNodes.spine)

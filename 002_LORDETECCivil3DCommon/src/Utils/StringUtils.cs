@@ -38,13 +38,11 @@ namespace LORDETEC.Civil3D.Common.Utils
         }
 
         /// <summary>
-        /// Returns true even when parsing fails, so callers get the default ActionResultType with
-        /// no failure signal.
+        /// Returns false when parsing fails, with result set to the default ActionResultType.
         /// </summary>
         internal static bool TryGetActionEnum(string validityString, out ActionResultType result)
         {
-            Enum.TryParse(validityString, out result);
-            return true;
+            return Enum.TryParse(validityString, out result);
         }
     }
 }

@@ -137,10 +137,10 @@ public sealed class WallLabelManager
                 var bottom = zoneWall.Geometry.BottomPoints != null && zoneWall.Geometry.BottomPoints.Count > 0
                     ? GetMinZ(zoneWall.Geometry.BottomPoints)
                     : GetMinZ(points);
-                // Top is the highest Z of TopPoints if present, otherwise WallHeight as given.
+                // Top is the highest Z of TopPoints if present, otherwise bottom plus WallHeight.
                 var top = zoneWall.Geometry.TopPoints != null && zoneWall.Geometry.TopPoints.Count > 0
                     ? GetMaxZ(zoneWall.Geometry.TopPoints)
-                    : zoneWall.WallHeight;
+                    : bottom + zoneWall.WallHeight;
                 // A null type is passed as an empty string.
                 var wallType = zoneWall.WallType ?? string.Empty;
                 _renderer.RenderWall(points, wallType, bottom, top, name, _domain, labelTypes);

@@ -219,6 +219,36 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void AZoneWallWithoutTopPointsHasItsTopAWallHeightAboveItsBottom()
+        {
+            // A zone export with a retaining wall 4 high whose segment lies at 50 and that has no top points: its
+            // labels sit 1.5 above the top of the wall.
+            using (var drawing = LotDrawing(out _))
+            {
+                Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                    "{\"uuid\":\"wall-set\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"wall-set\"],\"export_item_type\":\"zone\"," +
+                    "\"export_settings\":{\"wall_labels\":true,\"retaining_bottom_of_wall\":true,\"retaining_top_of_wall\":true}," +
+                    "\"zoneWallStore\":[{\"zoneId\":1,\"wallHeight\":4,\"wallType\":\"retaining\",\"geometry\":{\"wallSegments\":[[{\"x\":0,\"y\":0,\"z\":50},{\"x\":30,\"y\":0,\"z\":50}]]}}]," +
+                    "\"elements\":[{\"id_lot\":1,\"elements\":{\"zone\":{\"uuid\":\"z-1\",\"zone_type\":\"zone\"," +
+                    "\"zone_boundary_3d\":[[0,0,50],[30,0,50],[30,30,52],[0,30,52],[0,0,50]]}}}]}"), out var blockLots));
+                var export = new UpdateGradingFeatureLines(blockLots, new SiteModel("Lots"));
+                export.Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+
+                using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                {
+                    var wall = drawing.Entities<BlockReference>().Select(r => (BlockTableRecord)tr.GetObject(r.BlockTableRecord, OpenMode.ForRead))
+                        .Single(b => b.Name.StartsWith("WALL_BLOCK_"));
+                    var labels = wall.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<MText>().ToList();
+                    Assert.Equal(2, labels.Count);
+                    Assert.All(labels, l => Assert.Equal(55.5, l.Location.Z, 9));
+                    Assert.All(labels, l => Assert.StartsWith("BOW = 50", l.Contents));
+                }
+            }
+        }
+
+        [Fact]
         public void ALotLinesHandleIsItsHandleIdElseItsLegacyHandle()
         {
             // Read with the panel's payload settings, as the grading view model reads the posted lot set.

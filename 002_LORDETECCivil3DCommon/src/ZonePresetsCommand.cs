@@ -38,7 +38,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute ZonePresetsCommand  command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("ZONEPRESETS")]
         public void ExecuteZonePresetsCommand()
         {
             ExecuteCommand();

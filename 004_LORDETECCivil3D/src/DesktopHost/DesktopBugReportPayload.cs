@@ -171,7 +171,8 @@ namespace LORDETEC.Civil3D.DesktopHost
                 {
                     // A matching key is removed with its whole value, nested objects included, so
                     // nothing below it is inspected.
-                    if (IsLocalPathProperty(property.Name))
+                    if (IsLocalPathProperty(property.Name)
+                        || (property.Value.Type == JTokenType.String && IsRootedLocalPath(property.Value.Value<string>())))
                     {
                         obj.Remove(property.Name);
                         continue;

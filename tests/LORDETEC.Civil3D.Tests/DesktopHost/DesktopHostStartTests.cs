@@ -141,6 +141,22 @@ namespace LORDETEC.Civil3D.Tests.DesktopHost {
         }
 
         [Fact]
+        public void ACrashReportHandsThePageNoLocalPathOfTheLastRunsDrawing() {
+            // The plug-in's last run worked on a saved drawing, whose name is its full path.
+            PluginActivityTracker.RecordOperation("surface-export", "transaction-start", @"C:\Projects\Lot 12\site.dwg");
+            PluginActivityTracker.RecordOperation("surface-export", "transaction-complete", @"C:\Projects\Lot 12\site.dwg");
+            TestReportContextStore.SaveLastRunFromProjectJson(null, "1.0.0", "2025");
+            var record = new DesktopCrashRecord {
+                SourceKind = DesktopCrashSourceKind.CerSession, OccurredUtc = DateTime.UtcNow, IdentityHash = "INCIDENT"
+            };
+
+            JObject page = DesktopHostProgram.BuildCrashReportPayload(record).ToHostPayloadObject();
+
+            Assert.Equal("surface-export", (string)page["reportContext"]["processing_context"]["operation"]);
+            Assert.DoesNotContain(page.Descendants().OfType<JValue>(), value => (value.Value as string)?.StartsWith(@"C:\Projects") == true);
+        }
+
+        [Fact]
         public void InstallUpdateReachesTheCoordinatorsInstallAndAClickOnAFailureNoticeInstallsNothing() {
             string releases = Path.Combine(Path.GetTempPath(), "lordetec-releases-" + Guid.NewGuid().ToString("N"));
             using (var server = new PortalApiServer(0, "surveyor@example.com", releases, null)) {

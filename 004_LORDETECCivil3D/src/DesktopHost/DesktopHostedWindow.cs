@@ -261,7 +261,15 @@ namespace LORDETEC.Civil3D.DesktopHost
                 return;
             }
 
-            var msg = JsonConvert.DeserializeObject<EventData>(message);
+            EventData? msg = null;
+            try
+            {
+                msg = JsonConvert.DeserializeObject<EventData>(message);
+            }
+            catch (JsonException)
+            {
+                msg = null;
+            }
 
             // Check for browser sign-in request (desktop-specific)
             if (msg?.Type == "BrowserSignIn" ||

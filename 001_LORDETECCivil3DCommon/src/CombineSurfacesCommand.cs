@@ -282,7 +282,7 @@ namespace LORDETEC.Civil3D.Common
             return surfaceList;
         }
 
-        [CommandMethod(Parameter)]
+        [CommandMethod("COMBINE_SURFACES")]
         public void ExecuteCombineSurfacesCommand()
         {
             if (ProgressProcess.Instance == null)

@@ -16,7 +16,7 @@ namespace LORDETEC.Civil3D.Common;
 public class CheckFeatureLinesCommand : BaseCommand
 {
     /// <summary>
-    /// The trailing space is part of the registered name; CommandParameter returns the same string.
+    /// The trailing space ends the command when sent; CommandMethod registers the name without it.
     /// </summary>
     public const string Parameter = "CHECK_FEATURE_LINES ";
     public const string Title = "Check Feature Lines";
@@ -56,7 +56,7 @@ public class CheckFeatureLinesCommand : BaseCommand
         }
     }
 
-    [Autodesk.AutoCAD.Runtime.CommandMethod(Parameter)]
+    [Autodesk.AutoCAD.Runtime.CommandMethod("CHECK_FEATURE_LINES")]
     public void ExecuteCheckFeatureLinesCommand()
     {
         if (ProgressProcess.Instance == null)

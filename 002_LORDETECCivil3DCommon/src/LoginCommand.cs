@@ -42,7 +42,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Login command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("DRTWRKACCOUNT")]
         public void ExecuteLoginCommand()
         {
             GradingStateManager.FormTitle = Title;

@@ -16,8 +16,8 @@ namespace LORDETEC.Civil3D.Common;
 public class CheckExtensionsElevationsCommand : BaseCommand
 {
     /// <summary>
-    /// The trailing space is part of the registered command name and of CommandParameter, so keep
-    /// both in step.
+    /// The trailing space is part of CommandParameter and ends the command when sent; CommandMethod
+    /// registers the name without it, so keep both in step.
     /// </summary>
     public const string Parameter = "CHECK_EXTENSIONS_ELEVATIONS ";
     public const string Title = "Check Extensions & Elevations";
@@ -58,7 +58,7 @@ public class CheckExtensionsElevationsCommand : BaseCommand
         }
     }
 
-    [Autodesk.AutoCAD.Runtime.CommandMethod(Parameter)]
+    [Autodesk.AutoCAD.Runtime.CommandMethod("CHECK_EXTENSIONS_ELEVATIONS")]
     public void ExecuteCheckExtensionsElevationsCommand()
     {
         // The progress palette needs a shared instance, so one is created the first time any check

@@ -46,7 +46,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Join Polyline command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("JOINPLINE")]
         public void ExecuteJoinPlineCommand()
         {
             ExecuteCommand();

@@ -17,7 +17,7 @@ namespace LORDETEC.Civil3D.Common
 
         /// <summary>
         /// The trailing space is part of the value; the CommandMethod attribute below registers
-        /// this exact string.
+        /// the name without it.
         /// </summary>
         public const string Parameter = "OPENAPPDATAFOLDER ";
         public const string Title = "Open AppData Folder";
@@ -41,7 +41,7 @@ namespace LORDETEC.Civil3D.Common
         public override string CommandParameter => Parameter;
 
 
-        [CommandMethod(OpenAppDataFolderCommand.Parameter)]
+        [CommandMethod("OPENAPPDATAFOLDER")]
         public void ExecuteOpenAppDataFolderCommand() =>
            ExecuteCommand();
         protected override void Run(Autodesk.AutoCAD.ApplicationServices.Document doc)

@@ -29,7 +29,7 @@ namespace LORDETEC.Civil3D.Common
         // Note: Prefix for each command must be a unique due to the 
         //       fact that there could be multiple instances LORDETEC running 
         // ============================================================
-        [CommandMethod(Parameter)]
+        [CommandMethod("INSPECTOBJECTBYID")]
         public void ExecuteInspectObjectByIdCommand()
         {
             this.ExecuteCommand();

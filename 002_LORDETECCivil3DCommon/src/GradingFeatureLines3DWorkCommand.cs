@@ -19,9 +19,9 @@ namespace LORDETEC.Civil3D.Common
     public class GradingFeatureLines3DWorkCommand : BaseCommand
     {
         /// <summary>
-        /// The trailing space is part of the value. The same string serves as the CommandMethod
-        /// name and is passed to SetFormParameter and ChecksCancellation.BeginRun as the form key,
-        /// so changing it changes all three.
+        /// The trailing space is part of the value. The string without it is the CommandMethod
+        /// name, and the string is passed to SetFormParameter and ChecksCancellation.BeginRun as the
+        /// form key, so a change must be made in all three.
         /// </summary>
         public const string Parameter = "3DLINEWORK ";
         /// <summary>
@@ -107,7 +107,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Grading Feature lines 3D Work command (interactive path — shows wizard with all pre-filled)
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("3DLINEWORK")]
         public void ExecuteGradingFeatureLinesCommand()
         {
             Execute(WizardCommandEntry.Interactive);

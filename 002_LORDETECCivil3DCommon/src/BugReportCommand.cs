@@ -18,8 +18,8 @@ namespace LORDETEC.Civil3D.Common;
 public class BugReportCommand : BaseCommand
 {
     /// <summary>
-    /// The trailing space is part of the registered command name and is trimmed only for telemetry
-    /// names.
+    /// The trailing space ends the command when sent and is trimmed for telemetry names;
+    /// CommandMethod registers the name without it.
     /// </summary>
     public const string Parameter = "BUGREPORT ";
     public const string Title = "Bug Reporting";
@@ -36,7 +36,7 @@ public class BugReportCommand : BaseCommand
     public override string CommandExpandedContent => ExpandedContent;
     public override string CommandParameter => Parameter;
 
-    [CommandMethod(Parameter)]
+    [CommandMethod("BUGREPORT")]
     public void ExecuteBugReportCommand()
     {
         // #1 Starting window

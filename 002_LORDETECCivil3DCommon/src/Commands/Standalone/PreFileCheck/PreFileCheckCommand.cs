@@ -20,8 +20,8 @@ namespace LORDETEC.Civil3D.Common.Commands.Standalone.PreFileCheck
     {
         public const string FeatureFlagKey = "civil3d-pre-file-check-beta";
         /// <summary>
-        /// The trailing space is part of the value and is also used as the command name and the
-        /// form parameter, so it must stay in step with every place that matches on it.
+        /// The trailing space is part of the value, which is also the form parameter; CommandMethod
+        /// registers the name without it. It must stay in step with every place that matches on it.
         /// </summary>
         public const string Parameter = "LORDETEC_PRE_FILE_CHECK ";
         public const string RunWorkCommandName = "LORDETEC_RUN_PRE_FILE_CHECK";
@@ -46,7 +46,7 @@ namespace LORDETEC.Civil3D.Common.Commands.Standalone.PreFileCheck
         public override string CommandParameter { get { return Parameter; } }
         public override bool IsWizardStep { get { return true; } }
 
-        [CommandMethod(Parameter)]
+        [CommandMethod("LORDETEC_PRE_FILE_CHECK")]
         public void ExecutePreFileCheckCommand()
         {
             Execute(WizardCommandEntry.Interactive);

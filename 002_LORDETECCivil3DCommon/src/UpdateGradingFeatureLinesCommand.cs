@@ -8,8 +8,8 @@ namespace LORDETEC.Civil3D.Common
     public class UpdateGradingFeatureLinesCommand : BaseCommand
     {
         /// <summary>
-        /// The trailing space stays part of the registered command name and the parameter string
-        /// the base class uses.
+        /// The trailing space stays part of the parameter string the base class uses; CommandMethod
+        /// registers the name without it.
         /// </summary>
         public const string Parameter = "UPDATEGRADINGFL ";
         public const string Title = "Manually Update Grading Feature Lines";
@@ -26,7 +26,7 @@ namespace LORDETEC.Civil3D.Common
         public override string CommandSmallIcon => SmallIcon;
         public override string CommandParameter => Parameter;
 
-        [CommandMethod(Parameter)]
+        [CommandMethod("UPDATEGRADINGFL")]
         public void ExecuteUpdateGradingFeatureLinesCommand() => ExecuteCommand();
 
         protected override void Run(Autodesk.AutoCAD.ApplicationServices.Document doc)

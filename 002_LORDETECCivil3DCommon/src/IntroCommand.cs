@@ -42,7 +42,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Intro command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("TUTORIAL")]
         public void ExecuteIntroCommand()
         {
             // FormTitle is set before ExecuteCommand because other commands read this shared title

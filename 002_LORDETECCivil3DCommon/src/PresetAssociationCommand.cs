@@ -35,7 +35,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Preset Association command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("PRESETASSOCIATION")]
         public void ExecuteGlbalSettingsCommand()
         {
             ExecuteCommand();

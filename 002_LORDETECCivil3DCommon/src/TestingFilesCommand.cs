@@ -28,7 +28,7 @@ public class TestingFilesCommand : BaseCommand
     public override string CommandExpandedContent => ExpandedContent;
     public override string CommandParameter => Parameter;
 
-    [CommandMethod(Parameter)]
+    [CommandMethod("TESTINGFILES")]
     public void ExecuteTestingFilesCommand()
     {
         try

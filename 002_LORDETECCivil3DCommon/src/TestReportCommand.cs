@@ -33,7 +33,7 @@ public class TestReportCommand : BaseCommand
     public override string CommandExpandedContent => ExpandedContent;
     public override string CommandParameter => Parameter;
 
-    [CommandMethod(Parameter)]
+    [CommandMethod("TESTREPORT")]
     public void ExecuteTestReportCommand()
     {
         GradingStateManager.FormTitle = Title;

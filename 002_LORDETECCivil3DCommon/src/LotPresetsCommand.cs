@@ -38,7 +38,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute LotPresetsCommand  command
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("LOTPRESETS")]
         public void ExecuteLotPresetsCommand()
         {
             ExecuteCommand();

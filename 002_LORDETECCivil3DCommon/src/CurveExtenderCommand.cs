@@ -37,7 +37,7 @@ public class CurveExtenderCommand : BaseCommand
         return null;
     }
 
-    [CommandMethod(Parameter)]
+    [CommandMethod("CURVEEXTENDER")]
     public void ExecuteCurveExtenderCommand()
     {
         ExecuteCommand();

@@ -50,7 +50,7 @@ namespace LORDETEC.Civil3D.Common
         /// <summary>
         /// Execute Lot Block Grading command (interactive path)
         /// </summary>
-        [CommandMethod(Parameter)]
+        [CommandMethod("LOTZONEGRADING")]
         public void ExecuteLotBlockGradingCommand()
         {
             Execute(WizardCommandEntry.Interactive);

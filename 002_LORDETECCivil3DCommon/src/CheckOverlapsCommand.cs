@@ -15,7 +15,7 @@ namespace LORDETEC.Civil3D.Common;
 public class CheckOverlapsCommand : BaseCommand
 {
     /// <summary>
-    /// The trailing space belongs to the registered command name and must match CommandParameter.
+    /// The trailing space ends the command when sent; CommandMethod registers the name without it.
     /// </summary>
     public const string Parameter = "CHECK_OVERLAPS ";
     public const string Title = "Check Overlaps";
@@ -56,7 +56,7 @@ public class CheckOverlapsCommand : BaseCommand
         }
     }
 
-    [Autodesk.AutoCAD.Runtime.CommandMethod(Parameter)]
+    [Autodesk.AutoCAD.Runtime.CommandMethod("CHECK_OVERLAPS")]
     public void ExecuteCheckOverlapsCommand()
     {
         if (ProgressProcess.Instance == null)

@@ -20,7 +20,7 @@ namespace LORDETEC.Civil3D.Common
     public class LeaderTestCommand : BaseCommand
     {
         /// <summary>
-        /// The trailing space is part of the registered name.
+        /// The trailing space ends the command when sent; CommandMethod registers the name without it.
         /// </summary>
         public const string Parameter = "LEADERTEST ";
         public const string Title = "Test Leader Midpoint";
@@ -47,7 +47,7 @@ namespace LORDETEC.Civil3D.Common
             return null;
         }
 
-        [Autodesk.AutoCAD.Runtime.CommandMethod(Parameter)]
+        [Autodesk.AutoCAD.Runtime.CommandMethod("LEADERTEST")]
         public void ExecuteLeaderTestCommand()
         {
             ExecuteCommand();

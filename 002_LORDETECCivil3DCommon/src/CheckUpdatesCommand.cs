@@ -148,7 +148,7 @@ public class CheckUpdatesCommand : BaseCommand
     /// async void so the command returns to CAD at once; exceptions must be caught here because
     /// nothing awaits this method.
     /// </summary>
-    [CommandMethod(Parameter)]
+    [CommandMethod("DRTWRKUPDATES")]
     public async void ExecuteCheckUpdatesCommand()
     {
         try

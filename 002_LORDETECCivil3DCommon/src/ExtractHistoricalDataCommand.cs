@@ -33,7 +33,7 @@ namespace LORDETEC.Civil3D.Common
         // Note: Prefix for each command must be a unique due to the 
         //       fact that there could be multiple instances LORDETEC running 
         // ============================================================
-        [CommandMethod(Parameter)]
+        [CommandMethod("EXTRACTHISTORICALDATA")]
         public void ExecuteExtractHistoricalDataCommand()
         {
             this.ExecuteCommand();

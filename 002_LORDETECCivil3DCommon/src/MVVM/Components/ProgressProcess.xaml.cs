@@ -130,8 +130,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         }
 
         /// <summary>
-        /// Runs on the UI thread; the target is clamped to 0..100 and only moves forward until
-        /// ResetProgress.
+        /// Runs on the UI thread; the target is clamped to 0..100 and only moves forward until a
+        /// value of 0 or ResetProgress resets it.
         /// </summary>
         private void AnimateProgress(double toValue)
         {
@@ -139,7 +139,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
             toValue = Math.Max(0, Math.Min(100, toValue));
 
             // Only forward movement
-            if (toValue < _targetValue) toValue = _targetValue;
+            if (toValue > 0 && toValue < _targetValue) toValue = _targetValue;
             _targetValue = toValue;
 
             // Handle hard reset to zero

@@ -15,8 +15,8 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         #region PROPERTY.MyProperty
 
         /// <summary>
-        /// The registered name is "Label", which the XAML binds to, even though the CLR wrapper is
-        /// called MyProperty. Bindings go through the dependency property name, not the wrapper.
+        /// The registered name is "Label", which the XAML binds to; MyProperty and Label both wrap
+        /// it. Bindings go through the dependency property name, not the wrapper.
         /// </summary>
         public static readonly DependencyProperty LabelProperty =
             DependencyProperty.Register("Label", typeof(string), typeof(TextBoxComponent), new PropertyMetadata(string.Empty));
@@ -26,6 +26,15 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
         /// null.
         /// </summary>
         public string MyProperty
+        {
+            get => (string)GetValue(LabelProperty);
+            set => SetValue(LabelProperty, value);
+        }
+
+        /// <summary>
+        /// Reads and writes the value registered under LabelProperty.
+        /// </summary>
+        public string Label
         {
             get => (string)GetValue(LabelProperty);
             set => SetValue(LabelProperty, value);

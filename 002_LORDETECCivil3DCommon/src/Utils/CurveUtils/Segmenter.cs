@@ -12,12 +12,12 @@ public class Segmenter
     /// </summary>
     public static int FindSegmentIndex(Polyline polyline, Point3d start, Point3d end)
     {
-        // Compares consecutive vertices only, so the closing segment of a closed polyline is never
-        // matched.
-        for (var i = 0; i < (polyline.NumberOfVertices - 1); i++)
+        // A closed polyline has one more segment, running from the last vertex back to the first.
+        var segmentCount = polyline.Closed ? polyline.NumberOfVertices : polyline.NumberOfVertices - 1;
+        for (var i = 0; i < segmentCount; i++)
         {
             var p1 = polyline.GetPoint3dAt(i);
-            var p2 = polyline.GetPoint3dAt(i + 1);
+            var p2 = polyline.GetPoint3dAt((i + 1) % polyline.NumberOfVertices);
 
             // Point3d equality uses the global tolerance. Either direction matches, and -1 means
             // no segment was found.

@@ -202,7 +202,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             }
 
             // Calculate the midpoint parameter along the overlap region
-            double midParam = (paramAtOverlapStart + paramAtOverlapEnd) * 0.5;
+            double midParam = originalCurve.GetParameterAtDistance((originalCurve.GetDistanceAtParameter(paramAtOverlapStart) + originalCurve.GetDistanceAtParameter(paramAtOverlapEnd)) * 0.5);
 
             // Get the point at that parameter on the original curve
             Point3d midpointOnOriginal = originalCurve.GetPointAtParameter(midParam);

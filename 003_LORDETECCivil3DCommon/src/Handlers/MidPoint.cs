@@ -152,7 +152,7 @@ public static class MidPoint
 			overlapEndParam = tmp;
 		}
 
-		var midParam = (overlapStartParam + overlapEndParam) * 0.5;
+		var midParam = originalCurve.GetParameterAtDistance((originalCurve.GetDistanceAtParameter(overlapStartParam) + originalCurve.GetDistanceAtParameter(overlapEndParam)) * 0.5);
 		var midPoint = originalCurve.GetPointAtParameter(midParam);
 
 		return originalCurve.GetClosestPointTo(midPoint, false);

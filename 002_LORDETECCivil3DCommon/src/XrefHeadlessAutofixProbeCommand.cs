@@ -982,11 +982,11 @@ namespace LORDETEC.Civil3D.Common
                                 // checks compare plan position only.
                                 var zFix = new Point3d(ipB.X, ipB.Y, closestA.Z);
                                 var onA = global::Utils.CurveUtils.Checker.IsPointOnCurve(curveA, zFix, false, DocumentManager.GlobalEqualPointTolerance);
-                                var closestPB = curveB.GetClosestPointTo(ipB, false);
+                                var closestPB = curveB.GetClosestPointTo(ipB, Vector3d.ZAxis, false);
                                 var zFixB = new Point3d(ipB.X, ipB.Y, closestPB.Z);
-                                // curveB is checked with a fixed 1e-6 tolerance, while curveA uses
-                                // the global point tolerance.
-                                var onB = global::Utils.CurveUtils.Checker.IsPointOnCurve(curveB, zFixB, false, 1e-6);
+                                // curveB's point is the one seen from above at the hit, and it is
+                                // checked with the global point tolerance, as curveA is.
+                                var onB = global::Utils.CurveUtils.Checker.IsPointOnCurve(curveB, zFixB, false, DocumentManager.GlobalEqualPointTolerance);
                                 // gap is the plan distance from the hit to curveA without
                                 // extension. It is 0 when the hit already lies on the lot line.
                                 double pa = closestA.DistanceTo(zFix);

@@ -519,6 +519,8 @@ namespace LORDETEC.Civil3D.Common
             // The profiler is declared with using and also saves its CSV in finally, so timing is
             // kept on success, cancel and failure alike.
             using var profiler = new WorkflowProfiler("GradingFeatureLines3D", ProcessType.LineWork3D);
+            // Edges left quarantined by an earlier run that ended before restore are dropped.
+            _fullyEnclosedOverlapEdges.Clear();
             try
             {
                 profiler.TakeMemorySnapshot("BeforeProcessing");

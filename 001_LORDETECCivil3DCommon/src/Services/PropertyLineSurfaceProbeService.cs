@@ -342,6 +342,11 @@ namespace LORDETEC.Civil3D.Common.Services
                     fail++;
                     line = string.Format("  P{0}: FAIL {1} at ({2:F2},{3:F2})", i, ex.Message, pt.X, pt.Y);
                 }
+                catch (System.ArgumentException ex)
+                {
+                    fail++;
+                    line = string.Format("  P{0}: FAIL {1} at ({2:F2},{3:F2})", i, ex.Message, pt.X, pt.Y);
+                }
 
                 report.AppendLine(line);
             }

@@ -40,6 +40,51 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void AnXrefLotLineIsTrimmedWhereTheHostEdgeCrossesItNotWhereAnEarlierSegmentWouldIfExtended()
+        {
+            // The host edge's first segment, extended, would meet the lot line at (0, -2); its third segment crosses it
+            // at (0, 1).
+            var host = new Polyline();
+            foreach (var (x, y) in new[] { (10.0, -2.0), (5.0, -2.0), (5.0, 1.0), (-3.0, 1.0) })
+                host.AddVertexAt(host.NumberOfVertices, new Point2d(x, y), 0, 0, 0);
+            var segments = new List<(Point3d A, Point3d B)>();
+            XrefTrimIntersectionProxy.CollectPlanSegmentsFromHostCurve(host, segments);
+
+            Assert.True(XrefTrimIntersectionProxy.TryIntersectPlanLotWithHostSegments(new Point3d(0, -5, 0), new Point3d(0, 5, 0), segments, out var hit));
+            Assert.True(hit.DistanceTo(new Point3d(0, 1, 0)) < 1e-9, hit.ToString());
+        }
+
+        [Fact]
+        public void AnArcOfAMirroredXrefIsCopiedToTheHostAsTheSameQuarterArc()
+        {
+            // The trim's host copy of an xref lot line: a quarter arc in the site drawing, inserted mirrored in x.
+            var site = new Database(true, true);
+            ObjectId arc;
+            using (var tr = site.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(site.CurrentSpaceId, OpenMode.ForWrite);
+                string handle = JobDrawing.Add(tr, ms, new Arc(new Point3d(10, 0, 0), 5, 0, System.Math.PI / 2), "C-LL");
+                arc = site.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0);
+                tr.Commit();
+            }
+            var mirrorX = new Matrix3d(new double[] { -1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+            using (var drawing = new JobDrawing((tr, ms) => { }))
+            {
+                drawing.Command(() =>
+                {
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        Assert.True(BlockExtractReviewGeometryHelper.TryAppendXrefDefinitionCurveCloneToHost(tr, drawing.Database, arc, mirrorX, out var copy, out var error), error);
+                        var copied = (Arc)tr.GetObject(copy, OpenMode.ForRead);
+                        Assert.Equal(5 * System.Math.PI / 2, copied.Length, 9);
+                        Assert.True(copied.StartPoint.DistanceTo(new Point3d(-10, 5, 0)) < 1e-9, copied.StartPoint.ToString());
+                        tr.Commit();
+                    }
+                });
+            }
+        }
+
+        [Fact]
         public void ALotLineNodeOnASlopedRightOfWayTakesItsElevation()
         {
             // The right of way rises from 100 to 101 over 100; the lot line ends on it in plan halfway.
@@ -60,6 +105,33 @@ namespace LORDETEC.Civil3D.Tests.Graph
                 Assert.Equal(1, result.NodesElevated);
                 Assert.Equal(100.5, lotLine.EndNode.Elevation, 6);
                 Assert.Equal(0, lotLine.StartNode.Elevation);
+            }
+        }
+
+        [Fact]
+        public void AnOnEdgeNodeOfALotLinePolylineIsCountedOnce()
+        {
+            // A two-leg lot line whose end lies on the right of way at 100.5: the end is the line's and its last
+            // leg's, and is counted once.
+            var lot = new Polyline();
+            lot.AddVertexAt(0, new Point2d(50, -20), 0, 0, 0);
+            lot.AddVertexAt(1, new Point2d(50, -10), 0, 0, 0);
+            lot.AddVertexAt(2, new Point2d(50, 0), 0, 0, 0);
+            using (var drawing = new GraphDrawing(new Line(new Point3d(0, 0, 100), new Point3d(100, 0, 101)), lot))
+            {
+                var edges = new Dictionary<string, List<GeometryWrapperBase>>();
+                new LORDETEC.Civil3D.Common.Processors.CurveProcessor().ProcessCurve(drawing.Curves[1], edges, true, "lot_line");
+                var elements = new BlockLotElements(new Dictionary<string, List<GeometryWrapperBase>>(), new List<Dictionary<string, List<string>>>())
+                {
+                    LotLines = new global::Dtos.BlockLotElementsStructure(edges["lot_line"], null),
+                    RightOfAways = new global::Dtos.BlockLotElementsStructure(new List<GeometryWrapperBase> { new LineEdgeWrapper(drawing.Curves[0], false, "right_of_way") }, null)
+                };
+
+                var result = LotLineRoadEdgeElevationSync.Run(elements);
+
+                Assert.Equal(1, result.NodesOnRoadEdge);
+                Assert.Equal(1, result.NodesElevated);
+                Assert.Equal(0, result.NodesAlreadyAgreed);
             }
         }
     }

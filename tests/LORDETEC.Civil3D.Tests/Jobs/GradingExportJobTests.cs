@@ -104,6 +104,33 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void ASurfaceOnALockedLayerIsLeftAloneAndTheLotSetSurfaceIsStillBuilt()
+        {
+            // The drawing already holds a ground surface of another name on a locked layer.
+            using (var drawing = LotDrawing(out string fl))
+            {
+                drawing.Command(() =>
+                {
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        var layers = (LayerTable)tr.GetObject(drawing.Database.LayerTableId, OpenMode.ForWrite);
+                        var locked = new LayerTableRecord { Name = "C-TOPO", IsLocked = true };
+                        layers.Add(locked);
+                        tr.AddNewlyCreatedDBObject(locked, true);
+                        ((TinSurface)tr.GetObject(TinSurface.Create(drawing.Database, "EG"), OpenMode.ForWrite)).Layer = "C-TOPO";
+                        tr.Commit();
+                    }
+                });
+                var export = new UpdateGradingFeatureLines(Graded(fl), new SiteModel("Lots"));
+                export.Execute();
+                CoreApplication.RaiseIdle();
+
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+                Assert.Equal(new[] { "EG", "lordetec_surface_set-1" }, drawing.Entities<TinSurface>().Select(s => s.Name).OrderBy(n => n));
+            }
+        }
+
+        [Fact]
         public void UpdateGradingFeatureLinesByHandHasNoLotSetAndChangesNothing()
         {
             // UPDATEGRADINGFL runs the same export with nothing posted: it is refused before any drawing work.
@@ -192,12 +219,55 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void AZoneWallWithoutTopPointsHasItsTopAWallHeightAboveItsBottom()
+        {
+            // A zone export with a retaining wall 4 high whose segment lies at 50 and that has no top points: its
+            // labels sit 1.5 above the top of the wall.
+            using (var drawing = LotDrawing(out _))
+            {
+                Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                    "{\"uuid\":\"wall-set\",\"project_id\":\"p-1\",\"active_project_export_ids\":[\"wall-set\"],\"export_item_type\":\"zone\"," +
+                    "\"export_settings\":{\"wall_labels\":true,\"retaining_bottom_of_wall\":true,\"retaining_top_of_wall\":true}," +
+                    "\"zoneWallStore\":[{\"zoneId\":1,\"wallHeight\":4,\"wallType\":\"retaining\",\"geometry\":{\"wallSegments\":[[{\"x\":0,\"y\":0,\"z\":50},{\"x\":30,\"y\":0,\"z\":50}]]}}]," +
+                    "\"elements\":[{\"id_lot\":1,\"elements\":{\"zone\":{\"uuid\":\"z-1\",\"zone_type\":\"zone\"," +
+                    "\"zone_boundary_3d\":[[0,0,50],[30,0,50],[30,30,52],[0,30,52],[0,0,50]]}}}]}"), out var blockLots));
+                var export = new UpdateGradingFeatureLines(blockLots, new SiteModel("Lots"));
+                export.Execute();
+                CoreApplication.RaiseIdle();
+                Assert.Equal(ExportStatus.Succeeded, export.ImmediateResult.Status);
+
+                using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                {
+                    var wall = drawing.Entities<BlockReference>().Select(r => (BlockTableRecord)tr.GetObject(r.BlockTableRecord, OpenMode.ForRead))
+                        .Single(b => b.Name.StartsWith("WALL_BLOCK_"));
+                    var labels = wall.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<MText>().ToList();
+                    Assert.Equal(2, labels.Count);
+                    Assert.All(labels, l => Assert.Equal(55.5, l.Location.Z, 9));
+                    Assert.All(labels, l => Assert.StartsWith("BOW = 50", l.Contents));
+                }
+            }
+        }
+
+        [Fact]
         public void ALotLinesHandleIsItsHandleIdElseItsLegacyHandle()
         {
             // Read with the panel's payload settings, as the grading view model reads the posted lot set.
             Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
                 "{\"elements\":[{\"elements\":{\"lot_lines_central\":[{\"handleId\":\"3A\",\"handle\":\"99\"},{\"handle\":\"99\"}]}}]}"), out var blockLots));
             Assert.Equal(new[] { "3A", "99" }, blockLots.Lots.Single().Elements.LotLinesCentral.Select(l => l.HandleId));
+        }
+
+        [Fact]
+        public void ALotSetPolygonOfSeveralRingsOfXyPointsIsReadRingByRing()
+        {
+            // The lot set's footprint as the export's surface step reads it: two rings whose points are {x, y} objects.
+            Assert.True(JsonServices<BlockLots>.TryGetBlockLots(JToken.Parse(
+                "{\"lotset_polygon\":[[{\"x\":0,\"y\":0},{\"x\":100,\"y\":0},{\"x\":100,\"y\":100}],[{\"x\":40,\"y\":40},{\"x\":60,\"y\":40},{\"x\":60,\"y\":60}]]}"),
+                out var blockLots));
+
+            var rings = new JArrayRingSource(blockLots.LotSetPolygon).GetRings();
+            Assert.Equal(new[] { 3, 3 }, rings.Select(r => r.Count));
+            Assert.Equal((60.0, 60.0), (rings[1][2].X, rings[1][2].Y));
         }
 
         [Fact]
@@ -211,6 +281,23 @@ namespace LORDETEC.Civil3D.Tests.Jobs
             {
                 Segment = new List<List<double>> { a, c },
                 SubSegments = new List<SubSegment> { new SubSegment { Segment = new List<List<double>> { a, b, c } } }
+            };
+
+            var path = Assert.Single(SwaleFeatureLinePaths.Generate(swale));
+            Assert.Equal(new[] { a, b, c }, path);
+        }
+
+        [Fact]
+        public void ASwaleSubSegmentWhoseFirstPointLacksItsElevationStillChainsTheRest()
+        {
+            // The sub-segment's first point came without an elevation: the chain starts at its next point.
+            var a = new List<double> { 0, 0, 10 };
+            var b = new List<double> { 10, 0, 9 };
+            var c = new List<double> { 20, 0, 8 };
+            var swale = new SwaleSegmentModel
+            {
+                Segment = new List<List<double>> { a, c },
+                SubSegments = new List<SubSegment> { new SubSegment { Segment = new List<List<double>> { new List<double> { 0, 0 }, a, b, c } } }
             };
 
             var path = Assert.Single(SwaleFeatureLinePaths.Generate(swale));

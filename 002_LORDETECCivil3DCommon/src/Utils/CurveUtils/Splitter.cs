@@ -887,7 +887,7 @@ namespace Utils.CurveUtils
             // Release the temporary converted polyline.
             polyline?.Dispose();
 
-            using (polylineWithVertices)
+            using (addToDb ? null : polylineWithVertices)
             {
                 polylineWithVertices.SetPropertiesFrom(curve);
 
@@ -1051,7 +1051,7 @@ namespace Utils.CurveUtils
                             ["ProcessContext"] = "PreparationCheck",
                             ["EdgeId"] = wrapperId.Handle.Value,
                             ["NewNodesCount"] = edgeWrapper.Nodes.Count,
-                            ["OldNodesCount"] = oldEdgeWrapper.Nodes.Count,
+                            ["OldNodesCount"] = oldEdgeWrapper.Nodes?.Count ?? 0,
                             ["AdjacenciesResynced"] = resynced,
                             ["Duration"] = adjTime,
                             ["AddToDb"] = addToDb
@@ -1160,7 +1160,7 @@ namespace Utils.CurveUtils
             CustomPoint2dComparer planComparer)
         {
             if (node?.OriginalPosition is null) return null;
-            // Plan-coordinate key keeps this lookup O(1).
+            // The plan-coordinate key matches within the comparer's tolerance.
             var key = new Point2dWrapper { X = node.OriginalPosition.X, Y = node.OriginalPosition.Y };
             if (mergedNodes is not null && mergedNodes.TryGetValue(key, out var merged))
                 return merged;

@@ -36,7 +36,7 @@ namespace LORDETEC.Civil3D.Common
         /// Execute Preset Association command
         /// </summary>
         [CommandMethod("PRESETASSOCIATION")]
-        public void ExecuteGlbalSettingsCommand()
+        public void ExecutePresetAssociationCommand()
         {
             ExecuteCommand();
         }

@@ -13,7 +13,7 @@ namespace LORDETEC.Civil3D.Common.Services
     /// Pane-connect, palette-switch, and active-document switch never restart
     /// the scope, so none of them mints a new epoch. A 2D-to-3D drawing reopen
     /// restarts the scope and therefore a new epoch, because 2D and 3D are
-    /// separate drawing objects for the same saved source file (GH #416).
+    /// separate drawing objects for the same saved source file.
     /// </summary>
     public static class DrawingRevisionTracker
     {

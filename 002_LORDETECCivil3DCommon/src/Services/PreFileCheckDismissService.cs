@@ -19,7 +19,7 @@ namespace LORDETEC.Civil3D.Common.Services
     /// which writes the G-FLIN-DV-PFC block) and <c>clear_dismissal</c>
     /// (stroke removal or second re-check, which clears it) messages.
     /// Dismissals resolve defects recorded in the cached
-    /// PreFileCheckResult — no linework walk is re-run on dismiss (GH #406).
+    /// PreFileCheckResult — no linework walk is re-run on dismiss.
     /// The resolve/clear outcome is posted back as a typed
     /// <c>pre_file_check_report</c> delta envelope the Wrap grading panel
     /// applies in place.
@@ -38,7 +38,7 @@ namespace LORDETEC.Civil3D.Common.Services
         /// active scope's settled verdict to the surviving editors, then
         /// acknowledges the sender (<c>dismiss_result</c>) with the item's
         /// snapshot row. Keys resolve from the structured snapshot mirror, not
-        /// message-derived identifiers (GH #435).
+        /// message-derived identifiers.
         /// </summary>
         internal static void Dismiss(Document doc, PreFileCheckDismissPayload payload, WebView2 senderWebView)
         {
@@ -48,7 +48,7 @@ namespace LORDETEC.Civil3D.Common.Services
             try
             {
                 // Resolve by the structured snapshot key the sender echoed,
-                // not a message-fragment lookup (GH #435).
+                // not a message-fragment lookup.
                 string key = payload?.Key;
                 // A missing key is dropped without replying to the sender, because the pane's
                 // pending row cannot be identified without it.
@@ -127,9 +127,9 @@ namespace LORDETEC.Civil3D.Common.Services
 
         /// <summary>
         /// Broadcasts a <c>live_state</c> delta for the owning palette: per-item
-        /// action state so affordances appear before the user checks (GH #420)
-        /// and drawing-staleness so the pane can mark the result stale (GH
-        /// #406). Sent to every connected pane; panes ignore deltas for
+        /// action state so affordances appear before the user checks
+        /// and drawing-staleness so the pane can mark the result stale.
+        /// Sent to every connected pane; panes ignore deltas for
         /// documents they do not own.
         /// </summary>
         internal static void PostLiveState(

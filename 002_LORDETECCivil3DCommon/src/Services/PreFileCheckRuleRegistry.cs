@@ -30,12 +30,12 @@ namespace LORDETEC.Civil3D.Common.Services
             new ClosedBoundaryRule(LayerManager.LIMIT_OF_GRADE_JSON_NAME),
             new ClosedBoundaryRule(LayerManager.LIMIT_OF_EXCLUSION_JSON_NAME),
             new ClosedBoundaryRule(LayerManager.POND_TOP_OF_BANK_JSON_NAME),
-            // Cross-segment 2D polyline policy (GH #390) — runs after the
+            // Cross-segment 2D polyline policy — runs after the
             // per-boundary family rules so it sees only rings that already
             // closed correctly within a single bare-2D segment.
             new ClosedPolylinePolicyRule(),
             new SurfaceSizeRule(),
-            // GH #391 — coverage rules run after the defect rules so
+            // Coverage rules run after the defect rules so
             // upstream linework is already satisfied; first failure
             // surfaces in the Surfaces tab.
             new LotLineSurfaceCoverageRule(),

@@ -8,10 +8,10 @@ namespace LORDETEC.Civil3D.Common.Services
 {
     /// <summary>
     /// Whether the palette's persisted project JSON — the single-source model
-    /// in which every Wrap Selected Geometry selection lands (GH #394) — can
+    /// in which every Wrap Selected Geometry selection lands — can
     /// be handed to the SVG surface. Mirrors the bridge
     /// <c>SiteVisDataStatus</c> contract: <see cref="Oversized"/> means the
-    /// file exceeded the WebView2 host-object byte cap (GH #343) and the
+    /// file exceeded the WebView2 host-object byte cap and the
     /// user should re-wrap a smaller scope.
     /// </summary>
     public sealed class SiteVisDataStatus
@@ -41,7 +41,7 @@ namespace LORDETEC.Civil3D.Common.Services
 
     /// <summary>
     /// File-backed read path behind the Site Vis Surface HTML's
-    /// <c>window.siteVisData</c> bridge (GH #393). Mirrors the legacy
+    /// <c>window.siteVisData</c> bridge. Mirrors the legacy
     /// GradingTemplate.html host contract — <c>GetStatus()</c> /
     /// <c>GetPayload()</c> plus the byte cap — so the ported SVG runs
     /// unchanged, while the payload now comes from the persisted project
@@ -233,7 +233,7 @@ namespace LORDETEC.Civil3D.Common.Services
         /// working directory), so every Tool Pane's Surfaces tab shows its
         /// own drawing's surveyed surfaces — including Wrap-Selected-Only
         /// documents where no project JSON sits in the drawing folder
-        /// (GH #403). An empty name falls back to the active drawing.
+        /// An empty name falls back to the active drawing.
         /// </summary>
         public static SiteVisDataHost CreateHost(string documentName)
         {

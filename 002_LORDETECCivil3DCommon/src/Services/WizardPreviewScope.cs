@@ -5,7 +5,7 @@ namespace LORDETEC.Civil3D.Common.Services
 {
     /// <summary>
     /// 2D-vs-3D roadway scope for wizard preview payloads — one mechanism
-    /// shared by wrap and Surfaces (GH #390). In 2D mode (bare-2D line
+    /// shared by wrap and Surfaces. In 2D mode (bare-2D line
     /// corridors) the payload keeps only preview families a bare-2D drawing
     /// carries, so nothing requires 3D roadways; in 3D mode every family is
     /// built and classified as before.
@@ -30,11 +30,10 @@ namespace LORDETEC.Civil3D.Common.Services
             "edge_of_pavement", "curb", "edge_of_swale", "edge_of_road_side_swale",
             "sidewalk", "pond_top_of_bank", "basin",
             "limit_of_exclusion", "limit_of_grade",
-            // Corridor-sourced lines/blocks from referenced corridors (GH #408)
-            // and corridor feature-line templates (GH #409) — they follow
-            // single-corridor behavior (Option B); corridor lot lines and the
-            // corridor_edge_of_pavement decline driver stay 2D-capable
-            // (PLAN-GH408.md Downstream impact).
+            // Corridor-sourced lines/blocks from referenced corridors
+            // and corridor feature-line templates — they follow
+            // single-corridor behavior; corridor lot lines and the
+            // corridor_edge_of_pavement decline driver stay 2D-capable.
             "corridor_curb", "corridor_edge_of_pavement",
         };
 

@@ -17,8 +17,8 @@ namespace LORDETEC.Civil3D.Common.Services
     /// wizard's Surfaces-tab SVG surface (GEO.WrapSelectedGeometry). The
     /// host object and completion socket task names are the sole contract
     /// with Site Visit Surface.js and SurfacesViewModel.HandleProgressUpdate
-    /// (GH #394 retired the legacy wrapped_geometry_ready path and
-    /// GradingTemplate.html).
+    /// (the legacy wrapped_geometry_ready path and GradingTemplate.html are
+    /// retired).
     /// </summary>
     internal static class WrapSelectedGeometryInjector
     {

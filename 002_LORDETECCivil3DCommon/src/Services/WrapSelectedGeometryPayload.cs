@@ -7,8 +7,8 @@ namespace LORDETEC.Civil3D.Common.Services
     /// <summary>
     /// Builds and announces the wrap-geometry payload behind the grading
     /// wizard's Surfaces-tab SVG surface — the surviving wrap handoff
-    /// (legacy wrapped_geometry_ready path and GradingTemplate.html retired
-    /// in #394). The payload rides the host-object path under
+    /// (legacy wrapped_geometry_ready path and GradingTemplate.html
+    /// retired). The payload rides the host-object path under
     /// <see cref="WrapSelectedGeometryInjector.HostName"/> and
     /// completion is broadcast on the existing progress socket so the
     /// refresh stays agnostic of document/palette routing.

@@ -808,7 +808,7 @@ namespace LORDETEC.Civil3D.Common
                     var vertex3d = polyline.GetPoint3dAt(i);
                     // On a closed polyline, vertex 0 measures 0, so the closing segment's end must
                     // be added separately.
-                    var distance = ((Curve)polyline).GetDistAtPoint(vertex3d);
+                    var distance = polyline.GetDistAtPoint(vertex3d);
                     vertexDistances.Add(distance);
                 }
             }

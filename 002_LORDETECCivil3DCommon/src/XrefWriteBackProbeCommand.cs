@@ -279,7 +279,7 @@ namespace LORDETEC.Civil3D.Common
 
                             // Clone the resolved curve in the copy and replay it through the
                             // geometry updater. The real referenced file stays untouched.
-                            var clone = (Curve)((RXObject)target).Clone();
+                            var clone = (Curve)target.Clone();
                             try
                             {
                                 List<Point3d> vertexPoints = null;

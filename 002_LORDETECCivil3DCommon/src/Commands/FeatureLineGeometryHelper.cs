@@ -37,13 +37,13 @@ namespace LORDETEC.Civil3D.Common.Commands
                     continue;
                 }
 
-                var name = ((Autodesk.Civil.DatabaseServices.Entity)fl).Name;
+                var name = fl.Name;
                 // Unnamed feature lines are never erased.
                 if (!string.IsNullOrEmpty(name) && name.StartsWith(namePrefix, StringComparison.OrdinalIgnoreCase))
                 {
                     var old = name;
-                    ((DBObject)fl).UpgradeOpen();
-                    ((DBObject)fl).Erase();
+                    fl.UpgradeOpen();
+                    fl.Erase();
                     replaced++;
                     var logger = WebView2InitLogger.Instance;
                     logger.LogMessage($"[CAD Export][feature-line-lifecycle] action=replaced name={old} handle={flId.Handle.Value}");

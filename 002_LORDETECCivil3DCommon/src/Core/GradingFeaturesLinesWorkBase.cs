@@ -443,11 +443,10 @@ namespace LORDETEC.Civil3D.Common.Core
         /// </summary>
         public void SetToleranceValuesInFileOperations()
         {
-            // The values are cast to nullable double for the file-operations signature.
             _fileOperations.SetToleranceValues(
-                (double?)DocumentManager.MaxIssueLengthToFlag,
-                (double?)DocumentManager.MinIssueLengthToFlag,
-                (double?)DocumentManager.MaxOverlapTolerance
+                DocumentManager.MaxIssueLengthToFlag,
+                DocumentManager.MinIssueLengthToFlag,
+                DocumentManager.MaxOverlapTolerance
             );
         }
 

@@ -298,7 +298,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                             {
                                 // Writes the edge back at its position in the unfiltered list;
                                 // IndexOf finds it by reference, so each edge is found once.
-                                _blockLotElements.LotLines.Value.Item1[edges.IndexOf(edgesToProcess[i])] = (GeometryWrapperBase)edge;
+                                _blockLotElements.LotLines.Value.Item1[edges.IndexOf(edgesToProcess[i])] = edge;
                             }
 
                             // Update progress periodically

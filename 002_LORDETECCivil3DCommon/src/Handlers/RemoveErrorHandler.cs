@@ -133,7 +133,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                         removed++;
                         try
                         {
-                            var entity = (DBObject)_editor.Document.TransactionManager.TopTransaction.GetObject(_errorLabels[i], OpenMode.ForWrite);
+                            var entity = _editor.Document.TransactionManager.TopTransaction.GetObject(_errorLabels[i], OpenMode.ForWrite);
 
                             // Reports every 15th label plus the last one, e.g. 40 labels report at
                             // 1, 16, 31 and 40, with the last at 100%.

@@ -393,7 +393,7 @@ namespace Resolvers
                                 {
                                     { "IssueId", issue.IssueId },
                                     { "FlagId", issue.FlagId },
-                                    { "EdgeEraseError", edgeEraseError as object }
+                                    { "EdgeEraseError", edgeEraseError }
                                 });
                             }
 

@@ -78,7 +78,7 @@ namespace LORDETEC.Civil3D.Common.Services
                                 // Parameter i + k/16 walks the arc of span i; k runs 1 to 15, so
                                 // with the start vertex each bulged span contributes 16 points and
                                 // vertex i+1 comes from the next iteration.
-                                var arc = ((Curve)polyline).GetPointAtParameter(i + (double)k / ArcSamples);
+                                var arc = polyline.GetPointAtParameter(i + (double)k / ArcSamples);
                                 ring.Add(new LotLineBoundaryOverlapMath.PlanPoint(arc.X, arc.Y));
                             }
                         }

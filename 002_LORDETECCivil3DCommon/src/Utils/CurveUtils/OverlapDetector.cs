@@ -332,8 +332,8 @@ namespace Utils.CurveUtils
 
                 // The handles come from the original database objects, which lets the pair be
                 // matched back to its edges later.
-                string handleIdA = ((DBObject)curveA).ObjectId.Handle.ToString();
-                string handleIdB = ((DBObject)curveB).ObjectId.Handle.ToString();
+                string handleIdA = curveA.ObjectId.Handle.ToString();
+                string handleIdB = curveB.ObjectId.Handle.ToString();
 
                 // Kind of the carrier, not a literal LineToLine: a polyline or
                 // arc member must not be misfiled as a plain line pair.

@@ -34,9 +34,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Services
             // Process labels based on filtered results, not the checker's dictionary
             foreach (var kvp in validHangs)
             {
-                // The cast yields null if a key is not an EdgeWrapperBase, and parentEdge.ObjectId
-                // would then throw.
-                var parentEdge = kvp.Key as EdgeWrapperBase;
+                var parentEdge = kvp.Key;
                     
                 foreach (var errorResult in kvp.Value)
                 {

@@ -170,7 +170,7 @@ namespace LORDETEC.Civil3D.MVVM.ViewModels
             GradingFeatureLinesLogger.Instance.LogOperation("RetrieveLayerNames",
                 "Retrieved layer names from LayerManager for 2D/3D validation", new Dictionary<string, object>
                 {
-                    { "LayerNamesCount", layerNames != null ? (int)layerNames.Count() : 0 },
+                    { "LayerNamesCount", layerNames != null ? layerNames.Count() : 0 },
                     { "BlockReferenceLayersCount", blockReferenceLayersDict?.Count ?? 0 }
                 });
 

@@ -27,7 +27,6 @@ internal static class SwaleManager
 	)
 	{
 		var db = DocumentManager.ActiveDocument.Database;
-		var ed = DocumentManager.DocumentEditor;
 		var swaleLinesIds = new List<ObjectId>();
 
 		// The document lock and a single transaction cover every lot, so a cancellation thrown

@@ -103,7 +103,6 @@ namespace LORDETEC.Civil3D.Common.Core
         {
             _document = DocumentManager.ActiveDocument;
             _settings = settings;
-            var _validationManager = new GradingFeatureLinesValidationManager(document);
             _preperationManager = new LORDETEC.Civil3D.Core.GradingFeatureLinesPreparationReviewManager(this, null);
             _gradingFeatureLineslayerManager = new GradingFeatureLinesLayerManager(this);
             _siteManager = new SiteManager();

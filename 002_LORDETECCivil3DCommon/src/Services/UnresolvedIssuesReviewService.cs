@@ -604,7 +604,6 @@ namespace LORDETEC.Civil3D.Common.Services
             }
 
             // Open modal
-            var modalManager = new ModalManager();
             var control = new MVVM.Views.Web2ViewControl(reviewViewModel, ModalManager.GradingPreparationReview.Path);
 
             // Use file-specific title if available, otherwise use default

@@ -175,7 +175,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!IsArc) return Line(A.TransformBy(m), B.TransformBy(m), Param0, Param1);
             var x = (AxisX * Radius).TransformBy(m);
-            var n = Normal.TransformBy(m);
             var c = Center.TransformBy(m);
             var yImage = (AxisY * Radius).TransformBy(m);
             // A mirror turns the arc the other way: keep the sweep positive about the image normal.

@@ -276,8 +276,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
         private void ProcessEdgeForIssues(EdgeWrapperBase edge)
         {
-            var entityHandle = edge.ObjectId.Handle.ToString();
-
             // Edges on the right-of-way layer are checked only for overlaps. Every other layer
             // goes through the full lot-line attribute checks.
             if (edge.JsonLayerName.Equals(LayerManager.RIGHT_OF_WAY_JSON_NAME))

@@ -95,7 +95,7 @@ namespace LORDETEC.Civil3D.Common
                 var (dx, dy) = domain.GetOffset(slot);
 
                 // Labels sit 1.5 above the top-of-wall elevation, whatever the point's own Z.
-                var labelLoc = new Point3d(p[0] + dx, p[1] + dy, tow + 1.5);
+                var labelLoc = new Point3d(p[0] + dx, p[1] + dy, tow + WallLabelDomain.VerticalClearance);
                 labelLoc = GetFreeLabelLocation(labelLoc, 3.0);
 
                 var line = new Line(loc, labelLoc)
@@ -105,7 +105,7 @@ namespace LORDETEC.Civil3D.Common
                 wallBlock.AppendEntity(line);
                 _tr.AddNewlyCreatedDBObject(line, true);
 
-                var circ = new Circle(loc, Vector3d.ZAxis, 0.1)
+                var circ = new Circle(loc, Vector3d.ZAxis, WallLabelDomain.LeaderCircleRadius)
                 {
                     Color = Color.FromColorIndex(ColorMethod.ByAci, labelColor)
                 };
@@ -115,7 +115,7 @@ namespace LORDETEC.Civil3D.Common
                 var label = new MText
                 {
                     Contents = domain.BuildLabelText(classification, p[2], wallType, labelTypes),
-                    TextHeight = 1.0,
+                    TextHeight = WallLabelDomain.TextHeight,
                     Location = labelLoc,
                     Attachment = MapAttachment(domain.GetAttachment(slot)),
                     Color = Color.FromColorIndex(ColorMethod.ByAci, labelColor)

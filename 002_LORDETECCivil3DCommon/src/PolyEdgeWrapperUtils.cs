@@ -291,7 +291,7 @@ namespace LORDETEC.Civil3D.Common
             double bulgeAfterInsert = 0.0;
 
             // A straight segment keeps bulge 0 on both halves.
-            if (Math.Abs(segmentBulge) > 1e-10)
+            if (Math.Abs(segmentBulge) > FeatureLineBulgeMath.BulgeEpsilon)
             {
                 var segStartDist = vertexDistances[segmentIndex];
                 var segEndDist = vertexDistances[segmentIndex + 1];
@@ -693,14 +693,14 @@ namespace LORDETEC.Civil3D.Common
                 // Exact source segment: preserve the original vertex bulge.
                 if (Math.Abs(distStart - segStart) <= StraightBulgeTolerance &&
                     Math.Abs(distEnd - segEnd) <= StraightBulgeTolerance &&
-                    Math.Abs(sourceBulge) > 1e-10)
+                    Math.Abs(sourceBulge) > FeatureLineBulgeMath.BulgeEpsilon)
                 {
                     bulge = sourceBulge;
                     return true;
                 }
 
                 // Fragmented arc piece: use the sub-arc bulge.
-                if (Math.Abs(sourceBulge) > 1e-10)
+                if (Math.Abs(sourceBulge) > FeatureLineBulgeMath.BulgeEpsilon)
                 {
                     // The split lands inside one arc segment, so the bulge is scaled to the
                     // covered share of that arc.
@@ -736,7 +736,7 @@ namespace LORDETEC.Civil3D.Common
             double chordEndDist)
         {
             // A zero bulge always stays straight, whatever the fraction.
-            if (Math.Abs(segmentBulge) <= 1e-10)
+            if (Math.Abs(segmentBulge) <= FeatureLineBulgeMath.BulgeEpsilon)
             {
                 return 0.0;
             }

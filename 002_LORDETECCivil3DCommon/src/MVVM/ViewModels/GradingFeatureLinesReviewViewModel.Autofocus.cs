@@ -46,7 +46,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         {
             // Uses the same 250 ms threshold as the quiet wait, so "in chain" and "not yet quiet"
             // always agree.
-            return GetMsSinceLastAutofixActivity() < 250L;
+            return GetMsSinceLastAutofixActivity() < AutofixChainQuietMs;
         }
 
         private bool ShouldSuppressPostDismissCadZoom(GradingElementPreparationStatus? issue)
@@ -292,7 +292,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 ["anchor_issue_id"] = capturedAnchor ?? string.Empty,
                 ["specific_issue_id"] = capturedSpecific ?? string.Empty,
                 ["deferred_autofocus_token"] = token,
-                ["quiet_ms_required"] = 250,
+                ["quiet_ms_required"] = AutofixChainQuietMs,
                 ["poll_ms"] = AutofixQuietWaitPollMs,
                 ["ms_since_last_autofix"] = GetMsSinceLastAutofixActivity()
             });
@@ -333,7 +333,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
 
                     var currentMsSinceLastAutofix = GetMsSinceLastAutofixActivity();
-                    var chainQuiet = currentMsSinceLastAutofix >= 250L;
+                    var chainQuiet = currentMsSinceLastAutofix >= AutofixChainQuietMs;
                     var commandInProgress = string.Empty;
                     var transactionInProgress = false;
                     var cadReady = false;
@@ -361,7 +361,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                             ["anchor_issue_id"] = capturedAnchor ?? string.Empty,
                             ["specific_issue_id"] = capturedSpecific ?? string.Empty,
                             ["deferred_autofocus_token"] = token,
-                            ["quiet_ms_required"] = 250,
+                            ["quiet_ms_required"] = AutofixChainQuietMs,
                             ["ms_since_last_autofix"] = currentMsSinceLastAutofix,
                             ["command_in_progress"] = commandInProgress,
                             ["transaction_in_progress"] = transactionInProgress,
@@ -686,7 +686,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
                 // A fixed 150 ms pause after trim/extend before the chain focus is scheduled.
                 // Cancellation here completes without focusing.
-                await Task.Delay(150, cancellationToken).ConfigureAwait(false);
+                await Task.Delay(TrimExtendAutofocusDelayMs, cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -724,12 +724,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 ["intentional_delay_ms"] = intentionalDelayStopwatch.ElapsedMilliseconds
             });
 
-            // Only reported in the trace. It mirrors the literal 150 used in the delay above.
-            const int delayMs = 150;
             RecordAutofixUiTraceEvent(traceSessionId, "autofocus_delayed_start", "post_fix_autofocus", status: "started", metadata: new Dictionary<string, object?>
             {
                 ["anchor_issue_id"] = anchorIssueId ?? string.Empty,
-                ["delay_ms"] = delayMs,
+                ["delay_ms"] = TrimExtendAutofocusDelayMs,
                 ["publish_release_wait_ms"] = 0L,
                 ["intentional_delay_ms"] = intentionalDelayStopwatch.ElapsedMilliseconds,
                 ["total_wait_before_start_ms"] = totalStopwatch.ElapsedMilliseconds
@@ -755,7 +753,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             RecordAutofixUiTraceEvent(traceSessionId, "autofocus_delayed_complete", "post_fix_autofocus", totalStopwatch.ElapsedMilliseconds, "completed", metadata: new Dictionary<string, object?>
             {
                 ["anchor_issue_id"] = anchorIssueId ?? string.Empty,
-                ["delay_ms"] = delayMs,
+                ["delay_ms"] = TrimExtendAutofocusDelayMs,
                 ["publish_release_wait_ms"] = 0L,
                 ["intentional_delay_ms"] = intentionalDelayStopwatch.ElapsedMilliseconds
             });

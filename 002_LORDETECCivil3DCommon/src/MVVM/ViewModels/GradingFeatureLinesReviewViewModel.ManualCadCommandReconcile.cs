@@ -74,13 +74,13 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // forever. Clock skew that puts the timestamp in the future clamps to zero rather than
             // going negative.
             long quietMs = lastDirtyAtUtc == DateTimeOffset.MinValue
-                ? 150L
+                ? ManualCadActiveReconcileQuietMs
                 : (long)Math.Max(0, (DateTimeOffset.UtcNow - lastDirtyAtUtc).TotalMilliseconds);
 
             // Stay attached and wait for a later idle event. Every new dirty timestamp pushes the
             // window out again, so a burst of edits is reconciled once, 150 ms after the last one,
             // not once per edit.
-            if (quietMs < 150L)
+            if (quietMs < ManualCadActiveReconcileQuietMs)
             {
                 return;
             }

@@ -733,7 +733,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     { "object_handle", handle ?? string.Empty },
                     { "event_kind", eventKind ?? string.Empty },
                     { "dirty_candidate_count", dirtyCount },
-                    { "quiet_ms", 150 }
+                    { "quiet_ms", ManualCadActiveReconcileQuietMs }
                 });
         }
         #endregion

@@ -28,7 +28,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
                         distance, maxExtension,
                         DocumentManager.CurveProjectionEqualPointTolerance,
                         DocumentManager.MinIssueLengthToFlag,
-                        verySmallNodeIssueLengthToFlag: 0.001);
+                        verySmallNodeIssueLengthToFlag: DocumentManager.VerySmallNodeIssueLengthToFlag);
                     // Records the decision before returning, so both the reportable and the
                     // suppressed results appear in the trace.
                     WatchedHangTracer.Record(currentEdge, otherEdge, overshootError.Value.ErrorType.ToString(), distance, reportable, maxExtension);

@@ -96,7 +96,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.Nodes.Strategies
                         maxExtension,
                         DocumentManager.CurveProjectionEqualPointTolerance,
                         DocumentManager.MinIssueLengthToFlag,
-                        verySmallNodeIssueLengthToFlag: 0.001)
+                        verySmallNodeIssueLengthToFlag: DocumentManager.VerySmallNodeIssueLengthToFlag)
                     && !IsDuplicateBoundaryHang(results, pointDistanceError.Value))
                 {
                     results.Add(pointDistanceError.Value);

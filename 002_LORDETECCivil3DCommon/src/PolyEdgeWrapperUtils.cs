@@ -778,7 +778,7 @@ namespace LORDETEC.Civil3D.Common
             var vertexCount = source.Closed ? source.NumberOfVertices - 1 : source.NumberOfVertices - 2;
             for (var s = minSeg; s <= maxSeg; s++)
             {
-                if (s >= 0 && s <= vertexCount && Math.Abs(source.GetBulgeAt(s)) > 1e-10)
+                if (s >= 0 && s <= vertexCount && Math.Abs(source.GetBulgeAt(s)) > FeatureLineBulgeMath.BulgeEpsilon)
                 {
                     return true;
                 }

@@ -465,7 +465,7 @@ internal sealed class FeatureLinePointReconciler
         => points.Select(p => (p.X, p.Y)).ToList();
 
     private static int FindNearestVertex(IReadOnlyList<(double X, double Y)> vertices, PlanPoint point)
-        => PayloadPointMatching.FindNearestVertex(vertices, point.X, point.Y, 0.05);
+        => PayloadPointMatching.FindNearestVertex(vertices, point.X, point.Y, PayloadPointMatching.PlanTolerance);
 
     private readonly struct NodeTarget
     {

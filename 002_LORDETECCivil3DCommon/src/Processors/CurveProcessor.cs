@@ -360,7 +360,7 @@ public class CurveProcessor
             EdgeWrapperBase segmentWrapper = null;
 
             // Check if bulge is zero (straight line segment)
-            if (Math.Abs(bulge) < 1e-10)
+            if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon)
             {
                 // Straight line segment
                 using (Line segmentLine = new Line(vertex, nextVertex))
@@ -603,7 +603,7 @@ public class CurveProcessor
             EdgeWrapperBase segmentWrapper = null;
 
             // Check if bulge is zero (straight line segment)
-            if (Math.Abs(bulge) < 1e-10)
+            if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon)
             {
                 // Straight line segment
                 using (Line segmentLine = new Line(vertex, nextVertex))
@@ -865,7 +865,7 @@ public class CurveProcessor
             EdgeWrapperBase segmentWrapper = null;
 
             // Check if bulge is zero (straight line segment)
-            if (Math.Abs(bulge) < 1e-10)
+            if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon)
             {
                 // Straight line segment
                 using (Line segmentLine = new Line(vertex, nextVertex)) {
@@ -1263,7 +1263,7 @@ public class CurveProcessor
             var nodeA = i < nodes.Count ? nodes[i] : null;
             var nodeB = nextIndex < nodes.Count ? nodes[nextIndex] : null;
 
-            if (Math.Abs(bulge) < 1e-10) {
+            if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon) {
                 if (nodeA != null && nodeB != null) {
                     edgeWrapper = new LineEdgeWrapper(nodeA, nodeB, parentObjectId, parentLayer, jsonLayerName: jsonLayerName, codeName: "Line");
                     polySubs.AddSubSegment(edgeWrapper, false);
@@ -1364,7 +1364,7 @@ public class CurveProcessor
             var nodeA = i < nodes.Count ? nodes[i] : null;
             var nodeB = nextIndex < nodes.Count ? nodes[nextIndex] : null;
 
-            if (Math.Abs(bulge) < 1e-10)
+            if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon)
             {
                 using (Line segmentLine = new Line(vertex, nextVertex)) {
                     segmentLine.Layer = polyline.Layer;

@@ -96,7 +96,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                 EdgeWrapperBase subEdge;
                 // Bulges this close to zero are treated as straight, which also keeps the sagitta
                 // divide below away from zero.
-                if (Math.Abs(bulge) < 1e-10)
+                if (Math.Abs(bulge) < FeatureLineBulgeMath.BulgeEpsilon)
                 {
                     var line = new Line(
                         startNode.OriginalPosition.GetAutocadPoint3d(),
@@ -240,7 +240,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
 
                     for (int k = 0; k < sliced.Length; k++)
                     {
-                        if (Math.Abs(sliced[k]) <= 1e-10) continue;
+                        if (Math.Abs(sliced[k]) <= FeatureLineBulgeMath.BulgeEpsilon) continue;
                         // Sliced bulges are indexed from the span start, so sliced[k] belongs to
                         // the segment leaving point aStart + k.
                         bulges[aStart + k] = sliced[k];
@@ -279,7 +279,7 @@ namespace LORDETEC.Civil3D.Common.Wrappers
                     continue;
                 }
 
-                if (Math.Abs(bulge) <= 1e-10) continue;
+                if (Math.Abs(bulge) <= FeatureLineBulgeMath.BulgeEpsilon) continue;
 
                 bulges[aStart] = bulge;
                 arced++;

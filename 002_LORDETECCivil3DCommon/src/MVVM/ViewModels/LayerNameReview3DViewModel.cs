@@ -126,17 +126,17 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
                 // Steps run strictly in sequence: the site model is fetched before the line work,
                 // and the post-work review only starts after the line work has completed.
-                var task01 = new AsyncTask(RunGetSiteModel);
+                var siteModelTask = new AsyncTask(RunGetSiteModel);
                 // Await the operation to complete
-                await task01.OnStartOperationWithUIAsync();
+                await siteModelTask.OnStartOperationWithUIAsync();
 
-                var task02 = new AsyncTask(RunGradingFeatureLines3DLineWork);
+                var lineWorkTask = new AsyncTask(RunGradingFeatureLines3DLineWork);
                 // Await the operation to complete
-                await task02.OnStartOperationWithUIAsync();
+                await lineWorkTask.OnStartOperationWithUIAsync();
 
-                var task03 = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
+                var reviewTask = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
                 // Await the operation to complete
-                await task03.OnStartOperationWithUIAsync();
+                await reviewTask.OnStartOperationWithUIAsync();
             }
             catch (Exception ex)
             {
@@ -152,19 +152,19 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         {
             try
             {
-                var task01 = new AsyncTask(RunGetSiteModel);
+                var siteModelTask = new AsyncTask(RunGetSiteModel);
                 // Await the operation to complete
-                await task01.OnStartOperationWithUIAsync();
+                await siteModelTask.OnStartOperationWithUIAsync();
 
                 // Same order as the line-work workflow, but the middle step runs the grading check
                 // instead of the line-work operations.
-                var task02 = new AsyncTask(RunGradingFeatureLines3DCheck);
+                var checkTask = new AsyncTask(RunGradingFeatureLines3DCheck);
                 // Await the operation to complete
-                await task02.OnStartOperationWithUIAsync();
+                await checkTask.OnStartOperationWithUIAsync();
 
-                var task03 = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
+                var reviewTask = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
                 // Await the operation to complete
-                await task03.OnStartOperationWithUIAsync();
+                await reviewTask.OnStartOperationWithUIAsync();
             }
             catch (Exception ex)
             {
@@ -216,32 +216,32 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 if (_gradingFeatureLinesWorkBase != null)
                 {
                     // Create tasks for each operation
-                    var task01 = new AsyncTask(RunGetSiteModel);
+                    var siteModelTask = new AsyncTask(RunGetSiteModel);
                     // Await the operation to complete
-                    await task01.OnStartOperationWithUIAsync();
+                    await siteModelTask.OnStartOperationWithUIAsync();
 
-                    var task02 = new AsyncTask(RunGradingFeatureLinesWork);
+                    var workTask = new AsyncTask(RunGradingFeatureLinesWork);
                     // Await the operation to complete
-                    await task02.OnStartOperationWithUIAsync();
+                    await workTask.OnStartOperationWithUIAsync();
 
-                    var task03 = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
+                    var reviewTask = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
                     // Await the operation to complete
-                    await task03.OnStartOperationWithUIAsync();
+                    await reviewTask.OnStartOperationWithUIAsync();
                 }
                 else if (_baseGradingCheckCommand != null)
                 {
                     // Create tasks for each operation
-                    var task01 = new AsyncTask(RunGetSiteModel);
+                    var siteModelTask = new AsyncTask(RunGetSiteModel);
                     // Await the operation to complete
-                    await task01.OnStartOperationWithUIAsync();
+                    await siteModelTask.OnStartOperationWithUIAsync();
 
-                    var task02 = new AsyncTask(RunGradingFeatureLinesCheck);
+                    var checkTask = new AsyncTask(RunGradingFeatureLinesCheck);
                     // Await the operation to complete
-                    await task02.OnStartOperationWithUIAsync();
+                    await checkTask.OnStartOperationWithUIAsync();
 
-                    var task03 = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
+                    var reviewTask = new AsyncTask(RunGradingFeatureLinesPostWorkReview);
                     // Await the operation to complete
-                    await task03.OnStartOperationWithUIAsync();
+                    await reviewTask.OnStartOperationWithUIAsync();
                 }
             }
             catch (Exception ex)

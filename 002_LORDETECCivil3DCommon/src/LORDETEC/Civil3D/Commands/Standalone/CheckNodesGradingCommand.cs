@@ -133,11 +133,11 @@ namespace LORDETEC.Civil3D.Commands.Standalone
                 // The value is read into a local, passed by ref, then assigned back. Any change
                 // HighlightErrors makes to the local only reaches blockLotElements through that
                 // write-back.
-                var lotLines8 = blockLotElements.LotLines.Value;
+                var splitCheckLotLines = blockLotElements.LotLines.Value;
                 // Split errors are highlighted before node errors, and both passes work on the
                 // same updated LotLines.
-                HighlightErrors(ref lotLines8, ProcessType.Splits, true);
-                blockLotElements.LotLines = lotLines8;
+                HighlightErrors(ref splitCheckLotLines, ProcessType.Splits, true);
+                blockLotElements.LotLines = splitCheckLotLines;
                 GradingFeatureLinesLogger.Debug("\nSplit error check completed successfully\n");
                 SendProgress("Split Error Check Completed", 75);
 
@@ -145,9 +145,9 @@ namespace LORDETEC.Civil3D.Commands.Standalone
                 GradingFeatureLinesLogger.Debug("\n=== Checking for Naked Nodes (2D) ===\n");
                 // Same read, pass by ref and write-back pattern as the split check, so changes
                 // from the node pass are kept.
-                var lotLines9 = blockLotElements.LotLines.Value;
-                HighlightErrors(ref lotLines9, ProcessType.Nodes, true);
-                blockLotElements.LotLines = lotLines9;
+                var nodeCheckLotLines = blockLotElements.LotLines.Value;
+                HighlightErrors(ref nodeCheckLotLines, ProcessType.Nodes, true);
+                blockLotElements.LotLines = nodeCheckLotLines;
                 GradingFeatureLinesLogger.Debug("\n2D node check completed successfully\n");
                 SendProgress("2D Node Check Completed", 90);
 

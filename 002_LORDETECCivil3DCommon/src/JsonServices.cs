@@ -265,7 +265,7 @@ namespace LORDETEC.Civil3D.Common
                 {
                     // This only retries the same test file and logs a warning; the write still
                     // goes ahead and may fail into the catch.
-                    RequestElevatedPermissions(folderPath);
+                    ProbeFolderWriteAccess(folderPath);
                 }
 
                 // ✅ Step 3: Serialize and write
@@ -317,7 +317,7 @@ namespace LORDETEC.Civil3D.Common
                 // ✅ Step 2: Test for write permissions
                 if (!HasWritePermission(folderPath))
                 {
-                    RequestElevatedPermissions(folderPath);
+                    ProbeFolderWriteAccess(folderPath);
                 }
 
                 // The string is written as is, with no check that it is valid JSON.
@@ -430,7 +430,7 @@ namespace LORDETEC.Civil3D.Common
                 // ✅ Test for read permissions before reading
                 if (!HasReadPermission(folderPath))
                 {
-                    RequestElevatedPermissions(folderPath);
+                    ProbeFolderWriteAccess(folderPath);
                 }
 
                 // ✅ Read the JSON file
@@ -502,14 +502,13 @@ namespace LORDETEC.Civil3D.Common
         }
 
         /// <summary>
-        /// Requests elevated permissions to write to the specified folder.
+        /// Creates the folder and probes it for write access again, logging a warning when that
+        /// fails. It grants nothing.
         /// </summary>
-        private static void RequestElevatedPermissions(string folderPath)
+        private static void ProbeFolderWriteAccess(string folderPath)
         {
             try
             {
-                // Despite its name, this grants nothing; it repeats the create-and-probe and logs
-                // the outcome.
                 Directory.CreateDirectory(folderPath);
 
                 string testFile = Path.Combine(folderPath, Path.GetRandomFileName());

@@ -692,12 +692,12 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         {
             var isAutofixBusy = IsAutofixSessionBusy();
             var msSinceLastAutofix = GetMsSinceLastAutofixActivity();
-            // Despite the name, this is true while autofix activity happened less than 250 ms ago.
+            // True while autofix activity happened less than 250 ms ago.
             // It treats a recent fix as a chain that may still be running, so cleanup waits for a
             // quarter second of quiet as well as for the session to stop being busy.
-            var recentAutofixQuiet = msSinceLastAutofix < 250L;
+            var recentAutofixActivity = msSinceLastAutofix < 250L;
 
-            if (!isAutofixBusy && !recentAutofixQuiet)
+            if (!isAutofixBusy && !recentAutofixActivity)
             {
                 if (yielded)
                 {

@@ -955,15 +955,15 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                 var closestOnCurrent = currentPlanLine.GetClosestPointTo(intersection, false);
                 var currentDistance = closestOnCurrent.DistanceTo(intersection);
 
-                // Despite the name, this keeps the smallest separation across all host segments,
-                // so one nearby segment is enough to accept the point.
-                var worstBoundarySep = double.MaxValue;
+                // The smallest separation across all host segments, so one nearby segment is
+                // enough to accept the point.
+                var nearestBoundarySep = double.MaxValue;
                 foreach (var (p1, p2) in hostSegs)
                 {
                     using (var h = new Line(p1, p2))
                     {
                         var closestOnBoundary = h.GetClosestPointTo(intersection, false);
-                        worstBoundarySep = Math.Min(worstBoundarySep, closestOnBoundary.DistanceTo(intersection));
+                        nearestBoundarySep = Math.Min(nearestBoundarySep, closestOnBoundary.DistanceTo(intersection));
                     }
                 }
 
@@ -972,7 +972,7 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                 // the nearest one wins. For example, with candidates at gaps of 0.4 and 2.0 and a
                 // limit of 1.0, only the 0.4 point is kept.
                 if (currentDistance > DocumentManager.GlobalEqualPointTolerance
-                    && worstBoundarySep <= DocumentManager.GlobalEqualPointTolerance
+                    && nearestBoundarySep <= DocumentManager.GlobalEqualPointTolerance
                     && currentDistance <= DocumentManager.MaxIssueLengthToFlag
                     && currentDistance < bestDistance)
                 {

@@ -695,7 +695,7 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             // True while autofix activity happened less than 250 ms ago.
             // It treats a recent fix as a chain that may still be running, so cleanup waits for a
             // quarter second of quiet as well as for the session to stop being busy.
-            var recentAutofixActivity = msSinceLastAutofix < 250L;
+            var recentAutofixActivity = msSinceLastAutofix < AutofixChainQuietMs;
 
             if (!isAutofixBusy && !recentAutofixActivity)
             {

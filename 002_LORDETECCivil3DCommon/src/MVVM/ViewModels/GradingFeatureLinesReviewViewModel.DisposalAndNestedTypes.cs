@@ -1,4 +1,3 @@
-// GradingFeatureLinesReviewViewModel.cs
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Commands.Production;

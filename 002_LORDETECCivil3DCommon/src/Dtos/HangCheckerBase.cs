@@ -160,34 +160,34 @@ namespace Dtos
 		{
 			try
 			{
-				double num = intersectionPoint.DistanceTo(curveA.StartPoint);
-				double num2 = intersectionPoint.DistanceTo(curveA.EndPoint);
-				bool num3 = num <= endpointTolerance || num2 <= endpointTolerance;
-				double num4 = intersectionPoint.DistanceTo(curveB.StartPoint);
-				double num5 = intersectionPoint.DistanceTo(curveB.EndPoint);
-				bool flag = num4 <= endpointTolerance || num5 <= endpointTolerance;
+				double distanceToStartA = intersectionPoint.DistanceTo(curveA.StartPoint);
+				double distanceToEndA = intersectionPoint.DistanceTo(curveA.EndPoint);
+				bool isNearEndOfA = distanceToStartA <= endpointTolerance || distanceToEndA <= endpointTolerance;
+				double distanceToStartB = intersectionPoint.DistanceTo(curveB.StartPoint);
+				double distanceToEndB = intersectionPoint.DistanceTo(curveB.EndPoint);
+				bool isNearEndOfB = distanceToStartB <= endpointTolerance || distanceToEndB <= endpointTolerance;
 				// Only one curve needs an end within endpointTolerance; a crossing well inside
 				// both curves is never treated as a continuation.
-				if (!num3 && !flag)
+				if (!isNearEndOfA && !isNearEndOfB)
 				{
 					return false;
 				}
 				// The chosen end parameter is used only when the closest-point lookup throws; the
 				// nearer end is picked, so a tie goes to the start.
-				Vector3d tangentNearPoint = GetTangentNearPoint(curveA, intersectionPoint, (num <= num2) ? curveA.StartParam : curveA.EndParam);
-				Vector3d tangentNearPoint2 = GetTangentNearPoint(curveB, intersectionPoint, (num4 <= num5) ? curveB.StartParam : curveB.EndParam);
+				Vector3d tangentA = GetTangentNearPoint(curveA, intersectionPoint, (distanceToStartA <= distanceToEndA) ? curveA.StartParam : curveA.EndParam);
+				Vector3d tangentB = GetTangentNearPoint(curveB, intersectionPoint, (distanceToStartB <= distanceToEndB) ? curveB.StartParam : curveB.EndParam);
 				// A near-zero tangent, including the zero vector returned when no derivative could
 				// be taken, cannot be normalized reliably, so it reads as not collinear.
-				if (tangentNearPoint.Length <= DocumentManager.GlobalEqualPointTolerance || tangentNearPoint2.Length <= DocumentManager.GlobalEqualPointTolerance)
+				if (tangentA.Length <= DocumentManager.GlobalEqualPointTolerance || tangentB.Length <= DocumentManager.GlobalEqualPointTolerance)
 				{
 					return false;
 				}
-				Vector3d normal = tangentNearPoint.GetNormal();
-				Vector3d normal2 = tangentNearPoint2.GetNormal();
+				Vector3d normalA = tangentA.GetNormal();
+				Vector3d normalB = tangentB.GetNormal();
 				// 0.984807753012208 is cos 10°, so the tangents count as collinear when they
 				// differ by at most about 10 degrees; Abs makes opposite directions match too, so
 				// a continuation drawn in reverse still counts.
-				return System.Math.Abs(normal.DotProduct(normal2)) >= parallelTolerance;
+				return System.Math.Abs(normalA.DotProduct(normalB)) >= parallelTolerance;
 			}
 			catch (System.Exception ex)
 			{
@@ -226,18 +226,18 @@ namespace Dtos
 				// is found in the XY plane and its Z may not lie on either curve; the same is done
 				// for curveB below.
 				Point3d intersectionPointOnA = new Point3d(intersectionPoint.X, intersectionPoint.Y, closestPointA.Z);
-				(Point3d, double)? tuple = Checker.IsPointOnCurve(curveA, intersectionPointOnA, false, tolerance);
+				(Point3d, double)? projectionA = Checker.IsPointOnCurve(curveA, intersectionPointOnA, false, tolerance);
 				// The projected point must be found and also lie within minGap of the query point;
 				// with minGap of zero or less this is always false.
-				bool num = tuple.HasValue && tuple.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnA) < minGap;
+				bool isPointOnCurveA = projectionA.HasValue && projectionA.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnA) < minGap;
 				// curveB's point is the one seen from above at the hit, so a sloped curveB still
 				// gives a point at the hit's plan position.
 				Point3d closestPointB = curveB.GetClosestPointTo(intersectionPoint, Vector3d.ZAxis, false);
 				Point3d intersectionPointOnB = new Point3d(intersectionPoint.X, intersectionPoint.Y, closestPointB.Z);
-				(Point3d, double)? tuple2 = Checker.IsPointOnCurve(curveB, intersectionPointOnB, false, tolerance);
-				bool flag = tuple2.HasValue && tuple2.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnB) < minGap;
+				(Point3d, double)? projectionB = Checker.IsPointOnCurve(curveB, intersectionPointOnB, false, tolerance);
+				bool isPointOnCurveB = projectionB.HasValue && projectionB.GetValueOrDefault().Item1.DistanceTo(intersectionPointOnB) < minGap;
 				Point3dWrapper point3dWrapper = Point3dWrapper.ToPoint3dWrapper(closestPointA);
-				return (intersectionPointOnA, num, flag, closestPointA, point3dWrapper, tuple);
+				return (intersectionPointOnA, isPointOnCurveA, isPointOnCurveB, closestPointA, point3dWrapper, projectionA);
 			}
 			catch (System.Exception)
 			{
@@ -379,14 +379,14 @@ namespace Dtos
 			double tolerance = DocumentManager.GlobalEqualPointTolerance * 2.0;
 			try
 			{
-				Point3d autocadPoint3d = extensionInfo.ClosestIntersection.OriginalPosition.GetAutocadPoint3d();
-				Point3d autocadPoint3d2 = nakedNode.OriginalPosition.GetAutocadPoint3d();
+				Point3d intersectionPoint = extensionInfo.ClosestIntersection.OriginalPosition.GetAutocadPoint3d();
+				Point3d nodePoint = nakedNode.OriginalPosition.GetAutocadPoint3d();
 				CustomPoint3dComparer customPoint3dComparer = new CustomPoint3dComparer(tolerance, ignoreZ: false);
-				Point3dWrapper point3dWrapper = Point3dWrapper.ToPoint3dWrapper(autocadPoint3d);
-				Point3dWrapper point3dWrapper2 = Point3dWrapper.ToPoint3dWrapper(autocadPoint3d2);
+				Point3dWrapper intersectionPointWrapper = Point3dWrapper.ToPoint3dWrapper(intersectionPoint);
+				Point3dWrapper nodePointWrapper = Point3dWrapper.ToPoint3dWrapper(nodePoint);
 				// A plan-only XY match is enough and the full comparer is only the fallback, so a
 				// difference in Z alone never stops a match.
-				if ((System.Math.Abs(point3dWrapper.X - point3dWrapper2.X) <= customPoint3dComparer.Tolerance && System.Math.Abs(point3dWrapper.Y - point3dWrapper2.Y) <= customPoint3dComparer.Tolerance) || customPoint3dComparer.Equals(point3dWrapper, point3dWrapper2))
+				if ((System.Math.Abs(intersectionPointWrapper.X - nodePointWrapper.X) <= customPoint3dComparer.Tolerance && System.Math.Abs(intersectionPointWrapper.Y - nodePointWrapper.Y) <= customPoint3dComparer.Tolerance) || customPoint3dComparer.Equals(intersectionPointWrapper, nodePointWrapper))
 				{
 					return true;
 				}

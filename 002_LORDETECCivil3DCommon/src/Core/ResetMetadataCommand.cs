@@ -28,7 +28,7 @@ namespace LORDETEC.Civil3D.Common.Core
         public override string CommandParameter => Parameter;
 
         [CommandMethod("RESETMETADATA")]
-        public void ExecuteMetadataInspectorCommand()
+        public void ExecuteResetMetadataCommand()
         {
             ExecuteCommand();
         }

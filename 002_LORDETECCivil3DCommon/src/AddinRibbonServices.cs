@@ -507,13 +507,13 @@ namespace LORDETEC.Civil3D.Common
 
             // The small icon is loaded at 16 and the large at 32; a null result keeps the current
             // image.
-            var smallIcon = ImageServices.LoadIcon(smallIconPath, theme, 16);
+            var smallIcon = ImageServices.LoadIcon(smallIconPath, theme, ImageServices.RibbonSmallIconPixels);
             if (smallIcon != null)
             {
                 button.Image = smallIcon;
             }
 
-            var largeIcon = ImageServices.LoadIcon(largeIconPath, theme, 32);
+            var largeIcon = ImageServices.LoadIcon(largeIconPath, theme, ImageServices.RibbonLargeIconPixels);
             if (largeIcon != null)
             {
                 button.LargeImage = largeIcon;

@@ -32,7 +32,7 @@ internal class ObjectConverter : JsonConverter
         string contentHash = string.Empty;
         double maxIssueLengthToFlag = 1.5;
         // This is not read from JSON here or below. It is always taken from DocumentManager.
-        double minIssueLengthToFlag = (double)DocumentManager.MinIssueLengthToFlag;
+        double minIssueLengthToFlag = DocumentManager.MinIssueLengthToFlag;
         double maxOverlapTolerance = 1.0;
         string selectedSurfaceHandleId = string.Empty;
         var propertyLineSurfaceHandleId = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -54,10 +54,10 @@ internal class ObjectConverter : JsonConverter
             // Missing keys fall back to their defaults. A key present with an unconvertible value
             // throws and lands in the catch, which skips the rest of the parse.
             trimTolerance = jsonObj["trimTolerance"]?.ToObject<double>() ?? 1.2;
-            maxIssueLengthToFlag = jsonObj["MaxIssueLengthToFlag"]?.ToObject<double>() ?? (double)DocumentManager.MaxIssueLengthToFlag;
-            minIssueLengthToFlag = (double)DocumentManager.MinIssueLengthToFlag;
+            maxIssueLengthToFlag = jsonObj["MaxIssueLengthToFlag"]?.ToObject<double>() ?? DocumentManager.MaxIssueLengthToFlag;
+            minIssueLengthToFlag = DocumentManager.MinIssueLengthToFlag;
             maxOverlapTolerance = jsonObj["MaxOverlapTolerance"]?.ToObject<double>()
-                ?? (double)DocumentManager.MaxOverlapTolerance;
+                ?? DocumentManager.MaxOverlapTolerance;
             // Both camelCase and PascalCase spellings are accepted, and the camelCase one wins
             // when both are present.
             propertyLineSurfaceHandleId =

@@ -44,12 +44,12 @@ namespace Dtos
 
             // Element types (mapped from the JSON layer name)
             var currentElement = edgeWrapperA != null
-                ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName)
+                ? GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName)
                 : ElementType.RightOfWay;
             // When an edge wrapper is missing, both the current and the testing element fall back
             // to Right_Of_Way in this checker.
             var testingElement = edgeWrapperB != null
-                ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName)
+                ? GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName)
                 : ElementType.RightOfWay;
 
             // Initialize the default result object

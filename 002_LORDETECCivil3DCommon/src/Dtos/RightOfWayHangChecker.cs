@@ -42,12 +42,12 @@ namespace Dtos
 
             // Element types (mapped from the JSON layer name)
             var currentElement = edgeWrapperA != null 
-                ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName) 
+                ? GetElementTypeFromJsonLayerName(edgeWrapperA.JsonLayerName) 
                 : ElementType.RightOfWay;
             // In this checker, a missing wrapper defaults the current element to Right_Of_Way and
             // the testing element to LOT_LINE.
             var testingElement = edgeWrapperB != null 
-                ? (ElementType)GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName) 
+                ? GetElementTypeFromJsonLayerName(edgeWrapperB.JsonLayerName) 
                 : ElementType.LotLine;
 
             // Initialize the default result object

@@ -2726,7 +2726,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     try
                     {
                         // Use the Transaction's ObjectId resolution which is managed by AutoCAD
-                        var obj = tr.GetObject(edgeWrapper.ObjectId, OpenMode.ForRead) as DBObject;
+                        var obj = tr.GetObject(edgeWrapper.ObjectId, OpenMode.ForRead);
                         if (obj != null)
                         {
                             curve = obj as Curve;

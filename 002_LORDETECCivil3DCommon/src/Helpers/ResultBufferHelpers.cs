@@ -187,9 +187,9 @@ namespace LORDETEC.Civil3D.Common.Helpers
             {
 
                 rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, attributeName));
-                // The cast to object makes the serializer use the runtime type, so members of
-                // derived result types are written too.
-                string serialized = JsonConvert.SerializeObject((object)results);
+                // The serializer uses the runtime type, so members of derived result types are
+                // written too.
+                string serialized = JsonConvert.SerializeObject(results);
                 rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, serialized));
                 acEnt.UpgradeOpen();
                 // Assigning XData replaces only the group for the application named in the buffer,

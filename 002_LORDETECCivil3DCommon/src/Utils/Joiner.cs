@@ -498,18 +498,16 @@ namespace LORDETEC.Civil3D.Common.Utils
                     return false;
                 }
 
-                Point3d endA = polyA.StartPoint;
-                // Despite the names, endA and endB are the start and end of polyA; startB and
-                // endBPoint belong to polyB.
-                Point3d endB = polyA.EndPoint;
+                Point3d startA = polyA.StartPoint;
+                Point3d endA = polyA.EndPoint;
                 Point3d startB = polyB.StartPoint;
-                Point3d endBPoint = polyB.EndPoint;
+                Point3d endB = polyB.EndPoint;
 
                 // Check if polylines are already joined or within tolerance
-                bool endpointsAreClose = endA.DistanceTo(startB) <= tolerance ||
-                                         endA.DistanceTo(endBPoint) <= tolerance ||
-                                         endB.DistanceTo(startB) <= tolerance ||
-                                         endB.DistanceTo(endBPoint) <= tolerance;
+                bool endpointsAreClose = startA.DistanceTo(startB) <= tolerance ||
+                                         startA.DistanceTo(endB) <= tolerance ||
+                                         endA.DistanceTo(startB) <= tolerance ||
+                                         endA.DistanceTo(endB) <= tolerance;
 
                 if (!endpointsAreClose)
                 {

@@ -261,10 +261,10 @@ namespace LORDETEC.Civil3D.Common.Utils
 
                         // Falls back to attributes built from the first piece when it has none of
                         // its own.
-                        EdgeAttributes updatededEdgeAttributes = first.Attributes ?? new EdgeAttributes(first);
+                        EdgeAttributes updatedEdgeAttributes = first.Attributes ?? new EdgeAttributes(first);
 
                         // update the central lines list with the joined curve
-                        SpineUtils.UpdateCentralLinesList(blockLotElementsProcessed, currentPl, first, updatededEdgeAttributes);                        
+                        SpineUtils.UpdateCentralLinesList(blockLotElementsProcessed, currentPl, first, updatedEdgeAttributes);                        
                     }
                     catch (Exception ex)
                     {

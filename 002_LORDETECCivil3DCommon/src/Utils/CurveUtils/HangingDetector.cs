@@ -235,8 +235,8 @@ namespace Utils.CurveUtils {
 
             // Point3dWrapper is used as the set key, so membership relies on its equality rather
             // than on a distance tolerance.
-            var nakedNodesA = new HashSet<Point3dWrapper>(edgeANodesList.Where(n => n.IsNaked != true).Select(n => n.OriginalPosition));
-            HashSet<Point3dWrapper> nakedNodesB = pointsA != null ? 
+            var nonNakedNodesA = new HashSet<Point3dWrapper>(edgeANodesList.Where(n => n.IsNaked != true).Select(n => n.OriginalPosition));
+            HashSet<Point3dWrapper> featureLinePointsA = pointsA != null ? 
                 new HashSet<Point3dWrapper>(pointsA.Cast<Point3d>().Select(p => Point3dWrapper.ToPoint3dWrapper(p))) : 
                 [];
                 
@@ -252,10 +252,10 @@ namespace Utils.CurveUtils {
 
                 // A match on any of these endpoint checks ends the analysis with no error for the
                 // pair.
-                if (nakedNodesB.Contains(startBPoint) ||
-                    nakedNodesB.Contains(endBPoint) ||
-                    nakedNodesA.Contains(bStart) ||
-                    nakedNodesA.Contains(bEnd))
+                if (featureLinePointsA.Contains(startBPoint) ||
+                    featureLinePointsA.Contains(endBPoint) ||
+                    nonNakedNodesA.Contains(bStart) ||
+                    nonNakedNodesA.Contains(bEnd))
                     return null;
             }
 

@@ -2,8 +2,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using AcApDocManager = Autodesk.AutoCAD.ApplicationServices.DocumentCollection;
-using AcApDocManager2 = Autodesk.AutoCAD.ApplicationServices.Document;
 using LORDETEC.Civil3D.Common.Dtos;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;

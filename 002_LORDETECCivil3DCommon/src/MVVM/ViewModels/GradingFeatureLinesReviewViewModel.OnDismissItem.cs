@@ -20,7 +20,6 @@ using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.Colors;
 using AcGe = Autodesk.AutoCAD.Geometry;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using Autodesk.Layout;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.Civil.Settings;
 using System.Threading.Tasks;

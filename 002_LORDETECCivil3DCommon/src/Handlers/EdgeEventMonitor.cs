@@ -1872,8 +1872,8 @@ namespace LORDETEC.Civil3D.Common.Handlers
             if (!(sender is Curve sendingCurve)) return true;
 
             // Local variables for geometry tracking
-            EdgeWrapperBase? edgeWrapper2 = null;
-            bool restoredFromDeleted2 = false;
+            EdgeWrapperBase? edgeWrapper = null;
+            bool restoredFromDeleted = false;
 
             // Check if this event should be filtered out
             if (!ShouldProcessEdgeEvent(sendingCurve, "Modified"))
@@ -1896,7 +1896,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     !sendingCurve.IsErased && !sendingCurve.IsUndoing)
                 {
                     // Curve is being restored from undo - move back to registered edges
-                    restoredFromDeleted2 = true;
+                    restoredFromDeleted = true;
                     _deletedEdgeMap.Remove(sendingCurve.ObjectId);
                     
                     // Move back to registered edges dictionary for future events
@@ -1910,7 +1910,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // Look up the EdgeWrapperBase using the Curve as key - no name matching needed!
             lock (_curveToEdgeMap)
             {
-                if (!_curveToEdgeMap.TryGetValue(sendingCurve.ObjectId, out var outEdgeWrapper2) || outEdgeWrapper2 == null)
+                if (!_curveToEdgeMap.TryGetValue(sendingCurve.ObjectId, out var mappedEdgeWrapper) || mappedEdgeWrapper == null)
                 {
                     logger.LogError("EdgeEventMonitor.HandleEdgeModifiedAsync",
                         "Cannot find EdgeWrapperBase for Curve - this may indicate ObjectId tracking loss",
@@ -1933,23 +1933,23 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     return true;
                 }
                 // Assign to outer variables so subsequent code can access them
-                edgeWrapper2 = outEdgeWrapper2;
+                edgeWrapper = mappedEdgeWrapper;
             }
 
-            if (restoredFromDeleted2 && edgeWrapper2 != null)
+            if (restoredFromDeleted && edgeWrapper != null)
             {
                 var restoredEventArgs = new EdgeEventArgs
                 {
-                    Edge = edgeWrapper2,
-                    OriginalStartPoint = edgeWrapper2.StartNode?.OriginalPosition,
-                    OriginalEndPoint = edgeWrapper2.EndNode?.OriginalPosition
+                    Edge = edgeWrapper,
+                    OriginalStartPoint = edgeWrapper.StartNode?.OriginalPosition,
+                    OriginalEndPoint = edgeWrapper.EndNode?.OriginalPosition
                 };
                 logger.LogOperation("EdgeEventMonitor.HandleEdgeModified", "Edge restored event detected",
                     new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
-                        ["EdgeType"] = edgeWrapper2.GetType().Name,
-                        ["LayerName"] = edgeWrapper2.LayerName,
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle,
+                        ["EdgeType"] = edgeWrapper.GetType().Name,
+                        ["LayerName"] = edgeWrapper.LayerName,
                         ["EventType"] = "Restored"
                     });
                 publication.Restored = restoredEventArgs;
@@ -1971,7 +1971,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                         "Retrieved stored geometry for comparison",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                             ["OriginalStartFromStorage"] = FormatPointForLog(_trackedOriginalStart2, 6),
                             ["OriginalEndFromStorage"] = FormatPointForLog(_trackedOriginalEnd2, 6)
                         });
@@ -1979,14 +1979,14 @@ namespace LORDETEC.Civil3D.Common.Handlers
                 else
                 {
                     // Fallback to edge wrapper values if no stored geometry
-                    _trackedOriginalStart2 = edgeWrapper2.StartNode?.OriginalPosition;
-                    _trackedOriginalEnd2 = edgeWrapper2.EndNode?.OriginalPosition;
+                    _trackedOriginalStart2 = edgeWrapper.StartNode?.OriginalPosition;
+                    _trackedOriginalEnd2 = edgeWrapper.EndNode?.OriginalPosition;
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "No stored geometry found - using edge wrapper values as fallback",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                             ["OriginalStartFromWrapper"] = FormatPointForLog(_trackedOriginalStart2, 6),
                             ["OriginalEndFromWrapper"] = FormatPointForLog(_trackedOriginalEnd2, 6)
                         });
@@ -2005,7 +2005,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     "Successfully retrieved current geometry from modified curve",
                     new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                         ["NewStartFromCurve"] = $"({fallbackNewStartPt.X:F6}, {fallbackNewStartPt.Y:F6}, {fallbackNewStartPt.Z:F6})",
                         ["NewEndFromCurve"] = $"({fallbackNewEndPt.X:F6}, {fallbackNewEndPt.Y:F6}, {fallbackNewEndPt.Z:F6})"
                     });
@@ -2027,7 +2027,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                         "=== GEOMETRY CHANGE ANALYSIS ===",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                             ["StartPointChangeDistance"] = startPointDistance,
                             ["EndPointChangeDistance"] = endPointDistance,
                             ["StartPointChangedSignificantly"] = startPointDistance > DocumentManager.GlobalEqualPointTolerance,
@@ -2048,16 +2048,16 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     "Error getting current geometry from curve - falling back to transaction method",
                     fallbackEx, new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle
                     });
                 
                 // Fallback to transaction-based method
-                UpdateStartEndPointsOnModified(DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction, edgeWrapper2,
+                UpdateStartEndPointsOnModified(DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction, edgeWrapper,
                     ref fallbackNewStartPt, ref fallbackNewEndPt);
             }
 
             return FinalizeEdgeModified(
-                edgeWrapper2,
+                edgeWrapper,
                 _trackedOriginalStart2,
                 _trackedOriginalEnd2,
                 fallbackNewStartPt,

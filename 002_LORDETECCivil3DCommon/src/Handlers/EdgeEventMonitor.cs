@@ -1956,39 +1956,39 @@ namespace LORDETEC.Civil3D.Common.Handlers
             }
 
             // Track original and new coordinates for change detection
-            Point3dWrapper? _trackedOriginalStart2 = null;
-            Point3dWrapper? _trackedOriginalEnd2 = null;
+            Point3dWrapper? _trackedOriginalStart = null;
+            Point3dWrapper? _trackedOriginalEnd = null;
             
             // Retrieve previously stored original geometry for accurate comparison
             lock (_curveToEdgeMap)
             {
                 if (_lastKnownGeometry.TryGetValue(sendingCurve.ObjectId, out var storedGeometry))
                 {
-                    _trackedOriginalStart2 = storedGeometry.Start;
-                    _trackedOriginalEnd2 = storedGeometry.End;
+                    _trackedOriginalStart = storedGeometry.Start;
+                    _trackedOriginalEnd = storedGeometry.End;
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "Retrieved stored geometry for comparison",
                         new Dictionary<string, object>
                         {
                             ["EdgeId"] = edgeWrapper.ObjectId.Handle,
-                            ["OriginalStartFromStorage"] = FormatPointForLog(_trackedOriginalStart2, 6),
-                            ["OriginalEndFromStorage"] = FormatPointForLog(_trackedOriginalEnd2, 6)
+                            ["OriginalStartFromStorage"] = FormatPointForLog(_trackedOriginalStart, 6),
+                            ["OriginalEndFromStorage"] = FormatPointForLog(_trackedOriginalEnd, 6)
                         });
                 }
                 else
                 {
                     // Fallback to edge wrapper values if no stored geometry
-                    _trackedOriginalStart2 = edgeWrapper.StartNode?.OriginalPosition;
-                    _trackedOriginalEnd2 = edgeWrapper.EndNode?.OriginalPosition;
+                    _trackedOriginalStart = edgeWrapper.StartNode?.OriginalPosition;
+                    _trackedOriginalEnd = edgeWrapper.EndNode?.OriginalPosition;
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "No stored geometry found - using edge wrapper values as fallback",
                         new Dictionary<string, object>
                         {
                             ["EdgeId"] = edgeWrapper.ObjectId.Handle,
-                            ["OriginalStartFromWrapper"] = FormatPointForLog(_trackedOriginalStart2, 6),
-                            ["OriginalEndFromWrapper"] = FormatPointForLog(_trackedOriginalEnd2, 6)
+                            ["OriginalStartFromWrapper"] = FormatPointForLog(_trackedOriginalStart, 6),
+                            ["OriginalEndFromWrapper"] = FormatPointForLog(_trackedOriginalEnd, 6)
                         });
                 }
             }
@@ -2011,17 +2011,17 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     });
                 
                 // Validate that we have actual geometry change
-                if (_trackedOriginalStart2 != null && _trackedOriginalEnd2 != null)
+                if (_trackedOriginalStart != null && _trackedOriginalEnd != null)
                 {
                     var startPointDistance = Math.Sqrt(
-                        Math.Pow(fallbackNewStartPt.X - _trackedOriginalStart2.X, 2) +
-                        Math.Pow(fallbackNewStartPt.Y - _trackedOriginalStart2.Y, 2) +
-                        Math.Pow(fallbackNewStartPt.Z - _trackedOriginalStart2.Z, 2));
+                        Math.Pow(fallbackNewStartPt.X - _trackedOriginalStart.X, 2) +
+                        Math.Pow(fallbackNewStartPt.Y - _trackedOriginalStart.Y, 2) +
+                        Math.Pow(fallbackNewStartPt.Z - _trackedOriginalStart.Z, 2));
                         
                     var endPointDistance = Math.Sqrt(
-                        Math.Pow(fallbackNewEndPt.X - _trackedOriginalEnd2.X, 2) +
-                        Math.Pow(fallbackNewEndPt.Y - _trackedOriginalEnd2.Y, 2) +
-                        Math.Pow(fallbackNewEndPt.Z - _trackedOriginalEnd2.Z, 2));
+                        Math.Pow(fallbackNewEndPt.X - _trackedOriginalEnd.X, 2) +
+                        Math.Pow(fallbackNewEndPt.Y - _trackedOriginalEnd.Y, 2) +
+                        Math.Pow(fallbackNewEndPt.Z - _trackedOriginalEnd.Z, 2));
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "=== GEOMETRY CHANGE ANALYSIS ===",
@@ -2033,12 +2033,12 @@ namespace LORDETEC.Civil3D.Common.Handlers
                             ["StartPointChangedSignificantly"] = startPointDistance > DocumentManager.GlobalEqualPointTolerance,
                             ["EndPointChangedSignificantly"] = endPointDistance > DocumentManager.GlobalEqualPointTolerance,
                             ["GlobalTolerance"] = DocumentManager.GlobalEqualPointTolerance,
-                            ["StartDeltaX"] = fallbackNewStartPt.X - _trackedOriginalStart2.X,
-                            ["StartDeltaY"] = fallbackNewStartPt.Y - _trackedOriginalStart2.Y,
-                            ["StartDeltaZ"] = fallbackNewStartPt.Z - _trackedOriginalStart2.Z,
-                            ["EndDeltaX"] = fallbackNewEndPt.X - _trackedOriginalEnd2.X,
-                            ["EndDeltaY"] = fallbackNewEndPt.Y - _trackedOriginalEnd2.Y,
-                            ["EndDeltaZ"] = fallbackNewEndPt.Z - _trackedOriginalEnd2.Z
+                            ["StartDeltaX"] = fallbackNewStartPt.X - _trackedOriginalStart.X,
+                            ["StartDeltaY"] = fallbackNewStartPt.Y - _trackedOriginalStart.Y,
+                            ["StartDeltaZ"] = fallbackNewStartPt.Z - _trackedOriginalStart.Z,
+                            ["EndDeltaX"] = fallbackNewEndPt.X - _trackedOriginalEnd.X,
+                            ["EndDeltaY"] = fallbackNewEndPt.Y - _trackedOriginalEnd.Y,
+                            ["EndDeltaZ"] = fallbackNewEndPt.Z - _trackedOriginalEnd.Z
                         });
                 }
             }
@@ -2058,8 +2058,8 @@ namespace LORDETEC.Civil3D.Common.Handlers
 
             return FinalizeEdgeModified(
                 edgeWrapper,
-                _trackedOriginalStart2,
-                _trackedOriginalEnd2,
+                _trackedOriginalStart,
+                _trackedOriginalEnd,
                 fallbackNewStartPt,
                 fallbackNewEndPt,
                 sendingCurve.ObjectId,

@@ -103,7 +103,6 @@ namespace LORDETEC.Civil3D.Common.Core
         {
             _document = DocumentManager.ActiveDocument;
             _settings = settings;
-            var _validationManager = new GradingFeatureLinesValidationManager(document);
             _preperationManager = new LORDETEC.Civil3D.Core.GradingFeatureLinesPreparationReviewManager(this, null);
             _gradingFeatureLineslayerManager = new GradingFeatureLinesLayerManager(this);
             _siteManager = new SiteManager();
@@ -443,11 +442,10 @@ namespace LORDETEC.Civil3D.Common.Core
         /// </summary>
         public void SetToleranceValuesInFileOperations()
         {
-            // The values are cast to nullable double for the file-operations signature.
             _fileOperations.SetToleranceValues(
-                (double?)DocumentManager.MaxIssueLengthToFlag,
-                (double?)DocumentManager.MinIssueLengthToFlag,
-                (double?)DocumentManager.MaxOverlapTolerance
+                DocumentManager.MaxIssueLengthToFlag,
+                DocumentManager.MinIssueLengthToFlag,
+                DocumentManager.MaxOverlapTolerance
             );
         }
 

@@ -1872,8 +1872,8 @@ namespace LORDETEC.Civil3D.Common.Handlers
             if (!(sender is Curve sendingCurve)) return true;
 
             // Local variables for geometry tracking
-            EdgeWrapperBase? edgeWrapper2 = null;
-            bool restoredFromDeleted2 = false;
+            EdgeWrapperBase? edgeWrapper = null;
+            bool restoredFromDeleted = false;
 
             // Check if this event should be filtered out
             if (!ShouldProcessEdgeEvent(sendingCurve, "Modified"))
@@ -1896,7 +1896,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     !sendingCurve.IsErased && !sendingCurve.IsUndoing)
                 {
                     // Curve is being restored from undo - move back to registered edges
-                    restoredFromDeleted2 = true;
+                    restoredFromDeleted = true;
                     _deletedEdgeMap.Remove(sendingCurve.ObjectId);
                     
                     // Move back to registered edges dictionary for future events
@@ -1910,7 +1910,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
             // Look up the EdgeWrapperBase using the Curve as key - no name matching needed!
             lock (_curveToEdgeMap)
             {
-                if (!_curveToEdgeMap.TryGetValue(sendingCurve.ObjectId, out var outEdgeWrapper2) || outEdgeWrapper2 == null)
+                if (!_curveToEdgeMap.TryGetValue(sendingCurve.ObjectId, out var mappedEdgeWrapper) || mappedEdgeWrapper == null)
                 {
                     logger.LogError("EdgeEventMonitor.HandleEdgeModifiedAsync",
                         "Cannot find EdgeWrapperBase for Curve - this may indicate ObjectId tracking loss",
@@ -1933,62 +1933,62 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     return true;
                 }
                 // Assign to outer variables so subsequent code can access them
-                edgeWrapper2 = outEdgeWrapper2;
+                edgeWrapper = mappedEdgeWrapper;
             }
 
-            if (restoredFromDeleted2 && edgeWrapper2 != null)
+            if (restoredFromDeleted && edgeWrapper != null)
             {
                 var restoredEventArgs = new EdgeEventArgs
                 {
-                    Edge = edgeWrapper2,
-                    OriginalStartPoint = edgeWrapper2.StartNode?.OriginalPosition,
-                    OriginalEndPoint = edgeWrapper2.EndNode?.OriginalPosition
+                    Edge = edgeWrapper,
+                    OriginalStartPoint = edgeWrapper.StartNode?.OriginalPosition,
+                    OriginalEndPoint = edgeWrapper.EndNode?.OriginalPosition
                 };
                 logger.LogOperation("EdgeEventMonitor.HandleEdgeModified", "Edge restored event detected",
                     new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
-                        ["EdgeType"] = edgeWrapper2.GetType().Name,
-                        ["LayerName"] = edgeWrapper2.LayerName,
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle,
+                        ["EdgeType"] = edgeWrapper.GetType().Name,
+                        ["LayerName"] = edgeWrapper.LayerName,
                         ["EventType"] = "Restored"
                     });
                 publication.Restored = restoredEventArgs;
             }
 
             // Track original and new coordinates for change detection
-            Point3dWrapper? _trackedOriginalStart2 = null;
-            Point3dWrapper? _trackedOriginalEnd2 = null;
+            Point3dWrapper? _trackedOriginalStart = null;
+            Point3dWrapper? _trackedOriginalEnd = null;
             
             // Retrieve previously stored original geometry for accurate comparison
             lock (_curveToEdgeMap)
             {
                 if (_lastKnownGeometry.TryGetValue(sendingCurve.ObjectId, out var storedGeometry))
                 {
-                    _trackedOriginalStart2 = storedGeometry.Start;
-                    _trackedOriginalEnd2 = storedGeometry.End;
+                    _trackedOriginalStart = storedGeometry.Start;
+                    _trackedOriginalEnd = storedGeometry.End;
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "Retrieved stored geometry for comparison",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
-                            ["OriginalStartFromStorage"] = FormatPointForLog(_trackedOriginalStart2, 6),
-                            ["OriginalEndFromStorage"] = FormatPointForLog(_trackedOriginalEnd2, 6)
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
+                            ["OriginalStartFromStorage"] = FormatPointForLog(_trackedOriginalStart, 6),
+                            ["OriginalEndFromStorage"] = FormatPointForLog(_trackedOriginalEnd, 6)
                         });
                 }
                 else
                 {
                     // Fallback to edge wrapper values if no stored geometry
-                    _trackedOriginalStart2 = edgeWrapper2.StartNode?.OriginalPosition;
-                    _trackedOriginalEnd2 = edgeWrapper2.EndNode?.OriginalPosition;
+                    _trackedOriginalStart = edgeWrapper.StartNode?.OriginalPosition;
+                    _trackedOriginalEnd = edgeWrapper.EndNode?.OriginalPosition;
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "No stored geometry found - using edge wrapper values as fallback",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
-                            ["OriginalStartFromWrapper"] = FormatPointForLog(_trackedOriginalStart2, 6),
-                            ["OriginalEndFromWrapper"] = FormatPointForLog(_trackedOriginalEnd2, 6)
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
+                            ["OriginalStartFromWrapper"] = FormatPointForLog(_trackedOriginalStart, 6),
+                            ["OriginalEndFromWrapper"] = FormatPointForLog(_trackedOriginalEnd, 6)
                         });
                 }
             }
@@ -2005,40 +2005,40 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     "Successfully retrieved current geometry from modified curve",
                     new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                         ["NewStartFromCurve"] = $"({fallbackNewStartPt.X:F6}, {fallbackNewStartPt.Y:F6}, {fallbackNewStartPt.Z:F6})",
                         ["NewEndFromCurve"] = $"({fallbackNewEndPt.X:F6}, {fallbackNewEndPt.Y:F6}, {fallbackNewEndPt.Z:F6})"
                     });
                 
                 // Validate that we have actual geometry change
-                if (_trackedOriginalStart2 != null && _trackedOriginalEnd2 != null)
+                if (_trackedOriginalStart != null && _trackedOriginalEnd != null)
                 {
                     var startPointDistance = Math.Sqrt(
-                        Math.Pow(fallbackNewStartPt.X - _trackedOriginalStart2.X, 2) +
-                        Math.Pow(fallbackNewStartPt.Y - _trackedOriginalStart2.Y, 2) +
-                        Math.Pow(fallbackNewStartPt.Z - _trackedOriginalStart2.Z, 2));
+                        Math.Pow(fallbackNewStartPt.X - _trackedOriginalStart.X, 2) +
+                        Math.Pow(fallbackNewStartPt.Y - _trackedOriginalStart.Y, 2) +
+                        Math.Pow(fallbackNewStartPt.Z - _trackedOriginalStart.Z, 2));
                         
                     var endPointDistance = Math.Sqrt(
-                        Math.Pow(fallbackNewEndPt.X - _trackedOriginalEnd2.X, 2) +
-                        Math.Pow(fallbackNewEndPt.Y - _trackedOriginalEnd2.Y, 2) +
-                        Math.Pow(fallbackNewEndPt.Z - _trackedOriginalEnd2.Z, 2));
+                        Math.Pow(fallbackNewEndPt.X - _trackedOriginalEnd.X, 2) +
+                        Math.Pow(fallbackNewEndPt.Y - _trackedOriginalEnd.Y, 2) +
+                        Math.Pow(fallbackNewEndPt.Z - _trackedOriginalEnd.Z, 2));
                     
                     logger.LogOperation("EdgeEventMonitor.HandleEdgeModified",
                         "=== GEOMETRY CHANGE ANALYSIS ===",
                         new Dictionary<string, object>
                         {
-                            ["EdgeId"] = edgeWrapper2.ObjectId.Handle,
+                            ["EdgeId"] = edgeWrapper.ObjectId.Handle,
                             ["StartPointChangeDistance"] = startPointDistance,
                             ["EndPointChangeDistance"] = endPointDistance,
                             ["StartPointChangedSignificantly"] = startPointDistance > DocumentManager.GlobalEqualPointTolerance,
                             ["EndPointChangedSignificantly"] = endPointDistance > DocumentManager.GlobalEqualPointTolerance,
                             ["GlobalTolerance"] = DocumentManager.GlobalEqualPointTolerance,
-                            ["StartDeltaX"] = fallbackNewStartPt.X - _trackedOriginalStart2.X,
-                            ["StartDeltaY"] = fallbackNewStartPt.Y - _trackedOriginalStart2.Y,
-                            ["StartDeltaZ"] = fallbackNewStartPt.Z - _trackedOriginalStart2.Z,
-                            ["EndDeltaX"] = fallbackNewEndPt.X - _trackedOriginalEnd2.X,
-                            ["EndDeltaY"] = fallbackNewEndPt.Y - _trackedOriginalEnd2.Y,
-                            ["EndDeltaZ"] = fallbackNewEndPt.Z - _trackedOriginalEnd2.Z
+                            ["StartDeltaX"] = fallbackNewStartPt.X - _trackedOriginalStart.X,
+                            ["StartDeltaY"] = fallbackNewStartPt.Y - _trackedOriginalStart.Y,
+                            ["StartDeltaZ"] = fallbackNewStartPt.Z - _trackedOriginalStart.Z,
+                            ["EndDeltaX"] = fallbackNewEndPt.X - _trackedOriginalEnd.X,
+                            ["EndDeltaY"] = fallbackNewEndPt.Y - _trackedOriginalEnd.Y,
+                            ["EndDeltaZ"] = fallbackNewEndPt.Z - _trackedOriginalEnd.Z
                         });
                 }
             }
@@ -2048,18 +2048,18 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     "Error getting current geometry from curve - falling back to transaction method",
                     fallbackEx, new Dictionary<string, object>
                     {
-                        ["EdgeId"] = edgeWrapper2.ObjectId.Handle
+                        ["EdgeId"] = edgeWrapper.ObjectId.Handle
                     });
                 
                 // Fallback to transaction-based method
-                UpdateStartEndPointsOnModified(DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction, edgeWrapper2,
+                UpdateStartEndPointsOnModified(DocumentManager.ActiveDocument?.Database?.TransactionManager?.TopTransaction, edgeWrapper,
                     ref fallbackNewStartPt, ref fallbackNewEndPt);
             }
 
             return FinalizeEdgeModified(
-                edgeWrapper2,
-                _trackedOriginalStart2,
-                _trackedOriginalEnd2,
+                edgeWrapper,
+                _trackedOriginalStart,
+                _trackedOriginalEnd,
                 fallbackNewStartPt,
                 fallbackNewEndPt,
                 sendingCurve.ObjectId,
@@ -2726,7 +2726,7 @@ namespace LORDETEC.Civil3D.Common.Handlers
                     try
                     {
                         // Use the Transaction's ObjectId resolution which is managed by AutoCAD
-                        var obj = tr.GetObject(edgeWrapper.ObjectId, OpenMode.ForRead) as DBObject;
+                        var obj = tr.GetObject(edgeWrapper.ObjectId, OpenMode.ForRead);
                         if (obj != null)
                         {
                             curve = obj as Curve;

@@ -1,6 +1,5 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using LORDETEC.Civil3D.Common.Converters;
 using LORDETEC.Civil3D.Common.Dtos;
@@ -187,9 +186,9 @@ namespace LORDETEC.Civil3D.Common.Helpers
             {
 
                 rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, attributeName));
-                // The cast to object makes the serializer use the runtime type, so members of
-                // derived result types are written too.
-                string serialized = JsonConvert.SerializeObject((object)results);
+                // The serializer uses the runtime type, so members of derived result types are
+                // written too.
+                string serialized = JsonConvert.SerializeObject(results);
                 rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, serialized));
                 acEnt.UpgradeOpen();
                 // Assigning XData replaces only the group for the application named in the buffer,
@@ -212,7 +211,6 @@ namespace LORDETEC.Civil3D.Common.Helpers
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            Editor ed = doc.Editor;
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {

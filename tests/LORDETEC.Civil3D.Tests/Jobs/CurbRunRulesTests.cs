@@ -4,7 +4,7 @@ using LORDETEC.Civil3D.Common.Commands;
 using LORDETEC.Civil3D.Common.Dtos;
 using Xunit;
 
-namespace LORDETEC.Civil3D.Tests.Own
+namespace LORDETEC.Civil3D.Tests.Jobs
 {
     // The rules the LotZone export's curb and setback feature lines rest on (CurbManager, SetbackManager, and the
     // export's run counts): a lot's road boundary segments make one feature line per connected run, a segment

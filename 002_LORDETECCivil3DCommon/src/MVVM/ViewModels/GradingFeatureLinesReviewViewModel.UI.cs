@@ -42,12 +42,15 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
             return;
         }
 
-        // Prevent re-entrance
-        if (_isUpdatingFromEvent)
+        // Prevent re-entrance. While other edge or label events are being handled the restore is
+        // ignored; among restores only a second one of the same edge, arriving while the first
+        // awaits, is dropped rather than adding the edge twice. Another edge's restore still runs.
+        var restoredEdgeHandle = e.Edge.HandleId;
+        if ((_isUpdatingFromEvent && _restoringEdgeHandles.Count == 0) || !_restoringEdgeHandles.Add(restoredEdgeHandle))
             return;
 
-        // The flag is set before the first await so a restore event arriving while this one awaits
-        // is dropped rather than adding the edge twice.
+        // The flag is set before the first await so other edge and label events arriving while a
+        // restore awaits are ignored.
         _isUpdatingFromEvent = true;
         try
         {
@@ -73,8 +76,9 @@ public partial class GradingFeatureLinesReviewViewModel : ViewModelBase
         finally
         {
             // Cleared in finally so a throw from the add or JSON update cannot leave later restore
-            // events ignored for good.
-            _isUpdatingFromEvent = false;
+            // events ignored for good; it stays set while another edge's restore still awaits.
+            _restoringEdgeHandles.Remove(restoredEdgeHandle);
+            _isUpdatingFromEvent = _restoringEdgeHandles.Count > 0;
         }
     }
 

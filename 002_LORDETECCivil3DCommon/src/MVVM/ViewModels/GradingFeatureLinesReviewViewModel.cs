@@ -76,6 +76,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         private string _deferredWebViewPublishOperation = string.Empty;
         private string _deferredWebViewPublishTraceSessionId = string.Empty;
         private bool _isUpdatingFromEvent = false;
+        private readonly HashSet<string> _restoringEdgeHandles = new(StringComparer.Ordinal);
         private bool _eventsSubscribed = false;
         private bool _manualCadCommandEventsSubscribed = false;
         private Autodesk.AutoCAD.ApplicationServices.Document? _manualCadCommandEventDocument;

@@ -97,6 +97,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             // undoes only those steps, even when setup throws part way.
             var batchFinalized = false;
             var webViewSuppressed = false;
+            var autofocusWasEnabled = _autoFocusEnabled;
             IDisposable? suppression = null;
             Exception? failure = null;
             var chunkNumber = 0;
@@ -105,10 +106,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
             {
                 try
                 {
-                    // This is also cleared in the inner finally below. That way it is reset even
-                    // if ending the publish batch or cancelling autofocus throws.
+                    // These are also reset in the inner finally below, autofocus to what it was
+                    // before the run. That way they are reset even if ending the publish batch or
+                    // cancelling autofocus throws.
                     _bulkAutofixInProgress = true;
-                    var autofocusWasEnabled = _autoFocusEnabled;
                     _autoFocusEnabled = false;
                     _pendingAutofixAutofocusAnchor = null;
                     RecordAutofixTraceEvent(
@@ -441,6 +442,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                 finally
                 {
                     _bulkAutofixInProgress = false;
+                    _autoFocusEnabled = autofocusWasEnabled;
                     UpdateAutofixSessionState(false, "idle", null, null, traceSessionId, reason: $"OnAutoFixAllItems.{finalState}", requestId: requestId);
                 }
             }

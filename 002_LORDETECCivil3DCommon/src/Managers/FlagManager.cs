@@ -39,9 +39,10 @@ namespace LORDETEC.Civil3D.Common.Managers
 
             try
             {
-                var flagContainer = new FlagContainer(issueId, position, edgeWrapperHandleId, edgeEndpoint);
-                // The container is handed the existing handle instead of drawing a new flag. Here
-                // the issue ID is passed where CreateFlag passes the flag text.
+                // The existing flag's text is not known here, so the container carries none; the
+                // issue ID is not the flag's text.
+                var flagContainer = new FlagContainer(null, position, edgeWrapperHandleId, edgeEndpoint);
+                // The container is handed the existing handle instead of drawing a new flag.
                 flagContainer.SetRestoredIds(flagId, null);
 
                 // Register with manager for future reference and persistence

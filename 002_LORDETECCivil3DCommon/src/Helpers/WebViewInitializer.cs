@@ -306,12 +306,9 @@ namespace LORDETEC.Civil3D.Common.Helpers {
         }
 
         private static CoreWebView2EnvironmentOptions CreateEnvironmentOptions(WebViewSecurityMode securityMode) {
+            // Neither mode turns off the same-origin policy or lets pages read local files; both
+            // load the web app's own pages.
             var options = new CoreWebView2EnvironmentOptions();
-            if (securityMode == WebViewSecurityMode.LegacyInterop) {
-                // Legacy interop turns off same-origin checks and allows file access across files;
-                // the secure hosted mode never gets these flags.
-                options.AdditionalBrowserArguments = "--disable-web-security --allow-file-access-from-files";
-            }
 
             if (EmulatedGraphicsEnvironment.ShouldForceSoftwareRendering) {
                 // Each flag group is appended with a space so earlier arguments are kept.

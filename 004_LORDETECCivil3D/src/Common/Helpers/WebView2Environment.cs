@@ -70,10 +70,6 @@ public static class WebViewInitializer
         string? browserExecutableFolder = TryResolveBundledBrowserExecutableFolder();
         string userDataFolder = WebView2ProfileManager.GetUserDataFolder(securityMode);
         var options = new CoreWebView2EnvironmentOptions();
-        if (securityMode == WebViewSecurityMode.LegacyInterop)
-        {
-            options.AdditionalBrowserArguments = "--disable-web-security --allow-file-access-from-files";
-        }
 
         try
         {

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Autodesk.AutoCAD.ApplicationServices;
 using LORDETEC.Civil3D.Common.Cancellation.Export;
+using LORDETEC.Civil3D.Common.Environments;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Loggers;
 using LORDETEC.Civil3D.Common.Telemetry;
@@ -167,7 +168,7 @@ namespace Core
                     break;
                 }
 
-                if (context.Request.IsWebSocketRequest)
+                if (context.Request.IsWebSocketRequest && IsAllowedOrigin(context.Request.Headers["Origin"]))
                 {
                     // A failed upgrade drops only this request; the accept loop keeps running.
                     HttpListenerWebSocketContext wsContext;
@@ -214,10 +215,22 @@ namespace Core
                 }
                 else
                 {
-                    context.Response.StatusCode = 400;
+                    context.Response.StatusCode = context.Request.IsWebSocketRequest ? 403 : 400;
                     context.Response.Close();
                 }
             }
+        }
+
+        /// <summary>
+        /// A browser names the page's origin in the upgrade request, so only the plug-in's own web
+        /// app (the origin of its pages' URL) may connect; any other page is refused. The
+        /// plug-in's own listeners (ClientWebSocket) send no Origin.
+        /// </summary>
+        private static bool IsAllowedOrigin(string? origin)
+        {
+            return string.IsNullOrEmpty(origin)
+                || (Uri.TryCreate(EnvironmentManager.Instance.GetUrl(), UriKind.Absolute, out var app)
+                    && string.Equals(origin, app.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase));
         }
 
         private void RaiseClientConnected()

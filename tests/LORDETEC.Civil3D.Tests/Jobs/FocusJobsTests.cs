@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
@@ -6,6 +9,7 @@ using Civil3DApi.Hosting;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
+using Newtonsoft.Json;
 using Xunit;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -116,6 +120,29 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 model.ResetTransientDrawableObject();
                 CoreApplication.RaiseIdle();
                 Assert.Equal(shown, TransientManager.CurrentTransientManager.Count);
+            }
+        }
+
+        [Fact]
+        public void InspectObjectByIdsFileBrowserKeepsEveryBlockOfAFileListingSeveral()
+        {
+            // INSPECTOBJECTBYID's file browser reads the chosen JSON file (its dialog is Windows Forms', so the test
+            // names the file and runs the read): a list of two blocks of lots.
+            string path = Path.Combine(Path.GetTempPath(), "lordetec-blocks-" + Guid.NewGuid().ToString("N") + ".json");
+            File.WriteAllText(path, "[{\"uuid\":\"block-a\",\"elements\":[]},{\"uuid\":\"block-b\",\"elements\":[]}]");
+            try
+            {
+                var browser = new InspectObjectByIdViewModel(null).FileBrowserViewModel;
+                browser.SelectedFile = path;
+                typeof(FileBrowserViewModel).GetMethod("FetchFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(browser, null);
+
+                string read = JsonConvert.SerializeObject(browser.DeserializedBlockLots);
+                Assert.Contains("block-a", read);
+                Assert.Contains("block-b", read);
+            }
+            finally
+            {
+                File.Delete(path);
             }
         }
 

@@ -45,7 +45,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         public ICommand BrowseFileCommand { get; }
         public bool Deserialize { get; }
         public Dictionary<string, List<SimplifiedEdgeWrapperBase>> DeserializedEdgeWrapperBaseDictionnary { get; private set; }
-        public BlockLots DeserializedBlockLots { get; private set; }
+        public List<BlockLots> DeserializedBlockLots { get; private set; }
         public string Json { get; private set; }
 
         private void BrowseFile(object obj)
@@ -94,12 +94,12 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
                     else if (result2)
                     {
+                        DeserializedBlockLots = new List<BlockLots> { blockLot };
                         DeconstructBlockLots(blockLot);
                     }
                     else if (result3)
                     {
-                        // With a list, every block goes through DeconstructBlockLots, so
-                        // DeserializedBlockLots ends up holding the last block.
+                        DeserializedBlockLots = blockLots;
                         foreach (var block in blockLots)
                         {
                             DeconstructBlockLots(block);
@@ -119,12 +119,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
         }
 
         /// <summary>
-        /// Stores the block and logs the details of each lot; a null Lots collection would throw
-        /// here.
+        /// Logs the details of each lot of the block; a null Lots collection would throw here.
         /// </summary>
         private void DeconstructBlockLots(BlockLots block)
         {
-            DeserializedBlockLots = block;
             GradingFeatureLinesLogger.Debug($"\nBlock lot version: {block.Version}\n");
             foreach (var lot in block.Lots)
             {

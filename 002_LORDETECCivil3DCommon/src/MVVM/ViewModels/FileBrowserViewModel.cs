@@ -42,7 +42,7 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
         public bool Deserialize { get; }
         public Dictionary<string, List<SimplifiedEdgeWrapperBase>> DeserializedEdgeWrapperBaseDictionnary { get; private set; }
-        public BlockLots DeserializedBlockLots { get; private set; }
+        public List<BlockLots> DeserializedBlockLots { get; private set; }
         public string Json { get; private set; }
 
         /// <summary>
@@ -91,12 +91,12 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
                     }
                     else if (isBlockLot)
                     {
+                        DeserializedBlockLots = new List<BlockLots> { deserializedBlockLots };
                         DeconstructBlockLots(deserializedBlockLots);
                     }
                     else if (isBlockLotList)
                     {
-                        // Each block overwrites DeserializedBlockLots in turn, so after the loop
-                        // it holds only the last block of the list.
+                        DeserializedBlockLots = deserializedBlockLotsList;
                         foreach(var block in deserializedBlockLotsList)
                         {
                             DeconstructBlockLots(block);
@@ -116,7 +116,6 @@ namespace LORDETEC.Civil3D.Common.MVVM.ViewModels
 
         private void DeconstructBlockLots(BlockLots block) 
         {
-            DeserializedBlockLots = block;
             Loggers.GradingFeatureLinesLogger.Debug("\nBlock lot version: " + block.Version + "\n");
             foreach(var lot in block.Lots)
             {

@@ -53,13 +53,15 @@ namespace LORDETEC.Civil3D.Common
             // Reset performance counters
             _pendingUpdates = 0;
             _isUpdating = false;
+            // Set on the caller's thread, as the progress handler counts there, possibly before the
+            // queued start below has run.
+            _totalSteps = e.LoopCount;
+            _currentStep = 0;
 
             // Always invoke on main thread for AutoCAD ProgressMeter operations
             InvokeOnMainThread(() =>
             {
                 _logger.LogMessage($"ProcessingProgressBar.ProcessingStarted: {e.Description}, LoopCount: {e.LoopCount}");
-                _totalSteps = e.LoopCount;
-                _currentStep = 0;
                 _currentDescription = e.Description;
 
                 // Stop any existing progress meter and create a new one

@@ -11,6 +11,7 @@ using FeatureLine = Autodesk.Civil.DatabaseServices.FeatureLine;
 using Site = Autodesk.Civil.DatabaseServices.Site;
 using TinSurface = Autodesk.Civil.DatabaseServices.TinSurface;
 using LORDETEC.Civil3D.Commands.Standalone;
+using LORDETEC.Civil3D.Common;
 using LORDETEC.Civil3D.Common.Commands.Base;
 using LORDETEC.Civil3D.Common.Core;
 using LORDETEC.Civil3D.Common.Managers;
@@ -272,6 +273,31 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Assert.Equal(100.4 + 0.01 * x, (double)end["Distance"], 9);
                 }
                 Assert.DoesNotContain(drawing.Entities<Entity>(), e => e.Layer == LayerManager.InvalidElevationLayerName);
+            }
+        }
+
+        [Fact]
+        public void EachNodeOfTheRightOfWayTakesTheRoadSurfacesElevationAtItsOwnPlacePastAPointBetween()
+        {
+            // The right of way's feature line holds an elevation point at (15, 20) between its two end nodes, as the
+            // step that gives its feature line the road surface's elevation (the plane above) finds it.
+            ObjectId lineId = ObjectId.Null, featureLineId = ObjectId.Null, roadId = ObjectId.Null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                lineId = IdOf(ms, Add(tr, ms, -5, 20, 35, 20, "C-RW"));
+                featureLineId = FeatureLine.Create("", lineId);
+                ((FeatureLine)tr.GetObject(featureLineId, OpenMode.ForWrite)).InsertElevationPoint(new Point3d(15, 20, 0));
+                roadId = TinSurface.Create(ms.Database, "Road");
+                var tin = (TinSurface)tr.GetObject(roadId, OpenMode.ForWrite);
+                tin.AddVertices(new[] { new Point3d(-20, -20, 99.4), new Point3d(50, -20, 100.1), new Point3d(50, 50, 101.5), new Point3d(-20, 50, 100.8) });
+            }))
+            using (var tr = drawing.Database.TransactionManager.StartTransaction())
+            {
+                var rightOfWay = new LineEdgeWrapper((Curve)tr.GetObject(lineId, OpenMode.ForRead), false, "right_of_way") { FeatureLineObjectId = featureLineId };
+                rightOfWay.Attributes = new EdgeAttributes(rightOfWay);
+                global::Utils.FeatureLine.PiPointsPopulator.AssignElevationFromSurface(rightOfWay, new SurfaceWrapper((TinSurface)tr.GetObject(roadId, OpenMode.ForRead)), true);
+
+                Assert.Equal(new[] { 100.35, 100.75 }, rightOfWay.Nodes.Select(n => Math.Round(n.Elevation, 9)));
             }
         }
 

@@ -1035,26 +1035,36 @@ namespace Utils.FeatureLine
             // consistent with the points. On lot lines, nodes that may not carry an elevation are skipped.
             if (lotLine.Nodes != null && lotLine.Nodes.Count >= 2 && pointsOnCurve != null && pointsOnCurve.Count >= 2)
             {
-                // Nodes and vertices are paired by index, not by position. After PI inserts the
-                // vertex count can differ from the node count, and the loop stops at the shorter
-                // list.
-                for (int i = 0; i < lotLine.Nodes.Count && i < pointsOnCurve.Count; i++)
+                // Each node is paired with the vertex at its plan position, as in the clearing step:
+                // PI, curve and elevation points between the nodes match no node, and a node
+                // matching no vertex keeps its elevation.
+                double tolerance = DocumentManager.GlobalEqualPointTolerance;
+                for (int i = 0; i < lotLine.Nodes.Count; i++)
                 {
                     var currentNode = lotLine.Nodes[i];
                     if (isLotLineEdge && !IsElevationAllowedOnNode(currentNode))
                     {
                         continue;
                     }
+                    Point3dWrapper nodePosition = currentNode.OriginalPosition;
+                    Point3d? vertex = null;
+                    foreach (Point3d point in pointsOnCurve)
+                    {
+                        if (nodePosition != null &&
+                            System.Math.Abs(nodePosition.X - point.X) <= tolerance &&
+                            System.Math.Abs(nodePosition.Y - point.Y) <= tolerance)
+                        {
+                            vertex = point;
+                            break;
+                        }
+                    }
                     // Zero vertex elevations are not copied onto the node.
-                    if (System.Math.Abs(pointsOnCurve[i].Z) <= ElevationZeroTolerance)
+                    if (vertex == null || System.Math.Abs(vertex.Value.Z) <= ElevationZeroTolerance)
                     {
                         continue;
                     }
-                    currentNode.Elevation = pointsOnCurve[i].Z;
-                    if (currentNode.OriginalPosition != null)
-                    {
-                        currentNode.OriginalPosition.Z = pointsOnCurve[i].Z;
-                    }
+                    currentNode.Elevation = vertex.Value.Z;
+                    nodePosition.Z = vertex.Value.Z;
                 }
             }
 

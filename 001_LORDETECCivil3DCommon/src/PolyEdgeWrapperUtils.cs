@@ -642,11 +642,11 @@ namespace LORDETEC.Civil3D.Common
                 {
                     double distStart = sortedDistances[i - 1];
                     double distEnd = sortedDistances[i];
-                    // A split point lying exactly on a vertex resolves to the earlier segment (see
-                    // FindSegmentIndex), so spans that touch a corner still count as crossing
-                    // segments.
+                    // A span starting on a vertex resolves to the segment after it and a span
+                    // ending on one to the segment before it (see FindSegmentIndex), so only spans
+                    // that run past a corner count as crossing segments.
                     int startSeg = FindSegmentIndex(vertexDistances, distStart, StraightBulgeTolerance);
-                    int endSeg = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance);
+                    int endSeg = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance, isSpanEnd: true);
 
                     // Corners are inserted only when the span runs across several segments that
                     // are all straight. Spans that contain an arc are instead fitted through the
@@ -726,10 +726,10 @@ namespace LORDETEC.Civil3D.Common
                 vertexDistances.Add(source.Length);
 
             // StraightBulgeTolerance is used here for locating distances, not the document
-            // tolerance. A split point up to 0.0001 past a vertex therefore still counts as lying
-            // in the earlier segment.
+            // tolerance. A span's end up to 0.0001 past a vertex therefore still counts as lying
+            // in the earlier segment, and its start up to 0.0001 before one in the later segment.
             int startSeg = FindSegmentIndex(vertexDistances, distStart, StraightBulgeTolerance);
-            int endSeg = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance);
+            int endSeg = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance, isSpanEnd: true);
 
             if (startSeg < 0 || endSeg < 0)
                 return false;
@@ -871,12 +871,13 @@ namespace LORDETEC.Civil3D.Common
         }
 
         /// <summary>
-        /// Segments are half-open, [start − tol, next + tol), except the last, which also includes
-        /// its end. A distance on an interior vertex matches the earlier segment first, because
-        /// that segment is tested first. It returns -1 when the distance is before the start or
-        /// past the end.
+        /// Segments are half-open, [start − tol, next − tol) for a span's start and
+        /// [start − tol, next + tol) for its end, except the last, which also includes its end. A
+        /// span's start on an interior vertex therefore matches the later segment and its end the
+        /// earlier one, so a span from one vertex to the next matches that one segment. It
+        /// returns -1 when the distance is before the start or past the end.
         /// </summary>
-        private static int FindSegmentIndex(List<double> vertexDistances, double distance, double tolerance)
+        private static int FindSegmentIndex(List<double> vertexDistances, double distance, double tolerance, bool isSpanEnd = false)
         {
             int segmentCount = vertexDistances.Count - 1;
 
@@ -888,7 +889,7 @@ namespace LORDETEC.Civil3D.Common
 
                 if (distance >= currentDist - tolerance)
                 {
-                    if (isLastSegment ? distance <= nextDist + tolerance : distance < nextDist + tolerance)
+                    if (isLastSegment ? distance <= nextDist + tolerance : distance < nextDist + (isSpanEnd ? tolerance : -tolerance))
                         return i;
                 }
             }

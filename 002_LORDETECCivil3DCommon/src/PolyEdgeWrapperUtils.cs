@@ -582,7 +582,7 @@ namespace LORDETEC.Civil3D.Common
                     var distStart = sortedDistances[i - 1];
                     var distEnd = sortedDistances[i];
                     var segmentStart = FindSegmentIndex(vertexDistances, distStart, StraightBulgeTolerance);
-                    var segmentEnd = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance);
+                    var segmentEnd = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance, isSpanEnd: true);
 
                     // Corner vertices are only copied when both splits resolve to different
                     // segments and every segment in between is straight. Spans that touch an arc
@@ -667,7 +667,7 @@ namespace LORDETEC.Civil3D.Common
             }
 
             var segmentStart = FindSegmentIndex(vertexDistances, distStart, StraightBulgeTolerance);
-            var segmentEnd = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance);
+            var segmentEnd = FindSegmentIndex(vertexDistances, distEnd, StraightBulgeTolerance, isSpanEnd: true);
             if (segmentStart < 0 || segmentEnd < 0)
             {
                 return false;
@@ -820,7 +820,7 @@ namespace LORDETEC.Civil3D.Common
             return vertexDistances;
         }
 
-        private static int FindSegmentIndex(List<double> vertexDistances, double distance, double tolerance)
+        private static int FindSegmentIndex(List<double> vertexDistances, double distance, double tolerance, bool isSpanEnd = false)
         {
             var lastSegment = vertexDistances.Count - 2;
             for (var i = 0; i <= lastSegment; i++)
@@ -829,11 +829,12 @@ namespace LORDETEC.Civil3D.Common
                 var segEnd = vertexDistances[i + 1];
                 var isLastSegment = (i == lastSegment);
 
-                // Segments are half-open, so a distance sitting on an interior vertex belongs to
-                // the following segment. Only the last segment includes its end, so the total
-                // length still maps to a segment instead of −1.
+                // A span's start sitting on an interior vertex belongs to the following segment
+                // and its end to the preceding one, so a span from one vertex to the next maps to
+                // that one segment. The last segment includes its end, so the total length still
+                // maps to a segment instead of −1.
                 if (distance >= segStart - tolerance &&
-                    (isLastSegment ? distance <= segEnd + tolerance : distance < segEnd + tolerance))
+                    (isLastSegment ? distance <= segEnd + tolerance : distance < segEnd + (isSpanEnd ? tolerance : -tolerance)))
                 {
                     return i;
                 }

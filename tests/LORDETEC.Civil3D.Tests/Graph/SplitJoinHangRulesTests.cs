@@ -71,6 +71,30 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void ALotLineRedrawnThroughItsPointsKeepsItsArcAndTheCornerPastIt()
+        {
+            // Straight from (-10, 0), a half circle from (0, 0) to (10, 0), then straight to (20, 0) and on to (20, 10);
+            // the points kept lie on its vertices save (20, 5), so the corner at (20, 0) lies between two of them.
+            var pline = new Polyline();
+            pline.AddVertexAt(0, new Point2d(-10, 0), 0, 0, 0);
+            pline.AddVertexAt(1, new Point2d(0, 0), 1, 0, 0);
+            pline.AddVertexAt(2, new Point2d(10, 0), 0, 0, 0);
+            pline.AddVertexAt(3, new Point2d(20, 0), 0, 0, 0);
+            pline.AddVertexAt(4, new Point2d(20, 10), 0, 0, 0);
+            using (var drawing = new GraphDrawing(pline))
+            {
+                var points = new[] { -10.0, 0, 0, 0, 10, 0, 20, 5, 20, 10 };
+                var kept = Enumerable.Range(0, 5).Select(i => new Point3dWrapper(points[2 * i], points[2 * i + 1], 0)).ToList();
+                using (var redrawn = PolyEdgeWrapperUtils.CreatePolylineFromPoints(kept, drawing.Curves[0], false))
+                {
+                    var vertices = Enumerable.Range(0, redrawn.NumberOfVertices).Select(i => redrawn.GetPoint2dAt(i)).ToArray();
+                    Assert.Equal(new[] { new Point2d(-10, 0), new Point2d(0, 0), new Point2d(10, 0), new Point2d(20, 0), new Point2d(20, 5), new Point2d(20, 10) }, vertices);
+                    Assert.Equal(new[] { 0.0, 1, 0, 0, 0, 0 }, Enumerable.Range(0, redrawn.NumberOfVertices).Select(i => redrawn.GetBulgeAt(i)));
+                }
+            }
+        }
+
+        [Fact]
         public void CurvesJoinWhenTheirEndsMeetAndStayAsTheyWere()
         {
             using (var drawing = new GraphDrawing(

@@ -664,8 +664,8 @@ public class GraphWrapper : IDisposable
                         continue;
                     }
 
-                    double distanceDifference = Math.Abs(distance - orderedPairs[^1].Distance);
-                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance && distanceDifference >= DocumentManager.GlobalEqualPointTolerance)
+                    double distanceDifference = Math.Abs(distance - parent.GetLength());
+                    if (distanceDifference <= DocumentManager.GlobalEqualPointTolerance)
                     {
                         // Single split at end
                         RemoveSubedgeAndRedraw(subEdge, parent);

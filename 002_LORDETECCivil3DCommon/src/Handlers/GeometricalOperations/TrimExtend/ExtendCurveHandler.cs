@@ -904,9 +904,6 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                         CurveGeometryUpdater.UpdateEdgeWrapperFromXrefDefinitionCurve(edgeWrapper, target, defToWorld);
                     }
 
-                    // Commit runs before the logging and measuring below, which only read target's
-                    // endpoints.
-                    tr.Commit();
                     var extensionDistance = closestPointOnCurrentCurve.DistanceTo(wcsPt);
                     Loggers.GradingFeatureLinesLogger.Debug($"\n{target.GetType().Name} successfully extended by {extensionDistance:F6} units (xref).");
 
@@ -917,6 +914,9 @@ namespace LORDETEC.Civil3D.Common.Handlers.GeometricalOperations.TrimExtend
                     var d0 = wcsFinal.DistanceTo(target.StartPoint.TransformBy(defToWorld));
                     var d1 = wcsFinal.DistanceTo(target.EndPoint.TransformBy(defToWorld));
                     var coincidenceDistance = Math.Min(d0, d1);
+                    // Commit follows the logging and measuring above, which read target's endpoints
+                    // and need it still open.
+                    tr.Commit();
 
                     return new TrimExtendResult
                     {

@@ -760,11 +760,14 @@ namespace LORDETEC.Civil3D.Common
             var radius = arc.Radius;
 
 
-            // Three COGO points (center, start, end) are created in the drawing on every arc
-            // extension.
-            Point3dUtils.CreateCogoPoint(trans, center, $"Center point {center.X}-{center.Y}-{center.Z}");
-            Point3dUtils.CreateCogoPoint(trans, startPoint, $"Start point {startPoint.X}-{startPoint.Y}-{startPoint.Z}");
-            Point3dUtils.CreateCogoPoint(trans, endPoint, $"End point {endPoint.X}-{endPoint.Y}-{endPoint.Z}");
+            // Three COGO points (center, start, end) mark the arc in the drawing only while debug
+            // logging is on; nothing reads them.
+            if (DocumentManager.EnableDebugLogging)
+            {
+                Point3dUtils.CreateCogoPoint(trans, center, $"Center point {center.X}-{center.Y}-{center.Z}");
+                Point3dUtils.CreateCogoPoint(trans, startPoint, $"Start point {startPoint.X}-{startPoint.Y}-{startPoint.Z}");
+                Point3dUtils.CreateCogoPoint(trans, endPoint, $"End point {endPoint.X}-{endPoint.Y}-{endPoint.Z}");
+            }
             // The increment is in radians: arc length over radius. For example, distance 5 on
             // radius 10 gives 0.5 rad.
             double angleIncrement = distance / radius;

@@ -77,5 +77,20 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                     Enumerable.Range(0, newPolyline.NumberOfVertices).Select(newPolyline.GetPoint2dAt));
             }
         }
+
+        [Fact]
+        public void CurveExtenderLeavesNoCogoPointsInTheDrawingWhenItExtendsAnArc()
+        {
+            string arc = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+                arc = JobDrawing.Add(tr, ms, new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2))))
+            {
+                drawing.Answer(arc, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                Assert.Single(drawing.Entities<Arc>());
+                Assert.Empty(drawing.Entities<Autodesk.Civil.DatabaseServices.CogoPoint>());
+            }
+        }
     }
 }

@@ -801,8 +801,9 @@ namespace LORDETEC.Civil3D.Common
             // Calculate the bulge
             bulge = Math.Tan(angleDiff / 4) * (isClockwise ? -1 : 1);
 
-            // Create the extended arc
+            // Create the extended arc, with the original's properties (layer, color, linetype)
             newArc = new Arc(center, radius, startAngle, endAngle);
+            newArc.SetPropertiesFrom(arc);
         }
 
         private static void HandleLineExtension(double extensionDistance, Curve curve, CurveExtensionType extensionType, out Curve newCurve)

@@ -1,4 +1,5 @@
 using System.Linq;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Core;
@@ -75,6 +76,26 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("C-LL", newPolyline.Layer);
                 Assert.Equal(new[] { new Point2d(50, 0), new Point2d(60, 0), new Point2d(60, 15) },
                     Enumerable.Range(0, newPolyline.NumberOfVertices).Select(newPolyline.GetPoint2dAt));
+            }
+        }
+
+        [Fact]
+        public void CurveExtenderKeepsTheExtendedArcOnItsLayerAndInItsColor()
+        {
+            string arc = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var picked = new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2);
+                picked.Color = Color.FromColorIndex(ColorMethod.ByAci, 1);
+                arc = JobDrawing.Add(tr, ms, picked, "C-LL");
+            }))
+            {
+                drawing.Answer(arc, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                var newArc = Assert.Single(drawing.Entities<Arc>());
+                Assert.Equal("C-LL", newArc.Layer);
+                Assert.Equal(1, newArc.ColorIndex);
             }
         }
 

@@ -153,7 +153,10 @@ namespace LORDETEC.Civil3D.Common
                 }
                 else if (targetSegment is Arc arc)
                 {
-                    HandleArcExtension(distance, trans, extensionType, arc, out extendedSegment, out _);
+                    // An arc exploded from a clockwise segment runs backwards, so the arc's end that
+                    // lies at the polyline's chosen end is the one extended.
+                    Point3d polylineEnd = extensionType == CurveExtensionType.ExtendStart ? polyline.StartPoint : polyline.EndPoint;
+                    HandleArcExtension(distance, trans, arc.StartPoint.DistanceTo(polylineEnd) < arc.EndPoint.DistanceTo(polylineEnd) ? CurveExtensionType.ExtendStart : CurveExtensionType.ExtendEnd, arc, out extendedSegment, out _);
                 }
 
                 // Replace the segment in the exploded collection

@@ -174,6 +174,11 @@ namespace LORDETEC.Civil3D.Common
                     rebuilt.Elevation = polyline.Elevation;
                     for (int i = 1; i < explodedObjects.Count; i++)
                         rebuilt.JoinEntity((Entity)explodedObjects[i]);
+                    // A first segment exploded from a clockwise arc runs backwards, and the rebuilt
+                    // polyline with it; it is turned so that the end kept in place is where it was.
+                    Point3d keptEnd = extensionType == CurveExtensionType.ExtendStart ? polyline.EndPoint : polyline.StartPoint;
+                    if ((rebuilt.StartPoint.DistanceTo(keptEnd) < rebuilt.EndPoint.DistanceTo(keptEnd)) == (extensionType == CurveExtensionType.ExtendStart))
+                        rebuilt.ReverseCurve();
                     ReplaceCurve(trans, polyline, rebuilt);
                     foreach (DBObject segment in explodedObjects) segment.Dispose();
                 }

@@ -153,7 +153,10 @@ namespace LORDETEC.Civil3D.Common
                 }
                 else if (targetSegment is Arc arc)
                 {
-                    HandleArcExtension(distance, trans, extensionType, arc, out extendedSegment, out _);
+                    // An arc exploded from a clockwise segment runs backwards, so the arc's end that
+                    // lies at the polyline's chosen end is the one extended.
+                    Point3d polylineEnd = extensionType == CurveExtensionType.ExtendStart ? polyline.StartPoint : polyline.EndPoint;
+                    HandleArcExtension(distance, trans, arc.StartPoint.DistanceTo(polylineEnd) < arc.EndPoint.DistanceTo(polylineEnd) ? CurveExtensionType.ExtendStart : CurveExtensionType.ExtendEnd, arc, out extendedSegment, out _);
                 }
 
                 // Replace the segment in the exploded collection
@@ -171,6 +174,11 @@ namespace LORDETEC.Civil3D.Common
                     rebuilt.Elevation = polyline.Elevation;
                     for (int i = 1; i < explodedObjects.Count; i++)
                         rebuilt.JoinEntity((Entity)explodedObjects[i]);
+                    // A first segment exploded from a clockwise arc runs backwards, and the rebuilt
+                    // polyline with it; it is turned so that the end kept in place is where it was.
+                    Point3d keptEnd = extensionType == CurveExtensionType.ExtendStart ? polyline.EndPoint : polyline.StartPoint;
+                    if ((rebuilt.StartPoint.DistanceTo(keptEnd) < rebuilt.EndPoint.DistanceTo(keptEnd)) == (extensionType == CurveExtensionType.ExtendStart))
+                        rebuilt.ReverseCurve();
                     ReplaceCurve(trans, polyline, rebuilt);
                     foreach (DBObject segment in explodedObjects) segment.Dispose();
                 }
@@ -760,11 +768,14 @@ namespace LORDETEC.Civil3D.Common
             var radius = arc.Radius;
 
 
-            // Three COGO points (center, start, end) are created in the drawing on every arc
-            // extension.
-            Point3dUtils.CreateCogoPoint(trans, center, $"Center point {center.X}-{center.Y}-{center.Z}");
-            Point3dUtils.CreateCogoPoint(trans, startPoint, $"Start point {startPoint.X}-{startPoint.Y}-{startPoint.Z}");
-            Point3dUtils.CreateCogoPoint(trans, endPoint, $"End point {endPoint.X}-{endPoint.Y}-{endPoint.Z}");
+            // Three COGO points (center, start, end) mark the arc in the drawing only while debug
+            // logging is on; nothing reads them.
+            if (DocumentManager.EnableDebugLogging)
+            {
+                Point3dUtils.CreateCogoPoint(trans, center, $"Center point {center.X}-{center.Y}-{center.Z}");
+                Point3dUtils.CreateCogoPoint(trans, startPoint, $"Start point {startPoint.X}-{startPoint.Y}-{startPoint.Z}");
+                Point3dUtils.CreateCogoPoint(trans, endPoint, $"End point {endPoint.X}-{endPoint.Y}-{endPoint.Z}");
+            }
             // The increment is in radians: arc length over radius. For example, distance 5 on
             // radius 10 gives 0.5 rad.
             double angleIncrement = distance / radius;
@@ -798,8 +809,9 @@ namespace LORDETEC.Civil3D.Common
             // Calculate the bulge
             bulge = Math.Tan(angleDiff / 4) * (isClockwise ? -1 : 1);
 
-            // Create the extended arc
+            // Create the extended arc, with the original's properties (layer, color, linetype)
             newArc = new Arc(center, radius, startAngle, endAngle);
+            newArc.SetPropertiesFrom(arc);
         }
 
         private static void HandleLineExtension(double extensionDistance, Curve curve, CurveExtensionType extensionType, out Curve newCurve)

@@ -1,4 +1,5 @@
 using System.Linq;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using LORDETEC.Civil3D.Common.Core;
@@ -75,6 +76,85 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 Assert.Equal("C-LL", newPolyline.Layer);
                 Assert.Equal(new[] { new Point2d(50, 0), new Point2d(60, 0), new Point2d(60, 15) },
                     Enumerable.Range(0, newPolyline.NumberOfVertices).Select(newPolyline.GetPoint2dAt));
+            }
+        }
+
+        [Fact]
+        public void CurveExtenderLengthensAPolylineWhoseLastSegmentIsAClockwiseArc()
+        {
+            string polyline = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                pline.AddVertexAt(1, new Point2d(10, 0), -1, 0, 0);
+                pline.AddVertexAt(2, new Point2d(20, 0), 0, 0, 0);
+                polyline = JobDrawing.Add(tr, ms, pline);
+            }))
+            {
+                drawing.Answer(polyline, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                var newPolyline = Assert.Single(drawing.Entities<Polyline>());
+                Assert.Equal(new Point2d(0, 0), newPolyline.GetPoint2dAt(0));
+                Assert.Equal(10 + 5 * System.Math.PI + 5, newPolyline.Length, 6);
+            }
+        }
+
+        [Fact]
+        public void CurveExtenderKeepsTheDirectionOfAPolylineWhoseFirstSegmentIsAClockwiseArc()
+        {
+            string polyline = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var pline = new Polyline();
+                pline.AddVertexAt(0, new Point2d(0, 0), -1, 0, 0);
+                pline.AddVertexAt(1, new Point2d(10, 0), 0, 0, 0);
+                pline.AddVertexAt(2, new Point2d(20, 0), 0, 0, 0);
+                polyline = JobDrawing.Add(tr, ms, pline);
+            }))
+            {
+                drawing.Answer(polyline, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                var newPolyline = Assert.Single(drawing.Entities<Polyline>());
+                Assert.Equal(new Point2d(0, 0), newPolyline.GetPoint2dAt(0));
+                Assert.Equal(new Point2d(25, 0), newPolyline.GetPoint2dAt(newPolyline.NumberOfVertices - 1));
+            }
+        }
+
+        [Fact]
+        public void CurveExtenderKeepsTheExtendedArcOnItsLayerAndInItsColor()
+        {
+            string arc = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+            {
+                var picked = new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2);
+                picked.Color = Color.FromColorIndex(ColorMethod.ByAci, 1);
+                arc = JobDrawing.Add(tr, ms, picked, "C-LL");
+            }))
+            {
+                drawing.Answer(arc, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                var newArc = Assert.Single(drawing.Entities<Arc>());
+                Assert.Equal("C-LL", newArc.Layer);
+                Assert.Equal(1, newArc.ColorIndex);
+            }
+        }
+
+        [Fact]
+        public void CurveExtenderLeavesNoCogoPointsInTheDrawingWhenItExtendsAnArc()
+        {
+            string arc = null;
+            using (var drawing = new JobDrawing((tr, ms) =>
+                arc = JobDrawing.Add(tr, ms, new Arc(new Point3d(0, 50, 0), 10, 0, System.Math.PI / 2))))
+            {
+                drawing.Answer(arc, "5", "End");
+                drawing.Command(() => new CurveExtender().Execute());
+
+                Assert.Single(drawing.Entities<Arc>());
+                Assert.Empty(drawing.Entities<Autodesk.Civil.DatabaseServices.CogoPoint>());
             }
         }
     }

@@ -159,5 +159,19 @@ namespace LORDETEC.Civil3D.Tests.Graph
             var semicircle = Pline((OnCircle(120).X, OnCircle(120).Y, -1), (OnCircle(60).X, OnCircle(60).Y, 0));
             Assert.Empty(OverlapDetector.FindAllArcOverlaps(counterClockwise, semicircle, 0.001));
         }
+
+        [Fact]
+        public void ArcStretchesThatCrossTheNegativeXAxisOverlapToo()
+        {
+            // A counter-clockwise arc from 120 to 240 degrees, and a polyline whose middle span is a counter-clockwise
+            // arc from 150 to 210 degrees: the arcs overlap over those 60 degrees, across 180.
+            var arc = Pline((OnCircle(120).X, OnCircle(120).Y, Math.Tan(Math.PI / 6)), (OnCircle(240).X, OnCircle(240).Y, 0));
+            var other = Pline((-25, 5, 0), (OnCircle(150).X, OnCircle(150).Y, Math.Tan(Math.PI / 12)), (OnCircle(210).X, OnCircle(210).Y, 0), (-25, -5, 0));
+
+            var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(arc, other, 0.001));
+            var ends = new[] { overlap.StartPoint, overlap.EndPoint }.Select(p => new Point2d(p.X, p.Y)).OrderBy(p => p.Y).ToList();
+            Assert.True(ends[0].GetDistanceTo(OnCircle(210)) < 1e-9 && ends[1].GetDistanceTo(OnCircle(150)) < 1e-9);
+            Assert.Equal(10 * Math.PI / 3, overlap.GetDistanceAtParameter(overlap.EndParam), 6);
+        }
     }
 }

@@ -2091,16 +2091,21 @@ namespace Utils.CurveUtils
             double startAngle = GetAngleRelativeToArc(arc, arc.StartPoint);
             double endAngle = GetAngleRelativeToArc(arc, arc.EndPoint);
             
-            // The angles come from Atan2, in the range -π to π. This window test assumes the arc
-            // does not cross the ±π cut. The tolerance here is added to angles in radians.
+            // The angles come from Atan2, in the range -π to π. An arc that crosses the ±π cut
+            // has its end and the point unwrapped by a full turn past the start, in the arc's
+            // direction. The tolerance here is added to angles in radians.
             if (arc.IsClockWise)
             {
                 // For clockwise arcs, we check if the angle is between end and start
+                if (endAngle > startAngle) endAngle -= 2 * Math.PI;
+                if (ptAngle > startAngle + tolerance) ptAngle -= 2 * Math.PI;
                 return ptAngle <= startAngle + tolerance && ptAngle >= endAngle - tolerance;
             }
             else
             {
                 // For counter-clockwise arcs, we check if the angle is between start and end
+                if (endAngle < startAngle) endAngle += 2 * Math.PI;
+                if (ptAngle < startAngle - tolerance) ptAngle += 2 * Math.PI;
                 return ptAngle >= startAngle - tolerance && ptAngle <= endAngle + tolerance;
             }
         }

@@ -161,6 +161,24 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void AnArcOverlapBendsAlongItsArcsNotAcrossTheChord()
+        {
+            // The counter-clockwise arc from 30 to 150 degrees, and a polyline whose middle span is an arc from 60 to
+            // 120 either way round: the overlap passes through 90 degrees on the circle, not through its mirror below
+            // the chord.
+            var counterClockwise = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0));
+            var clockwise = Pline((-5, 20, 0), (OnCircle(120).X, OnCircle(120).Y, -Math.Tan(Math.PI / 12)), (OnCircle(60).X, OnCircle(60).Y, 0), (5, 20, 0));
+            var anticlockwise = Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0));
+
+            foreach (var other in new[] { clockwise, anticlockwise })
+            {
+                var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(counterClockwise, other, 0.001));
+                var middle = overlap.GetPointAtDist(overlap.GetDistanceAtParameter(overlap.EndParam) / 2);
+                Assert.True(new Point2d(middle.X, middle.Y).GetDistanceTo(OnCircle(90)) < 1e-9, middle.ToString());
+            }
+        }
+
+        [Fact]
         public void ArcStretchesThatCrossTheNegativeXAxisOverlapToo()
         {
             // A counter-clockwise arc from 120 to 240 degrees, and a polyline whose middle span is a counter-clockwise

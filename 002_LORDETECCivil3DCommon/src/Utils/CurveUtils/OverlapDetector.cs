@@ -2169,18 +2169,18 @@ namespace Utils.CurveUtils
                     if (IsPointOnArc(arc1, p1, tolerance) && IsPointOnArc(arc1, p2, tolerance))
                     {
                         // For arc1 overlaps, just add the overlap segment
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius));
                     }
                     // Check if the overlap exists on arc2
                     else if (IsPointOnArc(arc2, p1, tolerance) && IsPointOnArc(arc2, p2, tolerance))
                     {
                         // For arc2 overlaps, just add the overlap segment
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc2.Center, arc2.Radius, arc2.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc2.Center, arc2.Radius));
                     }
                     else
                     {
                         // If we can't determine, default to arc1
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius));
                     }
                 }
             }
@@ -2194,7 +2194,7 @@ namespace Utils.CurveUtils
                     var (start, end) = overlapRegion;
                     if (start.GetDistanceTo(end) > tolerance)
                     {
-                        overlaps.Add(CreateArcSegmentCurve(start, end, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(start, end, arc1.Center, arc1.Radius));
                     }
                 }
             }
@@ -2608,15 +2608,18 @@ namespace Utils.CurveUtils
         /// <summary>
         /// Creates a valid arc segment curve between two points on an arc
         /// </summary>
-        private static Curve CreateArcSegmentCurve(Point2d start, Point2d end, Point2d center, double radius, bool isClockwise)
+        private static Curve CreateArcSegmentCurve(Point2d start, Point2d end, Point2d center, double radius)
         {
             // Calculate the bulge for the arc segment
             var chordLength = start.GetDistanceTo(end);
-            // Clockwise and counter-clockwise give the same magnitude with opposite signs.
+            // The segment is the minor arc from start to end about the centre, so its bulge is
+            // positive (counter-clockwise) when the turn from the start's radius to the end's is,
+            // whichever way the source arc runs and whichever point the caller gives first.
             // Example: r = 10 and c = 12 give ±0.333. A chord longer than the diameter makes the
             // square root NaN, and a zero chord divides by zero. Callers pass only points that are
             // more than the tolerance apart.
-            var bulge = isClockwise ?
+            var turnsLeft = (start.X - center.X) * (end.Y - center.Y) - (start.Y - center.Y) * (end.X - center.X) > 0;
+            var bulge = turnsLeft ?
                 (radius - Math.Sqrt(radius * radius - chordLength * chordLength / 4)) * 2 / chordLength :
                 (Math.Sqrt(radius * radius - chordLength * chordLength / 4) - radius) * 2 / chordLength;
             

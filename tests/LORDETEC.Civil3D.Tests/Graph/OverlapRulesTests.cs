@@ -161,6 +161,22 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void LotLinesSharingAnArcSpanOverlapAlongThatArc()
+        {
+            // Two lot lines whose middle spans are the same counter-clockwise arc, from 60 to 120 degrees on the circle
+            // of radius 10, and whose straight legs go off different ways: they overlap along that arc, 10π/3 long.
+            using (var drawing = new GraphDrawing(
+                Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0)),
+                Pline((15, 15, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-15, 15, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(10 * Math.PI / 3, overlap.OverlapLength, 6);
+            }
+        }
+
+        [Fact]
         public void AnArcOverlapBendsAlongItsArcsNotAcrossTheChord()
         {
             // The counter-clockwise arc from 30 to 150 degrees, and a polyline whose middle span is an arc from 60 to

@@ -1288,6 +1288,24 @@ namespace Utils.CurveUtils
                 var v1 = pline.GetPoint3dAt(i);
                 var v2 = pline.GetPoint3dAt(i + 1);
                 
+                // An arc span is measured to its arc, where the tangent is square to the radius,
+                // not to its chord.
+                double bulge = pline.GetBulgeAt(i);
+                if (bulge != 0)
+                {
+                    var arc = new CircularArc2d(new Point2d(v1.X, v1.Y), new Point2d(v2.X, v2.Y), bulge, false);
+                    var onArc = arc.GetClosestPointTo(new Point2d(point.X, point.Y)).Point;
+                    var arcPoint = new Point3d(onArc.X, onArc.Y, v1.Z);
+                    double arcDistance = arcPoint.DistanceTo(point);
+                    if (arcDistance < minDist)
+                    {
+                        minDist = arcDistance;
+                        closestVertex = arcPoint;
+                        closestTangent = new Vector3d(arc.Center.Y - onArc.Y, onArc.X - arc.Center.X, 0);
+                    }
+                    continue;
+                }
+                
                 // Calculate distance to segment
                 var segment = new LineSegment3d(v1, v2);
                 var closestOnSegment = segment.GetClosestPointTo(point);
@@ -1627,9 +1645,12 @@ namespace Utils.CurveUtils
                     points2[i] = pl2.GetPoint2dAt(i);
                 }
 
-                // Compare every straight segment pair whose bounds touch
+                // Compare every straight segment pair whose bounds touch. Arc spans (a non-zero
+                // bulge) are left to the arc overlaps below, so that their chords are not taken
+                // for lines.
                 for (int i = 0; i < points1.Length - 1; i++)
                 {
+                    if (pl1.GetBulgeAt(i) != 0) continue;
                     var startA = points1[i];
                     var endA = points1[i + 1];
                     double minXA = Math.Min(startA.X, endA.X) - coincidence;
@@ -1639,6 +1660,7 @@ namespace Utils.CurveUtils
 
                     for (int j = 0; j < points2.Length - 1; j++)
                     {
+                        if (pl2.GetBulgeAt(j) != 0) continue;
                         var startB = points2[j];
                         var endB = points2[j + 1];
                         double minXB = Math.Min(startB.X, endB.X);

@@ -177,6 +177,28 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void LotLinesSharingAClockwiseOrAMajorArcSpanOverlapAlongThatArc()
+        {
+            // Pairs of lot lines sharing the same middle span: a clockwise arc from 120 to 60 degrees, and a
+            // counter-clockwise arc of 240 degrees from -60 to 180. Each overlap is that arc, through its own middle.
+            var shared = new[] { (120.0, 60.0, -Math.Tan(Math.PI / 12), 90.0), (-60.0, 180.0, Math.Tan(Math.PI / 3), 60.0) };
+            foreach (var (from, to, bulge, middle) in shared)
+            {
+                using (var drawing = new GraphDrawing(
+                    Pline((-20, -20, 0), (OnCircle(from).X, OnCircle(from).Y, bulge), (OnCircle(to).X, OnCircle(to).Y, 0), (-20, 20, 0)),
+                    Pline((20, -20, 0), (OnCircle(from).X, OnCircle(from).Y, bulge), (OnCircle(to).X, OnCircle(to).Y, 0), (20, 20, 0))))
+                {
+                    var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                    var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                    Assert.NotNull(overlap);
+                    Assert.Equal(10 * Math.Abs(to - from) * Math.PI / 180, overlap.OverlapLength, 6);
+                    var at = overlap.OverlapCurve.GetPointAtDist(overlap.OverlapLength / 2);
+                    Assert.True(new Point2d(at.X, at.Y).GetDistanceTo(OnCircle(middle)) < 1e-9, at.ToString());
+                }
+            }
+        }
+
+        [Fact]
         public void AnArcOverlapBendsAlongItsArcsNotAcrossTheChord()
         {
             // The counter-clockwise arc from 30 to 150 degrees, and a polyline whose middle span is an arc from 60 to

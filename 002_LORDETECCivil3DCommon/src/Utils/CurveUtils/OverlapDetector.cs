@@ -1722,15 +1722,11 @@ namespace Utils.CurveUtils
                     {
                         var arcStart = new Point2d(arc.StartPoint.X, arc.StartPoint.Y);
                         var arcEnd = new Point2d(arc.EndPoint.X, arc.EndPoint.Y);
-                        double chordLength = arcStart.GetDistanceTo(arcEnd);
-                        double radius = arc.Radius;
-                        // Bulge is the tangent of a quarter of the included angle, and (r -
-                        // sqrt(r² - c²/4)) * 2 / c equals the sagitta over half the chord, which
-                        // is that tangent for the minor arc. Example: r = 10 and c = 12 give
-                        // sqrt(100 - 36) = 8, so the bulge is (10 - 8) * 2 / 12 = 0.333. The value
-                        // is always positive here, so the segment bends to the left of
-                        // start-to-end whatever the direction of the source arc.
-                        double bulge = (radius - Math.Sqrt(radius * radius - chordLength * chordLength / 4)) * 2 / chordLength;
+                        // Bulge is the tangent of a quarter of the included angle. A database arc
+                        // runs counter-clockwise from start to end, so the value is positive, and
+                        // an arc of more than 180 degrees keeps its long way round. Example: 60
+                        // degrees gives tan(15°) = 0.268, and 240 degrees gives tan(60°) = 1.732.
+                        double bulge = Math.Tan(arc.TotalAngle / 4);
                         overlapPolyline.AddVertexAt(vertexIndex++, arcStart, bulge, 0.0, 0.0);
                         overlapPolyline.AddVertexAt(vertexIndex++, arcEnd, 0.0, 0.0, 0.0);
                         hasArcOverlaps = true;
@@ -2664,10 +2660,11 @@ namespace Utils.CurveUtils
             double startAngle = Math.Atan2(arc2d.StartPoint.Y - arc2d.Center.Y, arc2d.StartPoint.X - arc2d.Center.X);
             double endAngle = Math.Atan2(arc2d.EndPoint.Y - arc2d.Center.Y, arc2d.EndPoint.X - arc2d.Center.X);
             
-            // Adjust angle direction based on clockwise flag
-            if (arc2d.IsClockWise && endAngle > startAngle)
+            // A database arc runs counter-clockwise from its start angle to its end angle, so a
+            // clockwise arc is given with its ends swapped.
+            if (arc2d.IsClockWise)
             {
-                endAngle -= 2 * Math.PI;
+                (startAngle, endAngle) = (endAngle, startAngle);
             }
             
             return new Arc(center3d, normal, arc2d.Radius, startAngle, endAngle);

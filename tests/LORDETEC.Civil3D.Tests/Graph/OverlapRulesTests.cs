@@ -161,6 +161,22 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void ArcsThatShareAnEndOrRunTheOtherWayOverlapToo()
+        {
+            // The counter-clockwise arc from 30 to 150 degrees, against the same arc run clockwise and against the arc
+            // from 30 to 90 that starts where it does: they overlap over 120 and 60 degrees.
+            var arc = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0));
+            var reversed = Pline((-15, 15, 0), (OnCircle(150).X, OnCircle(150).Y, -Math.Tan(Math.PI / 6)), (OnCircle(30).X, OnCircle(30).Y, 0), (15, 15, 0));
+            var sharingStart = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 12)), (OnCircle(90).X, OnCircle(90).Y, 0), (5, 30, 0));
+
+            foreach (var (other, degrees) in new[] { (reversed, 120), (sharingStart, 60) })
+            {
+                var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(arc, other, 0.001));
+                Assert.Equal(10 * degrees * Math.PI / 180, overlap.GetDistanceAtParameter(overlap.EndParam), 6);
+            }
+        }
+
+        [Fact]
         public void LotLinesSharingAnArcSpanOverlapAlongThatArc()
         {
             // Two lot lines whose middle spans are the same counter-clockwise arc, from 60 to 120 degrees on the circle

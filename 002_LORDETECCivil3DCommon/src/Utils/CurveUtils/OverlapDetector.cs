@@ -2166,8 +2166,11 @@ namespace Utils.CurveUtils
             {
                 if (IsPointOnArc(arc1, endpoint, tolerance))
                 {
-                    // Also verify that the arcs have the same direction at this point
-                    if (AreTangentsParallel(arc2, arc1, endpoint, tolerance))
+                    // Also verify that the arcs have the same direction at this point. An end that
+                    // arc1 shares is already in, so an arc run the other way, or one sharing an
+                    // end, still gives two points.
+                    if (AreTangentsParallel(arc2, arc1, endpoint, tolerance) &&
+                        !overlapPoints.Any(p => p.GetDistanceTo(endpoint) <= tolerance))
                     {
                         overlapPoints.Add(endpoint);
                     }

@@ -193,6 +193,22 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void LotLinesWhoseEndArcsOverlapAreReportedAlongTheArc()
+        {
+            // One lot line ends in a counter-clockwise arc from 30 to 150 degrees, the other starts in one from 145 to
+            // 200 on the same circle: their ends overlap along the arc from 145 to 150 degrees.
+            using (var drawing = new GraphDrawing(
+                Pline((20, 0, 0), (OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0)),
+                Pline((OnCircle(145).X, OnCircle(145).Y, Math.Tan(55 * Math.PI / 720)), (OnCircle(200).X, OnCircle(200).Y, 0), (-20, -10, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(10 * 5 * Math.PI / 180, overlap.OverlapLength, 6);
+            }
+        }
+
+        [Fact]
         public void LotLinesSharingAClockwiseOrAMajorArcSpanOverlapAlongThatArc()
         {
             // Pairs of lot lines sharing the same middle span: a clockwise arc from 120 to 60 degrees, and a

@@ -1518,6 +1518,9 @@ namespace Utils.CurveUtils
                 // Find which segment of the source polyline contains this endpoint
                 var sourceSegmentIndex = FindSegmentContainingEndpoint(sourcePoly, endpoint);
                 if (sourceSegmentIndex == -1) return false;
+                // An end on an arc span is left to the arc overlaps of GetColinearOverlap: the
+                // points found here are joined by a straight line.
+                if (sourcePoly.GetBulgeAt(sourceSegmentIndex) != 0) return false;
                 
                 // Get the tangent vector at the endpoint
                 var tangent = GetTangentAtEndpoint(sourcePoly, endpoint, sourceSegmentIndex);

@@ -94,6 +94,22 @@ namespace LORDETEC.Civil3D.Tests.Graph
             }
         }
 
+        [Fact]
+        public void ALotLineOverlapsThePolylineLegItRunsAlongThoughTheirEndsAreClose()
+        {
+            // A lot line from 0 to 10 along y = 0, and a polyline whose first leg runs along it from 1 to 9 before
+            // turning off: the ends at 0 and 1 are close, but the polyline does not reach 0. The overlap is 1..9.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
+                Pline((1, 0, 0), (9, 0, 0), (9, 5, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(8, overlap.OverlapLength, 9);
+            }
+        }
+
         // The review's issue state, as the overlap autofix reports to it.
         public class IssueStates
         {

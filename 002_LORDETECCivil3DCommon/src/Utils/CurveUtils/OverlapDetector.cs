@@ -1528,8 +1528,8 @@ namespace Utils.CurveUtils
                 // Create a perpendicular line segment from the endpoint
                 var perpendicular = new Vector2d(-tangent.Y, tangent.X); // Rotate 90 degrees
                 // The test line runs 10 units to each side of the endpoint, perpendicular to the
-                // source's end segment. ExtendBoth also extends the target, so it can be hit
-                // beyond its own ends.
+                // source's end segment. Neither it nor the target is extended, so a target that
+                // only points at the endpoint, ending short of it, is not hit.
                 var perpStart = endpoint - perpendicular * 10.0; // 10 feet in each direction
                 var perpEnd = endpoint + perpendicular * 10.0;
                 
@@ -1542,7 +1542,7 @@ namespace Utils.CurveUtils
                     var intersectionPoints = new Point3dCollection();
                     
                     // Both are polylines, so use explicit Polyline-to-Polyline intersection
-                    perpendicularLine.IntersectWith(targetPoly, Intersect.ExtendBoth, intersectionPoints, IntPtr.Zero, IntPtr.Zero);
+                    perpendicularLine.IntersectWith(targetPoly, Intersect.OnBothOperands, intersectionPoints, IntPtr.Zero, IntPtr.Zero);
                     
                     // Check if any intersection is close to our endpoint
                     foreach (Point3d point in intersectionPoints)

@@ -110,6 +110,22 @@ namespace LORDETEC.Civil3D.Tests.Graph
             }
         }
 
+        [Fact]
+        public void ALotLineAlongTwoLegsOfAPolylineIsEnclosedOverItsOwnLength()
+        {
+            // A lot line drawn from 15 back to 5 along y = 0, on a polyline whose legs meet at 10 on that line: the
+            // whole line, 10 long, lies on the polyline.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(15, 0, 0), new Point3d(5, 0, 0)),
+                Pline((0, 0, 0), (10, 0, 0), (20, 0, 0), (20, 10, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.Equal(OverlapErrorType.FullyEnclosed, overlap.OverlapType);
+                Assert.Equal(10, overlap.OverlapLength, 9);
+            }
+        }
+
         // The review's issue state, as the overlap autofix reports to it.
         public class IssueStates
         {

@@ -1600,7 +1600,9 @@ namespace Utils.CurveUtils
         /// </summary>
         private static Vector2d GetTangentAtEndpoint(Polyline pline, Point2d endpoint, int segmentIndex)
         {
-            if (segmentIndex == 0)
+            // Segment 0 is also the last segment of a two-vertex polyline, so the first endpoint
+            // is told by its position, within the tolerance FindSegmentContainingEndpoint uses.
+            if (segmentIndex == 0 && pline.GetPoint2dAt(0).GetDistanceTo(endpoint) <= 1e-6)
             {
                 // First endpoint - use direction from the endpoint to the second vertex
                 var secondVertex = pline.GetPoint2dAt(1);

@@ -95,6 +95,23 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
+        public void ANodeOnTheLineBeyondAnOverlapIsNotInsideIt()
+        {
+            // Lot lines 0..10 and 4..14 along y = 0 overlap over 4..10; a third lot line on the same line starts at
+            // 15, five past the overlap's end. Its nodes are not inside the overlap.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
+                new Line(new Point3d(4, 0, 0), new Point3d(14, 0, 0)),
+                new Line(new Point3d(15, 0, 0), new Point3d(30, 0, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                Assert.NotNull(OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance));
+                OverlapDetector.FlagNodesInsideOverlaps(e);
+                Assert.False(e[2].StartNode.IsOverlapping);
+            }
+        }
+
+        [Fact]
         public void ALotLineOverlapsThePolylineLegItRunsAlongThoughTheirEndsAreClose()
         {
             // A lot line from 0 to 10 along y = 0, and a polyline whose first leg runs along it from 1 to 9 before

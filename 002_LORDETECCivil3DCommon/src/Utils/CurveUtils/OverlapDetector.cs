@@ -3013,8 +3013,10 @@ namespace Utils.CurveUtils
                 var nodeVector = vectorNode - vectorStart;
                 double t = (nodeVector.DotProduct(segmentVector)) / (segmentLength * segmentLength);
                 
-                // Check if projection falls within the segment (t between 0 and 1)
-                if (t >= -tolerance && t <= 1.0 + tolerance)
+                // Check if projection falls within the segment (t between 0 and 1), with the
+                // tolerance, a distance, turned into a share of the segment's length
+                double slack = tolerance / segmentLength;
+                if (t >= -slack && t <= 1.0 + slack)
                 {
                     // Calculate the closest point on the segment
                     var closestPoint = overlapStart + segmentVector * t;

@@ -166,10 +166,10 @@ namespace LORDETEC.Civil3D.Common.Managers
         /// <returns>True if the distance is very small and would display as "0 ft"</returns>
         private static bool IsVerySmallDistance(double distance)
         {
-            // Zero is reported as not small, so an exact-zero distance takes the proportional
-            // radius branch in DrawLabelCircleWithLayer.
+            // Zero displays as "0 ft" too, so an exact-zero distance gets the minimum radius in
+            // DrawLabelCircleWithLayer rather than a radius of zero.
             if (distance == 0.0)
-                return false;
+                return true;
                 
             // Test with the formatted string to see if it rounds to 0 ft
             var formatted = FormatDistance(distance, "ft");

@@ -204,6 +204,28 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
+        public void AHangCircleForADistanceOfExactlyNothingIsStillDrawnWithARadius()
+        {
+            // A hang's error point whose distance is exactly 0 shows as "0 ft", like any distance that rounds to it, so
+            // its circle takes the same least radius rather than none.
+            using (var drawing = new JobDrawing((tr, ms) => Add(tr, ms, 0, 0, 30, 0)))
+            {
+                drawing.Command(() =>
+                {
+                    using (var tr = drawing.Database.TransactionManager.StartTransaction())
+                    {
+                        new LabelManager(drawing.Database, drawing.Document.Editor).DrawLabelCircleWithLayer(
+                            new global::Dtos.PointDistanceError { Point = new Common.Wrappers.Point3dWrapper(17.25, 0, 0), Distance = 0 },
+                            LayerManager.InvalidAdjacentLayerName, LayerManager.InvalidAdjacentLayerColor, out _);
+                        tr.Commit();
+                    }
+                });
+
+                Assert.True(Assert.Single(drawing.Entities<Circle>()).Radius > 0);
+            }
+        }
+
+        [Fact]
         public void CheckExtensionsElevationsRunsShortEndsOnToTheRightOfWayAndFlagsEveryEndThereWithoutAnElevation()
         {
             // The rear lot line already split at its nodes (the 2D work's output); side lines toward the right of way:

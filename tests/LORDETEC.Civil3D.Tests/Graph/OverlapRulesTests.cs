@@ -94,6 +94,55 @@ namespace LORDETEC.Civil3D.Tests.Graph
             }
         }
 
+        [Fact]
+        public void ANodeOnTheLineBeyondAnOverlapIsNotInsideIt()
+        {
+            // Lot lines 0..10 and 4..14 along y = 0 overlap over 4..10; a third lot line on the same line starts at
+            // 15, five past the overlap's end. Its nodes are not inside the overlap.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
+                new Line(new Point3d(4, 0, 0), new Point3d(14, 0, 0)),
+                new Line(new Point3d(15, 0, 0), new Point3d(30, 0, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                Assert.NotNull(OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance));
+                OverlapDetector.FlagNodesInsideOverlaps(e);
+                Assert.False(e[2].StartNode.IsOverlapping);
+            }
+        }
+
+        [Fact]
+        public void ALotLineOverlapsThePolylineLegItRunsAlongThoughTheirEndsAreClose()
+        {
+            // A lot line from 0 to 10 along y = 0, and a polyline whose first leg runs along it from 1 to 9 before
+            // turning off: the ends at 0 and 1 are close, but the polyline does not reach 0. The overlap is 1..9.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)),
+                Pline((1, 0, 0), (9, 0, 0), (9, 5, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(8, overlap.OverlapLength, 9);
+            }
+        }
+
+        [Fact]
+        public void ALotLineAlongTwoLegsOfAPolylineIsEnclosedOverItsOwnLength()
+        {
+            // A lot line drawn from 15 back to 5 along y = 0, on a polyline whose legs meet at 10 on that line: the
+            // whole line, 10 long, lies on the polyline.
+            using (var drawing = new GraphDrawing(
+                new Line(new Point3d(15, 0, 0), new Point3d(5, 0, 0)),
+                Pline((0, 0, 0), (10, 0, 0), (20, 0, 0), (20, 10, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.Equal(OverlapErrorType.FullyEnclosed, overlap.OverlapType);
+                Assert.Equal(10, overlap.OverlapLength, 9);
+            }
+        }
+
         // The review's issue state, as the overlap autofix reports to it.
         public class IssueStates
         {
@@ -158,6 +207,108 @@ namespace LORDETEC.Civil3D.Tests.Graph
             // An arc of another circle through the same two points (a half circle) crosses it there and does not overlap.
             var semicircle = Pline((OnCircle(120).X, OnCircle(120).Y, -1), (OnCircle(60).X, OnCircle(60).Y, 0));
             Assert.Empty(OverlapDetector.FindAllArcOverlaps(counterClockwise, semicircle, 0.001));
+        }
+
+        [Fact]
+        public void ArcsThatShareAnEndOrRunTheOtherWayOverlapToo()
+        {
+            // The counter-clockwise arc from 30 to 150 degrees, against the same arc run clockwise and against the arc
+            // from 30 to 90 that starts where it does: they overlap over 120 and 60 degrees.
+            var arc = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0));
+            var reversed = Pline((-15, 15, 0), (OnCircle(150).X, OnCircle(150).Y, -Math.Tan(Math.PI / 6)), (OnCircle(30).X, OnCircle(30).Y, 0), (15, 15, 0));
+            var sharingStart = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 12)), (OnCircle(90).X, OnCircle(90).Y, 0), (5, 30, 0));
+
+            foreach (var (other, degrees) in new[] { (reversed, 120), (sharingStart, 60) })
+            {
+                var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(arc, other, 0.001));
+                Assert.Equal(10 * degrees * Math.PI / 180, overlap.GetDistanceAtParameter(overlap.EndParam), 6);
+            }
+        }
+
+        [Fact]
+        public void LotLinesSharingAnArcSpanOverlapAlongThatArc()
+        {
+            // Two lot lines whose middle spans are the same counter-clockwise arc, from 60 to 120 degrees on the circle
+            // of radius 10, and whose straight legs go off different ways: they overlap along that arc, 10π/3 long.
+            using (var drawing = new GraphDrawing(
+                Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0)),
+                Pline((15, 15, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-15, 15, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(10 * Math.PI / 3, overlap.OverlapLength, 6);
+            }
+        }
+
+        [Fact]
+        public void LotLinesWhoseEndArcsOverlapAreReportedAlongTheArc()
+        {
+            // One lot line ends in a counter-clockwise arc from 30 to 150 degrees, the other starts in one from 145 to
+            // 200 on the same circle: their ends overlap along the arc from 145 to 150 degrees.
+            using (var drawing = new GraphDrawing(
+                Pline((20, 0, 0), (OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0)),
+                Pline((OnCircle(145).X, OnCircle(145).Y, Math.Tan(55 * Math.PI / 720)), (OnCircle(200).X, OnCircle(200).Y, 0), (-20, -10, 0))))
+            {
+                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                Assert.NotNull(overlap);
+                Assert.Equal(10 * 5 * Math.PI / 180, overlap.OverlapLength, 6);
+            }
+        }
+
+        [Fact]
+        public void LotLinesSharingAClockwiseOrAMajorArcSpanOverlapAlongThatArc()
+        {
+            // Pairs of lot lines sharing the same middle span: a clockwise arc from 120 to 60 degrees, and a
+            // counter-clockwise arc of 240 degrees from -60 to 180. Each overlap is that arc, through its own middle.
+            var shared = new[] { (120.0, 60.0, -Math.Tan(Math.PI / 12), 90.0), (-60.0, 180.0, Math.Tan(Math.PI / 3), 60.0) };
+            foreach (var (from, to, bulge, middle) in shared)
+            {
+                using (var drawing = new GraphDrawing(
+                    Pline((-20, -20, 0), (OnCircle(from).X, OnCircle(from).Y, bulge), (OnCircle(to).X, OnCircle(to).Y, 0), (-20, 20, 0)),
+                    Pline((20, -20, 0), (OnCircle(from).X, OnCircle(from).Y, bulge), (OnCircle(to).X, OnCircle(to).Y, 0), (20, 20, 0))))
+                {
+                    var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
+                    var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
+                    Assert.NotNull(overlap);
+                    Assert.Equal(10 * Math.Abs(to - from) * Math.PI / 180, overlap.OverlapLength, 6);
+                    var at = overlap.OverlapCurve.GetPointAtDist(overlap.OverlapLength / 2);
+                    Assert.True(new Point2d(at.X, at.Y).GetDistanceTo(OnCircle(middle)) < 1e-9, at.ToString());
+                }
+            }
+        }
+
+        [Fact]
+        public void AnArcOverlapBendsAlongItsArcsNotAcrossTheChord()
+        {
+            // The counter-clockwise arc from 30 to 150 degrees, and a polyline whose middle span is an arc from 60 to
+            // 120 either way round: the overlap passes through 90 degrees on the circle, not through its mirror below
+            // the chord.
+            var counterClockwise = Pline((OnCircle(30).X, OnCircle(30).Y, Math.Tan(Math.PI / 6)), (OnCircle(150).X, OnCircle(150).Y, 0));
+            var clockwise = Pline((-5, 20, 0), (OnCircle(120).X, OnCircle(120).Y, -Math.Tan(Math.PI / 12)), (OnCircle(60).X, OnCircle(60).Y, 0), (5, 20, 0));
+            var anticlockwise = Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0));
+
+            foreach (var other in new[] { clockwise, anticlockwise })
+            {
+                var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(counterClockwise, other, 0.001));
+                var middle = overlap.GetPointAtDist(overlap.GetDistanceAtParameter(overlap.EndParam) / 2);
+                Assert.True(new Point2d(middle.X, middle.Y).GetDistanceTo(OnCircle(90)) < 1e-9, middle.ToString());
+            }
+        }
+
+        [Fact]
+        public void ArcStretchesThatCrossTheNegativeXAxisOverlapToo()
+        {
+            // A counter-clockwise arc from 120 to 240 degrees, and a polyline whose middle span is a counter-clockwise
+            // arc from 150 to 210 degrees: the arcs overlap over those 60 degrees, across 180.
+            var arc = Pline((OnCircle(120).X, OnCircle(120).Y, Math.Tan(Math.PI / 6)), (OnCircle(240).X, OnCircle(240).Y, 0));
+            var other = Pline((-25, 5, 0), (OnCircle(150).X, OnCircle(150).Y, Math.Tan(Math.PI / 12)), (OnCircle(210).X, OnCircle(210).Y, 0), (-25, -5, 0));
+
+            var overlap = Assert.Single(OverlapDetector.FindAllArcOverlaps(arc, other, 0.001));
+            var ends = new[] { overlap.StartPoint, overlap.EndPoint }.Select(p => new Point2d(p.X, p.Y)).OrderBy(p => p.Y).ToList();
+            Assert.True(ends[0].GetDistanceTo(OnCircle(210)) < 1e-9 && ends[1].GetDistanceTo(OnCircle(150)) < 1e-9);
+            Assert.Equal(10 * Math.PI / 3, overlap.GetDistanceAtParameter(overlap.EndParam), 6);
         }
     }
 }

@@ -1288,6 +1288,24 @@ namespace Utils.CurveUtils
                 var v1 = pline.GetPoint3dAt(i);
                 var v2 = pline.GetPoint3dAt(i + 1);
                 
+                // An arc span is measured to its arc, where the tangent is square to the radius,
+                // not to its chord.
+                double bulge = pline.GetBulgeAt(i);
+                if (bulge != 0)
+                {
+                    var arc = new CircularArc2d(new Point2d(v1.X, v1.Y), new Point2d(v2.X, v2.Y), bulge, false);
+                    var onArc = arc.GetClosestPointTo(new Point2d(point.X, point.Y)).Point;
+                    var arcPoint = new Point3d(onArc.X, onArc.Y, v1.Z);
+                    double arcDistance = arcPoint.DistanceTo(point);
+                    if (arcDistance < minDist)
+                    {
+                        minDist = arcDistance;
+                        closestVertex = arcPoint;
+                        closestTangent = new Vector3d(arc.Center.Y - onArc.Y, onArc.X - arc.Center.X, 0);
+                    }
+                    continue;
+                }
+                
                 // Calculate distance to segment
                 var segment = new LineSegment3d(v1, v2);
                 var closestOnSegment = segment.GetClosestPointTo(point);
@@ -1500,6 +1518,9 @@ namespace Utils.CurveUtils
                 // Find which segment of the source polyline contains this endpoint
                 var sourceSegmentIndex = FindSegmentContainingEndpoint(sourcePoly, endpoint);
                 if (sourceSegmentIndex == -1) return false;
+                // An end on an arc span is left to the arc overlaps of GetColinearOverlap: the
+                // points found here are joined by a straight line.
+                if (sourcePoly.GetBulgeAt(sourceSegmentIndex) != 0) return false;
                 
                 // Get the tangent vector at the endpoint
                 var tangent = GetTangentAtEndpoint(sourcePoly, endpoint, sourceSegmentIndex);
@@ -1507,8 +1528,8 @@ namespace Utils.CurveUtils
                 // Create a perpendicular line segment from the endpoint
                 var perpendicular = new Vector2d(-tangent.Y, tangent.X); // Rotate 90 degrees
                 // The test line runs 10 units to each side of the endpoint, perpendicular to the
-                // source's end segment. ExtendBoth also extends the target, so it can be hit
-                // beyond its own ends.
+                // source's end segment. Neither it nor the target is extended, so a target that
+                // only points at the endpoint, ending short of it, is not hit.
                 var perpStart = endpoint - perpendicular * 10.0; // 10 feet in each direction
                 var perpEnd = endpoint + perpendicular * 10.0;
                 
@@ -1521,7 +1542,7 @@ namespace Utils.CurveUtils
                     var intersectionPoints = new Point3dCollection();
                     
                     // Both are polylines, so use explicit Polyline-to-Polyline intersection
-                    perpendicularLine.IntersectWith(targetPoly, Intersect.ExtendBoth, intersectionPoints, IntPtr.Zero, IntPtr.Zero);
+                    perpendicularLine.IntersectWith(targetPoly, Intersect.OnBothOperands, intersectionPoints, IntPtr.Zero, IntPtr.Zero);
                     
                     // Check if any intersection is close to our endpoint
                     foreach (Point3d point in intersectionPoints)
@@ -1579,7 +1600,9 @@ namespace Utils.CurveUtils
         /// </summary>
         private static Vector2d GetTangentAtEndpoint(Polyline pline, Point2d endpoint, int segmentIndex)
         {
-            if (segmentIndex == 0)
+            // Segment 0 is also the last segment of a two-vertex polyline, so the first endpoint
+            // is told by its position, within the tolerance FindSegmentContainingEndpoint uses.
+            if (segmentIndex == 0 && pline.GetPoint2dAt(0).GetDistanceTo(endpoint) <= 1e-6)
             {
                 // First endpoint - use direction from the endpoint to the second vertex
                 var secondVertex = pline.GetPoint2dAt(1);
@@ -1627,9 +1650,12 @@ namespace Utils.CurveUtils
                     points2[i] = pl2.GetPoint2dAt(i);
                 }
 
-                // Compare every straight segment pair whose bounds touch
+                // Compare every straight segment pair whose bounds touch. Arc spans (a non-zero
+                // bulge) are left to the arc overlaps below, so that their chords are not taken
+                // for lines.
                 for (int i = 0; i < points1.Length - 1; i++)
                 {
+                    if (pl1.GetBulgeAt(i) != 0) continue;
                     var startA = points1[i];
                     var endA = points1[i + 1];
                     double minXA = Math.Min(startA.X, endA.X) - coincidence;
@@ -1639,6 +1665,7 @@ namespace Utils.CurveUtils
 
                     for (int j = 0; j < points2.Length - 1; j++)
                     {
+                        if (pl2.GetBulgeAt(j) != 0) continue;
                         var startB = points2[j];
                         var endB = points2[j + 1];
                         double minXB = Math.Min(startB.X, endB.X);
@@ -1700,15 +1727,11 @@ namespace Utils.CurveUtils
                     {
                         var arcStart = new Point2d(arc.StartPoint.X, arc.StartPoint.Y);
                         var arcEnd = new Point2d(arc.EndPoint.X, arc.EndPoint.Y);
-                        double chordLength = arcStart.GetDistanceTo(arcEnd);
-                        double radius = arc.Radius;
-                        // Bulge is the tangent of a quarter of the included angle, and (r -
-                        // sqrt(r² - c²/4)) * 2 / c equals the sagitta over half the chord, which
-                        // is that tangent for the minor arc. Example: r = 10 and c = 12 give
-                        // sqrt(100 - 36) = 8, so the bulge is (10 - 8) * 2 / 12 = 0.333. The value
-                        // is always positive here, so the segment bends to the left of
-                        // start-to-end whatever the direction of the source arc.
-                        double bulge = (radius - Math.Sqrt(radius * radius - chordLength * chordLength / 4)) * 2 / chordLength;
+                        // Bulge is the tangent of a quarter of the included angle. A database arc
+                        // runs counter-clockwise from start to end, so the value is positive, and
+                        // an arc of more than 180 degrees keeps its long way round. Example: 60
+                        // degrees gives tan(15°) = 0.268, and 240 degrees gives tan(60°) = 1.732.
+                        double bulge = Math.Tan(arc.TotalAngle / 4);
                         overlapPolyline.AddVertexAt(vertexIndex++, arcStart, bulge, 0.0, 0.0);
                         overlapPolyline.AddVertexAt(vertexIndex++, arcEnd, 0.0, 0.0, 0.0);
                         hasArcOverlaps = true;
@@ -2091,16 +2114,21 @@ namespace Utils.CurveUtils
             double startAngle = GetAngleRelativeToArc(arc, arc.StartPoint);
             double endAngle = GetAngleRelativeToArc(arc, arc.EndPoint);
             
-            // The angles come from Atan2, in the range -π to π. This window test assumes the arc
-            // does not cross the ±π cut. The tolerance here is added to angles in radians.
+            // The angles come from Atan2, in the range -π to π. An arc that crosses the ±π cut
+            // has its end and the point unwrapped by a full turn past the start, in the arc's
+            // direction. The tolerance here is added to angles in radians.
             if (arc.IsClockWise)
             {
                 // For clockwise arcs, we check if the angle is between end and start
+                if (endAngle > startAngle) endAngle -= 2 * Math.PI;
+                if (ptAngle > startAngle + tolerance) ptAngle -= 2 * Math.PI;
                 return ptAngle <= startAngle + tolerance && ptAngle >= endAngle - tolerance;
             }
             else
             {
                 // For counter-clockwise arcs, we check if the angle is between start and end
+                if (endAngle < startAngle) endAngle += 2 * Math.PI;
+                if (ptAngle < startAngle - tolerance) ptAngle += 2 * Math.PI;
                 return ptAngle >= startAngle - tolerance && ptAngle <= endAngle + tolerance;
             }
         }
@@ -2143,8 +2171,11 @@ namespace Utils.CurveUtils
             {
                 if (IsPointOnArc(arc1, endpoint, tolerance))
                 {
-                    // Also verify that the arcs have the same direction at this point
-                    if (AreTangentsParallel(arc2, arc1, endpoint, tolerance))
+                    // Also verify that the arcs have the same direction at this point. An end that
+                    // arc1 shares is already in, so an arc run the other way, or one sharing an
+                    // end, still gives two points.
+                    if (AreTangentsParallel(arc2, arc1, endpoint, tolerance) &&
+                        !overlapPoints.Any(p => p.GetDistanceTo(endpoint) <= tolerance))
                     {
                         overlapPoints.Add(endpoint);
                     }
@@ -2164,18 +2195,18 @@ namespace Utils.CurveUtils
                     if (IsPointOnArc(arc1, p1, tolerance) && IsPointOnArc(arc1, p2, tolerance))
                     {
                         // For arc1 overlaps, just add the overlap segment
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius));
                     }
                     // Check if the overlap exists on arc2
                     else if (IsPointOnArc(arc2, p1, tolerance) && IsPointOnArc(arc2, p2, tolerance))
                     {
                         // For arc2 overlaps, just add the overlap segment
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc2.Center, arc2.Radius, arc2.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc2.Center, arc2.Radius));
                     }
                     else
                     {
                         // If we can't determine, default to arc1
-                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(p1, p2, arc1.Center, arc1.Radius));
                     }
                 }
             }
@@ -2189,7 +2220,7 @@ namespace Utils.CurveUtils
                     var (start, end) = overlapRegion;
                     if (start.GetDistanceTo(end) > tolerance)
                     {
-                        overlaps.Add(CreateArcSegmentCurve(start, end, arc1.Center, arc1.Radius, arc1.IsClockWise));
+                        overlaps.Add(CreateArcSegmentCurve(start, end, arc1.Center, arc1.Radius));
                     }
                 }
             }
@@ -2603,15 +2634,18 @@ namespace Utils.CurveUtils
         /// <summary>
         /// Creates a valid arc segment curve between two points on an arc
         /// </summary>
-        private static Curve CreateArcSegmentCurve(Point2d start, Point2d end, Point2d center, double radius, bool isClockwise)
+        private static Curve CreateArcSegmentCurve(Point2d start, Point2d end, Point2d center, double radius)
         {
             // Calculate the bulge for the arc segment
             var chordLength = start.GetDistanceTo(end);
-            // Clockwise and counter-clockwise give the same magnitude with opposite signs.
+            // The segment is the minor arc from start to end about the centre, so its bulge is
+            // positive (counter-clockwise) when the turn from the start's radius to the end's is,
+            // whichever way the source arc runs and whichever point the caller gives first.
             // Example: r = 10 and c = 12 give ±0.333. A chord longer than the diameter makes the
             // square root NaN, and a zero chord divides by zero. Callers pass only points that are
             // more than the tolerance apart.
-            var bulge = isClockwise ?
+            var turnsLeft = (start.X - center.X) * (end.Y - center.Y) - (start.Y - center.Y) * (end.X - center.X) > 0;
+            var bulge = turnsLeft ?
                 (radius - Math.Sqrt(radius * radius - chordLength * chordLength / 4)) * 2 / chordLength :
                 (Math.Sqrt(radius * radius - chordLength * chordLength / 4) - radius) * 2 / chordLength;
             
@@ -2634,10 +2668,11 @@ namespace Utils.CurveUtils
             double startAngle = Math.Atan2(arc2d.StartPoint.Y - arc2d.Center.Y, arc2d.StartPoint.X - arc2d.Center.X);
             double endAngle = Math.Atan2(arc2d.EndPoint.Y - arc2d.Center.Y, arc2d.EndPoint.X - arc2d.Center.X);
             
-            // Adjust angle direction based on clockwise flag
-            if (arc2d.IsClockWise && endAngle > startAngle)
+            // A database arc runs counter-clockwise from its start angle to its end angle, so a
+            // clockwise arc is given with its ends swapped.
+            if (arc2d.IsClockWise)
             {
-                endAngle -= 2 * Math.PI;
+                (startAngle, endAngle) = (endAngle, startAngle);
             }
             
             return new Arc(center3d, normal, arc2d.Radius, startAngle, endAngle);
@@ -2978,8 +3013,10 @@ namespace Utils.CurveUtils
                 var nodeVector = vectorNode - vectorStart;
                 double t = (nodeVector.DotProduct(segmentVector)) / (segmentLength * segmentLength);
                 
-                // Check if projection falls within the segment (t between 0 and 1)
-                if (t >= -tolerance && t <= 1.0 + tolerance)
+                // Check if projection falls within the segment (t between 0 and 1), with the
+                // tolerance, a distance, turned into a share of the segment's length
+                double slack = tolerance / segmentLength;
+                if (t >= -slack && t <= 1.0 + slack)
                 {
                     // Calculate the closest point on the segment
                     var closestPoint = overlapStart + segmentVector * t;

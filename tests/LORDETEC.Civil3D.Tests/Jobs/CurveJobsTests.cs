@@ -80,37 +80,17 @@ namespace LORDETEC.Civil3D.Tests.Jobs
         }
 
         [Fact]
-        public void CurveExtenderLengthensAPolylineWhoseLastSegmentIsAClockwiseArc()
+        public void CurveExtenderLengthensAPolylineEndingInAClockwiseArcAndKeepsItRunningFromItsStart()
         {
             string polyline = null;
             using (var drawing = new JobDrawing((tr, ms) =>
             {
-                var pline = new Polyline();
-                pline.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
-                pline.AddVertexAt(1, new Point2d(10, 0), -1, 0, 0);
-                pline.AddVertexAt(2, new Point2d(20, 0), 0, 0, 0);
-                polyline = JobDrawing.Add(tr, ms, pline);
-            }))
-            {
-                drawing.Answer(polyline, "5", "End");
-                drawing.Command(() => new CurveExtender().Execute());
-
-                var newPolyline = Assert.Single(drawing.Entities<Polyline>());
-                Assert.Equal(new Point2d(0, 0), newPolyline.GetPoint2dAt(0));
-                Assert.Equal(10 + 5 * System.Math.PI + 5, newPolyline.Length, 6);
-            }
-        }
-
-        [Fact]
-        public void CurveExtenderKeepsTheDirectionOfAPolylineWhoseFirstSegmentIsAClockwiseArc()
-        {
-            string polyline = null;
-            using (var drawing = new JobDrawing((tr, ms) =>
-            {
+                // Clockwise half circles as the first and the last segment.
                 var pline = new Polyline();
                 pline.AddVertexAt(0, new Point2d(0, 0), -1, 0, 0);
                 pline.AddVertexAt(1, new Point2d(10, 0), 0, 0, 0);
-                pline.AddVertexAt(2, new Point2d(20, 0), 0, 0, 0);
+                pline.AddVertexAt(2, new Point2d(20, 0), -1, 0, 0);
+                pline.AddVertexAt(3, new Point2d(30, 0), 0, 0, 0);
                 polyline = JobDrawing.Add(tr, ms, pline);
             }))
             {
@@ -119,7 +99,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
 
                 var newPolyline = Assert.Single(drawing.Entities<Polyline>());
                 Assert.Equal(new Point2d(0, 0), newPolyline.GetPoint2dAt(0));
-                Assert.Equal(new Point2d(25, 0), newPolyline.GetPoint2dAt(newPolyline.NumberOfVertices - 1));
+                Assert.Equal(5 * System.Math.PI + 10 + 5 * System.Math.PI + 5, newPolyline.Length, 6);
             }
         }
 

@@ -305,7 +305,7 @@ namespace LORDETEC.Civil3D.Common.Helpers {
             }
         }
 
-        private static CoreWebView2EnvironmentOptions CreateEnvironmentOptions(WebViewSecurityMode securityMode) {
+        private static CoreWebView2EnvironmentOptions CreateEnvironmentOptions() {
             // Neither mode turns off the same-origin policy or lets pages read local files; both
             // load the web app's own pages.
             var options = new CoreWebView2EnvironmentOptions();
@@ -366,7 +366,7 @@ namespace LORDETEC.Civil3D.Common.Helpers {
         }
 
         private static async Task<CoreWebView2Environment> CreateSharedCoreWebView2EnvironmentAsync(WebViewSecurityMode securityMode) {
-            CoreWebView2EnvironmentOptions options = CreateEnvironmentOptions(securityMode);
+            CoreWebView2EnvironmentOptions options = CreateEnvironmentOptions();
             string userDataFolder = WebView2ProfileManager.GetUserDataFolder(securityMode);
 
             string bundledFolder = TryResolveBundledBrowserExecutableFolder();

@@ -226,22 +226,6 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
-        public void LotLinesSharingAnArcSpanOverlapAlongThatArc()
-        {
-            // Two lot lines whose middle spans are the same counter-clockwise arc, from 60 to 120 degrees on the circle
-            // of radius 10, and whose straight legs go off different ways: they overlap along that arc, 10π/3 long.
-            using (var drawing = new GraphDrawing(
-                Pline((5, 20, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-5, 20, 0)),
-                Pline((15, 15, 0), (OnCircle(60).X, OnCircle(60).Y, Math.Tan(Math.PI / 12)), (OnCircle(120).X, OnCircle(120).Y, 0), (-15, 15, 0))))
-            {
-                var e = drawing.Curves.Select(c => (EdgeWrapperBase)new LineEdgeWrapper(c, false, "lot_line")).ToList();
-                var overlap = OverlapDetector.CheckForOverlappingSegments(e[0], e[1], Tolerance);
-                Assert.NotNull(overlap);
-                Assert.Equal(10 * Math.PI / 3, overlap.OverlapLength, 6);
-            }
-        }
-
-        [Fact]
         public void LotLinesWhoseEndArcsOverlapAreReportedAlongTheArc()
         {
             // One lot line ends in a counter-clockwise arc from 30 to 150 degrees, the other starts in one from 145 to
@@ -258,11 +242,16 @@ namespace LORDETEC.Civil3D.Tests.Graph
         }
 
         [Fact]
-        public void LotLinesSharingAClockwiseOrAMajorArcSpanOverlapAlongThatArc()
+        public void LotLinesSharingAnArcSpanOverlapAlongThatArc()
         {
-            // Pairs of lot lines sharing the same middle span: a clockwise arc from 120 to 60 degrees, and a
-            // counter-clockwise arc of 240 degrees from -60 to 180. Each overlap is that arc, through its own middle.
-            var shared = new[] { (120.0, 60.0, -Math.Tan(Math.PI / 12), 90.0), (-60.0, 180.0, Math.Tan(Math.PI / 3), 60.0) };
+            // Pairs of lot lines sharing the same middle span: a counter-clockwise arc from 60 to 120 degrees, a
+            // clockwise arc from 120 to 60, and a counter-clockwise arc of 240 degrees from -60 to 180. Each overlap
+            // is that arc, through its own middle.
+            var shared = new[]
+            {
+                (60.0, 120.0, Math.Tan(Math.PI / 12), 90.0), (120.0, 60.0, -Math.Tan(Math.PI / 12), 90.0),
+                (-60.0, 180.0, Math.Tan(Math.PI / 3), 60.0),
+            };
             foreach (var (from, to, bulge, middle) in shared)
             {
                 using (var drawing = new GraphDrawing(

@@ -9,7 +9,6 @@ using Civil3DApi.Hosting;
 using LORDETEC.Civil3D.Common.Helpers;
 using LORDETEC.Civil3D.Common.Managers;
 using LORDETEC.Civil3D.Common.MVVM.ViewModels;
-using Newtonsoft.Json;
 using Xunit;
 using CoreApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -136,9 +135,7 @@ namespace LORDETEC.Civil3D.Tests.Jobs
                 browser.SelectedFile = path;
                 typeof(FileBrowserViewModel).GetMethod("FetchFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(browser, null);
 
-                string read = JsonConvert.SerializeObject(browser.DeserializedBlockLots);
-                Assert.Contains("block-a", read);
-                Assert.Contains("block-b", read);
+                Assert.Equal(new[] { "block-a", "block-b" }, browser.DeserializedBlockLots.Select(block => block.Uuid));
             }
             finally
             {

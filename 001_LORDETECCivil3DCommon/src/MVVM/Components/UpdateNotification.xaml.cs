@@ -180,10 +180,10 @@ namespace LORDETEC.Civil3D.Common.MVVM.Components
                 CheckForUpdatesButton.IsEnabled = false;
                 CheckForUpdatesButton.Content = "Please wait...";
 
-                // Every outcome other than Installed is turned into an exception so the shared
+                // Every outcome other than Succeeded is turned into an exception so the shared
                 // catch logs it and shows its description.
                 var outcome = await UpdateManager.Instance.PrepareAndInstallLatestUpdateAsync();
-                if (outcome != UpdateInstallOutcome.Installed)
+                if (outcome != UpdateInstallOutcome.Succeeded)
                 {
                     UpdateLogger.Instance.LogMessage($"Update install did not proceed: outcome={outcome}");
                     throw new InvalidOperationException(UpdateManager.DescribeOutcome(outcome));
